@@ -1,0 +1,8 @@
+namespace ObbeLio.Core;
+
+/// <summary>
+/// Record equality compares Payload by array reference, not by contents.
+/// </summary>
+public sealed record ReadSnapshot(string Scope, string Key, DateTimeOffset At, byte[] Payload);
+
+public sealed record ReadCacheEvent(string Key, string State, DateTimeOffset? At = null);

@@ -1,0 +1,394 @@
+using System.Globalization;
+using System.Text.Json;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using ObbeLio.Core;
+using ObbeLio.Windows.Controls;
+using ObbeLio.Windows.Infrastructure;
+using Windows.Foundation;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using UiTheme = Microsoft.UI.Xaml.ElementTheme;
+
+namespace ObbeLio.Windows;
+
+public sealed partial class MainWindow : Window
+{
+    private sealed partial class fh
+    {
+        internal void ShowPhotos()
+        {
+            // The view is rebuilt from scratch every time, so the handlers call ShowPhotos again
+            // to refresh the cover labels.
+            photoHost.Children.Clear();
+            foreach (CatalogueImage image in (IEnumerable<CatalogueImage>?)p?.Images ?? Array.Empty<CatalogueImage>())
+            {
+                // Removed images stay in p.Images. They are only hidden here until the changes are
+                // applied.
+                if (removed.Contains(image.Id))
+                {
+                    continue;
+                }
+
+                Image thumb = new Image
+                {
+                    Source = new BitmapImage(new Uri(image.Url)),
+                    Width = 100.0,
+                    Height = 90.0,
+                    Stretch = Stretch.Uniform
+                };
+                photoHost.Children.Add(UI.Columns(
+                    (thumb, 1.0),
+                    (UI.Text(image.Name, 14.0), 2.0),
+                    (UI.Action((coverId == image.Id) ? "Cover photo" : "Use as cover", () =>
+                    {
+                        // An existing image and a pending upload cannot both be the cover. Picking
+                        // one clears the other, so at most one of coverId and coverPhoto is set.
+                        coverId = image.Id;
+                        coverPhoto = null;
+                        bqn();
+                        ShowPhotos();
+                    }), 1.0),
+                    (UI.Action("Remove", () =>
+                    {
+                        removed.Add(image.Id);
+                        // Removing the cover leaves no cover at all. No other photo is promoted in
+                        // its place.
+                        if (coverId == image.Id)
+                        {
+                            coverId = null;
+                        }
+
+                        bqn();
+                        ShowPhotos();
+                    }), 1.0)));
+            }
+
+            // The loop runs over a copy of uploads, because the Remove handlers change the list
+            // and then rebuild this view.
+            ProductPhoto[] pending = uploads.ToArray();
+            for (int index = 0; index < pending.Length; index++)
+            {
+                ProductPhoto photo = pending[index];
+                BitmapImage preview = new BitmapImage();
+                LoadPhotoPreview(preview, photo.Bytes);
+                Image thumb = new Image
+                {
+                    Source = preview,
+                    Width = 100.0,
+                    Height = 90.0,
+                    Stretch = Stretch.Uniform
+                };
+                photoHost.Children.Add(UI.Columns(
+                    (thumb, 1.0),
+                    (UI.Text(photo.Name, 14.0), 2.0),
+                    (UI.Action((coverPhoto == photo) ? "Cover photo" : "Use as cover", () =>
+                    {
+                        coverPhoto = photo;
+                        coverId = null;
+                        bqn();
+                        ShowPhotos();
+                    }), 1.0),
+                    (UI.Action("Remove", () =>
+                    {
+                        uploads.Remove(photo);
+                        if (coverPhoto == photo)
+                        {
+                            coverPhoto = null;
+                        }
+
+                        bqn();
+                        ShowPhotos();
+                    }), 1.0)));
+            }
+        }
+
+        internal async void ChooseDownload()
+        {
+            download = await bqg.PickProductFile(false);
+            if (download != null)
+            {
+                downloadLabel.Text = download.Name;
+                downloadable.IsChecked = true;
+                bqn();
+            }
+        }
+
+        internal void OnDateChanged(CalendarDatePicker sender, CalendarDatePickerDateChangedEventArgs args)
+        {
+            bqn();
+        }
+
+        internal async void CancelEditing()
+        {
+            if (tab.Dirty)
+            {
+                ContentDialog dialog = new ContentDialog
+                {
+                    XamlRoot = bqg.Root.XamlRoot,
+                    Title = "Discard product changes?",
+                    PrimaryButtonText = "Keep editing",
+                    SecondaryButtonText = "Discard",
+                    DefaultButton = ContentDialogButton.Primary
+                };
+                // Every result except Discard keeps the editor open, including closing the dialog
+                // without pressing a button.
+                if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Secondary)
+                {
+                    return;
+                }
+            }
+
+            // Dirty is cleared before the workspace is closed or reloaded.
+            tab.Dirty = false;
+            // When p is null the workspace is closed. Otherwise edit mode is switched off and the
+            // workspace is reloaded.
+            if (p == null)
+            {
+                await bqg.CloseWorkspace(tab);
+            }
+            else
+            {
+                tab.State = state with
+                {
+                    Edit = false
+                };
+                bqg.ReloadWorkspace(tab);
+            }
+        }
+    }
+
+    private sealed class FileUploadContext
+    {
+        public ObbeLioApi? client;
+
+        internal async Task<string> UploadFileAsync(StorageFile file)
+        {
+            // The file is read with a limit of 20 × 1024 × 1024 = 20,971,520 bytes.
+            byte[] bytes = await ReadProductFile(file, 20 * 1024 * 1024);
+            // An empty content type falls back to application/octet-stream. Each upload gets a
+            // fresh Guid.
+            return (await client.UploadProductFileAsync(Guid.NewGuid(), "attachment", file.Name, (file.ContentType.Length <= 0) ? "application/octet-stream" : file.ContentType, bytes)).Token;
+        }
+    }
+
+    private sealed class CustomFieldContext
+    {
+        public CatalogueCustomField field;
+
+        public JsonElement? existing;
+
+        public fh editor;
+
+        internal JsonElement ReadExisting()
+        {
+            // A field with no stored value reads as an empty JSON string.
+            return existing ?? JsonSerializer.SerializeToElement("");
+        }
+    }
+
+    private sealed class CustomFileContext
+    {
+        public TextBlock fileLabel;
+
+        public CustomFieldContext fieldContext;
+
+        internal async void ChooseFile()
+        {
+            StorageFile file = await fieldContext.editor.bqg.PickProductFile(false);
+            if (file != null)
+            {
+                // Picking a second file for the same field key replaces the first.
+                fieldContext.editor.customUploads[fieldContext.field.Key] = file;
+                fileLabel.Text = file.Name;
+                fieldContext.editor.bqn();
+            }
+        }
+    }
+
+    private sealed class ChoiceContext
+    {
+        public ComboBox choice;
+
+        internal JsonElement Read()
+        {
+            // With nothing selected, the value is stored as an empty string.
+            return JsonSerializer.SerializeToElement(ahc(choice) ?? "");
+        }
+    }
+
+    private sealed class DateContext
+    {
+        public CalendarDatePicker date;
+
+        internal JsonElement Read()
+        {
+            // The date is written with the invariant culture as a four-digit year, month and day.
+            // An unset date is stored as an empty string.
+            return JsonSerializer.SerializeToElement(date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
+        }
+    }
+
+    private sealed class TextContext
+    {
+        public TextBox text;
+
+        internal JsonElement Read()
+        {
+            return JsonSerializer.SerializeToElement(text.Text);
+        }
+    }
+
+    private sealed partial class fs
+    {
+        public TextBlock total;
+
+        public List<Func<QuotationLine>> rows;
+
+        public NativeConnection owner;
+
+        public MainWindow window;
+
+        public WorkspacePage tab;
+
+        public StackPanel list;
+
+        internal void UpdateTotal()
+        {
+            try
+            {
+                // Any ArgumentException from reading a row replaces the whole subtotal with a
+                // prompt, so one incomplete row hides the total for every row.
+                total.Text = "Subtotal before tax · " + Enumerable.Sum(rows, (Func<QuotationLine> read) =>
+                {
+                    QuotationLine line = read();
+                    // Each line is rounded to 2 decimals, away from zero, before it is added, so
+                    // the subtotal is a sum of rounded lines rather than a rounded sum. For
+                    // example, 3 × 0.335 = 1.005 becomes 1.01.
+                    return decimal.Round(line.Quantity * line.UnitPrice, 2, MidpointRounding.AwayFromZero);
+                }).ToString("N2", CultureInfo.CurrentCulture);
+            }
+            catch (ArgumentException)
+            {
+                total.Text = "Complete the item quantities and prices.";
+            }
+        }
+
+        internal void AddLine(QuotationLine initial, bool changed)
+        {
+            ft locals = new ft();
+            locals.bsl = this;
+            locals.initial = initial;
+            locals.name = new TextBox
+            {
+                Header = "Item name *",
+                Text = locals.initial.Name,
+                MaxLength = 191
+            };
+            // Quantity and price are shown in the current culture, so parsing them back has to use
+            // the same culture.
+            locals.quantity = new TextBox
+            {
+                Header = "Quantity *",
+                Text = locals.initial.Quantity.ToString(CultureInfo.CurrentCulture),
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            locals.price = new TextBox
+            {
+                Header = "Unit price *",
+                Text = locals.initial.UnitPrice.ToString(CultureInfo.CurrentCulture),
+                VerticalAlignment = VerticalAlignment.Top
+            };
+            locals.productId = locals.initial.ProductId;
+            // The unit already set on the line is offered as an option labelled "Current unit", so
+            // it shows before any lookup runs.
+            locals.units = new RecordLookup("Unit", optional: false, locals.initial.UnitId.HasValue ? new[] { new FieldOption(locals.initial.UnitId.Value.ToString(), "Current unit") } : Array.Empty<FieldOption>(), Array.Empty<FieldOption>(), LookupUnitsAsync);
+            // Each tax code is used as both the option value and its label.
+            locals.taxes = new RecordLookup("Taxes", optional: true, (locals.initial.Taxes ?? Array.Empty<string>()).Select((string code) => new FieldOption(code, code)).ToArray(), Array.Empty<FieldOption>(), locals.bsm);
+            locals.descriptionText = PlainText(locals.initial.Description ?? "");
+            locals.description = new TextBox
+            {
+                Header = "Item description",
+                Text = locals.descriptionText,
+                AcceptsReturn = true,
+                TextWrapping = TextWrapping.Wrap,
+                MinHeight = 75.0,
+                MaxLength = 20000
+            };
+            locals.hsn = new TextBox
+            {
+                Header = "HSN / SAC code",
+                Text = locals.initial.HsnSacCode ?? "",
+                MaxLength = 191
+            };
+            locals.read = locals.bsn;
+            // The reader is registered before UpdateTotal runs at the end, so the new line is
+            // counted in the subtotal.
+            rows.Add(locals.read);
+            locals.card = new ContentControl
+            {
+                HorizontalContentAlignment = HorizontalAlignment.Stretch
+            };
+            StackPanel stackPanel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 10.0
+            };
+            stackPanel.Children.Add(UI.Action("Choose product", locals.bso));
+            stackPanel.Children.Add(UI.Action("Remove item", locals.bsp));
+            TextBox[] array = new TextBox[5]
+            {
+                locals.name,
+                locals.quantity,
+                locals.price,
+                locals.description,
+                locals.hsn
+            };
+            foreach (TextBox box in array)
+            {
+                // Text edits mark the tab dirty and recompute the subtotal. Unit and tax changes
+                // below only mark it dirty.
+                box.TextChanged += OnTextChanged;
+            }
+
+            locals.units.Changed += delegate
+            {
+                tab.Dirty = true;
+            };
+            locals.taxes.Changed += delegate
+            {
+                tab.Dirty = true;
+            };
+            Expander expander = new Expander();
+            expander.Header = "Description and tax";
+            expander.Content = UI.Stack(locals.description, locals.hsn, locals.taxes);
+            expander.HorizontalAlignment = HorizontalAlignment.Stretch;
+            expander.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            locals.card.Content = UI.Section(UI.Stack(locals.name, UI.AdaptiveColumns(150.0, locals.quantity, locals.price, locals.units), expander, stackPanel));
+            list.Children.Add(locals.card);
+            // When changed is false, the new line leaves the dirty flag untouched.
+            if (changed)
+            {
+                tab.Dirty = true;
+            }
+
+            UpdateTotal();
+        }
+
+        internal async Task<IReadOnlyList<FieldOption>> LookupUnitsAsync(string q, CancellationToken ct)
+        {
+            using ObbeLioApi client = owner.Open();
+            return (await client.LookupAsync("product-units", q, ct)).Options;
+        }
+
+        internal void OnTextChanged(object? sender, TextChangedEventArgs args)
+        {
+            tab.Dirty = true;
+            UpdateTotal();
+        }
+    }
+}

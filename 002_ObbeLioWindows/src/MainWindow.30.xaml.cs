@@ -1,0 +1,179 @@
+using ObbeLio.Core;
+using ObbeLio.Windows.Application;
+using ObbeLio.Windows.Controls;
+using ObbeLio.Windows.Infrastructure;
+using Microsoft.UI.Composition.SystemBackdrops;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using global::Windows.Storage;
+using VirtualKey = global::Windows.System.VirtualKey;
+using VirtualKeyModifiers = global::Windows.System.VirtualKeyModifiers;
+using Windows.UI;
+
+namespace ObbeLio.Windows;
+
+public sealed partial class MainWindow
+{
+    private async Task DalnomexPayRetailQuoteAsync(
+        long? customerId,
+        NativeConnection owner,
+        RetailQuote quote,
+        IReadOnlyList<RetailLine> lines,
+        RetailWorkspace retail,
+        string saleNote)
+    {
+        // A zero or negative total has nothing to collect, so the payment dialog is never shown.
+        if (quote.Total <= 0m) throw new ArgumentException("Complete this sale without collecting payment.");
+
+        var phone = new TextBox { Header = "Customer mobile number", PlaceholderText = "0971234567", MaxLength = 32 };
+        // Walk-in sits first with Id 0 so the selection falls back to it when customerId matches
+        // no listed customer.
+        var customers = new[] { new RetailCustomer(0, "Walk-in customer", null) }
+            .Concat(retail.Customers ?? [])
+            .ToArray();
+        var customer = new ComboBox
+        {
+            Header = "Customer",
+            ItemsSource = customers,
+            DisplayMemberPath = nameof(RetailCustomer.Name),
+            SelectedItem = customers.FirstOrDefault(c => c.Id == customerId) ?? customers[0],
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        var note = new TextBox { Header = "Sale note", MaxLength = 1000, Text = saleNote };
+        var feedback = UI.Muted("");
+        var sent = false;
+        string? invoiceUrl = null;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            Title = $"Dalnomex Pay · {Money.Format(quote.Total)}",
+            Content = UI.Stack(phone, customer, note, feedback),
+            PrimaryButtonText = "Request payment",
+            CloseButtonText = "Back"
+        };
+        var busy = false;
+        // While a request is in flight the Back button is cancelled, so the dialog cannot close
+        // mid-request and leave sent unset.
+        dialog.CloseButtonClick += (_, args) => { if (busy) args.Cancel = true; };
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            // The deferral keeps the dialog open until the awaited request finishes; Complete in
+            // finally releases it even on failure.
+            var deferral = args.GetDeferral();
+            busy = true;
+            try
+            {
+                // The session may have changed while the dialog was open; the request is refused
+                // and the dialog stays open with a message.
+                if (!SameConnection(owner)) { args.Cancel = true; feedback.Text = SessionStaleMessage; return; }
+                var outcome = await Commands.CreateDalnomexPayQuote(
+                    owner,
+                    phone.Text,
+                    (customer.SelectedItem as RetailCustomer)?.Id,
+                    note.Text,
+                    quote,
+                    lines);
+                invoiceUrl = outcome.InvoiceUrl;
+                sent = true;
+            }
+            catch (Exception error) { args.Cancel = true; feedback.Text = ErrorText(error); }
+            finally { busy = false; deferral.Complete(); }
+        };
+        await UI.ShowThemedAsync(dialog);
+        // Returns when the dialog was dismissed without a successful request, or the session
+        // changed after it closed.
+        if (!sent || !SameConnection(owner)) return;
+        retailCollectionPending = true;
+        var pending = await Commands.PendingRetailCollections(owner);
+        // The invoice URL recorded by the primary handler picks the new collection out of the
+        // pending list; First throws if none matches.
+        var row = pending.First(item => item.InvoiceUrl == invoiceUrl);
+        await ShowRetailCollection(owner, row);
+    }
+
+    private async Task LeaveRecordEdit(BusinessRecord? record, WorkspacePage tab, RecordViewState state)
+    {
+        if (record is null)
+        {
+            await CloseWorkspace(tab);
+            return;
+        }
+        if (tab.Dirty)
+        {
+            var discard = new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot,
+                Title = "Discard these changes?",
+                PrimaryButtonText = "Keep editing",
+                SecondaryButtonText = "Discard changes",
+                DefaultButton = ContentDialogButton.Primary
+            };
+            // Any result other than Discard, including closing the dialog, keeps the edit open.
+            if (await UI.ShowThemedAsync(discard) != ContentDialogResult.Secondary) return;
+        }
+        // Reopened records start clean.
+        tab.Dirty = false; tab.State = state with { Edit = false };
+        ReloadWorkspace(tab);
+    }
+
+    private async Task ShowPosShortcuts()
+    {
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            Title = "Point of sale shortcuts",
+            Content = UI.Text("F2  New sale\nF4  Product search\nF5  Hold sale\nF6  Held sales\nF9  Review payment\nF10  Sales & receipts\nEsc  Exit full screen", 14, false),
+            PrimaryButtonText = "Open checkout guide",
+            CloseButtonText = "Close"
+        };
+        if (await UI.ShowThemedAsync(dialog) == ContentDialogResult.Primary) ProductHelp("pos-checkout");
+    }
+
+    private async Task CloseTab(WorkspacePage page)
+    {
+        // The home tab is never closed.
+        if (page.Key != "home")
+        {
+            if (page.Dirty && await UI.ShowThemedAsync(new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot, Title = "Keep your changes?", DefaultButton = ContentDialogButton.Primary,
+                Content = UI.Text("This workspace has unsaved changes.", 14), PrimaryButtonText = "Keep editing",
+                SecondaryButtonText = "Discard changes"
+            }) != ContentDialogResult.Secondary) return;
+            page.Closed = true;
+            // Cancel runs before Dispose so pending work for the tab sees cancellation; the Closed
+            // flag is set first for code that checks it.
+            page.Cancellation.Cancel();
+            page.Cancellation.Dispose();
+            workspaces.Remove(page);
+            WorkspaceTabs.TabItems.Remove(page.Item);
+            // Reopens home when removing the tab leaves nothing selected.
+            if (WorkspaceTabs.SelectedItem is null) OpenWorkspace("home");
+        }
+    }
+
+    private async Task ShowDashboardRecords(string key, CommandFilter filter)
+    {
+        var owner = SessionOwner;
+        var content = UI.Stack(new WorkspaceSkeleton());
+        var dialog = new ContentDialog
+        {
+            Title = "Dashboard records",
+            XamlRoot = Root.XamlRoot,
+            CloseButtonText = "Close",
+            Content = new ScrollViewer { Content = content, MaxHeight = 550 }
+        };
+        using var cancel = new CancellationTokenSource();
+        // Closing the dialog cancels record loading, so loading stops if the user closes before it
+        // finishes.
+        dialog.Closed += (_, _) => cancel.Cancel();
+        // The dialog is shown before loading so the skeleton is visible while the first page
+        // loads.
+        var shown = UI.ShowThemedAsync(dialog);
+        await LoadPage(1);
+        await shown;
+
+        Task LoadPage(int page) => LoadDashboardRecords(owner, key, filter, content, dialog, page, cancel.Token);
+    }
+}

@@ -1,0 +1,249 @@
+using System.Globalization;
+using System.Collections;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using ObbeLio.Core;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Graphics;
+using Windows.Storage;
+using Windows.Storage.Streams;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
+
+namespace ObbeLio.Windows;
+
+public sealed partial class MainWindow : Window
+{
+    private async Task PlanLeaveAsync(LeavePlanRow? saved)
+    {
+        // Capture the session owner before any await so that results arriving after a sign-out or
+        // a user switch can be dropped instead of shown.
+        var owner = SessionOwner;
+        LeaveAccountIndex data = await api.LeaveAccountsAsync(saved?.Employee ?? "", 1, connectionLifetime.Token);
+
+        // The session changed while the accounts were loading, so nothing is shown for the old
+        // owner.
+        if (owner != SessionOwner)
+        {
+            return;
+        }
+
+        var employee = new ComboBox
+        {
+            Header = "Employee",
+            ItemsSource = data.People,
+            SelectedItem = data.People.FirstOrDefault(p => p.Id == saved?.Input.Employee)
+        };
+        var type = new ComboBox
+        {
+            Header = "Leave type",
+            ItemsSource = data.LeaveTypes,
+            SelectedItem = data.LeaveTypes.FirstOrDefault(t => t.Id == saved?.Input.LeaveType)
+        };
+        var from = new CalendarDatePicker
+        {
+            Header = "From",
+            Date = saved is not null ? DateTimeOffset.Parse(saved.FirstDate, CultureInfo.InvariantCulture) : DateTimeOffset.Now
+        };
+        var until = new CalendarDatePicker
+        {
+            Header = "Through",
+            Date = saved is not null ? DateTimeOffset.Parse(saved.LastDate, CultureInfo.InvariantCulture) : DateTimeOffset.Now
+        };
+        var duration = new ComboBox
+        {
+            Header = "Duration",
+            ItemsSource = new[] { "Full days", "First half", "Second half" },
+            SelectedIndex = saved?.Input.Duration switch
+            {
+                "first_half" => 1,
+                "second_half" => 2,
+                _ => 0
+            }
+        };
+        var reason = new TextBox
+        {
+            Header = "Reason",
+            Text = saved?.Reason ?? "",
+            MaxLength = 4000,
+            AcceptsReturn = true
+        };
+        var feedback = UI.Muted("");
+        // Filtering replaces the items source, so a selected employee who no longer matches the
+        // query may be cleared from the box.
+        var search = Search("Find an employee", query => employee.ItemsSource = data.People.Where(p => p.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)));
+        LeaveInput? input = null;
+        LeavePlanReview? review = null;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            Title = "Plan leave",
+            Content = new ScrollViewer { Content = UI.Stack(search, employee, type, from, until, duration, reason, feedback) },
+            PrimaryButtonText = "Check availability",
+            CloseButtonText = "Cancel"
+        };
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            // The deferral keeps the dialog open while the availability check runs. Setting
+            // args.Cancel keeps it open so the user can correct the input, and the finally block
+            // always completes the deferral.
+            var deferral = args.GetDeferral();
+            feedback.Text = "Checking availability…";
+            // Clear both results first so that a failed or rejected check never leaves an earlier
+            // review behind to act on once the dialog closes.
+            input = null;
+            review = null;
+            try
+            {
+                if (employee.SelectedItem is not LeavePerson person || type.SelectedItem is not LeaveChoice leaveType)
+                {
+                    feedback.Text = "Select an employee and leave type.";
+                    args.Cancel = true;
+                    return;
+                }
+                if (from.Date is null || until.Date is null)
+                {
+                    feedback.Text = "Choose the first and last leave dates.";
+                    args.Cancel = true;
+                    return;
+                }
+                var parsed = LeaveInput.Parse(person.Id, leaveType.Id, ((DateTimeOffset)from.Date).ToString("yyyy-MM-dd"), ((DateTimeOffset)until.Date).ToString("yyyy-MM-dd"),
+                    duration.SelectedIndex switch { 1 => "first_half", 2 => "second_half", _ => "full_day" });
+                review = await api.PlanLeaveAsync(parsed, connectionLifetime.Token);
+                // Assign input only after the plan call succeeds, so both values are set together
+                // or both stay null.
+                input = parsed;
+            }
+            catch (AbsenceRequestException problem)
+            {
+                feedback.Text = problem.Detail ?? problem.Message;
+                args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
+            }
+        };
+        await UI.ShowThemedAsync(dialog);
+        // Closing with Cancel leaves input and review null. The owner is checked again because the
+        // dialog may stay open across a session change.
+        if (input is null || review is null || owner != SessionOwner)
+        {
+            return;
+        }
+        // Units are in thousandths of a day. For example, 2500 shows as 2.5 planned days. The
+        // decimal division keeps half days exact.
+        var content = UI.Stack(UI.Text(employee.SelectedItem?.ToString() ?? "Employee", 20, true), UI.Text($"{review.Requested.UnitsMilli / 1000m} planned days", 14, false));
+        foreach (var issue in review.Issues)
+        {
+            content.Children.Add(UI.Alert(issue.Date ?? "Planning conflict", issue.Message, InfoBarSeverity.Informational));
+        }
+        // Keys are sorted ordinally so row order does not depend on the user's culture. A missing
+        // minimum is shown as "0".
+        content.Children.Add(UI.Table(["Date", "Available staff", "Away"], review.Capacity.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => new[] { p.Key, p.Value.MinimumRemaining?.ToString() ?? "0", p.Value.MaximumAway.ToString(CultureInfo.InvariantCulture) })));
+        if (review.Eligible)
+        {
+            // The version token from the saved plan takes precedence, so an edit is checked
+            // against the row the user opened rather than the fresh review.
+            await LeaveForm("Save leave plan", [content, UI.Muted(input.Reason)], () => new LeavePlanWrite("save", input, saved?.UpdatedAt ?? review.UpdatedAt, null, null), false, true);
+            return;
+        }
+        // An ineligible plan can only be reviewed here, because this dialog offers no save path.
+        await UI.ShowThemedAsync(new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Review planning conflicts", Content = new ScrollViewer { Content = content }, CloseButtonText = "Close" });
+    }
+
+    private async Task ReviewLeaveAsync(LeaveRequestRow row)
+    {
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = row.Employee, CloseButtonText = "Close" };
+        var content = UI.Stack(UI.SectionTitle(row.Type), UI.Muted(row.Date), UI.Status(row.Status, InfoBarSeverity.Informational), UI.Text(row.Reason, 14, false));
+        if (row.RejectReason is not null)
+        {
+            content.Children.Add(UI.Muted(row.RejectReason));
+        }
+        string? decision = null;
+        // While a pending batch exists, no approve, decline or cancel buttons are offered, so the
+        // review is read-only.
+        PendingLeave? batch = await store.ReadAsync<PendingLeave>(LeavePendingKey);
+        if (batch is null)
+        {
+            var buttons = new List<Button>();
+            // Each action records its decision and then hides the dialog, and the follow-up form
+            // runs only after the dialog has closed.
+            if (row.CanApprove) { buttons.Add(UI.Action("Approve", () => { decision = "approve"; dialog.Hide(); }, true)); buttons.Add(UI.Action("Decline", () => { decision = "reject"; dialog.Hide(); }, false)); }
+            if (row.CanCancel) { buttons.Add(UI.Action("Cancel leave", () => { decision = JsonApi.CancelAction; dialog.Hide(); }, false)); }
+            if (buttons.Count > 0) { content.Children.Add(UI.Actions(buttons.ToArray())); }
+        }
+        dialog.Content = new ScrollViewer { Content = content };
+        await UI.ShowThemedAsync(dialog);
+        if (decision is null)
+        {
+            return;
+        }
+        var reason = new TextBox { Header = "Reason", MaxLength = 4000, AcceptsReturn = true };
+        // Approval shows only a summary and sends no reason. Declines and cancellations send the
+        // trimmed reason text.
+        await LeaveForm(decision == "approve" ? "Approve leave" : decision == "reject" ? "Decline leave" : "Cancel leave", decision == "approve" ? [UI.Text($"{row.Date} · {row.Type}", 14, false)] : [reason], () => decision == "approve" ? new LeavePlanWrite("review", null, null, row, "approve") : new LeavePlanWrite("review", null, null, row, decision, reason.Text.Trim()), true, false);
+    }
+
+    private async Task CloseLeaveYearAsync(LeaveAccountDetail data)
+    {
+        var owner = SessionOwner;
+        var on = new CalendarDatePicker { Header = "First day of the new leave year", Date = DateTimeOffset.Now };
+        var feedback = UI.Muted("");
+        LeaveYearReview? review = null;
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Review leave year", Content = UI.Stack(on, feedback), PrimaryButtonText = "Review", CloseButtonText = "Cancel" };
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            var deferral = args.GetDeferral();
+            feedback.Text = "Reviewing balance and carry…";
+            review = null;
+            try
+            {
+                if (on.Date is null)
+                {
+                    feedback.Text = "Choose the first day of the new leave year.";
+                    args.Cancel = true;
+                }
+                else
+                {
+                    // A review is requested only when a date is chosen. A missing date keeps the
+                    // dialog open with a prompt.
+                    review = await api.ReviewLeaveYearCloseAsync(new(on.Date.Value.ToString("yyyy-MM-dd"), null), connectionLifetime.Token);
+                }
+            }
+            catch (AbsenceRequestException problem)
+            {
+                feedback.Text = problem.Detail ?? problem.Message;
+                args.Cancel = true;
+            }
+            finally
+            {
+                deferral.Complete();
+            }
+        };
+        await UI.ShowThemedAsync(dialog);
+        if (review is null || owner != SessionOwner)
+        {
+            return;
+        }
+        CheckBox check = new() { Content = "Closing balance and accrual have been reviewed." };
+        var reason = new TextBox { Header = "Reconciliation reference", MaxLength = 4000 };
+        // on.Date is non-null here, because a review exists only when a date was chosen. The
+        // commit echoes the review's balance version, findings digest and request identifiers so
+        // the close applies to exactly what was reviewed.
+        await LeaveForm("Close leave year", [UI.Text($"Unused: {review.BalanceUnitsMilli / 1000m} days", 14, false), UI.Text($"Carry forward: {review.CarryUnitsMilli / 1000m} days", 14, false), UI.Text($"Expires at close: {review.ForfeitedUnitsMilli / 1000m} days", 14, false), UI.Muted(review.ExpiresOn is null ? "No carry expiry." : $"Carried days expire on {review.ExpiresOn}"), check, reason], () => new LeavePlanWrite("year", null, null, Input: new LeaveYearCommit(on.Date!.Value.ToString("yyyy-MM-dd"), review.BalanceVersion, review.FindingsDigest, check.IsChecked == true, reason.Text.Trim(), null, review.RequestId, review.RequestDigest)), false, false);
+    }
+
+    private static async Task SetImageSourceAsync(byte[] bytes, BitmapImage bitmap)
+    {
+        using var stream = new InMemoryRandomAccessStream();
+        using var writer = new DataWriter(stream);
+        writer.WriteBytes(bytes);
+        await writer.StoreAsync();
+        // Writing leaves the stream positioned at its end, so it is rewound before the bitmap
+        // reads from it. Otherwise the bitmap would see no data.
+        stream.Seek(0);
+        await bitmap.SetSourceAsync(stream);
+    }
+}

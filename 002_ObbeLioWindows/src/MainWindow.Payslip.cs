@@ -1,0 +1,141 @@
+namespace ObbeLio.Windows;
+
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
+using Microsoft.UI.Xaml.Controls;
+
+using ObbeLio.Core;
+
+using ObbeLio.Windows.Controls;
+using ObbeLio.Windows.Infrastructure;
+
+public sealed partial class MainWindow
+{
+    /// <summary>
+    /// Opens one payslip in a dialog that fills in after loading. A follow-up action picked inside
+    /// it runs only after the dialog has closed and only if the connection is still the same.
+    /// </summary>
+    private async Task OpenPayslipAsync(long id)
+    {
+        // Re-entry guard: a second open while one is in progress is ignored. Opening "Original
+        // paid payslip" is chained through next, after the finally below has cleared the flag, so
+        // it is not blocked.
+        if (payslipOpening) { return; }
+        payslipOpening = true;
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
+        var connection = CaptureConnection();
+        using var api = connection.Open();
+        Func<Task>? next = null;
+        var content = UI.Stack(new WorkspaceSkeleton());
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Payslip", CloseButtonText = "Close", Content = new ScrollViewer { Content = content, MaxHeight = 590, MinWidth = 400 } };
+        // Closing the dialog cancels a load still in flight, so a late result never writes into a
+        // dismissed view.
+        dialog.Closed += (_, _) => cancel.Cancel();
+        try
+        {
+            // The dialog is shown before the data is requested so the skeleton is visible while
+            // loading. It is awaited only at the end.
+            var shown = UI.ShowThemedAsync(dialog);
+            try
+            {
+                var data = await api.PayslipAsync(id, cancel.Token);
+                cancel.Token.ThrowIfCancellationRequested();
+                // If the connection changed during the load, the result belongs to another session
+                // and is dropped.
+                if (!SameConnection(connection)) { dialog.Hide(); return; }
+                dialog.Title = $"{data.Employee} · {data.Period}";
+                content.Children.Clear();
+                content.Children.Add(UI.Muted($"{data.EmployeeCode} · {data.Purpose} · {data.Status}"));
+                content.Children.Add(UI.Columns((UI.Metric("Gross pay", data.Gross, ""), 1), (UI.Metric("Deductions", data.Deductions, ""), 1), (UI.Metric("Net pay", data.Net, ""), 1)));
+                content.Children.Add(UI.Muted($"{data.From} to {data.To}{(data.PaidOn == null ? "" : $" · Paid {data.PaidOn}")}"));
+                foreach (var section in data.Sections)
+                {
+                    var rows = UI.Stack();
+                    foreach (var row in section.Rows) { rows.Children.Add(UI.Columns((UI.Stack(UI.Text(row.Label, 14, true), UI.Muted(row.Detail)), 2), (UI.Text(row.Value, 14, false), 1))); }
+                    // Only these three sections start expanded. Titles are matched exactly, so a
+                    // renamed section opens collapsed.
+                    content.Children.Add(new Expander { Header = section.Title, Content = rows, IsExpanded = section.Title is "Pay" or "Employee statutory deductions" or "Employer contributions", HorizontalAlignment = HorizontalAlignment.Stretch });
+                }
+                content.Children.Add(UI.Muted($"{data.Evidence}{(data.CalculationId is { } calculationId ? $" · Calculation #{calculationId}" : "")}"));
+                var accounts = data.Accounts;
+                if (accounts is not null)
+                {
+                    content.Children.Add(UI.Muted(accounts.Label));
+                    // Actions only record the follow-up here. The last one chosen wins, and it
+                    // runs after the user closes the dialog.
+                    if (accounts.ExpenseId is { } expense) { content.Children.Add(UI.Action("Open accounts record", () => _ = next = () => ViewExpense(expense), false)); }
+                    if (accounts.CanRetry && Allowed("payroll.review")) { content.Children.Add(UI.Action("Recheck accounts posting", () => _ = next = () => AwaitPayslipPostingAsync(id), false)); }
+                }
+                if (data.OriginalPayslipId is { } original) { content.Children.Add(UI.Action("Original paid payslip", () => _ = next = () => OpenPayslipAsync(original), false)); }
+                if (data.CorrectionId is { } correctionId) { content.Children.Add(UI.Action("Open correction", () => _ = next = () => ReviewCorrection(correctionId), false)); }
+                // These two actions also close the dialog themselves because they go straight into
+                // another flow.
+                if (data.CorrectionId is not null && data.Status == "locked" && Allowed("dalnomex-pay.read")) { content.Children.Add(UI.Action("Pay with Dalnomex Pay", () => { _ = next = () => PayCorrectionAsync(id); dialog.Hide(); }, false)); }
+                if (data.CanCorrect) { content.Children.Add(UI.Action("Correct paid payroll", () => { _ = next = () => CorrectPayslipAsync(id); dialog.Hide(); }, false)); }
+                if (data.Status == "paid" && data.OriginalPayslipId is null) { content.Children.Add(UI.Action("Correction history", () => _ = next = () => ShowCorrectionHistoryAsync(id), false)); }
+                content.Children.Add(UI.Action("Payslip help", () => ProductHelp("payroll-payslips"), false));
+            }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
+            catch (Exception exception) when (exception is not OutOfMemoryException)
+            {
+                // An error after cancellation or a connection switch is silent, since the view is
+                // closing or stale.
+                if (!cancel.IsCancellationRequested && SameConnection(connection))
+                {
+                    content.Children.Clear();
+                    content.Children.Add(UI.Alert("Payslip unavailable", Friendly(exception), InfoBarSeverity.Informational));
+                    content.Children.Add(UI.Muted("Close this view and open the payslip again to retry."));
+                }
+            }
+            await shown;
+            // The follow-up runs outside the load's try, so its own errors are not caught here.
+            if (next is not null && SameConnection(connection)) { await next(); }
+        }
+        finally { payslipOpening = false; }
+    }
+
+    private async Task ShowWorkspaceFormAsync(StackPanel fields, WorkspacePage tab, Func<ObbeLioApi, CancellationToken, Task> save, string title, string action)
+    {
+        var connection = CaptureConnection();
+        var ct = connectionLifetime.Token;
+        var feedback = UI.Text("", 14, false);
+        // Polite live setting makes screen readers announce save errors without interrupting.
+        AutomationProperties.SetLiveSetting(feedback, AutomationLiveSetting.Polite);
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, PrimaryButtonText = action, CloseButtonText = "Cancel", Content = new ScrollViewer { Content = UI.Stack(fields, feedback), MaxHeight = 480 } };
+        var refresh = false;
+        // The deferral keeps the dialog open while saving. Setting Cancel on failure leaves it
+        // open with the message in feedback.
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            var deferral = args.GetDeferral();
+            try
+            {
+                feedback.Text = "";
+                using var api = connection.Open();
+                // This uses the connection lifetime token, not a per-dialog token, so Cancel does
+                // not stop a save already running.
+                await save(api, ct);
+                refresh = true;
+            }
+            catch (Exception exception)
+            {
+                args.Cancel = true;
+                feedback.Text = Friendly(exception);
+            }
+            finally { deferral.Complete(); }
+        };
+        await UI.ShowThemedAsync(dialog);
+        if (refresh && SameConnection(connection))
+        {
+            // A paged work list goes back to page 1 so the saved item is not missed on a stale
+            // page.
+            if (tab.State is WorkIdPage open) { tab.State = open with { Page = 1 }; }
+            ReloadWorkspace(tab);
+        }
+    }
+}
