@@ -127,6 +127,56 @@ public sealed partial class ScopedReadCache(
             return entries.Where(x => matches(x.Key)).Min(x => (DateTimeOffset?)x.Value.At);
     }
 
+    // Memory first, then a persisted snapshot still within the policy's Retain age, then the
+    // server. A failed fetch backs the key off for 5 s, doubling per failure up to 5 minutes.
+    private async Task<object?> LoadOrFetch<T>(string key, ReadPolicy policy, Func<CancellationToken, Task<T>> fetch, string ownedScope, long version, CancellationToken token)
+    {
+        try
+        {
+            Entry? held;
+            lock (gate) entries.TryGetValue(key, out held);
+            if (held is not null && clock() - held.At < policy.Fresh)
+            {
+                Emit(new(key, ReadCacheEvent.Memory, held.At));
+                return held.Value;
+            }
+            if (held is null && policy.Persist && store is not null && CanReadDisk(ownedScope, version) &&
+                await store.LoadAsync(ownedScope, key, token).ConfigureAwait(false) is { } snapshot &&
+                clock() - snapshot.At <= policy.Retain && clock() >= snapshot.At &&
+                JsonSerializer.Deserialize<T>(snapshot.Payload, ApiJson.Options) is { } saved)
+            {
+                Commit(key, new Entry(saved, snapshot.Payload, snapshot.At, 0), ownedScope, version);
+                Emit(new(key, ReadCacheEvent.Disk, snapshot.At));
+                return saved;
+            }
+            T value;
+            try { value = await fetch(token).ConfigureAwait(false); }
+            catch (Exception error) when (error is not OperationCanceledException)
+            {
+                lock (gate)
+                {
+                    var count = backoffs.TryGetValue(key, out var b) ? b.count + 1 : 1;
+                    backoffs[key] = (count, clock() + TimeSpan.FromSeconds(Math.Min(300, 5 << Math.Min(count - 1, 6))));
+                }
+                Emit(new(key, error is ApiException { StatusCode: 403 } ? ReadCacheEvent.Denied : ReadCacheEvent.RefreshFailed));
+                throw;
+            }
+            var at = clock();
+            var payload = JsonSerializer.SerializeToUtf8Bytes(value, ApiJson.Options);
+            lock (gate) backoffs.Remove(key);
+            Commit(key, new Entry(value!, payload, at, 0), ownedScope, version);
+            if (policy.Persist && store is not null)
+                await store.SaveAsync(new ReadSnapshot(ownedScope, key, at, payload), () => Valid(ownedScope, version), token).ConfigureAwait(false);
+            if (held is not null && !Equivalent(key, held.Payload, payload)) Emit(new(key, ReadCacheEvent.Updated, at));
+            return value;
+        }
+        finally
+        {
+            // Only this generation's flight is dropped; a reset has already cleared the table.
+            lock (gate) if (Valid(ownedScope, version)) flights.Remove(key);
+        }
+    }
+
     private bool CanReadDisk(string ownedScope, long version)
         { lock (gate) return diskReads && Valid(ownedScope, version); }
 
@@ -205,9 +255,4 @@ public sealed partial class ScopedReadCache(
     }
 
     private sealed record Entry(object Value, byte[] Payload, DateTimeOffset At, long Touch);
-}
-
-public sealed record ReadCacheEvent(string Key, string Source, DateTimeOffset? Snapshot = null)
-{
-    public const string Memory = "memory", Disk = "disk", Invalidated = "invalidated";
 }

@@ -4,9 +4,6 @@ using System.Text.Json;
 
 namespace ObbeLio.Core;
 
-/// <summary>Small API metric displayed at the top of the workspace.</summary>
-public sealed record WorkspaceMetric(string Label, string Value, string Trend = "");
-
 /// <summary>One customer/supplier profile row in the People workbench.</summary>
 public sealed record PersonProfile(
     long Id,
@@ -88,9 +85,6 @@ public sealed record WorkspaceOverview(
     IReadOnlyList<WorkspaceChartValue> Series,
     string AsOf);
 
-/// <summary>One native chart point; tones keep status-specific color with the deterministic result.</summary>
-public sealed record WorkspaceChartValue(string Label, int Value, string Tone);
-
 /// <summary>One archive section fetched only after its table is opened.</summary>
 public sealed record BackupSection(string Label, int Count, string Json);
 
@@ -115,12 +109,6 @@ public sealed record QuotationLine(
     long? UnitId = null,
     IReadOnlyList<string>? Taxes = null,
     string? HsnSacCode = null);
-
-/// <summary>The non-secret queue shape persisted and migrated by the platform.</summary>
-public sealed record DraftQueueState(int Version, IReadOnlyList<ConversationDraftRequest> Items);
-
-/// <summary>ETag-bound cache shape; valueJson never contains credentials or uncommitted drafts.</summary>
-public sealed record ReadSnapshot(string Scope, string Key, string ETag, DateTimeOffset CapturedAtUtc, string ValueJson);
 
 /// <summary>One user-owned public React component/integration registration.</summary>
 public sealed record FrontendConnection(
@@ -158,29 +146,6 @@ public sealed class NpmFrontendComponent {
     public string RenderName { get; init; } = "";
     public string Label { get; init; } = "";
     public IReadOnlyList<string> PropertyKeys { get; init; } = Array.Empty<string>();
-}
-
-/// <summary>Tolerant GET snapshot so future scalar/array response members stay backward-compatible.</summary>
-public sealed record BusinessRecord(
-    Dictionary<string, JsonElement> Values,
-    IReadOnlyDictionary<string, string>? LookupValues = null,
-    IReadOnlyList<ObbeLio.Client.BusinessMessage>? Messages = null)
-{
-    /// <summary>
-    /// Shorthand for a row with values only; lookups and messages fall back to empty.
-    /// </summary>
-    public BusinessRecord(Dictionary<string, JsonElement> values)
-        : this(values, null, null) { }
-
-    /// <summary>
-    /// A null lookup map becomes an empty, case-insensitive map, so callers can index it without a
-    /// null check.
-    /// </summary>
-    public IReadOnlyDictionary<string, string> LookupValues { get; } = LookupValues ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-    /// <summary>
-    /// A null message list becomes an empty array for the same reason.
-    /// </summary>
-    public IReadOnlyList<ObbeLio.Client.BusinessMessage> Messages { get; } = Messages ?? Array.Empty<ObbeLio.Client.BusinessMessage>();
 }
 
 /// <summary>A transient, non-secret UI notice for a completed or failed operation.</summary>

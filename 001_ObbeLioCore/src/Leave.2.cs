@@ -49,3 +49,27 @@ public sealed record LeavePlannedDays(
 );
 
 public sealed record LeavePlanCapacity(int MaximumAway, int? MinimumRemaining);
+
+public sealed record LeavePlanReview(
+    string Revision,
+    LeavePlannedDays Requested,
+    IReadOnlyList<LeavePlanningIssue> Issues,
+    IReadOnlyDictionary<string, LeavePlanCapacity> Capacity,
+    bool Eligible,
+    string UpdatedAt,
+    string Title = "",
+    string Impact = "",
+    bool Destructive = false
+);
+
+public sealed record LeaveBlackout(long Id, int Revision, string From, string Until, string Status, string Reason, bool CanManage);
+
+public sealed record LeavePlanningLookupChoice(long Id, string Name)
+{
+    public override string ToString() => Name;
+}
+
+public sealed record LeavePlanningLookups(
+    IReadOnlyList<LeavePlanningLookupChoice> Departments,
+    IReadOnlyList<LeavePlanningLookupChoice> Branches
+);

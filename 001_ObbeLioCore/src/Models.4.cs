@@ -13,6 +13,16 @@ public sealed record PasswordSignInResult(
     IReadOnlyList<SignInCompany> Companies,
     TokenResponse? Token = null);
 
+/// <summary>
+/// A device-code sign-in: the user enters UserCode at VerificationUri while the app polls with
+/// DeviceCode every Interval seconds until ExpiresIn seconds have passed.
+/// </summary>
+public sealed record DeviceAuthorization(string DeviceCode, string UserCode, string VerificationUri, int ExpiresIn, int Interval = 5);
+
+public sealed record TokenResponse(string AccessToken, DateTimeOffset ExpiresAt);
+
+public sealed record SignInCompany(long Id, string Name);
+
 public sealed record CompanyContext(
     long Id,
     string Name,

@@ -279,7 +279,7 @@ public sealed class ObbeLioApi : IDisposable {
   bool known = action is "salary-inputs" or "prepare-month" or "payslip-state" or "company-setup" or "remove-draft"
    or "policy-terms" or "loans" or "profiles" or "coverage" or "prepare-policy" or "retry-accounts" or "pay-items" or "scenarios"
    or "prepare-additional" or "compliance-evidence" or "compliance-reconciliation"
-   or "corrections" or "correction-decisions" or "correction-settlements" or System.Text.RegularExpressions.Regex.IsMatch(action, "^loans/[1-9][0-9]*$");
+   or "corrections" or "correction-decisions" or "correction-settlements" || System.Text.RegularExpressions.Regex.IsMatch(action, "^loans/[1-9][0-9]*$");
   if (!known) throw new ArgumentException("Unknown payroll action.");
   return Send<PayrollReceipt>(HttpMethod.Post, "payroll/" + action, body, operation, ct);
  }

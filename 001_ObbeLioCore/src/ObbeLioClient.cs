@@ -1,5 +1,9 @@
 namespace ObbeLio.Core;
 
+public sealed record WorkIdEmployee(long Id,string Name,string? StaffNumber=null,string? Position=null);
+
+public sealed record WorkIdDirectory(IReadOnlyList<WorkIdEmployee> Items,int Page,int Pages);
+
 public sealed record WorkIdCard(long Id,string Status,string IssueDate,string ExpiryDate,string TemplateName,IReadOnlyList<string> PublicFields,bool PhotoAuthorized,string RevocationReason);
 
 public sealed record EmployeeWorkIds(WorkIdEmployee Employee,WorkIdCard Current,IReadOnlyList<WorkIdCard> History,int Page,int Pages,bool CanIssue,bool CanRevoke,string Today);

@@ -5,4 +5,8 @@ namespace ObbeLio.Core;
 /// </summary>
 public sealed record ReadSnapshot(string Scope, string Key, DateTimeOffset At, byte[] Payload);
 
-public sealed record ReadCacheEvent(string Key, string State, DateTimeOffset? At = null);
+public sealed record ReadCacheEvent(string Key, string State, DateTimeOffset? At = null)
+{
+    public const string Memory = "memory", Disk = "disk", Invalidated = "invalidated";
+    public const string Updated = "updated", RefreshFailed = "refresh_failed", Denied = "denied";
+}
