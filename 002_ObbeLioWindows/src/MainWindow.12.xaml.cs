@@ -18,7 +18,6 @@ using ObbeLio.Core;
 using ObbeLio.Windows.Appearance;
 using ObbeLio.Windows.Controls;
 using ObbeLio.Windows.Infrastructure;
-using ObbeLio.Windows.Retail;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -206,7 +205,7 @@ public sealed partial class MainWindow : Window
         await RestoreAppearance();
         // The update check is queued at low priority so it does not delay restoring appearance and
         // session.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { CheckUpdates(false); });
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => { CheckUpdates(false); });
         await RestoreSession();
         syncTimer.Tick += async (_, _) => await BackgroundSync();
         syncTimer.Start();

@@ -12,15 +12,12 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using ObbeLio.Core;
 using ObbeLio.Windows.Appearance;
-using ObbeLio.Windows.Contracts;
 using ObbeLio.Windows.Controls;
 using ObbeLio.Windows.Infrastructure;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.UI.Core;
-using UI = ObbeLio.Windows.Controls.Ui;
 using Windows.Storage.Pickers;
 using W = WinRT.Interop.WindowNative;
-using VP = ObbeLio.Windows.Contracts.ValidationProblem;
 
 namespace ObbeLio.Windows;
 
@@ -106,12 +103,9 @@ public sealed partial class MainWindow
     internal static string JsonValue(JsonElement row, string name)
         => row.TryGetProperty(name, out var value) ? value.ToString() : "";
 
-    private readonly record struct PolicyCategory(string Value, string Label);
-
     private sealed record PendingEmployment(Guid Operation);
     private sealed record PendingLeave(Guid Operation);
     private sealed record LeaveAccountItem(LeaveAccountRow Account, string Employee);
-    private readonly record struct RetailPaymentMethod(string Value, string Label);
 
     private static readonly PolicyCategory[] PolicyCategories =
     [
@@ -150,7 +144,7 @@ public sealed partial class MainWindow
 
     private bool SameBasket(PendingRetailCollection x) => x.Operation == basketOperation;
 
-    private sealed class OvertimeEntry
+    private sealed partial class OvertimeEntry
     {
         private readonly StackPanel intervals = UI.Stack();
         private readonly ComboBox attendance = new()

@@ -19,7 +19,6 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window {
     private sealed partial record RecordViewState;
-    private sealed class ReportState(string period) { public string Period = period; public int Page = 1; }
     private sealed class RetailCatalogueState { public int Total; public string Category = "All items"; public int Page = 1, PerPage = 200; public long? CategoryId; public IReadOnlyList<CatalogueCategory> Categories = []; }
     /// <summary>
     /// Stock is formatted to three decimals and trailing zeros are trimmed, so 5.000 shows as

@@ -30,7 +30,7 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow
 {
-    private sealed class WorkspacePage
+    private sealed partial class WorkspacePage
     {
         /// <summary>
         /// Each page owns its own scroll host, created collapsed so that only the active page is

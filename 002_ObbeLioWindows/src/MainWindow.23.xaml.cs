@@ -8,9 +8,7 @@ using Windows.ApplicationModel;
 using Windows.Graphics;
 using ObbeLio.Core;
 using ObbeLio.Windows.Controls;
-using ObbeLio.Windows.Work;
 using ObbeLio.Windows.Infrastructure;
-using ObbeLio.Windows.Telemetry;
 
 namespace ObbeLio.Windows;
 
@@ -261,7 +259,7 @@ public sealed partial class MainWindow : Window
         root.Animated(new ObbeLio.Windows.Controls.Table { Columns = ["Return", "Date", "Total", "Method", "Reason"], Rows = sale.Returns.Select(return_ => new ObbeLio.Windows.Controls.TableRecord(ReturnsRow(return_), return_)).ToArray() });
     }
 
-    public async Task CollectRetailOnline(NativeConnection owner, RetailSaleDetail? sale = null)
+    private async Task CollectRetailOnline(NativeConnection owner, RetailSaleDetail? sale = null)
     {
         if (!SameConnection(owner)) return;
         // A held sale supplies its own operation. Otherwise the basket's operation is used, but

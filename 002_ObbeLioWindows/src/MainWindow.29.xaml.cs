@@ -185,18 +185,6 @@ public sealed partial class MainWindow : Window
         internal object Payload() { return new { kind = "open", employee_id = (employee.SelectedItem as LeavePerson ?? throw new ArgumentException("Choose an employee.")).Id, type_id = (type.SelectedItem as LeaveChoice ?? throw new ArgumentException("Choose a leave type.")).Id, pack_id = (pack.SelectedItem as LeaveChoice ?? throw new ArgumentException("Choose a pack.")).Id, policy_key = (policy.SelectedItem as LeavePolicyChoice)?.Key ?? throw new ArgumentException("Choose a policy."), on = on.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), amount = PolicyTermValues.Number(amount.Text, 3), reason = reason.Text.Trim() }; }
     }
 
-    sealed class LeaveBlackoutForm
-    {
-        public CalendarDatePicker from;
-        public CalendarDatePicker until;
-        public ComboBox department;
-        public ComboBox branch;
-        public TextBox reason;
-        /// <summary>
-        /// Department and branch are optional and go out as null when nothing is chosen.
-        /// </summary>
-        internal object Payload() { return new { kind = "blackout", from = from.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), until = until.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), department_id = (department.SelectedItem as LeaveChoice)?.Id, branch_id = (branch.SelectedItem as LeaveChoice)?.Id, reason = reason.Text.Trim() }; }
-    }
 
     sealed class LeavePlanActions
     {

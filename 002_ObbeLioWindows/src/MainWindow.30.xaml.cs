@@ -1,5 +1,4 @@
 using ObbeLio.Core;
-using ObbeLio.Windows.Application;
 using ObbeLio.Windows.Controls;
 using ObbeLio.Windows.Infrastructure;
 using Microsoft.UI.Composition.SystemBackdrops;

@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
     /// await it is compared again, and if the session has changed, the results are dropped instead
     /// of being shown or acted on.
     /// </summary>
-    async Task OpenPayItem(OvertimePayPresentation.PayRow row)
+    async Task OpenPayItem(PayItemRow row)
     {
         var owner = SessionOwner;
         var data = await api.PayItemAsync(row.Id, connectionLifetime.Token);

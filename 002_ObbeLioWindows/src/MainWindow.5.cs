@@ -1,3 +1,10 @@
+using System.Text.Json;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using ObbeLio.Core;
+using ObbeLio.Windows.Infrastructure;
+
 namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using ObbeLio.Core;
 using ObbeLio.Windows.Infrastructure;
 using ObbeLio.Windows.Controls;
-using ObbeLio.Windows.Pages;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;

@@ -356,6 +356,7 @@ public sealed partial class MainWindow
         };
         return LeaveForm("Planning blackout", [from, until, department, branch, reason], () => new
         {
+            kind = "blackout",
             from = from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             until = until.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
             departmentId = department.SelectedItem is LeavePlanningLookupChoice selectedDepartment ? selectedDepartment.Id : (long?)null,

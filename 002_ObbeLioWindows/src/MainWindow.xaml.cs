@@ -231,6 +231,8 @@ public sealed partial class MainWindow : Window
         var responsive = ResponsiveAppearanceFields(modes, densities, fonts, sidebars);
         var content = UI.Panel(UI.Text("Appearance & personalization", 20, true), themes, previewName, preview,
             responsive, motion, reset, status);
+        // Theme cards use one column under 480 pixels, two under 920, and four otherwise.
+        themes.SizeChanged += (_, args) => themes.MaxColumns = args.NewSize.Width < 480 ? 1 : args.NewSize.Width < 920 ? 2 : 4;
         // Below 680 wide, the large preview switches to its compact layout.
         content.SizeChanged += (_, _) => preview.Compact = content.ActualWidth < 680;
         var theme = WindowsTheme.Current;

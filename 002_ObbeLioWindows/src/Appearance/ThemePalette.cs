@@ -1,4 +1,3 @@
-using ObbeLio.Core.Appearance;
 
 namespace ObbeLio.Windows.Appearance;
 

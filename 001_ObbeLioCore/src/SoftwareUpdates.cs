@@ -1,0 +1,73 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace ObbeLio.Core;
+
+/// <summary>
+/// A release offered by the update feed. Sha256 is the hex digest of the installer at Url, so the
+/// signature over the release also vouches for the file.
+/// </summary>
+public sealed record UpdateRelease(string Version, string Url, string Sha256, string Notes = "");
+
+/// <summary>
+/// Reads the signed release feed from the update origin. A release is accepted only when its
+/// signature (RSA, PKCS#1 v1.5 over SHA-256 of the release bytes) verifies against the public key
+/// the app holds, and never when it is older than the highest release this instance has seen.
+/// </summary>
+public sealed class SoftwareUpdates : IDisposable
+{
+    private sealed record SignedRelease(string Release, string Signature);
+
+    private readonly HttpClient http;
+    private readonly RSA key = RSA.Create();
+    private Version? highest;
+
+    public SoftwareUpdates(Uri origin, string publicKeyPem, HttpMessageHandler? handler = null)
+    {
+        if (origin.Scheme != Uri.UriSchemeHttps || origin.AbsolutePath != "/" || !string.IsNullOrEmpty(origin.UserInfo))
+            throw new ArgumentException("Use a trusted HTTPS update origin, without a path or credentials.");
+        key.ImportFromPem(publicKeyPem);
+        // Like the API client, the default handler neither follows redirects nor keeps cookies.
+        http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+            { BaseAddress = origin, Timeout = TimeSpan.FromSeconds(25) };
+    }
+
+    public async Task<UpdateRelease> CheckAsync(CancellationToken ct)
+    {
+        using var response = await http.GetAsync("updates/windows/release.json", HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        // The feed is a small signed document; anything over 64 KiB is refused unread.
+        if (response.Content.Headers.ContentLength is > 64 * 1024) throw new InvalidDataException("The update catalogue is too large.");
+        var body = await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+        if (body.Length > 64 * 1024) throw new InvalidDataException("The update catalogue is too large.");
+        UpdateRelease? release;
+        try
+        {
+            var feed = JsonSerializer.Deserialize<SignedRelease>(body, ApiJson.Options);
+            var signed = Convert.FromBase64String(feed?.Release ?? "");
+            if (feed is null || !key.VerifyData(signed, Convert.FromBase64String(feed.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                throw new InvalidDataException("The update catalogue signature is not valid.");
+            release = JsonSerializer.Deserialize<UpdateRelease>(signed, ApiJson.Options);
+        }
+        catch (Exception error) when (error is JsonException or FormatException or ArgumentNullException)
+        {
+            throw new InvalidDataException("The update catalogue is not valid.");
+        }
+        if (release is null || release.Sha256.Length != 64) throw new InvalidDataException("The update catalogue is not valid.");
+        var version = ParseVersion(release.Version);
+        if (highest is not null && version < highest)
+            throw new InvalidDataException("The update catalogue is older than a release already verified on this PC.");
+        highest = version;
+        return release;
+    }
+
+    /// <summary>Two to four dot-separated numbers, such as "1.4.2".</summary>
+    public static Version ParseVersion(string value) =>
+        Version.TryParse(value, out var version) ? version : throw new InvalidDataException("The update catalogue has an invalid version.");
+
+    public void Dispose()
+    {
+        http.Dispose();
+        key.Dispose();
+    }
+}
