@@ -12,6 +12,9 @@ public partial class App : Application
     private Window? window;
     private Mutex? instanceMutex;
 
+    /// <summary>The main window's handle, which file pickers are initialized with; 0 until it opens.</summary>
+    internal static nint MainHandle { get; private set; }
+
     /// <summary>Loads the application resources and records failures that happen while doing so.</summary>
     public App()
     {
@@ -82,6 +85,7 @@ public partial class App : Application
         try
         {
             window = new MainWindow();
+            MainHandle = WinRT.Interop.WindowNative.GetWindowHandle(window);
             window.Closed += (_, _) =>
             {
                 // Ownership is released before disposing, so a later launch can acquire the mutex.

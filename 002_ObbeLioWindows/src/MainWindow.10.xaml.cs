@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
         ContentArea.Children.Add(UI.Columns((UI.Muted(sale.Customer + " · " + sale.CompletedAt), 3.0),
             (UI.Action("Save PDF receipt", async () => { if (pdfBusy) return; pdfBusy = true; feedback.Text = "Creating receipt PDF…"; feedback.Foreground = Theme.Brush(Theme.Muted); try { var fs = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = sale.Reference.Replace("/", "-") + ".pdf" }; fs.FileTypeChoices.Add("PDF", [".pdf"]); InitializeWithWindow.Initialize(fs, WindowNative.GetWindowHandle(this)); using var client = api.Clone(); var content = await client.RetailReceiptAsync(sale.Id, "customer_a4_pdf", CancellationToken.None); var file = await fs.PickSaveFileAsync(); if (file == null) { feedback.Text = ""; return; } using var stream = await file.OpenStreamForWriteAsync(); await content.CopyToAsync(stream); feedback.Text = "PDF receipt saved."; } catch (Exception e) { feedback.Text = Friendly(e); feedback.Foreground = Theme.Brush(Theme.Danger); } finally { pdfBusy = false; } }, false), 1.0),
             (UI.Action("Help", () => ProductHelp("pos-checkout"), false), 1.0)));
-        ContentArea.Children.Add(UI.MetricBand(UI.MetricValue("Sale total", Money.Format(sale.Total, sale.Currency), sale.Status), UI.MetricValue("Tax", Money.Format(sale.Tax, sale.Currency)), UI.MetricValue("Change", Money.Format(sale.Change, sale.Currency))));
+        ContentArea.Children.Add(UI.MetricBand(UI.MetricValue("Sale total", Money.Format(sale.Total, sale.Currency), sale.Status), UI.MetricValue("Tax", Money.Format(sale.Tax, sale.Currency), ""), UI.MetricValue("Change", Money.Format(sale.Change, sale.Currency), "")));
         var owner = CaptureConnection();
         // While an earlier till action is unresolved, returns are hidden and only the check or
         // cancel choices are shown, so a new action cannot overlap it.
@@ -67,10 +67,10 @@ public sealed partial class MainWindow : Window
         if (shift is null)
         {
             ContentArea.Children.Add(UI.Panel(UI.Text("Your till is closed", 21, true)));
-            if (data.CanManage) ContentArea.Children.Add(UI.Action("Open shift", async () => { try { using var client = owner.Open(); var retail = await client.RetailAsync(CancellationToken.None); await OpenCheckoutShift(owner, retail); ReloadWorkspace(tab); } catch (Exception e) when (e is not OutOfMemoryException) { await Message("Checkout shift", Friendly(e)); } }, true));
+            if (data.CanManage) ContentArea.Children.Add(UI.Action("Open shift", async () => { try { using var client = owner.Open(); var retail = await client.RetailAsync(CancellationToken.None); await OpenCheckoutShift(owner, retail); ReloadWorkspace(tab); } catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Checkout shift", Friendly(e)); } }, true));
             return;
         }
-        ContentArea.Children.Add(UI.MetricBand(UI.MetricValue("Expected cash", Money.Format(shift.ExpectedCash)), UI.MetricValue("Cash sales", Money.Format(shift.CashSales)), UI.MetricValue("Cash refunds", Money.Format(shift.CashRefunds))));
+        ContentArea.Children.Add(UI.MetricBand(UI.MetricValue("Expected cash", Money.Format(shift.ExpectedCash), ""), UI.MetricValue("Cash sales", Money.Format(shift.CashSales), ""), UI.MetricValue("Cash refunds", Money.Format(shift.CashRefunds), "")));
         ContentArea.Children.Add(UI.Panel(UI.Table(["Opening cash", "Cash added", "Cash removed", "Opened"], [[Money.Format(shift.OpeningCash), Money.Format(shift.CashIn), Money.Format(shift.CashOut), shift.OpenedAt]])));
         // Cash moves and closing are offered only when no earlier till action is pending.
         if (data.CanManage && pending == null) ContentArea.Children.Add(UI.Actions(UI.Action("Add cash", () => _ = RetailShiftForm(owner, shift, "cash_in", tab)), UI.Action("Remove cash", () => _ = RetailShiftForm(owner, shift, "cash_out", tab)), UI.Action("Close shift", () => _ = RetailShiftForm(owner, shift, "close", tab), true)));
@@ -91,9 +91,9 @@ public sealed partial class MainWindow : Window
             // The result is ignored if the user changed connection while the check ran.
             if (!SameConnection(owner)) return;
             if (result.Confirmed) { RetailChanged(); ReloadWorkspace(tab); }
-            else await Message("Till action", "The result is still being checked. Keep the original operation.");
+            else await ShowNoticeAsync("Till action", "The result is still being checked. Keep the original operation.");
         }
-        catch (Exception e) when (e is not OutOfMemoryException) { await Message("Till action", Friendly(e)); }
+        catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Till action", Friendly(e)); }
     }
 
     private async Task RestoreRetailScanner(long shift, CancellationToken ct)

@@ -42,7 +42,7 @@ public sealed partial class MainWindow
             finally { basketSaveLock.Release(); }
             DrawBasket(); search.Text = ""; search.Focus(FocusState.Programmatic);
         }
-        catch (Exception error) when (error is not OutOfMemoryException) { await Message("Draft could not be saved", Friendly(error)); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Draft could not be saved", Friendly(error)); }
         finally { changingRetailBasket = false; DrawBasket(); }
     }
     static string AppVersion => System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.1.0";
@@ -85,7 +85,7 @@ public sealed partial class MainWindow
                 Grid.SetRow(updateNotice, 1); Root.Children.Add(updateNotice);
                 if (showResult) await OfferUpdate();
             }
-            else if (showResult) await Message("ObbeLio is up to date", updateStatus);
+            else if (showResult) await ShowNoticeAsync("ObbeLio is up to date", updateStatus);
         }
         catch (OperationCanceledException) { updateStatus = "Update check paused. Check again when connected."; }
         catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -93,7 +93,7 @@ public sealed partial class MainWindow
             updateStatus = "Could not check for updates. Try again when connected.";
             // Only the catalogue-age error shows its own text; other failures show the generic
             // status to avoid exposing raw error details.
-            if (showResult) await Message("Update check unavailable", ex is InvalidDataException ? ex.Message : updateStatus);
+            if (showResult) await ShowNoticeAsync("Update check unavailable", ex is InvalidDataException ? ex.Message : updateStatus);
         }
         finally { checkingUpdates = false; RefreshUpdateStatus(); }
     }
@@ -110,7 +110,7 @@ public sealed partial class MainWindow
         // UseShellExecute opens the text file with its associated viewer instead of trying to run
         // it.
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { await Message("Terms unavailable", "Read the terms at obbelio.com or use Contact for assistance."); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Terms unavailable", "Read the terms at obbelio.com or use Contact for assistance."); }
     }
     void OpenEmployeeWorkId(long employee, string name) => OpenWorkspace("work-id", name + " · Work ID", "work-id:" + employee, new WorkIdPage(employee, 1));
 

@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
 	        connectionLifetime.Cancel();
 	        // A failed server logout is reported but does not stop local removal, so the device is
 	        // always signed out locally.
-	        try { await api.LogoutAsync(); }catch(Exception sessionFailure)when(sessionFailure is not OutOfMemoryException){ await Message("Sign-out could not be confirmed", sessionFailure.Message + " Your local token will be removed. Revoke the device from your account if necessary."); }
+	        try { await api.LogoutAsync(); }catch(Exception sessionFailure)when(sessionFailure is not OutOfMemoryException){ await ShowNoticeAsync("Sign-out could not be confirmed", sessionFailure.Message + " Your local token will be removed. Revoke the device from your account if necessary."); }
             // Cached reads, the saved token and the offline lease are all cleared, so nothing from
             // this session can reopen offline.
             await reads.ClearAsync();readScope="";

@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
             // thousandths. For example, 7500 shows as "7.500" hours.
             var leaveUnits = new TextBox { Header = "Leave reduction (h)", Text = text("leave_units_milli") is "" && number("leave_units_milli") is long units ? (units / 1000m).ToString("0.000") : "", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 16) };
             var reference = new TextBox { Header = "Reference (optional)", Text = text("reference") };
-            var feedback = new TextBlock { Foreground = (Brush)Application.Current.Resources["AttentionForegroundColorBrush"], TextWrapping = TextWrapping.Wrap };
+            var feedback = new TextBlock { Foreground = UI.Brush("WarningBrush"), TextWrapping = TextWrapping.Wrap };
             var canApprove = AccessGuard.HasPolicyApproval(Session);
             var definitionEpoch = 0;
             bool sourceUpdating = false;

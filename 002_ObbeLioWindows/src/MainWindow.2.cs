@@ -154,8 +154,8 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
             // route and key together so the tab is identified by the new resource and id.
             if (operation.Receipt is { } saved) { tab.Dirty = false; tab.State = new RecordViewState(saved.Resource, saved.Id, null, false); tab.Route = "record:" + saved.Resource + "/" + saved.Id; tab.Key = saved.Resource + "/" + saved.Id; ReloadWorkspace(tab); }
             else if (operation.Cancelled) ReloadWorkspace(tab);
-            else await Message("Save is being checked", "This save has not been confirmed. Check again, or cancel it before starting another save.");
+            else await ShowNoticeAsync("Save is being checked", "This save has not been confirmed. Check again, or cancel it before starting another save.");
         }
-        catch (Exception exception) when (exception is not OutOfMemoryException) { await Message("Save not confirmed", Friendly(exception)); }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { await ShowNoticeAsync("Save not confirmed", Friendly(exception)); }
     }
 }

@@ -132,7 +132,7 @@ public sealed partial class MainWindow
             return card;
         }
         // Metrics are laid out two per row. Null values and details display as blank.
-        foreach (var metrics in data.Metrics.Chunk(2)) card.Children.Add(UI.AdaptiveColumns(165, metrics.Select(metric => { var details = UI.Stack(UI.Text(metric.Value ?? "", 22, true), UI.Text(metric.Label, 12, true), UI.Muted(metric.Detail ?? "")); details.Spacing = 3; return (UIElement)new Border { Background = UI.Theme("SubtleFillColorSecondaryBrush"), CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = details }; }).ToArray()));
+        foreach (var metrics in data.Metrics.Chunk(2)) card.Children.Add(UI.AdaptiveColumns(165, metrics.Select(metric => { var details = UI.Stack(UI.Text(metric.Value ?? "", 22, true), UI.Text(metric.Label, 12, true), UI.Muted(metric.Detail ?? "")); details.Spacing = 3; return (UIElement)new Border { Background = UI.Brush("SubtleFillColorSecondaryBrush"), CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = details }; }).ToArray()));
         foreach (var chart in data.Charts) card.Children.Add(new Controls.CommandChartView(chart, point => { _ = FocusDashboardFromBar(chart, point, filter); }));
         foreach (var row in data.Rows) card.Children.Add(CommandRowButton(row));
         card.Children.Add(new Expander { Header = "About this section", HorizontalAlignment = HorizontalAlignment.Stretch, Content = UI.Muted(data.Description) });
@@ -164,12 +164,12 @@ public sealed partial class MainWindow
                 // A missing resource and a missing create permission both lead to the same
                 // message.
                 if (resource?.Permissions.Create == true) NewRecord(resource);
-                else await Message("Action unavailable", "Refresh app access or use a permitted company workflow.");
+                else await ShowNoticeAsync("Action unavailable", "Refresh app access or use a permitted company workflow.");
                 return;
             }
             Navigate(action.Area);
         }
-        catch (Exception e) when (e is not OutOfMemoryException) { await Message("Action unavailable", Friendly(e)); }
+        catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Action unavailable", Friendly(e)); }
     }
 
     private void OpenComplianceCalendar()

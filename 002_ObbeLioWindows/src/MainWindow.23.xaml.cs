@@ -76,8 +76,8 @@ public sealed partial class MainWindow : Window
             reads.Invalidate();
             ReloadWorkspace(tab);
         }
-        controls.Add(UI.Button("Apply", Apply));
-        controls.Add(UI.Button("Refresh", Refresh));
+        controls.Add(UI.Action("Apply", Apply));
+        controls.Add(UI.Action("Refresh", Refresh));
         void LayoutFilters()
         {
             // Controls take about 160 px each, between 1 and 6 columns, and widths under 320 count
@@ -149,24 +149,24 @@ public sealed partial class MainWindow : Window
                 // filled with stale content.
                 ct.ThrowIfCancellationRequested();
                 ((Panel)card.Child).Children.Clear();
-                ((Panel)card.Child).Children.Add(UI.Heading(section.Title));
+                ((Panel)card.Child).Children.Add(UI.SectionTitle(section.Title));
                 if (section.Lines is { Count: > 0 } lines)
-                    foreach (var line in lines) ((Panel)card.Child).Children.Add(UI.Caption(line.Text));
+                    foreach (var line in lines) ((Panel)card.Child).Children.Add(UI.Muted(line.Text));
                 else
-                    ((Panel)card.Child).Children.Add(UI.Caption(section.Empty));
+                    ((Panel)card.Child).Children.Add(UI.Muted(section.Empty));
                 if (section.Actions is { Length: > 0 })
                 {
                     var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-                    foreach (var action in section.Actions) actions.Children.Add(UI.Button(action.Label, () => CommandAction(action)));
+                    foreach (var action in section.Actions) actions.Children.Add(UI.Action(action.Label, () => CommandAction(action)));
                     ((Panel)card.Child).Children.Add(actions);
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 ((Panel)card.Child).Children.Clear();
-                ((Panel)card.Child).Children.Add(UI.Heading(definition.Title));
-                ((Panel)card.Child).Children.Add(UI.Caption(Friendly(ex)));
-                ((Panel)card.Child).Children.Add(UI.Button("Try again", () => LoadSection(definition, card)));
+                ((Panel)card.Child).Children.Add(UI.SectionTitle(definition.Title));
+                ((Panel)card.Child).Children.Add(UI.Muted(Friendly(ex)));
+                ((Panel)card.Child).Children.Add(UI.Action("Try again", () => LoadSection(definition, card)));
             }
         }
         async Task LoadAll()
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
         var root = Workspace(tab.Content);
         root.Animated(UI.Text(Localization.Text("Retail sales", "hub20")));
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        actions.Children.Add(UI.Button("Sales analysis", () => OpenWorkspace("report:pos-sales", "Retail sales report")));
+        actions.Children.Add(UI.Action("Sales analysis", () => OpenWorkspace("report:pos-sales", "Retail sales report")));
         var search = new TextBox { Header = "Search", PlaceholderText = "Sale, customer, reference or cashier", Width = 320 };
         var from = new DatePicker { Header = "From", Date = state.From ?? default }; var to = new DatePicker { Header = "To", Date = state.To ?? default };
         void Apply()
@@ -220,7 +220,7 @@ public sealed partial class MainWindow : Window
         }
         search.KeyDown += (_, e) => { if (e.Key == global::Windows.System.VirtualKey.Enter) { e.Handled = true; Apply(); } };
         actions.Children.Add(search); actions.Children.Add(from); actions.Children.Add(to);
-        actions.Children.Add(UI.Button("Apply", Apply));
+        actions.Children.Add(UI.Action("Apply", Apply));
         root.Animated(actions);
         // Both bounds are taken from the date part in local time. From starts at 00:00.
         DateTimeOffset? fromDate = state.From is { } start ? new DateTimeOffset(start.Date) : null;
@@ -229,15 +229,15 @@ public sealed partial class MainWindow : Window
         DateTimeOffset? toDate = state.To is { } end ? new DateTimeOffset(end.Date.AddDays(1).AddTicks(-1)) : null;
         var list = await reads.Retail(owner, state.Search, fromDate, toDate, state.Page);
         var output = new StackPanel { Spacing = 10 };
-        if (list.Rows.Count == 0) output.Children.Add(UI.Caption("No retail sales match the filters."));
+        if (list.Rows.Count == 0) output.Children.Add(UI.Muted("No retail sales match the filters."));
         else
         {
             // Footer and pager use at least one page, so an empty result still reads "Page 1 of
             // 1".
             output.Children.Add(new ObbeLio.Windows.Controls.Table { Columns = ["Date", "Sale", "Customer", "Reference", "Payment", "Cashier", "Total", "Returned", "Status"], Rows = list.Rows.Select(row => new ObbeLio.Windows.Controls.TableRecord([row.CompletedAt, row.Reference, row.Customer ?? "—", row.ReferenceNumber ?? "—", RetailMethod(row.PaymentMethod), row.CashierName ?? "Staff", Money.Format(row.Total, row.Currency), row.ReturnedPercent, row.Status], row)).ToArray(), Empty = list.Rows.Count == 0 ? "No retail sales match the filters." : string.Empty, Footer = $"Page {list.Page} of {Math.Max(1, list.Pages)} · {list.Total:N0} sales", OnOpen = record => { if (record.Source is RetailSaleRow row) OpenWorkspace($"retail-sale:{row.Id}", row.Reference); } });
             var pager = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            if (state.Page > 1) pager.Children.Add(UI.Button("Previous", () => { state.Page--; ReloadWorkspace(tab); }));
-            if (state.Page < Math.Max(1, list.Pages)) pager.Children.Add(UI.Button("Next", () => { state.Page++; ReloadWorkspace(tab); }));
+            if (state.Page > 1) pager.Children.Add(UI.Action("Previous", () => { state.Page--; ReloadWorkspace(tab); }));
+            if (state.Page < Math.Max(1, list.Pages)) pager.Children.Add(UI.Action("Next", () => { state.Page++; ReloadWorkspace(tab); }));
             if (pager.Children.Count > 0) output.Children.Add(pager);
         }
         root.Animated(output);
@@ -247,9 +247,9 @@ public sealed partial class MainWindow : Window
     {
         var root = Workspace(tab.Content);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        actions.Children.Add(UI.Button("Check payment", () => RecoverRetailTask(owner, false, tab)));
-        actions.Children.Add(UI.Button("Recover payment", () => RecoverRetailTask(owner, true, tab)));
-        actions.Children.Add(UI.Button("Return items", () => RetailReturnForm(owner, sale, tab)));
+        actions.Children.Add(UI.Action("Check payment", () => RecoverRetailTask(owner, false, tab)));
+        actions.Children.Add(UI.Action("Recover payment", () => RecoverRetailTask(owner, true, tab)));
+        actions.Children.Add(UI.Action("Return items", () => RetailReturnForm(owner, sale, tab)));
         root.Animated(actions);
         string[] ItemRow(RetailSaleItem item) => [item.Name, item.Quantity.ToString("0.###"), item.QuantityRefunded.ToString("0.###"), Money.Format(item.UnitPrice, sale.Currency), Money.Format(item.Discount, sale.Currency), Money.Format(item.Tax, sale.Currency), Money.Format(item.Total, sale.Currency)];
         string[] PaymentRow(RetailSalePayment payment) => [RetailMethod(payment.Method), Money.Format(payment.Amount, sale.Currency), payment.Reference ?? "—", payment.Status];

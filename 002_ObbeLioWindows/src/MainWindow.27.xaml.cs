@@ -182,7 +182,7 @@ public sealed partial class MainWindow
             : cash.OutstandingMinor >0 ? "Additional pay due" : "Settled";
         body.Children.Add(UI.Text("Current settlement", 18, true));
         body.Children.Add(UI.Columns((UI.Metric(title, Money.Format((decimal)Math.Abs(cash.OutstandingMinor)
-                / 100m)), 1), (UI.Metric("Net cash settled", cash.Settled), 1)));
+                / 100m), ""), 1), (UI.Metric("Net cash settled", cash.Settled, ""), 1)));
         // The settlement can point to a later correction than the one open. In that case a link to
         // the later correction is offered.
         if (cash.CorrectionId is { } latest && latest != data.Id)

@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
             var children = new List<UIElement> { UI.Text(group.Key, 18, true) };
             foreach (var hit in group)
             {
-                children.Add(UI.Action(hit.Title, () => OpenRecord(hit.Resource, hit.Id, hit.Title), secondary: false));
+                children.Add(UI.Action(hit.Title, () => OpenRecord(hit.Resource, hit.Id, hit.Title), primary: true));
                 children.Add(UI.Muted(hit.Detail));
             }
             ContentArea.Children.Add(UI.Panel(children.ToArray()));
@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
         var reports = await api.WindowsReportsAsync(ct);
         ct.ThrowIfCancellationRequested();
         var search = new TextBox { PlaceholderText = "Find a report", MaxWidth = 600, HorizontalAlignment = HorizontalAlignment.Stretch };
-        ContentArea.Children.Add(UI.Columns((search, 4), (UI.Action("Help", () => ProductHelp("reports"), secondary: false), 1)));
+        ContentArea.Children.Add(UI.Columns((search, 4), (UI.Action("Help", () => ProductHelp("reports"), primary: true), 1)));
         ContentArea.Children.Add(UI.Muted(reports.Count + " reports available for your role"));
         
         var groups = new List<(FrameworkElement Group, List<(FrameworkElement Element, string Text)> Rows)>();
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
             var items = new List<(FrameworkElement Element, string Text)>();
             foreach (var report in category)
             {
-                var open = UI.Action("Open report", () => OpenWorkspace("report:" + report.Key, report.Name, state: new ReportState(DateTime.Now.ToString("yyyy-MM"))), secondary: false);
+                var open = UI.Action("Open report", () => OpenWorkspace("report:" + report.Key, report.Name, state: new ReportState(DateTime.Now.ToString("yyyy-MM"))), primary: true);
                 AutomationProperties.SetName(open, "Open " + report.Name);
                 var row = UI.Columns((UI.Stack(UI.Text(report.Name, 14, true), UI.Muted(report.Description)), 4), (open, 1));
                 stack.Children.Add(row);
@@ -106,8 +106,8 @@ public sealed partial class MainWindow : Window
         };
         // Changing the month resets paging to 1, since the old page number may be past the end of
         // the new month.
-        var view = UI.Action("View month", () => { state.Period = date.Date.ToString("yyyy-MM"); state.Page = 1; _ = Show(); }, secondary: true);
-        ContentArea.Children.Add(UI.Columns((date, 2), (view, 1), (UI.Action("Help", () => ProductHelp("reports"), secondary: false), 1)));
+        var view = UI.Action("View month", () => { state.Period = date.Date.ToString("yyyy-MM"); state.Page = 1; _ = Show(); });
+        ContentArea.Children.Add(UI.Columns((date, 2), (view, 1), (UI.Action("Help", () => ProductHelp("reports"), primary: true), 1)));
         var report = await api.WindowsReportAsync(key, state.Period, state.Page, ct);
         ct.ThrowIfCancellationRequested();
         // The report title replaces the text of the first element only when that element is a
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception error) when (!(error is OutOfMemoryException)) { status.Text = Platform.Unavailable("", Friendly(error)); }
             finally { busy = false; }
-        }, secondary: false);
+        }, primary: true);
         ContentArea.Children.Add(export);
         ContentArea.Children.Add(status);
         if (report.Rows.Count == 0)
@@ -158,8 +158,8 @@ public sealed partial class MainWindow : Window
         // and page 3 disables it because 150 ≥ 120.
         if (report.Total > report.PerPage)
         {
-            var previous = UI.Action("Previous", () => { state.Page--; _ = Show(); }, secondary: false); previous.IsEnabled = state.Page > 1;
-            var next = UI.Action("Next", () => { state.Page++; _ = Show(); }, secondary: false); next.IsEnabled = state.Page * report.PerPage < report.Total;
+            var previous = UI.Action("Previous", () => { state.Page--; _ = Show(); }, primary: true); previous.IsEnabled = state.Page > 1;
+            var next = UI.Action("Next", () => { state.Page++; _ = Show(); }, primary: true); next.IsEnabled = state.Page * report.PerPage < report.Total;
             ContentArea.Children.Add(UI.Columns((previous, 1), (UI.Muted($"Page {state.Page} · {report.Total:N0} rows"), 1), (next, 1)));
         }
     }
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
             if (!SameConnection(owner)) return;
             await OpenRetailPaymentWorkspace(owner, operation, continuing, lines, quote);
         }
-        catch (Exception e) when (!(e is OutOfMemoryException)) { await Message("Checkout unavailable", Friendly(e)); }
+        catch (Exception e) when (!(e is OutOfMemoryException)) { await ShowNoticeAsync("Checkout unavailable", Friendly(e)); }
         finally { checkoutBusy = false; if (owner == null || SameConnection(owner)) DrawBasket(); }
     }
     private async Task RecoverSale(bool cancel)
@@ -208,21 +208,21 @@ public sealed partial class MainWindow : Window
             if (result.Sale is { } receipt)
             {
                 await FinishLocalSale(owner, receipt);
-                await Message("Sale completed", receipt.Reference + "\nChange · " + Money.Format(receipt.Change));
+                await ShowNoticeAsync("Sale completed", receipt.Reference + "\nChange · " + Money.Format(receipt.Change));
             }
             else if (result.Confirmed && result.Cancelled)
             {
                 uncertainSale = false; basketOperation = Guid.NewGuid(); await SaveBasket();
                 Commands.AcknowledgeSale(owner);
-                await Message("Sale not sent", "You can review this basket and collect payment.");
+                await ShowNoticeAsync("Sale not sent", "You can review this basket and collect payment.");
             }
             else
             {
                 // Neither completed nor confirmed cancelled: the basket stays locked as uncertain.
-                await Message("Sale is being checked", "Keep this basket until the server confirms its result.");
+                await ShowNoticeAsync("Sale is being checked", "Keep this basket until the server confirms its result.");
             }
         }
-        catch (Exception e) when (!(e is OutOfMemoryException)) { await Message("Sale still being checked", Friendly(e)); }
+        catch (Exception e) when (!(e is OutOfMemoryException)) { await ShowNoticeAsync("Sale still being checked", Friendly(e)); }
         finally { checkoutBusy = false; DrawBasket(); }
     }
     private async Task FinishLocalSale(NativeConnection owner, RetailSaleReceipt receipt)

@@ -252,7 +252,7 @@ public sealed partial class MainWindow : Window
             if (!Uri.TryCreate(api.Origin, action.WebUrl, out var url) || url.Scheme != Uri.UriSchemeHttps || url.Host != api.Origin.Host || url.Port != api.Origin.Port || !string.IsNullOrEmpty(url.UserInfo) || !url.AbsolutePath.StartsWith("/account/", StringComparison.Ordinal)) throw new InvalidOperationException("This linked address is not a trusted ObbeLio workspace.");
             Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
         }
-        catch (Exception error) when (error is not OutOfMemoryException) { await Message("Could not open linked work", Friendly(error)); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Could not open linked work", Friendly(error)); }
     }
 
     private StackPanel CorrectionSettlementPanel(CorrectionDetail data, Action<Func<Task>> follow, CancellationToken ct)

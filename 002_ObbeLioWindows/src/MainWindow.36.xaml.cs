@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
                         Grid.SetRow(card, kinds.RowDefinitions.Count - 1); kinds.Children.Add(card);
                     }
                     var step = new StackPanel { Spacing = 14 };
-                    step.Children.Add(UI.Badge("Step 1 of 3: choose payment kind"));
+                    step.Children.Add(UI.Status("Step 1 of 3: choose payment kind"));
                     // Dates use the invariant culture, so the month abbreviation is the same on
                     // every machine, for example 01 Mar 2025–15 Mar 2025.
                     step.Children.Add(UI.Text("Payment periods: " + string.Join(", ", review.Periods.Select(item => item.Start.ToString("dd MMM yyyy", CultureInfo.InvariantCulture) + "–" + item.End.ToString("dd MMM yyyy", CultureInfo.InvariantCulture))), 13));
@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
                         Grid.SetRow(card, teams.RowDefinitions.Count - 1); teams.Children.Add(card);
                     }
                     var step = new StackPanel { Spacing = 14 };
-                    step.Children.Add(UI.Badge("Step 2 of 3: choose team or employee view"));
+                    step.Children.Add(UI.Status("Step 2 of 3: choose team or employee view"));
                     step.Children.Add(teams);
                     wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
                     wizard.PrimaryButtonText = "Employees";
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
                         entries.Children.Add(card);
                     }
                     var step = new StackPanel { Spacing = 14 };
-                    step.Children.Add(UI.Badge("Step 3 of 3: choose what to create"));
+                    step.Children.Add(UI.Status("Step 3 of 3: choose what to create"));
                     step.Children.Add(entries);
                     wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
                     wizard.PrimaryButtonText = "Create files";
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
                 XamlRoot = Root.XamlRoot,
                 Title = "Review this item",
                 Content = UI.Stack(
-                    UI.Badge("Step 1 of 3"),
+                    UI.Status("Step 1 of 3"),
                     UI.Text(row.Employee + " · " + Money.Format(row.AmountMinor / 100m), 15, bold: true),
                     UI.Muted("Check the employee, amount, and prepayment before continuing. Nothing is saved until the final confirmation."),
                     UI.Field("Payment Period", new TextBox { Text = $"{data.Assignment.PeriodStart[..10]} → {data.Assignment.PeriodEnd[..10]}", IsReadOnly = true }),
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
                     // an earlier click already replaced it.
                     lock (stepLock) if (review.Content is not StackPanel) return;
                     var form = new StackPanel { Spacing=10 };
-                    form.Children.Add(UI.Badge("Step 2 of 3" + (maintenanceMode ? ": edit draft" : "")));
+                    form.Children.Add(UI.Status("Step 2 of 3" + (maintenanceMode ? ": edit draft" : "")));
                     form.Children.Add(UI.Muted(maintenanceMode ? "Change the shown draft fields only. Employee and date are fixed for this approval path." : "You may adjust the employee, amount, and prepayment now. The review is saved before returning to details."));
                     var employeeField = new Microsoft.UI.Xaml.Controls.AutoSuggestBox();
                     AutomationProperties.SetName(employeeField, "Employee search");
@@ -342,9 +342,9 @@ public sealed partial class MainWindow : Window
                         XamlRoot = Root.XamlRoot,
                         Title = "Confirm approval",
                         Content = UI.Stack(
-                            UI.Badge("Step 3 of 3"),
+                            UI.Status("Step 3 of 3"),
                             UI.Text("Sending this approval verifies the current review version on the server.", 13),
-                            UI.Row(UI.Badge(row.Employee), UI.Badge(Money.Format(row.AmountMinor / 100m)), UI.Badge(row.Code.Replace('_', ' '))),
+                            UI.Row(UI.Status(row.Employee), UI.Status(Money.Format(row.AmountMinor / 100m)), UI.Status(row.Code.Replace('_', ' '))),
                             UI.Muted("This will send the approval now.")),
                         PrimaryButtonText = "Send approval",
                         CloseButtonText = "Cancel",

@@ -154,8 +154,8 @@ public sealed partial class MainWindow
             appearanceWindowClosed = true;
             appearanceMonitor.Stop();
         };
-        UI.ApplyControl(CompanyButton, primary: false, checkOverflow: true);
-        UI.ApplyControl(SessionButton, primary: false, checkOverflow: true);
+        UI.ApplyControl(CompanyButton, buttonPadding: true);
+        UI.ApplyControl(SessionButton, buttonPadding: true);
         windowsTheme.Bind(GlobalSearch, Control.FontSizeProperty, "BodySize");
         windowsTheme.Bind(GlobalSearch, Control.FontFamilyProperty, "Font");
         Root.SizeChanged += (_, args) =>
@@ -176,13 +176,13 @@ public sealed partial class MainWindow
         if (!CanSwitchBasket) return;
         if (heldRetailBaskets.Count == 0)
         {
-            await Message("Held sales", "There are no held sales on this device.");
+            await ShowNoticeAsync("Held sales", "There are no held sales on this device.");
             return;
         }
         // Resuming would replace the open basket, so it must be held or cleared first.
         if (basket.Count > 0)
         {
-            await Message("Held sales", "Hold or clear the current basket before resuming another.");
+            await ShowNoticeAsync("Held sales", "Hold or clear the current basket before resuming another.");
             return;
         }
         var owner = CaptureConnection();

@@ -72,6 +72,9 @@ public sealed partial class MainWindow
         Entry("Settings", "settings", Symbol.Setting);
         // Reselects the open workspace's route so the highlight survives the rebuild.
         sidebar.Select(selectedWorkspace?.Route);
+
+        WorkspaceSidebar.Entry Entry(string label, string route, Symbol icon, WorkspaceSidebar.Entry? parent = null, string? glyph = null)
+            => Item(label, route, icon, expanded, parent, glyph);
     }
 
     async Task WorkspaceGroup(string group, CancellationToken ct)

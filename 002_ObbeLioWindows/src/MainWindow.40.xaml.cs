@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
     {
         if (data.Payslips.Count == 0)
         {
-            await Message("No salaries ready", "Prepare and lock payslips in Payroll, then return here.");
+            await ShowNoticeAsync("No salaries ready", "Prepare and lock payslips in Payroll, then return here.");
             return;
         }
         var owner = CaptureConnection();

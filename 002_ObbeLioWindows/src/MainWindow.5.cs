@@ -230,7 +230,7 @@ public sealed partial class MainWindow
         if (changingRetailBasket) return;
         if (uncertainSale || checkoutBusy || retailCollectionPending)
         {
-            await Message("Check the current sale", "Review its payment, or hold a pending Dalnomex Pay sale to serve the next customer.");
+            await ShowNoticeAsync("Check the current sale", "Review its payment, or hold a pending Dalnomex Pay sale to serve the next customer.");
             return;
         }
         try
@@ -242,7 +242,7 @@ public sealed partial class MainWindow
                 // maximum.
                 if (basket[index].Quantity + 1 > 100000m)
                 {
-                    await Message("Quantity", "Enter a quantity up to 100,000 per line.");
+                    await ShowNoticeAsync("Quantity", "Enter a quantity up to 100,000 per line.");
                     return;
                 }
                 basket[index] = basket[index] with { Quantity = basket[index].Quantity + 1 };
@@ -253,7 +253,7 @@ public sealed partial class MainWindow
                 // blocked by it.
                 if (basket.Count >= 200)
                 {
-                    await Message("Basket limit", "A draft can contain up to 200 different products.");
+                    await ShowNoticeAsync("Basket limit", "A draft can contain up to 200 different products.");
                     return;
                 }
                 basket.Add(new(product.Id, product.Name, product.Sku, product.Price, 1, 0, product.Version));
@@ -262,7 +262,7 @@ public sealed partial class MainWindow
             DrawBasket();
         }
         catch (Exception error) when (error is not OutOfMemoryException)
-        { await Message("Draft needs attention", Friendly(error)); }
+        { await ShowNoticeAsync("Draft needs attention", Friendly(error)); }
     }
 
     async Task SaveBasket()

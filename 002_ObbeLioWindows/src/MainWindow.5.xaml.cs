@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
             else payrollMessage = "No completed operation is confirmed yet. Check again, or stop it before starting another change.";
             await LoadArea(null);
         }
-        catch (Exception exception) when (exception is not OutOfMemoryException) { await Message("Unable to confirm", Friendly(exception)); }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { await ShowNoticeAsync("Unable to confirm", Friendly(exception)); }
     }
     private UIElement PayrollEmployeeActions(SalaryEmployee person, PayrollPermissions permissions, bool pending)
     {

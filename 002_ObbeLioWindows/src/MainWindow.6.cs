@@ -183,8 +183,8 @@ public sealed partial class MainWindow
         scroll.Content = UI.FormPanel(
             new TextBlock { Text = "Add leave plan", Style = (Style)Application.Current.Resources["PageTitleStyle"] },
             search,
-            UI.FormRow(employee, type),
-            UI.FormRow(from, until),
+            Fields(employee, type),
+            Fields(from, until),
             duration,
             reason,
             _requestAdmin ? new TextBlock { Text = "This leave plan is recorded and approved immediately.", Style = (Style)Application.Current.Resources["MutedStyle"] } : null,
@@ -318,7 +318,7 @@ public sealed partial class MainWindow
                 Spacing = 10,
                 Children =
                 {
-                    UI.Row($"{row.Employee} · {row.LeaveType}"),
+                    UI.Text($"{row.Employee} · {row.LeaveType}"),
                     reason,
                     UI.Action("Approve", () => decide("approve"), true),
                     UI.Action("Reject", () => decide("reject"), false),
@@ -431,14 +431,14 @@ public sealed partial class MainWindow
         var page = UI.Padded(UI.Page("Money", actions.ToArray()));
         if (pending is not null)
         {
-            page.Children.Add(UI.FormRow(
+            page.Children.Add(Fields(
                 UI.Action("Continue pending payment", () => RecoverMoney(owner, false), true),
                 UI.Action("Pay pending now", () => RecoverMoney(owner, true), false)));
         }
-        var withdrawals = UI.Section("Withdrawals awaiting approval");
+        var withdrawals = UI.Stack(UI.SectionTitle("Withdrawals awaiting approval"));
         foreach (var w in data.Withdrawals)
         {
-            withdrawals.Children.Add(UI.FormRow(
+            withdrawals.Children.Add(Fields(
                 UI.Text($"#{w.Id}"),
                 UI.Action("Approve", () => ReviewMoney(new DalnomexReviewRequest("withdraw_approve", null, null, null, null, null, w.Id), false), false)));
         }
@@ -477,7 +477,7 @@ public sealed partial class MainWindow
         {
             XamlRoot = XamlRoot,
             Title = "Choose employees",
-            Content = UI.DetailsScroll(UI.FormPanel(UI.FormRow(selectAll, clear), list, error)),
+            Content = UI.DetailsScroll(UI.FormPanel(Fields(selectAll, clear), list, error)),
             PrimaryButtonText = "Continue",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary,
@@ -502,18 +502,20 @@ public sealed partial class MainWindow
         var fields = employees.List.ToArray();
         var records = await api.ListResourceAsync(key);
         var page = UI.Padded(UI.Page(title,
-            UI.Table(true, fields.Select(column => column.Label).ToArray(),
+            new RecordTable(fields.Select(column => column.Label).ToArray(),
                 records.Records.Select(person =>
                     (person.Id.ToString(),
                         (IReadOnlyList<string>)fields.Select(column => RecordValues.Text(person, column.Key)).ToArray(),
-                        (object)person)).ToList(),
-                row =>
+                        (object?)person)).ToList(), null, true)
+            {
+                OpenRecord = row =>
                 {
                     if (row.Source is BusinessRecord record)
                     {
                         OpenRecord(employees.Key, record.Id, record.Title);
                     }
-                }),
+                }
+            },
             UI.Action("Open all records", () => OpenWorkspace($"resource:{employees.Key}", employees.Title, null, null), false)));
         await Content(page, MainPage.This(key, title, null));
     }

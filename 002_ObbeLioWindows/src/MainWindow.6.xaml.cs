@@ -19,7 +19,7 @@ public sealed partial class MainWindow
         // branch below is never reached for it.
         if (data.CalculationProfile?.Mode == "needs_review")
         {
-            return Message("Payroll settings", data.CalculationProfile.Message ?? "Review the statutory pack for this month.");
+            return ShowNoticeAsync("Payroll settings", data.CalculationProfile.Message ?? "Review the statutory pack for this month.");
         }
         // Policy months use the per-employee form instead of the bulk form, so the eligible-id
         // list is not used for them.
@@ -206,7 +206,7 @@ public sealed partial class MainWindow
     private async Task PayrollCorrectionHistory(long? payslip)
     {
         PayrollCorrections data;
-        try { data = await api.PayrollCorrectionsAsync(payslip); } catch (ObbeLioException e) { await Message("Corrections", e.Message); return; }
+        try { data = await api.PayrollCorrectionsAsync(payslip); } catch (ObbeLioException e) { await ShowNoticeAsync("Corrections", e.Message); return; }
         WorkspacePage? page = null;
         var list = RecordBrowser([new ViewColumn("id", "ID", text:true), new ViewColumn("payslip", "Payslip", text:true), new ViewColumn("status", "Status"),
             new ViewColumn("reason", "Reason", text:true), new ViewColumn("tax", "Tax change", Numeric:true), new ViewColumn("napsa_employee", "NAPSA employee change", Numeric:true),
@@ -223,7 +223,7 @@ public sealed partial class MainWindow
     private async Task PayrollCorrectionDetail(long id)
     {
         PayrollCorrectionDetail d;
-        try { d = await api.PayrollCorrectionDetailAsync(id); } catch (ObbeLioException e) { await Message("Correction", e.Message); return; }
+        try { d = await api.PayrollCorrectionDetailAsync(id); } catch (ObbeLioException e) { await ShowNoticeAsync("Correction", e.Message); return; }
         // Fields start from the corrected figures, formatted with two decimals in the invariant
         // culture so they parse the same in every locale.
         var tax = new ResourceField("tax", "Tax withheld", InputScope.Code, Initial:d.Corrected.Tax.ToString("0.00", CultureInfo.InvariantCulture), IsRequired:true);

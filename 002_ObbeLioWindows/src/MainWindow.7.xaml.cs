@@ -410,7 +410,7 @@ public sealed partial class MainWindow
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
-            await Message("Employee policies", Friendly(error));
+            await ShowNoticeAsync("Employee policies", Friendly(error));
         }
     }
 }

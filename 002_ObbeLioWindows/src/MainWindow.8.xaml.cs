@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
                 var to = UI.Entry("End (HH:MM)", 3);
                 to.Text = $"{end / 60:00}:{end % 60:00}";
                 to.Header = null;
-                var remove = UI.Action("✕");
+                var remove = UI.Button("✕");
                 Grid.SetColumn(from, 0);
                 Grid.SetColumn(to, 1);
                 Grid.SetColumn(remove, 2);
@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
             if (upper is not null && to is not null) upper.Text = $"{to.Value / 100m:0.##}";
             var rate = UI.Entry("Percent", 6);
             rate.Text = $"{percent / 100m:0.##}";
-            var remove = UI.Action("✕");
+            var remove = UI.Button("✕");
             var row = new Grid { ColumnSpacing = 6 };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             if (upper is not null) row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
             var treatments = (string[])lookups.SourceSchema["properties"]?["treatment"]?["enum"]!;
             var kind = new ComboBox { Header = "Payroll treatment", ItemsSource = treatments, SelectedItem = treatment, HorizontalAlignment = HorizontalAlignment.Stretch };
             var source = new TextBox { Header = "Source code", Text = code, MaxLength = 80 };
-            var remove = UI.Action("✕");
+            var remove = UI.Button("✕");
             Grid.SetColumn(component, 0);
             Grid.SetColumn(kind, 1);
             Grid.SetColumn(source, 2);

@@ -110,13 +110,13 @@ public sealed partial class MainWindow
             // The receipt is dropped if the session changed while the check ran, so no message or
             // navigation reaches a different signed-in user.
             if (!SameConnection(owner)) return;
-            await Message("Money request", receipt.Message);
+            await ShowNoticeAsync("Money request", receipt.Message);
             Navigate("dalnomex-pay");
             // The workspace is reloaded after navigating, so the pending-request panel disappears
             // once the request is resolved.
             ReloadWorkspace(CurrentWorkspace);
         }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { await Message("Request still being checked", Friendly(ex)); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Request still being checked", Friendly(ex)); }
     }
 
     private async Task LeavePlansWorkspace(CancellationToken ct)

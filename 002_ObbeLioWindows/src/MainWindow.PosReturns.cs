@@ -27,7 +27,7 @@ public sealed partial class MainWindow {
             quantities.Add((item, box));
             panel.Children.Add(UI.Panel(UI.Text(item.Name, 16, bold: true), UI.Muted("Remaining · " + remaining.ToString("0.###")), box));
         }
-        if (quantities.Count == 0) { await Message("Return items", "There are no items remaining to return."); return; }
+        if (quantities.Count == 0) { await ShowNoticeAsync("Return items", "There are no items remaining to return."); return; }
 
         var reason = new TextBox { Header = "Reason", MaxLength = 255, AcceptsReturn = true, MinHeight = 70 };
         var methods = new[] { new RetailPaymentMethod("cash", "Cash"), new RetailPaymentMethod("card", "Card"), new RetailPaymentMethod("bank_transfer", "Bank transfer"), new RetailPaymentMethod("mobile_money", "Mobile money"), new RetailPaymentMethod("customer_credit", "Customer credit") };

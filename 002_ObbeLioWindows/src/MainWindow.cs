@@ -243,8 +243,8 @@ public sealed partial class MainWindow : Window
     {
         // The pending marker is removed only when the server confirms the operation. An
         // unconfirmed result keeps it so the user can check again.
-        try { var receipt = await api.EmploymentOperationAsync(pending.Operation, cancel, connectionLifetime.Token); if (receipt.Confirmed) store.Remove(EmploymentPendingKey); await Message("Employment change", receipt.Message ?? "Not confirmed yet."); await LoadArea(null); }
-        catch (Exception ex) when (ex is not OutOfMemoryException) { await Message("Employment change", Friendly(ex)); }
+        try { var receipt = await api.EmploymentOperationAsync(pending.Operation, cancel, connectionLifetime.Token); if (receipt.Confirmed) store.Remove(EmploymentPendingKey); await ShowNoticeAsync("Employment change", receipt.Message ?? "Not confirmed yet."); await LoadArea(null); }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Employment change", Friendly(ex)); }
     }
 
     private Task EmploymentDecision(EmploymentCaseData data, string action)

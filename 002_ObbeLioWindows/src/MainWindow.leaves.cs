@@ -166,10 +166,10 @@ public sealed partial class MainWindow
             // request that is not confirmed leaves the record in place, so the recovery panel
             // keeps showing and new leave actions stay blocked.
             if (result.Confirmed) store.Remove(LeavePendingKey);
-            await Message("Leave change", result.Message ?? "Not confirmed yet.");
+            await ShowNoticeAsync("Leave change", result.Message ?? "Not confirmed yet.");
             await LoadArea();
         }
-        catch (Exception error) when (error is not OutOfMemoryException) { await Message("Leave change", Friendly(error)); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Leave change", Friendly(error)); }
     }
 
     private Task LeaveAdjustment(LeaveAccountDetail data)

@@ -446,6 +446,81 @@ internal static class UI
         return new Controls.RecordTable(headers, rows);
     }
 
+    /// <summary>A control under its own muted label; the width caps the pair when given.</summary>
+    public static StackPanel Field(string label, UIElement control, double maxWidth = double.PositiveInfinity)
+    {
+        var field = new StackPanel { Spacing = 4, MaxWidth = maxWidth };
+        field.Children.Add(Muted(label));
+        field.Children.Add(control);
+        return field;
+    }
+
+    /// <summary>Elements side by side, left to right, spaced like a toolbar.</summary>
+    public static StackPanel Row(params UIElement[] children)
+    {
+        var row = Toolbar();
+        row.VerticalAlignment = VerticalAlignment.Center;
+        foreach (var child in children)
+        {
+            row.Children.Add(child);
+        }
+
+        return row;
+    }
+
+    /// <summary>A form's fields in order; null entries stand for fields left out.</summary>
+    public static StackPanel FormPanel(params UIElement?[] children) => Stack(children.OfType<UIElement>().ToArray());
+
+    public static ProgressRing Progress() => new() { IsActive = true, HorizontalAlignment = HorizontalAlignment.Left };
+
+    /// <summary>A label and its status, the status shown as a badge in the tone's colours.</summary>
+    public static Grid StatusRow(string label, string status, StatusTone tone) =>
+        Columns((Text(label), 2), (Status(status, tone switch
+        {
+            StatusTone.Positive => InfoBarSeverity.Success,
+            StatusTone.Attention => InfoBarSeverity.Warning,
+            StatusTone.Critical => InfoBarSeverity.Error,
+            _ => InfoBarSeverity.Informational
+        }), 1));
+
+    /// <summary>A page heading followed by its actions.</summary>
+    public static StackPanel Page(string title, params UIElement[] actions)
+    {
+        var toolbar = Toolbar();
+        foreach (var action in actions)
+        {
+            toolbar.Children.Add(action);
+        }
+
+        return Stack(PageTitle(title), toolbar);
+    }
+
+    /// <summary>Content inside the standard workspace padding, ready for more children.</summary>
+    public static StackPanel Padded(UIElement content)
+    {
+        var body = WorkspaceBody();
+        body.Children.Add(content);
+        return body;
+    }
+
+    public static ScrollViewer DetailsScroll(UIElement content) => new() { Content = content, MaxHeight = 480 };
+
+    /// <summary>Where a form reports what went wrong; announced to screen readers as it changes.</summary>
+    public static TextBlock Feedback()
+    {
+        var feedback = Muted("");
+        feedback.Foreground = Brush("DangerBrush");
+        AutomationProperties.SetLiveSetting(feedback, AutomationLiveSetting.Assertive);
+        return feedback;
+    }
+
+    /// <summary>Fills a choice box with the given items and selects the first.</summary>
+    public static void Pick(ComboBox box, IReadOnlyList<string> items)
+    {
+        box.ItemsSource = items;
+        box.SelectedIndex = items.Count > 0 ? 0 : -1;
+    }
+
     public static InfoBar Alert(string title, string message, InfoBarSeverity severity = InfoBarSeverity.Informational)
     {
         // The alert starts open and cannot be closed, so it stays until the screen removes it.
@@ -460,4 +535,12 @@ internal static class UI
         public object ConvertBack(object value, Type targetType, object parameter, string language) =>
             throw new NotSupportedException();
     }
+}
+
+internal enum StatusTone
+{
+    Neutral,
+    Positive,
+    Attention,
+    Critical
 }

@@ -147,9 +147,9 @@ public sealed class RecordTable : UserControl
             label.TextTrimming = TextTrimming.CharacterEllipsis;
             sortLabels.Add(label);
             var sortButton = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = right[i] ? HorizontalAlignment.Right : HorizontalAlignment.Left, Background = null, BorderThickness = new(0), Padding = new(8, 4, 12, 4) };
-            appearance.Bind(sortButton, Control.FontSizeProperty, nameof(AppearanceTokens.CaptionSize));
-            appearance.Bind(sortButton, Control.FontFamilyProperty, nameof(AppearanceTokens.Font));
-            appearance.Bind(sortButton, FrameworkElement.MinHeightProperty, nameof(AppearanceTokens.RowHeight));
+            appearance.Bind(sortButton, Control.FontSizeProperty, nameof(WindowsTheme.CaptionSize));
+            appearance.Bind(sortButton, Control.FontFamilyProperty, nameof(WindowsTheme.Font));
+            appearance.Bind(sortButton, FrameworkElement.MinHeightProperty, nameof(WindowsTheme.RowHeight));
             // Clicking the column that is already sorted flips the direction. Clicking any other
             // column always starts ascending, because sort != index is true before sort is
             // updated.
@@ -283,7 +283,7 @@ public sealed class RecordTable : UserControl
         // A saved view is applied only when the column labels match in count and order, since
         // pixels and visibility are restored by index. On any mismatch the whole state is ignored,
         // including filter, sort and selection.
-        if (!layout.Columns.Select(c => c.Label).SequenceEqual(state.Columns.Select(c => c.Label)))
+        if (!layout.Columns.Select(c => c.Label).SequenceEqual(state.Columns.Select(c => c.Key)))
         {
             return;
         }
@@ -292,7 +292,7 @@ public sealed class RecordTable : UserControl
         ascending = state.Ascending;
         for (var i = 0; i < state.Columns.Count; i++)
         {
-            layout.Columns[i].Pixels = state.Columns[i].Pixels;
+            layout.Columns[i].Pixels = state.Columns[i].Width;
             layout.Columns[i].Visible = state.Columns[i].Visible;
             columnOptions[i].IsChecked = state.Columns[i].Visible;
         }
