@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         SyncNavigationChrome();
         // The sidebar preference is reapplied only when the width crosses 1008 in either
         // direction, not on every resize.
-        if (appearance.Sidebar == SidebarPresentation.Automatic
+        if (appearance.Sidebar == SidebarPreference.Automatic
             && (args.PreviousSize.Width >= 1008) != (args.NewSize.Width >= 1008))
             ApplySidebarPreference();
     }

@@ -163,7 +163,7 @@ public sealed partial class MainWindow
             ApplyWindowMetrics();
             // In automatic sidebar mode the layout changes only when the width crosses 1008 in
             // either direction, not on every resize.
-            if (appearance.Sidebar == SidebarLayout.Automatic &&
+            if (appearance.Sidebar == SidebarPreference.Automatic &&
                 (args.PreviousSize.Width >= 1008) != (args.NewSize.Width >= 1008))
                 ApplySidebarPreference();
         };
