@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
 		var held=new HeldRetailBasket(operation,name,DateTimeOffset.UtcNow,basket.ToArray());
 		await SwitchRetailBasket(connection,operation,Guid.NewGuid(),Array.Empty<BasketLine>(),heldRetailBaskets.Append(held).ToArray());
 	}
-	private async Task LeaveDialogAsync(Func<object> payload,bool planning,bool request,string title,params UIElement[] fields)
+	private async Task LeaveForm(string title,UIElement[] fields,Func<object> payload,bool planning,bool request)
 	{
 		var owner=SessionOwner;var client=api;var pendingKey=LeavePendingKey;var feedback=UI.Muted("");
 		var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new ScrollViewer{Content=UI.Stack(fields.Concat(new[]{feedback}).ToArray())},PrimaryButtonText="Save",CloseButtonText="Cancel"};

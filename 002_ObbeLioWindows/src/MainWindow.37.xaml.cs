@@ -138,7 +138,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private async Task SubmitPayrollForm(Func<object> body, string action, UIElement[] fields, string title, string submit, Func<PayrollReceipt, Task>? afterSaved = null, Action? onSaved = null)
+    private async Task PayrollForm(string title, string submit, UIElement[] fields, string action, Func<object> body, Func<PayrollReceipt, Task>? afterSaved = null, Action? onSaved = null)
     {
         var formState = new PayrollFormState();
         formState.Owner = this;
