@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
 
     async void Workspace_Close(TabView sender, TabViewTabCloseRequestedEventArgs e)
     {
-        if (e.Tab.Tag is WorkspacePage page) await CloseWorkspace(page);
+        if (e.Tab.Tag is WorkspacePage page) await CloseTab(page);
     }
 
     void Workspace_Add(TabView sender, object args) => OpenWorkspace("workspace");
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
             // and carrying an access revision, is reused without a network round trip; otherwise
             // the session is fetched and remembered again. A VerifiedAt in the future is rejected
             // so a skewed clock cannot stretch the window.
-            try{var lease=await store.ReadAsync<OfflineLease>("verified-session");if(lease!=null&&lease.Session.AccessRevision!=null&&lease.TokenDigest==OfflinePolicy.Digest(saved.Token)&&lease.VerifiedAt<=DateTimeOffset.UtcNow&&DateTimeOffset.UtcNow-lease.VerifiedAt<TimeSpan.FromMinutes(5)){session=lease.Session;ConfigureReadScope(session,saved,lease.VerifiedAt);}else{session=await api.SessionAsync();await RememberSession(session,saved);}}
+            try{var lease=await store.ReadAsync<OfflineLease>("verified-session");if(lease!=null&&lease.Session.AccessRevision!=null&&lease.TokenDigest==OfflinePolicy.Digest(saved.Token)&&lease.VerifiedAt<=DateTimeOffset.UtcNow&&DateTimeOffset.UtcNow-lease.VerifiedAt<TimeSpan.FromMinutes(5)){session=lease.Session;ConfigureReadScope(session,saved,lease.VerifiedAt);}else{session=await api.SessionAsync(connectionLifetime.Token);await RememberSession(session,saved);}}
             catch(Exception unreachable)when(OfflinePolicy.IsConnectionFailure(unreachable)){var lease=await store.ReadAsync<OfflineLease>("verified-session");if(!OfflinePolicy.CanOpen(lease,saved.Token,saved.ExpiresAt,DateTimeOffset.UtcNow))throw;session=lease.Session;offlineMode=true;}
             await InitializeDrafts();
             ApplySession();}
@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
 	        connectionLifetime.Cancel();
 	        // A failed server logout is reported but does not stop local removal, so the device is
 	        // always signed out locally.
-	        try { await api.LogoutAsync(); }catch(Exception sessionFailure)when(sessionFailure is not OutOfMemoryException){ await ShowNoticeAsync("Sign-out could not be confirmed", sessionFailure.Message + " Your local token will be removed. Revoke the device from your account if necessary."); }
+	        try { await api.LogoutAsync(CancellationToken.None); }catch(Exception sessionFailure)when(sessionFailure is not OutOfMemoryException){ await ShowNoticeAsync("Sign-out could not be confirmed", sessionFailure.Message + " Your local token will be removed. Revoke the device from your account if necessary."); }
             // Cached reads, the saved token and the offline lease are all cleared, so nothing from
             // this session can reopen offline.
             await reads.ClearAsync();readScope="";
@@ -268,6 +268,62 @@ public sealed partial class MainWindow : Window
             activeToken = null;api.SetAccessToken(null);session=null;basket.Clear();products=[];catalogueCache=null;loadedOwner=null;outbox=null;offlineMode=false;draftSyncPaused=false;ApplySession();await LoadArea(null);
         }
         finally { signingOut=false;button.IsEnabled=true; }
+    }
+
+    /// <summary>
+    /// Device-code sign-in: the browser opens the server's verification address, the dialog shows
+    /// the code to enter there, and the token is polled for until it arrives, the code expires or
+    /// the user cancels. The token is saved as "session" and opened as RestoreSession opens it.
+    /// </summary>
+    async void Connect_Click(object sender, RoutedEventArgs args)
+    {
+        // The session button stays disabled while a sign-in runs, so only one code is polled.
+        if (session != null || signInCancellation != null || !SessionButton.IsEnabled) return;
+        SessionButton.IsEnabled = false;
+        var cancel = signInCancellation = new CancellationTokenSource();
+        ContentDialog? dialog = null;
+        global::Windows.Foundation.IAsyncOperation<ContentDialogResult>? shown = null;
+        try
+        {
+            var device = await api.StartSignInAsync(Environment.MachineName, cancel.Token);
+            api.ValidateVerificationUri(device.VerificationUri);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(device.VerificationUri) { UseShellExecute = true });
+            dialog = new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot, Title = "Sign in to ObbeLio", CloseButtonText = "Cancel",
+                Content = UI.Stack(UI.Text("Enter this code in the browser window that opened:", 14), UI.Text(device.UserCode, 28, true), UI.Muted(device.VerificationUri))
+            };
+            dialog.CloseButtonClick += CancelSignIn;
+            shown = UI.ShowThemedAsync(dialog);
+            var expires = DateTimeOffset.UtcNow.AddSeconds(device.ExpiresIn);
+            TokenResponse? token = null;
+            while (token == null)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, device.Interval)), cancel.Token);
+                if (DateTimeOffset.UtcNow >= expires) throw new ApiException(400, "expired_token", "This sign-in code has expired. Start the sign-in again.");
+                try { token = await api.PollSignInAsync(device.DeviceCode, cancel.Token); }
+                catch (ApiException pending) when (pending.Code == "authorization_pending") { }
+            }
+            dialog.Hide(); await shown;
+            var saved = new SavedToken(token.AccessToken, token.ExpiresAt);
+            await store.SaveAsync("session", saved);
+            // A sign-out or expiry cancelled the connection lifetime; the new session gets its own.
+            if (connectionLifetime.IsCancellationRequested) connectionLifetime = new();
+            activeToken = saved; api.SetAccessToken(saved.Token);
+            session = await api.SessionAsync(connectionLifetime.Token);
+            await RememberSession(session, saved);
+            await InitializeDrafts();
+            ApplySession();
+            await LoadArea(null);
+        }
+        catch (Exception failure) when (failure is not OutOfMemoryException)
+        {
+            if (dialog != null && shown != null) { dialog.Hide(); await shown; }
+            // As in RestoreSession, a session that could not be opened leaves the window signed out.
+            api.SetAccessToken(null); activeToken = null; session = null; ApplySession();
+            if (!cancel.IsCancellationRequested) await ShowNoticeAsync("Sign-in did not complete", failure.Message);
+        }
+        finally { signInCancellation = null; cancel.Dispose(); SessionButton.IsEnabled = true; }
     }
 
     void GlobalSearch_Submitted(AutoSuggestBox sender, AutoSuggestBoxQuerySubmittedEventArgs args)

@@ -231,10 +231,10 @@ public sealed partial class MainWindow
             signOut.Click += async (_, _) => await SignOutAsync(signOut);
             sections.Add(("Account", UI.Stack(UI.Panel(UI.SectionTitle("Your account"), UI.Text(session.Name), UI.Muted(workspaceCatalog?.ScopeLabel ?? "Company workspace"), signOut), UI.Section(UI.Stack(UI.SectionTitle("Company"), UI.Text(session.Company.Name), UI.Muted($"Company ID {session.Company.Id} · {session.Company.Currency}"), 
                 UI.Muted("Branches: " + string.Join(", ", session.Company.Branches)))))));
-            sections.Add(("Sync & drafts", UI.Stack(UI.Section(UI.Stack(UI.SectionTitle("Record recovery"), UI.Action("Check unfinished saves", ShowRecordRecovery))), outbox is null ? UI.Muted("Draft synchronization is unavailable for this session.") : UI.Section(UI.Stack(UI.SectionTitle("Offline work"), UI.Muted("Unfinished baskets are saved on this PC. Drafts upload while the app is open and signed in."), UI.Muted("Connect at least every eight hours to keep working offline."), UI.Action("Review draft queue", ShowDraftQueue))))));
+            sections.Add(("Sync & drafts", UI.Stack(UI.Section(UI.Stack(UI.SectionTitle("Record recovery"), UI.Action("Check unfinished saves", () => _ = ShowRecordRecovery()))), outbox is null ? UI.Muted("Draft synchronization is unavailable for this session.") : UI.Section(UI.Stack(UI.SectionTitle("Offline work"), UI.Muted("Unfinished baskets are saved on this PC. Drafts upload while the app is open and signed in."), UI.Muted("Connect at least every eight hours to keep working offline."), UI.Action("Review draft queue", () => _ = ShowDraftQueue()))))));
         }
-        updateStatusText = UI.Muted(updateStatus); updateSettingsButton = UI.Action("View update", OfferUpdate, true); RefreshUpdateStatus();
-        sections.Add(("Updates & terms", UI.Panel(UI.SectionTitle("ObbeLio for Windows"), UI.Muted("Version " + AppVersion), updateStatusText, updateSettingsButton, UI.Action("Check for updates", () => CheckUpdates(true)), UI.Action("Terms & conditions", OpenTerms))));
+        updateStatusText = UI.Muted(updateStatus); updateSettingsButton = UI.Action("View update", () => _ = OfferUpdate(), true); RefreshUpdateStatus();
+        sections.Add(("Updates & terms", UI.Panel(UI.SectionTitle("ObbeLio for Windows"), UI.Muted("Version " + AppVersion), updateStatusText, updateSettingsButton, UI.Action("Check for updates", () => CheckUpdates(true)), UI.Action("Terms & conditions", () => _ = OpenTerms()))));
         var workspace = CurrentWorkspace; var selector = new SelectorBar(); AutomationProperties.SetName(selector, "Settings sections");
         foreach (var (title, _) in sections) selector.Items.Add(new SelectorBarItem { Text = title });
         // The saved section title is restored. An unknown title gives index -1, which is clamped
@@ -253,6 +253,24 @@ public sealed partial class MainWindow
             if (workspace is not null) workspace.State = section.Title;
         };
         ContentArea.Children.Add(selector); ContentArea.Children.Add(content);
+    }
+    /// <summary>
+    /// Walks the built content as ApplyInputTypography does (panels, borders, scroll viewers and
+    /// content controls), so bodies that are not in the visual tree yet are searched too.
+    /// </summary>
+    static IEnumerable<T> Descendants<T>(object? node) where T : class
+    {
+        if (node is T match) yield return match;
+        IEnumerable<object?> children = node switch
+        {
+            Panel panel => panel.Children,
+            Border border => [border.Child],
+            ScrollViewer viewer => [viewer.Content],
+            ContentControl content => [content.Content],
+            _ => []
+        };
+        foreach (var child in children)
+            foreach (var found in Descendants<T>(child)) yield return found;
     }
     void Denied() => ContentArea.Children.Add(UI.Alert("Access not granted", "Your company has not granted access to this area. Contact your administrator.", InfoBarSeverity.Warning));
     /// <summary>

@@ -138,7 +138,7 @@ public sealed partial class MainWindow
                 return;
             }
             CurrentSession current;
-            try { current = await VerifySession(ct, refreshLease: true); }
+            try { current = await VerifySession(ct, force: true); }
             catch (ApiException error) when (DeviceSessionPolicy.IsSessionRejection(error))
             {
                 await ExpireReadSession(token, error.Message);

@@ -108,6 +108,13 @@ public sealed partial class MainWindow
         reads.Changed += ReadChanged;
     }
 
+    /// <summary>
+    /// The cache raises Changed from its background fetches, so the change is handled on the UI
+    /// thread.
+    /// </summary>
+    void ReadChanged(ReadCacheEvent change) =>
+        DispatcherQueue.TryEnqueue(() => new ReadCacheChange { change = change, window = this }.Handle());
+
     void ConfigureReadScope(CurrentSession value, SavedToken token, DateTimeOffset at)
     {
         verifiedAt = at;

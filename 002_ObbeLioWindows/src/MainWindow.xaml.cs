@@ -89,6 +89,16 @@ public sealed partial class MainWindow : Window
         AppWindow.Resize(new SizeInt32(width, height));
     }
 
+    /// <summary>
+    /// Point-of-sale focus fills the screen and hides the sidebar; leaving it restores both.
+    /// </summary>
+    void SetRetailFocus(bool focused)
+    {
+        retailFocused = focused;
+        sidebar.SetVisible(!focused);
+        AppWindow.SetPresenter(focused ? AppWindowPresenterKind.FullScreen : AppWindowPresenterKind.Default);
+    }
+
     async Task RestoreAppearance()
     {
         // A missing or unreadable stored value leaves the current preference and saved copy in
