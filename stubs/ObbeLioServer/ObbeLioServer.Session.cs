@@ -118,7 +118,7 @@ public sealed partial class ObbeLioServer
         if (!challenge.Verified && call.Text("code") != challenge.Code) throw new Fail(422, "invalid_code", "The code is not correct.");
         challenges[challenge.Id] = challenge = challenge with { Verified = true };
         var choices = companies.Where(c => challenge.User.Companies.Contains(c.Id)).ToList();
-        long? chosen = call.Body.TryGetProperty("company_id", out var id) && id.TryGetInt64(out var value) ? value : choices.Count == 1 ? choices[0].Id : null;
+        long? chosen = call.Body.TryGetProperty("company_id", out var id) && id.ValueKind == System.Text.Json.JsonValueKind.Number && id.TryGetInt64(out var value) ? value : choices.Count == 1 ? choices[0].Id : null;
         if (chosen is null) return new("company", challenge.Id, "", choices.Select(c => new SignInCompany(c.Id, c.Name)).ToList());
         var company = choices.SingleOrDefault(c => c.Id == chosen) ?? throw new Fail(422, "invalid_company", "Choose one of your companies.");
         challenges.Remove(challenge.Id);
@@ -140,6 +140,7 @@ public sealed partial class ObbeLioServer
     [Route("GET", "employees")]
     private PageResult<EmployeeRow> Employees(Call call)
     {
+        if (!Capabilities.Contains("employees.read")) throw new Fail(403, "access_denied", "Your company has not granted access to employees.");
         var found = employees.Where(e => e.Name.Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase) || e.Code == call.Q("search")).ToList();
         return new(found.Skip((call.Page - 1) * 25).Take(25).ToList(), call.Page, 25, found.Count);
     }
