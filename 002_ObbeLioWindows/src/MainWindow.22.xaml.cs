@@ -19,6 +19,13 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class gw
     {
+        internal MainWindow bwf = null!;
+        internal string key = "";
+        internal ReportState state = null!;
+        internal TextBlock status = null!;
+        internal WorkspacePage tab = null!;
+        private bool busy;
+
         internal async void bwg()
         {
             // Guards against a second export starting while one is in flight; reset only in the

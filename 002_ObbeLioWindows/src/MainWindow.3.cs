@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
         };
         // Changing the month resets paging to 1, since the old page number may be past the end of
         // the new month.
-        var view = UI.Action("View month", () => { state.Period = date.Date.ToString("yyyy-MM"); state.Page = 1; _ = Show(); });
+        var view = UI.Action("View month", () => { state.Period = date.Date.ToString("yyyy-MM"); state.Page = 1; ReloadWorkspace(tab); });
         ContentArea.Children.Add(UI.Columns((date, 2), (view, 1), (UI.Action("Help", () => ProductHelp("reports"), primary: true), 1)));
         var report = await api.WindowsReportAsync(key, state.Period, state.Page, ct);
         ct.ThrowIfCancellationRequested();
@@ -115,33 +115,10 @@ public sealed partial class MainWindow : Window
         if (ContentArea.Children.FirstOrDefault() is TextBlock title) title.Text = report.Title;
         ContentArea.Children.Add(UI.Muted(report.AsOf));
         var status = UI.Muted("");
-        var busy = false;
-        var export = UI.Action("Export full CSV", async () =>
-        {
-            // This flag ignores repeat clicks while the export is already fetching or saving.
-            if (busy) return;
-            busy = true; status.Text = "Preparing the full CSV…";
-            try
-            {
-                // The CSV covers the whole period, not only the page on screen.
-                var csv = await api.WindowsReportCsvAsync(key, state.Period);
-                var file = new FileSavePicker
-                {
-                    SuggestedFileName = report.FileStem + "-" + state.Period,
-                    FileTypeChoices = { ["CSV"] = new List<string> { ".csv" } }
-                };
-                InitializeWithWindow.Initialize(file, NativeWindowHandle.GetActiveWindow());
-                var destination = await file.PickSaveFileAsync();
-                if (destination != null)
-                {
-                    await FileIO.WriteTextAsync(destination, csv);
-                    status.Text = "Saved";
-                }
-                else status.Text = "";
-            }
-            catch (Exception error) when (!(error is OutOfMemoryException)) { status.Text = Platform.Unavailable("", Friendly(error)); }
-            finally { busy = false; }
-        }, primary: true);
+        // The whole period is collected page by page, checked and rendered by the exporter; its
+        // busy flag ignores repeat clicks while it is fetching or saving.
+        var exporter = new gw { bwf = this, key = key, state = state, status = status, tab = tab };
+        var export = UI.Action("Export full CSV", exporter.bwg, primary: true);
         ContentArea.Children.Add(export);
         ContentArea.Children.Add(status);
         if (report.Rows.Count == 0)
@@ -158,8 +135,8 @@ public sealed partial class MainWindow : Window
         // and page 3 disables it because 150 ≥ 120.
         if (report.Total > report.PerPage)
         {
-            var previous = UI.Action("Previous", () => { state.Page--; _ = Show(); }, primary: true); previous.IsEnabled = state.Page > 1;
-            var next = UI.Action("Next", () => { state.Page++; _ = Show(); }, primary: true); next.IsEnabled = state.Page * report.PerPage < report.Total;
+            var previous = UI.Action("Previous", () => { state.Page--; ReloadWorkspace(tab); }, primary: true); previous.IsEnabled = state.Page > 1;
+            var next = UI.Action("Next", () => { state.Page++; ReloadWorkspace(tab); }, primary: true); next.IsEnabled = state.Page * report.PerPage < report.Total;
             ContentArea.Children.Add(UI.Columns((previous, 1), (UI.Muted($"Page {state.Page} · {report.Total:N0} rows"), 1), (next, 1)));
         }
     }

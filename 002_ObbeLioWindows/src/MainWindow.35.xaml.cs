@@ -25,12 +25,12 @@ public sealed partial class MainWindow : Window
     var network=new ComboBox{Header="Network",ItemsSource=new[]{"Airtel Money","MTN MoMo","Zamtel Kwacha"},SelectedIndex=0,HorizontalAlignment=HorizontalAlignment.Stretch};
     var phone=new TextBox{Header="Mobile-money number",PlaceholderText="097 123 4567",MaxLength=30};
     var name=new TextBox{Header="Account holder",Text=session.Name,MaxLength=160};
-    var error=UI.Alert("","",InfoBarSeverity.Informational);error.IsOpen=false;MoneyRequest? request=null;
+    var error=UI.Alert("","",InfoBarSeverity.Informational);error.IsOpen=false;DalnomexReviewRequest? request=null;
     var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=action=="fund"?"Add salary money":"Withdraw retail earnings",Content=UI.Stack(amount,network,phone,name,error),PrimaryButtonText="Review",CloseButtonText="Cancel"};
     // The amount is parsed with the invariant culture, so "1,234.50" reads as 1234.50 whatever the
     // machine locale. Zero, negative or unparsable amounts and a blank number keep the dialog open
     // with the message shown.
-    dialog.PrimaryButtonClick+=(_,e)=>{if(!decimal.TryParse(amount.Text,NumberStyles.Number,CultureInfo.InvariantCulture,out var value)||value<=0||string.IsNullOrWhiteSpace(phone.Text)){error.Message="Enter an amount and a mobile-money number.";error.IsOpen=true;e.Cancel=true;return;}request=new MoneyRequest(action,value,network.SelectedItem as string??"",phone.Text.Trim(),name.Text.Trim());};
+    dialog.PrimaryButtonClick+=(_,e)=>{if(!decimal.TryParse(amount.Text,NumberStyles.Number,CultureInfo.InvariantCulture,out var value)||value<=0||string.IsNullOrWhiteSpace(phone.Text)){error.Message="Enter an amount and a mobile-money number.";error.IsOpen=true;e.Cancel=true;return;}request=new DalnomexReviewRequest(action,value,network.SelectedItem as string??"",phone.Text.Trim(),name.Text.Trim());};
     // The connection is captured before the dialog opens, so a request typed under an earlier
     // connection is dropped instead of being sent on a newer one.
     if(await UI.ShowThemedAsync(dialog)!=ContentDialogResult.Primary||request is null||!SameConnection(owner))return;

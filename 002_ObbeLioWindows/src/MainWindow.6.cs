@@ -360,7 +360,7 @@ public sealed partial class MainWindow
         var error = new InfoBar { Severity = InfoBarSeverity.Error };
         var dialog = new ContentDialog
         {
-            XamlRoot = XamlRoot,
+            XamlRoot = Root.XamlRoot,
             Title = "Prepare employee payment",
             Content = UI.FormPanel(UI.Text("Pay an employee by mobile money. This does not reduce the company treasury balance."), amount, network, phone, name, error),
             PrimaryButtonText = "Review payment",
@@ -392,23 +392,23 @@ public sealed partial class MainWindow
         };
         // Review starts only when the dialog was confirmed, a request was built, and the session
         // is unchanged.
-        if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary || request is null || !SameConnection(owner))
+        if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || request is null || !SameConnection(owner))
         {
             return;
         }
-        ReviewMoney(request, false);
+        await ReviewMoney(request, false);
     }
 
     private async Task OpenMoneyWorkspace(NativeConnection owner)
     {
-        var data = await api.MoneyWorkspaceAsync();
+        var data = await api.DalnomexWorkspaceAsync(connectionLifetime.Token);
         if (!SameConnection(owner))
         {
             return;
         }
         // The pending payment is read once, so the buttons and the recovery row agree on whether
         // one exists.
-        var pending = this.pending;
+        var pending = await Commands.PendingMoney(owner);
         var actions = new List<UIElement>();
         void addAction(bool permitted, bool ready, string label, Action action)
         {
@@ -423,9 +423,9 @@ public sealed partial class MainWindow
             button.IsEnabled = ready && pending is null;
             actions.Add(button);
         }
-        addAction(data.CanFund, true, "Add funds", () => MoneyInputs("fund", data));
-        addAction(RuntimeFeatures.Current.Salary, true, "Pay wages", () => SelectSalaryPayment(data));
-        addAction(data.CanWithdraw, true, "Withdraw funds", () => MoneyInputs("withdraw", data));
+        addAction(data.Permissions.Fund, true, "Add funds", () => MoveMoneyAsync("fund", data));
+        addAction(data.Permissions.Prepare, true, "Pay wages", () => ConfirmSalaryPaymentAsync(data));
+        addAction(data.Permissions.Withdraw, true, "Withdraw funds", () => MoveMoneyAsync("withdraw", data));
         actions.Add(UI.Action("Refresh", () => ReloadWorkspace(CurrentWorkspace), false));
 
         var page = UI.Padded(UI.Page("Money", actions.ToArray()));
@@ -433,7 +433,7 @@ public sealed partial class MainWindow
         {
             page.Children.Add(Fields(
                 UI.Action("Continue pending payment", () => RecoverMoney(owner, false), true),
-                UI.Action("Pay pending now", () => RecoverMoney(owner, true), false)));
+                UI.Action("Cancel if not sent", () => RecoverMoney(owner, true), false)));
         }
         var withdrawals = UI.Stack(UI.SectionTitle("Withdrawals awaiting approval"));
         foreach (var w in data.Withdrawals)
@@ -443,14 +443,17 @@ public sealed partial class MainWindow
                 UI.Action("Approve", () => ReviewMoney(new DalnomexReviewRequest("withdraw_approve", null, null, null, null, null, w.Id), false), false)));
         }
         page.Children.Add(withdrawals);
-        page.Children.Add(MoneyBatchTable.Create(data.Batches, row =>
+        page.Children.Add(new RecordTable(new[] { "Reference", "Created" }, data.Batches.Select(b => (b.Id.ToString(), (IReadOnlyList<string>)new[] { b.Reference, b.CreatedAt }, (object?)b)), null, true)
         {
-            if (row.Source is DalnomexBatchSummary batch)
+            OpenRecord = row =>
             {
-                OpenMoneyBatch(batch.Id);
+                if (row.Source is DalnomexBatchSummary batch)
+                {
+                    _ = OpenMoneyBatch(batch.Id);
+                }
             }
-        }));
-        await Content(page, MainPage.This("money", "Money", null));
+        });
+        ContentArea.Children.Add(page);
     }
 
     private async Task<IReadOnlyList<long>?> ChooseSlipsAsync(IEnumerable<DalnomexSlip> slips)
@@ -475,7 +478,7 @@ public sealed partial class MainWindow
         clear.Click += (_, _) => choices.ForEach(choice => choice.IsChecked = false);
         var dialog = new ContentDialog
         {
-            XamlRoot = XamlRoot,
+            XamlRoot = Root.XamlRoot,
             Title = "Choose employees",
             Content = UI.DetailsScroll(UI.FormPanel(Fields(selectAll, clear), list, error)),
             PrimaryButtonText = "Continue",
@@ -492,7 +495,7 @@ public sealed partial class MainWindow
                 error.Text = "Choose at least one employee.";
             }
         };
-        return await ShowDialogAsync(dialog) == ContentDialogResult.Primary ? selected.ToArray() : null;
+        return await UI.ShowThemedAsync(dialog) == ContentDialogResult.Primary ? selected.ToArray() : null;
     }
 
     private async Task OpenResourceList(string key, string title)

@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         if (pending is not null) ContentArea.Children.Add(UI.Panel(UI.Text("Checking your last request", 18, true),
             UI.Action("Check request", () => _ = RecoverMoney(owner, false)),
             UI.Action("Cancel if not sent", () => _ = RecoverMoney(owner, true))));
-        ContentArea.Children.Add(UI.MetricBand(BalanceTile("Salary money", data.Salary, data.SalaryError), BalanceTile("Retail earnings", data.Retail, data.RetailError)));
+        ContentArea.Children.Add(UI.MetricBand(CurrencyMetric("Salary money", data.Salary, data.SalaryError), CurrencyMetric("Retail earnings", data.Retail, data.RetailError)));
 
         var actions = new List<UIElement>();
         // Actions without permission are left out entirely; permitted actions whose account is not
@@ -69,9 +69,9 @@ public sealed partial class MainWindow
         }
         // Both salary actions depend on the salary account being priced and not frozen; a null
         // salary account also disables them.
-        enabled(data.Permissions.Fund, data.Salary is { PricingReady: true, Frozen: false }, "Add salary money", () => _ = MoneyInputs("fund", data));
-        enabled(data.Permissions.Prepare, data.Salary is { PricingReady: true, Frozen: false }, "Pay salaries", () => _ = MoneyInputs("prepare", data));
-        enabled(data.Permissions.Withdraw, data.Retail is { PricingReady: true, Frozen: false }, "Withdraw retail earnings", () => _ = MoneyInputs("withdraw", data));
+        enabled(data.Permissions.Fund, data.Salary is { PricingReady: true, Frozen: false }, "Add salary money", () => _ = MoveMoneyAsync("fund", data));
+        enabled(data.Permissions.Prepare, data.Salary is { PricingReady: true, Frozen: false }, "Pay salaries", () => _ = ConfirmSalaryPaymentAsync(data));
+        enabled(data.Permissions.Withdraw, data.Retail is { PricingReady: true, Frozen: false }, "Withdraw retail earnings", () => _ = MoveMoneyAsync("withdraw", data));
         if (actions.Count > 0) ContentArea.Children.Add(UI.AdaptiveColumns(170, actions.ToArray()));
         if (!data.Approved) ContentArea.Children.Add(UI.Alert("Dalnomex Pay activation", PaymentState(data.ApprovalStatus), InfoBarSeverity.Informational));
         if (data.Batches.Count > 0) ContentArea.Children.Add(UI.Panel(UI.Text("Salary payments", 18, true), new ObbeLio.Windows.Controls.RecordTable(
@@ -89,7 +89,7 @@ public sealed partial class MainWindow
                 w.Add(UI.Columns((UI.Stack(UI.Text(item.Reference, 14, true), UI.Muted(item.Destination)), 2), (UI.Stack(UI.Text(Money.Format(item.Net)), UI.Muted("Fee · " + Money.Format(item.Fee))), 1), (UI.Text(PaymentState(item.State)), 1)));
                 // Approval is offered only when no earlier money request is unresolved, so a
                 // second request cannot start before the first is checked or cancelled.
-                if (item.CanApprove && pending is null) w.Add(UI.Action("Review " + item.Reference, () => _ = ReviewMoney(new DalnomexReviewRequest("WITHDRAWAL", item.Id, true), false)));
+                if (item.CanApprove && pending is null) w.Add(UI.Action("Review " + item.Reference, () => _ = ReviewMoney(new DalnomexReviewRequest("WITHDRAWAL", Id: item.Id), false)));
             }
             ContentArea.Children.Add(UI.Panel(w.ToArray()));
         }
@@ -117,6 +117,56 @@ public sealed partial class MainWindow
             ReloadWorkspace(CurrentWorkspace);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Request still being checked", Friendly(ex)); }
+    }
+
+    /// <summary>
+    /// The server prices the request first; the payment password is asked for on the review, and
+    /// the command goes through NativeCommands so an interrupted send can be checked or cancelled.
+    /// payNow is true only when the user may also approve what they request.
+    /// </summary>
+    private async Task ReviewMoney(DalnomexReviewRequest request, bool payNow)
+    {
+        try
+        {
+            var owner = CaptureConnection();
+            DalnomexReview review;
+            using (var client = owner.Open()) review = await client.DalnomexReviewAsync(request, connectionLifetime.Token);
+            if (!SameConnection(owner)) return;
+            var password = new PasswordBox { Header = "Payment password", MaxLength = 128 };
+            var error = UI.Muted("");
+            var content = UI.Stack(
+                UI.MetricBand(UI.MetricValue("Amount", Money.Format(review.Net), review.Items.Count + " payment(s)"), UI.MetricValue("Fees", Money.Format(review.Fee), ""), UI.MetricValue("Total", Money.Format(review.Total), "")),
+                UI.Table(new[] { "Pay to", "Destination", "Amount", "Fee" }, review.Items.Select(i => new[] { i.Name, i.Destination, Money.Format(i.Net), Money.Format(i.Fee) })),
+                password, error);
+            var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Review payment", Content = UI.DetailsScroll(content), PrimaryButtonText = payNow ? "Confirm and pay" : "Confirm", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
+            dialog.PrimaryButtonClick += (_, e) => { if (password.Password.Length == 0) { error.Text = "Enter the payment password."; e.Cancel = true; } };
+            if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || !SameConnection(owner)) return;
+            var receipt = await Commands.SendMoney(owner, review, payNow, password.Password, CancellationToken.None);
+            if (!SameConnection(owner)) return;
+            await ShowNoticeAsync(PaymentState(receipt.State), receipt.Message);
+            Navigate("dalnomex-pay");
+            ReloadWorkspace(CurrentWorkspace);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Payment not sent", Friendly(ex)); }
+    }
+
+    private async Task OpenMoneyBatch(long id)
+    {
+        try
+        {
+            var owner = CaptureConnection();
+            DalnomexBatch batch;
+            using (var client = owner.Open()) batch = await client.DalnomexBatchAsync(id, connectionLifetime.Token);
+            if (!SameConnection(owner)) return;
+            var content = UI.Stack(
+                UI.MetricBand(UI.MetricValue("Net pay", Money.Format(batch.Net), PaymentState(batch.State)), UI.MetricValue("Fees", Money.Format(batch.Fee), ""), UI.MetricValue("Total", Money.Format(batch.Total), "")),
+                UI.Table(new[] { "Employee", "Destination", "Net", "Fee", "Status" }, batch.Items.Select(i => new[] { i.Name, i.Destination, Money.Format(i.Net), Money.Format(i.Fee), PaymentState(i.State) })));
+            // Approval is reviewed like any other money request, so it is priced again and needs the
+            // payment password.
+            var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Salary payment " + batch.Reference, Content = UI.DetailsScroll(content), PrimaryButtonText = batch.CanApprove ? "Review approval" : "", CloseButtonText = "Close" };
+            if (await UI.ShowThemedAsync(dialog) == ContentDialogResult.Primary && SameConnection(owner)) await ReviewMoney(new DalnomexReviewRequest("BATCH", Id: batch.Id), false);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Salary payment unavailable", Friendly(ex)); }
     }
 
     private async Task LeavePlansWorkspace(CancellationToken ct)
