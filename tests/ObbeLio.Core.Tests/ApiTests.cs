@@ -60,7 +60,7 @@ public class ApiTests
         var error = await Assert.ThrowsAsync<ApiException>(() => api.ReportAsync("no-such-report", default));
         Assert.Equal(404, error.StatusCode);
         Assert.Equal("not_found", error.Code);
-        Assert.StartsWith("No such route", error.Message);
+        Assert.Equal("No such report.", error.Message);
     }
 
     [Fact]

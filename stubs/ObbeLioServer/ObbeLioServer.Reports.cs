@@ -1,0 +1,45 @@
+// STAND-IN (part of the ObbeLio server stand-in): the report catalogue and report pages. A report is
+// computed from the stand-in's state when a page is asked for, paged by ReportPageSize, and carries a
+// revision taken from its rows, so a report whose data changes between pages shows a new revision.
+using System.Security.Cryptography;
+using System.Text;
+using ObbeLio.Core;
+
+namespace ObbeLio.Stubs;
+
+public sealed partial class ObbeLioServer
+{
+    /// <summary>Rows per report page (small, so that a few rows already span several pages).</summary>
+    public int ReportPageSize { get; set; } = 2;
+
+    private static readonly ReportDefinition[] reportCatalogue =
+    [
+        new("employees", "Employee register", "Every employee with department, branch and status.", "People"),
+        new("salary-payments", "Salary payments", "Payslips paid through Dalnomex Pay.", "Payroll")
+    ];
+
+    /// <summary>What happens in the company meanwhile: an employee joins, and the register changes.</summary>
+    public void EmployeeJoins(string name, string department, string branch = "Cairo Road")
+    {
+        lock (gate) employees.Add(new(NextId(), name, "E" + (employees.Count + 1).ToString("D3"), department, branch, "active", "missing_salary"));
+    }
+
+    [Route("GET", "reports")]
+    private IReadOnlyList<ReportDefinition> ReportList(Call call) => reportCatalogue;
+
+    [Route("GET", "reports/{key}")]
+    private ReportResult ReportPage(Call call)
+    {
+        var period = call.Q("period", Now.ToString("yyyy-MM"));
+        (string[] Columns, List<IReadOnlyList<string>> Rows) data = call.Value("key") switch
+        {
+            "employees" => (["Name", "Code", "Department", "Branch", "Status"], employees.Select(e => (IReadOnlyList<string>)[e.Name, e.Code, e.Department, e.Branch, e.Status]).ToList()),
+            "salary-payments" => (["Reference", "Employee", "Net", "Fee", "Status"], batches.SelectMany(b => b.Items.Select(i => (IReadOnlyList<string>)[b.Reference, i.Name, i.Net.ToString("0.00"), i.Fee.ToString("0.00"), i.State])).ToList()),
+            _ => throw new Fail(404, "not_found", "No such report.")
+        };
+        var definition = reportCatalogue.Single(r => r.Key == call.Value("key"));
+        var revision = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n", data.Rows.Select(r => string.Join("\t", r))))))[..16];
+        return new(definition.Name, "Period " + period + " · as of " + Now.ToString("yyyy-MM-dd HH:mm"), data.Columns,
+            data.Rows.Skip((call.Page - 1) * ReportPageSize).Take(ReportPageSize).ToList(), call.Page, data.Rows.Count, ReportPageSize, revision);
+    }
+}
