@@ -57,6 +57,54 @@ public sealed class DraftOutbox(DraftOwner owner, IDraftQueueStore store)
     }
     finally{stateLock.Release();}
   }
+  public async Task PumpAsync(DraftOwner owner,Func<DraftUpload,CancellationToken,Task<DraftReceipt>> upload,CancellationToken ct=default)
+  {
+    if(owner!=this.owner)throw new InvalidOperationException("The draft queue belongs to a different company or user.");
+    // One pump at a time; queueing stays possible while an upload is on the wire.
+    await pumpLock.WaitAsync(ct);
+    try
+    {
+      while(true)
+      {
+        DraftUpload next;
+        await stateLock.WaitAsync(ct);
+        try
+        {
+          var q=await Read(ct);
+          // Drafts under review wait for the user; their later saves would meet the same conflict.
+          var op=q.Operations.FirstOrDefault(x=>x.State=="pending" && !q.Operations.Any(c=>c.DraftId==x.DraftId && c.State=="conflict"));
+          if(op is null)return;
+          // The base version is settled and the operation marked attempted before it is sent, so a
+          // retry after a lost answer repeats the same upload under the same operation id.
+          var attempted=op with{Attempted=true,BaseVersion=op.BaseVersion??q.Versions.GetValueOrDefault(op.DraftId)};
+          await Save(q with{Operations=q.Operations.Select(x=>x.OperationId==op.OperationId?attempted:x).ToArray()},ct);
+          next=new(op.OperationId,op.DraftId,attempted.BaseVersion!.Value,op.Payload);
+        }
+        finally{stateLock.Release();}
+        DraftReceipt? receipt=null;
+        try{receipt=await upload(next,ct);}
+        catch(ApiException error) when(error.StatusCode==409 && error.Code=="version_conflict"){}
+        if(receipt is not null && (receipt.OperationId!=next.OperationId || receipt.DraftId!=next.DraftId))
+          throw new InvalidDataException("The server acknowledged a different draft.");
+        await stateLock.WaitAsync(CancellationToken.None);
+        try
+        {
+          var q=await Read(CancellationToken.None);
+          if(receipt is null)
+          {
+            // The server holds a newer version: the local draft is kept for review, never forced.
+            await Save(q with{Operations=q.Operations.Select(x=>x.OperationId==next.OperationId?x with{State="conflict"}:x).ToArray()},CancellationToken.None);
+            continue;
+          }
+          var versions=new Dictionary<Guid,int>(q.Versions){[next.DraftId]=receipt.ServerVersion};
+          var acknowledged=new Dictionary<Guid,Guid>(q.LastAcknowledged??new Dictionary<Guid,Guid>()){[next.DraftId]=next.OperationId};
+          await Save(q with{Operations=q.Operations.Where(x=>x.OperationId!=next.OperationId).ToArray(),Versions=versions,LastSyncedAt=DateTimeOffset.UtcNow,LastAcknowledged=acknowledged},CancellationToken.None);
+        }
+        finally{stateLock.Release();}
+      }
+    }
+    finally{pumpLock.Release();}
+  }
   public async Task<DraftQueueStatus> StatusAsync(CancellationToken ct=default)
   {
     await stateLock.WaitAsync(ct);

@@ -21,6 +21,7 @@ public sealed class SoftwareUpdates : IDisposable
     private readonly HttpClient http;
     private readonly RSA key = RSA.Create();
     private Version? highest;
+    private UpdateRelease? verified;
 
     public SoftwareUpdates(Uri origin, string publicKeyPem, HttpMessageHandler? handler = null)
     {
@@ -58,7 +59,40 @@ public sealed class SoftwareUpdates : IDisposable
         if (highest is not null && version < highest)
             throw new InvalidDataException("The update catalogue is older than a release already verified on this PC.");
         highest = version;
+        verified = release;
         return release;
+    }
+
+    /// <summary>
+    /// Downloads the installer of the release this instance last verified, only from the update
+    /// origin, into folder. The file gets its final name only once its SHA-256 equals the signed
+    /// digest; anything else is deleted and refused.
+    /// </summary>
+    public async Task<string> DownloadAsync(UpdateRelease release, string folder, CancellationToken ct)
+    {
+        if (release != verified) throw new InvalidOperationException("Check for updates before installing one.");
+        var origin = http.BaseAddress!;
+        if (!Uri.TryCreate(origin, release.Url, out var url) || url.GetLeftPart(UriPartial.Authority) != origin.GetLeftPart(UriPartial.Authority))
+            throw new InvalidDataException("The update is not offered from the update origin.");
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, "ObbeLio-" + ParseVersion(release.Version) + Path.GetExtension(url.AbsolutePath));
+        var partial = path + ".partial";
+        try
+        {
+            using (var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                await using var file = File.Create(partial);
+                await response.Content.CopyToAsync(file, ct).ConfigureAwait(false);
+            }
+            byte[] digest;
+            await using (var file = File.OpenRead(partial)) digest = await SHA256.HashDataAsync(file, ct).ConfigureAwait(false);
+            if (!Convert.ToHexString(digest).Equals(release.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The downloaded update does not match the signed release. It was deleted.");
+            File.Move(partial, path, true);
+            return path;
+        }
+        finally { File.Delete(partial); }
     }
 
     /// <summary>Two to four dot-separated numbers, such as "1.4.2".</summary>

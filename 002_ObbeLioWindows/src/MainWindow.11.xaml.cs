@@ -104,6 +104,38 @@ public sealed partial class MainWindow
         if (updateSettingsButton is not null) updateSettingsButton.Visibility = availableUpdate is null ? Visibility.Collapsed : Visibility.Visible;
     }
 
+    private async Task OfferUpdate()
+    {
+        // One offer or download at a time, and none once the window is closing. Only the release
+        // the last check verified is offered.
+        if (availableUpdate is not { } release || offeringUpdate || downloadingUpdate || updateLifetime.IsCancellationRequested) return;
+        offeringUpdate = true;
+        try
+        {
+            var dialog = new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot, Title = "ObbeLio " + release.Version, PrimaryButtonText = "Download and install", CloseButtonText = "Later",
+                Content = UI.Stack(UI.Text(release.Notes.Length > 0 ? release.Notes : "A new version of ObbeLio for Windows is ready.", 14, false),
+                    UI.Muted("The installer runs only if it matches the signed release. Save your work first: the installer may close ObbeLio."))
+            };
+            if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary) return;
+            downloadingUpdate = true; updateStatus = "Downloading ObbeLio " + release.Version + "…"; RefreshUpdateStatus();
+            var folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObbeLio", "Windows", "Updates");
+            var installer = await updates.DownloadAsync(release, folder, updateLifetime.Token);
+            updateStatus = "The ObbeLio " + release.Version + " installer has started";
+            Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+        }
+        catch (OperationCanceledException) { updateStatus = "Update download paused. Check again when connected."; }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            updateStatus = "The update could not be installed. Try again when connected.";
+            // A refused download (wrong origin or digest) shows its own text; other failures show
+            // the generic status.
+            if (!updateLifetime.IsCancellationRequested) await ShowNoticeAsync("Update not installed", ex is InvalidDataException ? ex.Message : updateStatus);
+        }
+        finally { downloadingUpdate = false; offeringUpdate = false; RefreshUpdateStatus(); }
+    }
+
     private async Task OpenTerms()
     {
         var path = System.IO.Path.Combine(AppContext.BaseDirectory, "Notices", "ObbeLio-Terms.txt");

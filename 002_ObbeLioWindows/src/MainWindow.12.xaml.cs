@@ -164,7 +164,7 @@ public sealed partial class MainWindow : Window
     string readScope="";readonly object verificationGate=new();readonly AsyncLocal<StackPanel?> renderingBody=new();
     IReadOnlyList<HeldRetailBasket> heldRetailBaskets = Array.Empty<HeldRetailBasket>();
     readonly DispatcherTimer retailScanTimer=new(){Interval=TimeSpan.FromSeconds(3)};
-    readonly SoftwareUpdates updates = new(new Uri("https://obbelio.example/"), "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA30F4NQw6CHC2L/CfmpkM\n9VMcCSS7CiYLTrLnGX+loRKYMh8YzzkzRm2m4jqECt0Qv5HCRVukcy9MLh3ZlfDw\nxJPiiZfSIe4mptmHcjksyGBl3JnSK2orVvgeYvZwa+Jn1DIVXasP/88VO1OwnOUr\nYYz7zOzfyBMearX72SP3ez3zPryl50uAgAUJ/aABakePwSQf2KjfbTt10TocCK6P\ndc0uYd0miqfgh8A0wfoATL2NEHeOBiGSbDQCpLezSGlsx/ODYCmIAZWnR42PW24t\npUNF2R28o3QmNLIIX3rpG1TjjZrOQ7Um/3bmPNqrXzEf42b2tHiBZIGFmTA0aWRA\nS8tlFfHMpokfvv6QBUVLluda4pAPRpekGslach0TZ6GSwwoVbmpxpKTvdjv+1KNJ\nrWHiU1NFn/6mdcgr3j6iDHF5YOpE+/71ksHXXOXr09103D9PbXoXjW1GKfxfQRbB\n6KOvmgG/LwYK2ZH3keXlKp6HjxAPlknezJ/F8wwiGHe1AgMBAAE=\n-----END PUBLIC KEY-----", null);
+    readonly SoftwareUpdates updates = new(new Uri("https://obbelio.example/"), UpdateTrust.PublicKey, null);
     readonly CancellationTokenSource updateLifetime = new();
     string updateStatus = "Check for the latest version";
     readonly List<WorkspacePage> workspaces = new();readonly AsyncLocal<WorkspacePage?> renderingWorkspace=new();
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
     {
         // The handler unhooks itself so startup runs only once even if the root reloads.
         Root.Loaded -= StartWorkspace;
-        await RestoreAppearance();
+        await LoadAppearanceAsync();
         // The update check is queued at low priority so it does not delay restoring appearance and
         // session.
         DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => { CheckUpdates(false); });

@@ -37,7 +37,8 @@ public sealed partial class MainWindow
         // The flag is set before stopping the timer so that code already queued can see the window
         // is gone.
         appearanceWindowClosed = true;
-        appearanceMonitor.Stop();
+        // The monitor exists only once LoadAppearanceAsync has started it.
+        appearanceMonitor?.Stop();
     }
 
     // Session and navigation

@@ -140,6 +140,34 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
     /// </summary>
     private static string[] SelectedValues(BusinessRecord? record, string key) => record is null || !record.Values.TryGetValue(key, out var value) || value.ValueKind == JsonValueKind.Null ? [] : value.ValueKind == JsonValueKind.Array ? value.EnumerateArray().Select(v => v.ToString()).ToArray() : [value.ToString()];
 
+    /// <summary>
+    /// Settings › "Check unfinished saves": lists the record saves on this PC that were sent but
+    /// never confirmed, and checks or cancels the one chosen through RecoverRecord once the list
+    /// has closed (only one dialog can be open at a time).
+    /// </summary>
+    private async Task ShowRecordRecovery()
+    {
+        try
+        {
+            var owner = CaptureConnection();
+            var pending = await Commands.PendingRecords(owner);
+            if (pending.Count == 0) { await ShowNoticeAsync("No unfinished saves", "Every record save made on this PC has been confirmed."); return; }
+            (PendingNativeRecord Record, bool Cancel)? choice = null;
+            var list = UI.Stack(UI.Muted("These saves were sent but not confirmed. Check each result, or cancel it if it was not sent."));
+            var dialog = new ContentDialog { Title = "Unfinished saves", XamlRoot = Root.XamlRoot, CloseButtonText = "Close", Content = new ScrollViewer { Content = list, MaxHeight = 450 } };
+            foreach (var item in pending)
+            {
+                var record = item;
+                list.Children.Add(UI.Panel(UI.Text(record.Resource + (record.Id is { } id ? " #" + id : " · new record"), 14, true),
+                    UI.Row(UI.Action("Check result", () => { choice = (record, false); dialog.Hide(); }),
+                        UI.Action("Cancel if not sent", () => { choice = (record, true); dialog.Hide(); }))));
+            }
+            await UI.ShowThemedAsync(dialog);
+            if (choice is { } picked && SameConnection(owner)) await RecoverRecord(CurrentWorkspace, owner, picked.Record, picked.Cancel);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { await ShowNoticeAsync("Unfinished saves unavailable", Friendly(exception)); }
+    }
+
     private async Task RecoverRecord(WorkspacePage tab, NativeConnection owner, PendingNativeRecord pending, bool cancel)
     {
         try

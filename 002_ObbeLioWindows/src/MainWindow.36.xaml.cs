@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     // Recording the pending preparation is what hides these actions the next time
                     // the item is opened. When the server returns no batch, 1 is stored.
-                    await store.WriteAsync(PayrollPendingKey, new PayrollPending { Key = result.Key, Periods = result.Periods, Mode = 3, Batch = result.Batch ?? 1, Requested = DateTimeOffset.UtcNow }, owner);
+                    await store.SaveAsync(PayrollPendingKey, new PayrollPending { Key = result.Key, Periods = result.Periods, Mode = 3, Batch = result.Batch ?? 1, Requested = DateTimeOffset.UtcNow }, () => owner == SessionOwner);
                     pending.Text = "No payroll written. Teams: environment Teams Graph configuration, endpoint, and file approval.";
                 }
                 catch (Exception ex)

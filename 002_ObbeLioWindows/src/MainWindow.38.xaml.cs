@@ -63,6 +63,72 @@ public sealed partial class MainWindow : Window
         return new(Path.GetFileNameWithoutExtension(file.Name) + ".jpg", bytes, null);
     }
 
+    private Window? helpWindow;
+
+    private void ShowPolicyHelp() => _ = ShowHelpAsync("policy");
+
+    private void ShowOvertimeHelp() => _ = ShowHelpAsync("overtime");
+
+    /// <summary>
+    /// The in-app knowledge base opens in its own window, so it can be read beside an open dialog
+    /// (help buttons sit inside dialogs, and only one dialog can be open at a time). A new search
+    /// replaces the previous help window, and closing the main window closes it.
+    /// </summary>
+    private async Task ShowHelpAsync(string search)
+    {
+        helpWindow?.Close();
+        var window = helpWindow = new Window { Title = "ObbeLio help" };
+        var lifetime = new CancellationTokenSource();
+        var box = new AutoSuggestBox { PlaceholderText = "Search help", Text = search, QueryIcon = new SymbolIcon(Symbol.Find) };
+        var article = UI.Stack();
+        var list = UI.Stack();
+        window.Content = new ScrollViewer { Content = UI.Padded(UI.Stack(UI.PageTitle("Help"), box, article, list)), Background = UI.Brush("WorkspaceBrush"), RequestedTheme = Root.RequestedTheme };
+        void CloseHelp(object sender, WindowEventArgs args) => window.Close();
+        Closed += CloseHelp;
+        window.Closed += (_, _) => { Closed -= CloseHelp; lifetime.Cancel(); if (helpWindow == window) helpWindow = null; };
+        window.AppWindow.Resize(new SizeInt32(760, 760));
+        window.Activate();
+        box.QuerySubmitted += async (_, args) => await List(args.QueryText);
+        await List(search);
+
+        async Task List(string query)
+        {
+            article.Children.Clear(); list.Children.Clear();
+            try
+            {
+                var found = await api.KnowledgeArticlesAsync(query.Trim(), lifetime.Token);
+                if (found.Articles.Count == 0) list.Children.Add(UI.EmptyState("No articles found", "Try other words, such as a screen or task name."));
+                foreach (var summary in found.Articles)
+                {
+                    var key = summary.Key;
+                    list.Children.Add(UI.Panel(UI.Text(summary.Title, 16, true), UI.Muted(summary.Category + " · " + summary.Summary), UI.Action("Read", () => _ = Open(key))));
+                }
+            }
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+            catch (Exception error) when (error is not OutOfMemoryException) { list.Children.Add(UI.Alert("Help unavailable", Friendly(error), InfoBarSeverity.Warning)); }
+        }
+
+        async Task Open(string key)
+        {
+            article.Children.Clear();
+            try
+            {
+                var item = await api.KnowledgeArticleAsync(key, lifetime.Token);
+                var parts = new List<UIElement> { UI.Text(item.Title, 20, true), UI.Muted(item.Category), UI.Text(item.Summary) };
+                foreach (var section in item.Sections)
+                {
+                    parts.Add(UI.SectionTitle(section.Title));
+                    if (section.Body is { Length: > 0 } body) parts.Add(UI.Text(body));
+                    // Steps are numbered in the order the article gives them.
+                    parts.AddRange((section.Steps ?? []).Select((step, index) => (UIElement)UI.Text($"{index + 1}. {step}")));
+                }
+                article.Children.Add(UI.Panel(parts.ToArray()));
+            }
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+            catch (Exception error) when (error is not OutOfMemoryException) { article.Children.Add(UI.Alert("Article unavailable", Friendly(error), InfoBarSeverity.Warning)); }
+        }
+    }
+
     private async Task ShowPolicyTermFormAsync(PolicyTermForm model)
     {
         var controls = new List<UIElement>();
@@ -72,7 +138,7 @@ public sealed partial class MainWindow : Window
             controls.Add(UI.Text(field.Title, 16, true));
             controls.Add(UI.Muted("Inherited: " + PolicyTermValues.Display(field.InheritedValue, field.Type) + (field.Type == "rate_basis_points" ? "%" : field.Type == "money_minor" ? " ZMW" : "")));
             if (field.Type == "public_holiday_calendar" && field.InheritedValue.TryGetProperty("days", out var holidays)) controls.Add(new Expander { Header = "View public holidays", HorizontalAlignment = HorizontalAlignment.Stretch, Content = UI.Stack(holidays.EnumerateArray().Select(day => UI.Text($"{day.GetProperty("date").GetString()} · {day.GetProperty("name").GetString()}", 14)).ToArray()) });
-            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", () => ShowHelpAsync(CurrentRole, CurrentNavigation?.Section.Key, "Holiday calendar")));
+            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", () => _ = ShowHelpAsync("holiday calendar")));
             if (field.CanOverride)
             {
                 var enabled = new CheckBox { Content = $"Use {(model.EmployeeId is null ? "company" : "employee")} value", IsChecked = field.HasOverride };

@@ -137,37 +137,15 @@ public sealed partial class MainWindow
         WindowsTheme windowsTheme = WindowsTheme.Current;
         ReadWindowsAppearance();
         appearanceMonitor = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        appearanceMonitor.Tick += (_, _) =>
-        {
-            var previousSystemAppearance = (systemDark, systemContrast, systemAnimations);
-            ReadWindowsAppearance();
-            // Under high contrast the appearance is reapplied on every tick, even when nothing
-            // changed. Otherwise it is reapplied only when dark mode, contrast or animation
-            // settings differ.
-            if (previousSystemAppearance != (systemDark, systemContrast, systemAnimations) ||
-                systemContrast)
-                ApplyAppearance(false);
-        };
+        appearanceMonitor.Tick += MonitorAppearance;
         appearanceMonitor.Start();
-        Closed += (_, _) =>
-        {
-            appearanceWindowClosed = true;
-            appearanceMonitor.Stop();
-        };
         UI.ApplyControl(CompanyButton, buttonPadding: true);
         UI.ApplyControl(SessionButton, buttonPadding: true);
         windowsTheme.Bind(GlobalSearch, Control.FontSizeProperty, "BodySize");
         windowsTheme.Bind(GlobalSearch, Control.FontFamilyProperty, "Font");
-        Root.SizeChanged += (_, args) =>
-        {
-            ApplyWindowMetrics();
-            // In automatic sidebar mode the layout changes only when the width crosses 1008 in
-            // either direction, not on every resize.
-            if (appearance.Sidebar == SidebarPreference.Automatic &&
-                (args.PreviousSize.Width >= 1008) != (args.NewSize.Width >= 1008))
-                ApplySidebarPreference();
-        };
-        ApplyWindowMetrics();
+        // Later resizes reach WindowSizeChanged (attached in MainWindow.xaml), and closing reaches
+        // CloseAppearanceMonitor.
+        SyncNavigationChrome();
         ApplyAppearance(true);
     }
 

@@ -62,7 +62,7 @@ public sealed partial class MainWindow
         DrawBasket();
     }
 
-    private async Task DisplayDraft()
+    private async Task ShowDraftQueue()
     {
         if (outbox is null) return;
         var status = await outbox.StatusAsync(default);
@@ -77,12 +77,12 @@ public sealed partial class MainWindow
         ) {
             // Capture a local copy for the button callback.
             var conflict = record;
-            var copy = UI.Action("Save local draft as a separate copy", () => SaveDraftCopy(conflict), false);
+            var copy = UI.Action("Save local draft as a separate copy", () => new DraftConflictScope { conflict = conflict, window = this }.SaveAsCopy(), false);
             // Assumes the draft id text is at least eight characters long, as a Guid's is.
             f.Children.Add(UI.Panel(UI.Text("Draft " + conflict.DraftId.ToString()[..8], 14, false),
                 UI.Muted("The server rejected this version. Its existing copy will not be overwritten. Review cached products if the copy is also rejected."), copy));
         }
-        f.Children.Add(UI.Action("Sync now", SyncDraftsNow, false));
+        f.Children.Add(UI.Action("Sync now", RetryPending, false));
         var dialog = new ContentDialog { Title = "Draft synchronization", XamlRoot = Root.XamlRoot, CloseButtonText = "Close",
             Content = new ScrollViewer { Content = f, MaxHeight = 450 } };
         await UI.ShowThemedAsync(dialog);

@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
     {
         // A missing or unreadable stored value leaves the current preference and saved copy in
         // place. Windows settings are still read and the appearance is still applied below.
-        try { appearance = (await store.LoadAsync<AppearancePreference>(AppearanceKey)).Normalize(); savedAppearance = appearance; } catch (Exception ex) when (ex is not OutOfMemoryException) { }
+        try { appearance = (await store.ReadAsync<AppearancePreference>(AppearanceKey)).Normalize(); savedAppearance = appearance; } catch (Exception ex) when (ex is not OutOfMemoryException) { }
         ReadWindowsAppearance();
         // Pass false so a restore does not set the sidebar here.
         ApplyAppearance(false);
@@ -212,19 +212,18 @@ public sealed partial class MainWindow : Window
         var previews = themes.Items.OfType<RadioButton>().Select(option => ((StackPanel)option.Content).Children.OfType<ThemePreview>().Single()).ToArray();
         // The theme handler has no index check, so it relies on SelectedIndex always matching an
         // entry in themeOptions.
-        themes.SelectionChanged += (_, _) => { if (!updating) _ = SaveAppearance(appearance with { Theme = themeOptions[themes.SelectedIndex].Key }, status); };
+        themes.SelectionChanged += (_, _) => { if (!updating) _ = SaveAppearance(appearance with { Theme = themeOptions[themes.SelectedIndex].Id }, status); };
         // The combo indexes are cast directly to enum values, so item order must match the enum
         // order.
-        modes.SelectionChanged += (_, _) => { if (!updating && modes.SelectedIndex >= 0) _ = SaveAppearance(appearance with { Mode = (AppearanceMode)modes.SelectedIndex }, status); };
-        densities.SelectionChanged += (_, _) => { if (!updating && densities.SelectedIndex >= 0) _ = SaveAppearance(appearance with { Density = (UiDensity)densities.SelectedIndex }, status); };
+        modes.SelectionChanged += (_, _) => { if (!updating && modes.SelectedIndex >= 0) _ = SaveAppearance(appearance with { Mode = ((AppearanceMode)modes.SelectedIndex).ToString().ToLowerInvariant() }, status); };
+        densities.SelectionChanged += (_, _) => { if (!updating && densities.SelectedIndex >= 0) _ = SaveAppearance(appearance with { Density = (InterfaceDensity)densities.SelectedIndex }, status); };
         // Index 0 to 3 maps to 100, 110, 120 and 130 percent.
-        fonts.SelectionChanged += (_, _) => { if (!updating && fonts.SelectedIndex >= 0) _ = SaveAppearance(appearance with { FontScale = 100 + fonts.SelectedIndex * 10 }, status); };
+        fonts.SelectionChanged += (_, _) => { if (!updating && fonts.SelectedIndex >= 0) _ = SaveAppearance(appearance with { FontPercent = 100 + fonts.SelectedIndex * 10 }, status); };
         sidebars.SelectionChanged += (_, _) => { if (!updating && sidebars.SelectedIndex >= 0) _ = SaveAppearance(appearance with { Sidebar = (SidebarPreference)sidebars.SelectedIndex }, status); };
         motion.Toggled += (_, _) => { if (!updating) _ = SaveAppearance(appearance with { ReducedMotion = motion.IsOn }, status); };
         var reset = UI.Button("Reset to defaults", false);
         reset.Click += async (_, _) =>
         {
-            if (Prohibited(status)) return;
             var target = AppearancePreference.Default;
             await SaveAppearance(target, status);
         };
@@ -233,18 +232,16 @@ public sealed partial class MainWindow : Window
             responsive, motion, reset, status);
         // Theme cards use one column under 480 pixels, two under 920, and four otherwise.
         themes.SizeChanged += (_, args) => themes.MaxColumns = args.NewSize.Width < 480 ? 1 : args.NewSize.Width < 920 ? 2 : 4;
-        // Below 680 wide, the large preview switches to its compact layout.
-        content.SizeChanged += (_, _) => preview.Compact = content.ActualWidth < 680;
         var theme = WindowsTheme.Current;
         // Subscribe only while loaded, and unsubscribe on unload, so the Windows theme source does
         // not keep an unloaded panel alive.
-        content.Loaded += (_, _) => { Themed(); theme.ValuesChanged += ValuesChanged; };
-        content.Unloaded += (_, _) => theme.ValuesChanged -= ValuesChanged;
+        content.Loaded += (_, _) => { Themed(); theme.PropertyChanged += ValuesChanged; };
+        content.Unloaded += (_, _) => theme.PropertyChanged -= ValuesChanged;
         Bind();
         return content;
         // Theme change notifications are marshalled to the UI thread before any settings are read
         // or controls touched.
-        void ValuesChanged(WindowsTheme source) => DispatcherQueue.TryEnqueue(() =>
+        void ValuesChanged(object? source, System.ComponentModel.PropertyChangedEventArgs args) => DispatcherQueue.TryEnqueue(() =>
         {
             ReadWindowsAppearance();
             Themed();
@@ -252,26 +249,24 @@ public sealed partial class MainWindow : Window
         void Themed()
         {
             var definition = ThemeDefinitions.Get(appearance.Theme);
-            preview.Themed();
-            foreach (var sample in previews) sample.Themed();
-            previewName.Text = definition.DisplayName + " · " +
+            preview.Update(definition, effectiveDark, appearance);
+            for (var index = 0; index < previews.Length; index++) previews[index].Update(themeOptions[index], effectiveDark, appearance);
+            previewName.Text = definition.Title + " · " +
                 (appearance.ModeValue == AppearanceMode.Dark || (appearance.ModeValue == AppearanceMode.System && systemDark) ? "dark" : appearance.ModeValue == AppearanceMode.System ? "system" : "light");
         }
         void Bind()
         {
             try
             {
-                // Initialize the theme source when it is not initialized or cannot be read.
-                if (!theme.IsInitialized || !theme.TryRead(out _)) theme.Initialize();
                 ReadWindowsAppearance();
                 updating = true;
                 Themed();
-                themes.SelectedIndex = Array.FindIndex(themeOptions, candidate => candidate.Key == appearance.Theme);
+                themes.SelectedIndex = Array.FindIndex(themeOptions, candidate => candidate.Id == appearance.Theme);
                 modes.SelectedIndex = (int)appearance.ModeValue;
                 densities.SelectedIndex = (int)appearance.Density;
                 // Reverses the mapping above. For example, 120 gives index 2. Out-of-range scales
                 // are clamped to the nearest option.
-                fonts.SelectedIndex = Math.Clamp((appearance.FontScale - 100) / 10, 0, 3);
+                fonts.SelectedIndex = Math.Clamp((appearance.FontPercent - 100) / 10, 0, 3);
                 sidebars.SelectedIndex = (int)appearance.Sidebar;
                 motion.IsOn = appearance.ReducedMotion;
                 updating = false;
@@ -303,7 +298,7 @@ public sealed partial class MainWindow : Window
         grid.SizeChanged += (_, _) =>
         {
             // Copy the children first, since their row and column are changed while looping.
-            IReadOnlyList<UIElement> children = [.. grid.Children];
+            IReadOnlyList<FrameworkElement> children = [.. grid.Children.Cast<FrameworkElement>()];
             // At 620 or wider, fields flow into two columns. With four fields, indexes 0 and 1 sit
             // on row 0 and indexes 2 and 3 on row 1. When narrower, the second column collapses to
             // zero width and each field gets its own row.
