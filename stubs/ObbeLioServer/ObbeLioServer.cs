@@ -80,6 +80,8 @@ public sealed partial class ObbeLioServer : HttpMessageHandler
         var headers = request.Headers.Concat(request.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
             .ToDictionary(h => h.Key, h => string.Join(",", h.Value), StringComparer.OrdinalIgnoreCase);
         lock (gate) Requests.Add((request.Method, path + uri.Query, headers));
+        // Files outside the API (the update feed and installers) are served as published.
+        if (!uri.AbsolutePath.StartsWith(prefix, StringComparison.Ordinal)) return PublishedFile(uri.AbsolutePath);
         var body = request.Content is null ? default : JsonDocument.Parse(await request.Content.ReadAsStringAsync(ct) is { Length: > 0 } text ? text : "null").RootElement.Clone();
         var key = headers.TryGetValue("Idempotency-Key", out var k) ? request.Method + " " + path + " " + k : null;
         // A replayed operation gets the first answer again and changes nothing.
