@@ -18,4 +18,11 @@ public sealed record LinkedRecordDraft(ResourceDefinition Definition, Dictionary
 /// action.
 /// </summary>
 public sealed record BusinessRecord(long Id, string Title, string Revision, Dictionary<string, JsonElement> Values, IReadOnlyList<RecordLink>? Related = null, bool CanEdit = false, bool CanDelete = false);
-public sealed record ResourcePage(ResourceDefinition Definition, IReadOnlyList<BusinessRecord> Data, int Page, int PerPage, int Total);
+/// <summary>
+/// A row is keyed by its record id, and its cells are the definition's columns in order.
+/// </summary>
+public sealed record ResourcePage(ResourceDefinition Definition, IReadOnlyList<BusinessRecord> Data, int Page, int PerPage, int Total)
+{
+    public string ResourceLabel(BusinessRecord row) => row.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public IReadOnlyList<string> ColumnLabels(BusinessRecord row) => Definition.Columns.Select(column => RecordValues.Text(row, column.Key)).ToArray();
+}

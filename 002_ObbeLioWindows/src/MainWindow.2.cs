@@ -21,7 +21,7 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
         if (tab.State is not RecordViewState state) throw new InvalidOperationException("The record workspace could not be restored.");
         if (state.Resource == "products")
         {
-            await ProductWorkspace(tab, state, ct);
+            await Product(tab, state, ct);
             return;
         }
         ResourceDefinition definition;
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
             if (rows.Count > 1) ContentArea.Children.Add(UI.Panel(rows.ToArray()));
         }
         if (record.Values.TryGetValue("line_items", out var lines) && lines.ValueKind == JsonValueKind.Array)
-            ContentArea.Children.Add(UI.Panel([UI.Text("Items", 18, true), UI.Table(["Description", "Quantity", "Unit price", "Amount"], lines.EnumerateArray().Select(line => new[] { Text(line, "item_name"), Text(line, "quantity"), Text(line, "unit_price"), Text(line, "amount") }))]));
+            ContentArea.Children.Add(UI.Panel([UI.Text("Items", 18, true), UI.Table(["Description", "Quantity", "Unit price", "Amount"], lines.EnumerateArray().Select(line => new[] { JsonValue(line, "item_name"), JsonValue(line, "quantity"), JsonValue(line, "unit_price"), JsonValue(line, "amount") }))]));
         await ConnectedRecordWork(tab, state.Resource, record.Id, ct);
         if (record.Related?.Count > 0)
         {

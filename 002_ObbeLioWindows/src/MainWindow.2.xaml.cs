@@ -40,9 +40,9 @@ public sealed partial class MainWindow
         customVisibility(); period.SelectionChanged += (_, _) => customVisibility();
         var filters = new Grid { ColumnSpacing = 10, RowSpacing = 10 }; var controls = new List<UIElement> { period, branch, currencies, grain, from, to };
         // Apply rebuilds the filter from the controls and then reloads the whole tab. The "All
-        // branches" value "" fails to parse, which sends a null branch. Compare is taken from the
+        // branches" value "" fails to parse, which sends a null branch. The segment is taken from the
         // applied snapshot because no control edits it.
-        var apply = UI.Action("Apply filters", async () => { commandFilters = new CommandFilter((string?)period.SelectedValue, from.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), to.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), long.TryParse((branch.SelectedValue as string)!, out var b) ? b : null, (string?)grain.SelectedValue, currencies.SelectedValue as string, applied.Compare); await ReloadWorkspace(tab); }, true);
+        var apply = UI.Action("Apply filters", () => { commandFilters = new CommandFilter((string?)period.SelectedValue, from.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), to.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), long.TryParse((branch.SelectedValue as string)!, out var b) ? b : null, currencies.SelectedValue as string, (string?)grain.SelectedValue, applied.Segment); ReloadWorkspace(tab); }, true);
         apply.VerticalAlignment = VerticalAlignment.Bottom; controls.Add(apply);
         var refresh = UI.Action("↻ Refresh", () => ReloadWorkspace(tab)); refresh.VerticalAlignment = VerticalAlignment.Bottom; controls.Add(refresh);
         foreach (var control in controls) filters.Children.Add(control);
@@ -50,7 +50,7 @@ public sealed partial class MainWindow
         // sized to an equal share of the width left after the 10px gaps. For example, at 1000 wide
         // with 8 controls each column gets (1000 - 70) / 8 = 116.25. Collapsed date pickers still
         // hold a column. Negative widths clamp to 0.
-        void filterLayout() { filters.ColumnDefinitions.Clear(); var width = Math.Max(0, (filters.ActualWidth - 10 * (controls.Count - 1)) / controls.Count); for (var i = 0; i < controls.Count; i++) { filters.ColumnDefinitions.Add(new() { Width = new GridLength(i == controls.Count - 1 ? 158 : width) }); Grid.SetColumn(controls[i], i); } }
+        void filterLayout() { filters.ColumnDefinitions.Clear(); var width = Math.Max(0, (filters.ActualWidth - 10 * (controls.Count - 1)) / controls.Count); for (var i = 0; i < controls.Count; i++) { filters.ColumnDefinitions.Add(new() { Width = new GridLength(i == controls.Count - 1 ? 158 : width) }); Grid.SetColumn((FrameworkElement)controls[i], i); } }
         // Changing the period can show or hide the date pickers, so the layout is recomputed then
         // as well as on resize.
         filters.SizeChanged += (_, _) => filterLayout(); period.SelectionChanged += (_, _) => filterLayout(); filterLayout(); ContentArea.Children.Add(filters);
@@ -91,13 +91,14 @@ public sealed partial class MainWindow
                 // A cancellation caused by leaving the page is ignored. The first failure of any
                 // other kind, except ArgumentException, shows a retry control. Any later failure,
                 // or an ArgumentException, shows only the message.
-                try { await CommandDetail(key, applied); }
+                try { var data = await api.CommandSectionAsync(key, applied, ct); ct.ThrowIfCancellationRequested(); var index = context.Sections.ToList().FindIndex(section => section.Key == key); if (index >= 0 && index < panels.Count) panels[index].Panel.Child = CommandSectionView(data, applied, tab); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
                 catch (Exception e) when (attempt == 0 && !(e is ArgumentException)) { var index = context.Sections.ToList().FindIndex(section => section.Key == key); if (index >= 0 && index < panels.Count) panels[index].Panel.Child = UI.Panel(UI.Text(context.Sections[index].Title, 17, true), new Controls.WorkspaceRetry(api, Friendly(e), () => { loaded.Remove(key); _ = EnsurePanel(key, 1); })); }
                 catch (Exception e) { var index = context.Sections.ToList().FindIndex(section => section.Key == key); if (index >= 0 && index < panels.Count) panels[index].Panel.Child = UI.Panel(UI.Text(context.Sections[index].Title, 17, true), UI.Muted(Friendly(e))); }
             }
             // Add returns false for a key already present, which skips duplicate loads.
             async Task EnsurePanel(string key, int attempt = 0) { ct.ThrowIfCancellationRequested(); if (loaded.Add(key)) await Load(key, attempt); }
+            var scroller = tab.Scroll;
             // A panel loads when its vertical span overlaps the viewport at all. Edges that only
             // touch the viewport count as overlapping.
             void visiblePanels() { var top = scroller.VerticalOffset; var bottom = top + scroller.ViewportHeight; foreach (var (item, key) in panels) { var point = item.TransformToVisual(scroller).TransformPoint(new()); if (point.Y <= bottom && point.Y + item.ActualHeight >= top) _ = EnsurePanel(key); } }
@@ -119,9 +120,8 @@ public sealed partial class MainWindow
             if (data.Alerts.Count == 0) card.Children.Add(UI.Muted("No current exceptions in the records you can access."));
             foreach (var alert in data.Alerts)
             {
-                // Users with the alert's permission go to the in-app area. Everyone else is sent
-                // to the web path instead.
-                var button = UI.Action($"{(alert.Severity == "critical" ? "!" : "→")}  {alert.Count}  {alert.Label}{(alert.Approval ? " · awaiting review" : "")}", () => { if (Allowed(alert.Permission, null)) { Navigate(alert.Area); _ = LoadWorkspace(alert.Area); } else OpenAppPath(alert.WebPath); }); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left; card.Children.Add(button);
+                // An alert opens its drill-down list of the records behind it.
+                var button = UI.Action($"{(alert.Severity == "critical" ? "!" : "→")}  {alert.Count}  {alert.Label}{(alert.Approval ? " · awaiting review" : "")}", () => CommandAlertDetail(alert, filter)); button.HorizontalAlignment = HorizontalAlignment.Stretch; button.HorizontalContentAlignment = HorizontalAlignment.Left; card.Children.Add(button);
             }
             return card;
         }
@@ -132,8 +132,8 @@ public sealed partial class MainWindow
             return card;
         }
         // Metrics are laid out two per row. Null values and details display as blank.
-        foreach (var metrics in data.Metrics.Chunk(2)) card.Children.Add(UI.AdaptiveColumns(165, metrics.Select(metric => { var details = UI.Stack(UI.Text(metric.Value ?? "", 22, true), UI.Text(metric.Label, 12, true), UI.Muted(metric.Detail ?? "")); details.Spacing = 3; return (UIElement)new Border { Background = UI.Brush("SubtleFillColorSecondaryBrush"), CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = details }; }).ToArray()));
-        foreach (var chart in data.Charts) card.Children.Add(new Controls.CommandChartView(chart, point => { _ = FocusDashboardFromBar(chart, point, filter); }));
+        foreach (var metrics in data.Metrics.Chunk(2)) card.Children.Add(UI.AdaptiveColumns(165, metrics.Select(metric => (UIElement)new Border { Background = UI.Brush("SubtleFillColorSecondaryBrush"), CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = CommandMetricView(metric, filter) }).ToArray()));
+        foreach (var chart in data.Charts) card.Children.Add(new Controls.CommandChartView(chart, point => { CommandChartDetail(chart, point, filter); }));
         foreach (var row in data.Rows) card.Children.Add(CommandRowButton(row));
         card.Children.Add(new Expander { Header = "About this section", HorizontalAlignment = HorizontalAlignment.Stretch, Content = UI.Muted(data.Description) });
         return card;

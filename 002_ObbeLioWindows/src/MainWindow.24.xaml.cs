@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         if (key is not null)
         {
             var details = new HyperlinkButton { Content = "View details", Padding = new Thickness(0) };
-            details.Click += (_, _) => CommandDetail(key, filter);
+            details.Click += (_, _) => _ = ShowDashboardRecords(key, filter);
             AutomationProperties.SetName(details, $"View {metric.Label} details");
             AutomationProperties.SetHelpText(details, metric.Definition);
             panel.Children.Add(details);
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         return panel;
     }
 
-    void CommandAlertDetail(CommandAlert alert, CommandFilter filter) => CommandDetail(alert.Drilldown, filter);
+    void CommandAlertDetail(CommandAlert alert, CommandFilter filter) => _ = ShowDashboardRecords(alert.Drilldown, filter);
 
     void CommandChartDetail(CommandChart chart, CommandPoint? point, CommandFilter filter)
     {
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
         var detail = from is null
             ? filter with { Segment = chart.Kind == "bar" ? point?.Key : null }
             : filter with { Period = "custom", From = from, To = point!.To ?? from };
-        CommandDetail(key, detail);
+        _ = ShowDashboardRecords(key, detail);
     }
 
     sealed class RetailShiftDialog

@@ -164,15 +164,16 @@ public sealed partial class MainWindow
             Content = new ScrollViewer { Content = content, MaxHeight = 550 }
         };
         using var cancel = new CancellationTokenSource();
+        var view = new CommandDetailView { cancel = cancel, content = content, window = this, key = key, filter = filter, owner = owner, dialog = dialog };
         // Closing the dialog cancels record loading, so loading stops if the user closes before it
         // finishes.
-        dialog.Closed += (_, _) => cancel.Cancel();
+        dialog.Closed += view.Closed;
         // The dialog is shown before loading so the skeleton is visible while the first page
         // loads.
         var shown = UI.ShowThemedAsync(dialog);
         await LoadPage(1);
         await shown;
 
-        Task LoadPage(int page) => LoadDashboardRecords(owner, key, filter, content, dialog, page, cancel.Token);
+        Task LoadPage(int page) => view.LoadPage(page);
     }
 }

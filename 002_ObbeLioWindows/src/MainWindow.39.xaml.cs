@@ -58,7 +58,7 @@ public sealed partial class MainWindow
         actions.Children.Add(search);
         if (data.Definition.Permissions.Create)
         {
-            var create = UI.Action($"New {data.Definition.Singular.ToLowerInvariant()}", async () => await Edit(resource, data.Definition, null), primary: true);
+            var create = UI.Action($"New {data.Definition.Singular.ToLowerInvariant()}", () => NewRecord(data.Definition), primary: true);
             Grid.SetColumn(create, 1);
             actions.Children.Add(create);
         }
@@ -69,7 +69,7 @@ public sealed partial class MainWindow
         if (resource == "inventory")
         {
             var adjustments = workspaceCatalog?.Resources.FirstOrDefault(r => r.Key == "stock-adjustments");
-            if (adjustments is not null) ContentArea.Children.Add(UI.Action("Stock adjustments", () => Frame.Navigate(typeof(StockPage))));
+            if (adjustments is not null) ContentArea.Children.Add(UI.Action("Stock adjustments", () => OpenWorkspace("resource:" + adjustments.Key, adjustments.Title)));
         }
         if (data.Data.Count == 0)
         {
@@ -83,15 +83,14 @@ public sealed partial class MainWindow
         }
         var grid = new ObbeLio.Windows.Controls.RecordTable(
             data.Definition.Columns.Select(c => c.Label).ToArray(),
-            data.Data.Select(value => (data.ResourceLabel(value), data.ColumnLabels(value), value as object)),
+            data.Data.Select(value => (data.ResourceLabel(value), data.ColumnLabels(value), (object?)value)),
             data.Definition.Columns, true, "Open record");
         grid.ShowFilter = false;
-        // Record data is cast to the JSON dictionary shape the table was filled with, using the
-        // value passed in above.
-        grid.OpenRecord = record => _ = Edit(resource, data.Definition, (Dictionary<string, JsonElement>)record.Data!);
+        // Each row carries the record the table was filled with; opening it shows that record.
+        grid.OpenRecord = record => { if (record.Source is BusinessRecord row) OpenRecord(resource, row.Id, row.Title); };
         if (resource == "employees" && data.Definition.Permissions.Update && Allowed("workspace.write"))
         {
-            var edit = UI.Action("Edit employee", () => EditEmployee(), primary: true);
+            var edit = UI.Action("Edit employee", () => { if (grid.Selected is [{ Source: BusinessRecord employee }]) OpenEmployeeEditor(employee); }, primary: true);
             edit.IsEnabled = false;
             // The edit action stays enabled only while a row with a readable record id is
             // selected.
@@ -116,6 +115,23 @@ public sealed partial class MainWindow
         if (data.Definition.Permissions.Export)
             pager.Children.Add(UI.Action("Export page", () => _ = DownloadExportAsync(resource)));
         ContentArea.Children.Add(pager);
+
+        void Refresh() => ReloadWorkspace(tab);
+
+        // The page on screen is saved as CSV with the table's columns, through the same cell rules
+        // as report exports.
+        async Task DownloadExportAsync(string name)
+        {
+            try
+            {
+                var csv = ReportCsv.Render(new ReportResult(data.Definition.Title, "", data.Definition.Columns.Select(c => c.Label).ToArray(), data.Data.Select(data.ColumnLabels).ToArray()));
+                var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = $"{name}-page-{data.Page}" };
+                picker.FileTypeChoices.Add("CSV", [".csv"]);
+                WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+                if (await picker.PickSaveFileAsync() is { } file) await FileIO.WriteTextAsync(file, csv);
+            }
+            catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Export page", Friendly(error)); }
+        }
     }
 
     async Task LoadAppearanceAsync()

@@ -88,7 +88,7 @@ public sealed partial class MainWindow
             // The slice offsets equal the prefix lengths, for example "module:" is 7 characters. A
             // malformed numeric id makes long.Parse throw, and that shows as a load error.
             if (currentArea.StartsWith("module:", StringComparison.Ordinal)) await WorkspaceGroup(currentArea[7..], ct);
-            else if (currentArea.StartsWith("resource:", StringComparison.Ordinal)) await ResourceWorkspace(currentArea[9..], ct);
+            else if (currentArea.StartsWith("resource:", StringComparison.Ordinal)) await LoadResourceAsync(currentArea[9..], ct);
             else if (currentArea.StartsWith("record:", StringComparison.Ordinal)) await RecordWorkspace(ct);
             else if (currentArea.StartsWith("report:", StringComparison.Ordinal)) await ReportWorkspace(currentArea[7..], ct);
             else if (currentArea.StartsWith("retail-sale:", StringComparison.Ordinal)) await RetailSaleWorkspace(long.Parse(currentArea[12..], CultureInfo.InvariantCulture), ct);
@@ -205,7 +205,7 @@ public sealed partial class MainWindow
         // Payroll takes precedence when the user can't read employees, or when the payroll section
         // is selected.
         if (Allowed("payroll.read") && (!Allowed("employees.read") || peopleSection == "payroll")) { await PayrollHome(ct); return; }
-        if (Allowed("employees.read") && Allowed("workspace.read")) { await ResourceWorkspace("employees", ct); return; }
+        if (Allowed("employees.read") && Allowed("workspace.read")) { await LoadResourceAsync("employees", ct); return; }
         if (session?.AdditionalConsentAvailable == true) ContentArea.Children.Add(UI.Alert("New features need device approval", "Sign out and back in to approve your current company’s new desktop access.", InfoBarSeverity.Informational));
         // This plain directory is reached only when employees.read is granted without
         // workspace.read, since the resource workspace returns earlier.

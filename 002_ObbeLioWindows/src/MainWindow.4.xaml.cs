@@ -77,6 +77,29 @@ public sealed partial class MainWindow
             => Item(label, route, icon, expanded, parent, glyph);
     }
 
+    /// <summary>
+    /// The "+" tab: every catalogue module with its overview and resources, each opened in its own
+    /// tab. Without workspace access there is no catalogue to launch from.
+    /// </summary>
+    async Task WorkspaceLauncher(CancellationToken ct)
+    {
+        if (!Allowed("workspace.read")) { Denied(); return; }
+        var catalog = await GetWorkspaceCatalog(ct);
+        ct.ThrowIfCancellationRequested();
+        ContentArea.Children.Add(UI.Muted(catalog.ScopeLabel));
+        var modules = new List<UIElement>();
+        foreach (var module in catalog.Modules)
+        {
+            var directory = UI.Stack(UI.SectionTitle(module.Title), WorkspaceDirectoryRow("Overview", () => OpenWorkspace("module:" + module.Key, module.Title)));
+            foreach (var resource in catalog.Resources.Where(resource => resource.Module == module.Key))
+                directory.Children.Add(WorkspaceDirectoryRow(resource.Title, () => OpenWorkspace("resource:" + resource.Key, resource.Title),
+                    resource.Permissions.Create ? UI.Action("New " + resource.Singular.ToLowerInvariant(), () => NewRecord(resource)) : null));
+            modules.Add(UI.Panel(directory));
+        }
+        if (modules.Count == 0) ContentArea.Children.Add(UI.Muted("No workspaces are available to your role."));
+        else ContentArea.Children.Add(UI.AdaptiveColumns(300, modules.ToArray()));
+    }
+
     async Task WorkspaceGroup(string group, CancellationToken ct)
     {
         var catalog = await GetWorkspaceCatalog(ct);
@@ -129,7 +152,7 @@ public sealed partial class MainWindow
         }
         // The workforce preview is awaited before the chart section is added, so it appears above
         // the chart and directory columns.
-        if (group == "people" && primaryResource is not null) await WorkforcePreview(primaryResource, ct);
+        if (group == "people" && primaryResource is not null) await OpenResourceList(primaryResource.Key, primaryResource.Title, ct);
         if (overview.Series.Count > 0)
         {
             var chart = UI.Stack(UI.SectionTitle(overview.ChartTitle));

@@ -495,18 +495,23 @@ public sealed partial class MainWindow
         return await ShowDialogAsync(dialog) == ContentDialogResult.Primary ? selected.ToArray() : null;
     }
 
-    private async Task OpenResourceList(string key, string title)
+    /// <summary>
+    /// The first page of a resource as a preview panel (the people module's workforce preview),
+    /// with a link to the full resource list.
+    /// </summary>
+    private async Task OpenResourceList(string key, string title, CancellationToken ct)
     {
-        var employees = RuntimeFeatures.Current.Resource(key);
+        var records = await api.ResourceAsync(key, "", 1, ct);
+        ct.ThrowIfCancellationRequested();
+        var employees = records.Definition;
         // The column list is copied once, so the headers and every row use the same field order.
-        var fields = employees.List.ToArray();
-        var records = await api.ListResourceAsync(key);
-        var page = UI.Padded(UI.Page(title,
+        var fields = employees.Columns.ToArray();
+        var page = UI.Panel(UI.SectionTitle(title),
             new RecordTable(fields.Select(column => column.Label).ToArray(),
-                records.Records.Select(person =>
+                records.Data.Select(person =>
                     (person.Id.ToString(),
                         (IReadOnlyList<string>)fields.Select(column => RecordValues.Text(person, column.Key)).ToArray(),
-                        (object?)person)).ToList(), null, true)
+                        (object?)person)).ToList(), fields, true)
             {
                 OpenRecord = row =>
                 {
@@ -516,7 +521,7 @@ public sealed partial class MainWindow
                     }
                 }
             },
-            UI.Action("Open all records", () => OpenWorkspace($"resource:{employees.Key}", employees.Title, null, null), false)));
-        await Content(page, MainPage.This(key, title, null));
+            UI.Action("Open all records", () => OpenWorkspace($"resource:{employees.Key}", employees.Title, null, null), false));
+        ContentArea.Children.Add(page);
     }
 }

@@ -59,6 +59,14 @@ public sealed class RecordTable : UserControl
     public IReadOnlyList<TableRecord> Selected => list.SelectionMode == ListViewSelectionMode.Single
         ? list.SelectedItem is TableRecord one ? [one] : []
         : [.. list.SelectedItems.OfType<TableRecord>()];
+    /// <summary>
+    /// True when exactly one row is selected and its key is a record id.
+    /// </summary>
+    public bool TryRecordId(out long id)
+    {
+        id = 0;
+        return Selected.Count == 1 && long.TryParse(Selected[0].Key, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out id);
+    }
     public event EventHandler? SelectionChanged;
     public IReadOnlyList<TableColumn> Columns => layout.Columns;
     private int sort = -1;
