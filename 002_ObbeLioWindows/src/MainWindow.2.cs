@@ -140,6 +140,26 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
     /// </summary>
     private static string[] SelectedValues(BusinessRecord? record, string key) => record is null || !record.Values.TryGetValue(key, out var value) || value.ValueKind == JsonValueKind.Null ? [] : value.ValueKind == JsonValueKind.Array ? value.EnumerateArray().Select(v => v.ToString()).ToArray() : [value.ToString()];
 
+    /// <summary>
+    /// Saves one employee custom-field attachment (field key "employee_field_{id}") where the user
+    /// picks. The Core checks the size, file name and hash before anything is written; a key without
+    /// a field id is refused there.
+    /// </summary>
+    private async Task SaveEmployeeAttachment(long employee, string fieldKey)
+    {
+        try
+        {
+            var field = long.TryParse(fieldKey["employee_field_".Length..], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var id) ? id : 0;
+            var attachment = await api.EmployeeAttachmentAsync(employee, field, CancellationToken.None);
+            var extension = System.IO.Path.GetExtension(attachment.FileName);
+            var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(attachment.FileName) };
+            picker.FileTypeChoices.Add("Attachment", [extension.Length > 1 ? extension : ".bin"]);
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            if (await picker.PickSaveFileAsync() is { } file) await global::Windows.Storage.FileIO.WriteBytesAsync(file, attachment.Bytes);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { await ShowNoticeAsync("Attachment not saved", Friendly(exception)); }
+    }
+
     private async Task RecoverRecord(WorkspacePage tab, NativeConnection owner, PendingNativeRecord pending, bool cancel)
     {
         try

@@ -306,9 +306,9 @@ public sealed partial class MainWindow : Window
             locals.productId = locals.initial.ProductId;
             // The unit already set on the line is offered as an option labelled "Current unit", so
             // it shows before any lookup runs.
-            locals.units = new RecordLookup("Unit", optional: false, locals.initial.UnitId.HasValue ? new[] { new FieldOption(locals.initial.UnitId.Value.ToString(), "Current unit") } : Array.Empty<FieldOption>(), Array.Empty<FieldOption>(), LookupUnitsAsync);
+            locals.units = new RecordLookup("Unit", false, locals.initial.UnitId.HasValue ? new[] { new FieldOption(locals.initial.UnitId.Value.ToString(), "Current unit") } : Array.Empty<FieldOption>(), Array.Empty<FieldOption>(), LookupUnitsAsync);
             // Each tax code is used as both the option value and its label.
-            locals.taxes = new RecordLookup("Taxes", optional: true, (locals.initial.Taxes ?? Array.Empty<string>()).Select((string code) => new FieldOption(code, code)).ToArray(), Array.Empty<FieldOption>(), locals.bsm);
+            locals.taxes = new RecordLookup("Taxes", true, (locals.initial.Taxes ?? Array.Empty<string>()).Select((string code) => new FieldOption(code, code)).ToArray(), Array.Empty<FieldOption>(), locals.bsm);
             locals.descriptionText = PlainText(locals.initial.Description ?? "");
             locals.description = new TextBox
             {
@@ -389,6 +389,68 @@ public sealed partial class MainWindow : Window
         {
             tab.Dirty = true;
             UpdateTotal();
+        }
+    }
+
+    /// <summary>
+    /// One line card of the quotation items editor (built by fs.AddLine): its controls, how the
+    /// line is read back, and its Choose product and Remove item actions.
+    /// </summary>
+    private sealed class ft
+    {
+        public fs bsl;
+        public QuotationLine initial;
+        public TextBox name, quantity, price, description, hsn;
+        public long? productId;
+        public RecordLookup units, taxes;
+        public string descriptionText;
+        public Func<QuotationLine> read;
+        public ContentControl card;
+
+        internal async Task<IReadOnlyList<FieldOption>> bsm(string q, CancellationToken ct)
+        {
+            using ObbeLioApi client = bsl.owner.Open();
+            return (await client.LookupAsync("taxes", q, ct)).Options;
+        }
+
+        /// <summary>
+        /// Quantity and price are read in the current culture, as they are shown; a missing name, a
+        /// quantity that is not above zero or a negative price throws ArgumentException. An
+        /// untouched description is sent as stored, so its formatting survives.
+        /// </summary>
+        internal QuotationLine bsn()
+        {
+            if (name.Text.Trim().Length == 0) throw new ArgumentException("Name every item.");
+            if (!decimal.TryParse(quantity.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var count) || count <= 0) throw new ArgumentException("Enter a quantity above zero for every item.");
+            if (!decimal.TryParse(price.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var unitPrice) || unitPrice < 0) throw new ArgumentException("Enter a unit price for every item.");
+            return new QuotationLine(initial.Id, name.Text.Trim(), description.Text == descriptionText ? initial.Description : description.Text, count, unitPrice, productId,
+                long.TryParse(units.Value as string, NumberStyles.None, CultureInfo.InvariantCulture, out var unit) ? unit : null, (taxes.Value as string[]) ?? [], hsn.Text.Trim() is { Length: > 0 } code ? code : null);
+        }
+
+        /// <summary>Links the line to a catalogue product and takes the product's name.</summary>
+        internal async void bso()
+        {
+            var labels = new Dictionary<string, string>();
+            var product = new RecordLookup("Product", false, [], [], async (q, ct) =>
+            {
+                using ObbeLioApi client = bsl.owner.Open();
+                var options = (await client.LookupAsync("products", q, ct)).Options;
+                foreach (var option in options) labels[option.Value] = option.Label;
+                return options;
+            });
+            var dialog = new ContentDialog { XamlRoot = bsl.window.Root.XamlRoot, Title = "Choose product", Content = product, PrimaryButtonText = "Use product", CloseButtonText = "Cancel" };
+            if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || product.Value is not string value || !long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var id)) return;
+            productId = id;
+            if (labels.TryGetValue(value, out var label)) name.Text = label;
+            bsl.tab.Dirty = true;
+        }
+
+        internal void bsp()
+        {
+            bsl.rows.Remove(read);
+            bsl.list.Children.Remove(card);
+            bsl.tab.Dirty = true;
+            bsl.UpdateTotal();
         }
     }
 }

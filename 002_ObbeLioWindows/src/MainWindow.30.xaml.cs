@@ -95,7 +95,7 @@ public sealed partial class MainWindow
     {
         if (record is null)
         {
-            await CloseWorkspace(tab);
+            await CloseTab(tab);
             return;
         }
         if (tab.Dirty)

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         var api = owner.Open(); QuotationReview preview;
         // The API handle is disposed even when the preview fails; the exception still reaches the
         // caller.
-        try { preview = await api.QuotationPreviewAsync(id, values); } finally { api.Dispose(); }
+        try { preview = await api.QuotationPreviewAsync(id, values, CancellationToken.None); } finally { api.Dispose(); }
         // If the connection changed during the preview, the review is dropped and the quotation is
         // not saved.
         if (!SameConnection(owner)) return false;

@@ -29,68 +29,20 @@ public sealed partial class MainWindow : Window
         var connection = CaptureConnection();
         var owner = SessionOwner;
         var state = (RecordViewState)tab.State;
+        var route = tab.Route;
         // For a new record, any pending save of this resource matches. For an existing record, the
         // pending save must also carry the same record ID.
         var previous = (await Commands.PendingRecords(connection))
-            .FirstOrDefault(p => p.ResourceKey == definition.Key
-                && (record is null || p.RecordID == record.Id));
+            .FirstOrDefault(p => p.Resource == definition.Key
+                && (record is null || p.Id == record.Id));
         if (previous is not null)
         {
+            // The server is asked about the save by its operation: a confirmed save opens the
+            // saved record, a cancelled one reopens the editor, anything else keeps this panel.
             ContentArea.Children.Add(UI.Panel(
                 UI.Text("Check the previous save", 18, true),
-                UI.Action("Check save", async () =>
-                {
-                    var latest = await Runtime.Records(connection, definition.Key);
-                    var found = latest.Rows.FirstOrDefault(r => r.Id == previous.RecordID);
-                    if (found is not null)
-                    {
-                        // Resolving runs without being awaited, so navigation does not wait for
-                        // it. The found row's version is passed on as the final state.
-                        _ = Commands.ResolvePendingRecordsAsync(connection,
-                            [new FinalRecord(found.ResourceKey, found.Id, found.Version)],
-                            definition.Key, previous.RecordID);
-                        await Navigate(new Route(tab.Route.Area, tab.Route.Selection, null, definition.Key, found.Id));
-                    }
-                    else
-                    {
-                        _ = Commands.ResolvePendingRecordsAsync(connection, [],
-                            definition.Key, previous.RecordID);
-                        await Navigate(new Route(tab.Route.Area, tab.Route.Selection, null, definition.Key, null));
-                    }
-                }, false),
-                UI.Action("Cancel if not saved", async () =>
-                {
-                    // An existing record already has its ID. Cancelling clears the pending entry
-                    // and reopens that record without asking the server first.
-                    if (record is not null)
-                    {
-                        _ = Commands.ResolvePendingRecordsAsync(connection, [],
-                            definition.Key, previous.RecordID);
-                        await Navigate(new Route(tab.Route.Area, tab.Route.Selection, null,
-                            definition.Key, previous.RecordID));
-                        return;
-                    }
-                    // A new record has a server ID only after the cancelled save succeeded. Prove
-                    // there is still no such row before returning to an editable empty record.
-                    var latest = await Runtime.Records(connection, definition.Key);
-                    var found = latest.Rows.FirstOrDefault(r => r.Id == previous.RecordID);
-                    // The row exists, so the cancelled save did land. Resolve with the found row
-                    // and open it rather than offer an empty form that would duplicate it.
-                    if (found is null)
-                    {
-                        _ = Commands.ResolvePendingRecordsAsync(connection, [],
-                            definition.Key, previous.RecordID);
-                        await Navigate(new Route(tab.Route.Area, tab.Route.Selection, null, definition.Key, null));
-                    }
-                    else
-                    {
-                        _ = Commands.ResolvePendingRecordsAsync(connection,
-                            [new FinalRecord(found.ResourceKey, found.Id, found.Version)],
-                            definition.Key, previous.RecordID);
-                        await Navigate(new Route(tab.Route.Area, tab.Route.Selection, null,
-                            definition.Key, found.Id));
-                    }
-                }, false)));
+                UI.Action("Check save", () => _ = RecoverRecord(tab, connection, previous, false), false),
+                UI.Action("Cancel if not saved", () => _ = RecoverRecord(tab, connection, previous, true), false)));
             return;
         }
         var getters = new Dictionary<string, Func<object?>>();
@@ -106,11 +58,11 @@ public sealed partial class MainWindow : Window
         var formHost = new ContentControl { Content = form,
             HorizontalContentAlignment = HorizontalAlignment.Stretch };
         var fields = definition.Fields.Where(f => f.Editable).ToArray();
-        // Every lookup field is resolved in parallel with an empty query before any control is
-        // built. This guarantees that lookupOptions holds a key for each lookup field read below.
+        // Every lookup field is resolved in parallel with an empty query, including the record's
+        // current choices, before any control is built. This guarantees that lookupOptions holds a key for each lookup field read below.
         var lookupOptions = (await Task.WhenAll(fields.Where(f => f.Lookup is not null)
-            .Select(async f => (f.Key, await Runtime.ResolveLookup(connection,
-                definition.Key, f.Key, string.Empty, record?.Id, ct))))).ToDictionary(x => x.Key, x => x.Item2);
+            .Select(async f => (f.Key, (await api.LookupAsync(f.Lookup!, string.Empty, ct,
+                SelectedValues(record, f.Key))).Options)))).ToDictionary(x => x.Key, x => x.Item2);
         // The lookups awaited above may outlast the view. Stop here before any control is added
         // for a cancelled view.
         ct.ThrowIfCancellationRequested();
@@ -144,26 +96,13 @@ public sealed partial class MainWindow : Window
                         {
                             try
                             {
-                                var picker = new FileOpenPicker();
-                                InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-                                picker.FileTypeFilter.Add("*");
-                                var picked = await picker.PickSingleFileAsync();
+                                var picked = await PickFileAsync(definition.Key == "employees" && field.Key == "photo_upload");
                                 if (picked is not null)
                                 {
-                                    // Record an upload operation so the desktop can recover a timeout.
-                                    const int uploadChunkSize = 256 * 1024;
-                                    var length = (long)(await picked.GetBasicPropertiesAsync().AsTask(ct)).Size;
-                                    // Example: a 600 KiB file is 614400 bytes, and 614400 / 262144
-                                    // = 2.34, which rounds up to 3 chunks. An empty file creates
-                                    // no operation here.
-                                    var chunks = (int)Math.Ceiling(length / (double)uploadChunkSize);
-                                    var operationId = Guid.Empty;
-                                    if (length > 0)
-                                    {
-                                        operationId = await Commands.CreateOperation(connection,
-                                            definition.Key, record?.Id, picked.Name, (int)length, chunks);
-                                        uploadOperations[field.Key] = operationId;
-                                    }
+                                    // The upload's operation id is chosen at pick time and kept
+                                    // for every save attempt, so a retried upload after a timeout
+                                    // is recognised by the server instead of stored twice.
+                                    uploadOperations[field.Key] = Guid.NewGuid();
                                     selectedFiles[field.Key] = picked;
                                     label.Text = picked.Name;
                                     // The closure captures the variable, so it sees the checkbox
@@ -249,8 +188,7 @@ public sealed partial class MainWindow : Window
                         ?? new FieldOption(id, "Current selection")).ToArray();
                     var lookup = new RecordLookup(field.Label + (field.Required ? " *" : ""),
                         field.Kind == "multiselect", all, options,
-                        (query, token) => Runtime.SearchLookup(connection, definition.Key, field.Key,
-                            query, record?.Id, token));
+                        async (query, token) => (await api.LookupAsync(field.Lookup, query, token)).Options);
                     getters[field.Key] = () => lookup.Value;
                     lookup.Changed += Dirty;
                     control = lookup;
@@ -380,24 +318,26 @@ public sealed partial class MainWindow : Window
         save = UI.Action(record is null ? "Create " + definition.Singular.ToLowerInvariant()
                 : "Save changes", async () =>
         {
-            // This early no-change check applies only to existing records. A new record always
-            // goes on to validation.
-            if (record is not null && getters.All(x =>
-                JsonSerializer.Serialize(x.Value(), ApiJson.Options) == original.GetValueOrDefault(x.Key)))
-            { feedback.Severity = InfoBarSeverity.Informational; feedback.Message = record is null
-                    ? "Fill the required fields before saving." : "No changes to save."; feedback.IsOpen = true; return; }
             // Disabling Save blocks a second submit while uploads and the save are in flight.
             // Every return path that keeps the form re-enables it.
-            tab.IsBusy = true; save!.IsEnabled = false;
+            save!.IsEnabled = false;
+            // Leaving the view cancels the uploads and the save.
             var saveCts = new CancellationTokenSource();
-            var leave = RegisterViewCancelable(saveCts);
+            var leave = ct.Register(saveCts.Cancel);
             try
             {
+                // This early no-change check applies only to existing records. A new record always
+                // goes on to validation. It runs inside the try because reading a line item that
+                // is not complete throws.
+                if (record is not null && getters.All(x =>
+                    JsonSerializer.Serialize(x.Value(), ApiJson.Options) == original.GetValueOrDefault(x.Key)))
+                { feedback.Severity = InfoBarSeverity.Informational; feedback.Message = record is null
+                        ? "Fill the required fields before saving." : "No changes to save."; feedback.IsOpen = true; save.IsEnabled = true; return; }
                 ct.ThrowIfCancellationRequested();
                 // The connection, session owner or tab route may have changed while the button
                 // waited. In that case nothing is written, and the tab is left to its new owner.
                 if (CaptureConnection() != connection || SessionOwner != owner
-                    || tab.Route != state.Route || ct.IsCancellationRequested) return;
+                    || tab.Route != route || ct.IsCancellationRequested) return;
                 var values = new Dictionary<string, object?>();
                 var missing = new List<string>();
                 var invalid = new List<string>();
@@ -407,70 +347,27 @@ public sealed partial class MainWindow : Window
                     {
                         var ct2 = file.ContentType;
                         if (string.IsNullOrWhiteSpace(ct2) || ct2 == "*/*")
-                            ct2 = MimeTypes.ForName(file.Name);
+                            ct2 = "application/octet-stream";
                         try
                         {
-                            using var stream = await file.OpenStreamForReadAsync();
-                            if (stream.Length > ObbeLioClient.MaxChunkedUploadBytes)
-                                throw new InvalidOperationException("The selected file is too large for the native uploader.");
-                            // The same 256 KiB threshold decides whether an operation is marked
-                            // uploading (chunked) or started.
-                            bool chunked = stream.Length > 256 * 1024;
-                            if (f.Key == "photo_upload")
-                                PhotoValidation.Validate(ct2, (int)stream.Length, f.Key);
-                            Guid operationId;
-                            // Reuse the operation recorded at pick time so a timed-out upload can
-                            // be recovered. Otherwise create one now with the same chunk
-                            // arithmetic.
-                            if (uploadOperations.TryGetValue(f.Key, out operationId))
-                                await Commands.SetOperationState(connection, operationId,
-                                    chunked ? "uploading" : "started");
-                            else
-                            {
-                                const int uploadChunkSize = 256 * 1024;
-                                operationId = await Commands.CreateOperation(
-                                    connection, definition.Key, record?.Id, file.Name, (int)
-                                    stream.Length, (int)Math.Ceiling(stream.Length / (double)
-                                    uploadChunkSize));
-                                if (chunked)
-                                    await Commands.SetOperationState(connection, operationId, "uploading");
-                            }
-                            StoredFile uploaded;
-                            try
-                            {
-                                // A zero-length file is never sent. Its stored entry is built
-                                // locally.
-                                uploaded = stream.Length == 0 ? EmptyFileFormat.EncryptedMember(file.Name, ct2)
-                                    : IsDeviceArtifact(ct2, file.Name) ? EmptyFileFormat.PassthroughMember(
-                                    "plaintext", file.Name, ct2, await ReadAllBytes(stream, ct))
-                                    : EmptyFileFormat.PassthroughMember("plaintext", file.Name, ct2,
-                                        await ReadAllBytes(stream, ct));
-                                if (stream.Length > 0)
-                                {
-                                    // ReadAllBytes above consumed the stream, so it is rewound
-                                    // before the real upload reads it again.
-                                    if (stream.Position != 0) stream.Position = 0;
-                                    if (IsDeviceArtifact(ct2, file.Name)) uploaded = await CheckedArtifact(
-                                        connection, definition.Key, operationId, await ReadAllBytes(stream, ct), file.Name, ct2);
-                                    else uploaded = await Runtime.UploadFile(connection, operationId, stream,
-                                        file.Name, ct2, ct);
-                                }
-                            }
-                            catch
-                            {
-                                // The operation is marked failed without waiting, and the original
-                                // error is rethrown to the outer handler.
-                                _ = Commands.SetOperationState(connection, operationId, "failed");
-                                throw;
-                            }
-                            values[f.Key] = new Dictionary<string,object?>{["id"]=uploaded.Id,
-                                ["name"]=uploaded.Name,["mime"]=uploaded.Mime,
-                                ["size"]=uploaded.Size, ["download_url"]=uploaded.DownloadUrl};
-                            // After a successful upload, the map holds the operation that actually
-                            // carried the file.
-                            uploadOperations[f.Key] = operationId;
+                            // An employee photo is decoded, size-checked and re-encoded as JPEG
+                            // before it is sent; any other file is sent as read, up to 20 MB.
+                            var photo = f.Key == "photo_upload";
+                            var name = file.Name; byte[] bytes;
+                            if (photo) { var prepared = await ReadAndPrepareProductPhotoAsync(file); name = prepared.Name; bytes = prepared.Bytes; ct2 = "image/jpeg"; }
+                            else bytes = await ImageBytesAsync(file, 20 * 1024 * 1024);
+                            // Reuse the operation chosen at pick time so a timed-out upload is
+                            // replayed rather than stored twice.
+                            if (!uploadOperations.TryGetValue(f.Key, out var operationId)) uploadOperations[f.Key] = operationId = Guid.NewGuid();
+                            using var client = connection.Open();
+                            var uploaded = await client.UploadRecordFileAsync(definition.Key, operationId, name, ct2, bytes, saveCts.Token, photo ? "image" : "attachment");
+                            values[f.Key] = new Dictionary<string,object?>{["id"]=uploaded.Token,
+                                ["name"]=uploaded.Name,["mime"]=ct2,
+                                ["size"]=uploaded.Size};
                         }
-                        catch { throw new InvalidOperationException("Your session expired or the file could not be saved. Sign in again and retry."); }
+                        // A file the Core refuses keeps its own reason; any other failure is reported
+                        // as a lost session or save.
+                        catch (Exception error) when (error is not (ArgumentException or OperationCanceledException)) { throw new InvalidOperationException("Your session expired or the file could not be saved. Sign in again and retry."); }
                     }
                 }
                 // A status change on an existing expense is refused before any field validation.
@@ -503,7 +400,7 @@ public sealed partial class MainWindow : Window
                     feedback.Severity = InfoBarSeverity.Informational;
                     feedback.Message = "Fill the required fields before saving.";
                     feedback.IsOpen = true;
-                    tab.IsBusy = false; save.IsEnabled = true;
+                    save.IsEnabled = true;
                     return;
                 }
                 // Both the count and every value must match the snapshot. A field left out of
@@ -512,33 +409,22 @@ public sealed partial class MainWindow : Window
                     JsonSerializer.Serialize(x.Value, ApiJson.Options) == original.GetValueOrDefault(x.Key)))
                 { feedback.Severity = InfoBarSeverity.Informational; feedback.Message = record is null
                     ? "Fill the required fields before saving." : "No changes to save."; feedback.IsOpen = true;
-                    tab.IsBusy = false; save.IsEnabled = true; return; }
-                // Persist the attempt so reopening can prove whether Save actually reached it.
-                var command = await Runtime.RecordCommand(connection, definition.Key, record?.Id, null,
-                    record is null ? "create" : "update", values);
-                // Bound the mutation wait locally; a pending command is resumed by next launch.
-                using var attempt = new CancellationTokenSource(TimeSpan.FromSeconds(ObbeLioClient.DefaultTimeoutSeconds));
-                // Either leaving the view or the timeout cancels the save request.
-                using var saveToken = CancellationTokenSource.CreateLinkedTokenSource(ct, attempt.Token);
-                var result = await Runtime.SaveRecord(connection, definition.Key, record?.Id, values, saveToken.Token);
+                    save.IsEnabled = true; return; }
+                // A quotation's totals are reviewed before it is saved; Keep editing saves nothing.
+                if (definition.Key == "quotations" && !await ConfirmQuotationReviewAsync(connection, record?.Id, values))
+                { save.IsEnabled = true; return; }
+                // The attempt is stored before it is sent, so reopening the editor can ask the
+                // server whether Save actually reached it.
+                var result = await Commands.SaveRecord(connection, definition.Key, record?.Id, state.Draft,
+                    record?.Revision ?? "", values, saveCts.Token, state.Source);
                 // The action may have been cancelled up to this response. Do not mutate a tab
                 // reused by table navigation.
                 if (CaptureConnection() != connection || SessionOwner != owner
-                    || tab.Route != state.Route || ct.IsCancellationRequested) return;
-                // An existing record resolves its pending entry with the version returned by the
-                // server.
-                if (record is not null) _ = Commands.ResolvePendingRecordsAsync(connection, [new FinalRecord(definition.Key, record.Id, result.Version)], definition.Key, record.Id);
-                else
-                {
-                    // A new record takes its ID from the response and falls back to the ID the
-                    // command reserved. With neither, it resolves with no final record.
-                    var newID = result.Data.TryGetValue("id", out var v) ? v.ToString() : command.RecordID;
-                    _ = Commands.ResolvePendingRecordsAsync(connection, string.IsNullOrWhiteSpace(newID)
-                        ? []
-                        : [new FinalRecord(definition.Key, newID!, result.Version)], definition.Key, command.RecordID ?? "");
-                }
-                // The response data is shown directly, so navigation skips reloading the record.
-                tab.IsBusy = false; await Navigate(new Route(tab.Route.Area, tab.Route.Selection, null, definition.Key, result.Data["id"]?.ToString() ?? record?.Id), suppressLoad: true);
+                    || tab.Route != route || ct.IsCancellationRequested) return;
+                // The tab becomes the view of the saved record, under its own route and key.
+                tab.Dirty = false; tab.State = new RecordViewState(result.Resource, result.Id, null, false);
+                tab.Route = "record:" + result.Resource + "/" + result.Id; tab.Key = result.Resource + "/" + result.Id;
+                ReloadWorkspace(tab);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -549,27 +435,123 @@ public sealed partial class MainWindow : Window
                 // A Retry attempt may already have re-locked a different tab; do not show a stale
                 // action failure or unlock work on that unrelated document.
                 if (CaptureConnection() != connection || SessionOwner != owner
-                    || tab.Route != state.Route || ct.IsCancellationRequested) return;
+                    || tab.Route != route || ct.IsCancellationRequested) return;
                 // The person still needs to see what failed while they repair the entry.
                 // Replacing the whole form would discard long unsaved work; silence is worse.
                 feedback.Severity = InfoBarSeverity.Error; feedback.Message = ex.Message; feedback.IsOpen = true;
                 // Busy state and Save are restored only when this tab still belongs to the same
                 // session and route.
-                tab.IsBusy = false; save.IsEnabled = true;
+                save.IsEnabled = true;
             }
-            finally { saveCts.Dispose(); leave(); }
+            finally { leave.Dispose(); saveCts.Dispose(); }
         }, true);
         var saveBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         saveBar.Children.Add(save);
-        // Cancel reloads the tab, which discards unsaved edits in the form.
+        // Cancel leaves the editor: after confirming any unsaved edits, a new record's tab closes
+        // and an existing record goes back to its view.
         saveBar.Children.Add(UI.Action("Cancel", () => _ = Reload(), false));
         form.Children.Add(saveBar);
         ContentArea.Children.Add(formHost);
 
         async Task Reload()
-        { await LoadTab(tab); }
+        { await LeaveRecordEdit(record, tab, state); }
 
         // Any edit hides the last notice, so a stale message never sits beside changed data.
-        void Dirty(object? _, object? __) { feedback.IsOpen = false; }
+        void Dirty(object? _, object? __) { feedback.IsOpen = false; tab.Dirty = true; }
+    }
+
+    /// <summary>
+    /// The line items of a quotation or invoice: one card per line, "Add item", a running subtotal
+    /// and the server's preview of the totals. Lines come from the record, or for a new record from
+    /// its defaults (a linked draft); the getter returns them as QuotationLine values and throws
+    /// ArgumentException while a line is incomplete.
+    /// </summary>
+    private FrameworkElement QuotationItems(WorkspacePage tab, NativeConnection owner, BusinessRecord? record, out Func<object?> value)
+    {
+        var state = (RecordViewState)tab.State;
+        var items = new fs { window = this, tab = tab, owner = owner, rows = [], list = UI.Stack(), total = UI.Muted("") };
+        JsonElement lines = default;
+        if (record is not null) record.Values.TryGetValue("line_items", out lines);
+        else state.Defaults?.TryGetValue("line_items", out lines);
+        if (lines.ValueKind == JsonValueKind.Array)
+            foreach (var line in lines.EnumerateArray()) items.AddLine(QuotationLineOf(line), false);
+        Func<object?> read = () => items.rows.Select(row => row()).ToArray();
+        value = read;
+        items.UpdateTotal();
+        var preview = UI.Muted("");
+        var busy = false;
+        var check = UI.Action("Preview totals", async () =>
+        {
+            if (busy) return;
+            busy = true; preview.Text = "Calculating…";
+            try
+            {
+                using var client = owner.Open();
+                var values = new Dictionary<string, object?> { ["line_items"] = read() };
+                // A draft billed from a project is previewed against its source; other documents
+                // get the quotation or invoice totals.
+                if (state.Source is { Resource: "projects" } source)
+                    preview.Text = string.Join(" · ", (await client.ProjectInvoicePreviewAsync(source, values, CancellationToken.None)).Summary.Select(metric => metric.Label + " " + metric.Value));
+                else
+                {
+                    var totals = await client.BusinessDocumentPreviewAsync(state.Resource, values, CancellationToken.None);
+                    preview.Text = $"Subtotal {Money.Format(totals.Subtotal, totals.Currency)} · Discount {Money.Format(totals.Discount, totals.Currency)} · Tax {Money.Format(totals.Tax, totals.Currency)} · Total {Money.Format(totals.Total, totals.Currency)}";
+                }
+            }
+            catch (Exception error) when (error is not OutOfMemoryException) { preview.Text = Friendly(error); }
+            finally { busy = false; }
+        });
+        return UI.Stack(UI.SectionTitle("Items"), items.list, items.total,
+            UI.Actions(UI.Action("Add item", () => items.AddLine(new QuotationLine(null, "", "", 1, 0), true)), check), preview);
+    }
+
+    /// <summary>
+    /// A saved line as the record holds it: item_name, description, quantity and unit_price, with
+    /// optional id, product_id, unit_id, taxes and hsn_sac_code. Unreadable numbers read as 0.
+    /// </summary>
+    private static QuotationLine QuotationLineOf(JsonElement line)
+    {
+        long? number(string key) => line.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : null;
+        decimal amount(string key) => decimal.TryParse(JsonValue(line, key), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+        var taxes = line.TryGetProperty("taxes", out var t) && t.ValueKind == JsonValueKind.Array ? t.EnumerateArray().Select(x => x.ToString()).ToArray() : null;
+        return new QuotationLine(number("id"), JsonValue(line, "item_name"), JsonValue(line, "description"), amount("quantity"), amount("unit_price"),
+            number("product_id"), number("unit_id"), taxes, JsonValue(line, "hsn_sac_code") is { Length: > 0 } hsn ? hsn : null);
+    }
+
+    /// <summary>
+    /// Text as it is sent: control characters other than tabs and line breaks are removed and the
+    /// ends trimmed. A non-text value uses its string form, and null gives "".
+    /// </summary>
+    private static string SanitizeText(object? value) =>
+        new string((value?.ToString() ?? "").Where(c => !char.IsControl(c) || c is '\n' or '\r' or '\t').ToArray()).Trim();
+
+    /// <summary>The value a choice, date, check box or password control currently holds, as text.</summary>
+    private static string FormValue(FrameworkElement control) => control switch
+    {
+        ComboBox { SelectedItem: FieldOption option } => option.Value,
+        CalendarDatePicker { Date: { } date } => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+        CheckBox box => box.IsChecked == true ? "true" : "",
+        PasswordBox password => password.Password,
+        _ => ""
+    };
+
+    /// <summary>
+    /// Checks a field's value against its kind before save: numbers must parse with the invariant
+    /// culture (whole numbers for "integer"), and an email needs one "@" with text on both sides.
+    /// Other kinds and empty values pass.
+    /// </summary>
+    private static class FieldValidation
+    {
+        public static bool IsInvalid(object? value, ResourceField field, out string error)
+        {
+            error = "";
+            if (value is not string text || text.Length == 0) return false;
+            var styles = field.Kind == "integer" ? System.Globalization.NumberStyles.Integer : System.Globalization.NumberStyles.Number;
+            if (field.Kind is "number" or "money" or "decimal" or "integer" && !decimal.TryParse(text, styles, System.Globalization.CultureInfo.InvariantCulture, out _))
+                error = field.Kind == "integer" ? "Enter a whole number." : "Enter a number.";
+            else if (field.Kind == "email" && (text.IndexOf('@') is var at && (at < 1 || at != text.LastIndexOf('@') || at == text.Length - 1)))
+                error = "Enter a valid email address.";
+            return error.Length > 0;
+        }
     }
 }
