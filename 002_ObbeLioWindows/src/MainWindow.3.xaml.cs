@@ -189,8 +189,9 @@ public sealed partial class MainWindow : Window
                 HorizontalContentAlignment = HorizontalAlignment.Stretch
             });
         }
-        // Nothing is added when the server returns no metrics, actions or groups.
-        if (connections.Actions.Count > 0 || connections.Groups.Count > 0 || connections.Metrics.Count > 0) tab.Body.Children.Add(UI.Panel(panel));
+        // Nothing is added when the server returns no metrics, actions or groups. The panel goes
+        // into the body being built for this load, which replaces tab.Body when the load commits.
+        if (connections.Actions.Count > 0 || connections.Groups.Count > 0 || connections.Metrics.Count > 0) ContentArea.Children.Add(UI.Panel(panel));
     }
 
     private async Task FollowRecordAction(RecordConnectionAction action)
@@ -201,7 +202,7 @@ public sealed partial class MainWindow : Window
             {
                 var owner = CaptureConnection();
                 using var client = owner.Open();
-                var draft = await client.ProjectInvoiceDraftAsync(billId);
+                var draft = await client.ProjectInvoiceDraftAsync(billId, CancellationToken.None);
                 if (SameConnection(owner)) NewRecord(draft.Definition, draft.Values, draft.Source, draft.Summary);
                 return;
             }
@@ -209,7 +210,7 @@ public sealed partial class MainWindow : Window
             {
                 var owner = CaptureConnection();
                 using var client = owner.Open();
-                var draft = await client.InvoiceDraftAsync(quoteId);
+                var draft = await client.InvoiceDraftAsync(quoteId, CancellationToken.None);
                 if (SameConnection(owner)) NewRecord(draft.Definition, draft.Values, draft.Source, draft.Summary);
                 return;
             }
@@ -217,7 +218,7 @@ public sealed partial class MainWindow : Window
             {
                 var owner = CaptureConnection();
                 using var client = owner.Open();
-                var draft = await client.HireDraftAsync(offerId);
+                var draft = await client.HireDraftAsync(offerId, CancellationToken.None);
                 if (SameConnection(owner)) NewRecord(draft.Definition, draft.Values, draft.Source, draft.Summary);
                 return;
             }
