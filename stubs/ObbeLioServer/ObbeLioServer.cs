@@ -80,17 +80,21 @@ public sealed partial class ObbeLioServer : HttpMessageHandler
         var headers = request.Headers.Concat(request.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
             .ToDictionary(h => h.Key, h => string.Join(",", h.Value), StringComparer.OrdinalIgnoreCase);
         lock (gate) Requests.Add((request.Method, path + uri.Query, headers));
-        var body = request.Content is null ? default : JsonDocument.Parse(await request.Content.ReadAsStringAsync(ct) is { Length: > 0 } text ? text : "null").RootElement.Clone();
+        // Only a JSON body is parsed; a multipart upload is read by its route from the request.
+        var body = request.Content?.Headers.ContentType?.MediaType != "application/json" ? default : JsonDocument.Parse(await request.Content.ReadAsStringAsync(ct) is { Length: > 0 } text ? text : "null").RootElement.Clone();
         var key = headers.TryGetValue("Idempotency-Key", out var k) ? request.Method + " " + path + " " + k : null;
         // A replayed operation gets the first answer again and changes nothing.
         if (key is not null && replays.TryGetValue(key, out var earlier)) return Answer(earlier.Status, earlier.Body);
-        var (status, bytes) = Dispatch(request, path, uri.Query, body);
+        var (status, bytes) = Dispatch(request, path, uri.Query, body, out var raw);
+        // A route that answers with a file (not JSON) builds its own response.
+        if (raw is not null) return raw;
         if (key is not null && status < 500) replays.TryAdd(key, (status, bytes));
         return Answer(status, bytes);
     }
 
-    private (int, byte[]) Dispatch(HttpRequestMessage request, string path, string query, JsonElement body)
+    private (int, byte[]) Dispatch(HttpRequestMessage request, string path, string query, JsonElement body, out HttpResponseMessage? raw)
     {
+        raw = null;
         var segments = Uri.UnescapeDataString(path).Split('/');
         try
         {
@@ -111,6 +115,7 @@ public sealed partial class ObbeLioServer : HttpMessageHandler
                 {
                     if (!route.Attribute.Anonymous) call.Session = Authenticate(request);
                     var result = route.Handler.Invoke(this, [call]);
+                    if (result is HttpResponseMessage file) { raw = file; return (200, []); }
                     return (200, JsonSerializer.SerializeToUtf8Bytes(result, result?.GetType() ?? typeof(object), ApiJson.Options));
                 }
             }

@@ -1,0 +1,217 @@
+using System.Text.Json;
+using ObbeLio.Core;
+using ObbeLio.Stubs;
+
+namespace ObbeLio.Core.Tests;
+
+public class RecordsTests
+{
+    private static QuotationLine Line(string name, decimal quantity, decimal price, params string[] taxes) => new(null, name, "", quantity, price, Taxes: taxes);
+
+    private static Task<ResourceSaved> Quote(ObbeLioApi api, string customer, params QuotationLine[] lines) =>
+        api.SaveRecordAsync("quotations", null, null, new Dictionary<string, object?> { ["customer"] = customer, ["line_items"] = lines }, Guid.NewGuid(), default);
+
+    [Fact]
+    public async Task Home_loads_its_context_then_each_section_and_drill_down_with_the_applied_filter()
+    {
+        var server = new ObbeLioServer();
+        var (api, _) = await Harness.SignedIn(server);
+        var context = await api.CommandContextAsync(new CommandFilter(), default);
+        Assert.Equal(("30d", "ZMW"), (context.Period.Key, context.Currency));
+        Assert.Equal(["attention", "people", "sales", "activity"], context.Sections.Select(s => s.Key));
+        // As Home applies it: the context's currency, a branch and a custom period.
+        var applied = new CommandFilter("custom", "2025-01-01", "2025-01-31", 1, context.Currency, "week");
+        var people = await api.CommandSectionAsync("people", applied, default);
+        Assert.Equal("command-center/sections/people?period=custom&from=2025-01-01&to=2025-01-31&branch_id=1&currency=ZMW&grain=week", server.Requests.Last().Path);
+        Assert.Equal("2", Assert.Single(people.Metrics).Value);
+        var everywhere = applied with { BranchId = null };
+        var alert = Assert.Single((await api.CommandSectionAsync("attention", everywhere, default)).Alerts);
+        var detail = await api.CommandDetailAsync(alert.Drilldown, everywhere, 1, default);
+        Assert.EndsWith("&page=1", server.Requests.Last().Path);
+        Assert.Equal(alert.Count, detail.Total);
+        Assert.Equal("Natasha Tembo", Assert.Single(detail.Rows).Title);
+    }
+
+    [Fact]
+    public async Task The_catalogue_lists_modules_and_a_module_overview_links_its_own_resources()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var catalog = await api.WorkspaceCatalogAsync(default);
+        var people = catalog.Modules.Single(m => m.Key == "people");
+        Assert.All(people.Resources, key => Assert.Equal("people", catalog.Resources.Single(r => r.Key == key).Module));
+        var overview = await api.WorkspaceOverviewAsync("people", default);
+        var metric = Assert.Single(overview.Metrics);
+        Assert.Equal(("3", "employees"), (metric.Value, metric.Resource));
+        Assert.Equal(3, overview.Series.Sum(point => point.Value));
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.WorkspaceOverviewAsync("nowhere", default))).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_resource_list_pages_and_searches_records()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        for (var i = 1; i <= 21; i++) await Quote(api, "Customer " + i, Line("Desk", 1, i));
+        var second = await api.ResourceAsync("quotations", "", 2, default);
+        Assert.Equal((2, 20, 21), (second.Page, second.PerPage, second.Total));
+        Assert.Equal("Customer 21", RecordValues.Text(Assert.Single(second.Data), "customer"));
+        var found = await api.ResourceAsync("quotations", "customer 7", 1, default);
+        Assert.Equal("21.00", RecordValues.Text((await api.ResourceAsync("quotations", "customer 21", 1, default)).Data.Single(), "total"));
+        Assert.Equal(1, found.Total);
+    }
+
+    [Fact]
+    public async Task A_record_reads_with_its_lines_and_connected_work()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var saved = await Quote(api, "Acme", Line("Desk", 3, 0.335m, "VAT"), Line("Chair", 2, 50));
+        var detail = await api.RecordAsync("quotations", saved.Id, default);
+        Assert.Equal(("QUO-" + saved.Id, saved.Revision), (detail.Record.Title, detail.Record.Revision));
+        var lines = detail.Record.Values["line_items"].EnumerateArray().ToArray();
+        Assert.Equal(["Desk", "Chair"], lines.Select(line => line.GetProperty("item_name").GetString()));
+        Assert.Equal("1.01", lines[0].GetProperty("amount").GetString());
+        Assert.Equal("101.17", RecordValues.Text(detail.Record, "total"));
+        var connections = await api.ConnectionsAsync("quotations", saved.Id, default);
+        var convert = Assert.Single(connections.Actions);
+        Assert.Equal(("convert-quotation", saved.Id), (convert.Kind, convert.Id));
+        Assert.Empty(connections.Groups);
+    }
+
+    [Fact]
+    public async Task A_record_is_created_with_POST_then_updated_with_PUT_and_its_revision_while_an_employee_is_always_POSTed()
+    {
+        var server = new ObbeLioServer();
+        var (api, _) = await Harness.SignedIn(server);
+        var manager = Assert.Single((await api.LookupAsync("employees", "tembo", default)).Options);
+        Assert.Equal(2, (await api.LookupAsync("employees", "tembo", default, ["1"])).Options.Count);
+        var created = await api.SaveRecordAsync("projects", null, null, new Dictionary<string, object?> { ["name"] = "Depot fit-out", ["manager"] = manager.Value }, Guid.NewGuid(), default);
+        Assert.Equal((HttpMethod.Post, "workspaces/projects"), (server.Requests.Last().Method, server.Requests.Last().Path));
+        var updated = await api.SaveRecordAsync("projects", created.Id, created.Revision, new Dictionary<string, object?> { ["name"] = "Depot fit-out phase 2" }, Guid.NewGuid(), default);
+        Assert.Equal((HttpMethod.Put, "workspaces/projects/" + created.Id), (server.Requests.Last().Method, server.Requests.Last().Path));
+        Assert.NotEqual(created.Revision, updated.Revision);
+        var record = (await api.RecordAsync("projects", created.Id, default)).Record;
+        Assert.Equal(("Depot fit-out phase 2", manager.Value), (record.Title, RecordValues.Text(record, "manager")));
+        var stale = await Assert.ThrowsAsync<ApiException>(() => api.SaveRecordAsync("projects", created.Id, created.Revision, new Dictionary<string, object?> { ["name"] = "Lost edit" }, Guid.NewGuid(), default));
+        Assert.Equal((409, "stale_revision"), (stale.StatusCode, stale.Code));
+
+        var employee = (await api.RecordAsync("employees", 2, default)).Record;
+        await api.SaveRecordAsync("employees", 2, employee.Revision, new Dictionary<string, object?> { ["department"] = "Audit" }, Guid.NewGuid(), default);
+        Assert.Equal((HttpMethod.Post, "workspaces/employees/2"), (server.Requests.Last().Method, server.Requests.Last().Path));
+        Assert.Equal("Audit", (await api.EmployeesAsync("Mutale", default)).Data.Single().Department);
+
+        var review = await api.QuotationPreviewAsync(null, new Dictionary<string, object?> { ["discount"] = "1.00", ["line_items"] = new[] { Line("Desk", 3, 0.335m, "VAT"), Line("Chair", 2, 50) } }, default);
+        Assert.Equal((101.01m, 1m, 0.16m, 100.17m), (review.Subtotal, review.Discount, review.Tax, review.Total));
+        Assert.Equal(review, await api.BusinessDocumentPreviewAsync("quotations", new Dictionary<string, object?> { ["discount"] = "1.00", ["line_items"] = new[] { Line("Desk", 3, 0.335m, "VAT"), Line("Chair", 2, 50) } }, default));
+    }
+
+    [Fact]
+    public async Task A_quotation_becomes_a_linked_invoice_draft_that_is_refused_once_the_quotation_changes()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var quotation = await Quote(api, "Acme", Line("Desk", 2, 100));
+        var draft = await api.InvoiceDraftAsync(quotation.Id, default);
+        Assert.Equal(("invoices", new RecordSource("quotations", quotation.Id, quotation.Revision)), (draft.Definition.Key, draft.Source));
+        var values = draft.Values.ToDictionary(v => v.Key, v => (object?)v.Value);
+        var invoice = await api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default, draft.Source);
+        var group = Assert.Single((await api.ConnectionsAsync("quotations", quotation.Id, default)).Groups);
+        Assert.Equal(("invoices", invoice.Id), (group.Resource, Assert.Single(group.Items).Id));
+        Assert.Equal("200.00", RecordValues.Text((await api.RecordAsync("invoices", invoice.Id, default)).Record, "total"));
+
+        await api.SaveRecordAsync("quotations", quotation.Id, quotation.Revision, new Dictionary<string, object?> { ["customer"] = "Acme Ltd" }, Guid.NewGuid(), default);
+        var refused = await Assert.ThrowsAsync<ApiException>(() => api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default, draft.Source));
+        Assert.Equal((409, "source_changed"), (refused.StatusCode, refused.Code));
+    }
+
+    /// <summary>Changes one byte of every answer body in transit, keeping its headers.</summary>
+    private sealed class Corrupting(HttpMessageHandler server) : DelegatingHandler(server)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var answer = await base.SendAsync(request, ct);
+            var bytes = await answer.Content.ReadAsByteArrayAsync(ct); bytes[0] ^= 1;
+            var content = new ByteArrayContent(bytes);
+            foreach (var header in answer.Content.Headers) content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            answer.Content = content;
+            return answer;
+        }
+    }
+
+    [Fact]
+    public async Task An_uploaded_employee_attachment_downloads_only_with_a_matching_hash_and_a_safe_name()
+    {
+        var server = new ObbeLioServer();
+        var (api, token) = await Harness.SignedIn(server);
+        async Task Attach(string name, byte[] bytes)
+        {
+            var upload = await api.UploadRecordFileAsync("employees", Guid.NewGuid(), name, "application/pdf", bytes, default, "attachment");
+            Assert.Equal((name, "attachment", (long)bytes.Length), (upload.Name, upload.Kind, upload.Size));
+            var revision = (await api.RecordAsync("employees", 1, default)).Record.Revision;
+            await api.SaveRecordAsync("employees", 1, revision, new Dictionary<string, object?> { ["employee_field_1"] = new { id = upload.Token, name } }, Guid.NewGuid(), default);
+        }
+        var contract = "%PDF-1.7 contract"u8.ToArray();
+        await Attach("contract_2025.pdf", contract);
+        Assert.Equal("contract_2025.pdf", RecordValues.Text((await api.RecordAsync("employees", 1, default)).Record, "employee_field_1"));
+        var file = await api.EmployeeAttachmentAsync(1, 1, default);
+        Assert.Equal("contract_2025.pdf", file.FileName);
+        Assert.Equal(contract, file.Bytes);
+
+        var tampered = Harness.Api(new Corrupting(server));
+        tampered.SetAccessToken(token.AccessToken);
+        await Assert.ThrowsAsync<InvalidDataException>(() => tampered.EmployeeAttachmentAsync(1, 1, default));
+
+        await Attach("pay slip (1).pdf", contract);
+        await Assert.ThrowsAsync<InvalidDataException>(() => api.EmployeeAttachmentAsync(1, 1, default));
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.EmployeeAttachmentAsync(2, 1, default))).StatusCode);
+        await Assert.ThrowsAsync<ArgumentException>(() => api.EmployeeAttachmentAsync(1, 0, default));
+    }
+
+    [Theory]
+    [InlineData("quotations", "attachment", 10, "a.pdf")]
+    [InlineData("jobs", "video", 10, "a.mp4")]
+    [InlineData("jobs", "attachment", 0, "a.pdf")]
+    [InlineData("employees", "image", 10 * 1024 * 1024 + 1, "a.jpg")]
+    [InlineData("jobs", "attachment", 20 * 1024 * 1024 + 1, "a.pdf")]
+    [InlineData("jobs", "attachment", 10, "\"\r\n")]
+    public async Task A_record_file_is_refused_before_sending_when_its_workspace_kind_size_or_name_is_wrong(string resource, string kind, int size, string name)
+    {
+        var server = new ObbeLioServer();
+        var (api, _) = await Harness.SignedIn(server);
+        var sent = server.Requests.Count;
+        await Assert.ThrowsAsync<ArgumentException>(() => api.UploadRecordFileAsync(resource, Guid.NewGuid(), name, "application/octet-stream", new byte[size], default, kind));
+        Assert.Equal(sent, server.Requests.Count);
+    }
+
+    [Fact]
+    public async Task The_employees_list_searches_and_includes_employees_created_as_records()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        Assert.Equal(3, (await api.EmployeesAsync("", default)).Total);
+        Assert.Equal("E003", Assert.Single((await api.EmployeesAsync("tembo", default)).Data).Code);
+        var hired = await api.SaveRecordAsync("employees", null, null, new Dictionary<string, object?> { ["name"] = "Bwalya Mumba", ["code"] = "E004", ["branch"] = "Kabulonga" }, Guid.NewGuid(), default);
+        var listed = Assert.Single((await api.EmployeesAsync("Bwalya", default)).Data);
+        Assert.Equal((hired.Id, "E004", "Kabulonga"), (listed.Id, listed.Code, listed.Branch));
+    }
+
+    [Fact]
+    public async Task Accounts_lists_invoices_bank_lines_and_journals()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var invoice = await api.SaveRecordAsync("invoices", null, null, new Dictionary<string, object?> { ["customer"] = "Acme", ["line_items"] = new[] { Line("Delivery", 1, 250) } }, Guid.NewGuid(), default);
+        var document = Assert.Single((await api.DocumentsAsync(default)).Data);
+        Assert.Equal(("INV-" + invoice.Id, 250m, "ZMW"), (document.Reference, document.Amount, document.Currency));
+        Assert.NotEmpty((await api.BankAsync(default)).Data);
+        var journal = Assert.Single((await api.JournalsAsync(default)).Data);
+        Assert.Equal(journal.Debit, journal.Credit);
+    }
+
+    [Theory]
+    [InlineData("9", "10", -1)]
+    [InlineData("USD 1,250.00", "USD 999.99", 1)]
+    [InlineData("(45.10)", "0", -1)]
+    [InlineData("2025-02-01", "2025-01-31T23:00:00+00:00", 1)]
+    [InlineData("May 1", "April 30", 1)]
+    [InlineData("12", "2025-01-01", -1)]
+    [InlineData("alpha", "ALPHA", 0)]
+    [InlineData(null, "a", -1)]
+    public void Record_tables_sort_numbers_then_long_dates_then_text(string? left, string right, int sign) =>
+        Assert.Equal(sign, Math.Sign(RecordValues.Compare(left!, right)));
+}
