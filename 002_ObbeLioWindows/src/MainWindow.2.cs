@@ -21,7 +21,7 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
         if (tab.State is not RecordViewState state) throw new InvalidOperationException("The record workspace could not be restored.");
         if (state.Resource == "products")
         {
-            await ProductWorkspace(tab, state, ct);
+            await Product(tab, state, ct);
             return;
         }
         ResourceDefinition definition;
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
             if (rows.Count > 1) ContentArea.Children.Add(UI.Panel(rows.ToArray()));
         }
         if (record.Values.TryGetValue("line_items", out var lines) && lines.ValueKind == JsonValueKind.Array)
-            ContentArea.Children.Add(UI.Panel([UI.Text("Items", 18, true), UI.Table(["Description", "Quantity", "Unit price", "Amount"], lines.EnumerateArray().Select(line => new[] { Text(line, "item_name"), Text(line, "quantity"), Text(line, "unit_price"), Text(line, "amount") }))]));
+            ContentArea.Children.Add(UI.Panel([UI.Text("Items", 18, true), UI.Table(["Description", "Quantity", "Unit price", "Amount"], lines.EnumerateArray().Select(line => new[] { JsonValue(line, "item_name"), JsonValue(line, "quantity"), JsonValue(line, "unit_price"), JsonValue(line, "amount") }))]));
         await ConnectedRecordWork(tab, state.Resource, record.Id, ct);
         if (record.Related?.Count > 0)
         {
@@ -166,6 +166,26 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
             if (choice is { } picked && SameConnection(owner)) await RecoverRecord(CurrentWorkspace, owner, picked.Record, picked.Cancel);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException) { await ShowNoticeAsync("Unfinished saves unavailable", Friendly(exception)); }
+    }
+
+    /// <summary>
+    /// Saves one employee custom-field attachment (field key "employee_field_{id}") where the user
+    /// picks. The Core checks the size, file name and hash before anything is written; a key without
+    /// a field id is refused there.
+    /// </summary>
+    private async Task SaveEmployeeAttachment(long employee, string fieldKey)
+    {
+        try
+        {
+            var field = long.TryParse(fieldKey["employee_field_".Length..], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var id) ? id : 0;
+            var attachment = await api.EmployeeAttachmentAsync(employee, field, CancellationToken.None);
+            var extension = System.IO.Path.GetExtension(attachment.FileName);
+            var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(attachment.FileName) };
+            picker.FileTypeChoices.Add("Attachment", [extension.Length > 1 ? extension : ".bin"]);
+            WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            if (await picker.PickSaveFileAsync() is { } file) await global::Windows.Storage.FileIO.WriteBytesAsync(file, attachment.Bytes);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { await ShowNoticeAsync("Attachment not saved", Friendly(exception)); }
     }
 
     private async Task RecoverRecord(WorkspacePage tab, NativeConnection owner, PendingNativeRecord pending, bool cancel)
