@@ -148,7 +148,7 @@ public sealed partial class MainWindow
         if (data.CanIssue) actions.Children.Add(UI.Action(current is null ? "Issue Work ID" : "Replace Work ID", () => IssueWorkId(tab, data), true));
         if (current is not null)
         {
-            actions.Children.Add(UI.Action("Save PDF", () => SaveWorkId(tab, state.Employee, current.Id)));
+            actions.Children.Add(UI.Action("Save PDF", () => _ = OpenEmployeeCardAsync(state.Employee, current.Id, tab)));
             if (data.CanRevoke) actions.Children.Add(UI.Action("Revoke", () => RevokeWorkId(tab, data.Employee, current)));
         }
         if (current is null)
@@ -157,7 +157,7 @@ public sealed partial class MainWindow
         {
             // Fields keep the order of VerificationFields, not the card's order; with none
             // selected the text reads "None".
-            var visible = string.Join(", ", VerificationFields.Where(field => current.PublicFields.Contains(field.key)).Select(field => field.label).DefaultIfEmpty("None"));
+            var visible = string.Join(", ", VerificationFields.Where(field => current.PublicFields.Contains(field.Key)).Select(field => field.Label).DefaultIfEmpty("None"));
             ContentArea.Children.Add(UI.Panel(UI.Text("Current Work ID", 20, true), UI.Text(WorkIdDates(current), 14),
                 UI.Muted(current.TemplateName), UI.Muted("QR verification fields · " + visible), actions));
         }
@@ -168,7 +168,7 @@ public sealed partial class MainWindow
         {
             var details = UI.Stack(UI.Text(WorkIdDates(card), 15, true), UI.Muted(card.TemplateName));
             if (!string.IsNullOrWhiteSpace(card.RevocationReason)) details.Children.Add(UI.Muted(card.RevocationReason));
-            ContentArea.Children.Add(UI.Panel(UI.Columns((details, 3), (UI.Action("Save PDF", () => SaveWorkId(tab, state.Employee, card.Id)), 1))));
+            ContentArea.Children.Add(UI.Panel(UI.Columns((details, 3), (UI.Action("Save PDF", () => _ = OpenEmployeeCardAsync(state.Employee, card.Id, tab)), 1))));
         }
         WorkIdPager(tab, state, data.Page, data.Pages);
     }
@@ -177,9 +177,11 @@ public sealed partial class MainWindow
         // A single page or an empty result gets no pager.
         if (pages <= 1) return;
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        if (page > 1) row.Children.Add(UI.Action("Previous", () => ReloadWorkspace(tab with { State = state with { Page = page - 1 } })));
+        // The tab is a class, so paging stores the new page on it and reloads it.
+        var (previous, next) = WorkIdPaging(tab, state, page);
+        if (page > 1) row.Children.Add(UI.Action("Previous", previous));
         row.Children.Add(UI.Muted($"Page {page} of {pages}"));
-        if (page < pages) row.Children.Add(UI.Action("Next", () => ReloadWorkspace(tab with { State = state with { Page = page + 1 } })));
+        if (page < pages) row.Children.Add(UI.Action("Next", next));
         ContentArea.Children.Add(row);
     }
     static string WorkIdDates(WorkIdCard card)
@@ -199,7 +201,7 @@ public sealed partial class MainWindow
         var defaultFields = current?.PublicFields ?? new[] { "full_name", "job_title", "company_name", "employee_id" };
         // Photo always starts unchecked, so permission to publish it must be given again for every
         // issue.
-        var fields = VerificationFields.Select(field => new CheckBox { Content = field.label, Tag = field.key, IsChecked = field.key != "photo" && defaultFields.Contains(field.key) }).ToArray();
+        var fields = VerificationFields.Select(field => new CheckBox { Content = field.Label, Tag = field.Key, IsChecked = field.Key != "photo" && defaultFields.Contains(field.Key) }).ToArray();
         var allowPhoto = new CheckBox { Content = "I have permission to show this photo publicly", IsEnabled = false };
         var photo = fields.Single(field => (string?)field.Tag == "photo");
         photo.Checked += (_, _) => allowPhoto.IsEnabled = true;
@@ -213,7 +215,7 @@ public sealed partial class MainWindow
         // The operation id is created once per form, so retries of this form send the same id and
         // the server can treat them as one issue.
         var operation = Guid.NewGuid(); WorkIdIssue? submitted = null;
-        return WorkIdForm(tab, current is null ? "Issue Work ID" : "Replace Work ID", current is null ? "Issue card" : "Replace card", form, async (client, ct) =>
+        return ShowWorkspaceFormAsync(tab: tab, title: current is null ? "Issue Work ID" : "Replace Work ID", action: current is null ? "Issue card" : "Replace card", fields: form, save: async (client, ct) =>
         {
             if (issueDate.Date is not { } issue) throw new ArgumentException("Choose an issue date.");
             if (expiryDate.Date is { } expiry && expiry.Date < issue.Date) throw new ArgumentException("Expiry must be on or after the issue date.");
@@ -238,7 +240,7 @@ public sealed partial class MainWindow
     {
         var reason = new TextBox { Header = "Reason for revoking", MaxLength = 255 };
         var form = UI.Stack(UI.Text(employee.Name, 18, true), UI.Muted("The QR code will stop verifying this card."), reason);
-        return WorkIdForm(tab, "Revoke Work ID", "Revoke card", form, async (client, ct) =>
+        return ShowWorkspaceFormAsync(tab: tab, title: "Revoke Work ID", action: "Revoke card", fields: form, save: async (client, ct) =>
         {
             var value = reason.Text.Trim();
             // Whitespace-only reasons are rejected after trimming.

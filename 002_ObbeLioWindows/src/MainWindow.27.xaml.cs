@@ -10,6 +10,21 @@ public sealed partial class MainWindow
 {
     sealed partial class ReconciliationControls
     {
+        public MainWindow cfp = null!;
+        public ComplianceCalendar calendar = null!;
+        public ComplianceDeadline item = null!;
+        public CancellationTokenSource cancel = null!;
+        public string owner = "";
+        public int generation;
+        public bool loading;
+        public ComplianceReconciliationReview? review;
+        public ComboBox basis = null!;
+        public CheckBox[] choices = [];
+        public StackPanel results = null!;
+        public TextBox reason = null!;
+        public CheckBox confirm = null!;
+        public Button preview = null!;
+
         void Show(ComplianceReconciliationHistory history, StackPanel saved, int own)
         {
             saved.Children.Clear();
@@ -71,7 +86,7 @@ public sealed partial class MainWindow
             }
         }
 
-        object Prepare()
+        internal object Prepare()
         {
             // Saving needs a complete review, an acknowledgement that still matches its source,
             // and a comparison not yet recorded. The statement checkbox must also be ticked and
@@ -90,7 +105,7 @@ public sealed partial class MainWindow
             };
         }
 
-        async Task Load()
+        internal async Task Load()
         {
             // Re-entrant calls are ignored while a load runs. The flag is cleared in finally, so a
             // failed load does not block the next one.

@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
             // own action value.
             var decision = new EmploymentDecisionScope { employment = this, action = action };
             var item = new MenuFlyoutItem { Text = title };
-            item.Click += decision.ckm;
+            item.Click += decision.OnDecision;
             decisions.Items.Add(item);
         }
 

@@ -9,9 +9,9 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    sealed partial class km
+    sealed partial class EmploymentDecisionScope
     {
-        internal void OnDecision(object sender, RoutedEventArgs e) { ckl.cke.EmploymentDecision(ckl.data, action); }
+        internal void OnDecision(object sender, RoutedEventArgs e) { employment.window.EmploymentDecision(employment.data, action); }
     }
 
     sealed class EmploymentActionForm

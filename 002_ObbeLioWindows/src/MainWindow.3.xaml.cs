@@ -29,7 +29,9 @@ public sealed partial class MainWindow : Window
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
         try
         {
-            var owner = SessionOwner;
+            // The form's state and its compare, history and save steps live in
+            // ReconciliationControls.
+            var form = new ReconciliationControls { cfp = this, calendar = calendar, item = item, cancel = cancel, owner = SessionOwner };
             var basis = new ComboBox
             {
                 Header = "Compare payroll using",
@@ -43,97 +45,29 @@ public sealed partial class MainWindow : Window
             basis.HorizontalAlignment = HorizontalAlignment.Stretch;
             var amountKeys = new[] { "paye", "napsa_total", "nhima_total", "sdl_employer" };
             var names = new[] { "PAYE", "NAPSA employee + employer", "NHIMA employee + employer", "Skills Development Levy" };
-            var choices = amountKeys.Select((_, i) => new CheckBox { Content = names[i] }).ToArray();
-            var results = UI.Stack();
-            var reason = new TextBox { Header = "Reconciliation notes", AcceptsReturn = true, MaxLength = 2000, MinHeight = 70 };
-            var confirm = new CheckBox { Content = "I checked the recognition basis and original authority statement" };
-            object? review = null;
-            var loading = false;
-            int generation = 0;
+            // Each checkbox carries its component code in Tag, which the compare step reads.
+            var choices = amountKeys.Select((key, i) => new CheckBox { Content = names[i], Tag = key }).ToArray();
+            form.basis = basis;
+            form.choices = choices;
+            form.results = UI.Stack();
+            form.reason = new TextBox { Header = "Reconciliation notes", AcceptsReturn = true, MaxLength = 2000, MinHeight = 70 };
+            form.confirm = new CheckBox { Content = "I checked the recognition basis and original authority statement" };
             // Changing the basis clears the review and unticks every amount, so a saved comparison
             // always matches the basis it was made on. The loading flag stops a basis change made
             // during a request from unticking the boxes.
-            basis.SelectionChanged += (_, _) => { review = null; if (!loading) foreach (var choice in choices) choice.IsChecked = false; };
+            basis.SelectionChanged += (_, _) => { form.review = null; if (!form.loading) foreach (var choice in choices) choice.IsChecked = false; };
             // Any tick change also clears the review, so the save step cannot reuse a comparison
             // made for a different set of amounts.
-            foreach (var choice in choices) { choice.Checked += (_, _) => review = null; choice.Unchecked += (_, _) => review = null; }
-            Button preview = null!;
-            preview = UI.Action("Compare amounts", async () =>
-            {
-                if (cancel.IsCancellationRequested || owner != SessionOwner) return;
-                preview.IsEnabled = false;
-                loading = true;
-                // Each click takes a new generation number. A slower earlier reply that arrives
-                // late sees a newer generation and is ignored instead of overwriting later
-                // results.
-                var requestGeneration = ++generation;
-                review = null; results.Children.Clear(); results.Children.Add(UI.Progress());
-                try
-                {
-                    var selected = Enumerable.Range(0, choices.Length).Where(i => choices[i].IsChecked == true).Select(i => amountKeys[i]).ToArray();
-                    var current = await api.ReconciliationAsync(calendar.Id, item.Id, selected, basis.SelectedIndex == 0 ? "liability_due" : "paid_to_statutory_bodies", cancel.Token);
-                    // The result is dropped unless this is still the latest request, the same
-                    // session and window, and every amount box was ticked; a partial selection
-                    // never becomes the saved review.
-                    if (cancel.IsCancellationRequested || owner != SessionOwner || requestGeneration != generation || selected.Length != choices.Length) return;
-                    review = current;
-                    results.Children.Clear();
-                    // Saving without notes is only offered when every row is a confirmed match, or
-                    // a confirmed variance that carries a revision id.
-                    var ready = current.Rows.All(x => x.Status == "match_confirmed" || (x.Status == "variance_confirmed" && x.RevisionId is not null));
-                    foreach (var row in current.Rows)
-                    {
-                        results.Children.Add(UI.StatusRow($"{row.Label}: {row.AmountNumber}", row.Status switch
-                        {
-                            "match_confirmed" => "Comparison confirmed",
-                            "variance_confirmed" => $"Comparison recorded · {row.DifferenceNumber}",
-                            "variance_review_required" => $"Comparison recorded · {row.DifferenceNumber}; notes required",
-                            "accounts_unavailable" => "Review the posted transactions for this reporting period",
-                            "source_unavailable" => "Choose payroll approved for this period or another filing type",
-                            _ => "Choose payroll approved for this period or another filing type"
-                        }, row.Status is "match_confirmed" or "variance_confirmed" ? StatusTone.Positive : row.Status is "variance_review_required" or "accounts_unavailable" ? StatusTone.Attention : StatusTone.Critical));
-                    }
-                    results.Children.Add(UI.Muted(ready ? "These amounts match the source records reviewed. Enter any notes, then confirm." : "Choose a payroll basis that reconciles fully before saving a comparison without notes."));
-                }
-                finally { loading = false; if (!cancel.IsCancellationRequested && requestGeneration == generation) preview.IsEnabled = true; }
-            });
+            foreach (var choice in choices) { choice.Checked += (_, _) => form.review = null; choice.Unchecked += (_, _) => form.review = null; }
+            form.preview = UI.Action("Compare amounts", () => _ = form.Load());
             var forms = new List<UIElement> { UI.Text($"{item.Title} · {calendar.Period}", 18, true), basis };
             forms.AddRange(choices);
-            forms.Add(preview);
-            forms.Add(results);
-            forms.Add(reason);
-            forms.Add(confirm);
+            forms.Add(form.preview);
+            forms.Add(form.results);
+            forms.Add(form.reason);
+            forms.Add(form.confirm);
             forms.Add(UI.Action("Reconciliation help", () => ProductHelp("payroll-reconciliation")));
-            await PayrollForm("Reconcile statutory payment", "Save reconciliation", forms.ToArray(), "compliance-reconciliation", () =>
-            {
-                if (!confirm.IsChecked.GetValueOrDefault()) throw new ArgumentException("Confirm the source authority statement was reviewed.");
-                if (review is not ComplianceReconciliation current) throw new InvalidOperationException("Compare the remittance amounts first.");
-                var selected = Enumerable.Range(0, choices.Length).Where(i => choices[i].IsChecked == true).Select(i => amountKeys[i]).ToArray();
-                // Every remittance row must be selected; with four amount keys the save needs four
-                // ticked boxes and four returned rows.
-                if (selected.Length != current.Rows.Count) throw new InvalidOperationException("Compare every reviewable remittance.");
-                var notes = reason.Text.Trim();
-                // Blank notes are allowed only when every row is a confirmed match or a confirmed
-                // variance. Any other status needs a written note.
-                if (string.IsNullOrWhiteSpace(notes) && current.Rows.Any(x => x.Status is not ("match_confirmed" or "variance_confirmed"))) throw new InvalidOperationException("Choose a matching payroll basis to save blank notes, or enter your reconciliation note.");
-                return new
-                {
-                    action = "reconcile_remittance",
-                    calendarId = calendar.Id,
-                    itemId = item.Id,
-                    reportingBasis = current.Basis,
-                    includedAmounts = selected,
-                    reason = notes,
-                    sourceConfirmed = true,
-                    expected = new
-                    {
-                        updated = calendar.Updated,
-                        action = "comparison",
-                        basis = current.Basis,
-                        revision = current.Revision
-                    }
-                };
-            });
+            await PayrollForm("Reconcile statutory payment", "Save reconciliation", forms.ToArray(), "compliance-reconciliation", form.Prepare);
         }
         finally { cancel.Cancel(); reconciliationOpening = false; }
     }

@@ -129,7 +129,7 @@ namespace ObbeLio.Windows
             });
         }
 
-        private async Task Compliance(CancellationToken ct)
+        private async Task ComplianceCalendarWorkspace(CancellationToken ct)
         {
             ComplianceCalendar data = await api.ComplianceCalendarAsync(payrollPeriod, ct);
             // Each await is followed by a cancellation check so that a superseded load stops
@@ -142,16 +142,16 @@ namespace ObbeLio.Windows
             if (pending is not null)
                 ContentArea.Children.Add(UI.Panel(
                     UI.Text("Check the previous change", 17, true),
-                    UI.Action("Check result", () => CheckPayrollPending(pending, true)),
-                    UI.Action("Stop if not completed", () => CurrentPayrollPending = null)));
+                    UI.Action("Check result", () => _ = ResolvePayrollPending(pending, false)),
+                    UI.Action("Stop if not completed", () => _ = ResolvePayrollPending(pending, true))));
 
             CalendarDatePicker month = new()
             {
                 Header = "Obligation month",
                 Date = new DateTimeOffset(DateTime.ParseExact(data.Period + "-01", "yyyy-MM-dd", CultureInfo.InvariantCulture))
             };
-            // Picking another month reopens payroll for that month, formatted back to "yyyy-MM".
-            month.DateChanged += async (_, _) => await OpenPayroll(month.Date?.ToString("yyyy-MM"));
+            // Picking another month reloads the calendar for that month, formatted back to "yyyy-MM".
+            WirePayrollMonth(month);
             Button reminders = UI.Action("Your compliance reminders", async () => await ComplianceReminders());
             reminders.VerticalAlignment = VerticalAlignment.Bottom;
             ContentArea.Children.Add(UI.AdaptiveColumns(210, month, reminders));
@@ -217,21 +217,21 @@ namespace ObbeLio.Windows
                 {
                     if (item.ActiveEvidence is not null)
                         actions.Add(UI.Action("Correct acknowledgement",
-                            () => RecordComplianceEvidence(item.Key, "correct_acknowledged", item.ActiveEvidence!.Id)));
+                            () => _ = ComplianceEvidenceForm(data, item, true)));
                     else if (item.Applicability == "applicable")
                         actions.Add(UI.Action("Record acknowledgement",
-                            () => _ = RecordComplianceEvidence(item.Key, "acknowledged"), true));
+                            () => _ = ComplianceEvidenceForm(data, item, false), true));
                 }
                 // Reconciliation is offered only for payment deadlines that already have an active
                 // acknowledgement, whose id is passed along.
                 if (data.CanManage && session?.Capabilities.Contains("payroll.settings.write") == true
                     && item.Action == "payment" && item.ActiveEvidence is not null)
                     actions.Add(UI.Action("Reconcile payroll",
-                        () => _ = RecordPaymentReconciliation(item.Key, item.ActiveEvidence!.Id)));
+                        () => _ = ComplianceReconciliationForm(data, item)));
                 // Coverage review needs only the server flag plus a pack version on the profile,
                 // not the write capability.
                 if (data.CanManage && data.Profile.PackVersionId is long pack)
-                    actions.Add(UI.Action("Review coverage", () => OpenPayroll(pack: pack)));
+                    actions.Add(UI.Action("Review coverage", () => OpenComplianceCoverage(data, pack)));
                 // The action bar is added only when at least one action applies.
                 if (actions.Count > 0) row.Children.Add(UI.Actions(actions.ToArray()));
                 ContentArea.Children.Add(UI.Section(row));

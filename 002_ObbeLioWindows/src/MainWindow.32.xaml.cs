@@ -28,7 +28,7 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task Home()
+    private async Task ComplianceReminders()
     {
         // The session owner is captured before each await so that a dialog or response arriving
         // after a sign-out or account switch is dropped instead of shown to the new user.

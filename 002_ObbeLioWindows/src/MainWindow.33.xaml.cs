@@ -8,18 +8,18 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-	private async Task EmploymentDialogAsync(Func<object> payload,string title,params UIElement[] fields)
+	private async Task EmploymentForm(string title,UIElement[] fields,Func<object> payload)
 	{
-		// Owner, client and key are captured up front so the save runs against the session the
-		// dialog was opened in, even if those fields change meanwhile.
-		var owner=SessionOwner;var client=api;var key=EmploymentPendingKey;var feedback=UI.Muted("");
-		var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new ScrollViewer{Content=UI.Stack(fields.Concat(new[]{feedback}).ToArray())},PrimaryButtonText="Save decision",CloseButtonText="Cancel"};
+		// Owner, client and key are captured up front in EmploymentActionForm so the save runs against the session the
+		// dialog was opened in, even if those fields change meanwhile; currentCheck keeps a changed session from storing
+		// the pending operation.
+		var form=new EmploymentActionForm{owner=SessionOwner,window=this,client=api,key=EmploymentPendingKey,payload=payload,feedback=UI.Muted("")};form.currentCheck=form.IsCurrent;var token=activeToken;
+		form.dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new ScrollViewer{Content=UI.Stack(fields.Concat(new[]{form.feedback}).ToArray())},PrimaryButtonText="Save decision",CloseButtonText="Cancel"};
 		// The click is always cancelled and the button deferred so the dialog stays open while the
-		// save runs; only a recorded change, or a non-idle state afterwards, hides it. The request
-		// is written to the pending store before the call so an interrupted save survives and
-		// triggers a reload later.
-		bool changed=false;dialog.PrimaryButtonClick+=async(_,args)=>{args.Cancel=true;var deferral=args.GetDeferral();try{var request=payload();await store.WriteAsync(key,request);LocalEmployee?employee;var clear=await RunExpectedChangeAsync(new("Employment change",async()=>(employee=await client.SetEmploymentAsync(request))is null?"The employee's current details changed. The update log has been refreshed.":"The change for "+employee.FullName+" was recorded at "+(employee.EffectiveTo??"now")+". The update log has been refreshed."),owner);if(clear)await store.ClearAsync(EmploymentPendingKey);try{await LoadArea();}catch(ApiException exception){if(!IsSessionRole(exception))await EmploymentDialogAsync(payload,title,fields);}clear=!Idle||clear;if(clear)dialog.Hide();}catch(ApiException exception)when(exception.StatusCode is 401 or 403){Disconnected();await ShowNoticeAsync("Session expired","Sign in or refresh access to continue.");dialog.Hide();}catch(Exception exception)when(exception is not ApiException&&!cancellationSource.IsCancellationRequested){UpdateFailure(Operation,exception);feedback.Text=UpdateMessage;}finally{busy=false;deferral.Complete();}};
-		await UI.ShowThemedAsync(dialog);if(changed||await store.ReadAsync<PendingEmployment>(key)is not null)await LoadArea(null);
+		// save runs; only a confirmed change hides it. The operation id is written to the pending store before the call
+		// so an interrupted save survives and can be checked or stopped later (RecoverEmployment).
+		form.dialog.PrimaryButtonClick+=async(_,args)=>{args.Cancel=true;var deferral=args.GetDeferral();try{var request=form.payload();var operation=Guid.NewGuid();await store.SaveAsync(form.key,new PendingEmployment(operation),form.currentCheck);var receipt=await form.client.ChangeEmploymentAsync(request,operation,connectionLifetime.Token);var clear=receipt.Confirmed&&form.IsCurrent();if(clear)store.Remove(form.key);form.changed=clear;form.feedback.Text=receipt.Message;if(clear)form.dialog.Hide();}catch(ApiException exception)when(exception.StatusCode is 401 or 403){form.dialog.Hide();await ConfirmSessionRejection(exception,token,connectionLifetime.Token);await ShowNoticeAsync("Session expired","Sign in or refresh access to continue.");}catch(ApiException exception){store.Remove(form.key);form.feedback.Text=Friendly(exception);}catch(Exception exception)when(!connectionLifetime.IsCancellationRequested){form.feedback.Text=exception is ArgumentException?exception.Message:Friendly(exception);}finally{deferral.Complete();}};
+		await UI.ShowThemedAsync(form.dialog);if(form.changed||await store.ReadAsync<PendingEmployment>(form.key)is not null)await LoadArea(null);
 	}
 	private async Task HoldSaleAsync()
 	{
@@ -37,23 +37,26 @@ public sealed partial class MainWindow : Window
 		var held=new HeldRetailBasket(operation,name,DateTimeOffset.UtcNow,basket.ToArray());
 		await SwitchRetailBasket(connection,operation,Guid.NewGuid(),Array.Empty<BasketLine>(),heldRetailBaskets.Append(held).ToArray());
 	}
-	private async Task LeaveForm(string title,UIElement[] fields,Func<object> payload,bool planning,bool request)
+	private async Task LeaveForm(string title,UIElement[] fields,Func<object> payload,bool request,bool planning=false)
 	{
-		var owner=SessionOwner;var client=api;var pendingKey=LeavePendingKey;var feedback=UI.Muted("");
-		var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new ScrollViewer{Content=UI.Stack(fields.Concat(new[]{feedback}).ToArray())},PrimaryButtonText="Save",CloseButtonText="Cancel"};
-		// The value is stored as pending before saving and cleared only when the change completes;
-		// a 401 or 403 drops the session and closes the dialog instead of showing an inline error.
-		bool changed=false;dialog.PrimaryButtonClick+=async(_,args)=>{args.Cancel=true;var deferral=args.GetDeferral();try{var value=payload();await store.WriteAsync(pendingKey,value);var clear=await RunExpectedChangeAsync(new(planning?"Leave plan":"Leave request",async()=>await client.SaveLeaveAsync(value,planning,request)),owner);if(clear)await store.ClearAsync(pendingKey);changed=clear;if(clear)dialog.Hide();}catch(ApiException exception)when(exception.StatusCode is 401 or 403){Disconnected();await ShowNoticeAsync("Session expired","Sign in or refresh access to continue.");dialog.Hide();}catch(Exception exception)when(exception is not ApiException&&!cancellationSource.IsCancellationRequested){UpdateFailure(Operation,exception);feedback.Text=UpdateMessage;}finally{deferral.Complete();}};
+		var form=new LeaveActionForm{owner=SessionOwner,window=this,client=api,pendingKey=LeavePendingKey,payload=payload,request=request,planning=planning,feedback=UI.Muted("")};form.currentCheck=form.IsCurrent;var token=activeToken;
+		form.dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=new ScrollViewer{Content=UI.Stack(fields.Concat(new[]{form.feedback}).ToArray())},PrimaryButtonText="Save",CloseButtonText="Cancel"};
+		// The operation id is stored as pending before saving and cleared only when the change is confirmed;
+		// a 401 or 403 drops the session and closes the dialog instead of showing an inline error. Leave requests go to
+		// the request commands, plans and blackouts to the planner commands, and the rest to the ledger commands.
+		form.dialog.PrimaryButtonClick+=async(_,args)=>{args.Cancel=true;var deferral=args.GetDeferral();try{var value=form.payload();var operation=Guid.NewGuid();var ct=connectionLifetime.Token;await store.SaveAsync(form.pendingKey,new PendingLeave(operation),form.currentCheck);var receipt=await(form.request?form.client.ChangeLeaveRequestAsync(value,operation,ct):form.planning?form.client.ChangeLeavePlanAsync(value,operation,ct):form.client.LeaveCommandAsync(value,operation,ct));var clear=receipt.Confirmed&&form.IsCurrent();if(clear)store.Remove(form.pendingKey);form.changed=clear;form.feedback.Text=receipt.Message;if(clear)form.dialog.Hide();}catch(ApiException exception)when(exception.StatusCode is 401 or 403){form.dialog.Hide();await ConfirmSessionRejection(exception,token,connectionLifetime.Token);await ShowNoticeAsync("Session expired","Sign in or refresh access to continue.");}catch(ApiException exception){store.Remove(form.pendingKey);form.feedback.Text=Friendly(exception);}catch(Exception exception)when(!connectionLifetime.IsCancellationRequested){form.feedback.Text=exception is ArgumentException?exception.Message:Friendly(exception);}finally{deferral.Complete();}};
 		// The area reloads after closing when a save finished or a pending leave entry is still
 		// stored, including after a cancel.
-		await UI.ShowThemedAsync(dialog);if(changed||await store.ReadAsync<PendingLeave>(pendingKey)is not null)await LoadArea(null);
+		await UI.ShowThemedAsync(form.dialog);if(form.changed||await store.ReadAsync<PendingLeave>(form.pendingKey)is not null)await LoadArea(null);
 	}
 	private async Task LeavePlanDialogAsync(LeavePlanRow row)
 	{
 		// Units are stored in thousandths of a day, so 2500 shows as 2.5 days.
 		var panel=UI.Stack(new UIElement[]{UI.Text(row.FirstDate+" to "+row.LastDate,14,false),UI.Text((row.UnitsMilli/1000m).ToString()+" days · "+row.Status,14,false),UI.Muted(row.Reason)});
 		var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=row.Employee,Content=panel,CloseButtonText="Close"};
-		if(row.CanChange){panel.Children.Add(UI.Action("Edit plan",()=>{dialog.Hide();_=EditLeavePlanAsync(row);},false));foreach(var chosen in new[]{"submit","cancel"})panel.Children.Add(UI.Action(chosen=="submit"?"Request these dates":"Cancel plan",()=>{dialog.Hide();_=ChangeLeavePlanAsync(row,chosen);},chosen=="submit"));}
+		// Each action hides this dialog before its own form opens (LeavePlanActions, LeavePlanStatusChange).
+		var plan=new LeavePlanActions{dialog=dialog,window=this,row=row};
+		if(row.CanChange){panel.Children.Add(UI.Action("Edit plan",plan.Edit,false));foreach(var chosen in new[]{"submit","cancel"})panel.Children.Add(UI.Action(chosen=="submit"?"Request these dates":"Cancel plan",new LeavePlanStatusChange{chosen=chosen,plan=plan}.Confirm,chosen=="submit"));}
 		await UI.ShowThemedAsync(dialog);
 	}
 }

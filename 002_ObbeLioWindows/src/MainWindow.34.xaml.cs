@@ -15,11 +15,12 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task PlanLeaveAsync(LeavePlanRow? saved)
+    private async Task LeavePlanEditor(LeavePlanRow? saved = null)
     {
         // Capture the session owner before any await so that results arriving after a sign-out or
         // a user switch can be dropped instead of shown.
         var owner = SessionOwner;
+        var scope = new lj { saved = saved!, window = this, owner = owner };
         LeaveAccountIndex data = await api.LeaveAccountsAsync(saved?.Employee ?? "", 1, connectionLifetime.Token);
 
         // The session changed while the accounts were loading, so nothing is shown for the old
@@ -33,13 +34,13 @@ public sealed partial class MainWindow : Window
         {
             Header = "Employee",
             ItemsSource = data.People,
-            SelectedItem = data.People.FirstOrDefault(p => p.Id == saved?.Input.Employee)
+            SelectedItem = data.People.FirstOrDefault(scope.IsSavedEmployee)
         };
         var type = new ComboBox
         {
             Header = "Leave type",
             ItemsSource = data.LeaveTypes,
-            SelectedItem = data.LeaveTypes.FirstOrDefault(t => t.Id == saved?.Input.LeaveType)
+            SelectedItem = data.LeaveTypes.FirstOrDefault(scope.IsSavedType)
         };
         var from = new CalendarDatePicker
         {
@@ -73,7 +74,7 @@ public sealed partial class MainWindow : Window
         // Filtering replaces the items source, so a selected employee who no longer matches the
         // query may be cleared from the box.
         var search = Search("Find an employee", query => employee.ItemsSource = data.People.Where(p => p.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)));
-        LeaveInput? input = null;
+        LeavePlanInput? input = null;
         LeavePlanReview? review = null;
         var dialog = new ContentDialog
         {
@@ -108,16 +109,18 @@ public sealed partial class MainWindow : Window
                     args.Cancel = true;
                     return;
                 }
-                var parsed = LeaveInput.Parse(person.Id, leaveType.Id, ((DateTimeOffset)from.Date).ToString("yyyy-MM-dd"), ((DateTimeOffset)until.Date).ToString("yyyy-MM-dd"),
-                    duration.SelectedIndex switch { 1 => "first_half", 2 => "second_half", _ => "full_day" });
-                review = await api.PlanLeaveAsync(parsed, connectionLifetime.Token);
+                // An edit carries the saved plan's id and revision, so it is checked against the row
+                // the user opened.
+                var parsed = new LeavePlanInput(person.Id, leaveType.Id, ((DateTimeOffset)from.Date).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ((DateTimeOffset)until.Date).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    duration.SelectedIndex switch { 1 => "first_half", 2 => "second_half", _ => "full_day" }, reason.Text.Trim(), null, saved?.Id, saved?.Revision);
+                review = await api.ReviewLeavePlanAsync(parsed, connectionLifetime.Token);
                 // Assign input only after the plan call succeeds, so both values are set together
                 // or both stay null.
                 input = parsed;
             }
-            catch (AbsenceRequestException problem)
+            catch (Exception problem) when (problem is not OutOfMemoryException)
             {
-                feedback.Text = problem.Detail ?? problem.Message;
+                feedback.Text = Friendly(problem);
                 args.Cancel = true;
             }
             finally
@@ -144,9 +147,9 @@ public sealed partial class MainWindow : Window
         content.Children.Add(UI.Table(["Date", "Available staff", "Away"], review.Capacity.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => new[] { p.Key, p.Value.MinimumRemaining?.ToString() ?? "0", p.Value.MaximumAway.ToString(CultureInfo.InvariantCulture) })));
         if (review.Eligible)
         {
-            // The version token from the saved plan takes precedence, so an edit is checked
-            // against the row the user opened rather than the fresh review.
-            await LeaveForm("Save leave plan", [content, UI.Muted(input.Reason)], () => new LeavePlanWrite("save", input, saved?.UpdatedAt ?? review.UpdatedAt, null, null), false, true);
+            // The save carries the review's revision, so it applies to exactly the dates that were
+            // checked.
+            await LeaveForm("Save leave plan", [content, UI.Muted(input.Reason)], () => input with { ReviewRevision = review.Revision }, false, true);
             return;
         }
         // An ineligible plan can only be reviewed here, because this dialog offers no save path.
@@ -171,7 +174,7 @@ public sealed partial class MainWindow : Window
             // Each action records its decision and then hides the dialog, and the follow-up form
             // runs only after the dialog has closed.
             if (row.CanApprove) { buttons.Add(UI.Action("Approve", () => { decision = "approve"; dialog.Hide(); }, true)); buttons.Add(UI.Action("Decline", () => { decision = "reject"; dialog.Hide(); }, false)); }
-            if (row.CanCancel) { buttons.Add(UI.Action("Cancel leave", () => { decision = JsonApi.CancelAction; dialog.Hide(); }, false)); }
+            if (row.CanCancel) { buttons.Add(UI.Action("Cancel leave", () => { decision = "cancel"; dialog.Hide(); }, false)); }
             if (buttons.Count > 0) { content.Children.Add(UI.Actions(buttons.ToArray())); }
         }
         dialog.Content = new ScrollViewer { Content = content };
@@ -183,56 +186,29 @@ public sealed partial class MainWindow : Window
         var reason = new TextBox { Header = "Reason", MaxLength = 4000, AcceptsReturn = true };
         // Approval shows only a summary and sends no reason. Declines and cancellations send the
         // trimmed reason text.
-        await LeaveForm(decision == "approve" ? "Approve leave" : decision == "reject" ? "Decline leave" : "Cancel leave", decision == "approve" ? [UI.Text($"{row.Date} · {row.Type}", 14, false)] : [reason], () => decision == "approve" ? new LeavePlanWrite("review", null, null, row, "approve") : new LeavePlanWrite("review", null, null, row, decision, reason.Text.Trim()), true, false);
+        await LeaveForm(decision == "approve" ? "Approve leave" : decision == "reject" ? "Decline leave" : "Cancel leave", decision == "approve" ? [UI.Text($"{row.Date} · {row.Type}", 14, false)] : [reason], () => decision == "approve" ? new { action = "approve", requestId = row.Id, revision = row.Revision, reason = (string?)null } : new { action = decision, requestId = row.Id, revision = row.Revision, reason = (string?)reason.Text.Trim() }, true, false);
     }
 
     private async Task CloseLeaveYearAsync(LeaveAccountDetail data)
     {
-        var owner = SessionOwner;
-        var on = new CalendarDatePicker { Header = "First day of the new leave year", Date = DateTimeOffset.Now };
-        var feedback = UI.Muted("");
-        LeaveYearReview? review = null;
-        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Review leave year", Content = UI.Stack(on, feedback), PrimaryButtonText = "Review", CloseButtonText = "Cancel" };
-        dialog.PrimaryButtonClick += async (_, args) =>
-        {
-            var deferral = args.GetDeferral();
-            feedback.Text = "Reviewing balance and carry…";
-            review = null;
-            try
-            {
-                if (on.Date is null)
-                {
-                    feedback.Text = "Choose the first day of the new leave year.";
-                    args.Cancel = true;
-                }
-                else
-                {
-                    // A review is requested only when a date is chosen. A missing date keeps the
-                    // dialog open with a prompt.
-                    review = await api.ReviewLeaveYearCloseAsync(new(on.Date.Value.ToString("yyyy-MM-dd"), null), connectionLifetime.Token);
-                }
-            }
-            catch (AbsenceRequestException problem)
-            {
-                feedback.Text = problem.Detail ?? problem.Message;
-                args.Cancel = true;
-            }
-            finally
-            {
-                deferral.Complete();
-            }
-        };
-        await UI.ShowThemedAsync(dialog);
-        if (review is null || owner != SessionOwner)
+        // The review dialog's state, its Review click and the closing payload live in
+        // LeaveYearEndForm.
+        var form = new LeaveYearEndForm { window = this, owner = SessionOwner, data = data, feedback = UI.Muted("") };
+        form.on = new CalendarDatePicker { Header = "First day of the new leave year", Date = DateTimeOffset.Now };
+        form.dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Review leave year", Content = UI.Stack(form.on, form.feedback), PrimaryButtonText = "Review", CloseButtonText = "Cancel" };
+        form.dialog.PrimaryButtonClick += form.OnReviewClick;
+        await UI.ShowThemedAsync(form.dialog);
+        var review = form.review;
+        if (review is null || form.owner != SessionOwner)
         {
             return;
         }
-        CheckBox check = new() { Content = "Closing balance and accrual have been reviewed." };
-        var reason = new TextBox { Header = "Reconciliation reference", MaxLength = 4000 };
-        // on.Date is non-null here, because a review exists only when a date was chosen. The
-        // commit echoes the review's balance version, findings digest and request identifiers so
-        // the close applies to exactly what was reviewed.
-        await LeaveForm("Close leave year", [UI.Text($"Unused: {review.BalanceUnitsMilli / 1000m} days", 14, false), UI.Text($"Carry forward: {review.CarryUnitsMilli / 1000m} days", 14, false), UI.Text($"Expires at close: {review.ForfeitedUnitsMilli / 1000m} days", 14, false), UI.Muted(review.ExpiresOn is null ? "No carry expiry." : $"Carried days expire on {review.ExpiresOn}"), check, reason], () => new LeavePlanWrite("year", null, null, Input: new LeaveYearCommit(on.Date!.Value.ToString("yyyy-MM-dd"), review.BalanceVersion, review.FindingsDigest, check.IsChecked == true, reason.Text.Trim(), null, review.RequestId, review.RequestDigest)), false, false);
+        // The box is sent as forfeit_carryover; left clear, carried days are kept.
+        form.check = new() { Content = "Forfeit the days that expire at close." };
+        form.reason = new TextBox { Header = "Reconciliation reference", MaxLength = 4000 };
+        // The close echoes the review's account revision and review revision, so it applies to
+        // exactly what was reviewed.
+        await LeaveForm("Close leave year", [UI.Text($"Unused: {review.BalanceUnitsMilli / 1000m} days", 14, false), UI.Text($"Carry forward: {review.CarryUnitsMilli / 1000m} days", 14, false), UI.Text($"Expires at close: {review.ForfeitedUnitsMilli / 1000m} days", 14, false), UI.Muted(review.ExpiresOn is null ? "No carry expiry." : $"Carried days expire on {review.ExpiresOn}"), form.check, form.reason], form.Payload, false, false);
     }
 
     private static async Task SetImageSourceAsync(byte[] bytes, BitmapImage bitmap)

@@ -40,7 +40,8 @@ public sealed partial class MainWindow : Window
   }
   async Task ReviewEmploymentAsync(EmploymentOptions options)
   {
-    var owner=SessionOwner;
+    // The dialog's state, its person searches and its review step live in EmploymentReviewForm.
+    var form=new EmploymentReviewForm{window=this,owner=SessionOwner,feedback=UI.Muted("")};
     var emp=new ComboBox{Header="Employee",ItemsSource=options.People};var mgr=new ComboBox{Header="Review manager",ItemsSource=options.People};var pack=new ComboBox{Header="Compliance pack",ItemsSource=options.Packs};
     var kind=new ComboBox{Header="Review",ItemsSource=new[]{"Probation","Notice","Retirement forecast"},SelectedIndex=0};var on=new CalendarDatePicker{Header="Decision date",Date=DateTimeOffset.Now};
     var given=new CalendarDatePicker{Header="Notice given",Date=DateTimeOffset.Now};var last=new CalendarDatePicker{Header="Last working date",Date=DateTimeOffset.Now};
@@ -48,32 +49,26 @@ public sealed partial class MainWindow : Window
     var waiver=new CheckBox{Content="Unserved notice waived by agreement"};var pay=new CheckBox{Content="Unserved notice is due as notice pay"};
     var reason=new TextBox{Header="Reason / document reference",MaxLength=4000,AcceptsReturn=true};
     var notice=UI.Stack(given,last,separation,waiver,pay);notice.Visibility=Visibility.Collapsed;
+    form.notice=notice;form.kind=kind;form.employee=emp;form.manager=mgr;form.pack=pack;form.on=on;form.given=given;form.last=last;form.separation=separation;form.waiver=waiver;form.pay=pay;form.reason=reason;
     // The notice fields only matter for a Notice review, so they are shown only when it is
     // selected.
-    kind.SelectionChanged+=(_,_)=>notice.Visibility=Equals(kind.SelectedItem,"Notice")?Visibility.Visible:Visibility.Collapsed;
-    var feedback=UI.Muted("");Dictionary<string,object?>? input=null;EmploymentTermDecision? review=null;
-    var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="New employment review",Content=new ScrollViewer{Content=UI.Stack(kind,Row("Find employee",emp),emp,Row("Find manager",mgr),mgr,pack,on,notice,reason,feedback)},PrimaryButtonText="Review terms",CloseButtonText="Cancel"};
-    // The deferral holds the dialog while the calculation runs. Each press sends a fresh
-    // request_id and idempotency key, so a recalculation is never treated as a repeat of an
-    // earlier one. Notice fields are sent even when the review kind is not Notice.
-    dialog.PrimaryButtonClick+=async(_,e)=>{var d=e.GetDeferral();try{feedback.Text="Calculating exact terms…";var command=new Dictionary<string,object?>{["request_id"]=Guid.NewGuid(),["idempotency_key"]=Guid.NewGuid().ToString(),["employee_id"]=((EmploymentPerson)emp.SelectedItem).Id,["manager_id"]=((EmploymentPerson)mgr.SelectedItem).Id,["kind"]=kind.Selected(),["pack"]=pack.Selected(),["decision_date"]=on.Date.Value.LocalDateTime.Date,["notice_given"]=given.Date.Value.LocalDateTime.Date,["last_working_date"]=last.Date.Value.LocalDateTime.Date,["separation_reason"]=separation.Selected(),["notice_waived"]=waiver.IsChecked==true,["notice_pay"]=pay.IsChecked==true,["reason"]=reason.Text.Trim()};
-      // The dialog is kept open after a successful calculation so the user can read the result.
-      // input and review are set only once the calculation succeeds, so a failed attempt leaves
-      // any earlier result in place.
-      var result=await api.CalculateAsync(command);input=command;review=result;dialog.CloseButtonText="Cancel";e.Cancel=true;feedback.Text="Review both computations and the imported policy/model interval, then confirm.";}catch(Exception error){ShowError(error);e.Cancel=true;}finally{d.Complete();}};
-    await UI.ShowThemedAsync(dialog);
-    // Confirmation follows whichever button closes the dialog, as long as one calculation
-    // succeeded and the session is unchanged.
-    if(input is null||review is null||owner!=SessionOwner)return;
+    kind.SelectionChanged+=form.OnKindChanged;
+    form.dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="New employment review",Content=new ScrollViewer{Content=UI.Stack(kind,form.PersonPicker("Find employee",emp),emp,form.PersonPicker("Find manager",mgr),mgr,pack,on,notice,reason,form.feedback)},PrimaryButtonText="Review terms",CloseButtonText="Cancel"};
+    // The review keeps the dialog open while the terms are calculated and closes it once they are
+    // back. Notice fields are sent even when the review kind is not Notice.
+    form.dialog.PrimaryButtonClick+=form.OnReviewClick;
+    await UI.ShowThemedAsync(form.dialog);
+    // Confirmation follows as long as one review succeeded and the session is unchanged.
+    if(form.input is null||form.review is null||form.owner!=SessionOwner)return;
     // The save carries the revision of the reviewed calculation, which ties the confirmation to
     // the exact terms the user saw.
-    input["review_revision"]=review.Revision;
-    await EmploymentForm("Confirm employment terms",new UIElement[]{UI.Table(new[]{"Term","Resolved value"},EmploymentLabels.Summary(review.Terms).Select(v=>new[]{v.Label,v.Value})),UI.Muted(reason.Text)},()=>api.SaveAsync(input,connectionLifetime.Token));
+    form.input["review_revision"]=form.review.Revision;
+    await EmploymentForm("Confirm employment terms",new UIElement[]{UI.Table(new[]{"Term","Resolved value"},EmploymentLabels.Summary(form.review.Terms).Select(v=>new[]{v.Label,v.Value})),UI.Muted(reason.Text)},form.ReviewInput);
   }
   async Task LeaveAsync()
   {
-    // The first load uses an empty search with a limit of 1, which fills the leave types and a
-    // minimal employee list before any search.
+    // The first load uses an empty search on page 1, which fills the leave types and a first
+    // employee list before any search.
     var owner=SessionOwner;var index=await api.LeaveAccountsAsync("",1,connectionLifetime.Token);
     if(owner!=SessionOwner)return;
     var employee=new ComboBox{Header="Employee",ItemsSource=index.People};
@@ -84,18 +79,18 @@ public sealed partial class MainWindow : Window
     // A new result set replaces the employee list. The previous choice is kept by Id if it is
     // still present and cleared otherwise. Cancelled searches are ignored silently, and results
     // that arrive after the session changes are discarded.
-    var search=Search("Find an employee",async word=>{try{var next=await api.LeaveAccountsAsync(word,limit:20,connectionLifetime.Token);if(owner==SessionOwner){var previous=(Person?)employee.SelectedItem;employee.ItemsSource=next.People;employee.SelectedItem=previous is null?null:next.People.FirstOrDefault(p=>p.Id==previous.Id);}}catch(OperationCanceledException){}catch(Exception error){ShowError(error);}});
-    ReportLeaveCommand? input=null;LeaveReview? review=null;
+    var search=Search("Find an employee",async word=>{try{var next=await api.LeaveAccountsAsync(word,1,connectionLifetime.Token);if(owner==SessionOwner){var previous=(LeavePerson?)employee.SelectedItem;employee.ItemsSource=next.People;employee.SelectedItem=previous is null?null:next.People.FirstOrDefault(p=>p.Id==previous.Id);}}catch(OperationCanceledException){}catch(Exception error){feedback.Text=Friendly(error);}});
+    LeaveRequestInput? input=null;LeaveRequestReview? review=null;
     var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="Request leave",Content=new ScrollViewer{Content=UI.Stack(search,employee,type,from,until,duration,reason,feedback)},PrimaryButtonText="Review request",CloseButtonText="Cancel"};
     dialog.PrimaryButtonClick+=async(_,e)=>{var d=e.GetDeferral();try{feedback.Text="Calculating dates and balance…";
       // Duration index 0 is full days, 1 the first half and 2 the second half. Picker dates keep
       // only the local calendar day, so any time of day is dropped.
-      var command=new ReportLeaveCommand(Guid.NewGuid(),Guid.NewGuid().ToString(),((Person)employee.SelectedItem).Id,(LeaveTypeOption)type.SelectedItem,from.Date.Value.LocalDateTime.Date,until.Date.Value.LocalDateTime.Date,duration.SelectedIndex switch{1=>LeaveDurationCodes.FirstHalf,2=>LeaveDurationCodes.SecondHalf,_=>LeaveDurationCodes.FullDays},reason.Text.Trim());
+      var command=new LeaveRequestInput((employee.SelectedItem as LeavePerson??throw new ArgumentException("Choose an employee.")).Id,(type.SelectedItem as LeaveChoice??throw new ArgumentException("Choose a leave type.")).Id,(from.Date??throw new ArgumentException("Choose the first leave date.")).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),(until.Date??throw new ArgumentException("Choose the last leave date.")).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),duration.SelectedIndex switch{1=>"first_half",2=>"second_half",_=>"full_day"},reason.Text.Trim());
       // As with employment reviews, a successful calculation keeps the dialog open, and
       // confirmation runs after it closes.
-      var result=await api.CalculateLeaveAsync(command);input=command;review=result;e.Cancel=true;}catch(Exception error){ShowError(error);e.Cancel=true;}finally{d.Complete();}};
+      var result=await api.ReviewLeaveRequestAsync(command,connectionLifetime.Token);input=command;review=result;e.Cancel=true;feedback.Text="Review the dates, then close this form to confirm.";}catch(Exception error){feedback.Text=error is ArgumentException?error.Message:Friendly(error);e.Cancel=true;}finally{d.Complete();}};
     await UI.ShowThemedAsync(dialog);
     if(input is null||review is null||owner!=SessionOwner)return;
-    await LeaveForm("Confirm leave request",new UIElement[]{UI.Text(employee.SelectedItem?.ToString()??"",20,true),UI.Text(type.SelectedItem?.ToString()??"",14),UI.Text(string.Join(", ",review.Dates)),UI.Muted(input.Reason)},()=>api.ReportLeaveAsync(input,connectionLifetime.Token),true,false);
+    await LeaveForm("Confirm leave request",new UIElement[]{UI.Text(employee.SelectedItem?.ToString()??"",20,true),UI.Text(type.SelectedItem?.ToString()??"",14),UI.Text(string.Join(", ",review.Dates)),UI.Muted(input.Reason)},()=>input with{Revision=review.Revision},true,false);
   }
 }

@@ -138,7 +138,7 @@ public sealed partial class MainWindow
                 null,
                 false,
                 "Open record")
-            { OpenRecord = record => { if (record.Source is LeavePlanRow item) _ = LeavePlanActions(item); } };
+            { OpenRecord = record => { if (record.Source is LeavePlanRow item) _ = LeavePlanDialogAsync(item); } };
             ContentArea.Children.Add(UI.Panel(table));
         }
         // The pager stores the chosen page on the tab and reloads it, so the page survives the
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
         ct.ThrowIfCancellationRequested();
         var pending = await store.ReadAsync<PendingLeave>(LeavePendingKey);
         ct.ThrowIfCancellationRequested();
-        ContentArea.Children.Add(UI.Actions(UI.Action("Request leave", () => _ = NewLeaveRequest(), true), UI.Action("Leave balances", () => Navigate("leave-ledger")), UI.Action("Leave planner", () => Navigate("leave-plans")), UI.Action("Help", () => ProductHelp("leave-policy"))));
+        ContentArea.Children.Add(UI.Actions(UI.Action("Request leave", () => _ = LeaveAsync(), true), UI.Action("Leave balances", () => Navigate("leave-ledger")), UI.Action("Leave planner", () => Navigate("leave-plans")), UI.Action("Help", () => ProductHelp("leave-policy"))));
         if (pending is not null) ContentArea.Children.Add(UI.Panel(UI.Text("Check the previous leave change", 14), UI.Action("Check result", () => _ = RecoverLeave(pending, false)), UI.Action("Stop if unsent", () => _ = RecoverLeave(pending, true))));
         // A new search resets to page 1, since the previous page number may not exist in the
         // filtered results.
@@ -169,7 +169,7 @@ public sealed partial class MainWindow
                 null,
                 false,
                 "Open record")
-            { ShowFilter = false, OpenRecord = record => { if (record.Source is LeaveRequestRow item) _ = LeaveRequestDetails(item); } };
+            { ShowFilter = false, OpenRecord = record => { if (record.Source is LeaveRequestRow item) _ = ReviewLeaveAsync(item); } };
             ContentArea.Children.Add(UI.Panel(table));
         }
         if (data.Pages > 1) ContentArea.Children.Add(UI.Pager(data.Page, data.Pages, selected => { tab.State = selected; ReloadWorkspace(tab); }));

@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
         var actions = new List<Button>();
         // Starting a new review is offered only while no interrupted change waits to be checked.
         if (options.CanManage && pending is null)
-            actions.Add(UI.Action("New review", () => NewEmploymentCase(options), true));
+            actions.Add(UI.Action("New review", () => ReviewEmploymentAsync(options), true));
         actions.Add(UI.Action("Help", () => ProductHelp("employment-policies")));
         ContentArea.Children.Add(UI.Actions([.. actions]));
         if (pending is not null)
@@ -195,6 +195,7 @@ public sealed partial class MainWindow : Window
         var employee = detail.Employee.TryGetProperty("name", out var name) ? name.GetString() ?? "Employee" : "Employee";
         if (ContentArea.Children.FirstOrDefault() is TextBlock title) title.Text = employee;
         ContentArea.Children.Add(UI.Stack(UI.Muted(EmploymentLabels.Kind(data.Kind)), UI.Status(data.Status, InfoBarSeverity.Informational)));
+        var scope = new EmploymentCaseScope { window = this, data = data, employee = employee, pending = pending! };
         var commands = new List<Button> { UI.Action("Employee record", () => OpenWorkspace("employee:" + data.EmployeeId, employee)) };
         if (Allowed("payroll.read")) commands.Add(UI.Action("Salary & payroll", () => OpenWorkspace("employee:" + data.EmployeeId, employee)));
         // Decisions are offered only to users who can manage, with no interrupted change pending,
@@ -205,12 +206,7 @@ public sealed partial class MainWindow : Window
             // The main review action goes first so that it leads the command row.
             commands.Insert(0, UI.Action("Record review", () => EmploymentDecision(data, "approve"), true));
             var decisions = new MenuFlyout();
-            void Add(string label, string action)
-            {
-                var item = new MenuFlyoutItem { Text = label };
-                item.Click += (_, _) => EmploymentDecision(data, action);
-                decisions.Items.Add(item);
-            }
+            void Add(string label, string action) => scope.AddDecision(decisions, label, action);
 
             if (data.Kind == "probation") { Add("Extend probation", "extend_probation"); Add("Confirm employment", "confirm_employment"); }
             if (data.Kind == "notice") { Add("Confirm separation", "complete_separation"); Add("Cancel notice", "cancel_notice"); }
@@ -222,21 +218,13 @@ public sealed partial class MainWindow : Window
         if (pending is not null)
         {
             ContentArea.Children.Add(UI.Panel(UI.SectionTitle("Check the previous change"),
-                UI.Actions(UI.Action("Check result", () => RecoverEmploymentCase(pending)),
-                    UI.Action("Stop if unsent", () => CancelEmploymentCase(pending)))));
+                UI.Actions(UI.Action("Check result", scope.RecoverEmployment),
+                    UI.Action("Stop if unsent", scope.RecoverEmploymentForced))));
         }
         ContentArea.Children.Add(UI.Section(UI.Stack(UI.SectionTitle("Employment terms"),
             UI.Table(["Term", "Resolved value"], EmploymentLabels.Summary(data.Terms).Select(value => new[] { value.Label, value.Value })))));
         ContentArea.Children.Add(UI.Section(UI.Stack(UI.SectionTitle("Decision history"),
             UI.Table(["Date", "Decision", "Reason"], Enumerable.Reverse(detail.History).Select(row => new[] { row.EffectiveOn, EmploymentLabels.Kind(row.Action), row.Reason })))));
-    }
-
-    private async Task EmploymentForm(string title, UIElement[] fields, Func<object> payload)
-    {
-        var dialog = new ContentDialog { XamlRoot = Content!.XamlRoot, Title = title, PrimaryButtonText = title, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary };
-        var message = Feedback();
-        var content = new StackPanel { Spacing = 12, MinWidth = 560, MaxWidth = 720 }; foreach (var field in fields) content.Children.Add(field); content.Children.Add(message);
-        dialog.Content = content; dialog.PrimaryButtonClick += (sender, e) => { if (sender is not ContentDialog current) return; message.IsOpen = false; Guard(current, e, () => CapturedAction(() => payload(), request => Logged(() => api.EmployeeAsync(request, null), "Employment decision saved", UI.InvalidateEmployment))); }; await dialog.ShowAsync();
     }
 
     private async Task RecoverEmployment(PendingEmployment pending, bool cancel)

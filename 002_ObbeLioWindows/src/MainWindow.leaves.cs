@@ -109,7 +109,7 @@ public sealed partial class MainWindow
             if (detail.Active)
             {
                 actions.Children.Add(UI.Action("Check accrual", () => LeaveAccrue(detail)));
-                actions.Children.Add(UI.Action("Close leave year", () => LeaveYearEnd(detail)));
+                actions.Children.Add(UI.Action("Close leave year", () => CloseLeaveYearAsync(detail)));
                 actions.Children.Add(UI.Action("Use my account for accrual", () => LeaveTakeAutomation(detail)));
             }
         }
@@ -245,42 +245,11 @@ public sealed partial class MainWindow
         var amount = new TextBox { Header = "Opening days before scheduled absences", Text = "0" };
         var reason = new TextBox { Header = "Reconciliation reference", MaxLength = 4000 };
         var feedback = UI.Muted("");
-        var search = UI.Action("Load leave policies", () => _ = LoadLeavePolicies(), false);
-        return LeaveForm("New leave opening", [employee, type, pack, on, search, policy, amount, reason, feedback], () =>
-        {
-            // If employee, leave type or policy is missing, the builder returns null and shows the
-            // required-fields message instead of a request. The pack is not sent; it is used only
-            // to load the policies.
-            var computed = employee.SelectedItem is not LeavePerson person || type.SelectedItem is not LeaveTypeChoice leaveType
-                || policy.SelectedItem is not LeaveRuleChoice selected ? null : new { operation = "opening", employeeId = person.Id,
-                leaveTypeId = leaveType.Id, leaveInitializationPolicyId = selected.Id, policyRevision = selected.Revision, effectiveDate =
-                on.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), unitsMilli = PolicyTermValues.Number(amount.Text, 3), reason = reason.Text.Trim() };
-            feedback.Text = computed is null ? Resources.Text("Leave_OpeningRequiredFields") : "";
-            return computed;
-        }, false);
-        async Task LoadLeavePolicies()
-        {
-            if (employee.SelectedItem is not LeavePerson person || type.SelectedItem is not LeaveTypeChoice leaveType
-                || pack.SelectedItem is not LeavePackChoice selectedPack)
-            { feedback.Text = Resources.Text("Leave_ChoosePersonTypePack"); return; }
-            // The old list is cleared before the server call, so a policy loaded for an earlier
-            // employee, type or pack cannot stay selected while the new list is loading.
-            policy.ItemsSource = null;
-            var rules = (await api.LeaveInitializationPoliciesForCreateAsync(leaveType.Id, selectedPack.Id, person.Id,
-                connectionLifetime!.Token))
-                .Where(choice => choice.Status == "active"
-                    && (!choice.PolicyEffectiveFrom.HasValue || !on.Date.HasValue
-                        || choice.PolicyEffectiveFrom.Value <= on.Date.Value.ToString("yyyy-MM-dd",
-                            System.Globalization.CultureInfo.InvariantCulture))
-                    && (!choice.PolicyEffectiveUntil.HasValue || !on.Date.HasValue
-                        || choice.PolicyEffectiveUntil.Value > on.Date.Value.ToString("yyyy-MM-dd",
-                            System.Globalization.CultureInfo.InvariantCulture)))
-                .OrderBy(choice => choice.Label, StringComparer.CurrentCulture).ToArray();
-            // When exactly one policy qualifies it is selected automatically. Otherwise the user
-            // has to choose one.
-            policy.ItemsSource = rules; policy.SelectedIndex = rules.Length == 1 ? 0 : -1;
-            feedback.Text = rules.Length == 0 ? Resources.Text("Leave_NoOpeningPolicy") : "";
-        }
+        // Loading the policies for the chosen pack and date, and building the request, live in
+        // LeaveOpeningForm; a missing employee, type, pack or policy is reported in the form.
+        var form = new LeaveOpeningForm { window = this, employee = employee, type = type, pack = pack, policy = policy, on = on, amount = amount, reason = reason, feedback = feedback };
+        var search = UI.Action("Load leave policies", form.LoadPolicies, false);
+        return LeaveForm("New leave opening", [employee, type, pack, on, search, policy, amount, reason, feedback], form.Payload, false);
     }
 
     private async Task LeaveBlackoutsWorkspace(CancellationToken ct)
