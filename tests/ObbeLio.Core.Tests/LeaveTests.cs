@@ -1,0 +1,263 @@
+using System.Text;
+using System.Text.Json;
+using ObbeLio.Core;
+using ObbeLio.Stubs;
+
+namespace ObbeLio.Core.Tests;
+
+/// <summary>Compliance calendar, leave (ledger, requests, planner, blackouts), employment reviews and Work ID cards.</summary>
+public class LeaveTests
+{
+    private static async Task<(ObbeLioServer Server, ObbeLioApi Api)> SignedIn(int year = 2025, int month = 6, int day = 16)
+    {
+        var server = new ObbeLioServer { Now = new DateTimeOffset(year, month, day, 8, 0, 0, TimeSpan.Zero) };
+        return (server, (await Harness.SignedIn(server)).Api);
+    }
+
+    [Fact]
+    public async Task Compliance_calendar_records_evidence_reconciles_and_reminds()
+    {
+        var (_, api) = await SignedIn(2025, 3, 20);
+        var calendar = await api.ComplianceCalendarAsync("2025-02", default);
+        var paye = calendar.Items.Single(i => i.Key == "paye");
+        Assert.Equal(("2025-03-10", "overdue", "payment"), (paye.DueOn, paye.Status, paye.Action));
+        Assert.Equal(calendar.Items.Count(i => i.Status == "overdue"), calendar.Overdue);
+
+        // As ComplianceEvidenceForm sends a new acknowledgement through PayrollForm.
+        var receipt = await api.PayrollWriteAsync("compliance-evidence", new
+        {
+            period_start = calendar.Period, resource_id = paye.Id, mode = "record", evidence_revision = paye.EvidenceRevision,
+            expected_source_digest = paye.SourceDigest, acknowledged_at = "2025-03-09", reference_number = "ZRA-1",
+            payment_acknowledged_fen = (long?)PolicyTermValues.Number("5000.00", 2), reason = "Portal receipt",
+            superseded_evidence_id = (long?)null, external_effect_confirmed = true
+        }, Guid.NewGuid(), default);
+        Assert.True(receipt.Confirmed);
+        paye = (await api.ComplianceCalendarAsync("2025-02", default)).Items.Single(i => i.Key == "paye");
+        Assert.Equal("acknowledged", paye.Status);
+        Assert.Equal("ZRA-1", paye.ActiveEvidence.Detail.GetProperty("reference").GetString());
+
+        // ReconciliationControls: compare every remittance, then save what Prepare builds.
+        string[] all = ["paye", "napsa_total", "nhima_total", "sdl_employer"];
+        Assert.False((await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all[..2], default)).Complete);
+        var review = await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all, default);
+        Assert.True(review.Complete && review.AcknowledgementCurrent && !review.SavedCurrent);
+        Assert.Equal(("4,000.00", "5,000.00", "1,000.00", 4), (review.PayrollTotal, review.AcknowledgedTotal, review.Difference, review.Metrics.Count));
+        await api.PayrollWriteAsync("compliance-reconciliation", new
+        {
+            review.Period, review.ObligationId, review.Components, review.Basis, review.Revision, review.LatestId, Reason = "Statement checked", Confirmed = true
+        }, Guid.NewGuid(), default);
+        var history = await api.ComplianceReconciliationHistoryAsync("2025-02", paye.Id, default);
+        Assert.Equal(("Statement checked", "1,000.00"), (Assert.Single(history.Items).Reason, history.Items[0].Difference));
+        Assert.True((await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all, default)).SavedCurrent);
+
+        var reminders = await api.ComplianceRemindersAsync(1, default);
+        Assert.Contains(reminders.Items, r => r.Period == "2025-02" && r.DueOn == "2025-03-10" && r.Title == paye.Title);
+    }
+
+    [Fact]
+    public async Task Leave_account_is_read_adjusted_and_its_year_end_reviewed()
+    {
+        var (_, api) = await SignedIn();
+        var row = Assert.Single((await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts);
+        var account = await api.LeaveAccountAsync(row.Id, "2025-06-16", default);
+        Assert.Equal(12_000, account.Balance.BalanceUnitsMilli);
+
+        // As LeaveAdjustment sends it through LeaveForm, under a stored operation id.
+        var operation = Guid.NewGuid();
+        object adjust = new
+        {
+            operation = "adjust", accountId = account.Id, revision = account.Revision, effectiveDate = "2025-06-02",
+            unitsMilli = PolicyTermValues.Number("-2.5", 3), reason = "Unpaid absence"
+        };
+        Assert.True((await api.LeaveCommandAsync(adjust, operation, default)).Confirmed);
+        Assert.True((await api.LeaveOperationAsync(operation, false, default)).Confirmed);
+        account = await api.LeaveAccountAsync(row.Id, "2025-06-16", default);
+        Assert.Equal((9_500, 2), (account.Balance.BalanceUnitsMilli, account.HistoryTotal));
+        Assert.Equal(12_000, (await api.LeaveAccountAsync(row.Id, "2025-06-01", default)).Balance.BalanceUnitsMilli);
+        // The same command sent again under a new operation carries a stale revision.
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.LeaveCommandAsync(adjust, Guid.NewGuid(), default))).StatusCode);
+
+        var yearEnd = await api.LeaveYearEndAsync(account.Id, "2025-07-01", default);
+        Assert.Equal((9_500L, 5_000L, 4_500L, account.Revision), (yearEnd.BalanceUnitsMilli, yearEnd.CarryUnitsMilli, yearEnd.ForfeitedUnitsMilli, yearEnd.Revision));
+    }
+
+    [Fact]
+    public async Task Stopping_an_unsent_leave_change_is_confirmed_as_cancelled()
+    {
+        var (_, api) = await SignedIn();
+        var unsent = Guid.NewGuid();
+        Assert.False((await api.LeaveOperationAsync(unsent, false, default)).Confirmed);
+        var stopped = await api.LeaveOperationAsync(unsent, true, default);
+        Assert.True(stopped.Confirmed && stopped.Cancelled);
+    }
+
+    [Fact]
+    public async Task Leave_request_is_reviewed_submitted_listed_and_approved()
+    {
+        var (_, api) = await SignedIn();
+        var input = new LeaveRequestInput(1, 1, "2025-06-20", "2025-06-23", "full_day", "Family visit");
+        var review = await api.ReviewLeaveRequestAsync(input, default);
+        Assert.Equal(["2025-06-20", "2025-06-23"], review.Dates);
+        Assert.True(review.PolicyManaged);
+        // Only the reviewed request is accepted, so LeaveAsync sends it with the review's revision.
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.ChangeLeaveRequestAsync(input, Guid.NewGuid(), default))).StatusCode);
+        await api.ChangeLeaveRequestAsync(input with { Revision = review.Revision }, Guid.NewGuid(), default);
+
+        var listed = Assert.Single((await api.LeaveRequestsAsync("Chanda", 1, default)).Requests);
+        Assert.Equal(("pending", true, "2025-06-20 – 2025-06-23"), (listed.Status, listed.CanApprove, listed.Date));
+        // ReviewLeaveAsync's approval.
+        await api.ChangeLeaveRequestAsync(new { action = "approve", requestId = listed.Id, revision = listed.Revision, reason = (string?)null }, Guid.NewGuid(), default);
+        Assert.Equal("approved", (await api.LeaveRequestsAsync("", 1, default)).Requests.Single().Status);
+        var account = (await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts.Single();
+        Assert.Equal(10_000, (await api.LeaveAccountAsync(account.Id, "2025-06-16", default)).Balance.ScheduledBalanceUnitsMilli);
+    }
+
+    [Fact]
+    public async Task Leave_plan_is_reviewed_saved_and_submitted()
+    {
+        var (_, api) = await SignedIn();
+        var input = new LeavePlanInput(2, 1, "2025-07-07", "2025-07-11", "full_day", "Holiday");
+        var review = await api.ReviewLeavePlanAsync(input, default);
+        Assert.True(review.Eligible);
+        Assert.Equal((5_000L, 5), (review.Requested.UnitsMilli, review.Capacity.Count));
+        // LeavePlanEditor saves the reviewed input with the review's revision.
+        await api.ChangeLeavePlanAsync(input with { ReviewRevision = review.Revision }, Guid.NewGuid(), default);
+        var plan = Assert.Single((await api.LeavePlansAsync(1, default)).Plans);
+        Assert.Equal((2L, "planned", 5_000L, true), (plan.EmployeeId, plan.Status, plan.UnitsMilli, plan.CanChange));
+        Assert.Equal(input.LeaveTypeId, plan.Input.LeaveTypeId);
+
+        // LeavePlanStatusChange: request these dates.
+        await api.ChangeLeavePlanAsync(new { target = "submit", plan_id = plan.Id, db_revision = plan.Revision }, Guid.NewGuid(), default);
+        Assert.Equal("requested", (await api.LeavePlansAsync(1, default)).Plans.Single().Status);
+    }
+
+    [Fact]
+    public async Task Blackout_period_is_saved_listed_and_flags_plans()
+    {
+        var (_, api) = await SignedIn();
+        var index = await api.LeavePlansAsync(1, default);
+        Assert.True(index.CanManageBlackouts);
+        Assert.Contains(index.Lookups!.Branches, b => b.Name == "Kabulonga");
+        // As LeaveBlackoutForm sends it: the end date is exclusive.
+        await api.ChangeLeavePlanAsync(new
+        {
+            kind = "blackout", from = "2025-12-22", until = "2025-12-27", departmentId = (long?)null, branchId = (long?)null, reason = "Stock count"
+        }, Guid.NewGuid(), default);
+        var block = Assert.Single((await api.LeavePlansAsync(1, default)).Blackouts!);
+        Assert.Equal(("2025-12-22", "2025-12-27", "active", true), (block.From, block.Until, block.Status, block.CanManage));
+
+        var review = await api.ReviewLeavePlanAsync(new LeavePlanInput(1, 1, "2025-12-24", "2025-12-30", "full_day", ""), default);
+        Assert.False(review.Eligible);
+        Assert.Equal(["2025-12-24", "2025-12-25", "2025-12-26"], review.Issues.Select(i => i.Date));
+
+        await api.ChangeLeavePlanAsync(new { operation = "archive_blackout", blackoutId = block.Id, revision = block.Revision }, Guid.NewGuid(), default);
+        Assert.Equal("archived", (await api.LeavePlansAsync(1, default)).Blackouts!.Single().Status);
+        Assert.True((await api.ReviewLeavePlanAsync(new LeavePlanInput(1, 1, "2025-12-24", "2025-12-30", "full_day", ""), default)).Eligible);
+    }
+
+    [Fact]
+    public async Task Employment_review_is_started_read_and_decided()
+    {
+        var (_, api) = await SignedIn();
+        var options = await api.EmploymentOptionsAsync("", default);
+        // As EmploymentReviewForm builds the review input.
+        var input = new Dictionary<string, object?>
+        {
+            ["action"] = "start_probation", ["employee_id"] = 3L, ["manager_id"] = 2L, ["pack_version_id"] = options.Packs[0].Id,
+            ["on"] = "2025-01-06", ["given_on"] = "2025-01-06", ["last_day"] = "2025-01-06", ["separation_kind"] = "resignation",
+            ["notice_waived"] = false, ["notice_pay_due"] = false, ["reason"] = "New hire"
+        };
+        var review = await api.ReviewEmploymentAsync(input, default);
+        Assert.Contains(("Probation through", "2025-07-05"), EmploymentLabels.Summary(review.Terms));
+        input["review_revision"] = review.Revision;
+        var operation = Guid.NewGuid();
+        await api.ChangeEmploymentAsync(input, operation, default);
+        Assert.True((await api.EmploymentOperationAsync(operation, false, default)).Confirmed);
+
+        var row = Assert.Single((await api.EmploymentAsync(1, "Natasha", default)).Cases);
+        Assert.Equal(("Probation", "open", "2025-07-05"), (EmploymentLabels.Kind(row.Kind), row.Status, row.DueOn));
+        var detail = await api.EmploymentCaseAsync(row.Id, default);
+        Assert.Equal("Natasha Tembo", detail.Employee.GetProperty("name").GetString());
+        // EmploymentDecision's payload for "Extend probation".
+        await api.ChangeEmploymentAsync(new
+        {
+            scope = "extend_probation", caseId = detail.Case.CaseId, caseRevision = detail.Case.Revision, effectiveOn = "2025-07-01",
+            reason = "More time", months = 2, confirmed = false, firstIntendedWorkday = false
+        }, Guid.NewGuid(), default);
+        detail = await api.EmploymentCaseAsync(row.Id, default);
+        Assert.Equal(("extended", "2025-09-05", 2), (detail.Case.Status, detail.Case.DueOn, detail.History.Count));
+        Assert.Equal("extend probation", EmploymentLabels.Kind(detail.History[^1].Action));
+    }
+
+    [Fact]
+    public async Task Work_id_card_is_issued_listed_saved_as_pdf_and_revoked()
+    {
+        var (_, api) = await SignedIn();
+        var person = Assert.Single((await api.WorkIdDirectoryAsync("Mutale", 1, default)).Items);
+        Assert.Null((await api.EmployeeWorkIdsAsync(person.Id, 1, default)).Current);
+        // As IssueWorkId sends a first card.
+        var card = await api.IssueWorkIdAsync(person.Id, new WorkIdIssue("2025-06-16", null!, null, ["full_name", "job_title"], false, false, true), Guid.NewGuid(), default);
+        var cards = await api.EmployeeWorkIdsAsync(person.Id, 1, default);
+        Assert.Equal((card.Id, "active"), (cards.Current.Id, cards.Current.Status));
+
+        var bytes = (await api.WorkIdPdfAsync(person.Id, card.Id, default)).ReadBytes();
+        Assert.Contains("Mutale Zulu", Encoding.Latin1.GetString(bytes));
+
+        // A replacement must name the card it replaces.
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.IssueWorkIdAsync(person.Id,
+            new WorkIdIssue("2025-06-16", null!, null, ["full_name"], false, true, true), Guid.NewGuid(), default))).StatusCode);
+        Assert.Equal("revoked", (await api.RevokeWorkIdAsync(person.Id, card.Id, "Lost card", default)).Status);
+        cards = await api.EmployeeWorkIdsAsync(person.Id, 1, default);
+        Assert.Null(cards.Current);
+        Assert.Equal(("revoked", "Lost card"), (cards.History[0].Status, cards.History[0].RevocationReason));
+    }
+
+    [Theory]
+    [InlineData("work-id-1-2.pdf", "text/html", "%PDF-1.4 x")]
+    [InlineData("card.pdf", "application/pdf", "%PDF-1.4 x")]
+    [InlineData("work-id-../1.pdf", "application/pdf", "%PDF-1.4 x")]
+    [InlineData("work-id-1-2.pdf", "application/pdf", "<html>not a pdf</html>")]
+    public void Work_id_pdf_refuses_anything_but_a_named_pdf(string name, string mediaType, string content) =>
+        Assert.Throws<InvalidDataException>(() => new WorkIdPdf(name, mediaType, Convert.ToBase64String(Encoding.ASCII.GetBytes(content))).ReadBytes());
+
+    [Fact]
+    public void Work_id_pdf_refuses_more_than_five_mebibytes()
+    {
+        var large = new byte[5 * 1024 * 1024 + 1];
+        "%PDF-"u8.CopyTo(large);
+        Assert.Throws<InvalidDataException>(() => new WorkIdPdf("work-id-1-2.pdf", "application/pdf", Convert.ToBase64String(large)).ReadBytes());
+    }
+
+    [Theory]
+    [InlineData("probation", "Probation")]
+    [InlineData("start_probation", "Probation")]
+    [InlineData("record_notice", "Notice")]
+    [InlineData("retirement", "Retirement forecast")]
+    [InlineData("complete_separation", "complete separation")]
+    public void Employment_kinds_read_as_labels(string kind, string label) => Assert.Equal(label, EmploymentLabels.Kind(kind));
+
+    [Fact]
+    public void Employment_terms_follow_the_label_table()
+    {
+        var terms = JsonDocument.Parse("""{"unit":"month","enabled":true,"initial_months":6,"unknown":"x","start":"2025-01-06"}""").RootElement;
+        Assert.Equal([("Applies", "Yes"), ("Starts", "2025-01-06"), ("Initial months", "6"), ("Notice unit", "month")], EmploymentLabels.Summary(terms));
+        Assert.Empty(EmploymentLabels.Summary(JsonDocument.Parse("[1]").RootElement));
+    }
+
+    [Theory]
+    [InlineData("-2.5", 3, -2_500)]
+    [InlineData(" 1.25 ", 3, 1_250)]
+    [InlineData("5000.00", 2, 500_000)]
+    [InlineData("2", 0, 2)]
+    public void Form_numbers_become_scaled_integers(string text, int scale, long expected) => Assert.Equal(expected, PolicyTermValues.Number(text, scale));
+
+    [Theory]
+    [InlineData("1.2345", 3)]
+    [InlineData("+1", 3)]
+    [InlineData("1e3", 2)]
+    [InlineData("1,000", 2)]
+    [InlineData("2.5", 0)]
+    [InlineData("", 2)]
+    public void Form_numbers_outside_the_pattern_are_refused(string text, int scale) =>
+        Assert.Throws<ArgumentException>(() => PolicyTermValues.Number(text, scale));
+}
