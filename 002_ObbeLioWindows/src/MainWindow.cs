@@ -196,8 +196,10 @@ public sealed partial class MainWindow : Window
         if (ContentArea.Children.FirstOrDefault() is TextBlock title) title.Text = employee;
         ContentArea.Children.Add(UI.Stack(UI.Muted(EmploymentLabels.Kind(data.Kind)), UI.Status(data.Status, InfoBarSeverity.Informational)));
         var scope = new EmploymentCaseScope { window = this, data = data, employee = employee, pending = pending! };
-        var commands = new List<Button> { UI.Action("Employee record", () => OpenWorkspace("employee:" + data.EmployeeId, employee)) };
-        if (Allowed("payroll.read")) commands.Add(UI.Action("Salary & payroll", () => OpenWorkspace("employee:" + data.EmployeeId, employee)));
+        // The router has no "employee:" route; the employee opens as a record, and salary through
+        // the record's own salary action.
+        var commands = new List<Button> { UI.Action("Employee record", scope.OpenEmployee) };
+        if (Allowed("payroll.read")) commands.Add(UI.Action("Salary & payroll", scope.OpenSalary));
         // Decisions are offered only to users who can manage, with no interrupted change pending,
         // on cases whose status is open, extended or notice.
         var active = detail.CanManage && pending is null && data.Status is "open" or "extended" or "notice";
