@@ -23,17 +23,15 @@ public sealed partial class MainWindow : Window
         ct.ThrowIfCancellationRequested(); tab.Title = sale.Reference; tab.Item.Header = sale.Reference;
         var feedback = UI.Muted(""); var pdfBusy = false;
         ContentArea.Children.Add(UI.Columns((UI.Muted(sale.Customer + " · " + sale.CompletedAt), 3.0),
-            (UI.Action("Save PDF receipt", async () => { if (pdfBusy) return; pdfBusy = true; feedback.Text = "Creating receipt PDF…"; feedback.Foreground = Theme.Brush(Theme.Muted); try { var fs = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = sale.Reference.Replace("/", "-") + ".pdf" }; fs.FileTypeChoices.Add("PDF", [".pdf"]); InitializeWithWindow.Initialize(fs, WindowNative.GetWindowHandle(this)); using var client = api.Clone(); var content = await client.RetailReceiptAsync(sale.Id, "customer_a4_pdf", CancellationToken.None); var file = await fs.PickSaveFileAsync(); if (file == null) { feedback.Text = ""; return; } using var stream = await file.OpenStreamForWriteAsync(); await content.CopyToAsync(stream); feedback.Text = "PDF receipt saved."; } catch (Exception e) { feedback.Text = Friendly(e); feedback.Foreground = Theme.Brush(Theme.Danger); } finally { pdfBusy = false; } }, false), 1.0),
+            (UI.Action("Save PDF receipt", RetailReceiptDownload(sale.Id, tab, feedback), false), 1.0),
             (UI.Action("Help", () => ProductHelp("pos-checkout"), false), 1.0)));
         ContentArea.Children.Add(UI.MetricBand(UI.MetricValue("Sale total", Money.Format(sale.Total, sale.Currency), sale.Status), UI.MetricValue("Tax", Money.Format(sale.Tax, sale.Currency), ""), UI.MetricValue("Change", Money.Format(sale.Change, sale.Currency), "")));
         var owner = CaptureConnection();
         // While an earlier till action is unresolved, returns are hidden and only the check or
         // cancel choices are shown, so a new action cannot overlap it.
         if (await Commands.PendingRetailTask(owner) != null) ContentArea.Children.Add(UI.Panel(UI.Text("Check the previous retail action", 18, true), UI.Action("Check result", () => RecoverRetailTask(owner, false, tab), false), UI.Action("Cancel if not saved", () => RecoverRetailTask(owner, true, tab), false)));
-        else if (sale.CanRefund && Allowed("pos.refund")) ContentArea.Children.Add(UI.Action("Return items", async () => await RetailReturnForm(owner, sale, tab), true));
-        ContentArea.Children.Add(UI.Panel(UI.Text("Items", 19, true), UI.Table(["Product", "Quantity", "Returned", "Unit price", "Discount", "Tax", "Total"], sale.Items.Select(i => new[] { i.ProductName + "\n" + (i.Sku ?? "Product deleted"), i.Quantity.ToString("0.###", CultureInfo.InvariantCulture), Money.Format(i.ReturnedAmount), Money.Format(i.UnitPrice), Money.Format(i.Discount), Money.Format(i.Tax), Money.Format(i.Total) }))));
-        ContentArea.Children.Add(UI.Panel(UI.Text("Payments", 19, true), UI.Table(["Method", "Amount", "Reference", "Status"], sale.Payments.Select(p => new[] { RetailMethod(p.Method), Money.Format(p.Amount, sale.Currency), p.ProviderReference ?? p.Reference ?? "", p.Status }))));
-        if (sale.Returns.Count > 0) ContentArea.Children.Add(UI.Panel(UI.Text("Returns", 19, true), UI.Table(["Return", "Date", "Amount", "Method", "Reason"], sale.Returns.Select(r => new[] { r.Reference, r.CompletedAt, Money.Format(r.Amount, r.Currency), RetailMethod(r.Method), r.Reason ?? "" }))));
+        else if (sale.CanRefund && Allowed("pos.refund")) ContentArea.Children.Add(UI.Action("Return items", async () => await StartRetailReturn(owner, sale, tab), true));
+        ShowRetailSale(owner, sale, tab);
         ContentArea.Children.Add(UI.Muted("Cashier · " + sale.Cashier + "   Till · " + sale.Terminal));
         if (!string.IsNullOrWhiteSpace(sale.Notes)) ContentArea.Children.Add(UI.Text(sale.Notes, 14));
         ContentArea.Children.Add(feedback);
@@ -67,13 +65,13 @@ public sealed partial class MainWindow : Window
         if (shift is null)
         {
             ContentArea.Children.Add(UI.Panel(UI.Text("Your till is closed", 21, true)));
-            if (data.CanManage) ContentArea.Children.Add(UI.Action("Open shift", async () => { try { using var client = owner.Open(); var retail = await client.RetailAsync(CancellationToken.None); await OpenCheckoutShift(owner, retail); ReloadWorkspace(tab); } catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Checkout shift", Friendly(e)); } }, true));
+            if (data.CanManage) ContentArea.Children.Add(UI.Action("Open shift", async () => { try { using var client = owner.Open(); var retail = await client.RetailAsync(CancellationToken.None); await OpenCheckoutShift(owner, retail); if (SameConnection(owner)) ReloadWorkspace(tab); } catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Checkout shift", Friendly(e)); } }, true));
             return;
         }
         ContentArea.Children.Add(UI.MetricBand(UI.MetricValue("Expected cash", Money.Format(shift.ExpectedCash), ""), UI.MetricValue("Cash sales", Money.Format(shift.CashSales), ""), UI.MetricValue("Cash refunds", Money.Format(shift.CashRefunds), "")));
         ContentArea.Children.Add(UI.Panel(UI.Table(["Opening cash", "Cash added", "Cash removed", "Opened"], [[Money.Format(shift.OpeningCash), Money.Format(shift.CashIn), Money.Format(shift.CashOut), shift.OpenedAt]])));
         // Cash moves and closing are offered only when no earlier till action is pending.
-        if (data.CanManage && pending == null) ContentArea.Children.Add(UI.Actions(UI.Action("Add cash", () => _ = RetailShiftForm(owner, shift, "cash_in", tab)), UI.Action("Remove cash", () => _ = RetailShiftForm(owner, shift, "cash_out", tab)), UI.Action("Close shift", () => _ = RetailShiftForm(owner, shift, "close", tab), true)));
+        if (data.CanManage && pending == null) ContentArea.Children.Add(UI.Actions(UI.Action("Add cash", () => _ = ConfirmCashDrawerAsync(owner, shift, "cash_in", tab)), UI.Action("Remove cash", () => _ = ConfirmCashDrawerAsync(owner, shift, "cash_out", tab)), UI.Action("Close shift", () => _ = ConfirmCashDrawerAsync(owner, shift, "close", tab), true)));
     }
 
     private void RetailChanged()
@@ -87,7 +85,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var result = await Commands.CheckRetailTask(owner, cancel);
+            var result = await Commands.CheckRetailTask(owner, cancel, connectionLifetime.Token);
             // The result is ignored if the user changed connection while the check ran.
             if (!SameConnection(owner)) return;
             if (result.Confirmed) { RetailChanged(); ReloadWorkspace(tab); }
@@ -159,7 +157,7 @@ public sealed partial class MainWindow : Window
                     product = result.Data.FirstOrDefault(p => p.Barcode == scan.Barcode || (p.Barcodes?.Contains(scan.Barcode) ?? false) || p.Sku == scan.Barcode);
                     // An unmatched barcode stops the whole batch without advancing the cursor, so
                     // later scans wait until this one is found or skipped.
-                    if (product == null) { retailUnmatchedScan = scan; retailScanStatus.Text = "Barcode not found · " + scan.Barcode; retailSkipScan.Visibility = Visibility.Visible; return; }
+                    if (product == null) { retailUnmatchedScan = scan; RetailStatus("Barcode not found · " + scan.Barcode); if (retailSkipScan != null) retailSkipScan.Visibility = Visibility.Visible; return; }
                 }
                 checkoutBusy = true; DrawBasket();
                 try
@@ -202,8 +200,8 @@ public sealed partial class MainWindow : Window
                         // stored, so only the label reports that the sync will retry.
                         try { await RecoverBasketQueue(saved, $"basket-{owner.CompanyId}-{owner.UserId}", outbox); }
                         catch (Exception e) when (e is not OutOfMemoryException) { ConnectionLabel.Text = "Basket saved · draft sync will retry."; }
-                        retailScanStatus.Text = skip ? "Scan skipped" : "Added · " + product!.Name;
-                        retailSkipScan.Visibility = Visibility.Collapsed;
+                        RetailStatus(skip ? "Scan skipped" : "Added · " + product!.Name);
+                        if (retailSkipScan != null) retailSkipScan.Visibility = Visibility.Collapsed;
                     }
                     finally { basketSaveLock.Release(); }
                 }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
 using ObbeLio.Core;
 using ObbeLio.Windows.Infrastructure;
 using Windows.ApplicationModel.DataTransfer;
@@ -136,7 +137,7 @@ public sealed partial class MainWindow : Window
                     throw new ArgumentException("Enter a valid opening cash amount.");
                 }
                 using ObbeLioApi api = owner.Open();
-                await api.OpenRetailShiftAsync(terminal.Id, amount);
+                await api.OpenRetailShiftAsync(terminal.Id, amount, window.connectionLifetime.Token);
                 dialog.Hide();
             }
             catch (Exception e) when (e is not OutOfMemoryException)
@@ -334,6 +335,71 @@ public sealed partial class MainWindow : Window
         public Button linkButton;
         public Image picture;
         public DispatcherTimer timer;
+
+        internal async Task bxk(RetailSaleReceipt sale)
+        {
+            // The receipt is saved on the device first, before the basket is closed or the server
+            // is acknowledged, so a failure later on still leaves a copy.
+            await window.store.SaveAsync(owner.Key("sale-receipt"), sale);
+            // The local sale is only completed if this session still owns the basket and the
+            // basket still belongs to this payment.
+            if (window.SameConnection(owner) && window.basketOperation == pending.Operation)
+            {
+                await window.FinishLocalSale(owner, sale);
+                window.retailCollectionPending = false;
+            }
+            // The acknowledgement goes after the local copy is saved. Setting finished stops the
+            // close call after the dialog.
+            await window.Commands.AcknowledgeRetailCollection(owner, pending.Operation);
+            finished = true;
+            dialog.Hide();
+            if (window.SameConnection(owner)) window.RetailChanged();
+        }
+        internal async Task bxm(bool recover)
+        {
+            // The busy flag keeps timer ticks and button presses from running checks over each
+            // other. Nothing runs once the dialog is gone or the session has changed.
+            if (busy || !alive || !window.SameConnection(owner)) return;
+            busy = true; dialog.IsPrimaryButtonEnabled = false;
+            try
+            {
+                var collection = await window.Commands.CheckRetailCollection(owner, pending, recover, window.connectionLifetime.Token);
+                // Results that arrive after the dialog closed or the session changed are dropped.
+                if (!alive || !window.SameConnection(owner)) return;
+                current = collection;
+                if (collection.Sale is { } sale)
+                {
+                    await bxk(sale);
+                    return;
+                }
+                items.Children.Clear();
+                foreach (var item in collection.Items ?? Array.Empty<RetailCollectionItem>()) items.Children.Add(UI.Columns((UI.Text($"{item.Quantity:0.###} × {item.Name}", 14), 3), (UI.Text(Money.Format(item.Total), 14), 1)));
+                status.Text = collection.Status == "paid" ? "Payment received" : collection.Unconfirmed ? "Checking payment" : "Waiting for customer approval";
+                feedback.Text = collection.Status == "paid" ? "Complete the sale to record the receipt and stock." : "The customer approves payment on their phone.";
+                dialog.PrimaryButtonText = collection.Status == "paid" ? "Complete sale" : "Check payment";
+                // The link and QR code are only rebuilt when the link changes, so polling does not
+                // decode the image every three seconds.
+                if (collection.CheckoutUrl is { } link && Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "checkout.example" && displayedLink != link)
+                {
+                    displayedLink = link;
+                    linkButton.Visibility = Visibility.Visible;
+                    // Only PNG data URIs under 600,000 characters are decoded. The 22 characters
+                    // skipped are the "data:image/png;base64," prefix.
+                    if (collection.QrDataUri is { } image && image.StartsWith("data:image/png;base64,", StringComparison.Ordinal) && image.Length < 600_000)
+                    {
+                        var qr = new BitmapImage();
+                        await SetImageSourceAsync(Convert.FromBase64String(image[22..]), qr);
+                        picture.Source = qr;
+                    }
+                }
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                if (alive && window.SameConnection(owner)) { feedback.Text = Friendly(ex); status.Text = "Payment not yet confirmed"; }
+            }
+            finally { busy = false; if (alive) dialog.IsPrimaryButtonEnabled = window.SameConnection(owner); }
+        }
 
         internal void CopyLink(object _, RoutedEventArgs __)
         {

@@ -189,14 +189,11 @@ public sealed partial class MainWindow : Window
     {
         var choices = new ComboBox { Header = "Held sale", ItemsSource = held, SelectedIndex = 0 };
         var details = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        void ShowDetails()
-        {
-            if (choices.SelectedItem is HeldRetailBasket basket)
-                details.Text = $"{basket.Lines.Count} lines · {basket.HeldAt.ToLocalTime():dd MMM HH:mm} · {Money.Format(Money.Calculate(basket.Lines, CashRounding.None).Total)} before tax";
-        }
+        void ShowDetails() => RecordBasketDetails(choices, details);
         choices.SelectionChanged += (_, _) => ShowDetails();
         ShowDetails();
-        if (!await FormDialog("Resume held sale", [("Held sale", choices), ("Details", details)], false, "Resume")) return null;
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Resume held sale", Content = UI.Stack(UI.Field("Held sale", choices), UI.Field("Details", details)), PrimaryButtonText = "Resume", CloseButtonText = "Cancel" };
+        if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary) return null;
         if (choices.SelectedItem is not HeldRetailBasket selected) return null;
         // The held sale is matched by Operation, and every other held sale is returned as the
         // remaining list.
@@ -207,13 +204,13 @@ public sealed partial class MainWindow : Window
 
     private async Task ShowRetailHistory(NativeConnection owner, WorkspacePage tab)
     {
-        var state = new RetailHistoryState();
-        var root = Workspace(tab.Content);
-        root.Animated(UI.Text(Localization.Text("Retail sales", "hub20")));
+        if (!Allowed("pos.read")) { Denied(); return; }
+        // The filters live in the tab's state, so Apply and the pager keep them across reloads.
+        var state = tab.State as RetailHistoryState ?? new RetailHistoryState(); tab.State = state;
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         actions.Children.Add(UI.Action("Sales analysis", () => OpenWorkspace("report:pos-sales", "Retail sales report")));
-        var search = new TextBox { Header = "Search", PlaceholderText = "Sale, customer, reference or cashier", Width = 320 };
-        var from = new DatePicker { Header = "From", Date = state.From ?? default }; var to = new DatePicker { Header = "To", Date = state.To ?? default };
+        var search = new TextBox { Header = "Search", PlaceholderText = "Sale, customer, reference or cashier", Width = 320, Text = state.Search };
+        var from = new DatePicker { Header = "From", Date = state.From }; var to = new DatePicker { Header = "To", Date = state.To };
         void Apply()
         {
             state.Search = search.Text.Trim(); state.From = from.Date; state.To = to.Date; state.Page = 1; ReloadWorkspace(tab);
@@ -221,194 +218,86 @@ public sealed partial class MainWindow : Window
         search.KeyDown += (_, e) => { if (e.Key == global::Windows.System.VirtualKey.Enter) { e.Handled = true; Apply(); } };
         actions.Children.Add(search); actions.Children.Add(from); actions.Children.Add(to);
         actions.Children.Add(UI.Action("Apply", Apply));
-        root.Animated(actions);
+        ContentArea.Children.Add(actions);
         // Both bounds are taken from the date part in local time. From starts at 00:00.
         DateTimeOffset? fromDate = state.From is { } start ? new DateTimeOffset(start.Date) : null;
         // To is pushed to the last tick of its day, so the whole end day is included. For example,
         // 5 March becomes 5 March 23:59:59.9999999.
         DateTimeOffset? toDate = state.To is { } end ? new DateTimeOffset(end.Date.AddDays(1).AddTicks(-1)) : null;
-        var list = await reads.Retail(owner, state.Search, fromDate, toDate, state.Page);
+        var list = await api.RetailSalesAsync(state.Search, state.Page, fromDate?.ToString("O"), toDate?.ToString("O"), tab.Cancellation.Token);
+        if (!SameConnection(owner)) return;
+        var pages = (int)Math.Ceiling(list.Total / (double)Math.Max(1, list.PerPage));
         var output = new StackPanel { Spacing = 10 };
-        if (list.Rows.Count == 0) output.Children.Add(UI.Muted("No retail sales match the filters."));
+        if (list.Data.Count == 0) output.Children.Add(UI.Muted("No retail sales match the filters."));
         else
         {
             // Footer and pager use at least one page, so an empty result still reads "Page 1 of
             // 1".
-            output.Children.Add(new ObbeLio.Windows.Controls.Table { Columns = ["Date", "Sale", "Customer", "Reference", "Payment", "Cashier", "Total", "Returned", "Status"], Rows = list.Rows.Select(row => new ObbeLio.Windows.Controls.TableRecord([row.CompletedAt, row.Reference, row.Customer ?? "—", row.ReferenceNumber ?? "—", RetailMethod(row.PaymentMethod), row.CashierName ?? "Staff", Money.Format(row.Total, row.Currency), row.ReturnedPercent, row.Status], row)).ToArray(), Empty = list.Rows.Count == 0 ? "No retail sales match the filters." : string.Empty, Footer = $"Page {list.Page} of {Math.Max(1, list.Pages)} · {list.Total:N0} sales", OnOpen = record => { if (record.Source is RetailSaleRow row) OpenWorkspace($"retail-sale:{row.Id}", row.Reference); } });
+            output.Children.Add(new RecordTable(["Date", "Sale", "Customer", "Total", "Status"], list.Data.Select(row => (row.Id.ToString(), (IReadOnlyList<string>)[row.CompletedAt ?? "", row.Reference, row.Customer ?? "—", Money.Format(row.Total, row.Currency), row.Status], (object?)row)), multipleSelection: false, openLabel: "Open sale")
+                { OpenRecord = record => { if (record.Source is RetailSaleRow row) OpenWorkspace($"retail-sale:{row.Id}", row.Reference); } });
+            output.Children.Add(UI.Muted($"Page {list.Page} of {Math.Max(1, pages)} · {list.Total:N0} sales"));
             var pager = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             if (state.Page > 1) pager.Children.Add(UI.Action("Previous", () => { state.Page--; ReloadWorkspace(tab); }));
-            if (state.Page < Math.Max(1, list.Pages)) pager.Children.Add(UI.Action("Next", () => { state.Page++; ReloadWorkspace(tab); }));
+            if (state.Page < Math.Max(1, pages)) pager.Children.Add(UI.Action("Next", () => { state.Page++; ReloadWorkspace(tab); }));
             if (pager.Children.Count > 0) output.Children.Add(pager);
         }
-        root.Animated(output);
+        ContentArea.Children.Add(output);
     }
 
     private void ShowRetailSale(NativeConnection owner, RetailSaleDetail sale, WorkspacePage tab)
     {
-        var root = Workspace(tab.Content);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        actions.Children.Add(UI.Action("Check payment", () => RecoverRetailTask(owner, false, tab)));
-        actions.Children.Add(UI.Action("Recover payment", () => RecoverRetailTask(owner, true, tab)));
-        actions.Children.Add(UI.Action("Return items", () => RetailReturnForm(owner, sale, tab)));
-        root.Animated(actions);
-        string[] ItemRow(RetailSaleItem item) => [item.Name, item.Quantity.ToString("0.###"), item.QuantityRefunded.ToString("0.###"), Money.Format(item.UnitPrice, sale.Currency), Money.Format(item.Discount, sale.Currency), Money.Format(item.Tax, sale.Currency), Money.Format(item.Total, sale.Currency)];
+        string[] ItemRow(RetailSaleItem item) => [item.Name + "\n" + (item.Sku ?? "Product deleted"), item.Quantity.ToString("0.###"), item.QuantityRefunded.ToString("0.###"), Money.Format(item.UnitPrice, sale.Currency), Money.Format(item.Discount, sale.Currency), Money.Format(item.Tax, sale.Currency), Money.Format(item.Total, sale.Currency)];
         string[] PaymentRow(RetailSalePayment payment) => [RetailMethod(payment.Method), Money.Format(payment.Amount, sale.Currency), payment.Reference ?? "—", payment.Status];
         string[] ReturnsRow(RetailReturnRow return_) => [return_.Reference, return_.CompletedAt, Money.Format(return_.Total, sale.Currency), RetailMethod(return_.Method), return_.Reason];
-        root.Animated(new ObbeLio.Windows.Controls.Table { Columns = ["Item", "Quantity", "Refunded", "Unit price", "Discount", "Tax", "Total"], Rows = sale.Items.Select(item => new ObbeLio.Windows.Controls.TableRecord(ItemRow(item), item)).ToArray() });
-        root.Animated(new ObbeLio.Windows.Controls.Table { Columns = ["Method", "Amount", "Reference", "Status"], Rows = sale.Payments.Select(payment => new ObbeLio.Windows.Controls.TableRecord(PaymentRow(payment), payment)).ToArray() });
-        root.Animated(new ObbeLio.Windows.Controls.Table { Columns = ["Return", "Date", "Total", "Method", "Reason"], Rows = sale.Returns.Select(return_ => new ObbeLio.Windows.Controls.TableRecord(ReturnsRow(return_), return_)).ToArray() });
+        ContentArea.Children.Add(UI.Panel(UI.Text("Items", 19, true), UI.Table(["Item", "Quantity", "Refunded", "Unit price", "Discount", "Tax", "Total"], sale.Items.Select(ItemRow))));
+        ContentArea.Children.Add(UI.Panel(UI.Text("Payments", 19, true), UI.Table(["Method", "Amount", "Reference", "Status"], sale.Payments.Select(PaymentRow))));
+        if (sale.Returns.Count > 0) ContentArea.Children.Add(UI.Panel(UI.Text("Returns", 19, true), UI.Table(["Return", "Date", "Total", "Method", "Reason"], sale.Returns.Select(ReturnsRow))));
     }
 
-    private async Task CollectRetailOnline(NativeConnection owner, RetailSaleDetail? sale = null)
+    /// <summary>
+    /// Shows a Dalnomex Pay request of this PC until it is paid and completed as a sale, or the
+    /// cashier closes it; a closed request stays pending and can be reopened.
+    /// </summary>
+    private async Task CollectRetailOnline(NativeConnection owner, PendingRetailCollection pending)
     {
         if (!SameConnection(owner)) return;
-        // A held sale supplies its own operation. Otherwise the basket's operation is used, but
-        // only when the basket has lines.
-        var operation = sale is { Status: "held" } ? (Guid?)sale.Operation : basket.Count == 0 ? null : basketOperation;
-        if (operation == null && basket.Count == 0) { Notify("This sale has no lines to send.", InfoBarSeverity.Warning); return; }
-        // Resuming a held sale loads its lines, operation and customer into the basket. A failure
-        // is reported, and the flow then carries on with the operation already chosen.
-        if (sale != null) { try { var held = await Commands.ResumeRetail(owner, sale.Id); if (SameConnection(owner)) { basket = held.Lines.Select(line => new BasketLine(line.Product, line.Quantity)).ToList(); basketOperation = held.Operation; basketCustomer = held.Customer; } } catch (Exception ex) when (ex is not OperationCanceledException) { Notify(Friendly(ex), InfoBarSeverity.Error); } }
-        if (operation == null) { Notify("The held sale could not be opened for payment.", InfoBarSeverity.Error); return; }
-        Outbox.Queue queued;
-        // The collection is put in the outbox before any dialog is shown, so it is kept even if
-        // the steps after this fail.
-        try { queued = await outbox.QueueRetailCollectionForCurrentUser(owner, operation.Value); }
-        catch (Exception ex) { Notify($"Could not save this payment collection: {ex.Message}", InfoBarSeverity.Error); return; }
-        BackgroundSend.Schedule();
-        var recovery = new Infrastructure.RetailCollectionStore(store, operation.Value);
-        PendingRetailCollection pending;
-        // A recovery handle is stored on the device for this operation, with the rounded cash
-        // total and the currency, so a payment already under way can be checked again later.
-        try { pending = await recovery.CreateOrReuseAsync(queued.Operation, new Money.Conversion(Money.Calculate(sale?.Lines ?? basket, CashRounding.RoundTotal).Total, 0, sale?.Currency ?? context.Currency ?? "")); }
-        catch (Exception ex) { Notify($"Queued, but this device could not save the recovery handle: {ex.Message}", InfoBarSeverity.Error); return; }
-        // An earlier collection is only looked up while one is marked pending on this device.
-        var existing = retailCollectionPending ? await recovery.CurrentAsync() : null;
-        var recovering = false;
-        if (existing is { } active && active.Operation != pending.Operation)
-        {
-            // Only one collection may be under way per device. The cashier either resumes the
-            // earlier one, forgets it, or leaves and changes nothing.
-            var choice = await OpenConfirmation("Payment already in progress", "This device has a payment already under way. Check that payment or choose \"Forget this payment\" if the customer has decided not to pay.", ["Check that payment", "Forget this payment", "Keep waiting"], "Check existing");
-            if (choice == null || choice == "Keep waiting") return;
-            if (!SameConnection(owner)) return;
-            if (choice == "Check that payment") recovering = true;
-            else { await recovery.ForgetAsync(); existing = null; }
-        }
-        // When the cashier chose to check the earlier payment, that handle replaces the new one
-        // for the rest of this flow.
-        pending = existing ?? pending;
-        // The basket is tied to the collection's operation and saved before the dialog opens, so a
-        // restart can match the basket to its payment.
-        basketOperation = pending.Operation; SaveBasket(owner); retailCollectionPending = true; RetailChanged();
-        var heading = new TextBlock { Style = (Style)Application.Current.Resources["TitleTextBlockStyle"] };
-        var amount = new TextBlock { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 22 };
+        // The basket paid by this request stays locked until the payment is completed or held.
+        if (pending.Operation == basketOperation) { retailCollectionPending = true; RetailChanged(); }
+        var heading = new TextBlock { Style = (Style)Application.Current.Resources["TitleTextBlockStyle"], Text = "Dalnomex Pay" };
+        var amount = new TextBlock { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 22, Text = Money.Format(pending.ExpectedTotal) };
         var status = new TextBlock { Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 133, 77, 14)) };
         var instructions = new TextBlock { Text = "The customer approves the amount on their phone. Any Vodafone Cash/MiniPay or M-Pesa Business Paybill / Till Buy Goods destination can be entered. This window checks automatically.", TextWrapping = TextWrapping.Wrap };
         var feedback = new TextBlock { TextWrapping = TextWrapping.Wrap };
         var items = new StackPanel { Spacing = 6 };
         var linkButton = new Button { Content = "Open payment page", Visibility = Visibility.Collapsed };
+        var copy = new Button { Content = "Copy payment link" };
         var picture = new Image { Width = 220, Height = 220 };
-        string? displayedLink = null;
+        var collection = new he { window = this, owner = owner, pending = pending, alive = true, status = status, feedback = feedback, items = items,
+            linkButton = linkButton, picture = picture, timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) } };
         // A link is opened only if it is absolute HTTPS on the single expected host. Collect
         // applies the same rule before showing the button.
-        linkButton.Click += async (_, _) => { if (displayedLink is { } link && Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "checkout.example") await global::Windows.System.Launcher.LaunchUriAsync(uri); };
-        var dialog = document = new ContentDialog { XamlRoot = Content.XamlRoot, Title = "Collect retail payment", Content = new StackPanel { Spacing = 12, Children = { heading, amount, status, instructions, feedback, items, linkButton, picture } }, PrimaryButtonText = "Waiting for payment", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary };
-        dialog.Closed += (_, _) => document = null;
-        RetailCollection? current = null;
-        var busy = false;
-        var alive = true;
-        var finished = false;
-        async Task Finish(RetailSaleReceipt sale)
-        {
-            // The receipt is saved on the device first, before the basket is closed or the server
-            // is acknowledged, so a failure later on still leaves a copy.
-            await store.SaveAsync(owner.Key("sale-receipt"), sale);
-            // The local sale is only completed if this session still owns the basket and the
-            // basket still belongs to this payment.
-            if (SameConnection(owner) && basketOperation == pending.Operation)
-            {
-                await FinishLocalSale(owner, sale);
-                retailCollectionPending = false;
-            }
-            // The acknowledgement goes after the local copy is saved. Setting finished stops the
-            // close call after the dialog.
-            await Commands.AcknowledgeRetailCollection(owner, pending.Operation);
-            finished = true;
-            dialog.Hide();
-            if (SameConnection(owner)) RetailChanged();
-        }
-        async Task Collect(bool recover)
-        {
-            // The busy flag keeps timer ticks and button presses from running checks over each
-            // other. Nothing runs once the dialog is gone or the session has changed.
-            if (busy || !alive || !SameConnection(owner)) return;
-            busy = true; dialog.IsPrimaryButtonEnabled = false;
-            try
-            {
-                var collection = await Commands.CheckRetailCollection(owner, pending, recover, connectionLifetime.Token);
-                // Results that arrive after the dialog closed or the session changed are dropped.
-                if (!alive || !SameConnection(owner)) return;
-                current = collection;
-                if (collection.Sale is { } sale)
-                {
-                    await Finish(sale);
-                    return;
-                }
-                items.Children.Clear();
-                foreach (var item in collection.Items ?? Array.Empty<RetailCollectionItem>()) items.Children.Add(UI.Columns((UI.Text($"{item.Quantity:0.###} × {item.Name}", 14), 3), (UI.Text(Money.Format(item.Total), 14), 1)));
-                status.Text = collection.Status == "paid" ? "Payment received" : collection.Unconfirmed ? "Checking payment" : "Waiting for customer approval";
-                feedback.Text = collection.Status == "paid" ? "Complete the sale to record the receipt and stock." : "The customer approves payment on their phone.";
-                dialog.PrimaryButtonText = collection.Status == "paid" ? "Complete sale" : "Check payment";
-                // The link and QR code are only rebuilt when the link changes, so polling does not
-                // decode the image every three seconds.
-                if (collection.CheckoutUrl is { } link && Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "checkout.example" && displayedLink != link)
-                {
-                    displayedLink = link;
-                    linkButton.Visibility = Visibility.Visible;
-                    // Only PNG data URIs under 600,000 characters are decoded. The 22 characters
-                    // skipped are the "data:image/png;base64," prefix.
-                    if (collection.QrDataUri is { } image && image.StartsWith("data:image/png;base64,", StringComparison.Ordinal) && image.Length < 600_000)
-                    {
-                        var qr = new BitmapImage();
-                        await LoadPhotoPreview(qr, Convert.FromBase64String(image[22..]));
-                        picture.Source = qr;
-                    }
-                }
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception ex) when (ex is not OutOfMemoryException)
-            {
-                if (alive && SameConnection(owner)) { feedback.Text = Friendly(ex); status.Text = "Payment not yet confirmed"; }
-            }
-            finally { busy = false; if (alive) dialog.IsPrimaryButtonEnabled = SameConnection(owner); }
-        }
-        // One check runs straight away, then another every 3 seconds. Both use the mode chosen
-        // above: recover when resuming an earlier payment.
-        _ = Collect(recovering);
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-        timer.Tick += (_, _) => _ = Collect(recovering);
-        timer.Start();
-        // The primary button closes a ContentDialog, so the loop shows it again until Cancel.
-        // Finish calls Hide, which ends the loop.
-        while (await dialog.ShowAsync() == ContentDialogResult.Primary)
-        {
-            if (current?.Sale is { } finishing)
-            {
-                await Finish(finishing);
-                break;
-            }
-            // A manual check always asks for recovery.
-            _ = Collect(true);
-        }
-        timer.Stop();
+        linkButton.Click += async (_, _) => { if (collection.displayedLink is { } link && Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "checkout.example") await global::Windows.System.Launcher.LaunchUriAsync(uri); };
+        copy.Click += collection.CopyLink;
+        var dialog = collection.dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Collect retail payment", Content = new StackPanel { Spacing = 12, Children = { heading, amount, status, instructions, feedback, items, linkButton, copy, picture } }, PrimaryButtonText = "Check payment", CloseButtonText = "Close", DefaultButton = ContentDialogButton.Primary };
+        // One check runs as the dialog opens, then another every 3 seconds; the primary button
+        // checks again, or completes the sale once the payment is received.
+        dialog.Opened += collection.OnOpened;
+        dialog.PrimaryButtonClick += collection.OnPrimaryClick;
+        dialog.CloseButtonClick += collection.OnCloseClick;
+        collection.timer.Tick += collection.OnTimerTick;
+        await UI.ShowThemedAsync(dialog);
+        collection.timer.Stop();
         // After this point, checks still in flight leave the dialog alone.
-        alive = false;
+        collection.alive = false;
         // A finished sale was already acknowledged, so it must not also be closed.
-        if (finished || !SameConnection(owner)) return;
-        await Commands.CloseRetailCollection(owner, pending);
-        // A paid collection keeps its pending flag so that the payment can still be recovered and
-        // completed later.
-        if (SameConnection(owner) && !(current?.Status == "paid")) { retailCollectionPending = false; RetailChanged(); }
+        if (collection.finished || !SameConnection(owner)) return;
+        // A failed request is forgotten, and its basket gets a new operation so it can be paid
+        // another way. Any other request keeps its pending flag so that the payment can still be
+        // recovered and completed later.
+        if (collection.current?.Status == "failed")
+        {
+            await Commands.AcknowledgeRetailCollection(owner, pending.Operation);
+            if (SameConnection(owner) && pending.Operation == basketOperation) { basketOperation = Guid.NewGuid(); retailCollectionPending = false; await SaveBasket(); RetailChanged(); }
+        }
     }
 }

@@ -19,7 +19,7 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    Action RetailReceiptDownload(string id, WorkspacePage tab, TextBlock feedback)
+    Action RetailReceiptDownload(long id, WorkspacePage tab, TextBlock feedback)
     {
         // Each returned action has its own flag, so repeated clicks on the same button are ignored
         // until the current download has finished.

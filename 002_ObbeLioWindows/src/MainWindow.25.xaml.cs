@@ -19,6 +19,20 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ht
     {
+        public MainWindow cal = default!;
+        public NativeConnection owner = default!;
+        public ContentDialog editor = default!;
+        public RetailSaleDetail sale = default!;
+        public WorkspacePage tab = default!;
+        public List<(RetailSaleItem item, NumberBox qty)> quantities = default!;
+        public TextBox reason = default!;
+        public ComboBox method = default!;
+        public TextBox reference = default!;
+        public TextBlock feedback = default!;
+        public bool reviewing;
+        public Dictionary<string, object?>? input;
+        public RetailReturnPreview? preview;
+
         public async void Review(ContentDialog sender, ContentDialogButtonClickEventArgs e)
         {
             // Cancelling the click and taking a deferral keeps the dialog open across the awaited
@@ -53,7 +67,7 @@ public sealed partial class MainWindow : Window
                 if (choice.Key != "cash" && reference.Text.Trim().Length == 0) throw new ArgumentException("Enter the confirmed refund reference.");
                 input = new Dictionary<string, object?> { ["reason"] = reason.Text.Trim(), ["refund_method"] = choice.Key, ["refund_reference"] = choice.Key == "cash" ? null : reference.Text.Trim(), ["items"] = items.ToArray() };
                 using var client = owner.Open();
-                preview = await client.PreviewRetailReturnAsync(sale.Id, input);
+                preview = await client.PreviewRetailReturnAsync(sale.Id, input, cal.connectionLifetime.Token);
                 // The connection or the tab may have changed while the preview was awaited, so the
                 // result is kept but the dialog is not hidden for a stale owner.
                 if (!cal.SameConnection(owner) || tab.Closed) throw new OperationCanceledException();
@@ -116,7 +130,7 @@ public sealed partial class MainWindow : Window
                 {
                     var bytes = Convert.FromBase64String(uri[22..]);
                     var image = new BitmapImage();
-                    await LoadPhotoPreview(image, bytes);
+                    await SetImageSourceAsync(bytes, image);
                     content.Children.Add(new Image { Source = image, Width = 240, Height = 240 });
                 }
                 string? url = pair.Url;
@@ -220,8 +234,8 @@ public sealed partial class MainWindow : Window
         public TextChangedEventHandler? draftTextChanged;
         public RoutedEventHandler? draftToggled;
 
-        public void Recover() => window.RecoverRetailAdmin(owner, tab, false);
-        public void RecoverRetry() => window.RecoverRetailAdmin(owner, tab, true);
+        public void Recover() => _ = window.RecoverRetailAdmin(owner, tab, false);
+        public void RecoverRetry() => _ = window.RecoverRetailAdmin(owner, tab, true);
         public void DiscardDraft() { state.Draft = null; tab.Dirty = false; window.ReloadWorkspace(tab); }
 
         public void UpdateDraft()
@@ -242,7 +256,7 @@ public sealed partial class MainWindow : Window
             UpdateDraft();
         }
 
-        public void OpenTerminalDialog() => window.RetailAdminDialog(owner, tab, "terminal");
+        public void OpenTerminalDialog() => _ = window.AddRetailTerminal(owner, "terminal", tab);
 
         public void Search()
         {
@@ -255,7 +269,7 @@ public sealed partial class MainWindow : Window
             if (e.Key == global::Windows.System.VirtualKey.Enter) { e.Handled = true; Search(); }
         }
 
-        public void OpenBarcodeDialog() => window.RetailAdminDialog(owner, tab, "barcode");
+        public void OpenBarcodeDialog() => _ = window.AddRetailTerminal(owner, "barcode", tab);
         public void PreviousPage() { state.Page--; window.ReloadWorkspace(tab); }
         public void NextPage() { state.Page++; window.ReloadWorkspace(tab); }
     }

@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window {
     void OpenRetailSales() => OpenWorkspace("retail-sales", "Sales & receipts", null, null);
     void OpenRetailShift() => OpenWorkspace("retail-shift", "My till", null, null);
     void OpenRetailSettings() => OpenWorkspace("retail-settings", "Retail settings", null, null);
-    void ReviewRetailPayment() { if (CanReviewRetail) ChooseRetailPayment(); }
+    void ReviewRetailPayment() { if (CanReviewRetail) _ = Checkout(); }
 
     static Func<object> SetupUpdate(CompanySetupState data, string step, Dictionary<string, Func<object?>> readers) => () => {
         var values = new Dictionary<string, object?>();

@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
         {
             owner = CaptureConnection();
             using var client = owner.Open();
-            var continuing = await client.RetailAsync();
+            var continuing = await client.RetailAsync(connectionLifetime.Token);
             // After every await, stop if the active connection changed. This keeps results for one
             // session from being applied to another.
             if (!SameConnection(owner)) return;
@@ -189,12 +189,27 @@ public sealed partial class MainWindow : Window
             // Capture the operation id before quoting, so the payment is tied to the basket as it
             // was when checkout began.
             var operation = basketOperation;
-            var quote = await client.QuoteRetailAsync(lines);
+            var quote = await client.QuoteRetailAsync(lines, connectionLifetime.Token);
             if (!SameConnection(owner)) return;
             await OpenRetailPaymentWorkspace(owner, operation, continuing, lines, quote);
         }
         catch (Exception e) when (!(e is OutOfMemoryException)) { await ShowNoticeAsync("Checkout unavailable", Friendly(e)); }
         finally { checkoutBusy = false; if (owner == null || SameConnection(owner)) DrawBasket(); }
+    }
+    /// <summary>
+    /// Opens a shift on a chosen till with its opening cash; the dialog stays open until the shift
+    /// is opened or the cashier cancels.
+    /// </summary>
+    private async Task OpenCheckoutShift(NativeConnection owner, RetailWorkspace retail)
+    {
+        var terminal = new ComboBox { Header = "Till", ItemsSource = retail.Terminals, DisplayMemberPath = nameof(RetailTerminal.Name), SelectedIndex = retail.Terminals.Count == 1 ? 0 : -1, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var opening = new TextBox { Header = "Opening cash · ZMW", MaxLength = 15, Text = "0.00" };
+        var feedback = UI.Muted("");
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Open checkout shift", Content = UI.Stack(terminal, opening, feedback), PrimaryButtonText = "Open shift", CloseButtonText = "Cancel" };
+        var form = new OpenShiftForm { dialog = dialog, window = this, owner = owner, terminal = terminal, opening = opening, feedback = feedback };
+        dialog.PrimaryButtonClick += form.OnOpenShiftClick;
+        await UI.ShowThemedAsync(dialog);
+        RetailChanged();
     }
     private async Task RecoverSale(bool cancel)
     {
@@ -203,7 +218,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var owner = CaptureConnection();
-            var result = await Commands.CheckSale(owner, cancel);
+            var result = await Commands.CheckSale(owner, cancel, connectionLifetime.Token);
             if (!SameConnection(owner)) return;
             if (result.Sale is { } receipt)
             {

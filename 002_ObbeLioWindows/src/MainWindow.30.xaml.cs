@@ -41,8 +41,6 @@ public sealed partial class MainWindow
         };
         var note = new TextBox { Header = "Sale note", MaxLength = 1000, Text = saleNote };
         var feedback = UI.Muted("");
-        var sent = false;
-        string? invoiceUrl = null;
         var dialog = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
@@ -51,44 +49,42 @@ public sealed partial class MainWindow
             PrimaryButtonText = "Request payment",
             CloseButtonText = "Back"
         };
-        var busy = false;
+        var form = new RetailCheckoutForm { customerId = customerId, dialog = dialog, window = this, owner = owner, phone = phone, customer = customer,
+            quote = quote, lines = lines, note = note, feedback = feedback };
+        // The request is tied to the basket's operation, so a retried basket cannot start a second
+        // payment request.
+        var operation = basketOperation;
         // While a request is in flight the Back button is cancelled, so the dialog cannot close
         // mid-request and leave sent unset.
-        dialog.CloseButtonClick += (_, args) => { if (busy) args.Cancel = true; };
+        dialog.CloseButtonClick += form.OnCloseClick;
         dialog.PrimaryButtonClick += async (_, args) =>
         {
             // The deferral keeps the dialog open until the awaited request finishes; Complete in
             // finally releases it even on failure.
             var deferral = args.GetDeferral();
-            busy = true;
+            form.busy = true;
             try
             {
                 // The session may have changed while the dialog was open; the request is refused
                 // and the dialog stays open with a message.
-                if (!SameConnection(owner)) { args.Cancel = true; feedback.Text = SessionStaleMessage; return; }
-                var outcome = await Commands.CreateDalnomexPayQuote(
-                    owner,
-                    phone.Text,
-                    (customer.SelectedItem as RetailCustomer)?.Id,
-                    note.Text,
-                    quote,
-                    lines);
-                invoiceUrl = outcome.InvoiceUrl;
-                sent = true;
+                if (!SameConnection(owner)) { args.Cancel = true; feedback.Text = "Your session changed. Close this window and start again."; return; }
+                form.customerId = (customer.SelectedItem as RetailCustomer) is { Id: > 0 } chosen ? chosen.Id : null;
+                await Commands.BeginRetailCollection(owner, operation, quote.Total,
+                    new RetailCollectionRequest(quote.Quote, lines, form.customerId, note.Text.Trim(), phone.Text.Trim()), connectionLifetime.Token);
+                form.sent = true;
             }
-            catch (Exception error) { args.Cancel = true; feedback.Text = ErrorText(error); }
-            finally { busy = false; deferral.Complete(); }
+            catch (Exception error) when (error is not OutOfMemoryException) { args.Cancel = true; feedback.Text = Friendly(error); }
+            finally { form.busy = false; deferral.Complete(); }
         };
         await UI.ShowThemedAsync(dialog);
         // Returns when the dialog was dismissed without a successful request, or the session
         // changed after it closed.
-        if (!sent || !SameConnection(owner)) return;
+        if (!form.sent || !SameConnection(owner)) return;
         retailCollectionPending = true;
         var pending = await Commands.PendingRetailCollections(owner);
-        // The invoice URL recorded by the primary handler picks the new collection out of the
-        // pending list; First throws if none matches.
-        var row = pending.First(item => item.InvoiceUrl == invoiceUrl);
-        await ShowRetailCollection(owner, row);
+        // The basket's operation picks the new collection out of the pending list.
+        var row = pending.FirstOrDefault(form.IsBasketCollection);
+        if (row is not null) await CollectRetailOnline(owner, row);
     }
 
     private async Task LeaveRecordEdit(BusinessRecord? record, WorkspacePage tab, RecordViewState state)

@@ -216,8 +216,8 @@ public sealed partial class MainWindow
             choices.SelectedItem is not HeldRetailBasket selected ||
             !SameConnection(owner) || !CanSwitchBasket || basket.Count > 0 ||
             basketOperation != operation ||
-            !heldRetailBaskets.Any(item => item.RecordId == selected.RecordId)) return;
-        var others = heldRetailBaskets.Where(item => item.RecordId != selected.RecordId).ToArray();
+            !heldRetailBaskets.Any(item => item.Operation == selected.Operation)) return;
+        var others = heldRetailBaskets.Where(item => item.Operation != selected.Operation).ToArray();
         await SwitchRetailBasket(owner, operation, selected.Operation, selected.Lines, others);
     }
 }

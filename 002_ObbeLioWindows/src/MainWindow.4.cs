@@ -114,9 +114,9 @@ public sealed partial class MainWindow
                 case "payroll-scenarios": await PayrollScenariosWorkspace(ct); break;
                 case "payroll-audit": await PayrollAuditWorkspace(ct); break;
                 case "payroll-health": await PayrollHealthWorkspace(ct); break;
-                                case "sell": await Sell(ct); break;
+                                case "sell": await ShowRetailTill(ct); break;
                                 case "retail-overview": RetailOverview(); break;
-                case "retail-sales": await RetailSalesWorkspace(ct); break;
+                case "retail-sales": await ShowRetailHistory(CaptureConnection(), tab); break;
                 case "retail-shift": await RetailShiftWorkspace(ct); break;
                 case "retail-settings": await RetailSettingsWorkspace(ct); break;
                 case "accounts": await Accounts(ct); break;

@@ -20,7 +20,10 @@ public sealed partial class MainWindow : Window
         var busy = false;
         var panel = UI.Stack(UI.Text($"Expected cash · {Money.Format(shift.ExpectedCash)}", 21, true), amount, reason, UI.Action("Help", () => ProductHelp("pos-checkout")), feedback);
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = close ? "Close checkout shift" : action == "cash_in" ? "Add cash to till" : "Remove cash from till", Content = panel, PrimaryButtonText = close ? "Confirm close" : "Record cash movement", CloseButtonText = "Cancel" };
-        dialog.CloseButtonClick += (_, _) => { feedback.Text = ""; amount.Text = ""; reason.Text = ""; };
+        // The close button is held while a till action is being sent.
+        var guard = new RetailShiftDialog();
+        dialog.CloseButtonClick += guard.GuardClose;
+        dialog.CloseButtonClick += (_, _) => { if (!guard.Busy) { feedback.Text = ""; amount.Text = ""; reason.Text = ""; } };
         dialog.PrimaryButtonClick += async (_, e) =>
         {
             // The dialog is always kept open here so that it closes only through Hide after a
@@ -29,9 +32,16 @@ public sealed partial class MainWindow : Window
             e.Cancel = true;
             busy = true;
             feedback.Text = close ? "Closing and submitting count…" : "Recording movement…";
-            try { await Commands.ExecuteAsync(Window, feedback, _ => Commands.Retail(owner).RecordShiftCashMovementAsync(shift.Id, action, amount.Text.Trim(), reason.Text.Trim()), close ? "Closed. Count submitted for management review and audit retention." : "Cash movement recorded in the audit trail."); dialog.Hide(); ReloadWorkspace(tab); }
-            catch (Exception ex) { feedback.Text = Commands.Message(ex); }
-            finally { busy = false; }
+            var deferral = e.GetDeferral(); guard.Busy = true;
+            try
+            {
+                var values = new Dictionary<string, object?> { ["amount"] = Money.Parse(amount.Text.Trim()), ["reason"] = reason.Text.Trim() };
+                await Commands.RetailTask(owner, new RetailTaskRequest(action, shift.Id, values), connectionLifetime.Token);
+                feedback.Text = close ? "Closed. Count submitted for management review and audit retention." : "Cash movement recorded in the audit trail.";
+                RetailChanged(); dialog.Hide(); ReloadWorkspace(tab);
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { feedback.Text = Friendly(ex); }
+            finally { busy = false; guard.Busy = false; deferral.Complete(); }
         };
         await UI.ShowThemedAsync(dialog);
         // Runs after the dialog closes in any way, so pending retail work is reloaded into view,

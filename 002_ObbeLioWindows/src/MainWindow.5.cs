@@ -318,7 +318,7 @@ public sealed partial class MainWindow
                 Width = 120, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
             quantity.IsEnabled = !uncertainSale && !checkoutBusy && !retailCollectionPending;
             ToolTipService.SetToolTip(quantity, "Up to three decimal places");
-            quantity.ValueChanged += async (_, e) =>
+            quantity.ValueChanged += async (sender, e) =>
             {
                 if (!RetailTableEventCanMutate()) return;
                 if (double.IsNaN(e.NewValue) || e.NewValue <= 0 || e.NewValue > 100000) return;
@@ -354,7 +354,7 @@ public sealed partial class MainWindow
                 var discount = new NumberBox { Header = "Discount %", Minimum = 0, Maximum = 100,
                     Value = line.DiscountBasisPoints / 100d, Width = 110 };
                 discount.IsEnabled = !uncertainSale && !checkoutBusy && !retailCollectionPending;
-                discount.ValueChanged += (_, e) =>
+                discount.ValueChanged += (sender, e) =>
                 {
                     if (!RetailTableEventCanMutate()) return;
                     if (double.IsNaN(e.NewValue) || e.NewValue is < 0 or > 100) return;
@@ -392,22 +392,57 @@ public sealed partial class MainWindow
         if (retailCollectionPending)
         {
             basketSummary.Children.Add(UI.Columns(
-                (UI.Action("Check Dalnomex Pay", () => OpenCurrentRetailCollection(), true), 1),
-                (UI.Action("Hold & start next", () => HoldRetailCollection(), false), 1)));
+                (UI.Action("Check Dalnomex Pay", () => _ = OpenCurrentRetailCollection(), true), 1),
+                (UI.Action("Hold & start next", () => _ = HoldRetailCollection(), false), 1)));
             return;
         }
         if (uncertainSale)
         {
             basketSummary.Children.Add(UI.Columns(
-                (UI.Action("Check sale", () => RecoverSale(false), true), 1),
-                (UI.Action("Cancel if not sent", () => RecoverSale(true), false), 1)));
+                (UI.Action("Check sale", () => _ = RecoverSale(false), true), 1),
+                (UI.Action("Cancel if not sent", () => _ = RecoverSale(true), false), 1)));
             return;
         }
-        var payment = UI.Action("Review payment   F9", () => ChooseRetailPayment(), true);
+        var payment = UI.Action("Review payment   F9", () => _ = Checkout(), true);
         payment.IsEnabled = CanReviewRetail;
         payment.MinHeight = 44; payment.HorizontalAlignment = HorizontalAlignment.Stretch;
         basketSummary.Children.Add(payment);
     }
+
+    /// <summary>
+    /// Basket controls change the draft only while the sell tab is shown and no checkout, uncertain
+    /// sale, pending collection or basket switch holds it.
+    /// </summary>
+    bool RetailTableEventCanMutate() =>
+        !changingRetailBasket && !checkoutBusy && !uncertainSale && !retailCollectionPending && selectedWorkspace?.Route == "sell";
+
+    bool CanSwitchBasket => session is not null && !changingRetailBasket && !checkoutBusy && !uncertainSale && !retailCollectionPending;
+
+    bool CanReviewRetail => basket.Count > 0 && retailCanCheckout && !offlineMode && CanSwitchBasket;
+
+    Task RefreshRetailBasket()
+    {
+        UpdateTotal();
+        if (retailBasketInfo is not null)
+            retailBasketInfo.Text = $"{basket.Count} {(basket.Count == 1 ? "line" : "lines")}  ·  Basket {basketOperation.ToString("N")[..8].ToUpperInvariant()}";
+        return Task.CompletedTask;
+    }
+
+    async Task WriteRetailMutationAsync(Func<Task> write)
+    {
+        if (!RetailTableEventCanMutate()) return;
+        changingRetailBasket = true;
+        try { await write(); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Draft needs attention", Friendly(error)); }
+        finally { changingRetailBasket = false; }
+    }
+
+    void RetailStatus(string text)
+    {
+        if (retailScanStatus is not null) retailScanStatus.Text = text;
+    }
+
+    void RetailReadyForBarcode() => retailSearch?.Focus(FocusState.Programmatic);
 
     void UpdateTotal()
     {

@@ -42,54 +42,47 @@ public sealed partial class MainWindow {
         var method = new ComboBox { Header = "Refund method", ItemsSource = methods, DisplayMemberPath = nameof(RetailPaymentMethod.Name), SelectedIndex = Math.Max(0, selected), HorizontalAlignment = HorizontalAlignment.Stretch };
         var reference = new TextBox { Header = "Confirmed refund reference", MaxLength = 120, Visibility = methods[Math.Max(0, selected)].Key == "cash" ? Visibility.Collapsed : Visibility.Visible };
         // Cash refunds need no confirmed reference, so the field is hidden for cash.
-        method.SelectionChanged += (_, _) => reference.Visibility = methods[method.SelectedIndex].Key == "cash" ? Visibility.Collapsed : Visibility.Visible;
+        var returnDialog = new RetailReturnDialog(source, reference, method, sale);
+        method.SelectionChanged += returnDialog.MethodChanged;
         var feedback = UI.Muted("");
         panel.Children.Add(reason); panel.Children.Add(method); panel.Children.Add(reference); panel.Children.Add(UI.Action("Help", () => ProductHelp("pos-checkout"))); panel.Children.Add(feedback);
-        Dictionary<string, dynamic?>? input = null;
-        RetailReturnPreview? preview = null;
-        var reviewing = false;
         var editor = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Return · " + sale.Reference, Content = new ScrollViewer { Content = panel, MaxHeight = 540 }, PrimaryButtonText = "Review refund", CloseButtonText = "Cancel" };
-        editor.CloseButtonClick += (_, _) => reviewing = true;
-        editor.PrimaryButtonClick += async (_, e) => {
-            if (reviewing) return;
-            reviewing = true;
-            feedback.Text = "";
-            try {
-                var request = new Dictionary<string, dynamic?>();
-                // Lines left at zero are omitted, and every returned line is restocked.
-                foreach (var (item, box) in quantities) if (box.Value > 0) request[item.Id] = new Dictionary<string, dynamic?> { ["quantity"] = RetailReturnQuantity(box.Value), ["restock"] = true };
-                input = new() { ["items"] = request, ["reason"] = reason.Text, ["refund_method"] = ((RetailPaymentMethod)method.SelectedItem).Key, ["refund_reference"] = reference.Text };
-                // The true flag asks only for a preview. The return is recorded by the second
-                // call, which has no flag.
-                preview = await Commands.RetailReturn(sale.Id, input, true);
-                // The dialog is closed by Hide, not by the default close, so the state is set
-                // before ShowThemedAsync returns.
-                e.Cancel = true;
-                feedback.Text = "";
-                editor.Hide();
-            } catch (Exception ex) { e.Cancel = true; feedback.Text = ex.Message; reviewing = false; input = null; preview = null; }
-        };
+        // The review checks the quantities, reason and reference, then asks the server for a
+        // preview; it closes the editor only once the preview has arrived.
+        var review = new ht { cal = this, owner = owner, editor = editor, sale = sale, tab = tab, quantities = quantities.Select(x => (x.Item, x.Box)).ToList(),
+            reason = reason, method = method, reference = reference, feedback = feedback };
+        editor.PrimaryButtonClick += review.Review;
+        editor.CloseButtonClick += (sender, e) => { returnDialog.Reviewing = review.reviewing; returnDialog.GuardClose(sender, e); };
         // The loop lets "Back" on the confirm dialog reopen the editor, until the connection
         // changes or the tab closes.
         while (SameConnection(owner) && !tab.Closed) {
-            input = null; preview = null;
+            review.input = null; review.preview = null;
             await editor.ShowThemedAsync();
-            if (input is null || preview is null || !SameConnection(owner) || tab.Closed) return;
+            if (review.input is not { } input || review.preview is not { } preview || !SameConnection(owner) || tab.Closed) return;
 
             // Revision and expected total let the server refuse the return if the sale changed
             // after the preview.
             input["revision"] = preview.Revision;
             input["expected_total"] = preview.Total;
-            var confirmPanel = UI.Stack(UI.Text(Money.Format(preview.Total, sale.Currency), 28, bold: true), UI.Table(["Item", "Return quantity", "Refund"], preview.Items.Select(i => new[] { i.ItemName, i.Quantity.ToString(), Money.Format(i.Refund, sale.Currency) })), UI.Muted("Refund method · " + RetailMethod((string)input["refund_method"]!)));
-            var result = UI.Muted(""); confirmPanel.Children.Add(result); bool saving = false, completed = false;
+            var confirmPanel = UI.Stack(UI.Text(Money.Format(preview.Total, sale.Currency), 28, bold: true), UI.Table(["Item", "Return quantity", "Refund"], preview.Items.Select(returnDialog.PreviewRow)), UI.Muted("Refund method · " + RetailMethod((string)input["refund_method"]!)));
+            var result = UI.Muted(""); confirmPanel.Children.Add(result);
             var confirm = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Confirm return", Content = new ScrollViewer { Content = confirmPanel, MaxHeight = 500 }, PrimaryButtonText = "Record return & refund", CloseButtonText = "Back" };
-            confirm.CloseButtonClick += (_, _) => saving = true;
+            var confirmation = new ReturnConfirmation { confirm = confirm, result = result, review = review };
+            confirm.CloseButtonClick += confirmation.KeepOpenWhileSaving;
             confirm.PrimaryButtonClick += async (_, e) => {
-                if (saving) return; saving = true; result.Text = "";
-                try { await Commands.RetailReturn(sale.Id, input); e.Cancel = true; completed = true; confirm.Hide(); } catch (Exception ex) { e.Cancel = true; result.Text = ex.Message; saving = false; }
+                e.Cancel = true;
+                if (confirmation.saving) return; confirmation.saving = true; result.Text = "";
+                var deferral = e.GetDeferral();
+                try {
+                    // The refund is drawn from the cashier's open shift.
+                    var shift = (await api.RetailShiftAsync(connectionLifetime.Token)).Shift?.Id ?? 0;
+                    await Commands.RetailTask(owner, new RetailTaskRequest("return", shift, input, sale.Id), connectionLifetime.Token);
+                    confirmation.completed = true; RetailChanged(); confirm.Hide();
+                } catch (Exception ex) when (ex is not OutOfMemoryException) { result.Text = Friendly(ex); }
+                finally { confirmation.saving = false; deferral.Complete(); }
             };
             await confirm.ShowThemedAsync();
-            if (completed) return;
+            if (confirmation.completed) { ReloadWorkspace(tab); return; }
             // When a pending task exists after backing out, the tab reloads and the stale editor
             // is not shown again.
             if (SameConnection(owner) && await Commands.PendingRetailTask(owner) is not null) { ReloadWorkspace(tab); return; }

@@ -35,11 +35,11 @@ internal sealed class NativeCommands(SecureStore store)
             Guid operation = Guid.NewGuid();
             // The barcode is normalized before it is stored, so the recovery record holds the
             // value in normalized form.
-            PendingRetailAdmin pending = new(operation, request.Kind, request.Id, RetailBarcodes.Normalize(request.Barcode), request.Price);
+            PendingRetailAdmin pending = new(operation, request.Kind, request.Id, RetailBarcodes.Normalize(request.Values.GetValueOrDefault("barcode") as string));
             await _store.SaveAsync(owner.Key("retail-admin"), pending);
             using ObbeLioApi client = owner.Open();
             RetailAdminReceipt receipt;
-            try { receipt = await client.RetailAdminAsync(request, operation, ct); }
+            try { receipt = await client.RetailAdminCommandAsync(request, operation, ct); }
             catch (ApiException failure) when (failure.StatusCode is 400 or 409 or 422 or 500)
             {
                 // Clear local recovery state only when the saved operation
@@ -69,6 +69,12 @@ internal sealed class NativeCommands(SecureStore store)
             return receipt;
         }
         finally { retailAdminGate.Release(); }
+    }
+    /// <summary>Barcodes are kept without spaces or dashes, in upper case.</summary>
+    private static class RetailBarcodes
+    {
+        public static string? Normalize(string? barcode) =>
+            barcode is null ? null : string.Concat(barcode.Where(c => !char.IsWhiteSpace(c) && c != '-')).ToUpperInvariant();
     }
     private static void VerifyRetailAdmin(PendingRetailAdmin pending, RetailAdminReceipt receipt)
     {

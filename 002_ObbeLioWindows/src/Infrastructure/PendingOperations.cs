@@ -8,7 +8,7 @@ namespace ObbeLio.Windows.Infrastructure;
 internal sealed record PendingRetailTask(Guid Operation, string Kind, long SubjectId);
 
 /// <summary>An in-flight retail admin operation against one row.</summary>
-internal sealed record PendingRetailAdmin(Guid Operation, string Kind, long Id);
+internal sealed record PendingRetailAdmin(Guid Operation, string Kind, long Id, string? Barcode = null);
 
 /// <summary>An in-flight native record save; <c>Id</c> null means a create.</summary>
 internal sealed record PendingNativeRecord(Guid Operation, string Resource, long? Id, Guid Draft, string Revision,
