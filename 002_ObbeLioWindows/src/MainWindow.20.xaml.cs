@@ -249,6 +249,67 @@ public sealed partial class MainWindow : Window
 
         internal void Cancel() => _ = SubmitAsync(true);
 
+        /// <summary>
+        /// Uploads new photos and files, then saves the form through NativeCommands.SaveProduct.
+        /// While an earlier save is unconfirmed it checks that save instead; cancel withdraws it
+        /// when the server never applied it.
+        /// </summary>
+        internal async Task SubmitAsync(bool cancel)
+        {
+            if (save is not null) save.IsEnabled = false;
+            feedback.IsOpen = false;
+            var ct = window.connectionLifetime.Token;
+            try
+            {
+                if (cancel || await window.Commands.PendingProduct(owner) is not null)
+                {
+                    var result = await window.Commands.CheckProduct(owner, cancel, ct);
+                    if (!window.SameConnection(owner)) return;
+                    if (!result.Confirmed) throw new InvalidOperationException("The previous save is still being checked. Try again shortly.");
+                    if (result.Product is { } checkedSave) tab.State = state with { Id = checkedSave.Id, Edit = false };
+                    window.ReloadWorkspace(tab);
+                    return;
+                }
+                using var client = owner.Open();
+                var imageTokens = new List<string>();
+                string? coverUpload = null;
+                foreach (var photo in uploads)
+                {
+                    var media = photo.Name.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : photo.Name.EndsWith(".webp", StringComparison.OrdinalIgnoreCase) ? "image/webp" : "image/jpeg";
+                    var token = photo.Token ?? (await client.UploadProductFileAsync(Guid.NewGuid(), "image", photo.Name, media, photo.Bytes, ct)).Token;
+                    imageTokens.Add(token);
+                    if (photo == coverPhoto) coverUpload = token;
+                }
+                var files = new FileUploadContext { client = client };
+                var downloadToken = download is null ? null : await files.UploadFileAsync(download);
+                var custom = customGetters.ToDictionary(x => x.Key, x => x.Value());
+                foreach (var (key, file) in customUploads) custom[key] = JsonSerializer.SerializeToElement(await files.UploadFileAsync(file));
+                var values = new CatalogueProductValues
+                {
+                    Name = name.Text.Trim(), Type = SelectedValue(type) ?? "goods", Sku = sku.Text.Trim(), Price = ProductNumber(price, "selling price"),
+                    UnitId = SelectedValue(unit), CategoryId = SelectedValue(category), SubCategoryId = SelectedValue(subcategory),
+                    Taxes = taxBoxes.Where(x => x.Item2.IsChecked == true).Select(x => x.Item1.Value).ToArray(), HsnSacCode = code.Text.Trim(),
+                    // An unchanged description is sent as stored, so its server-side formatting is kept.
+                    Description = description.Text == originalDescription ? p?.Description : description.Text,
+                    PurchaseInformation = purchase.IsChecked == true, PurchasePrice = purchase.IsChecked == true ? ProductNumber(cost, "cost price") : null,
+                    AllowPurchase = allow.IsChecked == true, TrackInventory = track.IsChecked == true,
+                    OpeningStock = opening.IsEnabled ? ProductNumber(opening, "opening stock", true) : null,
+                    Downloadable = downloadable.IsChecked == true, DownloadUpload = downloadToken, ImageUploads = imageTokens,
+                    RemoveImageIds = removed.ToArray(), CoverImageId = coverId, CoverUpload = coverUpload, CustomFields = custom
+                };
+                var saved = await window.Commands.SaveProduct(owner, p?.Id, new CatalogueSave(values, p?.Revision), ct);
+                if (!window.SameConnection(owner)) return;
+                tab.Dirty = false;
+                tab.State = state with { Id = saved.Id, Edit = false };
+                window.ReloadWorkspace(tab);
+            }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                feedback.Title = "Product not saved"; feedback.Message = Friendly(error); feedback.Severity = InfoBarSeverity.Error; feedback.IsOpen = true;
+            }
+            finally { if (save is not null) save.IsEnabled = true; }
+        }
+
         internal void Edit()
         {
             // The record is copied with Edit set, and the workspace is reloaded so the page is

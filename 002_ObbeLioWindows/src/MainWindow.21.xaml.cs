@@ -18,7 +18,7 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class fh
+    private sealed partial class ProductEditor
     {
         internal void ShowPhotos()
         {
@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
                         // one clears the other, so at most one of coverId and coverPhoto is set.
                         coverId = image.Id;
                         coverPhoto = null;
-                        bqn();
+                        MarkDirty();
                         ShowPhotos();
                     }), 1.0),
                     (UI.Action("Remove", () =>
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
                             coverId = null;
                         }
 
-                        bqn();
+                        MarkDirty();
                         ShowPhotos();
                     }), 1.0)));
             }
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
             {
                 ProductPhoto photo = pending[index];
                 BitmapImage preview = new BitmapImage();
-                LoadPhotoPreview(preview, photo.Bytes);
+                _ = SetImageSourceAsync(photo.Bytes, preview);
                 Image thumb = new Image
                 {
                     Source = preview,
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
                     {
                         coverPhoto = photo;
                         coverId = null;
-                        bqn();
+                        MarkDirty();
                         ShowPhotos();
                     }), 1.0),
                     (UI.Action("Remove", () =>
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
                             coverPhoto = null;
                         }
 
-                        bqn();
+                        MarkDirty();
                         ShowPhotos();
                     }), 1.0)));
             }
@@ -109,18 +109,18 @@ public sealed partial class MainWindow : Window
 
         internal async void ChooseDownload()
         {
-            download = await bqg.PickProductFile(false);
+            download = await window.PickProductFile(false);
             if (download != null)
             {
                 downloadLabel.Text = download.Name;
                 downloadable.IsChecked = true;
-                bqn();
+                MarkDirty();
             }
         }
 
         internal void OnDateChanged(CalendarDatePicker sender, CalendarDatePickerDateChangedEventArgs args)
         {
-            bqn();
+            MarkDirty();
         }
 
         internal async void CancelEditing()
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
             {
                 ContentDialog dialog = new ContentDialog
                 {
-                    XamlRoot = bqg.Root.XamlRoot,
+                    XamlRoot = window.Root.XamlRoot,
                     Title = "Discard product changes?",
                     PrimaryButtonText = "Keep editing",
                     SecondaryButtonText = "Discard",
@@ -149,7 +149,7 @@ public sealed partial class MainWindow : Window
             // workspace is reloaded.
             if (p == null)
             {
-                await bqg.CloseWorkspace(tab);
+                await window.CloseTab(tab);
             }
             else
             {
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
                 {
                     Edit = false
                 };
-                bqg.ReloadWorkspace(tab);
+                window.ReloadWorkspace(tab);
             }
         }
     }
@@ -169,10 +169,10 @@ public sealed partial class MainWindow : Window
         internal async Task<string> UploadFileAsync(StorageFile file)
         {
             // The file is read with a limit of 20 × 1024 × 1024 = 20,971,520 bytes.
-            byte[] bytes = await ReadProductFile(file, 20 * 1024 * 1024);
+            byte[] bytes = await ImageBytesAsync(file, 20 * 1024 * 1024);
             // An empty content type falls back to application/octet-stream. Each upload gets a
             // fresh Guid.
-            return (await client.UploadProductFileAsync(Guid.NewGuid(), "attachment", file.Name, (file.ContentType.Length <= 0) ? "application/octet-stream" : file.ContentType, bytes)).Token;
+            return (await client.UploadProductFileAsync(Guid.NewGuid(), "attachment", file.Name, (file.ContentType.Length <= 0) ? "application/octet-stream" : file.ContentType, bytes, CancellationToken.None)).Token;
         }
     }
 
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
 
         public JsonElement? existing;
 
-        public fh editor;
+        public ProductEditor editor;
 
         internal JsonElement ReadExisting()
         {
@@ -199,13 +199,13 @@ public sealed partial class MainWindow : Window
 
         internal async void ChooseFile()
         {
-            StorageFile file = await fieldContext.editor.bqg.PickProductFile(false);
+            StorageFile file = await fieldContext.editor.window.PickProductFile(false);
             if (file != null)
             {
                 // Picking a second file for the same field key replaces the first.
                 fieldContext.editor.customUploads[fieldContext.field.Key] = file;
                 fileLabel.Text = file.Name;
-                fieldContext.editor.bqn();
+                fieldContext.editor.MarkDirty();
             }
         }
     }
@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
         internal JsonElement Read()
         {
             // With nothing selected, the value is stored as an empty string.
-            return JsonSerializer.SerializeToElement(ahc(choice) ?? "");
+            return JsonSerializer.SerializeToElement(SelectedValue(choice) ?? "");
         }
     }
 

@@ -11,7 +11,7 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow
 {
-    async Task<byte[]> ImageBytesAsync(StorageFile file, int maximum)
+    static async Task<byte[]> ImageBytesAsync(StorageFile file, int maximum)
     {
         var properties = await file.GetBasicPropertiesAsync();
         // Empty files are rejected along with oversized ones. The message divides by 1048576, so a

@@ -297,8 +297,8 @@ public sealed partial class MainWindow
         // cleared only after QueueBasketAsync returns. If that call fails, the flag stays set and
         // the next save or sync retries with the same SnapshotId.
         if (!saved.NeedsQueue || queue is null || saved.Uncertain) return;
-        await queue.QueueBasketAsync(saved.OperationId, saved.Lines,
-            snapshotId: saved.SnapshotId);
+        await queue.QueueBasketAsync(saved.OperationId, saved.Lines, "",
+            operationId: saved.SnapshotId);
         await store.SaveAsync(key, saved with { NeedsQueue = false });
     }
 

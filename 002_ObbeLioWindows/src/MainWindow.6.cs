@@ -11,8 +11,8 @@ namespace ObbeLio.Windows;
 public sealed partial class MainWindow
 {
     /// <summary>
-    /// A quote with status manager_required needs an explicit second confirmation; choosing Back
-    /// records nothing.
+    /// Records the basket as a sale on a customer's account (customer credit), under the basket's
+    /// operation id, so a retried sale is not charged twice.
     /// </summary>
     private async Task RecordRetailSaleWithCustomer(
         long? customerId,
@@ -22,73 +22,20 @@ public sealed partial class MainWindow
         RetailWorkspace retail,
         string? saleNote)
     {
-        if (quote.Status == "manager_required")
-        {
-            var decision = await new ContentDialog
-            {
-                XamlRoot = XamlRoot,
-                Title = "Manager approval required",
-                Content = quote.Message,
-                PrimaryButtonText = "Record anyway",
-                CloseButtonText = "Back",
-                DefaultButton = ContentDialogButton.Close,
-            }.ShowAsync();
-            if (decision != ContentDialogResult.Primary)
-            {
-                return;
-            }
-        }
-
-        // The sale is recorded against the quote's revision, so the coordinator receives the
-        // revision the user saw when the quote was built.
-        PendingRetailCollection[] collections =
-        [.. await _coordinator.RecordRetailSaleAsync(owner, customerId, lines, quote.Revision, saleNote)];
+        if (customerId is null) throw new ArgumentException("Select a customer before completing the sale.");
+        // The sale is recorded against the quote the cashier saw.
+        var receipt = await Commands.Sell(owner, basketOperation,
+            new RetailCheckoutRequest(quote.Quote, lines, "customer_credit", quote.Total, saleNote ?? "", customerId), connectionLifetime.Token);
         // Every await below may finish after the user switched connection. Each one is followed by
         // an ownership check, so nothing from an old session reaches the current screen.
         if (!SameConnection(owner))
         {
             return;
         }
-
-        // Items are marked sold only after the server call returns, and only for lines that came
-        // back in a collection.
-        retail.MarkSold(collections.SelectMany(collection => collection.Lines).Select(line => line.Line.BarcodeKey));
-        foreach (var collection in collections)
-        {
-            string balance = "Balance cleared.";
-            // A collection without a customer has no account to look up, so it keeps the
-            // cleared-balance text.
-            if (collection.CustomerId is not null)
-            {
-                var customer = await api.GetResourceAsync("customers", collection.CustomerId.Value, connectionLifetime.Token);
-                if (!SameConnection(owner))
-                {
-                    return;
-                }
-                // The balance is rounded to cash before the zero test. A small remainder that
-                // rounds to zero is therefore reported as cleared rather than as a balance of
-                // 0.00.
-                decimal total = Rules.RoundCash(Money.Amount(customer.Fields, "account_balance"));
-                // For example, a rounded total of 1234.5 is shown as "Balance 1,234.50 kwacha".
-                balance = total == 0 ? "Balance cleared." : $"Balance {total:#,##0.00} kwacha";
-            }
-
-            string message = collection.Receipt.Message;
-            if (collection.RefundCreated)
-            {
-                message += " Overpayment refund is waiting for review.";
-            }
-            // Receipts are shown one at a time, in collection order. Each dialog is awaited before
-            // the next one opens.
-            await ShowReceiptAsync(collection.Receipt.Id, "Sale recorded", message, balance);
-            if (!SameConnection(owner))
-            {
-                return;
-            }
-        }
-        // Insights are refreshed only after every receipt has been shown under the same
-        // connection.
-        await RefreshInsights(owner);
+        await FinishLocalSale(owner, receipt);
+        RetailChanged();
+        var customer = retail.Customers?.FirstOrDefault(item => item.Id == customerId)?.Name ?? "the customer";
+        await ShowNoticeAsync("Sale recorded", $"{receipt.Reference} · {Money.Format(receipt.Total)} on the account of {customer}.");
     }
 
     private async Task ShowLeavePlanDialog(LeaveRequestRow? saved, long? initialEmployeeId)

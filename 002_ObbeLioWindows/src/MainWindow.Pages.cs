@@ -36,9 +36,11 @@ public sealed partial class MainWindow : Window
         // prevents a second submit of the same product before the first one is resolved.
         if (await Commands.PendingProduct(connect) is not null)
         {
+            var pending = new ProductEditor { window = this, owner = connect, tab = tab, state = state, p = p, setup = setup, feedback = UI.Alert("", "") };
+            pending.feedback.IsOpen = false;
             ContentArea.Children.Add(UI.Panel(UI.Text("Check your previous product save", 18, true),
-                UI.Action("Check saved product", () => ConnectedRecordPage(tab, "products", p?.Id, ct), false),
-                UI.Action("Cancel if not saved", () => ConnectedRecordPage(tab, "products", p?.Id, ct), false)));
+                UI.Action("Check saved product", pending.Save, false),
+                UI.Action("Cancel if not saved", pending.Cancel, false), pending.feedback));
             return;
         }
 
@@ -85,77 +87,47 @@ public sealed partial class MainWindow : Window
         }
 
         var stack = new StackPanel { Spacing = 20 };
+        // The editor holds the form's controls; its Field, Choice and Check mark the tab dirty on
+        // every change.
+        var editor = new ProductEditor { window = this, owner = connect, tab = tab, state = state, p = p, setup = setup };
         // Keep normal WinUI text width predictable on the minimum desktop viewport.
-        var host = new ContentControl { Content = stack, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        var name = Field2("Product name *", p?.Name);
-        var sku = Field2("SKU / barcode", p?.Sku);
-        var type = Choice("Product type *", new[]
+        editor.host = new ContentControl { Content = stack, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        var name = editor.name = editor.Field("Product name *", p?.Name ?? "");
+        var sku = editor.sku = editor.Field("SKU / barcode", p?.Sku ?? "");
+        var type = editor.type = editor.Choice("Product type *", new[]
         {
             new CatalogueOption("goods", "Goods"), new CatalogueOption("service", "Service")
-        }, p?.Type ?? "goods");
-        var category = Choice("Category", setup.Categories, p?.CategoryId, true);
+        }, p?.Type ?? "goods", false);
+        var category = editor.category = editor.Choice("Category", setup.Categories, p?.CategoryId ?? "", true);
         // Initially only subcategories under the product's current category are offered; a new
         // product has a null category, so only parent-less entries match.
-        var subcategory = Choice("Subcategory", setup.Subcategories.Where(x => x.ParentId == p?.CategoryId).ToArray(),
-            p?.SubCategoryId, true);
-        category.SelectionChanged += (_, _) =>
-        {
-            // Index minus one relies on Choice with its last argument true putting an empty entry
-            // first. Selecting that entry gives -1 and would fail here.
-            var cid = setup.Categories[category.SelectedIndex - 1].Value;
-            var items = setup.Subcategories.Where(x => x.ParentId == cid).ToArray();
-            subcategory.ItemsSource = Options(items);
-            // Falls back to the subcategory marked Default, or no selection when none is marked.
-            subcategory.SelectedItem = items.FirstOrDefault(x => x.Default);
-            subcategory.IsEnabled = items.Length > 0;
-        };
-        var unit = Choice("Unit", setup.Units, p?.UnitId ?? setup.Units.FirstOrDefault(x => x.Default)?.Value, true);
-        stack.Children.Add(UI.Panel(UI.Text("Product details", 18, true), Paired(type, name,
+        var subcategory = editor.subcategory = editor.Choice("Subcategory", setup.Subcategories.Where(editor.InProductCategory).ToArray(),
+            p?.SubCategoryId ?? "", true);
+        category.SelectionChanged += editor.CategoryChanged;
+        var unit = editor.unit = editor.Choice("Unit", setup.Units, p?.UnitId ?? setup.Units.FirstOrDefault(x => x.Default)?.Value ?? "", true);
+        stack.Children.Add(UI.Panel(UI.Text("Product details", 18, true), UI.AdaptiveColumns(260, type, name,
             sku, unit, category, subcategory)));
-        var price = Field2($"Selling price ({setup.Currency}) *", p?.Price.ToString(CultureInfo.CurrentCulture) ?? "0");
-        var code = Field2("HSN / SAC code", p?.HsnSacCode);
-        var allow = CheckBox("Customers can purchase this item", p?.AllowPurchase ?? false);
+        var price = editor.price = editor.Field($"Selling price ({setup.Currency}) *", p?.Price.ToString(CultureInfo.CurrentCulture) ?? "0");
+        var code = editor.code = editor.Field("HSN / SAC code", p?.HsnSacCode ?? "");
+        var allow = editor.allow = editor.Check("Customers can purchase this item", p?.AllowPurchase ?? false);
         // A tax box starts checked only when the product already carries that tax id; new products
         // start with none.
-        var taxBoxes = setup.Taxes.Select(option => (option, box: CheckBox(option.Label, p?.TaxIds.Contains(option.Value) == true))).ToArray();
-        var taxes = UI.Stack(taxBoxes.Select(x => (UIElement)x.box).ToArray());
-        stack.Children.Add(UI.Panel(UI.Text("Sales", 18, true), Paired(price, code),
+        editor.taxBoxes = setup.Taxes.Select(editor.TaxBox).ToArray();
+        var taxes = UI.Stack(editor.taxBoxes.Select(x => (UIElement)x.Item2).ToArray());
+        stack.Children.Add(UI.Panel(UI.Text("Sales", 18, true), UI.AdaptiveColumns(260, price, code),
             UI.Text("Taxes", 14, true), taxes, allow));
-        var purchase = CheckBox("Record purchase information", p?.PurchaseInformation ?? false);
-        var cost = Field2($"Cost price ({setup.Currency}) *", p?.PurchasePrice?.ToString(CultureInfo.CurrentCulture) ?? "0");
+        var purchase = editor.purchase = editor.Check("Record purchase information", p?.PurchaseInformation ?? false);
+        var cost = editor.cost = editor.Field($"Cost price ({setup.Currency}) *", p?.PurchasePrice?.ToString(CultureInfo.CurrentCulture) ?? "0");
         cost.IsEnabled = purchase.IsChecked == true;
-        purchase.Checked += (_, _) => cost.IsEnabled = true;
-        purchase.Unchecked += (_, _) =>
-        {
-            cost.IsEnabled = false;
-            // Cleared so a cost price is not kept once purchase information is turned off.
-            cost.Text = "";
-        };
-        var track = CheckBox("Track stock for this item", p?.TrackInventory ?? false);
-        var opening = Field2("Opening stock", p?.OpeningStock?.ToString(CultureInfo.CurrentCulture) ?? "0");
-        // Opening stock becomes editable only when the server marked it editable; a new product
-        // (null p) keeps it locked.
-        track.Checked += (_, _) => { track.IsChecked = true; opening.IsEnabled = p?.OpeningStockEditable == true; };
-        track.Unchecked += (_, _) =>
-        {
-            track.IsChecked = false;
-            opening.IsEnabled = false;
-            // Turning tracking off resets opening stock to zero rather than keeping the typed
-            // value.
-            opening.Text = "0";
-        };
-        type.SelectionChanged += (_, _) =>
-        {
-            // Index 1 is "service": services carry no purchase or stock data, so both are switched
-            // off and the opening stock reset.
-            if (type.SelectedIndex == 1)
-            {
-                purchase.IsChecked = false;
-                track.IsChecked = false;
-                opening.Text = "0";
-            }
-        };
-        SyncProductSupport();
+        purchase.Checked += editor.EnableCost;
+        purchase.Unchecked += editor.DisableCost;
+        var track = editor.track = editor.Check("Track stock for this item", p?.TrackInventory ?? false);
+        var opening = editor.opening = editor.Field("Opening stock", p?.OpeningStock?.ToString(CultureInfo.CurrentCulture) ?? "0");
+        // Opening stock is editable only while tracking is on and the server allows it.
+        track.Checked += editor.TrackChecked;
+        track.Unchecked += editor.TrackUnchecked;
+        type.SelectionChanged += editor.TypeChanged;
+        editor.UpdateStock();
         // Once the server says inventory is not editable, the goods/service type is locked, since
         // switching it would clear stock fields.
         if (p?.InventoryEditable == false)
@@ -170,132 +142,78 @@ public sealed partial class MainWindow : Window
                 inventory.Add(UI.Muted("Change existing stock using a stock adjustment."));
             stack.Children.Add(UI.Panel(inventory.ToArray()));
         }
-        var description = Field2("Description", PlainText(p?.Description ?? ""), true);
+        var description = editor.description = editor.Field("Description", PlainText(p?.Description ?? ""), true);
         // Kept so the plain-text description can be compared with its starting value.
-        var originalDescription = description.Text;
+        editor.originalDescription = description.Text;
         stack.Children.Add(UI.Panel(description));
-        var uploads = new List<ProductPhoto>();
-        var removed = new HashSet<long>();
-        // The existing cover id; a chosen upload cover sets this to null and records the file in
+        editor.uploads = new List<ProductPhoto>();
+        editor.removed = new HashSet<long>();
+        // The existing cover id; a chosen upload cover sets this to null and records the photo in
         // coverPhoto instead, so only one cover source is active.
-        long? coverId = p?.Images.FirstOrDefault(x => x.Cover)?.Id;
-        StorageFile? coverPhoto = null;
-        var photoHost = new StackPanel { Spacing = 12 };
-        void DrawPhotos()
-        {
-            // Redrawn from scratch after every change to removals, uploads or the cover, so tiles
-            // always match the three collections.
-            photoHost.Children.Clear();
-            foreach (var photo in p?.Images ?? [])
-            {
-                if (removed.Contains(photo.Id))
-                    continue;
-                // The server's CoverImageId, when present, outranks a locally chosen coverId for
-                // existing photos.
-                var cover = photo.Id == (p?.CoverImageId ?? coverId);
-                photoHost.Children.Add(ProductPhotoTile(new UploadPhotoPreview(photo.Url, photo.Id, AltText: photo.AltText),
-                    () => removed.Add(photo.Id), () => { coverId = photo.Id; coverPhoto = null; DrawPhotos(); },
-                    cover));
-            }
-            foreach (var photo in uploads)
-                photoHost.Children.Add(ProductPhotoTile(photo, () => uploads.Remove(photo), () =>
-                {
-                    // Only one upload may be the cover at a time, so the previous one is unmarked
-                    // first.
-                    var oldCover = uploads.FirstOrDefault(x => x.Cover);
-                    if (oldCover is not null)
-                        oldCover.Cover = false;
-                    photo.Cover = true;
-                    coverPhoto = photo.File;
-                    coverId = null;
-                    DrawPhotos();
-                }));
-            // Measured before the add tile is appended, so an empty list gets the large
-            // first-image tile.
-            var empty = photoHost.Children.Count == 0;
-            var emptyPhoto = UI.Muted("Add an image for the catalogue, quote, or invoice.");
-            emptyPhoto.HorizontalAlignment = HorizontalAlignment.Center;
-            photoHost.Children.Add(Stack(empty ? Cell(Circle(Glyphs.ImageAdd,22,false,true),110,110,true,UploadImage,"Choose product image") : Cell(FilePlaceholderIcon(Glyphs.ImageAdd,20,true),76,70,UploadImage,"Add another product image"),emptyPhoto));
-        }
-        DrawPhotos();
+        editor.coverId = p?.Images.FirstOrDefault(x => x.Cover)?.Id;
+        editor.photoHost = new StackPanel { Spacing = 12 };
+        editor.ShowPhotos();
         var photoButton = UI.Action("Add product photo",async()=>
         {
-            if(await PickImageAsync() is not {Length:>0} file)return;
+            if(await PickProductFile(true) is not {} file)return;
             // Existing photos not marked for removal plus pending uploads are capped at 3. For
             // example, 2 kept and 1 upload blocks a fourth.
-            if((p?.Images.Count(x=>!removed.Contains(x.Id))??0)+uploads.Count>=3)
+            if((p?.Images.Count(x=>!editor.removed.Contains(x.Id))??0)+editor.uploads.Count>=3)
             {
-                 WorkspaceMessage("Product limit","A product can have up to 3 images.",InfoBarSeverity.Warning);return;
+                 await ShowNoticeAsync("Product limit","A product can have up to 3 images.");return;
             }
-            // The first upload for a product without images becomes the cover automatically.
-            uploads.Add(new(file,(p is null or {Images.Count:0})));
-            DrawPhotos();
-        },false);
-        stack.Children.Add(UI.Panel(UI.Text("Product photos",18,true),photoHost,photoButton));
-        var downloadable = CheckBox("Downloadable product", p?.Downloadable ?? false);
-        StorageFile? download = null;
-        var downloadLabel = UI.Muted(p?.HasDownload == true ? "Existing download will be kept." : "No download selected.");
-        stack.Children.Add(UI.Panel(UI.Text("Digital delivery", 18, true), downloadable, downloadLabel,
-            UI.Action("Choose download file", async () =>
+            try
             {
-                var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
-                picker.FileTypeFilter.Add("*");
-                // Desktop WinUI pickers need the owner window handle; with no handle the picker is
-                // used uninitialised.
-                if (App.MainHandle != 0) WinRT.Interop.InitializeWithWindow.Initialize(picker, App.MainHandle);
-                var file = await picker.PickSingleFileAsync();
-                if (file is null) return;
-                download = file;
-                downloadLabel.Text = $"Selected: {file.Name}";
-            }, false)));
-        var customGetters = new Dictionary<string, Func<JsonElement>>();
-        var customUploads = new Dictionary<string, StorageFile>();
+                var photo = new ProductPhoto(file.Name, await ImageBytesAsync(file, 5 * 1024 * 1024));
+                editor.uploads.Add(photo);
+                // The first upload for a product without images becomes the cover automatically.
+                if (p is null or {Images.Count:0} && editor.coverPhoto is null && editor.coverId is null) editor.coverPhoto = photo;
+                editor.MarkDirty(); editor.ShowPhotos();
+            }
+            catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Product photo", Friendly(error)); }
+        },false);
+        stack.Children.Add(UI.Panel(UI.Text("Product photos",18,true),editor.photoHost,photoButton));
+        editor.downloadable = editor.Check("Downloadable product", p?.Downloadable ?? false);
+        editor.downloadLabel = UI.Muted(p?.HasDownload == true ? "Existing download will be kept." : "No download selected.");
+        stack.Children.Add(UI.Panel(UI.Text("Digital delivery", 18, true), editor.downloadable, editor.downloadLabel,
+            UI.Action("Choose download file", editor.ChooseDownload, false)));
+        editor.customGetters = new Dictionary<string, Func<JsonElement>>();
+        editor.customUploads = new Dictionary<string, StorageFile>();
         var custom = new List<UIElement> { UI.Text("Company fields", 18, true) };
         foreach (var field in setup.CustomFields)
         {
-            var existing = p?.CustomFields.GetValueOrDefault(field.Key);
+            var context = new CustomFieldContext { field = field, existing = p?.CustomFields.TryGetValue(field.Key, out var value) == true ? value : null, editor = editor };
             // Existing custom values are matched by their string form, and an absent value becomes
             // an empty string.
-            var existingText = existing?.ToString() ?? "";
+            var existingText = context.existing?.ValueKind == JsonValueKind.String ? context.existing.Value.GetString() ?? "" : context.existing?.ToString() ?? "";
             var label = field.Label + (field.Required ? " *" : "");
             if (field.Kind == "file")
             {
-                var fileLabel = UI.Muted(existingText.Length > 0 ? "Existing file will be kept." : "No file selected.");
-                custom.Add(UI.Stack(UI.Text(label, 14), fileLabel, UI.Action("Choose file", async () =>
-                {
-                    var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
-                    picker.FileTypeFilter.Add("*");
-                    if (App.MainHandle != 0)
-                        WinRT.Interop.InitializeWithWindow.Initialize(picker, App.MainHandle);
-                    var file = await picker.PickSingleFileAsync();
-                    if (file is null) return;
-                    customUploads[field.Key] = file;
-                    fileLabel.Text = $"Selected: {file.Name}";
-                }, false)));
-                customGetters[field.Key] = () => JsonSerializer.SerializeToElement(
-                    customUploads.TryGetValue(field.Key, out var file) ? file.Path : "");
+                var files = new CustomFileContext { fileLabel = UI.Muted(existingText.Length > 0 ? "Existing file will be kept." : "No file selected."), fieldContext = context };
+                custom.Add(UI.Stack(UI.Text(label, 14), files.fileLabel, UI.Action("Choose file", files.ChooseFile, false)));
+                // A kept file sends its existing value; a newly chosen one is uploaded on save.
+                editor.customGetters[field.Key] = context.ReadExisting;
             }
             else if (field.Options.Count > 0)
             {
-                var choice = Choice(label, field.Options, existingText, true);
-                custom.Add(choice);
-                customGetters[field.Key] = () => JsonSerializer.SerializeToElement(StringChoice(choice) ?? "");
+                var choice = new ChoiceContext { choice = editor.Choice(label, field.Options, existingText, true) };
+                custom.Add(choice.choice);
+                editor.customGetters[field.Key] = choice.Read;
             }
             else if (field.Kind == "date")
             {
-                var date = new CalendarDatePicker { Header = label, HorizontalAlignment = HorizontalAlignment.Stretch };
+                var date = new DateContext { date = new CalendarDatePicker { Header = label, HorizontalAlignment = HorizontalAlignment.Stretch } };
                 // An unparseable stored date leaves the picker empty rather than failing the page.
-                if (DateTimeOffset.TryParse(existingText, out var when)) date.Date = when;
-                date.DateChanged += DateFieldChanged;
-                custom.Add(date);
-                customGetters[field.Key] = () => JsonSerializer.SerializeToElement(
-                    date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "");
+                if (DateTimeOffset.TryParse(existingText, CultureInfo.InvariantCulture, DateTimeStyles.None, out var when)) date.date.Date = when;
+                date.date.DateChanged += editor.OnDateChanged;
+                custom.Add(date.date);
+                editor.customGetters[field.Key] = date.Read;
             }
             else
             {
-                var value = Field2(label, existingText, field.Kind == "textarea");
-                custom.Add(value);
-                customGetters[field.Key] = () => JsonSerializer.SerializeToElement(value.Text);
+                var text = new TextContext { text = editor.Field(label, existingText, field.Kind == "textarea") };
+                custom.Add(text.text);
+                editor.customGetters[field.Key] = text.Read;
             }
         }
 
@@ -303,43 +221,28 @@ public sealed partial class MainWindow : Window
         // and the panel is skipped.
         if (custom.Count > 1)
             stack.Children.Add(UI.Panel(custom.ToArray()));
-        var feedback = UI.Alert("", "");
-        feedback.IsOpen = false;
-        stack.Children.Add(feedback);
-        // Declared before assignment so Save, a local function, can disable and re-enable the
-        // button it belongs to.
-        Button? save = null;
-        save = UI.Action(p is null ? "Create product" : "Save changes", Save);
-        stack.Children.Add(UI.Columns((save, 1), (UI.Action("Cancel", () => ConnectedRecordPage(tab, "products", p?.Id, ct), false), 1)));
-        ContentArea.Children.Add(host);
-        async void Save()
-        {
-            ClearForm(host);
-            feedback.IsOpen = false;
-            // Disabled while the request runs to stop double submission.
-            save?.IsEnabled = false;
-            try
-            {
-                var saved = await api.ProductAsync(p?.Id, type.SelectedIndex == 0 ? "goods" : "service",
-                    name.Text, sku.Text,
-                    RecordText(unit, "unit_id"), RecordText(category, "sales_product_category_id"), RecordText(subcategory, "sales_product_sub_category_id"),
-                    price.Text, code.Text, allow.IsChecked == true, purchase.IsChecked == true, cost.Text,
-                    track.IsChecked == true, opening.Text,
-                    taxBoxes.Where(x => x.box.IsChecked == true).Select(x => x.option.Value).ToArray(),
-                    description.Text, downloadable.IsChecked == true, download, purchase.IsEnabled, track.IsEnabled, opening.IsEnabled,
-                    type.IsEnabled, customGetters.ToDictionary(x => x.Key, x => x.Value()),
-                    null, removed.ToArray(), (coverPhoto,setup.Media?.ProductImageLimit??3), uploads.Where(x => !x.Cover).Select(x => (x.File, x.Id, crop: new CatalogueCropArea
-                    { X = x.X, Y = x.Y, Width = x.Width, Height = x.Height, Zoom = x.Zoom })).ToArray(), ConnectedRecordVersion(tab));
-                SetConnectedRecord(tab, "products", saved.Id);
-                // The saved id replaces the state, so a new product reopens as its own record in
-                // read-only view.
-                state = state with { Id = saved.Id, Edit = false, BackRecordVersion = null };
-                // Discarded on purpose: the list refresh runs alongside reopening this page.
-                _ = Pages.RefreshPageAsync<ProductsPage>();
-                await Product(tab, state, ct);
-            }
-            catch (ApiException ex) { ShowFeedback(feedback,ValidationText(ex)); }
-            finally { if (save?.IsEnabled == false) save.IsEnabled = true; }
-        }
+        editor.feedback = UI.Alert("", "");
+        editor.feedback.IsOpen = false;
+        stack.Children.Add(editor.feedback);
+        editor.save = UI.Action(p is null ? "Create product" : "Save changes", editor.Save);
+        stack.Children.Add(UI.Columns((editor.save, 1), (UI.Action("Cancel", editor.CancelEditing, false), 1)));
+        ContentArea.Children.Add(editor.host);
+    }
+
+    private static string PickedText(IReadOnlyList<CatalogueOption> options, string? value) =>
+        options.FirstOrDefault(x => x.Value == value)?.Label ?? "—";
+
+    private static string? SelectedValue(ComboBox box) => box.SelectedItem is CatalogueOption { Value: { Length: > 0 } value } ? value : null;
+
+    /// <summary>Picks a product photo (JPEG, PNG or WebP) or any file for a download or custom field.</summary>
+    private async Task<StorageFile?> PickProductFile(bool image)
+    {
+        var picker = new FileOpenPicker { SuggestedStartLocation = image ? PickerLocationId.PicturesLibrary : PickerLocationId.DocumentsLibrary };
+        if (image) { picker.FileTypeFilter.Add(".jpg"); picker.FileTypeFilter.Add(".jpeg"); picker.FileTypeFilter.Add(".png"); picker.FileTypeFilter.Add(".webp"); }
+        else picker.FileTypeFilter.Add("*");
+        // Desktop WinUI pickers need the owner window handle; with no handle the picker is
+        // used uninitialised.
+        if (App.MainHandle != 0) WinRT.Interop.InitializeWithWindow.Initialize(picker, App.MainHandle);
+        return await picker.PickSingleFileAsync();
     }
 }

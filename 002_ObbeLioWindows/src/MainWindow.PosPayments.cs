@@ -71,6 +71,12 @@ public sealed partial class MainWindow {
                     await DalnomexPayRetailQuoteAsync(customerId, owner, form.Quote, lines, retail, note.Text.Trim());
                     return;
                 }
+                if (choice == "Customer credit" && form.Quote.Total > 0) {
+                    form.Busy = true; confirm.IsEnabled = false; feedback.IsOpen = false;
+                    await RecordRetailSaleWithCustomer(customerId, owner, form.Quote, lines, retail, note.Text.Trim());
+                    complete.TrySetResult();
+                    return;
+                }
                 var total = form.Quote.Total;
                 IReadOnlyList<RetailPayment>? payments = null;
                 var (key, received) = choice switch {
@@ -78,11 +84,9 @@ public sealed partial class MainWindow {
                     "Cash" => ("cash", decimal.Parse(tendered.Text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture)),
                     "Card" => ("card", total),
                     "Bank transfer" => ("bank_transfer", total),
-                    "Customer credit" => ("customer_credit", total),
                     _ => ("split", total)
                 };
                 if (key is "card" or "bank_transfer") payments = [new RetailPayment(key, total, null, form.RequireReference())];
-                if (key == "customer_credit" && customerId is null) throw new ArgumentException("Select a customer before completing the sale.");
                 if (key == "split") {
                     payments = form.Editors.Select(editor => editor.Read()).ToArray();
                     if (payments.Sum(payment => payment.Amount) != total) throw new ArgumentException("The payments must add up to " + Money.Format(total) + ".");
