@@ -80,7 +80,8 @@ public sealed partial class ObbeLioServer : HttpMessageHandler
         var headers = request.Headers.Concat(request.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
             .ToDictionary(h => h.Key, h => string.Join(",", h.Value), StringComparer.OrdinalIgnoreCase);
         lock (gate) Requests.Add((request.Method, path + uri.Query, headers));
-        var body = request.Content is null ? default : JsonDocument.Parse(await request.Content.ReadAsStringAsync(ct) is { Length: > 0 } text ? text : "null").RootElement.Clone();
+        // Only JSON bodies are parsed here; a multipart upload is read by its route from the message.
+        var body = request.Content is null || request.Content is MultipartContent ? default : JsonDocument.Parse(await request.Content.ReadAsStringAsync(ct) is { Length: > 0 } text ? text : "null").RootElement.Clone();
         var key = headers.TryGetValue("Idempotency-Key", out var k) ? request.Method + " " + path + " " + k : null;
         // A replayed operation gets the first answer again and changes nothing.
         if (key is not null && replays.TryGetValue(key, out var earlier)) return Answer(earlier.Status, earlier.Body);
