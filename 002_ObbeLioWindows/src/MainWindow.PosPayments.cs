@@ -69,6 +69,7 @@ public sealed partial class MainWindow {
                     // dialog that follows are shown over the till.
                     complete.TrySetResult();
                     await DalnomexPayRetailQuoteAsync(customerId, owner, form.Quote, lines, retail, note.Text.Trim());
+                    if (SameConnection(owner)) DrawBasket();
                     return;
                 }
                 if (choice == "Customer credit" && form.Quote.Total > 0) {
