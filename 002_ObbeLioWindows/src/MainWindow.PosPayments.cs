@@ -23,15 +23,15 @@ public sealed partial class MainWindow {
         if (!SameConnection(owner)) return;
         var list = UI.Stack(UI.Text("Pending customer payments", 20, bold: true));
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Dalnomex Pay", Content = new ScrollViewer { Content = list, MaxHeight = 500 }, CloseButtonText = "Close" };
-        PendingRetailCollection? selected = null;
+        var picker = new PendingCollectionPicker { dialog = dialog };
         foreach (var item in bills.OrderByDescending(p => p.CreatedAt))
-            list.Children.Add(UI.Action(Money.Format(item.ExpectedTotal) + " · " + item.CreatedAt.ToLocalTime().ToString("dd MMM HH:mm"), () => { selected = item; dialog.Hide(); }));
+            list.Children.Add(UI.Action(Money.Format(item.ExpectedTotal) + " · " + item.CreatedAt.ToLocalTime().ToString("dd MMM HH:mm"), new PendingCollectionChoice { item = item, picker = picker }.Choose));
 
         if (bills.Count == 0) list.Children.Add(UI.Muted("All customer payments have been recorded."));
         await dialog.ShowThemedAsync();
         // The chosen payment opens only after the list dialog has closed, because two
         // ContentDialogs cannot be shown at once.
-        if (selected is not null && SameConnection(owner)) await CollectRetailOnline(owner, selected);
+        if (picker.selected is { } selected && SameConnection(owner)) { await CollectRetailOnline(owner, selected); DrawBasket(); }
     }
 
     /// <summary>
