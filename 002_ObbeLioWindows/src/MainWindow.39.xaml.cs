@@ -11,7 +11,7 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow
 {
-    async Task<byte[]> ImageBytesAsync(StorageFile file, int maximum)
+    static async Task<byte[]> ImageBytesAsync(StorageFile file, int maximum)
     {
         var properties = await file.GetBasicPropertiesAsync();
         // Empty files are rejected along with oversized ones. The message divides by 1048576, so a
@@ -210,8 +210,8 @@ public sealed partial class MainWindow
             choices.SelectedItem is not HeldRetailBasket selected ||
             !SameConnection(owner) || !CanSwitchBasket || basket.Count > 0 ||
             basketOperation != operation ||
-            !heldRetailBaskets.Any(item => item.RecordId == selected.RecordId)) return;
-        var others = heldRetailBaskets.Where(item => item.RecordId != selected.RecordId).ToArray();
+            !heldRetailBaskets.Any(item => item.Operation == selected.Operation)) return;
+        var others = heldRetailBaskets.Where(item => item.Operation != selected.Operation).ToArray();
         await SwitchRetailBasket(owner, operation, selected.Operation, selected.Lines, others);
     }
 }
