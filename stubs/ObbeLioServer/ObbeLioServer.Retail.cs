@@ -59,7 +59,7 @@ public sealed partial class ObbeLioServer
     private readonly List<RetailCustomer> customers = [new(501, "Mwila Stores", "Mwila Stores Ltd")];
     private readonly List<RetailBarcode> barcodes = [];
     private RetailSettings retailSettings = new("s1", "ZMW", "Africa/Lusaka", 5, false, false, "Thank you for shopping with us.");
-    private readonly Dictionary<string, (IReadOnlyList<RetailLine> Lines, BasketTotals Totals)> quotes = [];
+    private readonly Dictionary<string, (IReadOnlyList<RetailLine> Lines, BasketTotals Totals)> retailQuotes = [];
     private readonly List<Sale> sales = [];
     private readonly Dictionary<Guid, Sale?> checkouts = [];
     private readonly Dictionary<Guid, Collection> collections = [];
@@ -67,7 +67,7 @@ public sealed partial class ObbeLioServer
     private readonly Dictionary<Guid, RetailTaskReceipt?> tasks = [];
     private readonly Dictionary<Guid, RetailAdminReceipt?> adminActions = [];
     private readonly Dictionary<long, CatalogueProduct> catalogue = [];
-    private readonly Dictionary<string, CatalogueUpload> uploads = [];
+    private readonly Dictionary<string, CatalogueUpload> catalogueUploads = [];
     private readonly Dictionary<Guid, CatalogueSaved?> productSaves = [];
     private RetailShiftSummary? shift;
 
@@ -77,7 +77,7 @@ public sealed partial class ObbeLioServer
     /// <summary>The paired phone scans a code.</summary>
     public void Scan(string session, string barcode) { lock (gate) scanners[session].Codes.Add(barcode); }
 
-    private static Guid Operation(Call call) =>
+    private static Guid RetailOperationId(Call call) =>
         call.Message.Headers.TryGetValues("Idempotency-Key", out var keys) && Guid.TryParse(keys.First(), out var key)
             ? key : throw new Fail(422, "validation_failed", "An Idempotency-Key is required.");
 
@@ -114,17 +114,17 @@ public sealed partial class ObbeLioServer
     }
 
     [Route("POST", "retail/quote")]
-    private RetailQuote Quote(Call call)
+    private RetailQuote RetailQuote(Call call)
     {
         var (lines, totals, _) = Price(Field(call.Body, "lines").Deserialize<RetailLine[]>(ApiJson.Options)!);
         var token = "q-" + NextId();
-        quotes[token] = (lines, totals);
+        retailQuotes[token] = (lines, totals);
         return new(token, totals.Subtotal, totals.Discount, totals.Tax, totals.Total);
     }
 
     /// <summary>The quote the request names, refused when the basket changed since it was given.</summary>
     private BasketTotals Quoted(string token, IReadOnlyList<RetailLine> lines) =>
-        quotes.TryGetValue(token, out var quote) && quote.Lines.SequenceEqual(lines) ? quote.Totals
+        retailQuotes.TryGetValue(token, out var quote) && quote.Lines.SequenceEqual(lines) ? quote.Totals
             : throw new Fail(409, "quote_changed", "The basket changed. Review the payment again.");
 
     // The workspace and the shift.
@@ -178,7 +178,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "retail/checkout")]
     private RetailSaleReceipt Checkout(Call call)
     {
-        var operation = Operation(call);
+        var operation = RetailOperationId(call);
         if (checkouts.ContainsKey(operation)) throw new Fail(409, "operation_closed", "This sale was already settled.");
         var request = call.Read<RetailCheckoutRequest>();
         OpenShift();
@@ -271,7 +271,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "retail/commands")]
     private RetailTaskReceipt Command(Call call)
     {
-        var operation = Operation(call);
+        var operation = RetailOperationId(call);
         if (tasks.ContainsKey(operation)) throw new Fail(409, "operation_closed", "This action was already settled.");
         var request = call.Read<RetailTaskRequest>();
         var values = Field(call.Body, "values");
@@ -375,7 +375,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "retail/collections")]
     private RetailCollection BeginCollection(Call call)
     {
-        var operation = Operation(call);
+        var operation = RetailOperationId(call);
         var request = call.Read<RetailCollectionRequest>();
         OpenShift();
         if (string.IsNullOrWhiteSpace(request.Phone)) throw new Fail(422, "validation_failed", "Enter the customer's mobile number.");
@@ -421,7 +421,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "retail/settings/actions")]
     private RetailAdminReceipt RetailAdminAction(Call call)
     {
-        var operation = Operation(call);
+        var operation = RetailOperationId(call);
         if (adminActions.ContainsKey(operation)) throw new Fail(409, "operation_closed", "This action was already settled.");
         var request = call.Read<RetailAdminRequest>();
         var values = Field(call.Body, "values");
@@ -490,7 +490,7 @@ public sealed partial class ObbeLioServer
         new(Setup, call.Value("id") == "new" ? null! : catalogue.GetValueOrDefault(call.Id("id")) ?? throw new Fail(404, "not_found", "No such product."));
 
     [Route("POST", "catalogue/uploads")]
-    private CatalogueUpload Upload(Call call)
+    private CatalogueUpload CatalogueFileUpload(Call call)
     {
         if (call.Message.Content is not MultipartFormDataContent form) throw new Fail(415, "unsupported_media_type", "Send the file as a form.");
         var parts = form.ToDictionary(p => p.Headers.ContentDisposition?.Name?.Trim('"') ?? "");
@@ -499,13 +499,13 @@ public sealed partial class ObbeLioServer
         var bytes = file.ReadAsByteArrayAsync().Result;
         if (kind == "image" && file.Headers.ContentType?.MediaType is not ("image/png" or "image/jpeg" or "image/webp")) throw new Fail(422, "validation_failed", "Choose a JPEG, PNG or WebP photo.");
         var upload = new CatalogueUpload("up-" + NextId(), file.Headers.ContentDisposition?.FileName?.Trim('"') ?? "file", kind, bytes.Length);
-        uploads[upload.Token] = upload;
+        catalogueUploads[upload.Token] = upload;
         return upload;
     }
 
     private CatalogueSaved SaveProduct(Call call, long? id)
     {
-        var operation = Operation(call);
+        var operation = RetailOperationId(call);
         var save = call.Read<CatalogueSave>();
         var v = save.Values;
         if (string.IsNullOrWhiteSpace(v.Name) || v.Price < 0) throw new Fail(422, "validation_failed", "Enter the product name and a price.");
@@ -514,7 +514,7 @@ public sealed partial class ObbeLioServer
         var images = (existing?.Images ?? []).Where(i => !v.RemoveImageIds.Contains(i.Id)).ToList();
         foreach (var token in v.ImageUploads)
         {
-            var upload = uploads.GetValueOrDefault(token) is { Kind: "image" } u ? u : throw new Fail(422, "validation_failed", "A photo upload has expired.");
+            var upload = catalogueUploads.GetValueOrDefault(token) is { Kind: "image" } u ? u : throw new Fail(422, "validation_failed", "A photo upload has expired.");
             images.Add(new(NextId(), upload.Name, $"https://obbelio.example/media/{upload.Token}", v.CoverUpload == token));
         }
         if (images.Count > 3) throw new Fail(422, "validation_failed", "A product can have up to 3 images.");
