@@ -276,6 +276,42 @@ public sealed partial class MainWindow : Window
         internal void EarningChanged(object _, TextChangedEventArgs __) => Reset();
         internal void CompareClicked() => _ = CompareAsync();
 
+        internal async Task CompareAsync()
+        {
+            if (loading) return;
+            object proposed;
+            try { proposed = Changes(); }
+            catch (ArgumentException invalid) { result.Children.Clear(); result.Children.Add(UI.Muted(invalid.Message)); return; }
+            // Any edit while the comparison runs raises the generation, so its result is dropped.
+            int compared = generation;
+            loading = true;
+            compare.IsEnabled = false;
+            result.Children.Clear();
+            result.Children.Add(UI.Progress());
+            try
+            {
+                var preview = await corrections.window.api.ReviewPayrollCorrectionAsync(corrections.payslip, proposed, cancel.Token);
+                if (cancel.IsCancellationRequested || owner != corrections.window.SessionOwner || compared != generation) return;
+                reviewed = preview;
+                changes = proposed;
+                result.Children.Clear();
+                CorrectionMetrics(result, preview.Metrics, preview.Statutory);
+                foreach (var dependent in preview.Dependents) result.Children.Add(UI.Muted($"Later payroll · {dependent.Period} · {dependent.Status}"));
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                if (compared != generation) return;
+                result.Children.Clear();
+                result.Children.Add(UI.Text(Friendly(error), 14, false));
+            }
+            finally
+            {
+                loading = false;
+                compare.IsEnabled = true;
+            }
+        }
+
         internal object Submission()
         {
             // Submission needs a current review, the captured changes, a ticked confirmation and a

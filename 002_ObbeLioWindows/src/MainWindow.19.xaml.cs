@@ -16,6 +16,11 @@ public sealed partial class MainWindow : Window
 {
 	private sealed partial class PensionTermRows
 	{
+		public bool membership;
+		public PolicyTermLookups lookups = null!;
+		public StackPanel list = null!;
+		public List<Func<object>> readers = [];
+
 		internal void AddRow(JsonElement? initial)
 		{
 			StackPanel editor = new() { Spacing = 10 };

@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window {
         LoadArea(null);
     }
 
-    void OpenComplianceCoverage(ComplianceCalendar data, long pack) => CoverageReview(pack, data.EffectiveDate, "compliance", null);
+    void OpenComplianceCoverage(ComplianceCalendar data, long pack) => Coverage(pack, data.EffectiveDate, "compliance", null);
 
     static Action PickReminder(ContentDialog dialog, ComplianceReminder item, Action<ComplianceReminder> select) => () => {
         select(item);

@@ -166,7 +166,7 @@ public sealed partial class MainWindow
     }
 
     void AppendCash(
-        StackPanel body, CorrectionDetail data, CorrectionSettlement cash, Action<Func<Task>> follow)
+        StackPanel body, CorrectionDetail data, CorrectionSettlement cash, CorrectionSettlementScope scope)
     {
         body.Children.Clear();
         // Nothing is shown for a correction that is not approved, has no linked settlement
@@ -176,6 +176,7 @@ public sealed partial class MainWindow
         // The forms get a copy of the correction that carries this settlement, so they work from
         // the figures shown here.
         CorrectionDetail current = data with { Settlement = cash };
+        var actions = new CorrectionSettlementActions { latest = cash.CorrectionId ?? data.Id, current = current, cash = cash, scope = scope };
         // The sign of OutstandingMinor decides the heading. For example, -1250 shows "Employee
         // overpayment" for 12.50, and +1250 shows "Additional pay due" for the same figure.
         string title = cash.OutstandingMinor <0 ? "Employee overpayment"
@@ -187,29 +188,24 @@ public sealed partial class MainWindow
         // the later correction is offered.
         if (cash.CorrectionId is { } latest && latest != data.Id)
             body.Children.Add(UI.Action(
-                $"Open current correction #{latest}", () => follow(() => Open(latest)), false));
+                $"Open current correction #{latest}", actions.OpenLatest, false));
         if (cash.CanPreparePayment)
-            body.Children.Add(UI.Action("Prepare additional salary", () =>
-                CorrectionCashForm.Payment(body, current, cash, () => ReloadRetained(current.Id))));
+            body.Children.Add(UI.Action("Prepare additional salary", actions.OpenPayment));
         if (cash.CanRecordRecovery)
-            body.Children.Add(UI.Action("Record received recovery", () =>
-                WorkspaceRecovery.Repayment(body, current, cash, () => ReloadRetained(current.Id))));
+            body.Children.Add(UI.Action("Record received recovery", actions.OpenRecovery));
         var rows = UI.Stack();
         foreach (var row in cash.History)
         {
             var card = UI.Stack(UI.Text($"{(row.Kind == "payment" ? "Additional salary" : "Employee recovery")} · {row.Amount}",
                     16, true), UI.Muted($"{(row.PaymentHeld ? "Payment in progress" : row.Status)} · {row.PaidOn ?? row.CreatedAt}"),
                 UI.Muted(row.Reference));
+            var entry = new CorrectionCashEntryActions { row = row, settlement = actions };
             if (row.CashPayslipId is { } open)
-                card.Children.Add(UI.Action("Open payment", () =>
-                    follow(() => SelectOpenPayslip(open)), false));
+                card.Children.Add(UI.Action("Open payment", new CorrectionPayslipAction { payslip = open, entry = entry }.OpenPayslip, false));
             if (row.CanCancel)
-                card.Children.Add(UI.Action("Cancel unpaid instruction", () =>
-                    CorrectionCashForm.CancelInstruction(body, row, cash,
-                        () => ReloadRetained(data.Id)), false));
+                card.Children.Add(UI.Action("Cancel unpaid instruction", entry.CancelEntry, false));
             if (row.CanReverse)
-                card.Children.Add(UI.Action("Correct receipt", () =>
-                    CorrectionCashForm.Reversal(body, row, cash, () => ReloadRetained(data.Id)), false));
+                card.Children.Add(UI.Action("Correct receipt", entry.CancelEntryFully, false));
             rows.Children.Add(card);
         }
         // The pager and history only appear when entries exist. The expander opens by itself past
@@ -217,14 +213,10 @@ public sealed partial class MainWindow
         if (cash.HistoryCount > 0)
         {
             var pages = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            if (cash.HistoryPage > 1) pages.Children.Add(UI.Action("Previous", () =>
-                _ = LoadCash(current.Id, current.PayrollMonth, current.EmployeeReference),
-                false));
+            if (cash.HistoryPage > 1) pages.Children.Add(UI.Action("Previous", actions.PreviousPage, false));
             pages.Children.Add(UI.Muted(
                 $"Page {cash.HistoryPage} of {cash.HistoryPages} · {cash.HistoryCount} entries"));
-            if (cash.HistoryPage < cash.HistoryPages) pages.Children.Add(UI.Action("Next", () =>
-                _ = LoadCash(current.Id, current.PayrollMonth, current.EmployeeReference),
-                false));
+            if (cash.HistoryPage < cash.HistoryPages) pages.Children.Add(UI.Action("Next", actions.NextPage, false));
             rows.Children.Add(pages);
             body.Children.Add(new Expander
             {
@@ -235,6 +227,6 @@ public sealed partial class MainWindow
         // The link needs pending payments and read permission for dalnomex-pay.
         if (cash.PendingPayments > 0 && Allowed("dalnomex-pay.read"))
             body.Children.Add(UI.Action("Open Dalnomex Pay", () =>
-                follow(() => RenderAuthority("dalnomex-pay")), false));
+                scope.follow(scope.OpenDalnomexPay), false));
     }
 }

@@ -10,6 +10,15 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class CorrectionSettlementScope
     {
+        public MainWindow cha = null!;
+        public CorrectionDetail data = null!;
+        public Action<Func<Task>> follow = null!;
+        public CancellationToken ct;
+        public string owner = "";
+        public StackPanel body = null!;
+        public Action<CorrectionSettlement> chc = null!;
+        public int generation;
+
         internal Task OpenDalnomexPay()
         {
             cha.Navigate("dalnomex-pay");

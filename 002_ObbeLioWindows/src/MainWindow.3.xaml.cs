@@ -257,28 +257,12 @@ public sealed partial class MainWindow : Window
 
     private StackPanel CorrectionSettlementPanel(CorrectionDetail data, Action<Func<Task>> follow, CancellationToken ct)
     {
-        var body = UI.Stack();
-        var owner = SessionOwner;
-        var generation = 0;
-        void Render(CorrectionSettlement cash)
-        {
-            body.Children.Clear();
-            body.Children.Add(UI.Text(cash.Label, 18, true));
-            // Tone: a missing repayment plan needs attention, a positive outstanding amount is
-            // neutral, and zero or below is shown as positive.
-            body.Children.Add(UI.StatusRow(cash.Statement, cash.PlanRequired ? "Repayment plans are not configured" : cash.Outstanding, cash.PlanRequired ? StatusTone.Attention : cash.OutstandingMinor > 0 ? StatusTone.Neutral : StatusTone.Positive));
-            foreach (var note in cash.Notes) body.Children.Add(UI.Muted(note));
-            if (cash.CanSettle) body.Children.Add(UI.Action("Other repayment arrangements", () => ProductHelp("payroll-corrections")));
-            foreach (var row in cash.History)
-            {
-                // Additional pay rows open the payment form and other rows open the recovery form.
-                // The secondary command cancels, and the recovery flag is set for every row that
-                // is not additional pay.
-                body.Children.Add(UI.Columns((UI.Stack(UI.Text(row.Direction, 14, true), UI.Muted(row.Reference)), 3), (UI.Stack(UI.Text(row.Amount, 15, true), UI.Muted(row.Status)), 2), (UI.Action(row.PrimaryCommand, () => follow(() => row.Direction == "Additional pay" ? CorrectionPaymentForm(data) : CorrectionRecoveryForm(data))), 1), (UI.Action(row.SecondaryCommand, () => follow(() => CorrectionCancelForm(data, row, row.Direction != "Additional pay"))), 1)));
-            }
-        }
-        if (data.Settlement is { } settlement) Render(settlement);
-        return body;
+        // The scope pages the settlement history and renders each page with AppendCash; its
+        // actions hand their forms to follow, which opens them once the correction dialog closes.
+        var scope = new CorrectionSettlementScope { cha = this, data = data, follow = follow, ct = ct, owner = SessionOwner, body = UI.Stack() };
+        scope.chc = cash => AppendCash(scope.body, data, cash, scope);
+        if (data.Settlement is { } settlement) scope.chc(settlement);
+        return scope.body;
     }
 
     private Task CorrectionPaymentForm(CorrectionDetail data)

@@ -121,7 +121,7 @@ namespace ObbeLio.Windows
             {
                 // read_revision carries the revision the form was built from, so the save can be
                 // matched against the state that was shown.
-                Dictionary<string, object?> form = new() { ["read_revision"] = data.ReadRevision };
+                Dictionary<string, object?> form = new() { ["read_revision"] = data.Revision };
                 // Readers run only when the form is submitted, so each value reflects what the
                 // user typed at that moment rather than at build time.
                 foreach (var read in readers) form[read.Key] = read.Value();

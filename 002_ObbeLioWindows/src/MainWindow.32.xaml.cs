@@ -98,12 +98,13 @@ public sealed partial class MainWindow : Window
             PrimaryButtonText = workspace.CanManage && workspace.Items.Count > 0 ? "Review selected" : "",
             IsPrimaryButtonEnabled = false
         };
+        var scope = new CoverageSelectionScope { dialog = dialog, selections = selections };
         foreach (var selection in selections)
         {
             // Both handlers recompute over every box, so Next stays enabled while at least one
             // rule is still checked after any single uncheck.
-            selection.Box.Checked += (_, _) => dialog.IsPrimaryButtonEnabled = selections.Any(v => v.Box.IsChecked == true);
-            selection.Box.Unchecked += (_, _) => dialog.IsPrimaryButtonEnabled = selections.Any(v => v.Box.IsChecked == true);
+            selection.Box.Checked += scope.SelectionChecked;
+            selection.Box.Unchecked += scope.SelectionUnchecked;
         }
         // Nothing is sent to the editor unless the user confirmed and the same owner is still
         // signed in.

@@ -138,7 +138,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private async Task PayrollForm(string title, string submit, UIElement[] fields, string action, Func<object> body, Func<PayrollReceipt, Task>? afterSaved = null, Action? onSaved = null)
+    private async Task PayrollForm(string title, string submit, UIElement[] fields, string action, Func<object> body, Action? onSaved = null, Func<PayrollReceipt, Task>? afterSaved = null)
     {
         var formState = new PayrollFormState();
         formState.Owner = this;
@@ -245,5 +245,170 @@ public sealed partial class MainWindow
             })))));
         if (profileState.settings.Packs.Count == 0)
             ContentArea.Children.Add(UI.Muted("No published compliance packs are available yet."));
+    }
+
+    private sealed class PayrollFormState
+    {
+        public MainWindow Owner = null!;
+        public Func<object> body = null!;
+        public string action = "";
+        public string pendingKey = "";
+        public ObbeLio.Windows.Infrastructure.NativeConnection connection = null!;
+        public ObbeLioApi client = null!;
+        public WorkspacePage tab = null!;
+        public TextBlock error = null!;
+        public ContentDialog dialog = null!;
+        public bool changed;
+        public PayrollReceipt? acknowledgement;
+        // One operation id per attempt: it is kept after an answer that never arrived, so sending
+        // again replays the same change instead of making a second one.
+        Guid operation = Guid.NewGuid();
+        bool busy;
+
+        internal async void OnSubmit(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        {
+            // The dialog stays open until the server confirms the change.
+            args.Cancel = true;
+            if (busy) return;
+            object payload;
+            // The form's own checks throw with the message the user needs.
+            try { payload = body(); }
+            catch (Exception invalid) when (invalid is ArgumentException or InvalidOperationException or FormatException) { error.Text = invalid.Message; return; }
+            var deferral = args.GetDeferral();
+            busy = true;
+            sender.IsPrimaryButtonEnabled = false;
+            error.Text = "Saving…";
+            try
+            {
+                // The operation is remembered before it is sent, so a lost answer leaves a change
+                // that payroll home can check or stop before another one starts.
+                await Owner.store.SaveAsync(pendingKey, new PayrollPending(operation, action));
+                acknowledgement = await client.PayrollWriteAsync(action, payload, operation, Owner.connectionLifetime.Token);
+                Owner.store.Remove(pendingKey);
+                changed = true;
+                if (SameTab()) Owner.payrollMessage = acknowledgement.Message;
+                args.Cancel = false;
+            }
+            catch (ApiException refused)
+            {
+                // The server answered, so nothing is pending and the next attempt is a new one.
+                Owner.store.Remove(pendingKey);
+                operation = Guid.NewGuid();
+                error.Text = Friendly(refused);
+            }
+            catch (Exception failure) when (failure is not OutOfMemoryException)
+            {
+                error.Text = Friendly(failure);
+            }
+            finally
+            {
+                busy = false;
+                sender.IsPrimaryButtonEnabled = true;
+                deferral.Complete();
+            }
+        }
+
+        bool SameTab() => tab is not null && ReferenceEquals(Owner.CurrentWorkspace, tab);
+    }
+
+    private sealed class PayrollProfileState
+    {
+        public MainWindow Owner = null!;
+        public PayrollProfileSettings settings = null!;
+
+        internal void ChangeProfile() => _ = Owner.PayrollProfileForm(settings);
+        internal void OpenCompanyDetails() => _ = Owner.CompanySetup("organisation");
+        internal void OpenStatutoryDetails() => _ = Owner.CompanySetup("statutory");
+        internal void OpenPolicies() => _ = Owner.PolicyTermsChoose(settings, null);
+        internal void OpenHelp() => ProductHelp("payroll-accuracy-settings");
+    }
+
+    private sealed class CorrectionDialogState
+    {
+        public MainWindow Owner = null!;
+        public CancellationTokenSource cancel = null!;
+        public Func<Task>? next;
+        public ContentDialog dialog = null!;
+
+        internal void OnClosed(ContentDialog sender, ContentDialogClosedEventArgs args) => cancel.Cancel();
+
+        /// <summary>
+        /// Keeps the follow-up and closes the dialog; the follow-up runs once it has closed, since
+        /// a second ContentDialog cannot open while this one shows.
+        /// </summary>
+        internal void Continue(Func<Task> action)
+        {
+            next = action;
+            dialog.Hide();
+        }
+    }
+
+    private sealed class CorrectionState
+    {
+        public CorrectionDialogState Dialog = null!;
+        public CorrectionDetail data = null!;
+
+        internal void OpenOriginalPayslip() => Dialog.Continue(() => Dialog.Owner.ViewPayslip(data.PayslipId));
+        internal void CancelProposal() => Dialog.Continue(() => Dialog.Owner.DecidePayrollCorrection(data, "cancelled"));
+    }
+
+    private sealed class CorrectionDependentState
+    {
+        public CorrectionState Correction = null!;
+        public CorrectionDependent dependent = null!;
+
+        internal void OpenDependent() => Correction.Dialog.Continue(() => Correction.Dialog.Owner.ViewPayslip(dependent.PayslipId));
+    }
+
+    private sealed class CorrectionDecisionState
+    {
+        public CorrectionState Correction = null!;
+        public string action = "";
+
+        internal void Decide() => Correction.Dialog.Continue(() => Correction.Dialog.Owner.DecidePayrollCorrection(Correction.data, action));
+    }
+
+    private sealed class CorrectionListState
+    {
+        public MainWindow Owner = null!;
+        public long? payslip;
+        public CancellationTokenSource cancel = null!;
+        public string owner = "";
+        public int generation;
+        public Func<Task>? next;
+        public StackPanel body = null!;
+        public ContentDialog dialog = null!;
+
+        internal void OnClosed(ContentDialog sender, ContentDialogClosedEventArgs args) => cancel.Cancel();
+
+        internal async Task LoadPage(int page)
+        {
+            // A response is shown only if no later page was asked for meanwhile.
+            int loading = ++generation;
+            body.Children.Clear();
+            body.Children.Add(new WorkspaceSkeleton());
+            try
+            {
+                var list = await Owner.api.PayrollCorrectionsAsync(payslip, page, cancel.Token);
+                if (cancel.IsCancellationRequested || owner != Owner.SessionOwner || loading != generation) return;
+                body.Children.Clear();
+                if (list.Items.Count == 0) body.Children.Add(UI.Muted("No payroll corrections yet."));
+                foreach (var row in list.Items)
+                {
+                    var id = row.Id;
+                    body.Children.Add(UI.Panel(UI.Text($"Correction #{row.Id} · {row.Status}", 15, true), UI.Muted($"{row.Direction} · {row.Net} · {row.CreatedAt}"), UI.Muted(row.Reason),
+                        UI.Action("Open correction", () => { next = () => Owner.OpenPayrollCorrection(id); dialog.Hide(); }, false)));
+                }
+                if (list.Pages > 1) body.Children.Add(UI.Pager(list.Page, list.Pages, other => _ = LoadPage(other)));
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                if (cancel.IsCancellationRequested || loading != generation) return;
+                body.Children.Clear();
+                body.Children.Add(UI.Text(Friendly(ex), 14, false));
+                body.Children.Add(UI.Action("Try again", () => _ = LoadPage(page), false));
+            }
+        }
     }
 }

@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
             controls.Add(UI.Text(field.Title, 16, true));
             controls.Add(UI.Muted("Inherited: " + PolicyTermValues.Display(field.InheritedValue, field.Type) + (field.Type == "rate_basis_points" ? "%" : field.Type == "money_minor" ? " ZMW" : "")));
             if (field.Type == "public_holiday_calendar" && field.InheritedValue.TryGetProperty("days", out var holidays)) controls.Add(new Expander { Header = "View public holidays", HorizontalAlignment = HorizontalAlignment.Stretch, Content = UI.Stack(holidays.EnumerateArray().Select(day => UI.Text($"{day.GetProperty("date").GetString()} · {day.GetProperty("name").GetString()}", 14)).ToArray()) });
-            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", () => ShowHelpAsync(CurrentRole, CurrentNavigation?.Section.Key, "Holiday calendar")));
+            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", () => ProductHelp("public-holiday-calendar")));
             if (field.CanOverride)
             {
                 var enabled = new CheckBox { Content = $"Use {(model.EmployeeId is null ? "company" : "employee")} value", IsChecked = field.HasOverride };
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
         controls.Add(until);
         controls.Add(previous);
         controls.Add(reason);
-        controls.Add(UI.Action("Policy help", ShowPolicyHelp));
+        controls.Add(UI.Action("Policy help", () => ProductHelp("payroll-policies")));
         // Published versions are listed in reverse of the history order.
         foreach (var v in replaces.Reverse()) controls.Add(UI.Muted($"Version {v.VersionNumber} · {v.EffectiveFrom} · {v.Reason}"));
         // Users without manage rights get a read-only dialog with the same controls and no save
@@ -118,10 +118,13 @@ public sealed partial class MainWindow : Window
             return new
             {
                 model.EmployeeId,
+                // The pack version and category name the set of terms this form was read from.
+                model.PackVersionId,
+                model.Category,
                 EffectiveFrom = UI.Date(date)!,
                 EffectiveUntil = UI.Date(until),
-                ReplacesVersionId = DetailId(model.History.Versions, replacesVersion),
-                Values = values.Select(v => new { v.Field.FieldKey, v.Field.ValueType, CompanyValue = v.Field.CompanyValue.ValueKind == JsonValueKind.Undefined ? (JsonElement?)null : v.Field.CompanyValue, OverrideValue = v.Override?.IsChecked == true ? v.Input.Value() : null }).ToArray(),
+                ReplacesVersionId = model.History.Versions.FirstOrDefault(v => v.VersionNumber == replacesVersion)?.Id,
+                Values = values.Select(v => new { FieldKey = v.Field.Key, ValueType = v.Field.Type, CompanyValue = v.Field.InheritedValue.ValueKind == JsonValueKind.Undefined ? (JsonElement?)null : v.Field.InheritedValue, OverrideValue = v.Override?.IsChecked == true ? v.Input.Read() : null }).ToArray(),
                 reason = reason.Text
             };
         });

@@ -84,15 +84,16 @@ public sealed partial class MainWindow : Window
         // for the new selection.
         month.SelectionChanged += async (_, _) => { if (month.SelectedItem is PayrollMonth selectedMonth) { payrollPeriod = selectedMonth.Value; payrollPage = 1; await LoadArea(null); } };
         var controls = new List<UIElement> { month };
+        var more = new MenuFlyout();
+        var view = new PayrollView { window = this, pending = pending!, month = month, data = data, more = more };
         // Preparing needs no unresolved change, at least one employee ready, and payroll settings
         // that are not flagged for review.
-        if (data.Permissions.Prepare) { var prepare = UI.Action("Prepare payroll", async () => await PayrollStart("prepare"), true); prepare.IsEnabled = pending == null && data.ReadyToPrepare > 0 && data.CalculationProfile?.Mode != "needs_review"; controls.Add(prepare); }
-        var more = new MenuFlyout();
+        if (data.Permissions.Prepare) { var prepare = UI.Action("Prepare payroll", view.Prepare, true); prepare.IsEnabled = pending == null && data.ReadyToPrepare > 0 && data.CalculationProfile?.Mode != "needs_review"; controls.Add(prepare); }
         void PayrollItem(string label, Action action) { var item = new MenuFlyoutItem { Text = label }; item.Click += (_, _) => action(); more.Items.Add(item); }
         PayrollItem("Pay items", OpenPayItems);
-        PayrollItem("Corrections", async () => await LoadArea(PayrollWorkspace));
-        if (data.Permissions.Prepare) PayrollItem("Saved comparisons", async () => await LoadArea(PayrollSummaries));
-        if (data.Permissions.Audit) PayrollItem("Audit trail", async () => await LoadArea(PayrollLogs));
+        PayrollItem("Corrections", view.ShowCorrections);
+        if (data.Permissions.Prepare) PayrollItem("Saved comparisons", view.ShowScenarios);
+        if (data.Permissions.Audit) PayrollItem("Audit trail", view.ShowAudit);
         PayrollItem("Payroll help", () => PayrollHelp("monthly-payroll"));
         var moreButton = UI.MenuButton("Payroll actions", more);
         controls.Add(moreButton);
@@ -133,24 +134,25 @@ public sealed partial class MainWindow : Window
         }
         else if (payrollTab == "payslips")
         {
-            ContentArea.Children.Add(UI.Action("Open Dalnomex Pay", async () => await Browser.OpenAsync(new Uri(Settings.BaseUrl, "/dashboard/payslips")), true));
+            ContentArea.Children.Add(UI.Action("Open Dalnomex Pay", view.OpenDalnomexPay, true));
             var payslips = UI.Stack(UI.SectionTitle("Prepared payslips"));
             foreach (var slip in data.Payslips)
             {
                 var actions = new MenuFlyout();
+                var slipActions = new PayslipActions { slip = slip, view = view };
                 void PayslipItem(string label, Action action) { var item = new MenuFlyoutItem { Text = label }; item.Click += (_, _) => action(); actions.Items.Add(item); }
-                PayslipItem("View payslip", () => PayrollHelp("prepared-payslips"));
-                // Every payslip state change goes through PayrollStart and is held back while an
-                // earlier change is still unconfirmed.
+                PayslipItem("View payslip", slipActions.View);
+                // Every payslip state change is a payroll form and is held back while an earlier
+                // change is still unconfirmed.
                 if (slip.CanReview && pending == null)
                 {
-                    PayslipItem("Lock for payment", async () => await PayrollStart("lock"));
-                    PayslipItem("Record existing payment", async () => await PayrollStart("mark_prepayment"));
+                    PayslipItem("Lock for payment", slipActions.Lock);
+                    PayslipItem("Record existing payment", slipActions.MarkPaid);
                 }
                 // Reopen is offered only for locked payslips. Lock and record-payment appear for
                 // any reviewable slip, whatever its status.
-                if (slip.CanReview && slip.Status == "locked" && pending == null) PayslipItem("Reopen for review", async () => await PayrollStart("reopen"));
-                if (slip.CanRemove && pending == null) PayslipItem("Remove draft", async () => await PayrollStart("remove"));
+                if (slip.CanReview && slip.Status == "locked" && pending == null) PayslipItem("Reopen for review", slipActions.Reopen);
+                if (slip.CanRemove && pending == null) PayslipItem("Remove draft", slipActions.RemoveDraft);
                 var actionButton = UI.MenuButton("Actions", actions);
                 AutomationProperties.SetName(actionButton, "Payslip actions for " + slip.Name);
                 var person = UI.Stack(UI.Text(slip.Name, 14, true), UI.Status(slip.Purpose == "Correction payment" ? $"{slip.Purpose} · {slip.Status}" : slip.Status));
@@ -165,7 +167,7 @@ public sealed partial class MainWindow : Window
             toolbar.Children.Add(UI.Action("Repayment help", () => PayrollHelp("employee-loans-advances")));
             if (data.Permissions.ManageSalaries)
             {
-                var add = UI.Action("Add loan or advance", async () => await PayrollAddLoan(), true);
+                var add = UI.Action("Add loan or advance", view.NewLoan, true);
                 add.IsEnabled = pending == null;
                 toolbar.Children.Add(add);
             }
@@ -183,21 +185,22 @@ public sealed partial class MainWindow : Window
                     var body = UI.Stack(UI.Text(loan.Employee, 15, true), UI.Muted(loan.Reference + " · Starts " + loan.StartPeriod), UI.Status(loan.State.Replace('_', ' ')));
                     var summary = UI.AdaptiveColumns(134, UI.Stack(UI.Muted("Principal"), UI.Amount(Money.Format(loan.Principal), true)), UI.Stack(UI.Muted("Monthly repayment"), UI.Amount(Money.Format(loan.Instalment))), UI.Stack(UI.Muted("To schedule"), UI.Amount(Money.Format(loan.Remaining))), UI.Stack(UI.Muted("In payroll"), UI.Amount(Money.Format(loan.InPayroll))), UI.Stack(UI.Muted("Repaid"), UI.Amount(Money.Format(loan.Repaid))));
                     var row = UI.Stack(body, summary);
+                    var loanActions = new LoanActions { loan = loan, view = view };
                     if (data.Permissions.ManageSalaries && pending == null)
                     {
-                        // Loan actions are encoded as loan:action:id, for example loan:pause:42,
-                        // and pass through the same start path as the other payroll changes.
-                        if (loan.State == "DRAFT") row.Children.Add(UI.Action("Mark issued", async () => await PayrollStart($"loan:mark_issued:{loan.Id}")));
+                        // Loan actions are written to loans/{id}, for example loans/42, through the
+                        // same payroll form as the other payroll changes.
+                        if (loan.State == "DRAFT") row.Children.Add(UI.Action("Mark issued", loanActions.Issue));
                         // Only active or paused loans can be toggled, and the label and action
                         // follow the current state.
-                        if (loan.State is "ACTIVE" or "PAUSED") row.Children.Add(UI.Action(loan.State == "ACTIVE" ? "Pause" : "Resume", async () => await PayrollStart($"loan:{(loan.State == "ACTIVE" ? "pause" : "resume")}:{loan.Id}")));
+                        if (loan.State is "ACTIVE" or "PAUSED") row.Children.Add(UI.Action(loan.State == "ACTIVE" ? "Pause" : "Resume", loanActions.PauseOrResume));
                     }
                     list.Children.Add(UI.Section(row));
                 }
                 ContentArea.Children.Add(list);
             }
         }
-        else if (data.Permissions.Settings) await PayrollSettings(ct);
+        else if (data.Permissions.Settings) await LoadPayrollProfiles(ct);
         else ContentArea.Children.Add(UI.Panel(UI.Action("Payroll help", () => PayrollHelp("monthly-payroll"))));
     }
     private async Task ResolvePayrollPending(PayrollPending pending, bool cancel)
@@ -222,12 +225,13 @@ public sealed partial class MainWindow : Window
     private UIElement PayrollEmployeeActions(SalaryEmployee person, PayrollPermissions permissions, bool pending)
     {
         var menu = new MenuFlyout();
+        var actions = new SalaryActions { window = this, menu = menu, person = person };
         void Add(string label, bool enabled, Func<Task> run) { var item = new MenuFlyoutItem { Text = label, IsEnabled = enabled }; item.Click += async (_, _) => await run(); menu.Items.Add(item); }
         // Salary editing and comparison are disabled while a change is pending. Policy terms stay
         // available because viewing them changes nothing.
-        if (person.CanEdit) Add(person.Ready ? "Edit salary" : "Set salary", !pending, () => PayrollSalary(person));
-        if (permissions.Settings) Add("Policy terms", true, () => PayrollPolicy(person));
-        if (permissions.Prepare) Add("Compare pay", !pending, () => PayrollSingle(person));
+        if (person.CanEdit) Add(person.Ready ? "Edit salary" : "Set salary", !pending, actions.Salary);
+        if (permissions.Settings) Add("Policy terms", true, actions.PolicyTerms);
+        if (permissions.Prepare) Add("Compare pay", !pending, actions.Scenario);
         // Returning an empty muted text keeps the actions column in place when no action applies.
         if (menu.Items.Count == 0) return UI.Muted("");
         return UI.MenuButton("Actions", menu);

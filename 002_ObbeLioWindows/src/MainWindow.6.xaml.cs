@@ -161,32 +161,17 @@ public sealed partial class MainWindow
         ContentArea.Children.Add(UI.Action("Audit help", () => ProductHelp("payroll-audit"), false));
     }
 
-    private async Task ViewPayrollAudit(string id)
-    {
-        var audit = await api.PayrollAuditDetailAsync(id);
-        var summary = UI.Stack(audit.Summary.Select(item => UI.Stack([UI.Text(item.Label, 15, true),
-            UI.Muted(item.Detail)])).ToArray());
-        var results = new RecordTable(audit.ResultColumns, audit.Rows.Select(row => (row.Id, row.Values, (object?)row.Id)),
-            "Search these results", true) { VisibleColumns = [0, 1, Math.Min(2, audit.ResultColumns.Count - 1)], OpenRecord = _ => { } };
-        var values = UI.Stack(audit.Values.Select(item => UI.Text(item.Label + ": " + item.Value, 14)).ToArray());
-        Panel changes = UI.Stack();
-        foreach (var change in audit.Changes)
-        {
-            changes.Children.Add(UI.Panel(UI.Stack(UI.Text(change.Title, 15, true), UI.Muted(change.Old + " → " + change.New))));
-        }
-        var body = UI.Stack(summary);
-        body.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = "Workspace results", Content = UI.Panel(results) });
-        body.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = "Captured values", Content = values });
-        body.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = "Change history", Content = changes });
-        await ShowFormAsync(new WorkspaceForm(audit.Title, body, CloseLabel: "Close"));
-    }
+    /// <summary>
+    /// The audit list opens one event in the audit event dialog.
+    /// </summary>
+    private Task ViewPayrollAudit(string id) => OpenPayrollAuditEventAsync(id);
 
     private Task NewPayrollCorrection(long payslip)
     {
-        var tax = new TextBox { Header = "Tax withheld · 0.00 to 1,000,000,000.00", InputScope = PayrollInput.Code, MaxLength = 16 };
-        var napsaEmployee = new TextBox { Header = "NAPSA · employee · 0.00 to 1,000,000,000.00", InputScope = PayrollInput.Code, MaxLength = 16 };
-        var napsaEmployer = new TextBox { Header = "NAPSA · employer · 0.00 to 1,000,000,000.00", InputScope = PayrollInput.Code, MaxLength = 16 };
-        var nhima = new TextBox { Header = "NHIMA · 0.00 to 1,000,000,000.00", InputScope = PayrollInput.Code, MaxLength = 16 };
+        var tax = new TextBox { Header = "Tax withheld · 0.00 to 1,000,000,000.00", MaxLength = 16 };
+        var napsaEmployee = new TextBox { Header = "NAPSA · employee · 0.00 to 1,000,000,000.00", MaxLength = 16 };
+        var napsaEmployer = new TextBox { Header = "NAPSA · employer · 0.00 to 1,000,000,000.00", MaxLength = 16 };
+        var nhima = new TextBox { Header = "NHIMA · 0.00 to 1,000,000,000.00", MaxLength = 16 };
         var reason = new TextBox { Header = "Reason for correction", AcceptsReturn = true, MaxLength = 2000, MinHeight = 90 };
         return PayrollForm("Correct statutory amounts", "Submit correction", [UI.Muted("This works only in a payslip still being prepared. Paid payslips reject it."),
             tax, napsaEmployee, napsaEmployer, nhima, reason], "payslips/" + payslip + "/corrections", () =>
@@ -203,43 +188,9 @@ public sealed partial class MainWindow
         body.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = "Contribution adjustments", Content = adjustments, HorizontalAlignment = HorizontalAlignment.Stretch });
     }
 
-    private async Task PayrollCorrectionHistory(long? payslip)
-    {
-        PayrollCorrections data;
-        try { data = await api.PayrollCorrectionsAsync(payslip); } catch (ObbeLioException e) { await ShowNoticeAsync("Corrections", e.Message); return; }
-        WorkspacePage? page = null;
-        var list = RecordBrowser([new ViewColumn("id", "ID", text:true), new ViewColumn("payslip", "Payslip", text:true), new ViewColumn("status", "Status"),
-            new ViewColumn("reason", "Reason", text:true), new ViewColumn("tax", "Tax change", Numeric:true), new ViewColumn("napsa_employee", "NAPSA employee change", Numeric:true),
-            new ViewColumn("napsa_employer", "NAPSA employer change", Numeric:true), new ViewColumn("nhima", "NHIMA change", Numeric:true)],
-            data.Items.Select(item => new BrowserRow(item.Id, [item.Id.ToString(), item.Payslip, item.Status, item.Reason, item.TaxAdjustment, item.NapsaEmployeeAdjustment, item.NapsaEmployerAdjustment, item.NhimaAdjustment], item)).ToArray(),
-            "Correction history", data.TotalCount, data.Page, data.PageSize, selected => _ = OpenRecord(selected.Id, () => PayrollCorrectionDetail(selected.Id)),
-            query => { page!.State = new CorrectionFilter(payslip, Math.Max(1, query.Page), query.PageSize, query.SortableParameters(limit:500)); return ReloadWorkspaceAsync(page!); },
-            sortColumn:"id", descending:true);
-        // The workspace is added on the first load and only its content is replaced afterwards;
-        // the sort and paging callback reads it through the captured variable.
-        page = page is null ? AddWorkspace("payroll", "statutory-corrections", "Correction history", list, () => PayrollCorrectionHistory(payslip)) : page with { Content = list };
-    }
+    private Task PayrollCorrectionHistory(long? payslip) => OpenPayrollCorrections(payslip);
 
-    private async Task PayrollCorrectionDetail(long id)
-    {
-        PayrollCorrectionDetail d;
-        try { d = await api.PayrollCorrectionDetailAsync(id); } catch (ObbeLioException e) { await ShowNoticeAsync("Correction", e.Message); return; }
-        // Fields start from the corrected figures, formatted with two decimals in the invariant
-        // culture so they parse the same in every locale.
-        var tax = new ResourceField("tax", "Tax withheld", InputScope.Code, Initial:d.Corrected.Tax.ToString("0.00", CultureInfo.InvariantCulture), IsRequired:true);
-        var napsaEmployee = new ResourceField("employee", "NAPSA amount withheld from the employee", InputScope.Code, Initial:d.Corrected.NapsaEmployee.ToString("0.00", CultureInfo.InvariantCulture), IsRequired:true);
-        var napsaEmployer = new ResourceField("employer", "Employer NAPSA contribution", InputScope.Code, Initial:d.Corrected.NapsaEmployer.ToString("0.00", CultureInfo.InvariantCulture), IsRequired:true);
-        var nhima = new ResourceField("nhima", "NHIMA contribution", InputScope.Code, Initial:d.Corrected.Nhima.ToString("0.00", CultureInfo.InvariantCulture), IsRequired:true);
-        var header = UI.Stack(UI.Text("Original and new net pay", 18, true), UI.Muted("Original net pay " + Money.Format(d.OriginalNet) + " · Corrected net pay " + Money.Format(d.CorrectedNet)), UI.Text("A rejected draft changed nothing. Only an Admin or Owner can approve or reject it.", 14));
-        CorrectionMetrics(header, d.Metrics, d.Statutory);
-        await ShowFormAsync(new WorkspaceForm(d.Period + " · Correction #" + d.Id, header, (page, _) => MutationResult(page,
-            api.SubmitPayrollCorrectionAsync(d.Payslip, new PayrollCorrectionRequest(new StatutoryFigures(FormValues.Decimal(page[tax.Id], tax.Label), FormValues.Decimal(page[napsaEmployee.Id], napsaEmployee.Label),
-            FormValues.Decimal(page[napsaEmployer.Id], napsaEmployer.Label), FormValues.Decimal(page[nhima.Id], nhima.Label)), FormValues.Required(page, "reason"))),
-            args => "payroll_correction_created|" + args.Nonce + "|" + args.Internal.AffectedEmployees + "|" + args.Internal.AffectedPayslips + "|" + args.Internal.RulePack, ["payroll", "payroll-payslips"]),
-            [tax, napsaEmployee, napsaEmployer, nhima, new ResourceField("reason", "Reason for correction", MinimumHeight:90, IsRequired:true)],
-            "Approve correction", ConfirmationPhrase:"I agree the original and corrected figures are correct and payroll may recalculate net pay.",
-            Close:CloseMode.Immediate, ModalOrdinal: -2, IsPrimaryCloseAction:false, Destructive:true, ModalId:"payroll-correction"));
-    }
+    private Task PayrollCorrectionDetail(long id) => OpenPayrollCorrection(id);
 
     private Task DecidePayrollCorrection(CorrectionDetail data, string decision)
     {
@@ -252,29 +203,6 @@ public sealed partial class MainWindow
                 // the version the user saw.
                 return new { id = data.Id, decision, revision = data.Revision, reason = reason.Text.Trim(), confirmed = true }; },
             null, _ => PayrollCorrectionDetail(data.Id));
-    }
-
-    private async Task PayrollSettings(CancellationToken ct)
-    {
-        var settings = await api.PayrollProfileSettingsAsync(ct);
-        // With no compliance packs and nothing awaiting review, the page is skipped and the
-        // profile form opens at once.
-        if (settings.Packs.Count == 0 && !settings.Current.NeedsReview) { await PayrollProfileForm(settings); return; }
-        ContentArea.Children.Add(UI.Metric("Calculation", settings.Current.Mode == "policy" ? settings.Current.PackLabel ?? "Compliance pack" : "Existing payroll only", settings.Current.EffectiveAt.HasValue ? "Effective from " + settings.Current.EffectiveAt.Value.ToString("MMMM yyyy", CultureInfo.InvariantCulture) : "Awaiting a decision"));
-        ContentArea.Children.Add(UI.Panel(UI.Text(settings.Current.Message ?? "Payroll uses the selected calculation for each month.")));
-        // The next-month action appears only when at least one pack exists, because the policy
-        // mode needs a pack.
-        if (settings.Packs.Count > 0) ContentArea.Children.Add(UI.Action("Set next month calculation", () => _ = PayrollProfileForm(settings), true));
-        if (settings.History.Count > 0)
-        {
-            Panel history = UI.Stack();
-            foreach (var item in settings.History)
-            {
-                history.Children.Add(UI.Panel(UI.Stack(UI.Text(item.EffectiveAt.ToString("MMMM yyyy", CultureInfo.InvariantCulture) + " · " + (item.Mode == "policy" ? item.PackLabel : "Existing payroll")),
-                    UI.Muted((item.Mode == "policy" ? item.PayPeriodLabel + " · " : "") + "By " + (item.ChangedBy ?? "System") + " · " + item.ChangedAt.ToString("g", CultureInfo.InvariantCulture)))));
-            }
-            ContentArea.Children.Add(new Microsoft.UI.Xaml.Controls.Expander { Header = "Profile history", Content = history, HorizontalAlignment = HorizontalAlignment.Stretch });
-        }
     }
 
     private Task PayrollProfileForm(PayrollProfileSettings settings)
@@ -294,21 +222,17 @@ public sealed partial class MainWindow
         // A pack id is sent only in policy mode with a pack selected; selecting the placeholder
         // sends no superseded id.
         return PayrollForm("Payroll calculation profile", "Save profile", [mode, pack, date, previous, reason, confirmed],
-            "profiles", () => new { mode = mode.SelectedIndex == 0 ? "policy" : "existing", pack_id = mode.SelectedIndex == 0 && pack.SelectedItem is PayrollRulePack selected ? selected.Id : (long?)null, effective_at = date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), supersedes = previous.SelectedItem is ProfileHistory old ? old.Id : (long?)null, reason = reason.Text.Trim(), confirmed = confirmed.IsChecked == true });
+            "profiles", () => new { mode = mode.SelectedIndex == 0 ? "policy" : "existing", pack_id = mode.SelectedIndex == 0 && pack.SelectedItem is PayrollPack selected ? selected.Id : (long?)null, effective_at = date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), supersedes = previous.SelectedItem is PayrollProfile old ? old.Id : (long?)null, reason = reason.Text.Trim(), confirmed = confirmed.IsChecked == true });
     }
 
     private async Task PayrollPolicyPrepare(PayrollWorkspace data)
     {
-        PayrollRun run;
-        // When the run cannot be loaded, an empty run for the period is used so preparation can
-        // still go on without a reference.
-        try { run = await api.PayrollRunDetailAsync(data.Period); } catch (ObbeLioException) { run = new(data.Period, null, null, null, null, [], false); }
         // Only editable employees are offered, at most 500 of them; a null list counts as empty.
         var employees = (data.Employees ?? []).Where(item => item.CanEdit).Take(500).ToArray();
         var employee = new ComboBox { Header = "Employee", ItemsSource = employees, DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch };
         var useExisting = new CheckBox { Content = "Use existing payroll amounts once", IsChecked = true };
-        var gross = PayrollAmount("Monthly gross pay (ZMW)");
-        var basic = PayrollAmount("Monthly basic pay / NAPSA base (ZMW)");
+        var gross = PayrollAmount("Monthly gross pay (ZMW)", 0);
+        var basic = PayrollAmount("Monthly basic pay / NAPSA base (ZMW)", 0);
         // The amount boxes stay disabled while existing amounts are used, and the check box
         // toggles them in step.
         gross.IsEnabled = basic.IsEnabled = false;
@@ -320,13 +244,13 @@ public sealed partial class MainWindow
         var expenses = new CheckBox { Content = "Include approved expense reimbursements", IsChecked = true };
         var attendance = new CheckBox { Content = "Use attendance" };
         var logs = new CheckBox { Content = "Include approved time logs" };
-        var panels = new UIElement[] { UI.Panel(UI.Search(employee, () => { if (employee.SelectedItem is SalaryEmployee selected) _ = PayrollScenarioForm(selected); }, "Compare another amount", ActiveLabel:"Compare", SearchId:"policy-scenario-search")), UI.Text(data.Employee), gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
+        var panels = new UIElement[] { UI.Panel(employee, UI.Action("Compare another amount", () => { if (employee.SelectedItem is SalaryEmployee selected) _ = PayrollScenarioForm(selected); }, false)), useExisting, gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
         // The request sends no revision and an empty id list; the typed gross and basic amounts
         // are not part of it.
-        await PayrollForm((run.Reference ?? "Payroll run").ToString(CultureInfo.InvariantCulture) + " · Prepare " + data.Period, "Prepare payroll", panels, "prepare", () => new
+        await PayrollForm("Payroll run · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
         {
             period = data.Period, employee_id = employee.SelectedItem is SalaryEmployee selected ? selected.Id : (long?)null,
-            use_existing_as_of = data.Effective ?? data.Period, revision = (long?)null, reviewed = false,
+            use_existing_as_of = data.Period, revision = (long?)null, reviewed = false,
             confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = attendance.IsChecked == true,
             include_approved_time_logs = logs.IsChecked == true, include_approved_expense_reimbursements = expenses.IsChecked == true,
         });

@@ -56,7 +56,7 @@ public sealed partial class MainWindow
             ContentArea.Children.Add(UI.Panel(
                 UI.Text(item.Employee, 18, true),
                 UI.Muted(item.CreatedAt),
-                UI.Action("Open comparison", () => ViewPayrollScenario(item.Id))));
+                UI.Action("Open comparison", () => OpenPayrollScenarioAsync(item.Id))));
         }
         if (data.Items.Count == 0) ContentArea.Children.Add(UI.Muted("No saved comparisons in this payroll scope and month."));
         var pager = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
@@ -70,28 +70,11 @@ public sealed partial class MainWindow
 
     PolicyInput PolicyPensions(JsonElement value, PolicyTermLookups lookups, bool membership)
     {
-        var list = new StackPanel { Spacing = 12 };
-        var readers = new List<Func<object>>();
-        void add(JsonElement? existing = null)
-        {
-            // A new row starts from the lookup-based default, for membership or scheme as
-            // selected.
-            var row = existing ?? JsonSerializer.Deserialize<JsonElement>(membership ? InitialPension(lookups) : InitialPensionScheme(lookups));
-            var input = PolicyHolidayFields(row, membership ? PensionOptionFields(lookups) : PensionSchemeFields(lookups));
-            readers.Add(input.Read);
-            list.Children.Add(UI.Panel(input.Content,
-                UI.Action(membership ? "Remove enrolment" : "Remove scheme", () =>
-                {
-                    // The row is found by the panel containing its content, and its reader is
-                    // removed too so removed rows are not read back.
-                    list.Children.Remove((UIElement)list.Children.LastOrDefault(item => item is StackPanel panel && panel.Children.OfType<UIElement>().Contains(input.Content)));
-                    readers.Remove(input.Read);
-                })));
-        }
+        // Each saved enrolment or scheme becomes one row; removed rows are not read back.
+        var rows = new PensionTermRows { membership = membership, lookups = lookups, list = new StackPanel { Spacing = 12 } };
         if (value.ValueKind == JsonValueKind.Array)
-            foreach (var item in value.EnumerateArray()) add(item);
-        return new PolicyInput(UI.Stack(list, UI.Action(membership ? "Add enrolment" : "Add scheme", () => add())),
-            () => readers.Select(read => read()).Cast<object>());
+            foreach (var item in value.EnumerateArray()) rows.AddRow(item);
+        return new PolicyInput(UI.Stack(rows.list, UI.Action(membership ? "Add enrolment" : "Add scheme", rows.AddEmptyRow)), rows.ReadAll);
     }
 
     /// <summary>
@@ -365,7 +348,7 @@ public sealed partial class MainWindow
                     {
                         // The issue code chooses which section of company setup opens; unknown
                         // codes open the organisation section.
-                        CompanySetupEditor(issue.Code == "employer_identifier_required" ? "statutory" : issue.Code == "currency_mismatch" ? "currency" : "organisation");
+                        _ = CompanySetup(issue.Code == "employer_identifier_required" ? "statutory" : issue.Code == "currency_mismatch" ? "currency" : "organisation");
                         return;
                     }
                     Navigate("payroll");
@@ -383,7 +366,7 @@ public sealed partial class MainWindow
                 // Coverage review is offered only when the profile names a pack version; otherwise
                 // the issue falls through to the payroll action.
                 if (issue.Action == "coverage" && data.Profile.PackVersionId is { } pack)
-                    entry.Children.Add(UI.Action("Review coverage", () => CoverageReview(pack, data.EffectiveDate, issue.Category ?? "statutory", issue.CoverageEmployeeId)));
+                    entry.Children.Add(UI.Action("Review coverage", () => Coverage(pack, data.EffectiveDate, issue.Category ?? "statutory", issue.CoverageEmployeeId)));
                 else if (issue.Action == "employee")
                     entry.Children.Add(UI.Action("Open employee", () => OpenRecord("employees", employee.Id, employee.Name)));
                 else
@@ -399,6 +382,25 @@ public sealed partial class MainWindow
         if (data.Page < data.Pages) pager.Children.Add(UI.Action("Next", () => { if (CurrentWorkspace is not null) CurrentWorkspace.State = data.Page + 1; LoadArea(); }));
         ContentArea.Children.Add(pager);
         ContentArea.Children.Add(UI.Action("Configuration health help", () => ProductHelp("payroll-health")));
+    }
+
+    /// <summary>
+    /// Chooses the compliance pack, category and date of the policy terms to open, for the
+    /// company or, with an employee, for that employee.
+    /// </summary>
+    async Task PolicyTermsChoose(PayrollProfileSettings settings, long? employee)
+    {
+        if (settings.Packs.Count == 0) { await ShowNoticeAsync("Payroll & HR policies", "No published compliance packs are available yet."); return; }
+        var owner = SessionOwner;
+        var pack = new ComboBox { Header = "Compliance pack", ItemsSource = settings.Packs.Select(p => p.Name + " · " + p.Version).ToArray(), SelectedIndex = settings.Packs.Count - 1, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var category = new ComboBox { Header = "Policy area", ItemsSource = PolicyCategories, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var date = new CalendarDatePicker { Header = "Effective on", Date = DateTimeOffset.Now };
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = employee is null ? "Payroll & HR policies" : "Employee policy terms", Content = UI.Stack(pack, category, date), PrimaryButtonText = "Open terms", CloseButtonText = "Cancel" };
+        if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || owner != SessionOwner || pack.SelectedIndex < 0 || category.SelectedItem is not PolicyCategory chosen) return;
+        PolicyTermForm model;
+        try { model = await api.PolicyTermsAsync(settings.Packs[pack.SelectedIndex].Id, (date.Date ?? DateTimeOffset.Now).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), chosen.Key, employee, connectionLifetime.Token); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Payroll & HR policies", Friendly(error)); return; }
+        if (owner == SessionOwner) await ShowPolicyTermFormAsync(model);
     }
 
     async Task EmployeePolicyTerms(long employee)

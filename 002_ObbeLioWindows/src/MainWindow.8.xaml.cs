@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         }
         if (field.Type == "salary_component_map")
         {
-            return PolicyMappings(value, lookups);
+            return PolicyMappings(value, lookups, field.Schema);
         }
         if (field.Type == "tax_bands")
         {
@@ -114,10 +114,10 @@ public sealed partial class MainWindow : Window
                 // hold controls.
                 Enum.GetNames<DayOfWeek>().ToList()
                     .ForEach(_ => row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }));
-                var from = UI.Entry("Start (HH:MM)", 2);
+                var from = UI.Entry("Start (HH:MM)", 5);
                 from.Text = $"{start / 60:00}:{start % 60:00}";
                 from.Header = null;
-                var to = UI.Entry("End (HH:MM)", 3);
+                var to = UI.Entry("End (HH:MM)", 5);
                 to.Text = $"{end / 60:00}:{end % 60:00}";
                 to.Header = null;
                 var remove = UI.Button("✕");
@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private PolicyInput PolicyMappings(JsonElement value, PolicyTermLookups lookups)
+    private PolicyInput PolicyMappings(JsonElement value, PolicyTermLookups lookups, JsonElement schema)
     {
         var panel = new StackPanel { Spacing = 10 };
         var rows = new List<Func<object>>();
@@ -257,10 +257,12 @@ public sealed partial class MainWindow : Window
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             // Preselects the matching component; an id not found in the lookups leaves the box
             // empty, and saving then fails.
-            var component = new ComboBox { Header = "Component", ItemsSource = lookups.SalaryComponents, SelectedItem = lookups.SalaryComponents.FirstOrDefault(item => item.Id == componentId), DisplayMemberPath = nameof(PolicyTermReference.Title), HorizontalAlignment = HorizontalAlignment.Stretch };
-            // Treatment choices come from the source schema's enum, so loaded treatments outside
-            // it show as unselected.
-            var treatments = (string[])lookups.SourceSchema["properties"]?["treatment"]?["enum"]!;
+            var component = new ComboBox { Header = "Component", ItemsSource = lookups.Components, SelectedItem = lookups.Components.FirstOrDefault(item => item.Id == componentId), DisplayMemberPath = nameof(PolicyTermComponent.Name), HorizontalAlignment = HorizontalAlignment.Stretch };
+            // Treatment choices come from the field schema's enum (of its rows, when it describes a
+            // list), so loaded treatments outside it show as unselected.
+            var rowSchema = schema.ValueKind == JsonValueKind.Object && schema.TryGetProperty("items", out var items) ? items : schema;
+            var treatments = rowSchema.ValueKind == JsonValueKind.Object && rowSchema.TryGetProperty("properties", out var properties) && properties.TryGetProperty("treatment", out var property) && property.TryGetProperty("enum", out var choices)
+                ? choices.EnumerateArray().Select(choice => choice.GetString() ?? "").ToArray() : [];
             var kind = new ComboBox { Header = "Payroll treatment", ItemsSource = treatments, SelectedItem = treatment, HorizontalAlignment = HorizontalAlignment.Stretch };
             var source = new TextBox { Header = "Source code", Text = code, MaxLength = 80 };
             var remove = UI.Button("✕");
@@ -272,7 +274,7 @@ public sealed partial class MainWindow : Window
             grid.Children.Add(source);
             var readRow = () => new
             {
-                component_id = ((PolicyTermReference?)component.SelectedItem)?.Id ?? throw new ArgumentException("Choose a salary component."),
+                component_id = ((PolicyTermComponent?)component.SelectedItem)?.Id ?? throw new ArgumentException("Choose a salary component."),
                 treatment = kind.SelectedItem as string ?? throw new ArgumentException("Choose a payroll treatment."),
                 code = source.Text.Trim()
             };

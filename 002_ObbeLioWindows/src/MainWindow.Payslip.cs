@@ -1,6 +1,8 @@
 namespace ObbeLio.Windows;
 
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -30,12 +32,12 @@ public sealed partial class MainWindow
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
         var connection = CaptureConnection();
         using var api = connection.Open();
-        Func<Task>? next = null;
         var content = UI.Stack(new WorkspaceSkeleton());
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Payslip", CloseButtonText = "Close", Content = new ScrollViewer { Content = content, MaxHeight = 590, MinWidth = 400 } };
+        var host = new PayslipDialog { window = this, cancel = cancel, dialog = dialog };
         // Closing the dialog cancels a load still in flight, so a late result never writes into a
         // dismissed view.
-        dialog.Closed += (_, _) => cancel.Cancel();
+        dialog.Closed += host.Closed;
         try
         {
             // The dialog is shown before the data is requested so the skeleton is visible while
@@ -68,16 +70,16 @@ public sealed partial class MainWindow
                     content.Children.Add(UI.Muted(accounts.Label));
                     // Actions only record the follow-up here. The last one chosen wins, and it
                     // runs after the user closes the dialog.
-                    if (accounts.ExpenseId is { } expense) { content.Children.Add(UI.Action("Open accounts record", () => _ = next = () => ViewExpense(expense), false)); }
-                    if (accounts.CanRetry && Allowed("payroll.review")) { content.Children.Add(UI.Action("Recheck accounts posting", () => _ = next = () => AwaitPayslipPostingAsync(id), false)); }
+                    if (accounts.ExpenseId is { } expense) { content.Children.Add(UI.Action("Open accounts record", () => _ = host.next = () => { OpenRecord("expenses", expense, "Accounts record"); return Task.CompletedTask; }, false)); }
+                    if (accounts.CanRetry && Allowed("payroll.review")) { content.Children.Add(UI.Action("Recheck accounts posting", () => _ = host.next = () => AwaitPayslipPostingAsync(id), false)); }
                 }
-                if (data.OriginalPayslipId is { } original) { content.Children.Add(UI.Action("Original paid payslip", () => _ = next = () => OpenPayslipAsync(original), false)); }
-                if (data.CorrectionId is { } correctionId) { content.Children.Add(UI.Action("Open correction", () => _ = next = () => ReviewCorrection(correctionId), false)); }
+                if (data.OriginalPayslipId is { } original) { content.Children.Add(UI.Action("Original paid payslip", new PayslipLink { slip = original, host = host }.Open, false)); }
+                if (data.CorrectionId is { } correctionId) { content.Children.Add(UI.Action("Open correction", () => _ = host.next = () => OpenPayrollCorrection(correctionId), false)); }
                 // These two actions also close the dialog themselves because they go straight into
                 // another flow.
-                if (data.CorrectionId is not null && data.Status == "locked" && Allowed("dalnomex-pay.read")) { content.Children.Add(UI.Action("Pay with Dalnomex Pay", () => { _ = next = () => PayCorrectionAsync(id); dialog.Hide(); }, false)); }
-                if (data.CanCorrect) { content.Children.Add(UI.Action("Correct paid payroll", () => { _ = next = () => CorrectPayslipAsync(id); dialog.Hide(); }, false)); }
-                if (data.Status == "paid" && data.OriginalPayslipId is null) { content.Children.Add(UI.Action("Correction history", () => _ = next = () => ShowCorrectionHistoryAsync(id), false)); }
+                if (data.CorrectionId is not null && data.Status == "locked" && Allowed("dalnomex-pay.read")) { content.Children.Add(UI.Action("Pay with Dalnomex Pay", () => { _ = host.next = () => { Navigate("dalnomex-pay"); return Task.CompletedTask; }; dialog.Hide(); }, false)); }
+                if (data.CanCorrect) { content.Children.Add(UI.Action("Correct paid payroll", () => { _ = host.next = () => CorrectPayslipAsync(id); dialog.Hide(); }, false)); }
+                if (data.Status == "paid" && data.OriginalPayslipId is null) { content.Children.Add(UI.Action("Correction history", () => _ = host.next = () => OpenPayrollCorrections(id), false)); }
                 content.Children.Add(UI.Action("Payslip help", () => ProductHelp("payroll-payslips"), false));
             }
             catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
@@ -94,9 +96,50 @@ public sealed partial class MainWindow
             }
             await shown;
             // The follow-up runs outside the load's try, so its own errors are not caught here.
-            if (next is not null && SameConnection(connection)) { await next(); }
+            if (host.next is not null && SameConnection(connection)) { await host.next(); }
         }
         finally { payslipOpening = false; }
+    }
+
+    private Task ViewPayslip(long id) => OpenPayslipAsync(id);
+
+    /// <summary>
+    /// Sends the payslip's accounts posting again; the payslip itself is unchanged.
+    /// </summary>
+    private Task AwaitPayslipPostingAsync(long payslip) => PayrollForm("Recheck accounts posting", "Recheck posting",
+        [UI.Muted("The payslip is posted to accounts again. No money is sent.")], "retry-accounts", () => new { payslip_id = payslip }, null, _ => OpenPayslipAsync(payslip));
+
+    /// <summary>
+    /// Corrects a paid payslip: the corrected amounts are compared first, and only the compared
+    /// figures are submitted, with the reviewed revision and a reason.
+    /// </summary>
+    private async Task CorrectPayslipAsync(long payslip)
+    {
+        var owner = SessionOwner;
+        CorrectionEditor editor;
+        try { editor = await api.PayrollCorrectionEditorAsync(payslip, connectionLifetime.Token); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Correct paid payroll", Friendly(error)); return; }
+        if (owner != SessionOwner) return;
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
+        var form = new CorrectionForm
+        {
+            cancel = cancel, owner = owner, corrections = new PayslipCorrections { window = this, payslip = payslip },
+            gross = PayrollAmount("Corrected monthly gross pay (ZMW)", editor.GrossMinor / 100m),
+            basic = PayrollAmount("Corrected basic pay (ZMW)", editor.BasicMinor / 100m),
+            earnings = editor.Earnings.Select(earning => (earning, PayrollAmount(earning.Label + " (ZMW)", earning.AmountMinor / 100m))).ToArray(),
+            confirmed = new CheckBox { Content = "I checked the original evidence for these corrected amounts." },
+            reason = new TextBox { Header = "Reason for correction", AcceptsReturn = true, MaxLength = 2000, MinHeight = 70 },
+            result = UI.Stack(),
+        };
+        form.compare = UI.Action("Compare corrected pay", form.CompareClicked, false);
+        form.gross.TextChanged += form.GrossChanged;
+        form.basic.TextChanged += form.BasicChanged;
+        foreach (var (_, box) in form.earnings) box.TextChanged += form.EarningChanged;
+        var fields = new List<UIElement> { UI.Text($"{editor.Employee} · {editor.Period}", 18, true), form.gross, form.basic };
+        fields.AddRange(form.earnings.Select(entry => (UIElement)entry.Box));
+        fields.AddRange([form.compare, form.result, form.reason, form.confirmed, UI.Action("Correction help", () => ProductHelp("payroll-corrections"), false)]);
+        await PayrollForm("Correct paid payroll", "Submit correction", [.. fields], "corrections", form.Submission, null, form.corrections.ShowReceipt);
+        cancel.Cancel();
     }
 
     private async Task ShowWorkspaceFormAsync(StackPanel fields, WorkspacePage tab, Func<ObbeLioApi, CancellationToken, Task> save, string title, string action)

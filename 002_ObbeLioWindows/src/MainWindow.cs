@@ -39,27 +39,19 @@ public sealed partial class MainWindow : Window
             // takes its type from the existing stored value.
             var fixedType = definition?.Type ?? (key == "agreement_references" ? "references" : CoverageFactValues.Type(existing));
             var label = definition?.Label ?? PensionTermControls.Label(key);
-            ComboBox? type = null;
-            TextBox? text = null;
-            ComboBox? yesNo = null;
-
-            void UpdateVisibility()
-            {
-                var kind = (type?.SelectedItem as CoverageFactType)?.Code ?? fixedType;
-                text!.Visibility = kind is "text" or "number" or "money_minor" or "duration" or "references" ? Visibility.Visible : Visibility.Collapsed;
-                yesNo!.Visibility = kind == "yes_no" ? Visibility.Visible : Visibility.Collapsed;
-            }
-
-            type = new ComboBox
+            // The fact scope keeps the type choice and both inputs; it shows the yes/no list for
+            // boolean facts and the text box for every other type.
+            var scope = new CoverageFactScope { kind = fixedType };
+            scope.type = new ComboBox
             {
                 Header = "Fact type",
                 ItemsSource = CoverageFactValues.Types,
-                SelectedItem = CoverageFactValues.Types.First(t => t.Code == fixedType),
+                SelectedItem = CoverageFactValues.Types.FirstOrDefault(scope.IsKind),
                 Visibility = definition?.Type is null ? Visibility.Visible : Visibility.Collapsed,
             };
-            type.SelectionChanged += (_, _) => UpdateVisibility();
+            scope.type.SelectionChanged += scope.TypeChanged;
 
-            text = new TextBox
+            scope.text = new TextBox
             {
                 Text = CoverageFactValues.Text(existing, fixedType),
                 MaxLength = fixedType == "money_minor" ? 24 : 20000,
@@ -67,35 +59,14 @@ public sealed partial class MainWindow : Window
                 MinHeight = 45,
             };
             // Index 1 means true and 2 means false, matching the JSON boolean kind. Any other
-            // stored value starts on "Choose", which saves as false because only index 1 reads as
-            // yes.
-            yesNo = new ComboBox { ItemsSource = new[] { "Choose", "Yes", "No" }, SelectedIndex = existing.ValueKind == System.Text.Json.JsonValueKind.True ? 1 : existing.ValueKind == System.Text.Json.JsonValueKind.False ? 2 : 0 };
-            UpdateVisibility();
-            fields.Add(UI.Panel(UI.Text(label, 15, true), type, text, yesNo));
+            // stored value starts on "Choose", which must be changed before saving.
+            scope.yesNo = new ComboBox { ItemsSource = new[] { "Choose", "Yes", "No" }, SelectedIndex = existing.ValueKind == System.Text.Json.JsonValueKind.True ? 1 : existing.ValueKind == System.Text.Json.JsonValueKind.False ? 2 : 0 };
+            scope.UpdateInputs();
+            fields.Add(UI.Panel(UI.Text(label, 15, true), scope.type, scope.text, scope.yesNo));
 
-            readers[key] = () =>
-            {
-                string? kind = (type?.SelectedItem as CoverageFactType)?.Code ?? fixedType;
-                // "Not yet determined" stores no fact values. Every reader returns null for it,
-                // and the save step below also skips the readers entirely.
-                if (decision.SelectedIndex == 3) return null;
-                if (kind == "yes_no") return yesNo.SelectedIndex == 1;
-                if (kind == "duration") return PensionTermControls.Duration(text.Text, true);
-                if (kind == "money_minor") return MoneyText.ToMinor(text.Text);
-                if (kind == "number") return PensionTermControls.Number(text.Text);
-                // Each non-empty trimmed line is one reference, and only the first 20 are kept.
-                // For example, "A-1\r\n\r\n B-2 " gives ["A-1", "B-2"]. A line over 512
-                // characters, or one with a character outside
-                // PensionTermControls.AllowedTermCharacter, rejects the whole save.
-                if (kind == "references") return System.Text.RegularExpressions.Regex.Split(text.Text, @"\r?\n")
-                    .Select(r => r.Trim()).Where(r => r.Length > 0).Take(20).Select(r => r.Length <= 512 && r.All(PensionTermControls.AllowedTermCharacter) ? r : throw new ArgumentException("Use ASCII text references of at most 512 characters.")).ToArray();
-                // Any kind not handled above, including "text", falls through to here. It must be
-                // non-blank, at most 2,000 characters and a single line with no control
-                // characters. The 20,000 MaxLength on the box is looser than this check.
-                if (string.IsNullOrWhiteSpace(text.Text) || text.Text.Length > 2000 || text.Text.Any(c => c is '\r' or '\n' or '\t' || char.IsControl(c)))
-                    throw new ArgumentException("Complete every fact with readable one-line text of at most 2,000 characters.");
-                return text.Text.Trim();
-            };
+            // "Not yet determined" stores no fact values. Every reader returns null for it, and
+            // the save step below also skips the readers entirely.
+            readers[key] = () => decision.SelectedIndex == 3 ? null : scope.ReadValue();
         }
 
         fields.Add(UI.Action("Coverage help", () => ProductHelp("payroll-coverage")));
