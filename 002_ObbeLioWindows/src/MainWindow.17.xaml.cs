@@ -21,11 +21,12 @@ public sealed partial class MainWindow : Window
         try
         {
             var saved = (s as FrameworkElement)?.Tag as PayItemRow;
-            JsonElement? initial = saved?.Draft ?? pendingDraft;
             var owner = SessionOwner;
-            // A saved row keeps its own pay period. A new item takes the settlement month, so it
-            // throws if settlement.Date is null, and the outer catch turns that into a snack.
-            string period = saved?.PayPeriod ?? ((DateTimeOffset)settlement.Date!).ToString("yyyy-MM");
+            // A saved row starts from its stored input; a new item starts empty.
+            JsonElement? initial = saved is null ? null : (await api.PayItemAsync(saved.Id, connectionLifetime.Token)).Item;
+            // A saved row keeps its own pay period. A new item takes the month shown in pay items.
+            string period = saved?.Period ?? PayItemMonth.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+            var month = DateTime.ParseExact(period + "-01", "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             // Reads a string field from the draft and falls back when there is no draft, no such
             // key, or the value is not a JSON string. A JSON null also gives the fallback.
             string text(string key, string fallback = "") => initial.HasValue && initial.GetValueOrDefault().TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? fallback : fallback;
@@ -33,11 +34,11 @@ public sealed partial class MainWindow : Window
             // Minor-unit fields are stored this way.
             long? number(string key) => initial.HasValue && initial.GetValueOrDefault().TryGetProperty(key, out var v) && v.TryGetInt64(out var n) ? n : null;
             var from = new CalendarDatePicker { Header = "From", HorizontalAlignment = HorizontalAlignment.Stretch };
-            // The default range is the whole settlement month. A settlement on 2024-02-14 gives
-            // From 2024-02-01 here and Through 2024-02-29 below.
-            from.Date = settlement.Date is { } receiptFrom ? new DateTimeOffset(receiptFrom.Year, receiptFrom.Month, 1, 0, 0, 0, TimeSpan.Zero) : null;
+            // The default range is the whole pay month. A pay month of 2024-02 gives From
+            // 2024-02-01 here and Through 2024-02-29 below.
+            from.Date = new DateTimeOffset(month.Year, month.Month, 1, 0, 0, 0, TimeSpan.Zero);
             var through = new CalendarDatePicker { Header = "Through", HorizontalAlignment = HorizontalAlignment.Stretch };
-            through.Date = settlement.Date is { } receiptThrough ? new DateTimeOffset(receiptThrough.Year, receiptThrough.Month, DateTime.DaysInMonth(receiptThrough.Year, receiptThrough.Month), 0, 0, 0, TimeSpan.Zero) : null;
+            through.Date = new DateTimeOffset(month.Year, month.Month, DateTime.DaysInMonth(month.Year, month.Month), 0, 0, 0, TimeSpan.Zero);
             // First load with no employee and an empty search. It brings the employee list and the
             // pay codes for the period and date range.
             var options = await api.PayItemOptionsAsync(period, "", null, through.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "", connectionLifetime.Token, from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
@@ -49,8 +50,9 @@ public sealed partial class MainWindow : Window
             position.ItemsSource = employee.ItemsSource;
             position.ItemTemplate = employee.ItemTemplate;
             position.DisplayMemberPath = employee.DisplayMemberPath;
-            var clock = new OvertimeEntry(() => PayrollHelp("overtime"));
-            var code = new ComboBox { Header = "Statutory code", DisplayMemberPath = "Display", HorizontalAlignment = HorizontalAlignment.Stretch, ItemsSource = options.Choices };
+            var clock = new OvertimeEntry(initial, from.Date.Value, options.OvertimeRequests ?? Array.Empty<OvertimeRequestChoice>(), options.AttendanceChoices);
+            clock.View.Children.Add(UI.Action("Work-time help", () => PayrollHelp("overtime")));
+            var code = new ComboBox { Header = "Statutory code", DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch, ItemsSource = options.Codes };
             var kind = new ComboBox { Header = "Pay-item type", DisplayMemberPath = "Label", HorizontalAlignment = HorizontalAlignment.Stretch };
             // A text draft value wins over the minor-unit one. For example, amount_minor 12345
             // with no amount text shows as "123.45".
@@ -58,17 +60,14 @@ public sealed partial class MainWindow : Window
             var qualifying = new TextBox { Header = "Qualifying wages (€)", Text = text("qualifying", (number("qualifying_minor") / 100m)?.ToString("0.00") ?? "") };
             var monthly = new TextBox { Header = "Agreed monthly employer cost difference (€)", Text = text("monthly", (number("monthly_minor") / 100m)?.ToString("0.00") ?? "") };
             var receiptSearch = new TextBox { Header = "Search receipts", PlaceholderText = "Receipt, customer reference, or description", Margin = new Thickness(0, 0, 0, 8) };
-            // Each receipt load takes a new epoch number. A reply is dropped when a newer load has
-            // started, so an older search cannot overwrite a newer one.
-            var receiptEpoch = 0;
-            var receiptPage = 1;
-            var receiptList = new ListView { SelectionMode = ListViewSelectionMode.Multiple, Height = 180, Margin = new Thickness(0, 0, 0, 8), ItemTemplate = LeaveChoicePage.ReceiptTemplate() };
+            // Receipts are listed as check boxes, so a choice survives paging.
+            var receiptList = new ListView { SelectionMode = ListViewSelectionMode.None, Height = 180, Margin = new Thickness(0, 0, 0, 8) };
             // Receipt ids picked by the user. They are sorted into payment_ids on submit and
             // cleared whenever either date changes.
             var selected = new HashSet<long>();
             var receiptCount = new TextBlock { Text = "No receipts selected", Foreground = (Brush)Application.Current.Resources["TextFillColorTertiaryBrush"] };
-            var previous = new Button { Content = copy.Previous, MinWidth = 96 };
-            var next = new Button { Content = copy.Next, MinWidth = 96 };
+            var previous = new Button { Content = "Previous", MinWidth = 96 };
+            var next = new Button { Content = "Next", MinWidth = 96 };
             var receiptPages = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
             var receipts = new Expander { Header = "Book receipts for a confirmed commission", Content = new StackPanel { Spacing = 8, Children = { receiptSearch, receiptList, receiptCount, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Stretch, Children = { previous, next, receiptPages } } } }, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 0, 0, 16), Visibility = Visibility.Collapsed };
             var separation = new ComboBox { Header = "Termination case", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 16) };
@@ -78,17 +77,18 @@ public sealed partial class MainWindow : Window
             var leaveUnits = new TextBox { Header = "Leave reduction (h)", Text = text("leave_units_milli") is "" && number("leave_units_milli") is long units ? (units / 1000m).ToString("0.000") : "", Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 16) };
             var reference = new TextBox { Header = "Reference (optional)", Text = text("reference") };
             var feedback = new TextBlock { Foreground = UI.Brush("WarningBrush"), TextWrapping = TextWrapping.Wrap };
-            var canApprove = AccessGuard.HasPolicyApproval(Session);
-            var definitionEpoch = 0;
-            bool sourceUpdating = false;
+            var canApprove = Allowed("payroll.review");
+            // The editor loads the options for the chosen employee and dates, and pages the
+            // receipts; each load takes a new epoch so an older reply cannot overwrite a newer one.
+            var editor = new PayItemEditor { window = this, owner = owner, period = period, employee = employee, from = from, through = through, code = code, separation = separation, leaveAccount = leaveAccount, clock = clock, options = options, feedback = feedback, receiptSearch = receiptSearch, receiptList = receiptList, selected = selected, receiptCount = receiptCount, receiptPages = receiptPages };
             Dictionary<string, object?>? input = null;
             PayItemReview? review = null;
             var dialog = new ContentDialog
             {
                 XamlRoot = Content.XamlRoot,
-                Title = saved is null ? copy.Pay : "Review payroll correction",
+                Title = saved is null ? "Add pay item" : "Edit pay-item draft",
                 PrimaryButtonText = canApprove ? "Approve" : "Send for approval",
-                CloseButtonText = copy.Cancel,
+                CloseButtonText = "Cancel",
                 Content = new ScrollViewer { MaxHeight = 560, Margin = new Thickness(0, 8, 0, 0), Content = new StackPanel { Spacing = 8, Children = { employee, position, from, through, separation, leaveAccount, kind, code, amount, qualifying, monthly, receipts, clock.View, leaveUnits, reference, feedback } } }
             };
             // Shows only the inputs the chosen type and code need. This matters because submit
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
                 // mode swaps in the night attendance choices.
                 clock.View.Visibility = selectedKind == "overtime" | night ? Visibility.Visible : Visibility.Collapsed;
                 clock.SetNightMode(night);
-                clock.SetAttendance(night ? options.NightAttendanceChoices ?? Array.Empty<AttendanceOvertimeChoice>() : options.AttendanceChoices ?? Array.Empty<AttendanceOvertimeChoice>());
+                clock.SetAttendance(night ? editor.options.NightAttendanceChoices ?? Array.Empty<AttendanceOvertimeChoice>() : editor.options.AttendanceChoices ?? Array.Empty<AttendanceOvertimeChoice>());
                 bool terminal = PayItemKind.Terminal(selectedKind);
                 separation.Visibility = terminal ? Visibility.Visible : Visibility.Collapsed;
                 leaveAccount.Visibility = leaveUnits.Visibility = selectedKind == "leave_payout" ? Visibility.Visible : Visibility.Collapsed;
@@ -116,51 +116,10 @@ public sealed partial class MainWindow : Window
                 // are locked.
                 from.IsEnabled = through.IsEnabled = !terminal;
             }
-            async Task loadReceipts()
-            {
-                // Take the epoch before awaiting so the stale check after the await compares
-                // against any load started in between.
-                int requestEpoch = ++receiptEpoch;
-                try
-                {
-                    // Through.Date is read as a value, so this throws when it is cleared. The
-                    // catch shows that as feedback.
-                    var choices = await api.PayItemOptionsAsync(period, receiptSearch.Text, null, through.Date!.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), connectionLifetime.Token, from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-                    // Stop when the user has signed out or another session has taken over while
-                    // the request was running.
-                    if (requestEpoch != receiptEpoch || owner != SessionOwner) return;
-                    receiptList.ItemsSource = choices.People;
-                    receiptList.SelectedIndex = -1;
-                }
-                catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = Friendly(error); }
-            }
-            void nextPage() { receiptPage++; _ = loadReceipts(); }
-            void previousPage() { receiptPage--; _ = loadReceipts(); }
-            void loadWhenOpened(Expander sender, ExpanderExpandingEventArgs args) => _ = loadReceipts();
-            void refreshReceipts(object _, KeyRoutedEventArgs args) { if (args.Key == global::Windows.System.VirtualKey.Enter) { receiptPage = 1; _ = loadReceipts(); } }
-            async Task loadDefinitions()
-            {
-                // Uses the same epoch scheme as receipts, so changing the employee or dates
-                // quickly keeps only the last reply.
-                int requestEpoch = ++definitionEpoch;
-                try
-                {
-                    var value = await api.PayItemOptionsAsync(period, "", (employee.SelectedItem as LeaveChoice)?.Id, through.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "", connectionLifetime.Token, from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-                    if (requestEpoch != definitionEpoch || owner != SessionOwner) return;
-                    options = value;
-                    // While the lists are replaced, sourceUpdating stops the termination-case
-                    // handler from overwriting the dates with the case dates.
-                    sourceUpdating = true;
-                    try
-                    {
-                        separation.ItemsSource = options.Separations;
-                        leaveAccount.ItemsSource = options.LeaveAccounts;
-                    }
-                    finally { sourceUpdating = false; }
-                    updateInputs();
-                }
-                catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = Friendly(error); }
-            }
+            void nextPage() { editor.receiptPage++; _ = editor.LoadReceipts(); }
+            void previousPage() { editor.receiptPage--; _ = editor.LoadReceipts(); }
+            void loadWhenOpened(Expander sender, ExpanderExpandingEventArgs args) => _ = editor.LoadReceipts();
+            void refreshReceipts(object _, KeyRoutedEventArgs args) { if (args.Key == global::Windows.System.VirtualKey.Enter) { editor.receiptPage = 1; _ = editor.LoadReceipts(); } }
             // This search has no epoch check, so two overlapping searches can finish in either
             // order.
             async void searchEmployees(string query)
@@ -190,12 +149,12 @@ public sealed partial class MainWindow : Window
                 {
                     // Checking the session and pack first stops an item being sent under a
                     // different user or without a pay-rule pack.
-                    if (owner != SessionOwner || options.ActivePackId is null) throw new InvalidOperationException("Review the payroll profile and select the employee’s pay item.");
+                    if (owner != SessionOwner || editor.options.ActivePackId is null) throw new InvalidOperationException("Review the payroll profile and select the employee’s pay item.");
                     var payItem = code.SelectedItem as PayItemCode ?? throw new ArgumentException("Choose a pay item.");
                     input = new Dictionary<string, object?>
                     {
                         ["employee_id"] = (employee.SelectedItem as LeaveChoice ?? throw new ArgumentException("Choose an employee.")).Id,
-                        ["pack_version_id"] = options.ActivePackId,
+                        ["pack_version_id"] = editor.options.ActivePackId,
                         ["pay_period"] = period,
                         ["effective_on"] = through.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
                         ["service_from"] = from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
@@ -230,9 +189,9 @@ public sealed partial class MainWindow : Window
             }
             // A saved item picks its own code again. Otherwise, or when that code is no longer
             // offered, the first code is chosen.
-            code.SelectedItem = options.Choices.FirstOrDefault(choice => choice.Code == saved?.Code);
-            if (code.SelectedIndex < 0 && options.Choices.Count > 0) code.SelectedIndex = 0;
-            kind.ItemsSource = (code.SelectedItem as PayItemCode)?.Kinds.Select(PayItemKind.Get).ToArray();
+            code.SelectedItem = options.Codes.FirstOrDefault(choice => choice.Code == saved?.Code);
+            if (code.SelectedIndex < 0 && options.Codes.Count > 0) code.SelectedIndex = 0;
+            kind.ItemsSource = (code.SelectedItem as PayItemCode)?.Kinds?.Select(key => new PayItemKind(key)).ToArray();
             // Picks the draft's type when the code allows it, or else the first allowed type.
             kind.SelectedItem = kind.ItemsSource is IEnumerable<PayItemKind> allowed ? allowed.FirstOrDefault(entry => entry.Key == text("kind")) : null;
             if (kind.SelectedIndex < 0 && kind.Items.Count > 0) kind.SelectedIndex = 0;
@@ -243,19 +202,21 @@ public sealed partial class MainWindow : Window
             // Runs once before the handlers are attached, so the first layout matches the starting
             // selections.
             updateInputs();
-            code.SelectionChanged += (_, _) =>
+            void codeChanged()
             {
-                kind.ItemsSource = (code.SelectedItem as PayItemCode)?.Kinds.Select(PayItemKind.Get).ToArray();
+                kind.ItemsSource = (code.SelectedItem as PayItemCode)?.Kinds?.Select(key => new PayItemKind(key)).ToArray();
                 // When the code changes, the draft's type is tried again, so the type is kept
                 // where the new code allows it.
                 kind.SelectedItem = kind.ItemsSource is IEnumerable<PayItemKind> entries ? entries.FirstOrDefault(entry => entry.Key == text("kind")) : null;
                 if (kind.SelectedIndex < 0 && kind.Items.Count > 0) kind.SelectedIndex = 0;
                 updateInputs();
-            };
+            }
+            editor.codeChanged = codeChanged;
+            code.SelectionChanged += (_, _) => codeChanged();
             kind.SelectionChanged += (_, _) => updateInputs();
             separation.SelectionChanged += (_, _) =>
             {
-                if (!sourceUpdating && separation.SelectedItem is PayItemSeparation source)
+                if (!editor.sourceUpdating && separation.SelectedItem is PayItemSeparation source)
                 {
                     // Picking a case copies its service and last working dates. Those date changes
                     // then fire the handlers below, which reload the definitions.
@@ -263,7 +224,7 @@ public sealed partial class MainWindow : Window
                     through.Date = DateTimeOffset.Parse(source.LastWorkingDate, System.Globalization.CultureInfo.InvariantCulture);
                 }
             };
-            employee.SelectionChanged += (_, _) => loadDefinitions();
+            employee.SelectionChanged += (_, _) => _ = editor.LoadOptions();
             employee.TextSubmitted += (_, submitted) => searchEmployees(submitted.Text);
             from.DateChanged += (_, _) =>
             {
@@ -272,23 +233,33 @@ public sealed partial class MainWindow : Window
                 selected.Clear();
                 receiptCount.Text = "No receipts selected";
                 receiptList.Items.Clear();
-                _ = loadDefinitions();
+                _ = editor.LoadOptions();
             };
             through.DateChanged += (_, _) =>
             {
                 selected.Clear();
                 receiptCount.Text = "No receipts selected";
                 receiptList.Items.Clear();
-                _ = loadDefinitions();
+                _ = editor.LoadOptions();
             };
             receipts.Expanding += loadWhenOpened;
             receiptSearch.KeyDown += refreshReceipts;
             previous.Click += (_, _) => previousPage();
             next.Click += (_, _) => nextPage();
             dialog.PrimaryButtonClick += submit;
-            // The toolbar and sign-out are enabled again however the dialog ends.
-            try { await dialog.ShowAsync(); } finally { toolbar.IsEnabled = true; signOut.IsEnabled = true; }
+            await UI.ShowThemedAsync(dialog);
+            // Saving continues only when a review produced both input and review, and the session
+            // owner is unchanged.
+            if (owner != SessionOwner || input is null || review is null) return;
+            // The draft is saved rather than submitted for approval. The review revision ties the
+            // save to the amount that was reviewed.
+            input.Remove("for_approval");
+            input["action"] = "save";
+            input["review_revision"] = review.ReviewRevision;
+            // Edits carry the event id and its revision so the save targets that draft.
+            if (saved is not null) { input["event_id"] = saved.Id; input["revision"] = saved.Revision; }
+            await PayItemConfirmation(review, employee.SelectedItem?.ToString() ?? "Employee", input, true, canApprove);
         }
-        catch (Exception error) when (error is not OutOfMemoryException) { toolbar.IsEnabled = true; signOut.IsEnabled = true; ShowSnack("Pay item could not be reviewed. " + Friendly(error), error); }
+        catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Pay item could not be reviewed", Friendly(error)); }
     }
 }

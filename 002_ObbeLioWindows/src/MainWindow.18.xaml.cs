@@ -9,6 +9,32 @@ public sealed partial class MainWindow : Window
 {
     sealed partial class PayItemEditor
     {
+        public MainWindow window = null!;
+        public string owner = "";
+        public string period = "";
+        public ComboBox employee = null!;
+        public CalendarDatePicker from = null!;
+        public CalendarDatePicker through = null!;
+        public ComboBox code = null!;
+        public ComboBox separation = null!;
+        public ComboBox leaveAccount = null!;
+        public OvertimeEntry clock = null!;
+        public PayItemOptions options = null!;
+        public bool sourceUpdating;
+        public TextBlock feedback = null!;
+        public int definitionEpoch;
+        public int receiptEpoch;
+        public TextBox receiptSearch = null!;
+        public int receiptPage = 1;
+        public ListView receiptList = null!;
+        public HashSet<long> selected = [];
+        public TextBlock receiptCount = null!;
+        public StackPanel receiptPages = null!;
+        /// <summary>Refreshes the pay-item types and the inputs the chosen code needs.</summary>
+        public Action codeChanged = null!;
+
+        void UpdateCodeFields() => codeChanged();
+
         internal async Task LoadOptions()
         {
             // Each call takes a new epoch so a slower, older response can tell it was superseded.

@@ -66,13 +66,15 @@ public sealed partial class MainWindow : Window
     private async Task ShowPolicyTermFormAsync(PolicyTermForm model)
     {
         var controls = new List<UIElement>();
-        var values = new List<(PolicyTermField Field, CheckBox? Override, PolicyInput Input)>();
+        // The editor holds the chosen overrides and the version fields, and reads them on save.
+        var editor = new PolicyTermEditor { window = this, model = model, values = [] };
+        var values = editor.values;
         foreach (var field in model.Fields)
         {
             controls.Add(UI.Text(field.Title, 16, true));
             controls.Add(UI.Muted("Inherited: " + PolicyTermValues.Display(field.InheritedValue, field.Type) + (field.Type == "rate_basis_points" ? "%" : field.Type == "money_minor" ? " ZMW" : "")));
             if (field.Type == "public_holiday_calendar" && field.InheritedValue.TryGetProperty("days", out var holidays)) controls.Add(new Expander { Header = "View public holidays", HorizontalAlignment = HorizontalAlignment.Stretch, Content = UI.Stack(holidays.EnumerateArray().Select(day => UI.Text($"{day.GetProperty("date").GetString()} · {day.GetProperty("name").GetString()}", 14)).ToArray()) });
-            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", () => ProductHelp("public-holiday-calendar")));
+            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", editor.OpenPublicHolidayHelp));
             if (field.CanOverride)
             {
                 var enabled = new CheckBox { Content = $"Use {(model.EmployeeId is null ? "company" : "employee")} value", IsChecked = field.HasOverride };
@@ -80,8 +82,9 @@ public sealed partial class MainWindow : Window
                 // The editor stays disabled unless the override box is checked, and only checked
                 // rows send an override value on save.
                 var host = new ContentControl { Content = input.View, HorizontalContentAlignment = HorizontalAlignment.Stretch, IsEnabled = enabled.IsChecked == true };
-                enabled.Checked += delegate { host.IsEnabled = true; };
-                enabled.Unchecked += delegate { host.IsEnabled = false; };
+                var toggle = new HostSwitch { host = host };
+                enabled.Checked += toggle.Enable;
+                enabled.Unchecked += toggle.Disable;
                 controls.Add(enabled);
                 controls.Add(host);
                 values.Add((field, enabled, input));
@@ -95,11 +98,12 @@ public sealed partial class MainWindow : Window
         // Only published versions can be replaced; the active version is preselected when present,
         // otherwise the placeholder entry.
         var previous = new ComboBox { Header = "Replaces version", ItemsSource = new object[] { "No previous version" }.Concat(replaces.Select(v => (object)v.VersionNumber)).ToArray(), SelectedItem = model.ActiveVersion ?? (object)"No previous version" };
+        (editor.date, editor.until, editor.previous, editor.reason) = (date, until, previous, reason);
         controls.Add(date);
         controls.Add(until);
         controls.Add(previous);
         controls.Add(reason);
-        controls.Add(UI.Action("Policy help", () => ProductHelp("payroll-policies")));
+        controls.Add(UI.Action("Policy help", editor.OpenTermHelp));
         // Published versions are listed in reverse of the history order.
         foreach (var v in replaces.Reverse()) controls.Add(UI.Muted($"Version {v.VersionNumber} · {v.EffectiveFrom} · {v.Reason}"));
         // Users without manage rights get a read-only dialog with the same controls and no save
@@ -110,23 +114,6 @@ public sealed partial class MainWindow : Window
             await UI.ShowThemedAsync(close);
             return;
         }
-        await PayrollForm(model.Title, "Save terms", controls.ToArray(), "policy-terms", delegate
-        {
-            // The placeholder string is not an int, so choosing "No previous version" yields null
-            // here.
-            var replacesVersion = previous.SelectedItem as int?;
-            return new
-            {
-                model.EmployeeId,
-                // The pack version and category name the set of terms this form was read from.
-                model.PackVersionId,
-                model.Category,
-                EffectiveFrom = UI.Date(date)!,
-                EffectiveUntil = UI.Date(until),
-                ReplacesVersionId = model.History.Versions.FirstOrDefault(v => v.VersionNumber == replacesVersion)?.Id,
-                Values = values.Select(v => new { FieldKey = v.Field.Key, ValueType = v.Field.Type, CompanyValue = v.Field.InheritedValue.ValueKind == JsonValueKind.Undefined ? (JsonElement?)null : v.Field.InheritedValue, OverrideValue = v.Override?.IsChecked == true ? v.Input.Read() : null }).ToArray(),
-                reason = reason.Text
-            };
-        });
+        await PayrollForm(model.Title, "Save terms", controls.ToArray(), "policy-terms", editor.Read);
     }
 }

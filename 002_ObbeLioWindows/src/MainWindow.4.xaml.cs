@@ -202,10 +202,15 @@ public sealed partial class MainWindow
             ReloadWorkspace(tab);
         };
         var actions = new List<UIElement> { date };
-        // Adding needs both server consent (CanPrepare) and the local permission; the editor gets
-        // review rights only under the same double condition.
+        // Adding needs both server consent (CanPrepare) and the local permission; the editor offers
+        // approval only with the review right.
         if (data.CanPrepare && Allowed("payroll.prepare"))
-            actions.Add(UI.Action("Add pay item", () => PayItemEditor(data.CanReview && Allowed("payroll.review"), null, null), primary: true));
+        {
+            // The pay-item editor reads the row to edit from the button's Tag; Add has none.
+            var add = UI.Button("Add pay item", primary: true);
+            add.Click += AddPayItem_Click;
+            actions.Add(add);
+        }
         actions.Add(UI.Action("Payroll", () => Navigate("payroll")));
         actions.Add(UI.Action("Help", () => ProductHelp("pay-items")));
         foreach (var button in actions.OfType<Button>()) button.VerticalAlignment = VerticalAlignment.Bottom;
@@ -229,7 +234,7 @@ public sealed partial class MainWindow
                     row.Employee, row.Code.Replace('_', ' '),
                     ObbeLio.Core.Money.Format(row.AmountMinor / 100m), row.Status, row.Reference], (object)row)));
             // Opening the details is fire-and-forget; only rows backed by a PayItemRow open.
-            table.OpenRecord = record => { if (record.Source is PayItemRow row) _ = PayItemDetails(row); };
+            table.OpenRecord = record => { if (record.Source is PayItemRow row) _ = OpenPayItem(row); };
             ContentArea.Children.Add(UI.Panel(table));
         }
         // The pager shows only with more than one page; choosing a page stores it in State and
