@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
             var saved = (s as FrameworkElement)?.Tag as PayItemRow;
             var owner = SessionOwner;
             // A saved row starts from its stored input; a new item starts empty.
-            JsonElement? initial = saved is null ? null : (await api.PayItemAsync(saved.Id, connectionLifetime.Token)).Item;
+            JsonElement? initial = saved is null ? null : (await api.PayItemAsync(saved.Id, connectionLifetime.Token)).Item.GetProperty("input");
             // A saved row keeps its own pay period. A new item takes the month shown in pay items.
             string period = saved?.Period ?? PayItemMonth.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
             var month = DateTime.ParseExact(period + "-01", "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
