@@ -103,12 +103,11 @@ public sealed partial class MainWindow : Window
             var to = new TextBox { Header = "To (blank for no limit)", Text = upper is { } limit ? (limit / 100m).ToString("0.00", CultureInfo.InvariantCulture) : "" };
             var percent = new TextBox { Header = "Rate (%)", Text = (rate / 100m).ToString("0.00", CultureInfo.InvariantCulture) };
             var row = UI.Stack(new UIElement[] { from, to, percent });
-            // Written under the names the bands are read from, so a saved band loads back.
             Func<object> read = () => new
             {
-                lower_minor = PolicyTermValues.Number(from.Text, 2),
-                upper_minor = string.IsNullOrWhiteSpace(to.Text) ? (long?)null : PolicyTermValues.Number(to.Text, 2),
-                rate_bps = PolicyTermValues.Number(percent.Text, 2)
+                lower = PolicyTermValues.Number(from.Text, 2),
+                upper = string.IsNullOrWhiteSpace(to.Text) ? (long?)null : PolicyTermValues.Number(to.Text, 2),
+                rate = PolicyTermValues.Number(percent.Text, 2)
             };
             row.Children.Add(UI.Action("Remove band", () =>
             {

@@ -47,42 +47,379 @@ public sealed partial class MainWindow : Window
         if (await store.ReadAsync<PayrollPending>(PayrollPendingKey) is null)
         {
         // Payroll preparation needs an approved item that is not yet claimed, plus the prepare
-        // right. The employee's additional payroll for the item's month is reviewed first and
-        // confirmed once this dialog has closed.
+        // right.
         if (row.Status == "approved" && !row.Claimed && Allowed("payroll.prepare")) panel.Children.Add(UI.Action("Review payroll", async () =>
         {
             pending.Text = "";
-            try
+            int? batch = null;
+            var wizard = new ContentDialog
             {
-                var review = await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token);
-                if (owner != SessionOwner) return;
-                next = () => AdditionalPayrollConfirmation(review, row.Employee);
-                dialog.Hide();
-            }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { pending.Text = Friendly(ex); }
+                XamlRoot = Root.XamlRoot,
+                Title = "Prepare payroll",
+                Content = UI.Stack(UI.Muted("By continuing, you confirm the reviewed changed payroll setting, effective work period, and pay basis for the selected employees."), UI.Muted("1. Choose kind. 2. Teams load immediately; employees load when you choose Teams. 3. Create files.")),
+                PrimaryButtonText = "Choose kind",
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary
+            };
+            // Every handler attached to PrimaryButtonClick runs on each primary click, in
+            // subscription order. Setting args.Cancel keeps the wizard open so the user can see
+            // the error.
+            wizard.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    // The numeric argument selects the review view for this step. This handler
+                    // passes 1, the step-2 handler passes 3, and the step-3 handler passes 2
+                    // together with the chosen batch.
+                    var review = await api.PayrollReviewAsync(data.Assignment.PaymentPeriodId, 1, new KeyValuePair<string, string?>("pay_item_ids[]", row.Id), owner);
+                    if (owner != SessionOwner) return;
+                    var kinds = new Grid();
+                    foreach (var item in review.Batches)
+                    {
+                        kinds.RowDefinitions.Add(new RowDefinition());
+                        var card = new Grid();
+                        card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition());
+                        var heading = UI.Text($"{item.Key.Replace('_', ' ')} · {PayrollReview.Summary(item.Value)}", 14, bold: true);
+                        Grid.SetRow(heading, 0); card.Children.Add(heading);
+                        // Choosing a card records its batch key and closes the wizard. Later steps
+                        // refuse to continue while batch is still null.
+                        var choose = UI.Action("Review and verify", () => { batch = item.Key; wizard.Hide(); });
+                        Grid.SetRow(choose, 1); card.Children.Add(choose);
+                        var views = new StackPanel();
+                        var inspect = UI.Action("Review amounts", null);
+                        // Opening the amounts also records the batch before the table is built.
+                        // The table is added under the card after the wizard has been hidden.
+                        inspect.Click += async (_, _) => { batch = item.Key; wizard.Hide(); views.Children.Add(await Table(new PayrollReview.Batch { Title = $"Batch {item.Key}", Table = PayrollReview.Table(review, item.Key), Pdf = PayrollReview.Pdf(review, item.Key) }, owner)); };
+                        views.Children.Add(inspect);
+                        Grid.SetRow(views, 2); card.Children.Add(views);
+                        Grid.SetRow(card, kinds.RowDefinitions.Count - 1); kinds.Children.Add(card);
+                    }
+                    var step = new StackPanel { Spacing = 14 };
+                    step.Children.Add(UI.Status("Step 1 of 3: choose payment kind"));
+                    // Dates use the invariant culture, so the month abbreviation is the same on
+                    // every machine, for example 01 Mar 2025–15 Mar 2025.
+                    step.Children.Add(UI.Text("Payment periods: " + string.Join(", ", review.Periods.Select(item => item.Start.ToString("dd MMM yyyy", CultureInfo.InvariantCulture) + "–" + item.End.ToString("dd MMM yyyy", CultureInfo.InvariantCulture))), 13));
+                    step.Children.Add(kinds);
+                    wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
+                    wizard.PrimaryButtonText = "Teams";
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            wizard.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    if (owner != SessionOwner) return;
+                    // Without a chosen batch there is nothing to narrow the review to, so the
+                    // wizard stays open with a hint.
+                    if (batch is null) { args.Cancel = true; pending.Text = "Choose a kind first."; return; }
+                    var review = await api.PayrollReviewAsync(data.Assignment.PaymentPeriodId, 3, new KeyValuePair<string, string?>("pay_item_ids[]", row.Id), owner, batch.Value);
+                    if (owner != SessionOwner) return;
+                    var teams = new Grid();
+                    foreach (var item in review.Batches)
+                    {
+                        teams.RowDefinitions.Add(new RowDefinition());
+                        var card = new Grid();
+                        card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition());
+                        var heading = UI.Text($"{item.Key} · {PayrollReview.Summary(item.Value)}", 14, bold: true);
+                        Grid.SetRow(heading, 0); card.Children.Add(heading);
+                        // ??= keeps a batch the user already picked and only fills in a value when
+                        // none was chosen yet.
+                        var choose = UI.Action("Review and verify", () => { batch ??= 1; wizard.Hide(); });
+                        Grid.SetRow(choose, 1); card.Children.Add(choose);
+                        var views = new StackPanel();
+                        var inspect = UI.Action("Review amounts", null);
+                        inspect.Click += async (_, _) => { batch ??= 3; wizard.Hide(); views.Children.Add(await Table(new PayrollReview.Batch { Title = $"Batch {item.Key}", Table = PayrollReview.Table(review, item.Key), Pdf = PayrollReview.Pdf(review, item.Key) }, owner)); };
+                        views.Children.Add(inspect);
+                        Grid.SetRow(views, 2); card.Children.Add(views);
+                        Grid.SetRow(card, teams.RowDefinitions.Count - 1); teams.Children.Add(card);
+                    }
+                    var step = new StackPanel { Spacing = 14 };
+                    step.Children.Add(UI.Status("Step 2 of 3: choose team or employee view"));
+                    step.Children.Add(teams);
+                    wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
+                    wizard.PrimaryButtonText = "Employees";
+                    pending.Text = "";
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            wizard.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    if (owner != SessionOwner) return;
+                    if (batch is null) { args.Cancel = true; pending.Text = "Choose a team first."; return; }
+                    var review = await api.PayrollReviewAsync(data.Assignment.PaymentPeriodId, 2, new KeyValuePair<string, string?>("pay_item_ids[]", row.Id), owner, batch.Value);
+                    if (owner != SessionOwner) return;
+                    var entries = new StackPanel();
+                    foreach (var item in review.Batches)
+                    {
+                        var card = new StackPanel { Spacing = 8 };
+                        card.Children.Add(UI.Text($"{item.Key} · {PayrollReview.Summary(item.Value)}", 14, bold: true));
+                        var choose = UI.Action("Review and verify", () => { wizard.Hide(); });
+                        card.Children.Add(choose);
+                        var inspect = UI.Action("Review amounts", null);
+                        // Unlike the earlier steps, this table is built without passing the owner.
+                        inspect.Click += async (_, _) => { wizard.Hide(); card.Children.Add(await Table(new PayrollReview.Batch { Title = $"Batch {item.Key}", Table = PayrollReview.Table(review, item.Key), Pdf = PayrollReview.Pdf(review, item.Key) })); };
+                        card.Children.Add(inspect);
+                        entries.Children.Add(card);
+                    }
+                    var step = new StackPanel { Spacing = 14 };
+                    step.Children.Add(UI.Status("Step 3 of 3: choose what to create"));
+                    step.Children.Add(entries);
+                    wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
+                    wizard.PrimaryButtonText = "Create files";
+                    pending.Text = "";
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            wizard.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    if (owner != SessionOwner) return;
+                    if (batch is null) { args.Cancel = true; pending.Text = "Choose a kind first."; return; }
+                    // Preparation is requested for this single pay item in the chosen batch.
+                    var result = await api.PreparePayrollAsync(data.Assignment.PaymentPeriodId, 3, new() { new("pay_item_ids[]", row.Id) }, owner, batch.Value);
+                    if (owner != SessionOwner) return;
+                    // Recording the pending preparation is what hides these actions the next time
+                    // the item is opened. When the server returns no batch, 1 is stored.
+                    await store.WriteAsync(PayrollPendingKey, new PayrollPending { Key = result.Key, Periods = result.Periods, Mode = 3, Batch = result.Batch ?? 1, Requested = DateTimeOffset.UtcNow }, owner);
+                    pending.Text = "No payroll written. Teams: environment Teams Graph configuration, endpoint, and file approval.";
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            await wizard.ShowThemedAsync();
         }, true));
         // The approval flow needs the item to allow approval and the user to hold the review
-        // right. The item's revision is sent, so the approval applies only to the version shown.
-        if (row.CanApprove && Allowed("payroll.review")) panel.Children.Add(UI.Action("Review for approval", () =>
+        // right.
+        if (row.CanApprove && Allowed("payroll.review")) panel.Children.Add(UI.Action("Review for approval", async () =>
         {
-            next = () => PayrollForm("Approve pay item", "Approve", [UI.Text(row.Employee + " · " + Money.Format(row.AmountMinor / 100m), 15, bold: true), UI.Muted(row.Code.Replace('_', ' ') + " · " + row.Period)],
-                "pay-items", () => new { action = "approve", event_id = row.Id, revision = row.Revision });
-            dialog.Hide();
+            pending.Text = "";
+            // Guards the dialog content and title while the async handlers check and replace them.
+            object stepLock = new();
+            var review = new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot,
+                Title = "Review this item",
+                Content = UI.Stack(
+                    UI.Status("Step 1 of 3"),
+                    UI.Text(row.Employee + " · " + Money.Format(row.AmountMinor / 100m), 15, bold: true),
+                    UI.Muted("Check the employee, amount, and prepayment before continuing. Nothing is saved until the final confirmation."),
+                    UI.Field("Payment Period", new TextBox { Text = $"{data.Assignment.PeriodStart[..10]} → {data.Assignment.PeriodEnd[..10]}", IsReadOnly = true }),
+                    UI.Field("Employee", new TextBox { Text = row.Employee, IsReadOnly = true }),
+                    UI.Field("Code", new TextBox { Text = row.Code.Replace('_', ' '), IsReadOnly = true }),
+                    UI.Field("Prepayment", new TextBox { Text = row.Prepayment.ToYesNo(), IsReadOnly = true })),
+                PrimaryButtonText = "Continue",
+                SecondaryButtonText = row.Status is "requested" or "reviewed" or "partially_approved" ? "Edit" : null,
+                CloseButtonText = "Cancel",
+                DefaultButton = ContentDialogButton.Primary,
+                MaxWidth = 720,
+                MinWidth = 620
+            };
+            // False while step 1 is shown. Set once the edit form is in place, and cleared after
+            // the save in the next handler.
+            var maintenanceMode = false;
+            HttpContent? maintenanceOriginal = null;
+            review.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    if (owner != SessionOwner) return;
+                    var options = await api.PayItemOptionsAsync(row.Employee, owner);
+                    if (owner != SessionOwner) return;
+                    // The form is built only once. If the content is no longer the initial stack,
+                    // an earlier click already replaced it.
+                    lock (stepLock) if (review.Content is not StackPanel) return;
+                    var form = new StackPanel { Spacing=10 };
+                    form.Children.Add(UI.Status("Step 2 of 3" + (maintenanceMode ? ": edit draft" : "")));
+                    form.Children.Add(UI.Muted(maintenanceMode ? "Change the shown draft fields only. Employee and date are fixed for this approval path." : "You may adjust the employee, amount, and prepayment now. The review is saved before returning to details."));
+                    var employeeField = new Microsoft.UI.Xaml.Controls.AutoSuggestBox();
+                    AutomationProperties.SetName(employeeField, "Employee search");
+                    // Suggestions pair each name with its amount in minor units shown as currency,
+                    // so 250000 becomes "Name · P 2500.00".
+                    employeeField.ItemsSource = options.Employees.Select(item=>item.Key + " · P " + (item.Value / 100m).ToString("0.00", CultureInfo.InvariantCulture)).ToList();
+                    employeeField.QueryIcon = null;
+                    employeeField.Text = row.Employee;
+                    employeeField.MaxSuggestionListHeight = 180;
+                    employeeField.SuggestionChosen += (_, eventArgs) => employeeField.Text = eventArgs.SelectedItem?.ToString() ?? employeeField.Text;
+                    employeeField.TextChanged += (_, _) =>
+                    {
+                        List<string> matches;
+                        // Only the text before the "·" separator is matched, so a chosen
+                        // suggestion still filters on its name. At most eight matches are listed.
+                        lock (options.Employees) matches = options.Employees.Where(item => item.Key.Contains(employeeField.Text.Split('·')[0].Trim(), StringComparison.OrdinalIgnoreCase)).Take(8).Select(item => item.Key + " · P " + (item.Value / 100m).ToString("0.00", CultureInfo.InvariantCulture)).ToList();
+                        UI.UpdateItems(employeeField, matches);
+                    };
+                    var amountField = new TextBox { Text = (row.AmountMinor / 100m).ToString("0.00"), PlaceholderText = "0.00" };
+                    // Rejects input that does not parse as an invariant decimal, and rejects more
+                    // than two digits after the point once a point exists. For example, "12.34" is
+                    // accepted and "12.345" is refused. An empty field is allowed.
+                    amountField.BeforeTextChanging += (_, eventArgs) => { var parts = amountField.Text.Split('.'); eventArgs.Cancel = eventArgs.NewText.Length > 0 && !decimal.TryParse(eventArgs.NewText, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _) || parts.Length > 1 && eventArgs.NewText.Length > 2 && eventArgs.NewText.Contains('.') && eventArgs.NewText.Split('.').ElementAtOrDefault(1)?.Length > 2; };
+                    var codes = new[] { "OT_SPLIT_65_130_150","OT_REST_200","OT_SPLIT_100_130_150","OT_NIGHT_130","OT_HOLIDAY_150","OT_HOLIDAY_200","OT_HOLIDAY_260","OT_HOLIDAY_OT_200_260_300","OT_SALARY_NONEXEMPT_100","OT_NEW_EMPLOYEE_HOLIDAY_260","OT_NEW_EMPLOYEE_HOLIDAY_OT_300","SPECIAL_PIONEER_100","ADJ_LABOR_CHARGE_POSITIVE","SUN_ALLOWANCE_100","OT_SPLIT_HOLIDAY_150","OT_SPLIT_HOLIDAY_200","OT_SPLIT_HOLIDAY_260","OT_SPLIT_HOLIDAY_OT_200_260","OT_SPLIT_HOLIDAY_OT_260_300","OT_SPLIT_ALIEN_150","OT_SPLIT_HOLIDAY_NEW_150","OT_SPLIT_HOLIDAY_NEW_OT_300" };
+                    // An empty allowed-codes list from the server means every code is listed. The
+                    // item's current code is always kept so it can stay selected.
+                    var codeField = new ComboBox { ItemsSource = codes.Where(item => options.PayItemCodes.Count is 0 || options.PayItemCodes.Contains(item) || item == row.Code).ToList(), SelectedItem = row.Code, PlaceholderText = "Select pay item" };
+                    // If the current code is not among the listed items, the first one is selected
+                    // instead.
+                    if (codeField.SelectedItem is null) codeField.SelectedIndex = 0;
+                    var prepaymentField = new CheckBox { Content = "Already paid through prepayment", Style = UI.CheckBox };
+                    form.Children.Add(UI.Field("Employee", employeeField));
+                    form.Children.Add(UI.Field("Amount (PHP)", UI.Row(amountField, UI.Action("Calculate", () =>
+                    {
+                        try { codeField.SelectedItem = Shifts.Related(amountField.Text); }
+                        catch (Exception ex) { pending.Text = ex.Message; }
+                    })), 420));
+                    form.Children.Add(UI.Field("Pay item", codeField));
+                    form.Children.Add(UI.Field("Benefit", prepaymentField));
+                    form.Children.Add(UI.Muted("Optional two-decimal PHP amount. If blank, this step is not saved unchanged."));
+                    form.Children.Add(UI.Text("This step is not saved unchanged; the backend remains authoritative and the review will be checked before continuing.", 13));
+                    // The body that is saved in the next handler. It is built from the row as
+                    // loaded, not from the form fields.
+                    maintenanceOriginal = new StringContent(JsonSerializer.Serialize(new { response = new { id = row.Id, employeeLabel = row.Employee, employeeId = (int?)null, code = row.Code, amountMinor = row.AmountMinor, date = data.Assignment.PeriodEnd[..10], prepayment = row.Prepayment } }));
+                    review.Content = form;
+                    lock (stepLock) review.Title = "Review this item";
+                    maintenanceMode = true;
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            review.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    if (owner != SessionOwner) return;
+                    // maintenanceOriginal is set by the previous handler in this same click, which
+                    // runs first.
+                    HttpContent content = maintenanceOriginal!;
+
+                    await api.SaveAsync(row.Id, owner, content);
+                    if (owner != SessionOwner) return;
+                    maintenanceMode = false;
+                    var refreshed = await api.PayItemAsync(row.Id, connectionLifetime.Token);
+                    if (owner != SessionOwner) return;
+                    // Refreshed detail rows are appended beneath the existing ones.
+                    foreach (var item in OvertimePayPresentation.Rows(refreshed)) panel.Children.Add(UI.Text($"{item.Key} · {item.Value}", 14));
+                    pending.Text = "This step was saved unchanged. The reloaded details now include the complete review.";
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            review.PrimaryButtonClick += async (_, args) =>
+            {
+                try
+                {
+                    if (owner != SessionOwner) return;
+                    // The save path above just cleared this flag, so on the same click this check
+                    // lets the confirmation step continue.
+                    if (maintenanceMode) return;
+                    // Only requested or reviewed items may be sent for approval.
+                    if (row.Status is not "requested" and not "reviewed") { pending.Text = "This item is already reviewed for approval."; return; }
+                    var approve = new ContentDialog
+                    {
+                        XamlRoot = Root.XamlRoot,
+                        Title = "Confirm approval",
+                        Content = UI.Stack(
+                            UI.Status("Step 3 of 3"),
+                            UI.Text("Sending this approval verifies the current review version on the server.", 13),
+                            UI.Row(UI.Status(row.Employee), UI.Status(Money.Format(row.AmountMinor / 100m)), UI.Status(row.Code.Replace('_', ' '))),
+                            UI.Muted("This will send the approval now.")),
+                        PrimaryButtonText = "Send approval",
+                        CloseButtonText = "Cancel",
+                        DefaultButton = ContentDialogButton.Close
+                    };
+                    var payResult = await approve.ShowThemedAsync();
+                    if (payResult != ContentDialogResult.Primary || owner != SessionOwner) { args.Cancel = true; return; }
+                    // A fresh review token is fetched immediately before approving and passed
+                    // along with the request.
+                    await api.ApproveAsync(row.Id, owner, await api.ReviewTokenAsync(owner, row.Id));
+                    // The review dialog is kept open after sending, so the status message stays
+                    // visible.
+                    args.Cancel = true;
+                    pending.Text = "Approval was sent. The approved result appears as soon as the server confirms it.";
+                }
+                catch (Exception ex)
+                {
+                    args.Cancel = true;
+                    pending.Text = ex.Message;
+                }
+            };
+            await review.ShowThemedAsync();
         }, true));
-        // Draft editing needs the edit permission on the row and the prepare right. The editor
-        // reads the row from the button's Tag.
-        if (row.CanEdit && Allowed("payroll.prepare"))
+        // Draft editing needs the edit permission on the row and the prepare right.
+        if (row.CanEdit && Allowed("payroll.prepare")) panel.Children.Add(UI.Action("Edit draft", async () =>
         {
-            var edit = UI.Button("Edit draft");
-            edit.Tag = row;
-            edit.Click += (_, _) => { next = () => { AddPayItem_Click(edit, new RoutedEventArgs()); return Task.CompletedTask; }; dialog.Hide(); };
-            panel.Children.Add(edit);
-        }
-        if (row.CanCancel) panel.Children.Add(UI.Action("Cancel item", () =>
+            pending.Text = "";
+            var options = await api.PayItemOptionsAsync(row.Employee, owner);
+            if (owner != SessionOwner) return;
+            // Starts from the pending change request when there is one, otherwise from the current
+            // code.
+            var field = new TextBox { Text = row.ChangeRequest ?? row.Code };
+            var active = false;
+            var maintenance = UI.Stack(UI.Autocomplete(field, options.Names, owner), UI.Action("Preview", async () =>
+            {
+                var preview = await api.AdjustView(field.Text, owner, token: connectionLifetime.Token);
+                if (owner == SessionOwner) pending.Text = $"Selected pay item: {preview.SelectedOptionLabel}.";
+            }));
+            async Task ShowMaintenance()
+            {
+                try
+                {
+                    // The active flag stops a second copy of the dialog opening while one is
+                    // already showing, since only one ContentDialog can be open at a time.
+                    if (active || owner != SessionOwner) return;
+                    active = true;
+                    var maintenanceDialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Edit draft", Content = maintenance, PrimaryButtonText = "Save", PrimaryButtonCommandParameter = "SaveMaintenance", SecondaryButtonText = row.Status is "requested" or "reviewed" or "partially_approved" ? "Edit" : null, SecondaryButtonCommandParameter = "EditPayItem", CloseButtonText = "Done", DefaultButton = ContentDialogButton.Close, MaxWidth = 720, MinWidth = 620 };
+                    var action = await maintenanceDialog.ShowThemedAsync();
+                    if (owner != SessionOwner) return;
+                    // After a successful save the dialog reopens so more edits can follow. The
+                    // finally block only clears active after that nested call returns.
+                    if (action is ContentDialogResult.Primary) { await api.SaveAsync(row.Id, owner, submitted: field.Text); pending.Text = "Draft updated. Latest amount is shown in the version history."; await ShowMaintenance(); }
+                    // Edit reopens the whole item from the start rather than continuing in this
+                    // dialog.
+                    if (action is ContentDialogResult.Secondary) { await OpenPayItem(row); return; }
+                }
+                catch (Exception ex)
+                {
+                    pending.Text = ex.Message;
+                }
+                finally { active = false; }
+            }
+            await ShowMaintenance();
+        }, false));
+        if (row.CanCancel) panel.Children.Add(UI.Action("Cancel item", async () =>
         {
-            next = () => PayrollForm("Cancel item", "Cancel item", [UI.Text("Confirm removal", 15, bold: true), UI.Muted(row.Employee + " · " + Money.Format(row.AmountMinor / 100m))],
-                "pay-items", () => new { action = "cancel", event_id = row.Id, revision = row.Revision });
-            dialog.Hide();
+            var cancel = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Cancel item", Content = UI.Stack(UI.Text("Confirm removal", 15, bold:true), UI.Muted("Type cancel to enable the final confirmation."), UI.Field("Confirmation", new TextBox { PlaceholderText = "cancel" })), PrimaryButtonText = "Cancel item", CloseButtonText = "Back", DefaultButton = ContentDialogButton.Close };
+            var box = cancel.Content.GetFirstChild<TextBox>();
+            cancel.IsPrimaryButtonEnabled = false;
+            // The final button is enabled only when the trimmed text equals "cancel", ignoring
+            // case.
+            if (box is not null) box.TextChanged += (_, _) => cancel.IsPrimaryButtonEnabled = box.Text.Trim().Equals("cancel", StringComparison.OrdinalIgnoreCase);
+            var result = await cancel.ShowThemedAsync();
+            // The row's timestamp is sent with the cancellation request.
+            if (result == ContentDialogResult.Primary) await api.CancelAsync(row.Id, row.Timestamp, owner);
         }, false));
         }
         panel.Children.Add(pending);

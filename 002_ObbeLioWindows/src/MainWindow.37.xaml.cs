@@ -289,9 +289,10 @@ public sealed partial class MainWindow
                 if (SameTab()) Owner.payrollMessage = acknowledgement.Message;
                 args.Cancel = false;
             }
-            catch (ApiException refused)
+            catch (Exception refused) when (refused is ApiException or ArgumentException)
             {
-                // The server answered, so nothing is pending and the next attempt is a new one.
+                // The server answered, or the client refused the action before sending it, so
+                // nothing is pending and the next attempt is a new one.
                 Owner.store.Remove(pendingKey);
                 operation = Guid.NewGuid();
                 error.Text = Friendly(refused);

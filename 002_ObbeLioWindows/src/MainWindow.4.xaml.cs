@@ -234,13 +234,65 @@ public sealed partial class MainWindow
                     row.Employee, row.Code.Replace('_', ' '),
                     ObbeLio.Core.Money.Format(row.AmountMinor / 100m), row.Status, row.Reference], (object)row)));
             // Opening the details is fire-and-forget; only rows backed by a PayItemRow open.
-            table.OpenRecord = record => { if (record.Source is PayItemRow row) _ = OpenPayItem(row); };
+            table.OpenRecord = record => { if (record.Source is PayItemRow row) _ = PayItemDetails(row); };
             ContentArea.Children.Add(UI.Panel(table));
         }
         // The pager shows only with more than one page; choosing a page stores it in State and
         // reloads the tab.
         if (data.Pages > 1)
             ContentArea.Children.Add(UI.Pager(data.Page, data.Pages, selected => { tab.State = selected; ReloadWorkspace(tab); }));
+    }
+
+    /// <summary>
+    /// One pay item with its evidence and history, and the actions its state allows: prepare the
+    /// employee's additional payroll, approve, edit the draft, or cancel. An action opens once this
+    /// dialog has closed, and only for the same session owner.
+    /// </summary>
+    async Task PayItemDetails(PayItemRow row)
+    {
+        var owner = SessionOwner;
+        var data = await api.PayItemAsync(row.Id, connectionLifetime.Token);
+        if (owner != SessionOwner) return;
+        var panel = UI.Stack(UI.Text(ObbeLio.Core.Money.Format(row.AmountMinor / 100m), 28, true), UI.Text($"{row.Code.Replace('_', ' ')} · {row.Status}", 14), UI.Muted(row.Reference ?? ""));
+        foreach (var item in OvertimePayPresentation.Rows(data)) panel.Children.Add(UI.Text($"{item.Key} · {item.Value}", 14));
+        foreach (var item in Enumerable.Reverse(data.History)) panel.Children.Add(UI.Muted($"Version {item.GetProperty("revision").GetInt32()} · {item.GetProperty("action").GetString()?.Replace('_', ' ')} · {item.GetProperty("created_at").GetString()}"));
+        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = row.Employee, Content = new ScrollViewer { Content = panel }, CloseButtonText = "Close" };
+        Func<Task>? next = null;
+        var feedback = UI.Muted("");
+        void Then(Func<Task> action) { next = action; dialog.Hide(); }
+        // While a payroll change is unconfirmed, the item is shown without actions.
+        if (await store.ReadAsync<PayrollPending>(PayrollPendingKey) is null)
+        {
+            // An approved item not yet on a payslip is prepared through the employee's additional
+            // payroll for the item's month, reviewed first.
+            if (row.Status == "approved" && !row.Claimed && Allowed("payroll.prepare")) panel.Children.Add(UI.Action("Review payroll", async () =>
+            {
+                try
+                {
+                    var review = await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token);
+                    if (owner == SessionOwner) Then(() => AdditionalPayrollConfirmation(review, row.Employee));
+                }
+                catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = Friendly(error); }
+            }, true));
+            // The item's revision is sent, so the approval applies only to the version shown.
+            if (row.CanApprove && Allowed("payroll.review")) panel.Children.Add(UI.Action("Approve", () => Then(() => PayrollForm("Approve pay item", "Approve",
+                [UI.Text(row.Employee + " · " + ObbeLio.Core.Money.Format(row.AmountMinor / 100m), 15, true), UI.Muted(row.Code.Replace('_', ' ') + " · " + row.Period)], "pay-items",
+                () => new { action = "approve", event_id = row.Id, revision = row.Revision })), true));
+            // The pay-item editor reads the draft to edit from the button's Tag.
+            if (row.CanEdit && Allowed("payroll.prepare"))
+            {
+                var edit = UI.Button("Edit draft");
+                edit.Tag = row;
+                edit.Click += (_, _) => Then(() => { AddPayItem_Click(edit, new RoutedEventArgs()); return Task.CompletedTask; });
+                panel.Children.Add(edit);
+            }
+            if (row.CanCancel) panel.Children.Add(UI.Action("Cancel item", () => Then(() => PayrollForm("Cancel pay item", "Cancel item",
+                [UI.Text(row.Employee + " · " + ObbeLio.Core.Money.Format(row.AmountMinor / 100m), 15, true), UI.Muted("The item is withdrawn from payroll; its history is kept.")], "pay-items",
+                () => new { action = "cancel", event_id = row.Id, revision = row.Revision }))));
+        }
+        panel.Children.Add(feedback);
+        await UI.ShowThemedAsync(dialog);
+        if (owner == SessionOwner && next is not null) await next();
     }
 
     Task AdditionalPayrollConfirmation(AdditionalPayrollReview review, string employee)

@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         }
         if (field.Type == "salary_component_map")
         {
-            return PolicyMappings(value, lookups);
+            return PolicyMappings(value, lookups, field.Schema);
         }
         if (field.Type == "tax_bands")
         {
@@ -87,72 +87,205 @@ public sealed partial class MainWindow : Window
     private PolicyInput PolicyWeek(JsonElement value)
     {
         var panel = new StackPanel { Spacing = 10 };
-        var week = new TimeSlotReaders { readers = [] };
+        var readers = new Dictionary<int, List<Func<int[]>>>();
         for (var index = 1; index <= 7; index++)
         {
-            var day = new TimeSlotList { slots = new StackPanel { Spacing = 6 }, index = index, owner = week };
-            week.readers[index] = [];
+            // Copy of the loop variable so AddSlot and the remove handler capture this day, not
+            // the final index.
+            var key = index;
+            var slots = new StackPanel { Spacing = 6 };
+            readers[key] = [];
             // Stored intervals are [start, end] pairs in minutes; a day with no property starts
             // with no rows.
-            if (value.ValueKind == JsonValueKind.Object && value.TryGetProperty(index.ToString(CultureInfo.InvariantCulture), out var intervals))
-                foreach (var interval in intervals.EnumerateArray()) day.Add(interval[0].GetInt32(), interval[1].GetInt32());
+            if (value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key.ToString(CultureInfo.InvariantCulture), out var intervals))
+                foreach (var interval in intervals.EnumerateArray()) AddSlot(interval[0].GetInt32(), interval[1].GetInt32());
             // Keys run 1..7 and key % 7 maps 7 to 0 (Sunday), so 1 is Monday and 7 is Sunday.
-            panel.Children.Add(UI.Text(CultureInfo.CurrentCulture.DateTimeFormat.GetDayName((DayOfWeek)(index % 7)), 14, true));
-            panel.Children.Add(day.slots);
+            panel.Children.Add(UI.Text(CultureInfo.CurrentCulture.DateTimeFormat.GetDayName((DayOfWeek)(key % 7)), 14, true));
+            panel.Children.Add(slots);
             // Each added interval defaults to 09:00–17:00, stored as minutes since midnight (540
             // to 1020).
-            panel.Children.Add(UI.Action("Add work interval", day.AddDefault));
+            panel.Children.Add(UI.Action("Add work interval", () => AddSlot(9 * 60, 17 * 60)));
+            continue;
+
+            void AddSlot(int start, int end)
+            {
+                var row = new Grid { ColumnSpacing = 6 };
+                // One star column per weekday name (seven) is added, though only the first three
+                // hold controls.
+                Enum.GetNames<DayOfWeek>().ToList()
+                    .ForEach(_ => row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }));
+                var from = UI.Entry("Start (HH:MM)", 5);
+                from.Text = $"{start / 60:00}:{start % 60:00}";
+                from.Header = null;
+                var to = UI.Entry("End (HH:MM)", 5);
+                to.Text = $"{end / 60:00}:{end % 60:00}";
+                to.Header = null;
+                var remove = UI.Button("✕");
+                Grid.SetColumn(from, 0);
+                Grid.SetColumn(to, 1);
+                Grid.SetColumn(remove, 2);
+                row.Children.Add(from);
+                row.Children.Add(to);
+                row.Children.Add(remove);
+                // Each row registers a reader; removing the row must also drop its reader or the
+                // deleted interval would still be saved.
+                Func<int[]> read = () => [UI.Clock(from, "Start"), UI.Clock(to, "End")];
+                readers[key].Add(read);
+                remove.Click += (_, _) =>
+                {
+                    slots.Children.Remove(row);
+                    readers[key].Remove(read);
+                };
+                slots.Children.Add(row);
+            }
         }
 
         return new PolicyInput(panel, () =>
         {
-            // Each day's intervals are read as they are saved: [start, end] pairs in minutes.
+            // Sorted so days are written in key order regardless of the order rows were added.
             var days = new SortedDictionary<int, int[][]>();
-            foreach (var day in week.readers.Where(day => day.Value.Count != 0))
+            // Days with no intervals are left out of the result instead of being written as empty
+            // arrays.
+            foreach (var day in readers.Where(day => day.Value.Count != 0))
             {
-                var ranges = day.Value.Select(read => read()).OrderBy(range => range[0]).ToArray();
+                var ranges = day.Value
+                    .Select(row => { var slot = row(); return (start: slot[0], end: slot[1]); })
+                    .OrderBy(range => range.start)
+                    .ToArray();
                 // Intervals are sorted by start first, so checking neighbours is enough to detect
                 // overlap; touching intervals such as 540–720 and 720–1020 are allowed, and a
                 // zero-length interval passes.
-                if (ranges.Any(range => range[0] > range[1]) || ranges.Zip(ranges.Skip(1)).Any(pair => pair.Second[0] < pair.First[1]))
+                if (ranges.Any(range => range.start > range.end) ||
+                    ranges.Zip(ranges.Skip(1)).Any(pair => pair.Second.start < pair.First.end))
+                {
                     throw new ArgumentException("Each day must have ordered non-overlapping work intervals.");
-                days[day.Key] = ranges;
+                }
+
+                // Written as [start, end] pairs, the shape the schedule is read from, e.g.
+                // 09:00–12:00 and 13:00–17:00 become [[540, 720], [780, 1020]].
+                days[day.Key] = ranges.Select(range => new[] { range.start, range.end }).ToArray();
             }
-            // Days with no intervals are left out of the result instead of being written as empty
-            // arrays.
+
             return days.Count == 0 ? throw new ArgumentException("Add at least one work interval.") : (object)days;
         });
     }
 
     private PolicyInput PolicyBands(JsonElement value)
     {
-        var bands = new TaxBandList { panel = new StackPanel { Spacing = 8 }, rows = [] };
-        // Amounts arrive in minor units and rates in basis points.
+        var panel = new StackPanel { Spacing = 8 };
+        var rows = new List<Func<object>>();
         if (value.ValueKind == JsonValueKind.Array)
             foreach (var row in value.EnumerateArray())
-                bands.Add(row.GetProperty("lower_minor").GetInt64(),
+                Add(row.GetProperty("lower_minor").GetInt64(),
                     row.GetProperty("upper_minor").ValueKind == JsonValueKind.Null ? null : row.GetProperty("upper_minor").GetInt64(),
                     row.GetProperty("rate_bps").GetInt64());
-        return new PolicyInput(UI.Stack(bands.panel, UI.Action("Add band", bands.AddDefault)), () =>
+        return new PolicyInput(UI.Stack(panel, UI.Action("Add band", () => Add(0, null, 0))), () =>
         {
-            var result = (object[])bands.Read();
+            var result = rows.Select(read => read()).ToArray();
             // Bands are saved in row order, without sorting or checks for gaps or overlaps.
             return result.Length == 0 ? throw new ArgumentException("Add at least one tax band.") : result;
         });
+
+        // Amounts arrive in minor units and rates in basis points, shown divided by 100: 250000
+        // shows as 2500 and 1750 as 17.5.
+        void Add(long from, long? to, long percent)
+        {
+            var lower = UI.Entry("From ZMW", 10);
+            lower.Text = $"{from / 100m:0.##}";
+            // A band loaded with a null upper bound gets no upper box at all, so it stays
+            // open-ended and cannot be given a limit here; new bands from Add band are created the
+            // same way.
+            TextBox? upper = to is null ? null : UI.Entry("To ZMW", 10);
+            if (upper is not null && to is not null) upper.Text = $"{to.Value / 100m:0.##}";
+            var rate = UI.Entry("Percent", 6);
+            rate.Text = $"{percent / 100m:0.##}";
+            var remove = UI.Button("✕");
+            var row = new Grid { ColumnSpacing = 6 };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            if (upper is not null) row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var column = 0;
+            Grid.SetColumn(lower, column++);
+            row.Children.Add(lower);
+            if (upper is not null)
+            {
+                Grid.SetColumn(upper, column++);
+                row.Children.Add(upper);
+            }
+            Grid.SetColumn(rate, column++);
+            Grid.SetColumn(remove, column);
+            row.Children.Add(rate);
+            row.Children.Add(remove);
+            Func<object> read = () =>
+            {
+                var lowerMinor = PolicyTermValues.Number(lower.Text, 2);
+                // A blank upper box is also saved as null, making the band open-ended.
+                var upperMinor = upper is null || string.IsNullOrWhiteSpace(upper.Text) ? (long?)null : PolicyTermValues.Number(upper.Text, 2);
+                var rateBps = PolicyTermValues.Number(rate.Text, 2);
+                return new { lower_minor = lowerMinor, upper_minor = upperMinor, rate_bps = rateBps };
+            };
+            rows.Add(read);
+            remove.Click += (_, _) =>
+            {
+                panel.Children.Remove(row);
+                rows.Remove(read);
+            };
+            panel.Children.Add(row);
+        }
     }
 
-    private PolicyInput PolicyMappings(JsonElement value, PolicyTermLookups lookups)
+    private PolicyInput PolicyMappings(JsonElement value, PolicyTermLookups lookups, JsonElement schema)
     {
-        var mappings = new ComponentMappingList { lookups = lookups, panel = new StackPanel { Spacing = 10 }, rows = [] };
+        var panel = new StackPanel { Spacing = 10 };
+        var rows = new List<Func<object>>();
         // A missing treatment falls back to "earning" and a missing code to empty text.
         if (value.ValueKind == JsonValueKind.Array)
             foreach (var row in value.EnumerateArray())
-                mappings.Add(row.GetProperty("component_id").GetInt64(), row.GetProperty("treatment").GetString() ?? "earning", row.GetProperty("code").GetString() ?? "");
-        return new PolicyInput(UI.Stack(mappings.panel, UI.Action("Map component", mappings.AddDefault)), () =>
+                Add(row.GetProperty("component_id").GetInt64(), row.GetProperty("treatment").GetString() ?? "earning", row.GetProperty("code").GetString() ?? "");
+        return new PolicyInput(UI.Stack(panel, UI.Action("Map component", () => Add(null, "earning", ""))), () =>
         {
-            var result = (object[])mappings.Read();
+            var result = rows.Select(read => read()).ToArray();
             return result.Length == 0 ? throw new ArgumentException("Map at least one salary component.") : result;
         });
+
+        void Add(long? componentId, string treatment, string code)
+        {
+            var grid = new Grid { ColumnSpacing = 6, RowSpacing = 6 };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            // Preselects the matching component; an id not found in the lookups leaves the box
+            // empty, and saving then fails.
+            var component = new ComboBox { Header = "Component", ItemsSource = lookups.Components, SelectedItem = lookups.Components.FirstOrDefault(item => item.Id == componentId), DisplayMemberPath = nameof(PolicyTermComponent.Name), HorizontalAlignment = HorizontalAlignment.Stretch };
+            // Treatment choices come from the field schema's enum (of its rows, when it describes a
+            // list), so loaded treatments outside it show as unselected.
+            var rowSchema = schema.ValueKind == JsonValueKind.Object && schema.TryGetProperty("items", out var items) ? items : schema;
+            var treatments = rowSchema.ValueKind == JsonValueKind.Object && rowSchema.TryGetProperty("properties", out var properties) && properties.TryGetProperty("treatment", out var property) && property.TryGetProperty("enum", out var choices)
+                ? choices.EnumerateArray().Select(choice => choice.GetString() ?? "").ToArray() : [];
+            var kind = new ComboBox { Header = "Payroll treatment", ItemsSource = treatments, SelectedItem = treatment, HorizontalAlignment = HorizontalAlignment.Stretch };
+            var source = new TextBox { Header = "Source code", Text = code, MaxLength = 80 };
+            var remove = UI.Button("✕");
+            Grid.SetColumn(component, 0);
+            Grid.SetColumn(kind, 1);
+            Grid.SetColumn(source, 2);
+            grid.Children.Add(component);
+            grid.Children.Add(kind);
+            grid.Children.Add(source);
+            var readRow = () => new
+            {
+                component_id = ((PolicyTermComponent?)component.SelectedItem)?.Id ?? throw new ArgumentException("Choose a salary component."),
+                treatment = kind.SelectedItem as string ?? throw new ArgumentException("Choose a payroll treatment."),
+                code = source.Text.Trim()
+            };
+            rows.Add(readRow);
+            remove.Click += (_, _) =>
+            {
+                panel.Children.Remove(grid);
+                rows.Remove(readRow);
+            };
+            panel.Children.Add(UI.Stack(grid, remove));
+        }
     }
 
     /// <summary>

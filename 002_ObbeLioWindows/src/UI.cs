@@ -455,6 +455,16 @@ internal static class UI
         return field;
     }
 
+    /// <summary>A text box under its header, taking at most maxLength characters.</summary>
+    public static TextBox Entry(string header, int maxLength) => new() { Header = header, MaxLength = maxLength };
+
+    /// <summary>An HH:mm time in the box as minutes since midnight; the label names it in errors.</summary>
+    public static int Clock(TextBox box, string label)
+    {
+        try { return ObbeLio.Core.PolicyTermValues.Minute(box.Text.Trim()); }
+        catch (ArgumentException error) { throw new ArgumentException(label + ": " + error.Message); }
+    }
+
     /// <summary>The picked date as invariant yyyy-MM-dd, or null when none is picked.</summary>
     public static string? Date(CalendarDatePicker picker) => picker.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 

@@ -1,0 +1,341 @@
+namespace ObbeLio.Windows;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using ObbeLio.Core;
+
+public sealed partial class MainWindow
+{
+    async Task PayItem(JsonElement? initial, PayItemRow? saved, bool canApprove)
+    {
+        var owner = SessionOwner;
+        var period = PayItemMonth.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+        // Service dates come from the saved row; the selected month is the
+        // fallback only.
+        var from = new CalendarDatePicker
+        {
+            Header = "Service from",
+            Date = DateTime.TryParse(Detail(initial, "service_from", ""), out var dr)
+                ? new DateTimeOffset(dr)
+                : new DateTimeOffset(new DateTime(PayItemMonth.Year, PayItemMonth.Month, 1)),
+        };
+        // The saved service_until is exclusive, so the picker shows the day before it. For
+        // example, an until on the 1st of the next month shows the last day of the current month.
+        // With no saved value, the last day of the selected month is used.
+        var through = new CalendarDatePicker
+        {
+            Header = "Through",
+            Date = DateTime.TryParse(Detail(initial, "service_until", ""), out var dt)
+                ? new DateTimeOffset(dt.AddDays(-1))
+                : new DateTimeOffset(new DateTime(PayItemMonth.Year, PayItemMonth.Month, 1)
+                    .AddMonths(1).AddDays(-1)),
+        };
+        // The service range sent here is the one the pickers open with, so the options match the
+        // dates the user first sees.
+        var options = await api.PayItemOptionsAsync(period, saved?.Employee ?? "",
+            saved?.EmployeeId, through.Date!.Value.ToString("yyyy-MM-dd",
+                System.Globalization.CultureInfo.InvariantCulture),
+            connectionLifetime.Token, from.Date is { } serviceFrom
+                ? serviceFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
+                : null);
+        // The options call awaits, so the session may have changed meanwhile; if it did, the
+        // dialog is never built for the old owner.
+        if (owner != SessionOwner) return;
+
+        var employee = new ComboBox
+        {
+            Header = "Employee",
+            ItemsSource = options.People,
+            SelectedItem = options.People.FirstOrDefault(p => p.Label == Detail(saved, "employee", "")),
+        };
+        var code = new ComboBox
+        {
+            Header = "Pay item",
+            ItemsSource = options.Codes,
+            SelectedItem = options.Codes.FirstOrDefault(c => c.Code == Detail(saved, "pay_code", "")),
+        };
+        var kind = new ComboBox { Header = "Type" };
+        var amount = new TextBox { Header = "Amount · ZMW" };
+        var qualifying = new TextBox { Header = "Reconciled qualifying sales · ZMW" };
+        var monthly = new TextBox { Header = "Agreed monthly difference · ZMW" };
+        var position = new ComboBox
+        {
+            Header = "Acting position",
+            ItemsSource = options.Positions,
+        };
+        var separation = new ComboBox
+        {
+            Header = "Confirmed separation",
+            ItemsSource = options.Separations ?? Array.Empty<PayItemSeparation>(),
+        };
+        var leaveAccount = new ComboBox
+        {
+            Header = "Leave account",
+            ItemsSource = options.LeaveAccounts ?? Array.Empty<LeaveChoice>(),
+        };
+        var leaveUnits = new TextBox { Header = "Payable leave · days" };
+        var sourceUpdating = false;
+        // The separation and leave account are matched by the ids stored on the saved row. With no
+        // match, nothing is selected.
+        separation.SelectedItem = (options.Separations ?? Array.Empty<PayItemSeparation>())
+            .FirstOrDefault(s => s.Id == detailLong(saved, "separation_id"));
+        leaveAccount.SelectedItem = (options.LeaveAccounts ?? Array.Empty<LeaveChoice>())
+            .FirstOrDefault(a => a.Id == detailLong(saved, "leave_request_id"));
+        // Leave units are stored in thousandths of a day. For example, 2500 is shown as "2.5".
+        if (detailLong(saved, "leave_units_milli") is { } units)
+            leaveUnits.Text = (units / 1000m).ToString("0.###",
+                System.Globalization.CultureInfo.InvariantCulture);
+        var reference = new TextBox
+        {
+            Header = "Agreement / source reference",
+            Text = Detail(saved, "reference", ""),
+            MaxLength = 191,
+        };
+        var feedback = UI.Muted("");
+        var selected = new HashSet<long>();
+        // Saved amounts arrive in minor units and are shown as decimal text.
+        if (initial is { } m)
+        {
+            // Stored amounts are in minor units. For example, 12345 is shown as "123.45".
+            foreach (var (field, box) in new[] {
+                ("amount_minor", amount), ("qualifying_minor", qualifying),
+                ("monthly_minor", monthly) })
+                if (m.TryGetProperty(field, out var minor) && minor.TryGetInt64(out var backMinor))
+                    box.Text = (backMinor / 100m).ToString("0.00",
+                        System.Globalization.CultureInfo.InvariantCulture);
+            // Saved receipt ids preselect receipts, and the count label reflects them.
+            if (m.TryGetProperty("payment_ids", out var paymentIds) &&
+                paymentIds.ValueKind == JsonValueKind.Array)
+                selected.UnionWith(paymentIds.EnumerateArray().Select(id => id.GetInt64()));
+            if (m.TryGetProperty("acting_position_id", out var pid) &&
+                pid.TryGetInt64(out var positionId))
+                position.SelectedItem = options.Positions.FirstOrDefault(p => p.Id == positionId);
+        }
+        var clock = new OvertimeEntry(initial, from.Date!.Value,
+            options.OvertimeRequests ?? Array.Empty<OvertimeRequestChoice>(),
+            options.AttendanceChoices ?? Array.Empty<AttendanceOvertimeChoice>());
+        clock.View.Children.Add(UI.Action("Work-time help", ShowOvertimeHelp));
+        var receiptCount = UI.Muted($"{selected.Count} selected");
+        var receiptSearch = new TextBox { PlaceholderText = "Find receipt or invoice" };
+        var receiptList = new ListView { Height = 220, SelectionMode = ListViewSelectionMode.None };
+        var receiptPages = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        var receiptBody = UI.Stack(receiptSearch, receiptCount, receiptList, receiptPages);
+        var receipts = new Expander
+        {
+            Header = "Customer receipts", Content = receiptBody,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+        var receiptPage = 1;
+        var receiptEpoch = 0;
+        var definitionEpoch = 0;
+        receipts.Expanding += (_, _) => _ = LoadReceiptsPage();
+        receiptSearch.KeyDown += (_, e) =>
+        {
+            if (e.Key != global::Windows.System.VirtualKey.Enter) return;
+            _ = LoadReceiptsPage();
+        };
+        async Task DefinitionChanged()
+        {
+            if (code.SelectedItem is not PayItemCode definition) return;
+            kind.ItemsSource = definition.Kinds.Select(k => new PayItemKind(k)).ToArray();
+            kind.SelectedItem = (kind.ItemsSource as IEnumerable<PayItemKind>)
+                ?.FirstOrDefault(k => k.Kind == Detail(saved, "kind", "payment"));
+            // If no kind matches the saved one, or the default "payment", the first kind offered
+            // is chosen.
+            if (kind.SelectedIndex < 0) kind.SelectedIndex = 0;
+            receipts.Visibility = definition.Code == TrainingId
+                ? Visibility.Visible : Visibility.Collapsed;
+            if (definition.Code != TrainingId)
+            {
+                selected.Clear();
+                receiptCount.Text = "0 selected";
+                // Leaving the training code clears the chosen receipts. Bumping receiptEpoch lets
+                // any holder of an older value see that the receipt set was reset.
+                receiptEpoch++;
+            }
+            LayoutIf();
+            if (definition.Code == TrainingId)
+            {
+                selected.Clear();
+                // Each training lookup takes a new definitionEpoch value. After every await, a
+                // lookup whose value is no longer current stops, so only the most recent code,
+                // employee or date change applies its proposal.
+                var definitionGuard = ++definitionEpoch;
+                var occurrence = await api.LatestTrainingOccurrenceAsync(
+                    connectionLifetime.Token);
+                if (owner != SessionOwner || definitionGuard != definitionEpoch) return;
+                if (occurrence is not null)
+                {
+                    // The proposal covers the month before the pay month. The service range
+                    // becomes the 1st of that month through its last day, and that month is the
+                    // period fallback when the occurrence has none.
+                    var prior = PayItemMonth.AddMonths(-1);
+                    var period = occurrence.Period ?? prior.ToString("yyyy-MM",
+                        System.Globalization.CultureInfo.InvariantCulture);
+                    var pageFrom = new DateTime(prior.Year, prior.Month, 1);
+                    var pageUntil = pageFrom.AddMonths(1);
+                    // The receipts page is cancelled with the connection or given up after 15
+                    // seconds. A timeout surfaces as an exception from this awaited call.
+                    var view = await api
+                        .ReceiptsPageAsync(connectionLifetime.Token, 1, period)
+                        .WaitAsync(connectionLifetime.Token)
+                        .WaitAsync(TimeSpan.FromSeconds(15), connectionLifetime.Token);
+                    if (owner != SessionOwner || definitionGuard != definitionEpoch) return;
+                    var evaluationId = view.PlanId;
+                    // A zero plan id leaves the kind, dates, receipts and amounts untouched.
+                    if (evaluationId != 0)
+                    {
+                        // If this pay code does not offer the kind the occurrence needs, nothing
+                        // is changed, including the dates.
+                        if (!((kind.ItemsSource as IEnumerable<PayItemKind>)?
+                                .Any(k => k.Kind == (occurrence.Kind == "adjustment"
+                                    ? "adjustment" : "payment")) ?? false)) return;
+                        kind.SelectedItem = (kind.ItemsSource as IEnumerable<PayItemKind>)
+                            ?.First(k => k.Kind == (occurrence.Kind == "adjustment"
+                                ? "adjustment" : "payment"));
+                        from.Date = new DateTimeOffset(pageFrom);
+                        through.Date = new DateTimeOffset(pageUntil.AddDays(-1));
+                        if (occurrence.Kind == "adjustment")
+                        {
+                            // For an adjustment, this page's receipts are dropped and replaced by
+                            // the occurrence's evidence, and the applied qualifying and monthly
+                            // figures are copied in.
+                            foreach (var receipt in view.ReceiptRows)
+                                selected.Remove(receipt.Id);
+                            foreach (var receipt in occurrence.Evidence)
+                                selected.Add(receipt.Id);
+                            qualifying.Text = view.AppliedQualifying;
+                            monthly.Text = view.AppliedMonthly;
+                        }
+                        else
+                        {
+                            monthly.Text = "";
+                            feedback.Text = "";
+                            selected.UnionWith(view.NewReceipts.Select(r => r.Id));
+                            // An amount already typed is never replaced by the proposal.
+                            var fresh = (view.NewReceipts.Sum(r => r.Price) / 100m).ToString(
+                                "0.00", System.Globalization.CultureInfo.InvariantCulture);
+                            var existing = amount.Text;
+                            bool CourseActive() => definitionGuard == definitionEpoch &&
+                                code.SelectedItem is PayItemCode active && active.Code == TrainingId;
+                            // The amount is filled only while the box is still empty and the
+                            // training code is still selected. The checks are repeated just before
+                            // writing so a value the user typed is kept.
+                            if (string.IsNullOrWhiteSpace(amount.Text) &&
+                                PayItemMath.AmountOf(fresh) is { } proposed &&
+                                CourseActive())
+                            {
+                                if (owner != SessionOwner) return;
+                                if (PayItemMath.ValidCourse(existing) &&
+                                    PayItemMath.ValidCourse(fresh) &&
+                                    string.IsNullOrWhiteSpace(amount.Text))
+                                {
+                                    // This records which session owner the amount was filled for.
+                                    courseAutofill = owner;
+                                    amount.Text = proposed;
+                                    feedback.Text = $"Proposed from {view.NewReceipts.Count} " +
+                                        "new receipt" +
+                                        (view.NewReceipts.Count == 1 ? "" : "s") +
+                                        ": K" + fresh +
+                                        " — replace it with agreed amounts if part of this service " +
+                                        "was free or billed separately.";
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                selected.Clear();
+                receiptCount.Text = "0 selected";
+                receiptEpoch++;
+            }
+        }
+        async Task SeparationChanged()
+        {
+            sourceUpdating = false;
+            if (separation.SelectedItem is not PayItemSeparation selectedSep) return;
+            var sep = selectedSep;
+            // A separation fills only empty dates and an empty reference, so values the user
+            // entered survive.
+            if (from.Date is null)
+                from.Date = new DateTimeOffset(sep.Start);
+            if (through.Date is null)
+                through.Date = new DateTimeOffset(sep.Through);
+            if (string.IsNullOrWhiteSpace(reference.Text))
+                reference.Text = $"{sep.Title} · {sep.Reference}".Length <= 191
+                    ? $"{sep.Title} · {sep.Reference}"
+                    : $"{sep.Title} · {sep.Reference}"[..191];
+            var definitions = code.ItemsSource as IEnumerable<PayItemCode>;
+            if (definitions?.FirstOrDefault(c => c.Code == sep.PayItemCode) is { } target
+                && code.SelectedItem is PayItemCode current && current.Code != target.Code)
+            {
+                // The kinds for the new code are set before the code selection moves.
+                // DefinitionChanged is then awaited directly. If the selection event also runs it,
+                // the epoch guard lets only the later run finish.
+                currentCode = target.Code;
+                kind.ItemsSource = target.Kinds.Select(k => new PayItemKind(k)).ToArray();
+                kind.SelectedIndex = 0;
+                code.SelectedItem = current;
+                code.SelectedItem = target;
+                await DefinitionChanged();
+            }
+        }
+        code.SelectionChanged += (_, _) => _ = DefinitionChanged();
+        kind.SelectionChanged += (_, _) => LayoutIf();
+        if (code.SelectedItem is PayItemCode initialCode)
+        {
+            kind.ItemsSource = initialCode.Kinds.Select(k => new PayItemKind(k)).ToArray();
+            kind.SelectedItem = (kind.ItemsSource as IEnumerable<PayItemKind>)
+                ?.FirstOrDefault(k => k.Kind == Detail(saved, "kind", "payment"));
+            if (kind.SelectedIndex < 0) kind.SelectedIndex = 0;
+        }
+        LayoutIf();
+        separation.SelectionChanged += (_, _) => _ = SeparationChanged();
+        // Changing the employee or either date reruns DefinitionChanged, which for the training
+        // code recomputes the proposed range, receipts and amount.
+        employee.SelectionChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
+        through.DateChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
+        from.DateChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
+        var search = Search("Find an employee", query =>
+            options.People = api.CachedLeavePeople(query).Take(15).ToArray());
+
+        Dictionary<string, object?>? input = null;
+        PayItemReview? review = null;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            Title = saved is null ? "Add pay item" : "Edit pay-item draft",
+            Content = new ScrollViewer { Content = UI.Stack(
+                search, employee, code, kind, separation,
+                from, through, leaveAccount, leaveUnits, amount, qualifying, receipts,
+                position, monthly, clock.View, reference, feedback) },
+            PrimaryButtonText = "Review amount",
+            CloseButtonText = "Cancel",
+        };
+        // Review normalises the amount text. Unparsable text falls back to the reviewed minor
+        // amount, then to zero.
+        dialog.PrimaryButtonClick += (_, _) => amount.Text = Fmt(
+            MinorOf(amount.Text) ?? reviewAmounts?.Minor ?? 0);
+        await UI.ShowThemedAsync(dialog);
+        // Saving continues only when a review produced both input and review, and the session
+        // owner is unchanged.
+        if (owner != SessionOwner || input is null || review is null) return;
+        // The draft is saved rather than submitted for approval. The review revision ties the save
+        // to the amount that was reviewed.
+        input.Remove("for_approval");
+        input["action"] = "save";
+        input["review_revision"] = review.ReviewRevision;
+        // Edits carry the event id and its revision so the save targets that draft.
+        if (saved is not null) { input["event_id"] = saved.Id; input["revision"] = saved.Revision; }
+        await PayItemConfirmation(review, employee.SelectedItem?.ToString() ?? "Employee",
+            input, true, canApprove);
+    }
+}
