@@ -57,7 +57,7 @@ namespace ObbeLio.Windows
                     fields.Add(input);
                     // Blank or whitespace-only input is sent as null instead of an empty string;
                     // other text is trimmed, so "  Acme " is saved as "Acme".
-                    readers[name] = () => string.IsNullOrWhiteSpace(input.Text) ? null : input.Text.Trim();
+                    readers[name] = TrimmedText(input);
                 }
             }
             else if (step == "currency")
@@ -68,7 +68,7 @@ namespace ObbeLio.Windows
                 // The currency is always sent as ZMW; the confirm flag records whether the user
                 // ticked the box.
                 readers["currency"] = () => "ZMW";
-                readers["confirm"] = () => confirm.IsChecked == true;
+                readers["confirm"] = Confirmation(confirm);
             }
             else
             {
@@ -90,12 +90,10 @@ namespace ObbeLio.Windows
                     // The clear option is offered only when a value is already saved, and checking
                     // it disables the text box so a new value and a clear cannot both be entered.
                     CheckBox clear = new() { Content = "Clear saved " + label, Visibility = configured.Length > 0 ? Visibility.Visible : Visibility.Collapsed };
-                    clear.Checked += (_, _) => value.IsEnabled = false;
-                    clear.Unchecked += (_, _) => value.IsEnabled = true;
                     fields.Add(UI.Panel(value, clear));
                     // A checked clear box sends null for that identifier, while an unchecked one
                     // sends the trimmed text, which may be empty when nothing new was typed.
-                    readers[name] = () => clear.IsChecked == true ? null : value.Text.Trim();
+                    readers[name] = ClearableText(value, clear);
                 }
             }
 
@@ -117,16 +115,7 @@ namespace ObbeLio.Windows
             fields.Add(UI.Action("Company setup help", () => ProductHelp("payroll-health")));
             await PayrollForm(step == "statutory" ? "Company statutory details"
                 : step == "currency" ? "Payroll currency" : "Company details",
-                "Save details", fields.ToArray(), "company-setup", () =>
-            {
-                // read_revision carries the revision the form was built from, so the save can be
-                // matched against the state that was shown.
-                Dictionary<string, object?> form = new() { ["read_revision"] = data.Revision };
-                // Readers run only when the form is submitted, so each value reflects what the
-                // user typed at that moment rather than at build time.
-                foreach (var read in readers) form[read.Key] = read.Value();
-                return form;
-            });
+                "Save details", fields.ToArray(), "company-setup", SetupUpdate(data, step, readers));
         }
 
         private async Task Compliance(CancellationToken ct)

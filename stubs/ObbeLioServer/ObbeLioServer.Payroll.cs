@@ -281,12 +281,11 @@ public sealed partial class ObbeLioServer
 
     private (string, string, long?, PayrollReceipt) SaveCompany(JsonElement body)
     {
-        PayExpect(PayLong(body, "read_revision") == companyRevision, "Company setup");
-        foreach (var field in body.EnumerateObject().Where(f => f.Name != "read_revision"))
-        {
-            var value = field.Value.ValueKind == JsonValueKind.String ? field.Value.GetString() : null;
-            if (field.Name is "tpin" or "napsa_number" or "nhima_number") companyStatutory[field.Name] = value; else companyProfile[field.Name] = value;
-        }
+        PayExpect(PayLong(body, "revision") == companyRevision, "Company setup");
+        var statutory = PayText(body, "step") == "statutory";
+        // A null value clears the saved one; the currency step only confirms ZMW.
+        foreach (var field in body.GetProperty("values").EnumerateObject().Where(f => f.Name is not ("currency" or "confirm")))
+            (statutory ? companyStatutory : companyProfile)[field.Name] = field.Value.ValueKind == JsonValueKind.String ? field.Value.GetString() : null;
         companyRevision++;
         return ("Company details saved", "company", null, new("Company details saved.", true));
     }

@@ -138,11 +138,13 @@ public class PayrollTests
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
         var setup = await api.CompanySetupAsync(default);
         Assert.Equal(("Lusaka Trading Ltd", ""), (setup.ProfileText("legal_name"), setup.Identifier("tpin")));
-        var form = new Dictionary<string, object?> { ["read_revision"] = setup.Revision, ["tpin"] = "1002003004", ["trading_name"] = "Lusaka Trading" };
-        await Write(api, "company-setup", form);
+        // The bodies the company setup form sends, one step at a time.
+        var statutory = new { revision = setup.Revision, step = "statutory", values = new Dictionary<string, object?> { ["tpin"] = "1002003004" } };
+        await Write(api, "company-setup", statutory);
+        await Write(api, "company-setup", new { revision = setup.Revision + 1, step = "organisation", values = new Dictionary<string, object?> { ["trading_name"] = "Lusaka Trading", ["email"] = null } });
         var saved = await api.CompanySetupAsync(default);
-        Assert.Equal((setup.Revision + 1, "1002003004", "Lusaka Trading"), (saved.Revision, saved.Identifier("tpin"), saved.ProfileText("trading_name")));
-        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "company-setup", form))).StatusCode);
+        Assert.Equal((setup.Revision + 2, "1002003004", "Lusaka Trading", "Lusaka Trading Ltd"), (saved.Revision, saved.Identifier("tpin"), saved.ProfileText("trading_name"), saved.ProfileText("legal_name")));
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "company-setup", statutory))).StatusCode);
     }
 
     // J30 pay items.
@@ -257,7 +259,7 @@ public class PayrollTests
         Assert.Equal(("salary_missing", 1), (health.Employees.Single(e => e.Name == "Natasha Tembo").Issues.Single().Code, health.EmployeesNeedingReview));
 
         var setup = await api.CompanySetupAsync(default);
-        await Write(api, "company-setup", new Dictionary<string, object?> { ["read_revision"] = setup.Revision, ["tpin"] = "1002003004" });
+        await Write(api, "company-setup", new { revision = setup.Revision, step = "statutory", values = new Dictionary<string, object?> { ["tpin"] = "1002003004" } });
         health = await api.PayrollHealthAsync(Month, 1, "", default);
         Assert.DoesNotContain(health.CompanyChecks, c => c.Code == "employer_identifier_required");
     }
