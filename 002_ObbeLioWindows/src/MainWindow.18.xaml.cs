@@ -9,6 +9,32 @@ public sealed partial class MainWindow : Window
 {
     sealed partial class PayItemEditor
     {
+        public MainWindow window = null!;
+        public string owner = "";
+        public string period = "";
+        public ComboBox employee = null!;
+        public CalendarDatePicker from = null!;
+        public CalendarDatePicker through = null!;
+        public ComboBox code = null!;
+        public ComboBox separation = null!;
+        public ComboBox leaveAccount = null!;
+        public OvertimeEntry clock = null!;
+        public PayItemOptions options = null!;
+        public bool sourceUpdating;
+        public TextBlock feedback = null!;
+        public int definitionEpoch;
+        public int receiptEpoch;
+        public TextBox receiptSearch = null!;
+        public int receiptPage = 1;
+        public ListView receiptList = null!;
+        public HashSet<long> selected = [];
+        public TextBlock receiptCount = null!;
+        public StackPanel receiptPages = null!;
+        /// <summary>Refreshes the pay-item types and the inputs the chosen code needs.</summary>
+        public Action codeChanged = null!;
+
+        void UpdateCodeFields() => codeChanged();
+
         internal async Task LoadOptions()
         {
             // Each call takes a new epoch so a slower, older response can tell it was superseded.
@@ -275,6 +301,42 @@ public sealed partial class MainWindow : Window
         internal void BasicChanged(object _, TextChangedEventArgs __) => Reset();
         internal void EarningChanged(object _, TextChangedEventArgs __) => Reset();
         internal void CompareClicked() => _ = CompareAsync();
+
+        internal async Task CompareAsync()
+        {
+            if (loading) return;
+            object proposed;
+            try { proposed = Changes(); }
+            catch (ArgumentException invalid) { result.Children.Clear(); result.Children.Add(UI.Muted(invalid.Message)); return; }
+            // Any edit while the comparison runs raises the generation, so its result is dropped.
+            int compared = generation;
+            loading = true;
+            compare.IsEnabled = false;
+            result.Children.Clear();
+            result.Children.Add(UI.Progress());
+            try
+            {
+                var preview = await corrections.window.api.ReviewPayrollCorrectionAsync(corrections.payslip, proposed, cancel.Token);
+                if (cancel.IsCancellationRequested || owner != corrections.window.SessionOwner || compared != generation) return;
+                reviewed = preview;
+                changes = proposed;
+                result.Children.Clear();
+                CorrectionMetrics(result, preview.Metrics, preview.Statutory);
+                foreach (var dependent in preview.Dependents) result.Children.Add(UI.Muted($"Later payroll · {dependent.Period} · {dependent.Status}"));
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception error) when (error is not OutOfMemoryException)
+            {
+                if (compared != generation) return;
+                result.Children.Clear();
+                result.Children.Add(UI.Text(Friendly(error), 14, false));
+            }
+            finally
+            {
+                loading = false;
+                compare.IsEnabled = true;
+            }
+        }
 
         internal object Submission()
         {
