@@ -1,8 +1,8 @@
 // STAND-IN (part of the ObbeLio server stand-in): payroll. Salaries and the month's payslips,
-// calculation payrollProfiles and policy terms, coverageReviews reviews, company setup, pay items, additional
-// payroll, corrections with their settlement, payslips, configuration checks, the payrollAudit trail and
+// calculation profiles and policy terms, coverage reviews, company setup, pay items, additional
+// payroll, corrections with their settlement, payslips, configuration checks, the audit trail and
 // saved comparisons. Every payroll write is a POST payroll/{action} carrying an operation id; it is
-// recorded, so the operation can be checked or payrollStopped later, and it adds an payrollAudit event. Amounts
+// recorded, so the operation can be checked or stopped later, and it adds an audit event. Amounts
 // are plain: no statutory calculation is made (deductions are zero), only what the answers need.
 using System.Security.Cryptography;
 using System.Text;
