@@ -38,7 +38,7 @@ public sealed partial class ObbeLioServer
     private readonly List<Correction> corrections = [];
     private readonly List<PayrollScenario> scenarios = [];
 
-    // The published catalogues a pack carries: coverageReviews rules and policy terms.
+    // The published catalogues a pack carries: coverage rules and policy terms.
     private static readonly Rule[] RuleCatalogue =
     [
         new("nhima_membership", "NHIMA membership", "statutory", [new("employee_count", "Employees on payroll", "integer")]),
@@ -179,7 +179,7 @@ public sealed partial class ObbeLioServer
         return ("Payslip " + status, "payslip", ids.Count == 1 ? ids[0] : null, new($"{ids.Count} payslip(s) {status}.", true, PayslipId: ids.Count == 1 ? ids[0] : null));
     }
 
-    // Settings: calculation payrollProfiles and policy terms.
+    // Settings: calculation profiles and policy terms.
 
     [Route("GET", "payroll/profiles")]
     private PayrollProfileSettings PayrollProfiles(Call call) => new(payrollProfiles, "profiles-" + payrollProfiles.Count, "source-1", payrollPacks, Can("payroll.settings.write"));
