@@ -22,13 +22,13 @@ public sealed partial class MainWindow : Window
         var owner = SessionOwner;
         var ct = connectionLifetime.Token;
         var applied = commandFilters;
-        var root = Workspace(tab.Content);
+        var root = tab.Body;
         // This heading doubles as the freshness label; "Updated HH:mm" is appended to it only
         // after every section has loaded.
-        var fresh = new TextBlock { Text = Localization.Text("Sales overview", "comments20") };
-        root.Animated(fresh);
+        var fresh = new TextBlock { Text = "Sales overview" };
+        root.Children.Add(fresh);
         var filters = new Grid { ColumnSpacing = 10, RowSpacing = 10, Margin = new Thickness(0, 0, 0, 16) };
-        root.Animated(filters);
+        root.Children.Add(filters);
         var controls = new List<UIElement>();
         var period = new ComboBox { Header = "Period", Width = 150, SelectedValuePath = "Tag" };
         foreach (var choice in context.Periods) period.Items.Add(new ComboBoxItem { Tag = choice.Value, Content = choice.Label });
@@ -45,19 +45,19 @@ public sealed partial class MainWindow : Window
         period.SelectionChanged += (_, _) => ShowCustom();
         var branch = new ComboBox { Header = "Outlet", Width = 220, SelectedValuePath = "Tag" };
         branch.Items.Add(new ComboBoxItem { Tag = "", Content = "All outlets" });
-        foreach (var place in context.Branches) branch.Items.Add(new ComboBoxItem { Tag = place.Id.ToString(), Content = place.Name });
+        foreach (var place in context.Branches) branch.Items.Add(new ComboBoxItem { Tag = place.Value, Content = place.Label });
         branch.SelectedValue = applied.BranchId?.ToString() ?? "";
         controls.Add(branch);
         var currencies = new ComboBox { Header = "Currency", Width = 120 };
-        if (context.Currencies is { Length: > 0 } offerings) foreach (var currency in offerings) currencies.Items.Add(currency);
+        if (context.Currencies is { Count: > 0 } offerings) foreach (var currency in offerings) currencies.Items.Add(currency);
         else if (context.Currency is { Length: > 0 } only) currencies.Items.Add(only);
         // The currency pick falls back in order: the applied currency if it is on offer, then the
         // context's single currency, then the first offered one, then an empty string.
-        currencies.SelectedItem = context.Currencies?.FirstOrDefault(currency => currency == applied.Currency) ?? context.Currency ?? (context.Currencies is { Length: > 0 } available ? available[0] : "");
+        currencies.SelectedItem = context.Currencies?.FirstOrDefault(currency => currency == applied.Currency) ?? context.Currency ?? (context.Currencies is { Count: > 0 } available ? available[0] : "");
         controls.Add(currencies);
         var grain = new ComboBox { Header = "By", Width = 130, SelectedValuePath = "Tag" };
-        foreach (var choice in context.IntervalOptions ?? []) grain.Items.Add(new ComboBoxItem { Tag = choice.Value, Content = choice.Label });
-        grain.SelectedValue = applied.Interval ?? context.Interval;
+        foreach (var choice in new[] { new CommandOption("day", "Daily"), new CommandOption("week", "Weekly"), new CommandOption("month", "Monthly"), new CommandOption("quarter", "Quarterly") }) grain.Items.Add(new ComboBoxItem { Tag = choice.Value, Content = choice.Label });
+        grain.SelectedValue = applied.Grain ?? context.Period.Grain;
         controls.Add(grain);
         void Apply()
         {
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         ShowCustom();
         LayoutFilters();
         var grid = new Grid { ColumnSpacing = 16, RowSpacing = 16 };
-        root.Animated(grid);
+        root.Children.Add(grid);
         var panels = new List<(Border Panel, string Key)>();
         foreach (var definition in context.Sections)
         {
@@ -144,17 +144,17 @@ public sealed partial class MainWindow : Window
             {
                 // Each section is fetched on its own and fills only its own card, so a slow or
                 // failing section leaves the others alone.
-                var section = await Commands.Section(owner, definition.Key, applied, ct);
+                var section = await api.CommandSectionAsync(definition.Key, applied, ct);
                 // If the connection ended during the fetch, the card is left unchanged and not
                 // filled with stale content.
                 ct.ThrowIfCancellationRequested();
                 ((Panel)card.Child).Children.Clear();
                 ((Panel)card.Child).Children.Add(UI.SectionTitle(section.Title));
-                if (section.Lines is { Count: > 0 } lines)
-                    foreach (var line in lines) ((Panel)card.Child).Children.Add(UI.Muted(line.Text));
+                if (section.Rows is { Count: > 0 } lines)
+                    foreach (var line in lines) ((Panel)card.Child).Children.Add(UI.Muted(line.Title));
                 else
-                    ((Panel)card.Child).Children.Add(UI.Muted(section.Empty));
-                if (section.Actions is { Length: > 0 })
+                    ((Panel)card.Child).Children.Add(UI.Muted(section.Description));
+                if (section.Actions is { Count: > 0 })
                 {
                     var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
                     foreach (var action in section.Actions) actions.Children.Add(UI.Action(action.Label, () => CommandAction(action)));

@@ -38,7 +38,14 @@ public sealed partial class MainWindow
         await ShowNoticeAsync("Sale recorded", $"{receipt.Reference} · {Money.Format(receipt.Total)} on the account of {customer}.");
     }
 
-    private async Task ShowLeavePlanDialog(LeaveRequestRow? saved, long? initialEmployeeId)
+    // Employee choices show the employee code under the name; other choices show their name.
+    private static DataTemplate PeopleTemplate => (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><StackPanel><TextBlock Text='{Binding Name}'/><TextBlock Text='{Binding Code}' Opacity='0.7'/></StackPanel></DataTemplate>");
+    private static DataTemplate ChoiceTemplate => (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><TextBlock Text='{Binding Name}'/></DataTemplate>");
+    // Set from the leave ledger each time the leave plan dialog opens: a user who manages leave
+    // records an approved plan, anyone else requests leave.
+    private bool _requestAdmin;
+
+    private async Task ShowLeavePlanDialog(LeavePlanRow? saved, long? initialEmployeeId)
     {
         // The session is captured at open time. Every later callback compares against it before
         // touching the form or submitting.
@@ -52,7 +59,7 @@ public sealed partial class MainWindow
         UI.Pick(duration, ["Full day", "First half", "Second half"]);
         var reason = new TextBox { Header = "Reason", AcceptsReturn = true, MinHeight = 92, MaxLength = 500 };
         var feedback = UI.Feedback();
-        var search = WebAccountSearchBox.Create(UI.Text("Employee search"),
+        var search = Search("Employee search",
             async query =>
             {
                 try
@@ -63,6 +70,7 @@ public sealed partial class MainWindow
                     if (owner == SessionOwner)
                     {
                         employee.ItemsSource = data.People;
+                        employee.IsEnabled = true;
                         // Clearing the selection after new results prevents a stale employee from
                         // staying selected.
                         employee.SelectedIndex = -1;
@@ -73,14 +81,15 @@ public sealed partial class MainWindow
                     feedback.Text = Friendly(ex);
                 }
             });
-        var sources = await LeaveForms.InformationSourcesAsync(api, connectionLifetime.Token);
-        type.ItemsSource = sources.TypesFor(0.5m);
+        var sources = await api.LeaveAccountsAsync("", 1, connectionLifetime.Token);
+        _requestAdmin = sources.CanManage;
+        type.ItemsSource = sources.LeaveTypes;
         duration.SelectedIndex = 0;
         duration.SelectionChanged += async (_, _) =>
         {
-            // Changing the duration reloads the leave types valid for it and clears the chosen
-            // type, since the old choice may not be offered for the new duration.
-            type.ItemsSource = sources.TypesFor(duration.SelectedIndex switch { 0 => 1.0m, 1 => 0.5m, _ => -0.5m });
+            // Changing the duration reloads the leave types and clears the chosen type, so the
+            // type is chosen again for the new duration.
+            type.ItemsSource = sources.LeaveTypes;
             type.SelectedIndex = -1;
             try
             {
@@ -140,7 +149,7 @@ public sealed partial class MainWindow
         scroll.MaxHeight = 560;
         var dialog = new ContentDialog
         {
-            XamlRoot = XamlRoot,
+            XamlRoot = Root.XamlRoot,
             Title = _requestAdmin ? "Add leave plan" : "Request leave",
             Content = scroll,
             PrimaryButtonText = _requestAdmin ? "Record leave" : "Review request",
@@ -185,7 +194,7 @@ public sealed partial class MainWindow
                 string untilText = until.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
                 // The three-way switch mirrors the order of the Duration choices: index 0 is full,
                 // index 1 is first_half, and anything else is second_half.
-                string durationText = duration.SelectedIndex switch { 0 => "full", 1 => "first_half", _ => "second_half" };
+                string durationText = duration.SelectedIndex switch { 0 => "full_day", 1 => "first_half", _ => "second_half" };
                 if (_requestAdmin)
                 {
                     planInput = new LeavePlanInput(employeeId, leaveTypeId, fromText, untilText, durationText,
@@ -217,7 +226,7 @@ public sealed partial class MainWindow
         }
 
         dialog.PrimaryButtonClick += onPrimaryClicked;
-        await ShowDialogAsync(dialog);
+        await UI.ShowThemedAsync(dialog);
         // The handler is detached once the dialog closes, so it cannot fire against this form
         // again.
         dialog.PrimaryButtonClick -= onPrimaryClicked;
@@ -230,16 +239,59 @@ public sealed partial class MainWindow
         // exclusive. Both values of a pair are null when the user cancels or the review fails.
         if (planInput is not null && planReview is not null)
         {
-            await ShowConfirmationAsync(planReview.Title, planReview.Impact, planReview.Destructive,
+            await LeaveForm(planReview.Title, [UI.Text(planReview.Impact)],
                 () => planInput with { ReviewRevision = planReview.Revision },
-                value => SubmitLeavePlanAsync(value as LeavePlanInput ?? throw new InvalidOperationException("Review the leave again."), owner));
+                false, true);
         }
         else if (requestInput is not null && requestReview is not null)
         {
-            await ShowConfirmationAsync(requestReview.Title, requestReview.Impact, requestReview.Destructive,
+            await LeaveForm("Confirm leave request", [UI.Text(string.Join(", ", requestReview.Dates))],
                 () => requestInput with { Revision = requestReview.Revision },
-                value => SubmitLeaveRequestAsync(value as LeaveRequestInput ?? throw new InvalidOperationException("Review the leave again."), owner));
+                true);
         }
+    }
+
+    /// <summary>
+    /// Fills the leave form's employee list from the leave ledger (everyone, or those matching the
+    /// search), opens it for choice and selects the given employee; the list's selection handler
+    /// then loads that employee's leave types.
+    /// </summary>
+    private async Task LoadLeaveEmployees(string owner, ComboBox employee, ComboBox type, string? search, long employeeId)
+    {
+        var data = await api.LeaveAccountsAsync(search ?? "", 1, connectionLifetime.Token);
+        if (owner != SessionOwner)
+        {
+            return;
+        }
+        employee.ItemsSource = data.People;
+        employee.IsEnabled = true;
+        employee.SelectedItem = data.People.FirstOrDefault(person => person.Id == employeeId);
+    }
+
+    /// <summary>
+    /// Offers the leave types of the active ledger accounts that the chosen employee holds (opened
+    /// on or before the given day, when one is chosen) and opens the type list; the chosen type is
+    /// kept while it is still offered.
+    /// </summary>
+    private async Task RefreshLeaveEmployee(string owner, ComboBox employee, ComboBox type, DateTime? on)
+    {
+        if (employee.SelectedItem is not LeavePerson person)
+        {
+            return;
+        }
+        var data = await api.LeaveAccountsAsync(person.Name, 1, connectionLifetime.Token);
+        // A reply for an earlier session, or for an employee no longer chosen, is dropped.
+        if (owner != SessionOwner || employee.SelectedItem != person)
+        {
+            return;
+        }
+        var day = on?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var held = data.Accounts.Where(account => account.EmployeeId == person.Id && account.Active && (day is null || string.CompareOrdinal(account.OpenedOn, day) <= 0)).Select(account => account.Type).ToHashSet();
+        var chosen = type.SelectedItem as LeaveChoice;
+        var offered = data.LeaveTypes.Where(choice => held.Contains(choice.Name)).ToList();
+        type.ItemsSource = offered;
+        type.SelectedItem = offered.FirstOrDefault(choice => choice == chosen);
+        type.IsEnabled = true;
     }
 
     private async Task HandleLeaveRequestInitiatedAsync(LeaveRequestRow row, NativeConnection owner)
@@ -258,14 +310,14 @@ public sealed partial class MainWindow
         }
         dialog = new ContentDialog
         {
-            XamlRoot = XamlRoot,
+            XamlRoot = Root.XamlRoot,
             Title = "Leave request",
             Content = new StackPanel
             {
                 Spacing = 10,
                 Children =
                 {
-                    UI.Text($"{row.Employee} · {row.LeaveType}"),
+                    UI.Text($"{row.Employee} · {row.Type}"),
                     reason,
                     UI.Action("Approve", () => decide("approve"), true),
                     UI.Action("Reject", () => decide("reject"), false),
@@ -273,28 +325,22 @@ public sealed partial class MainWindow
                 },
             },
         };
-        await ShowDialogAsync(dialog);
+        await UI.ShowThemedAsync(dialog);
         if (decision == "cancel" || !SameConnection(owner))
         {
             return;
         }
 
         string action = decision;
-        var review = await api.ReviewLeaveRequestDecisionAsync(
-            action, row.Id, row.Revision, reason.Text.Trim(), connectionLifetime.Token);
         if (!SameConnection(owner))
         {
             return;
         }
-        await ShowConfirmationAsync(review.Title, review.Impact, review.Destructive,
-            () => new { action, row.Id, row.Revision, reason = reason.Text.Trim() },
-            value =>
-            {
-                // The anonymous type is read back through dynamic because its type cannot be named
-                // in this lambda.
-                dynamic current = value!;
-                return SubmitLeaveRequestActionAsync(current.action, current.Id, current.Revision, current.reason, owner);
-            });
+        // The decision is confirmed and sent through the leave request commands, as the leave
+        // request review does.
+        await LeaveForm(action == "approve" ? "Approve leave" : "Decline leave", [UI.Text($"{row.Employee} · {row.Type}"), UI.Muted(reason.Text.Trim())],
+            () => new { action, requestId = row.Id, revision = row.Revision, reason = reason.Text.Trim() },
+            true);
     }
 
     private async Task OpenManualTransfer(string action, NativeConnection owner)

@@ -527,6 +527,9 @@ internal static class UI
         return feedback;
     }
 
+    /// <summary>Says under a form that its change is sent to ObbeLio straight away, so it needs a connection.</summary>
+    public static TextBlock NetworkNotice() => Muted("This change is sent to ObbeLio when you confirm it and needs an internet connection.");
+
     /// <summary>Fills a choice box with the given items and selects the first.</summary>
     public static void Pick(ComboBox box, IReadOnlyList<string> items)
     {
