@@ -23,6 +23,11 @@ public sealed record LeavePerson(long Id, string Name, string Code)
 public sealed record LeaveChoice(long Id, string Name)
 {
     public override string ToString() => Name;
+
+    /// <summary>
+    /// The name as a picker shows it; the pay-item leave-card picker binds DisplayMemberPath to it.
+    /// </summary>
+    public string Label => Name;
 }
 
 public sealed record LeavePolicyChoice(string Key, string Name)

@@ -262,6 +262,8 @@ public sealed class ObbeLioApi : IDisposable {
   Send<PayItemOptions>(HttpMethod.Get, $"payroll/pay-items/options?period={Uri.EscapeDataString(period)}&search={Uri.EscapeDataString(search)}&on={Uri.EscapeDataString(on)}"+(employee is null ? "" : $"&employee_id={employee}")+(from is null?"":$"&from={Uri.EscapeDataString(from)}"), null, null, ct);
  public Task<PayItemReceiptPage> PayItemReceiptsAsync(string from, string until, string search, int page, CancellationToken ct) =>
   Send<PayItemReceiptPage>(HttpMethod.Get, $"payroll/pay-items/receipts?from={Uri.EscapeDataString(from)}&until={Uri.EscapeDataString(until)}&search={Uri.EscapeDataString(search)}&page={page}", null, null, ct);
+ public Task<TrainingOccurrence?> LatestTrainingOccurrenceAsync(CancellationToken ct) =>
+  Send<TrainingOccurrence?>(HttpMethod.Get, "payroll/pay-items/training-occurrence", null, null, ct);
  public Task<PayItemReview> ReviewPayItemAsync(object input, CancellationToken ct) =>
   Send<PayItemReview>(HttpMethod.Post, "payroll/pay-items/review", input, null, ct);
  public Task<PayrollWorkspace> PayrollWorkspaceAsync(string period, string search, int page, CancellationToken ct, long employeeId = 0) =>

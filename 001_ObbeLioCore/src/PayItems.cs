@@ -43,3 +43,14 @@ public sealed record PayItemDetail(
     System.Text.Json.JsonElement Item,
     IReadOnlyList<System.Text.Json.JsonElement> History,
     bool Claimed);
+
+/// <summary>
+/// The latest booking of the training code: its period (null when it has none), its type, the
+/// receipts it booked and the qualifying and monthly figures it applied.
+/// </summary>
+public sealed record TrainingOccurrence(
+    string? Period,
+    string Kind,
+    IReadOnlyList<PayItemReceipt> Evidence,
+    string AppliedQualifying = "",
+    string AppliedMonthly = "");

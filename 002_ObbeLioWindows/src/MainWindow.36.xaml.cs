@@ -28,6 +28,33 @@ public sealed partial class MainWindow : Window
         // A different session took over while the item was loading, so nothing is built for the
         // stale result.
         if (owner != SessionOwner) return;
+        // Reads a text field of the item's stored input, or "" when it has none.
+        string Stored(string key) => data.Item.GetProperty("input").TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
+        // Whether the stored input marks the item as already paid through a prepayment.
+        bool Prepayment() => data.Item.GetProperty("input").TryGetProperty("prepayment", out var value) && value.ValueKind == JsonValueKind.True;
+        // Sends one pay-item write. As in the payroll forms, the operation is recorded as pending
+        // before it is sent, and cleared once the server has answered.
+        async Task WriteAsync(object body)
+        {
+            var operation = Guid.NewGuid();
+            await store.SaveAsync(PayrollPendingKey, new PayrollPending(operation, "pay-items"));
+            try { await api.PayrollWriteAsync("pay-items", body, operation, connectionLifetime.Token); }
+            catch (ApiException) { store.Remove(PayrollPendingKey); throw; }
+            store.Remove(PayrollPendingKey);
+        }
+        // Saves the stored input again as the item's draft, with another code when one is given. A
+        // save carries the revision of the review it follows, so the input is reviewed first.
+        async Task SaveDraftAsync(string input, string? code = null)
+        {
+            var draft = JsonSerializer.Deserialize<Dictionary<string, object?>>(input) ?? [];
+            if (code is not null) draft["code"] = code;
+            var check = await api.ReviewPayItemAsync(draft, connectionLifetime.Token);
+            draft["action"] = "save";
+            draft["event_id"] = row.Id;
+            draft["revision"] = row.Revision;
+            draft["review_revision"] = check.ReviewRevision;
+            await WriteAsync(draft);
+        }
         // Amounts arrive in minor units and are divided by 100 for display, so 123456 shows as
         // 1234.56. Underscores in codes become spaces for readability.
         var panel = UI.Stack(UI.Text(Money.Format(row.AmountMinor / 100m), 28, bold: true), UI.Text($"{row.Code.Replace('_', ' ')} · {row.Status}", 14), UI.Muted(row.Reference));
@@ -52,6 +79,8 @@ public sealed partial class MainWindow : Window
         {
             pending.Text = "";
             int? batch = null;
+            // The latest review shown; the last step prepares it.
+            PayrollReview? reviewed = null;
             var wizard = new ContentDialog
             {
                 XamlRoot = Root.XamlRoot,
@@ -68,18 +97,18 @@ public sealed partial class MainWindow : Window
             {
                 try
                 {
-                    // The numeric argument selects the review view for this step. This handler
-                    // passes 1, the step-2 handler passes 3, and the step-3 handler passes 2
-                    // together with the chosen batch.
-                    var review = await api.PayrollReviewAsync(data.Assignment.PaymentPeriodId, 1, new KeyValuePair<string, string?>("pay_item_ids[]", row.Id), owner);
+                    // Each step reviews the employee's additional payroll for the item's month
+                    // again; the last review shown is the one the final step prepares.
+                    var review = new PayrollReview(await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token));
                     if (owner != SessionOwner) return;
+                    reviewed = review;
                     var kinds = new Grid();
                     foreach (var item in review.Batches)
                     {
                         kinds.RowDefinitions.Add(new RowDefinition());
                         var card = new Grid();
                         card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition());
-                        var heading = UI.Text($"{item.Key.Replace('_', ' ')} · {PayrollReview.Summary(item.Value)}", 14, bold: true);
+                        var heading = UI.Text($"{item.Value.Purpose.Replace('_', ' ')} · {PayrollReview.Summary(item.Value)}", 14, bold: true);
                         Grid.SetRow(heading, 0); card.Children.Add(heading);
                         // Choosing a card records its batch key and closes the wizard. Later steps
                         // refuse to continue while batch is still null.
@@ -89,7 +118,7 @@ public sealed partial class MainWindow : Window
                         var inspect = UI.Action("Review amounts", null);
                         // Opening the amounts also records the batch before the table is built.
                         // The table is added under the card after the wizard has been hidden.
-                        inspect.Click += async (_, _) => { batch = item.Key; wizard.Hide(); views.Children.Add(await Table(new PayrollReview.Batch { Title = $"Batch {item.Key}", Table = PayrollReview.Table(review, item.Key), Pdf = PayrollReview.Pdf(review, item.Key) }, owner)); };
+                        inspect.Click += (_, _) => { batch = item.Key; wizard.Hide(); views.Children.Add(PayrollReview.Table(review, item.Key)); };
                         views.Children.Add(inspect);
                         Grid.SetRow(views, 2); card.Children.Add(views);
                         Grid.SetRow(card, kinds.RowDefinitions.Count - 1); kinds.Children.Add(card);
@@ -117,8 +146,9 @@ public sealed partial class MainWindow : Window
                     // Without a chosen batch there is nothing to narrow the review to, so the
                     // wizard stays open with a hint.
                     if (batch is null) { args.Cancel = true; pending.Text = "Choose a kind first."; return; }
-                    var review = await api.PayrollReviewAsync(data.Assignment.PaymentPeriodId, 3, new KeyValuePair<string, string?>("pay_item_ids[]", row.Id), owner, batch.Value);
+                    var review = new PayrollReview(await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token));
                     if (owner != SessionOwner) return;
+                    reviewed = review;
                     var teams = new Grid();
                     foreach (var item in review.Batches)
                     {
@@ -133,7 +163,7 @@ public sealed partial class MainWindow : Window
                         Grid.SetRow(choose, 1); card.Children.Add(choose);
                         var views = new StackPanel();
                         var inspect = UI.Action("Review amounts", null);
-                        inspect.Click += async (_, _) => { batch ??= 3; wizard.Hide(); views.Children.Add(await Table(new PayrollReview.Batch { Title = $"Batch {item.Key}", Table = PayrollReview.Table(review, item.Key), Pdf = PayrollReview.Pdf(review, item.Key) }, owner)); };
+                        inspect.Click += (_, _) => { batch ??= 3; wizard.Hide(); views.Children.Add(PayrollReview.Table(review, item.Key)); };
                         views.Children.Add(inspect);
                         Grid.SetRow(views, 2); card.Children.Add(views);
                         Grid.SetRow(card, teams.RowDefinitions.Count - 1); teams.Children.Add(card);
@@ -157,8 +187,9 @@ public sealed partial class MainWindow : Window
                 {
                     if (owner != SessionOwner) return;
                     if (batch is null) { args.Cancel = true; pending.Text = "Choose a team first."; return; }
-                    var review = await api.PayrollReviewAsync(data.Assignment.PaymentPeriodId, 2, new KeyValuePair<string, string?>("pay_item_ids[]", row.Id), owner, batch.Value);
+                    var review = new PayrollReview(await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token));
                     if (owner != SessionOwner) return;
+                    reviewed = review;
                     var entries = new StackPanel();
                     foreach (var item in review.Batches)
                     {
@@ -167,8 +198,8 @@ public sealed partial class MainWindow : Window
                         var choose = UI.Action("Review and verify", () => { wizard.Hide(); });
                         card.Children.Add(choose);
                         var inspect = UI.Action("Review amounts", null);
-                        // Unlike the earlier steps, this table is built without passing the owner.
-                        inspect.Click += async (_, _) => { wizard.Hide(); card.Children.Add(await Table(new PayrollReview.Batch { Title = $"Batch {item.Key}", Table = PayrollReview.Table(review, item.Key), Pdf = PayrollReview.Pdf(review, item.Key) })); };
+                        // As in the earlier steps, the table is added once the wizard has been hidden.
+                        inspect.Click += (_, _) => { wizard.Hide(); card.Children.Add(PayrollReview.Table(review, item.Key)); };
                         card.Children.Add(inspect);
                         entries.Children.Add(card);
                     }
@@ -192,11 +223,11 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     if (batch is null) { args.Cancel = true; pending.Text = "Choose a kind first."; return; }
                     // Preparation is requested for this single pay item in the chosen batch.
-                    var result = await api.PreparePayrollAsync(data.Assignment.PaymentPeriodId, 3, new() { new("pay_item_ids[]", row.Id) }, owner, batch.Value);
+                    next = () => AdditionalPayrollConfirmation(reviewed!.Review, row.Employee);
                     if (owner != SessionOwner) return;
                     // Recording the pending preparation is what hides these actions the next time
-                    // the item is opened. When the server returns no batch, 1 is stored.
-                    await store.SaveAsync(PayrollPendingKey, new PayrollPending { Key = result.Key, Periods = result.Periods, Mode = 3, Batch = result.Batch ?? 1, Requested = DateTimeOffset.UtcNow }, () => owner == SessionOwner);
+                    // the item is opened; the payroll form records it once this dialog has closed.
+                    dialog.Hide();
                     pending.Text = "No payroll written. Teams: environment Teams Graph configuration, endpoint, and file approval.";
                 }
                 catch (Exception ex)
@@ -222,10 +253,10 @@ public sealed partial class MainWindow : Window
                     UI.Status("Step 1 of 3"),
                     UI.Text(row.Employee + " · " + Money.Format(row.AmountMinor / 100m), 15, bold: true),
                     UI.Muted("Check the employee, amount, and prepayment before continuing. Nothing is saved until the final confirmation."),
-                    UI.Field("Payment Period", new TextBox { Text = $"{data.Assignment.PeriodStart[..10]} → {data.Assignment.PeriodEnd[..10]}", IsReadOnly = true }),
+                    UI.Field("Payment Period", new TextBox { Text = row.Period, IsReadOnly = true }),
                     UI.Field("Employee", new TextBox { Text = row.Employee, IsReadOnly = true }),
                     UI.Field("Code", new TextBox { Text = row.Code.Replace('_', ' '), IsReadOnly = true }),
-                    UI.Field("Prepayment", new TextBox { Text = row.Prepayment.ToYesNo(), IsReadOnly = true })),
+                    UI.Field("Prepayment", new TextBox { Text = Prepayment() ? "Yes" : "No", IsReadOnly = true })),
                 PrimaryButtonText = "Continue",
                 SecondaryButtonText = row.Status is "requested" or "reviewed" or "partially_approved" ? "Edit" : null,
                 CloseButtonText = "Cancel",
@@ -242,7 +273,7 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     if (owner != SessionOwner) return;
-                    var options = await api.PayItemOptionsAsync(row.Employee, owner);
+                    var options = await api.PayItemOptionsAsync(row.Period, "", row.EmployeeId, Stored("effective_on"), connectionLifetime.Token);
                     if (owner != SessionOwner) return;
                     // The form is built only once. If the content is no longer the initial stack,
                     // an earlier click already replaced it.
@@ -252,9 +283,9 @@ public sealed partial class MainWindow : Window
                     form.Children.Add(UI.Muted(maintenanceMode ? "Change the shown draft fields only. Employee and date are fixed for this approval path." : "You may adjust the employee, amount, and prepayment now. The review is saved before returning to details."));
                     var employeeField = new Microsoft.UI.Xaml.Controls.AutoSuggestBox();
                     AutomationProperties.SetName(employeeField, "Employee search");
-                    // Suggestions pair each name with its amount in minor units shown as currency,
-                    // so 250000 becomes "Name · P 2500.00".
-                    employeeField.ItemsSource = options.Employees.Select(item=>item.Key + " · P " + (item.Value / 100m).ToString("0.00", CultureInfo.InvariantCulture)).ToList();
+                    // Suggestions are the names of the employees offered for the item's month and
+                    // date.
+                    employeeField.ItemsSource = options.People.Select(item => item.Name).ToList();
                     employeeField.QueryIcon = null;
                     employeeField.Text = row.Employee;
                     employeeField.MaxSuggestionListHeight = 180;
@@ -264,26 +295,26 @@ public sealed partial class MainWindow : Window
                         List<string> matches;
                         // Only the text before the "·" separator is matched, so a chosen
                         // suggestion still filters on its name. At most eight matches are listed.
-                        lock (options.Employees) matches = options.Employees.Where(item => item.Key.Contains(employeeField.Text.Split('·')[0].Trim(), StringComparison.OrdinalIgnoreCase)).Take(8).Select(item => item.Key + " · P " + (item.Value / 100m).ToString("0.00", CultureInfo.InvariantCulture)).ToList();
+                        lock (options.People) matches = options.People.Where(item => item.Name.Contains(employeeField.Text.Split('·')[0].Trim(), StringComparison.OrdinalIgnoreCase)).Take(8).Select(item => item.Name).ToList();
                         UI.UpdateItems(employeeField, matches);
                     };
                     var amountField = new TextBox { Text = (row.AmountMinor / 100m).ToString("0.00"), PlaceholderText = "0.00" };
                     // Rejects input that does not parse as an invariant decimal, and rejects more
                     // than two digits after the point once a point exists. For example, "12.34" is
                     // accepted and "12.345" is refused. An empty field is allowed.
-                    amountField.BeforeTextChanging += (_, eventArgs) => { var parts = amountField.Text.Split('.'); eventArgs.Cancel = eventArgs.NewText.Length > 0 && !decimal.TryParse(eventArgs.NewText, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _) || parts.Length > 1 && eventArgs.NewText.Length > 2 && eventArgs.NewText.Contains('.') && eventArgs.NewText.Split('.').ElementAtOrDefault(1)?.Length > 2; };
+                    amountField.BeforeTextChanging += (_, eventArgs) => { var parts = amountField.Text.Split('.'); eventArgs.Cancel = eventArgs.NewText.Length > 0 && !decimal.TryParse(eventArgs.NewText, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var _) || parts.Length > 1 && eventArgs.NewText.Length > 2 && eventArgs.NewText.Contains('.') && eventArgs.NewText.Split('.').ElementAtOrDefault(1)?.Length > 2; };
                     var codes = new[] { "OT_SPLIT_65_130_150","OT_REST_200","OT_SPLIT_100_130_150","OT_NIGHT_130","OT_HOLIDAY_150","OT_HOLIDAY_200","OT_HOLIDAY_260","OT_HOLIDAY_OT_200_260_300","OT_SALARY_NONEXEMPT_100","OT_NEW_EMPLOYEE_HOLIDAY_260","OT_NEW_EMPLOYEE_HOLIDAY_OT_300","SPECIAL_PIONEER_100","ADJ_LABOR_CHARGE_POSITIVE","SUN_ALLOWANCE_100","OT_SPLIT_HOLIDAY_150","OT_SPLIT_HOLIDAY_200","OT_SPLIT_HOLIDAY_260","OT_SPLIT_HOLIDAY_OT_200_260","OT_SPLIT_HOLIDAY_OT_260_300","OT_SPLIT_ALIEN_150","OT_SPLIT_HOLIDAY_NEW_150","OT_SPLIT_HOLIDAY_NEW_OT_300" };
                     // An empty allowed-codes list from the server means every code is listed. The
                     // item's current code is always kept so it can stay selected.
-                    var codeField = new ComboBox { ItemsSource = codes.Where(item => options.PayItemCodes.Count is 0 || options.PayItemCodes.Contains(item) || item == row.Code).ToList(), SelectedItem = row.Code, PlaceholderText = "Select pay item" };
+                    var codeField = new ComboBox { ItemsSource = codes.Where(item => options.Codes.Count is 0 || options.Codes.Any(code => code.Code == item) || item == row.Code).ToList(), SelectedItem = row.Code, PlaceholderText = "Select pay item" };
                     // If the current code is not among the listed items, the first one is selected
                     // instead.
                     if (codeField.SelectedItem is null) codeField.SelectedIndex = 0;
-                    var prepaymentField = new CheckBox { Content = "Already paid through prepayment", Style = UI.CheckBox };
+                    var prepaymentField = new CheckBox { Content = "Already paid through prepayment" };
                     form.Children.Add(UI.Field("Employee", employeeField));
                     form.Children.Add(UI.Field("Amount (PHP)", UI.Row(amountField, UI.Action("Calculate", () =>
                     {
-                        try { codeField.SelectedItem = Shifts.Related(amountField.Text); }
+                        try { amountField.Text = (PolicyTermValues.Number(amountField.Text, 2) / 100m).ToString("0.00", CultureInfo.InvariantCulture); }
                         catch (Exception ex) { pending.Text = ex.Message; }
                     })), 420));
                     form.Children.Add(UI.Field("Pay item", codeField));
@@ -292,7 +323,7 @@ public sealed partial class MainWindow : Window
                     form.Children.Add(UI.Text("This step is not saved unchanged; the backend remains authoritative and the review will be checked before continuing.", 13));
                     // The body that is saved in the next handler. It is built from the row as
                     // loaded, not from the form fields.
-                    maintenanceOriginal = new StringContent(JsonSerializer.Serialize(new { response = new { id = row.Id, employeeLabel = row.Employee, employeeId = (int?)null, code = row.Code, amountMinor = row.AmountMinor, date = data.Assignment.PeriodEnd[..10], prepayment = row.Prepayment } }));
+                    maintenanceOriginal = new StringContent(data.Item.GetProperty("input").GetRawText());
                     review.Content = form;
                     lock (stepLock) review.Title = "Review this item";
                     maintenanceMode = true;
@@ -312,7 +343,7 @@ public sealed partial class MainWindow : Window
                     // runs first.
                     HttpContent content = maintenanceOriginal!;
 
-                    await api.SaveAsync(row.Id, owner, content);
+                    await SaveDraftAsync(await content.ReadAsStringAsync());
                     if (owner != SessionOwner) return;
                     maintenanceMode = false;
                     var refreshed = await api.PayItemAsync(row.Id, connectionLifetime.Token);
@@ -354,7 +385,7 @@ public sealed partial class MainWindow : Window
                     if (payResult != ContentDialogResult.Primary || owner != SessionOwner) { args.Cancel = true; return; }
                     // A fresh review token is fetched immediately before approving and passed
                     // along with the request.
-                    await api.ApproveAsync(row.Id, owner, await api.ReviewTokenAsync(owner, row.Id));
+                    await WriteAsync(new { action = "approve", event_id = row.Id, revision = row.Revision, review_revision = (await api.ReviewPayItemAsync(data.Item.GetProperty("input"), connectionLifetime.Token)).ReviewRevision });
                     // The review dialog is kept open after sending, so the status message stays
                     // visible.
                     args.Cancel = true;
@@ -372,15 +403,15 @@ public sealed partial class MainWindow : Window
         if (row.CanEdit && Allowed("payroll.prepare")) panel.Children.Add(UI.Action("Edit draft", async () =>
         {
             pending.Text = "";
-            var options = await api.PayItemOptionsAsync(row.Employee, owner);
+            var options = await api.PayItemOptionsAsync(row.Period, "", row.EmployeeId, Stored("effective_on"), connectionLifetime.Token);
             if (owner != SessionOwner) return;
             // Starts from the pending change request when there is one, otherwise from the current
             // code.
-            var field = new TextBox { Text = row.ChangeRequest ?? row.Code };
+            var field = new TextBox { Text = Stored("code") is { Length: > 0 } requested ? requested : row.Code };
             var active = false;
-            var maintenance = UI.Stack(UI.Autocomplete(field, options.Names, owner), UI.Action("Preview", async () =>
+            var maintenance = UI.Stack(UI.Field("Pay item", field), UI.Action("Preview", async () =>
             {
-                var preview = await api.AdjustView(field.Text, owner, token: connectionLifetime.Token);
+                var preview = new { SelectedOptionLabel = options.Codes.FirstOrDefault(code => code.Code == field.Text)?.Name ?? field.Text };
                 if (owner == SessionOwner) pending.Text = $"Selected pay item: {preview.SelectedOptionLabel}.";
             }));
             async Task ShowMaintenance()
@@ -396,7 +427,7 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     // After a successful save the dialog reopens so more edits can follow. The
                     // finally block only clears active after that nested call returns.
-                    if (action is ContentDialogResult.Primary) { await api.SaveAsync(row.Id, owner, submitted: field.Text); pending.Text = "Draft updated. Latest amount is shown in the version history."; await ShowMaintenance(); }
+                    if (action is ContentDialogResult.Primary) { await SaveDraftAsync(data.Item.GetProperty("input").GetRawText(), field.Text); pending.Text = "Draft updated. Latest amount is shown in the version history."; await ShowMaintenance(); }
                     // Edit reopens the whole item from the start rather than continuing in this
                     // dialog.
                     if (action is ContentDialogResult.Secondary) { await OpenPayItem(row); return; }
@@ -418,12 +449,40 @@ public sealed partial class MainWindow : Window
             // case.
             if (box is not null) box.TextChanged += (_, _) => cancel.IsPrimaryButtonEnabled = box.Text.Trim().Equals("cancel", StringComparison.OrdinalIgnoreCase);
             var result = await cancel.ShowThemedAsync();
-            // The row's timestamp is sent with the cancellation request.
-            if (result == ContentDialogResult.Primary) await api.CancelAsync(row.Id, row.Timestamp, owner);
+            // The row's revision is sent with the cancellation request.
+            if (result == ContentDialogResult.Primary) await WriteAsync(new { action = "cancel", event_id = row.Id, revision = row.Revision });
         }, false));
         }
         panel.Children.Add(pending);
         await dialog.ShowThemedAsync();
         if (owner == SessionOwner && next is not null) await next();
+    }
+
+    /// <summary>
+    /// The additional payroll review of a pay item's employee and month, as the pay-item wizard
+    /// lists it: the review is its one batch (1), over the month the review covers.
+    /// </summary>
+    sealed class PayrollReview(AdditionalPayrollReview review)
+    {
+        public AdditionalPayrollReview Review => review;
+
+        public IReadOnlyList<KeyValuePair<int, AdditionalPayrollReview>> Batches => [new(1, review)];
+
+        public IReadOnlyList<(DateTime Start, DateTime End)> Periods
+        {
+            get
+            {
+                var start = DateTime.ParseExact(review.Period + "-01", "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                return [(start, start.AddMonths(1).AddDays(-1))];
+            }
+        }
+
+        /// <summary>A batch's net pay; amounts are minor units, so 125050 shows as 1,250.50.</summary>
+        public static string Summary(AdditionalPayrollReview batch) =>
+            "Net pay " + Money.Format(AdditionalPayrollPresentation.Totals(batch).First(total => total.Key == "Net pay").Value / 100m);
+
+        /// <summary>The totals of the chosen batch as a table.</summary>
+        public static UIElement Table(PayrollReview review, int batch) =>
+            UI.Table(["Total", "Amount"], AdditionalPayrollPresentation.Totals(review.Batches.First(item => item.Key == batch).Value).Select(total => new[] { total.Key, Money.Format(total.Value / 100m) }));
     }
 }

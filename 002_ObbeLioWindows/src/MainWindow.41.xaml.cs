@@ -237,8 +237,8 @@ public sealed partial class MainWindow : Window
     private async Task OpenSavedSlipAsync(long id)
     {
         var owner = SessionOwner;
-        var connection = runtime?.Connection;
-        var api = connection?.Api;
+        var connection = session is null || activeToken is null || offlineMode ? null : CaptureConnection();
+        using var api = connection?.Open();
 
         // Without a live connection nothing is shown at all, not even an empty dialog.
         if (connection is null || api is null)
@@ -255,18 +255,18 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            var saved = await api.SavedPayslipAsync(id, cancel.Token);
+            var saved = await api.PayslipAsync(id, cancel.Token);
 
             if (owner == SessionOwner && !cancel.IsCancellationRequested)
             {
                 dialog.Title = $"{saved.Employee} · {saved.Period}";
                 detail.Children.Clear();
-                detail.Children.Add(UI.Text(saved.PaymentLabel, 14, true));
-                detail.Children.Add(UI.Columns((UI.Muted(""), 1.4), (UI.Muted("Employee"), 1), (UI.Muted("Bank"), 1), (UI.Muted("Hardship"), 1)));
+                detail.Children.Add(UI.Text($"{saved.EmployeeCode} · {saved.Purpose} · {saved.Status}", 14, true));
+                detail.Children.Add(UI.Columns((UI.Muted(""), 1.4), (UI.Muted("Amount"), 1)));
 
-                foreach (var value in saved.Values)
+                foreach (var value in new[] { ("Gross pay", saved.Gross), ("Deductions", saved.Deductions), ("Net pay", saved.Net) })
                 {
-                    detail.Children.Add(UI.Columns((UI.Text(value.Label), 1.4), (UI.Text(value.Employee), 1), (UI.Text(value.Bank, 14, true), 1), (UI.Muted(value.Hardship), 1)));
+                    detail.Children.Add(UI.Columns((UI.Text(value.Item1), 1.4), (UI.Text(value.Item2, 14, true), 1)));
                 }
 
                 foreach (var section in saved.Sections)
@@ -281,17 +281,27 @@ public sealed partial class MainWindow : Window
                     detail.Children.Add(new Expander { Header = section.Title, Content = rows, HorizontalAlignment = HorizontalAlignment.Left });
                 }
 
+                // The payslip's lines as CSV rows: section, item, amount and detail. A save that
+                // fails is reported under the download.
+                var lines = saved.Sections.SelectMany(section => section.Rows.Select(row => (IReadOnlyList<string>)[section.Title, row.Label, row.Value, row.Detail ?? ""])).ToArray();
+                var saving = UI.Muted("");
+
                 // The lambdas capture the loaded payslip, so downloads work from data already
                 // fetched and make no further request.
-                detail.Children.Add(UI.Action("Download PDF", () => SavePdfAsync(saved.Name, saved.Pdf, saved.PdfSize, "Saved payslip PDF")));
-                detail.Children.Add(UI.Action("Download OFX", () => SaveTextAsync(saved.Name, "Salary.ofx", new Ofx().Document(saved.SalaryEntries), saved.SalaryFileSize, "Salary OFX")));
-                detail.Children.Add(UI.Action("Download loan OFX", () => SaveTextAsync(saved.Name, "Loans.ofx", new Ofx().Document(saved.LoanEntries), saved.LoanFileSize, "Loan OFX")));
+                detail.Children.Add(UI.Action("Download CSV", () => SaveTextAsync($"payslip-{saved.EmployeeCode}-{saved.Period}", ReportCsv.Render(new ReportResult($"{saved.Employee} · {saved.Period}", saved.PaidOn, ["Section", "Item", "Amount", "Detail"], lines)), "Payslip CSV")));
+                detail.Children.Add(saving);
 
-                // The hardship letter is offered only when both the bytes and a file name are
-                // present; a missing size is passed as zero.
-                if (saved.HardshipPdf is byte[] pdf && saved.HardshipFile is string file)
+                // Saves the text where the user picks, as CSV.
+                async Task SaveTextAsync(string name, string text, string title)
                 {
-                    detail.Children.Add(UI.Action("Download hardship letter", () => SavePdfAsync(file, pdf, saved.HardshipPdfSize ?? 0, "Hardship letter")));
+                    try
+                    {
+                        var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = name };
+                        picker.FileTypeChoices.Add("CSV", [".csv"]);
+                        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+                        if (await picker.PickSaveFileAsync() is { } file) { await FileIO.WriteTextAsync(file, text); saving.Text = title + " saved."; }
+                    }
+                    catch (Exception error) when (error is not OutOfMemoryException) { saving.Text = Friendly(error); }
                 }
             }
         }

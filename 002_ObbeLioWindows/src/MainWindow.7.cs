@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using ObbeLio.Core;
+using static ObbeLio.Windows.PayItemMath;
 
 public sealed partial class MainWindow
 {
@@ -15,6 +16,16 @@ public sealed partial class MainWindow
     {
         var owner = SessionOwner;
         var period = PayItemMonth.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+        // Reads a saved text: a saved row gives its own columns, the stored input its string
+        // fields; anything absent gives the fallback.
+        string Detail(object? source, string key, string fallback) => source switch
+        {
+            PayItemRow row => key switch { "employee" => row.Employee, "pay_code" => row.Code, "kind" => row.Kind, "reference" => row.Reference ?? fallback, _ => fallback },
+            JsonElement stored when stored.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String => value.GetString() ?? fallback,
+            _ => fallback,
+        };
+        // Reads an integer stored on the saved row's input, or null with no saved row or value.
+        long? detailLong(PayItemRow? row, string key) => row is not null && initial is { } stored && stored.TryGetProperty(key, out var value) && value.TryGetInt64(out var number) ? number : null;
         // Service dates come from the saved row; the selected month is the
         // fallback only.
         var from = new CalendarDatePicker
@@ -46,6 +57,8 @@ public sealed partial class MainWindow
         // The options call awaits, so the session may have changed meanwhile; if it did, the
         // dialog is never built for the old owner.
         if (owner != SessionOwner) return;
+        // The training code is the pay item whose commission is booked from confirmed receipts.
+        var TrainingId = options.Codes.FirstOrDefault(c => c.CommissionBasis == "confirmed_receipts")?.Code ?? "";
 
         var employee = new ComboBox
         {
@@ -134,6 +147,28 @@ public sealed partial class MainWindow
         var receiptPage = 1;
         var receiptEpoch = 0;
         var definitionEpoch = 0;
+        // The session owner an amount was filled for, the code a separation moved to, and a count
+        // of employee and date changes.
+        string? courseAutofill = null;
+        string? currentCode = null;
+        var currentEmployee = 0;
+        // Receipts are paged by the pay-item editor's loader for the service dates and search.
+        var receiptLoader = new PayItemEditor { window = this, owner = owner, from = from, through = through, feedback = feedback, receiptSearch = receiptSearch, receiptList = receiptList, selected = selected, receiptCount = receiptCount, receiptPages = receiptPages, receiptPage = receiptPage };
+        Task LoadReceiptsPage() => receiptLoader.LoadReceipts();
+        // Shows only the inputs the chosen code and type need, as the pay-item editor does;
+        // the receipts follow the training code.
+        void LayoutIf()
+        {
+            var payItem = code.SelectedItem as PayItemCode;
+            var chosen = (kind.SelectedItem as PayItemKind)?.Key;
+            amount.Visibility = chosen == "allowance" && payItem?.AmountMode == "voluntary_manual" || payItem?.Code == TrainingId ? Visibility.Visible : Visibility.Collapsed;
+            qualifying.Visibility = chosen == "commission" && payItem?.CommissionBasis == "reconciled_sales" ? Visibility.Visible : Visibility.Collapsed;
+            monthly.Visibility = chosen == "acting" && payItem?.ActingBasis == "agreed_monthly_difference" ? Visibility.Visible : Visibility.Collapsed;
+            position.Visibility = chosen == "acting" ? Visibility.Visible : Visibility.Collapsed;
+            clock.View.Visibility = chosen == "overtime" ? Visibility.Visible : Visibility.Collapsed;
+            separation.Visibility = PayItemKind.Terminal(chosen ?? "") ? Visibility.Visible : Visibility.Collapsed;
+            leaveAccount.Visibility = leaveUnits.Visibility = chosen == "leave_payout" ? Visibility.Visible : Visibility.Collapsed;
+        }
         receipts.Expanding += (_, _) => _ = LoadReceiptsPage();
         receiptSearch.KeyDown += (_, e) =>
         {
@@ -145,7 +180,7 @@ public sealed partial class MainWindow
             if (code.SelectedItem is not PayItemCode definition) return;
             kind.ItemsSource = definition.Kinds.Select(k => new PayItemKind(k)).ToArray();
             kind.SelectedItem = (kind.ItemsSource as IEnumerable<PayItemKind>)
-                ?.FirstOrDefault(k => k.Kind == Detail(saved, "kind", "payment"));
+                ?.FirstOrDefault(k => k.Key == Detail(saved, "kind", "payment"));
             // If no kind matches the saved one, or the default "payment", the first kind offered
             // is chosen.
             if (kind.SelectedIndex < 0) kind.SelectedIndex = 0;
@@ -183,21 +218,21 @@ public sealed partial class MainWindow
                     // The receipts page is cancelled with the connection or given up after 15
                     // seconds. A timeout surfaces as an exception from this awaited call.
                     var view = await api
-                        .ReceiptsPageAsync(connectionLifetime.Token, 1, period)
+                        .PayItemReceiptsAsync(pageFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), pageUntil.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "", 1, connectionLifetime.Token)
                         .WaitAsync(connectionLifetime.Token)
                         .WaitAsync(TimeSpan.FromSeconds(15), connectionLifetime.Token);
                     if (owner != SessionOwner || definitionGuard != definitionEpoch) return;
-                    var evaluationId = view.PlanId;
-                    // A zero plan id leaves the kind, dates, receipts and amounts untouched.
+                    var evaluationId = view.Total;
+                    // A month without receipts leaves the kind, dates, receipts and amounts untouched.
                     if (evaluationId != 0)
                     {
                         // If this pay code does not offer the kind the occurrence needs, nothing
                         // is changed, including the dates.
                         if (!((kind.ItemsSource as IEnumerable<PayItemKind>)?
-                                .Any(k => k.Kind == (occurrence.Kind == "adjustment"
+                                .Any(k => k.Key == (occurrence.Kind == "adjustment"
                                     ? "adjustment" : "payment")) ?? false)) return;
                         kind.SelectedItem = (kind.ItemsSource as IEnumerable<PayItemKind>)
-                            ?.First(k => k.Kind == (occurrence.Kind == "adjustment"
+                            ?.First(k => k.Key == (occurrence.Kind == "adjustment"
                                 ? "adjustment" : "payment"));
                         from.Date = new DateTimeOffset(pageFrom);
                         through.Date = new DateTimeOffset(pageUntil.AddDays(-1));
@@ -206,20 +241,20 @@ public sealed partial class MainWindow
                             // For an adjustment, this page's receipts are dropped and replaced by
                             // the occurrence's evidence, and the applied qualifying and monthly
                             // figures are copied in.
-                            foreach (var receipt in view.ReceiptRows)
+                            foreach (var receipt in view.Receipts)
                                 selected.Remove(receipt.Id);
                             foreach (var receipt in occurrence.Evidence)
                                 selected.Add(receipt.Id);
-                            qualifying.Text = view.AppliedQualifying;
-                            monthly.Text = view.AppliedMonthly;
+                            qualifying.Text = occurrence.AppliedQualifying;
+                            monthly.Text = occurrence.AppliedMonthly;
                         }
                         else
                         {
                             monthly.Text = "";
                             feedback.Text = "";
-                            selected.UnionWith(view.NewReceipts.Select(r => r.Id));
+                            selected.UnionWith(view.Receipts.Select(r => r.Id));
                             // An amount already typed is never replaced by the proposal.
-                            var fresh = (view.NewReceipts.Sum(r => r.Price) / 100m).ToString(
+                            var fresh = (view.Receipts.Sum(r => r.AmountMinor) / 100m).ToString(
                                 "0.00", System.Globalization.CultureInfo.InvariantCulture);
                             var existing = amount.Text;
                             bool CourseActive() => definitionGuard == definitionEpoch &&
@@ -239,9 +274,9 @@ public sealed partial class MainWindow
                                     // This records which session owner the amount was filled for.
                                     courseAutofill = owner;
                                     amount.Text = proposed;
-                                    feedback.Text = $"Proposed from {view.NewReceipts.Count} " +
+                                    feedback.Text = $"Proposed from {view.Receipts.Count} " +
                                         "new receipt" +
-                                        (view.NewReceipts.Count == 1 ? "" : "s") +
+                                        (view.Receipts.Count == 1 ? "" : "s") +
                                         ": K" + fresh +
                                         " — replace it with agreed amounts if part of this service " +
                                         "was free or billed separately.";
@@ -266,15 +301,15 @@ public sealed partial class MainWindow
             // A separation fills only empty dates and an empty reference, so values the user
             // entered survive.
             if (from.Date is null)
-                from.Date = new DateTimeOffset(sep.Start);
+                from.Date = DateTimeOffset.Parse(sep.ServiceFrom!, System.Globalization.CultureInfo.InvariantCulture);
             if (through.Date is null)
-                through.Date = new DateTimeOffset(sep.Through);
+                through.Date = DateTimeOffset.Parse(sep.LastWorkingDate!, System.Globalization.CultureInfo.InvariantCulture);
             if (string.IsNullOrWhiteSpace(reference.Text))
-                reference.Text = $"{sep.Title} · {sep.Reference}".Length <= 191
-                    ? $"{sep.Title} · {sep.Reference}"
-                    : $"{sep.Title} · {sep.Reference}"[..191];
+                reference.Text = $"{sep.Name} · {sep.Id}".Length <= 191
+                    ? $"{sep.Name} · {sep.Id}"
+                    : $"{sep.Name} · {sep.Id}"[..191];
             var definitions = code.ItemsSource as IEnumerable<PayItemCode>;
-            if (definitions?.FirstOrDefault(c => c.Code == sep.PayItemCode) is { } target
+            if (definitions?.FirstOrDefault(c => c.Kinds?.Any(PayItemKind.Terminal) == true) is { } target
                 && code.SelectedItem is PayItemCode current && current.Code != target.Code)
             {
                 // The kinds for the new code are set before the code selection moves.
@@ -294,7 +329,7 @@ public sealed partial class MainWindow
         {
             kind.ItemsSource = initialCode.Kinds.Select(k => new PayItemKind(k)).ToArray();
             kind.SelectedItem = (kind.ItemsSource as IEnumerable<PayItemKind>)
-                ?.FirstOrDefault(k => k.Kind == Detail(saved, "kind", "payment"));
+                ?.FirstOrDefault(k => k.Key == Detail(saved, "kind", "payment"));
             if (kind.SelectedIndex < 0) kind.SelectedIndex = 0;
         }
         LayoutIf();
@@ -304,11 +339,24 @@ public sealed partial class MainWindow
         employee.SelectionChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
         through.DateChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
         from.DateChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
+        // Looks employees up for the pay month and service dates; a reply for an older session
+        // owner is dropped.
+        async Task FindPeople(string query)
+        {
+            try
+            {
+                var found = await api.PayItemOptionsAsync(period, query, null, through.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "", connectionLifetime.Token, from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+                if (owner == SessionOwner) employee.ItemsSource = found.People.Take(15).ToArray();
+            }
+            catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = Friendly(error); }
+        }
         var search = Search("Find an employee", query =>
-            options.People = api.CachedLeavePeople(query).Take(15).ToArray());
+            _ = FindPeople(query));
 
         Dictionary<string, object?>? input = null;
         PayItemReview? review = null;
+        // The reviewed pay-item and cash amounts in minor units; none until a review has run.
+        (long Minor, long Cash)? reviewAmounts = null;
         var dialog = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
@@ -338,4 +386,25 @@ public sealed partial class MainWindow
         await PayItemConfirmation(review, employee.SelectedItem?.ToString() ?? "Employee",
             input, true, canApprove);
     }
+}
+
+/// <summary>
+/// Amount texts of the pay-item copy: two-decimal text and the minor units it stands for.
+/// </summary>
+static class PayItemMath
+{
+    /// <summary>The text as minor units, or null when it is not an amount with at most two decimals.</summary>
+    internal static long? MinorOf(string text)
+    {
+        try { return PolicyTermValues.Number(text, 2); }
+        catch (Exception invalid) when (invalid is ArgumentException or OverflowException) { return null; }
+    }
+
+    internal static string Fmt(long minor) => (minor / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The text as a positive two-decimal amount, or null when it is not one.</summary>
+    internal static string? AmountOf(string text) => MinorOf(text) is > 0 and var minor ? Fmt(minor) : null;
+
+    /// <summary>A course amount is either still blank or a positive amount.</summary>
+    internal static bool ValidCourse(string text) => string.IsNullOrWhiteSpace(text) || AmountOf(text) is not null;
 }

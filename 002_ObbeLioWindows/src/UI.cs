@@ -330,6 +330,22 @@ internal static class UI
         return button;
     }
 
+    /// <summary>Replaces the suggestions an AutoSuggestBox offers.</summary>
+    public static void UpdateItems(AutoSuggestBox box, IReadOnlyList<string> items) => box.ItemsSource = items;
+
+    /// <summary>
+    /// The first element of type T in a content tree, reached through Content, Child and Children
+    /// as ApplyInputTypography walks it; null when there is none.
+    /// </summary>
+    public static T? GetFirstChild<T>(this object? node) where T : class => node switch
+    {
+        T found => found,
+        Panel panel => panel.Children.Select(child => child.GetFirstChild<T>()).FirstOrDefault(found => found is not null),
+        Border border => border.Child.GetFirstChild<T>(),
+        ContentControl control => control.Content.GetFirstChild<T>(),
+        _ => null,
+    };
+
     /// <summary>
     /// Walks the content tree without going through the visual tree, so it works before a dialog is
     /// loaded. It only reaches Content, Child and Children, so items reached any other way are not
