@@ -47,6 +47,7 @@ public sealed record PayItemSeparation(
 public sealed record PayItemKind(string Key)
 {
     public override string ToString() => PensionTermControls.Label(Key);
+    public string Label => ToString();
 
     /// <summary>
     /// Only these four exact lowercase keys count as terminal; any other key, including a case
