@@ -15,7 +15,6 @@ public sealed partial class ObbeLioServer
 {
     private static string HrDigest(params object?[] parts) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("|", parts)))).ToLowerInvariant()[..16];
-    private static JsonElement HrJson(object value) => JsonSerializer.SerializeToElement(value, ApiJson.Options);
     private static DateOnly HrDate(string text) => DateOnly.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
         ? date : throw new Fail(422, "validation_failed", "Dates are yyyy-MM-dd.");
     private static string HrText(DateOnly date) => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -80,7 +79,7 @@ public sealed partial class ObbeLioServer
         var status = active is not null ? "acknowledged" : days < 0 ? "overdue" : days <= 7 ? "due_soon" : "upcoming";
         return new(id, duty.Code, duty.Code.ToUpperInvariant(), duty.Title, duty.Agency, duty.Action, "previous_month", 1, duty.Day, HrText(due), days,
             "after_period", "applicable", status, [HrText(due.AddDays(-7)), HrText(due.AddDays(-1))],
-            [new(1, duty.Agency + " filing schedule", "https://obbelio.example/sources/" + duty.Code, "Due day " + duty.Day, HrJson(new { page = 1 }))],
+            [new(1, duty.Agency + " filing schedule", "https://obbelio.example/sources/" + duty.Code, "Due day " + duty.Day, J(new { page = 1 }))],
             new(1, "Applies to every employee on payroll."), HrDigest(id, HrText(due)), HrDigest(id, history.Count), history, active!);
     }
 
@@ -110,7 +109,7 @@ public sealed partial class ObbeLioServer
             throw new Fail(409, "stale_source", "The deadline's source changed. Reload the calendar.");
         if (voiding && HrLong(call, "superseded_evidence_id") != item.ActiveEvidence?.Id) throw new Fail(409, "stale_evidence", "Correct the current acknowledgement.");
         if (!voiding && item.ActiveEvidence is not null) throw new Fail(409, "already_recorded", "This deadline is already acknowledged.");
-        var detail = voiding ? HrJson(new { reason = call.Text("reason") }) : HrJson(new
+        var detail = voiding ? J(new { reason = call.Text("reason") }) : J(new
         {
             reference = call.Text("reference_number"), completed_on = call.Text("acknowledged_at"), reason = call.Text("reason"),
             amount_minor = call.Body.TryGetProperty("payment_acknowledged_fen", out var amount) && amount.TryGetInt64(out var minor) ? minor : (long?)null
@@ -334,7 +333,7 @@ public sealed partial class ObbeLioServer
             return new LeavePlanCapacity(away, employees.Count - away);
         });
         var revision = HrDigest(input with { ReviewRevision = null, Action = "" }, saved?.Revision, blackouts.Count(b => b.Status == "active"));
-        return new(revision, new(days.Count * each, days.Count * each * 480 / 1000, days.ToDictionary(HrText, _ => HrJson(new { units_milli = each }))),
+        return new(revision, new(days.Count * each, days.Count * each * 480 / 1000, days.ToDictionary(HrText, _ => J(new { units_milli = each }))),
             issues, capacity, issues.Count == 0, Now.ToString("O"));
     }
 
@@ -421,7 +420,7 @@ public sealed partial class ObbeLioServer
         };
         var open = employmentCases.Count(c => c.EmployeeId == employee && c.Status is "open" or "extended" or "notice");
         var fields = input.EnumerateObject().Where(p => p.Name != "review_revision").Select(p => p.Name + "=" + p.Value.GetRawText());
-        return new(HrDigest(string.Join("&", fields), open), HrJson(terms), employee, pack, manager);
+        return new(HrDigest(string.Join("&", fields), open), J(terms), employee, pack, manager);
     }
 
     [Route("GET", "employment")]
@@ -440,7 +439,7 @@ public sealed partial class ObbeLioServer
     private EmploymentDetail EmploymentCase(Call call)
     {
         var found = employmentCases.SingleOrDefault(c => c.Id == call.Id("id")) ?? throw new Fail(404, "not_found", "No such employment review.");
-        return new(found.Data, found.History, HrJson(new { id = found.EmployeeId, name = HrEmployee(found.EmployeeId).Name }), true);
+        return new(found.Data, found.History, J(new { id = found.EmployeeId, name = HrEmployee(found.EmployeeId).Name }), true);
     }
 
     [Route("POST", "employment/review")]

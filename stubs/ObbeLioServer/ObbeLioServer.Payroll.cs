@@ -4,8 +4,6 @@
 // saved comparisons. Every payroll write is a POST payroll/{action} carrying an operation id; it is
 // recorded, so the operation can be checked or stopped later, and it adds an audit event. Amounts
 // are plain: no statutory calculation is made (deductions are zero), only what the answers need.
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using ObbeLio.Core;
 
@@ -54,7 +52,6 @@ public sealed partial class ObbeLioServer
     private string EmployeeName(long id) => employees.FirstOrDefault(e => e.Id == id)?.Name ?? throw new Fail(422, "validation_failed", "No such employee.");
     private bool Can(string capability) => Capabilities.Contains(capability);
     private static string PayStamp(DateTimeOffset at) => at.ToString("yyyy-MM-dd HH:mm:ss");
-    private static string PayDigest(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..16].ToLowerInvariant();
     private static string PayText(JsonElement body, string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
     private static long PayLong(JsonElement body, string name) => PayMaybeLong(body, name) ?? throw new Fail(422, "validation_failed", name + " is required.");
     private static long? PayMaybeLong(JsonElement body, string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : null;
@@ -192,7 +189,7 @@ public sealed partial class ObbeLioServer
         if (PayText(body, "reason").Length == 0 || !body.TryGetProperty("confirmed", out var confirmed) || !confirmed.GetBoolean()) throw new Fail(422, "validation_failed", "Give a reason and confirm the review.");
         var from = PayText(body, "effective_at");
         if (payrollProfiles.Count > 0) payrollProfiles[^1] = payrollProfiles[^1] with { EffectiveUntil = from };
-        var profile = new PayrollProfile(NextId(), mode, pack, from, null, PayMaybeLong(body, "supersedes"), PayDigest(mode + pack + from), PayText(body, "reason"), user, PayStamp(Now));
+        var profile = new PayrollProfile(NextId(), mode, pack, from, null, PayMaybeLong(body, "supersedes"), HrDigest(mode + pack + from), PayText(body, "reason"), user, PayStamp(Now));
         payrollProfiles.Add(profile);
         return ("Calculation profile set", "profile", profile.Id, new("Calculation profile saved from " + from + ".", true));
     }
@@ -321,7 +318,7 @@ public sealed partial class ObbeLioServer
             ["monthly_minutes"] = new Dictionary<string, long> { [PayText(input, "pay_period")] = input.GetProperty("time_segments").EnumerateArray()
                 .Sum(s => (long)(DateTime.Parse(PayText(s, "until")) - DateTime.Parse(PayText(s, "from"))).TotalMinutes) }
         }) : JsonDocument.Parse("{}").RootElement;
-        var revision = PayDigest(input.GetRawText());
+        var revision = HrDigest(input.GetRawText());
         reviewedPayItems.Add(revision);
         return new(input, new(kind, PayText(input, "code"), PayMaybeLong(input, "amount_minor") ?? 0, evidence, JsonDocument.Parse("{}").RootElement), revision);
     }
@@ -403,7 +400,7 @@ public sealed partial class ObbeLioServer
         var gross = Money.Format(slip.Gross);
         var correction = corrections.LastOrDefault(c => c.PayslipId == slip.Id && c.Status == "approved");
         return new(slip.Id, employee.Name, employee.Code, slip.Period, month.ToString("yyyy-MM-dd"), month.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"), "ZMW", slip.Status, slip.Purpose,
-            slip.Status == "paid" ? slip.Period + "-28" : "", gross, gross, Money.Format(0), "Prepared from the saved salary", slip.Id, PayDigest(SlipRevision(slip)),
+            slip.Status == "paid" ? slip.Period + "-28" : "", gross, gross, Money.Format(0), "Prepared from the saved salary", slip.Id, HrDigest(SlipRevision(slip)),
             [new("Pay", [new("Basic pay", Money.Format(slip.Basic), null), new("Gross pay", gross, null)])], new("not_posted", "Not posted to accounts", null, false),
             slip.Status == "paid", null, correction?.Id);
     }
@@ -520,7 +517,7 @@ public sealed partial class ObbeLioServer
     private PayrollAuditEvent PayrollAuditEventDetail(Call call)
     {
         var entry = payrollAudit.FirstOrDefault(a => a.Id == call.Value("id")) ?? throw new Fail(404, "not_found", "No such payrollAudit event.");
-        return new(entry.Id, entry.Title, entry.Actor, entry.Record, entry.CreatedAt, entry.Rows, PayDigest(entry.Id + entry.CreatedAt + entry.Title), entry.RecordKind, entry.RecordId);
+        return new(entry.Id, entry.Title, entry.Actor, entry.Record, entry.CreatedAt, entry.Rows, HrDigest(entry.Id + entry.CreatedAt + entry.Title), entry.RecordKind, entry.RecordId);
     }
 
     // Saved pay comparisons.
