@@ -67,6 +67,9 @@ public sealed partial class MainWindow : Window
         "stock" => "Products & stock",
         "recruitment" => "Recruitment",
         "support" => "Support",
+        "retail-sales" => "Sales & receipts",
+        "retail-shift" => "My till",
+        "retail-settings" => "Retail settings",
         "dalnomex-pay" => "Dalnomex Pay",
         "reports" => "Reports",
         "settings" => "Settings",
@@ -103,6 +106,8 @@ public sealed partial class MainWindow : Window
         // With workspace access, the legacy finance route is redirected to the finance module, so
         // both entries share one tab key.
         if (Allowed("workspace.read") && route == "accounts") { route = "module:finance"; title = "Finance"; }
+        // The other catalogue keys have no page of their own and open their module.
+        if (route is "sales" or "projects" or "stock" or "recruitment" or "support") { title ??= WorkspaceTitle(route); route = "module:" + route; }
         // The prefix length is cut off to get the catalogue key, for example "module:finance"
         // gives "finance". A missing catalogue or entry falls back to a generic title.
         if (title == null && route.StartsWith("module:", StringComparison.Ordinal)) title = workspaceCatalog?.Modules.FirstOrDefault(m => m.Key == route.Substring(7))?.Title ?? "Workspace";

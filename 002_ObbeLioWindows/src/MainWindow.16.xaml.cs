@@ -33,15 +33,15 @@ public sealed partial class MainWindow
     private sealed partial class WorkspacePage
     {
         /// <summary>
-        /// Each page owns its own scroll host, created collapsed so that only the active page is
-        /// shown; its content is always a StackPanel.
+        /// Each page owns its own scroll host, the content of its tab, so the tab view shows only the
+        /// active page; its content is always a StackPanel.
         /// </summary>
-        public ScrollViewer Scroll { get; } = new() { Content = new StackPanel(), Padding = new Thickness(32, 28, 32, 28), Visibility = Visibility.Collapsed };
+        public ScrollViewer Scroll { get; } = new() { Content = new StackPanel(), Padding = new Thickness(32, 28, 32, 28) };
         /// <summary>
-        /// Null until a load starts; replacing it lets an older load be cancelled and its results
-        /// dropped.
+        /// Created with the page, so the first load has one to cancel; replacing it lets an older
+        /// load be cancelled and its results dropped.
         /// </summary>
-        public System.Threading.CancellationTokenSource Cancellation { get; set; }
+        public System.Threading.CancellationTokenSource Cancellation { get; set; } = new();
         public TextBlock Notice { get; } = new() { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         public string Search { get; set; } = "";
         public bool Loaded { get; set; }

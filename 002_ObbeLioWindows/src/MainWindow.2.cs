@@ -199,8 +199,10 @@ public sealed partial class MainWindow : UIWindow, IComponentConnector
             // applied to a workspace that is no longer current.
             if (!SameConnection(owner) || tab.Closed) return;
             // A confirmed receipt turns the tab into a view of the saved record, updating state,
-            // route and key together so the tab is identified by the new resource and id.
-            if (operation.Receipt is { } saved) { tab.Dirty = false; tab.State = new RecordViewState(saved.Resource, saved.Id, null, false); tab.Route = "record:" + saved.Resource + "/" + saved.Id; tab.Key = saved.Resource + "/" + saved.Id; ReloadWorkspace(tab); }
+            // route and key together so the tab is identified by the new resource and id. From
+            // Settings the record opens in its own tab instead.
+            if (operation.Receipt is { } confirmed && tab.Route == "settings") OpenRecord(confirmed.Resource, confirmed.Id);
+            else if (operation.Receipt is { } saved) { tab.Dirty = false; tab.State = new RecordViewState(saved.Resource, saved.Id, null, false); tab.Route = "record:" + saved.Resource + "/" + saved.Id; tab.Key = saved.Resource + "/" + saved.Id; ReloadWorkspace(tab); }
             else if (operation.Cancelled) ReloadWorkspace(tab);
             else await ShowNoticeAsync("Save is being checked", "This save has not been confirmed. Check again, or cancel it before starting another save.");
         }

@@ -167,7 +167,9 @@ public sealed partial class MainWindow
                 else await ShowNoticeAsync("Action unavailable", "Refresh app access or use a permitted company workflow.");
                 return;
             }
-            Navigate(action.Area);
+            // An action with no area opens its web path, as a command row does.
+            if (string.IsNullOrEmpty(action.Area)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(new Uri(api.Origin, action.WebPath).AbsoluteUri) { UseShellExecute = true });
+            else Navigate(action.Area);
         }
         catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Action unavailable", Friendly(e)); }
     }

@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
             controls.Add(UI.Text(field.Title, 16, true));
             controls.Add(UI.Muted("Inherited: " + PolicyTermValues.Display(field.InheritedValue, field.Type) + (field.Type == "rate_basis_points" ? "%" : field.Type == "money_minor" ? " ZMW" : "")));
             if (field.Type == "public_holiday_calendar" && field.InheritedValue.TryGetProperty("days", out var holidays)) controls.Add(new Expander { Header = "View public holidays", HorizontalAlignment = HorizontalAlignment.Stretch, Content = UI.Stack(holidays.EnumerateArray().Select(day => UI.Text($"{day.GetProperty("date").GetString()} · {day.GetProperty("name").GetString()}", 14)).ToArray()) });
-            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", editor.OpenPublicHolidayHelp));
+            if (field.Type == "public_holiday_calendar") controls.Add(UI.Action("Holiday help", () => _ = ShowHelpAsync("Holiday calendar")));
             if (field.CanOverride)
             {
                 var enabled = new CheckBox { Content = $"Use {(model.EmployeeId is null ? "company" : "employee")} value", IsChecked = field.HasOverride };
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
         controls.Add(until);
         controls.Add(previous);
         controls.Add(reason);
-        controls.Add(UI.Action("Policy help", editor.OpenTermHelp));
+        controls.Add(UI.Action("Policy help", ShowPolicyHelp));
         // Published versions are listed in reverse of the history order.
         foreach (var v in replaces.Reverse()) controls.Add(UI.Muted($"Version {v.VersionNumber} · {v.EffectiveFrom} · {v.Reason}"));
         // Users without manage rights get a read-only dialog with the same controls and no save

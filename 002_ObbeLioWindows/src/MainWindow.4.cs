@@ -139,7 +139,9 @@ public sealed partial class MainWindow
             if (offset > 0) DispatcherQueue.TryEnqueue(() => tab.Scroll.ChangeView(null, offset, null, true));
             if (tab == selectedWorkspace) await UpdateConnectionLabel();
         }
-        catch (OperationCanceledException) { }
+        // Only this load's own token marks it as superseded; a read cancelled by a write elsewhere
+        // is shown as a failed load below.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             // Errors from a superseded, closed or re-owned load are dropped silently. The check

@@ -403,12 +403,12 @@ public sealed partial class MainWindow : Window
                     save.IsEnabled = true;
                     return;
                 }
-                // Both the count and every value must match the snapshot. A field left out of
-                // values makes the counts differ, so the save goes ahead.
-                if (values.Count == original.Count && values.All(x =>
+                // An edit of an existing record saves nothing when both the count and every value
+                // match the snapshot. A field left out of values makes the counts differ, so the
+                // save goes ahead; a new record is always sent, even when left as it was filled.
+                if (record is not null && values.Count == original.Count && values.All(x =>
                     JsonSerializer.Serialize(x.Value, ApiJson.Options) == original.GetValueOrDefault(x.Key)))
-                { feedback.Severity = InfoBarSeverity.Informational; feedback.Message = record is null
-                    ? "Fill the required fields before saving." : "No changes to save."; feedback.IsOpen = true;
+                { feedback.Severity = InfoBarSeverity.Informational; feedback.Message = "No changes to save."; feedback.IsOpen = true;
                     save.IsEnabled = true; return; }
                 // A quotation's totals are reviewed before it is saved; Keep editing saves nothing.
                 if (definition.Key == "quotations" && !await ConfirmQuotationReviewAsync(connection, record?.Id, values))

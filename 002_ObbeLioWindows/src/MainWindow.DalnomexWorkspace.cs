@@ -227,7 +227,8 @@ public sealed partial class MainWindow
 
     private async Task RefreshWorkspaceNavigation()
     {
-        if (navigationLoading || !Allowed("workspace.read")) return;
+        // Offline the saved navigation stays as it is, and so does the offline notice.
+        if (navigationLoading || offlineMode || !Allowed("workspace.read")) return;
         navigationLoading = true;
         var owner = SessionOwner;
         var token = activeToken;

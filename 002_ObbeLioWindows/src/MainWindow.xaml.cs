@@ -236,6 +236,8 @@ public sealed partial class MainWindow : Window
         {
             var target = AppearancePreference.Default;
             await SaveAppearance(target, status);
+            // The controls show the defaults again, as after loading.
+            Bind();
         };
         var responsive = ResponsiveAppearanceFields(modes, densities, fonts, sidebars);
         var content = UI.Panel(UI.Text("Appearance & personalization", 20, true), themes, previewName, preview,
