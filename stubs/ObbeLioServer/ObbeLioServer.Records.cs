@@ -53,7 +53,7 @@ public sealed partial class ObbeLioServer
     {
         Definition(resource);
         if (resource != "employees") return records[resource];
-        var stored = records.TryGetValue("employees", out var list) ? list : records["employees"] = [];
+        var key = "employees@" + ServedCompany; var stored = records.TryGetValue(key, out var list) ? list : records[key] = [];
         foreach (var e in employees.Where(e => stored.All(r => r.Id != e.Id)))
             stored.Add(new() { Id = e.Id, Values = new() { ["name"] = J(e.Name), ["code"] = J(e.Code), ["department"] = J(e.Department), ["branch"] = J(e.Branch) } });
         return stored;
@@ -194,6 +194,7 @@ public sealed partial class ObbeLioServer
 
     private ResourceSaved Save(Call call, long? id)
     {
+        if (RecordOperationKey(call) is { } stopped && recordOperations.TryGetValue(stopped, out var earlier) && earlier is null) throw new Fail(409, "operation_stopped", "This save was stopped. Save again to send it.");
         var resource = call.Value("resource");
         var definition = Definition(resource);
         var values = call.Body.TryGetProperty("values", out var v) ? v.Deserialize<Dictionary<string, JsonElement>>(ApiJson.Options)! : [];
@@ -224,7 +225,27 @@ public sealed partial class ObbeLioServer
             var entry = new EmployeeRow(row.Id, Text(row, "name"), Text(row, "code"), Text(row, "department"), Text(row, "branch"), "active", index < 0 ? "missing_salary" : employees[index].PayrollStatus);
             if (index < 0) employees.Add(entry); else employees[index] = entry;
         }
-        return new(row.Id, resource, row.Revision, id is null ? definition.Singular + " created." : "Changes saved.");
+        var saved = new ResourceSaved(row.Id, resource, row.Revision, id is null ? definition.Singular + " created." : "Changes saved.");
+        if (RecordOperationKey(call) is { } operation) recordOperations[operation] = saved;
+        return saved;
+    }
+
+    // Record save operations: each applied save's Idempotency-Key keeps its receipt; a stopped one keeps null.
+
+    private readonly Dictionary<Guid, ResourceSaved?> recordOperations = [];
+
+    private static Guid? RecordOperationKey(Call call) => call.Message.Headers.TryGetValues("Idempotency-Key", out var keys) && Guid.TryParse(keys.First(), out var id) ? id : null;
+
+    /// <summary>GET checks a save; POST stops it for good unless it already arrived, which keeps its receipt.</summary>
+    [Route("GET", "workspaces/operation/{id}")]
+    [Route("POST", "workspaces/operation/{id}")]
+    private ResourceOperation RecordOperation(Call call)
+    {
+        if (!Guid.TryParse(call.Value("id"), out var id)) throw new Fail(404, "not_found", "No such operation.");
+        if (recordOperations.TryGetValue(id, out var saved)) return new(true, saved, saved is null);
+        if (call.Method == HttpMethod.Get) return new(false, null);
+        recordOperations[id] = null;
+        return new(true, null, true);
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 // STAND-IN (part of the ObbeLio server stand-in): sign-in by device code and by password with a
-// second factor and a company choice, the session, sign-out, and the employees list.
+// second factor and a company choice, the session, sign-out, and the employees list. Capabilities
+// and the access revision are kept per user and company, and employees per company.
 using System.Security.Cryptography;
 using ObbeLio.Core;
 
@@ -32,15 +33,34 @@ public sealed partial class ObbeLioServer
     private readonly Dictionary<string, Session> sessions = [];
     private readonly Dictionary<string, DeviceCode> deviceCodes = [];
     private readonly Dictionary<string, Challenge> challenges = [];
-    private readonly List<EmployeeRow> employees =
-    [
-        new(1, "Chanda Mwale", "E001", "Sales", "Cairo Road", "active", "ready"),
-        new(2, "Mutale Zulu", "E002", "Finance", "Cairo Road", "active", "ready"),
-        new(3, "Natasha Tembo", "E003", "Stores", "Kabulonga", "active", "missing_salary")
-    ];
+    private readonly Dictionary<long, List<EmployeeRow>> companyEmployees = new()
+    {
+        [1] =
+        [
+            new(1, "Chanda Mwale", "E001", "Sales", "Cairo Road", "active", "ready"),
+            new(2, "Mutale Zulu", "E002", "Finance", "Cairo Road", "active", "ready"),
+            new(3, "Natasha Tembo", "E003", "Stores", "Kabulonga", "active", "missing_salary")
+        ],
+        [2] = [new(51, "Mwila Sakala", "K001", "Farming", "Kafue", "active", "ready")]
+    };
+    private readonly Dictionary<(long User, long Company), List<string>> access = [];
 
-    /// <summary>The capabilities a new session gets; tests may narrow them.</summary>
-    public List<string> Capabilities { get; } = [.. AllCapabilities];
+    /// <summary>The session being served; outside a request (a test's own call) Ada at Lusaka Trading stands for it.</summary>
+    private Session? serving;
+    private long ServedCompany => serving?.Company.Id ?? 1;
+
+    /// <summary>The employees of the company being served.</summary>
+    private List<EmployeeRow> employees => companyEmployees[ServedCompany];
+
+    /// <summary>The capabilities of the user and company being served, all of them until a test narrows them.</summary>
+    public List<string> Capabilities
+    {
+        get { lock (gate) { var pair = (serving?.User.Id ?? 7, ServedCompany); return access.TryGetValue(pair, out var list) ? list : access[pair] = [.. AllCapabilities]; } }
+    }
+
+    /// <summary>The access revision names the user, the company and their capabilities, so a change of access changes it.</summary>
+    private string AccessRevision(Session session) =>
+        "r" + Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{session.User.Id}:{session.Company.Id}:{string.Join(",", Capabilities.Order())}")))[..12].ToLowerInvariant();
 
     private static string Secret() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
@@ -128,7 +148,7 @@ public sealed partial class ObbeLioServer
 
     [Route("GET", "session")]
     private CurrentSession ReadSession(Call call) =>
-        new(call.Session!.User.Id, call.Session.User.Name, call.Session.Company, Capabilities, call.Session.ExpiresAt, false, "r1");
+        new(call.Session!.User.Id, call.Session.User.Name, call.Session.Company, Capabilities, call.Session.ExpiresAt, false, AccessRevision(call.Session));
 
     [Route("DELETE", "session")]
     private CommandResult SignOut(Call call)

@@ -115,8 +115,9 @@ public sealed partial class ObbeLioServer : HttpMessageHandler
                 var call = new Call { Method = request.Method, Values = values, Query = ParseQuery(query), Body = body, Message = request };
                 lock (gate)
                 {
-                    if (!route.Attribute.Anonymous) call.Session = Authenticate(request);
-                    var result = route.Handler.Invoke(this, [call]);
+                    if (!route.Attribute.Anonymous) call.Session = serving = Authenticate(request);
+                    object? result;
+                    try { result = route.Handler.Invoke(this, [call]); } finally { serving = null; }
                     if (result is HttpResponseMessage file) { raw = file; return (200, []); }
                     return (200, JsonSerializer.SerializeToUtf8Bytes(result, result?.GetType() ?? typeof(object), ApiJson.Options));
                 }
