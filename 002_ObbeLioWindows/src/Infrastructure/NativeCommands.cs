@@ -248,7 +248,7 @@ internal sealed class NativeCommands(SecureStore store)
             await ForgetRecord(owner, pending.Operation);
             return result;
         }
-        catch (ApiException failed) when (failed.StatusCode is 403 or 409 or 422)
+        catch (ApiException failed) when (failed.StatusCode is 409 or 422)
         {
             try { await CheckRecord(owner, pending.Operation, true, CancellationToken.None); }
             catch (Exception recovery) when (recovery is not OutOfMemoryException) { }
