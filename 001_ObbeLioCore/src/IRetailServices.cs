@@ -24,4 +24,5 @@ public sealed record RetailTaskReceipt(
     long SubjectId,
     decimal? Total = null);
 
-public sealed record RetailReturnLine(long SaleItemId, decimal Quantity);
+/// <summary>One returned sale line; Restock puts the returned quantity back into stock.</summary>
+public sealed record RetailReturnLine(long SaleItemId, decimal Quantity, bool Restock = false);

@@ -9,6 +9,9 @@ public static class Money
     /// Valid range is above 0 up to 100,000,000, at most two decimals.
     /// </summary>
     public static decimal Parse(string input) { if (!decimal.TryParse(input, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) || amount <= 0 || amount > 100_000_000 || decimal.Round(amount,2)!=amount) throw new ArgumentException("Enter a positive amount with no more than two decimal places."); return amount; }
+    /// <summary>A record's money field, sent as a number or a numeric string; an absent or unreadable field is 0.</summary>
+    public static decimal Amount(IReadOnlyDictionary<string, System.Text.Json.JsonElement> fields, string key) => fields.TryGetValue(key, out var value)
+        && decimal.TryParse(value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : value.GetRawText(), NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var amount) ? amount : 0;
     public static BasketTotals Calculate(IReadOnlyList<BasketLine> lines, int taxBasisPoints)
     {
         if(taxBasisPoints<0||taxBasisPoints>10000) throw new ArgumentOutOfRangeException(nameof(taxBasisPoints)); decimal subtotal=0,discount=0;

@@ -33,13 +33,15 @@ public sealed record RetailLine(
     decimal Quantity,
     int DiscountBasisPoints = 0);
 
-/// <summary>Server-calculated sale quote.</summary>
+/// <summary>Server-calculated sale quote; Status is "manager_required" when the sale needs a manager's approval, which Message explains.</summary>
 public sealed record RetailQuote(
     string Quote,
     decimal Subtotal,
     decimal Discount,
     decimal Tax,
-    decimal Total);
+    decimal Total,
+    string Status = "ready",
+    string? Message = null);
 
 /// <summary>Sale payment submitted for one or more tenders.</summary>
 public sealed record RetailPayment(

@@ -1,4 +1,9 @@
 namespace ObbeLio.Core;
+public static class Rules
+{
+    /// <summary>An amount as cash is counted: to the ngwee, halves away from zero.</summary>
+    public static decimal RoundCash(decimal amount) => decimal.Round(amount, 2, MidpointRounding.AwayFromZero);
+}
 /// <summary>
 /// Records compare by value, but IReadOnlyList members compare by reference, so two reviews with
 /// equal employee contents are unequal unless they share the same list instance.

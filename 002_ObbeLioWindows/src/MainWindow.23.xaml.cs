@@ -256,7 +256,8 @@ public sealed partial class MainWindow : Window
 
     /// <summary>
     /// Shows a Dalnomex Pay request of this PC until it is paid and completed as a sale, or the
-    /// cashier closes it; a closed request stays pending and can be reopened.
+    /// cashier closes it; a closed request stays pending and can be reopened, unless the cashier
+    /// forgets it.
     /// </summary>
     private async Task CollectRetailOnline(NativeConnection owner, PendingRetailCollection pending)
     {
@@ -285,19 +286,36 @@ public sealed partial class MainWindow : Window
         dialog.PrimaryButtonClick += collection.OnPrimaryClick;
         dialog.CloseButtonClick += collection.OnCloseClick;
         collection.timer.Tick += collection.OnTimerTick;
-        await UI.ShowThemedAsync(dialog);
-        collection.timer.Stop();
-        // After this point, checks still in flight leave the dialog alone.
-        collection.alive = false;
-        // A finished sale was already acknowledged, so it must not also be closed.
-        if (collection.finished || !SameConnection(owner)) return;
-        // A failed request is forgotten, and its basket gets a new operation so it can be paid
-        // another way. Any other request keeps its pending flag so that the payment can still be
-        // recovered and completed later.
-        if (collection.current?.Status == "failed")
+        while (true)
         {
-            await Commands.AcknowledgeRetailCollection(owner, pending.Operation);
-            if (SameConnection(owner) && pending.Operation == basketOperation) { basketOperation = Guid.NewGuid(); retailCollectionPending = false; await SaveBasket(); RetailChanged(); }
+            collection.alive = true;
+            await UI.ShowThemedAsync(dialog);
+            collection.timer.Stop();
+            // After this point, checks still in flight leave the dialog alone.
+            collection.alive = false;
+            // A finished sale was already acknowledged, so it must not also be closed.
+            if (collection.finished || !SameConnection(owner)) return;
+            // A failed request is forgotten. An unpaid one is forgotten only when the cashier
+            // chooses so, because the customer has decided not to pay; a paid one is never
+            // forgotten, so that the payment can still be recovered and completed later.
+            if (collection.current?.Status == "failed") break;
+            if (collection.current?.Status == "paid") return;
+            var choice = await new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot,
+                Title = "Payment already in progress",
+                Content = "This device has a payment already under way. Check that payment or choose \"Forget this payment\" if the customer has decided not to pay.",
+                PrimaryButtonText = "Check that payment",
+                SecondaryButtonText = "Forget this payment",
+                CloseButtonText = "Keep waiting",
+                DefaultButton = ContentDialogButton.Primary
+            }.ShowThemedAsync();
+            if (choice == ContentDialogResult.Primary && SameConnection(owner)) continue;
+            if (choice != ContentDialogResult.Secondary || !SameConnection(owner)) return;
+            break;
         }
+        // The forgotten request's basket gets a new operation so it can be paid another way.
+        await Commands.AcknowledgeRetailCollection(owner, pending.Operation);
+        if (SameConnection(owner) && pending.Operation == basketOperation) { basketOperation = Guid.NewGuid(); retailCollectionPending = false; await SaveBasket(); RetailChanged(); }
     }
 }

@@ -56,8 +56,8 @@ public sealed partial class MainWindow : Window
                     // and 0.1234 is refused.
                     if (qty < 0 || qty > row.item.Quantity - row.item.QuantityRefunded || decimal.Round(qty, 3) != qty) throw new ArgumentException("Use a remaining quantity with up to three decimal places.");
                     // Zero rows are valid but are left out, so the request lists only lines
-                    // actually being returned.
-                    if (qty > 0) items.Add(new(row.item.Id, qty));
+                    // actually being returned, and every returned line is restocked.
+                    if (qty > 0) items.Add(new(row.item.Id, qty, Restock: true));
                 }
                 if (items.Count == 0) throw new ArgumentException("Choose at least one quantity to return.");
                 if (reason.Text.Trim().Length < 3) throw new ArgumentException("Enter a reason for this return.");

@@ -12,7 +12,8 @@ public sealed partial class MainWindow
 {
     /// <summary>
     /// Records the basket as a sale on a customer's account (customer credit), under the basket's
-    /// operation id, so a retried sale is not charged twice.
+    /// operation id, so a retried sale is not charged twice. A quote with status manager_required
+    /// needs an explicit second confirmation; choosing Back records nothing.
     /// </summary>
     private async Task RecordRetailSaleWithCustomer(
         long? customerId,
@@ -23,6 +24,23 @@ public sealed partial class MainWindow
         string? saleNote)
     {
         if (customerId is null) throw new ArgumentException("Select a customer before completing the sale.");
+        if (quote.Status == "manager_required")
+        {
+            var decision = await new ContentDialog
+            {
+                XamlRoot = Root.XamlRoot,
+                Title = "Manager approval required",
+                Content = quote.Message,
+                PrimaryButtonText = "Record anyway",
+                CloseButtonText = "Back",
+                DefaultButton = ContentDialogButton.Close,
+            }.ShowAsync();
+            if (decision != ContentDialogResult.Primary)
+            {
+                return;
+            }
+        }
+
         // The sale is recorded against the quote the cashier saw.
         var receipt = await Commands.Sell(owner, basketOperation,
             new RetailCheckoutRequest(quote.Quote, lines, "customer_credit", quote.Total, saleNote ?? "", customerId), connectionLifetime.Token);
@@ -34,8 +52,18 @@ public sealed partial class MainWindow
         }
         await FinishLocalSale(owner, receipt);
         RetailChanged();
-        var customer = retail.Customers?.FirstOrDefault(item => item.Id == customerId)?.Name ?? "the customer";
-        await ShowNoticeAsync("Sale recorded", $"{receipt.Reference} · {Money.Format(receipt.Total)} on the account of {customer}.");
+        var name = retail.Customers?.FirstOrDefault(item => item.Id == customerId)?.Name ?? "the customer";
+        var customer = await api.RecordAsync("customers", customerId.Value, connectionLifetime.Token);
+        if (!SameConnection(owner))
+        {
+            return;
+        }
+        // The balance is rounded to cash before the zero test. A small remainder that rounds to
+        // zero is therefore reported as cleared rather than as a balance of 0.00.
+        decimal total = Rules.RoundCash(Money.Amount(customer.Record.Values, "account_balance"));
+        // For example, a rounded total of 1234.5 is shown as "Balance 1,234.50 kwacha".
+        var balance = total == 0 ? "Balance cleared." : $"Balance {total:#,##0.00} kwacha";
+        await ShowNoticeAsync("Sale recorded", $"{receipt.Reference} · {Money.Format(receipt.Total)} on the account of {name}.\n{balance}");
     }
 
     // Employee choices show the employee code under the name; other choices show their name.

@@ -34,8 +34,9 @@ public sealed partial class ObbeLioServer
         new("quotations", "Quotations", "Quotation", "sales", Full, DocumentColumns, DocumentFields),
         new("invoices", "Invoices", "Invoice", "finance", Full, DocumentColumns, DocumentFields),
         new("projects", "Projects", "Project", "projects", Full, [new("name", "Name"), new("manager", "Manager")], [new("name", "Name", Required: true), new("manager", "Manager", Lookup: "employees")]),
+        new("products", "Products", "Product", "stock", Full, [new("name", "Name"), new("sku", "SKU"), new("price", "Price", "money"), new("stock", "Stock")], [new("name", "Name", Required: true), new("sku", "SKU"), new("price", "Price", "money")]),
     ];
-    private static readonly (string Key, string Title)[] Modules = [("people", "People"), ("recruitment", "Recruitment"), ("sales", "Sales & CRM"), ("finance", "Finance"), ("projects", "Projects")];
+    private static readonly (string Key, string Title)[] Modules = [("people", "People"), ("recruitment", "Recruitment"), ("sales", "Sales & CRM"), ("finance", "Finance"), ("projects", "Projects"), ("stock", "Products & stock")];
 
     private readonly Dictionary<string, List<StoredRecord>> records = new() { ["jobs"] = [], ["quotations"] = [], ["invoices"] = [], ["projects"] = [] };
     private readonly Dictionary<string, Upload> uploads = [];
@@ -48,10 +49,11 @@ public sealed partial class ObbeLioServer
     private static string Text(StoredRecord row, string key) => row.Values.TryGetValue(key, out var v) && v.ValueKind != JsonValueKind.Null ? v.ValueKind == JsonValueKind.String ? v.GetString()! : v.ToString() : "";
     private static string Title(StoredRecord row) => new[] { "name", "reference", "customer" }.Select(k => Text(row, k)).FirstOrDefault(t => t.Length > 0) ?? "Record " + row.Id;
 
-    /// <summary>A resource's records; employees are kept in step with the session's employees list.</summary>
+    /// <summary>A resource's records; employees are kept in step with the session's employees list, and products are the till's products.</summary>
     private List<StoredRecord> Store(string resource)
     {
         Definition(resource);
+        if (resource == "products") return ProductRecords();
         if (resource != "employees") return records[resource];
         var stored = records.TryGetValue("employees", out var list) ? list : records["employees"] = [];
         foreach (var e in employees.Where(e => stored.All(r => r.Id != e.Id)))

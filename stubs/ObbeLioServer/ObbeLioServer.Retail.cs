@@ -1,7 +1,8 @@
 // STAND-IN (part of the ObbeLio server stand-in): point of sale. Products and their barcodes, the
 // cashier's shift, server-side quotes, checkouts recorded as sales (with receipts as a small PDF),
-// returns and cash movements, the phone scanner, Dalnomex Pay collections, retail settings and the
-// catalogue editor with its uploads. A collection stays unpaid until the test itself pays it with
+// returns and cash movements, the phone scanner, Dalnomex Pay collections, retail settings, the
+// customers' accounts and the catalogue editor with its uploads; the till, the editor and the stock
+// module share one product list. A collection stays unpaid until the test itself pays it with
 // PayCollection, as the customer would on their phone; Scan stands for the phone scanning a code.
 using System.Globalization;
 using System.Text;
@@ -17,7 +18,7 @@ public sealed partial class ObbeLioServer
     private sealed class Sale
     {
         public required long Id;
-        public required string Reference, Method, CompletedAt, Customer;
+        public required string Reference, Method, CompletedAt, Customer, Cashier, Till;
         public required BasketTotals Totals;
         public required decimal Paid, Change;
         public required List<RetailSaleItem> Items;
@@ -66,6 +67,7 @@ public sealed partial class ObbeLioServer
     private readonly Dictionary<string, Scanner> scanners = [];
     private readonly Dictionary<Guid, RetailTaskReceipt?> tasks = [];
     private readonly Dictionary<Guid, RetailAdminReceipt?> adminActions = [];
+    /// <summary>The editor's own details of products on the list (type, unit, taxes, photos…), by product id.</summary>
     private readonly Dictionary<long, CatalogueProduct> catalogue = [];
     private readonly Dictionary<string, CatalogueUpload> catalogueUploads = [];
     private readonly Dictionary<Guid, CatalogueSaved?> productSaves = [];
@@ -92,6 +94,22 @@ public sealed partial class ObbeLioServer
 
     private static string Png => "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
 
+    /// <summary>The till's products as workspace records, for the stock module's list, lookups and connected work.</summary>
+    private List<StoredRecord> ProductRecords() =>
+        products.Select(p => new StoredRecord { Id = p.Id, Values = new() { ["name"] = J(p.Name), ["sku"] = J(p.Sku), ["price"] = J(p.Price), ["stock"] = J(p.Stock) } }).ToList();
+
+    /// <summary>A customer's account as a record: what the customer owes from sales on credit, less refunds to that credit.</summary>
+    [Route("GET", "workspaces/customers/{id}")]
+    private ResourceDetail CustomerAccount(Call call)
+    {
+        var c = customers.FirstOrDefault(x => x.Id == call.Id("id")) ?? throw new Fail(404, "not_found", "No such record.");
+        var balance = sales.Where(s => s.Customer == c.Name).Sum(s => s.Payments.Where(p => p.Method == "customer_credit").Sum(p => p.Amount)
+            - s.Returns.Where(r => r.Method == "customer_credit").Sum(r => r.Total));
+        return new(new("customers", "Customers", "Customer", "sales", new(false, false, false, false), [new("name", "Name"), new("account_balance", "Balance", "money")],
+            [new("name", "Name"), new("company_name", "Company"), new("account_balance", "Balance", "money", Editable: false)]),
+            new(c.Id, c.Name, "r1", new() { ["name"] = J(c.Name), ["company_name"] = J(c.CompanyName), ["account_balance"] = J(balance) }));
+    }
+
     // Products and quotes.
 
     [Route("GET", "products")]
@@ -116,10 +134,14 @@ public sealed partial class ObbeLioServer
     [Route("POST", "retail/quote")]
     private RetailQuote RetailQuote(Call call)
     {
-        var (lines, totals, _) = Price(Field(call.Body, "lines").Deserialize<RetailLine[]>(ApiJson.Options)!);
+        var (lines, totals, basket) = Price(Field(call.Body, "lines").Deserialize<RetailLine[]>(ApiJson.Options)!);
         var token = "q-" + NextId();
         retailQuotes[token] = (lines, totals);
-        return new(token, totals.Subtotal, totals.Discount, totals.Tax, totals.Total);
+        // Selling more than a product has in stock needs a manager, unless the settings allow sales below zero stock.
+        var low = retailSettings.AllowNegativeStock ? null : basket.GroupBy(l => l.ProductId).Select(g => (Product: Product(g.Key), Quantity: g.Sum(l => l.Quantity)))
+            .FirstOrDefault(x => x.Product.Stock < x.Quantity).Product;
+        return low is null ? new(token, totals.Subtotal, totals.Discount, totals.Tax, totals.Total)
+            : new(token, totals.Subtotal, totals.Discount, totals.Tax, totals.Total, "manager_required", $"{low.Name} has {low.Stock:0.###} in stock. Selling below zero stock needs a manager's approval.");
     }
 
     /// <summary>The quote the request names, refused when the basket changed since it was given.</summary>
@@ -160,12 +182,12 @@ public sealed partial class ObbeLioServer
 
     // Checkout, sales and receipts.
 
-    private Sale Record(List<BasketLine> basket, BasketTotals totals, string method, decimal paid, string customer, IReadOnlyList<RetailSalePayment> payments)
+    private Sale Record(Call call, List<BasketLine> basket, BasketTotals totals, string method, decimal paid, string customer, IReadOnlyList<RetailSalePayment> payments)
     {
         var id = NextId();
         var items = basket.Select((l, i) => { var t = Money.Calculate([l], TaxBasisPoints); return new RetailSaleItem(id * 10 + i, l.ProductId, l.Name, l.Sku, l.Quantity, 0, l.UnitPrice, t.Discount, t.Tax, t.Total); }).ToList();
         var sale = new Sale { Id = id, Reference = $"S{id}", Method = method, CompletedAt = Now.ToString("O"), Customer = customer, Totals = totals,
-            Paid = paid, Change = paid - totals.Total, Items = items, Payments = payments.ToList() };
+            Cashier = call.Session!.User.Name, Till = tills.FirstOrDefault(t => t.Id == shift?.TerminalId)?.Name ?? "", Paid = paid, Change = paid - totals.Total, Items = items, Payments = payments.ToList() };
         sales.Add(sale);
         foreach (var line in basket)
         {
@@ -191,7 +213,7 @@ public sealed partial class ObbeLioServer
         if (payments.Any(p => p.Method == "customer_credit") && customers.All(c => c.Id != request.CustomerId)) throw new Fail(422, "validation_failed", "Choose a customer for customer credit.");
         var cash = payments.Where(p => p.Method == "cash").ToList();
         var paid = totals.Total + cash.Sum(p => (p.TenderedAmount ?? p.Amount) - p.Amount);
-        var sale = Record(basket, totals, payments.Count > 1 ? "split" : payments[0].Method, paid, customers.FirstOrDefault(c => c.Id == request.CustomerId)?.Name ?? "Walk-in customer",
+        var sale = Record(call, basket, totals, payments.Count > 1 ? "split" : payments[0].Method, paid, customers.FirstOrDefault(c => c.Id == request.CustomerId)?.Name ?? "Walk-in customer",
             payments.Select(p => new RetailSalePayment(p.Method, p.Amount, p.TenderedAmount, p.Method == "cash" ? (p.TenderedAmount ?? p.Amount) - p.Amount : 0, p.Reference, "completed")).ToList());
         checkouts[operation] = sale;
         Cash(sales: cash.Sum(p => p.Amount));
@@ -230,8 +252,8 @@ public sealed partial class ObbeLioServer
     private RetailSaleDetail SaleDetail(Call call)
     {
         var s = FindSale(call);
-        return new(s.Id, s.Reference, s.Returns.Count == 0 ? "completed" : "partly_refunded", "ZMW", s.CompletedAt, s.Customer, "Ada Banda",
-            "Front till", s.Totals.Subtotal, -s.Totals.Discount, s.Totals.Tax, s.Totals.Total, s.Paid, s.Change, "", s.Items, s.Payments, s.Returns,
+        return new(s.Id, s.Reference, s.Returns.Count == 0 ? "completed" : "partly_refunded", "ZMW", s.CompletedAt, s.Customer, s.Cashier,
+            s.Till, s.Totals.Subtotal, -s.Totals.Discount, s.Totals.Tax, s.Totals.Total, s.Paid, s.Change, "", s.Items, s.Payments, s.Returns,
             s.Items.Any(i => i.Quantity > i.QuantityRefunded));
     }
 
@@ -283,10 +305,16 @@ public sealed partial class ObbeLioServer
             if (Field(values, "revision").GetString() != sale.Revision || Number(Field(values, "expected_total")) != preview.Total)
                 throw new Fail(409, "sale_changed", "The sale changed since the preview. Review the return again.");
             var method = Field(values, "refund_method").GetString() ?? "cash";
+            // A cash refund is drawn from the open shift, checked before the sale changes.
+            if (method == "cash") OpenShift();
+            var restocked = Field(values, "items").Deserialize<RetailReturnLine[]>(ApiJson.Options)!.Where(l => l.Restock).Select(l => l.SaleItemId).ToHashSet();
             foreach (var line in preview.Items)
             {
                 var i = sale.Items.FindIndex(x => x.Id == line.SaleItemId);
                 sale.Items[i] = sale.Items[i] with { QuantityRefunded = sale.Items[i].QuantityRefunded + line.Quantity };
+                // A restocked line's quantity goes back into its product's stock.
+                var p = products.FindIndex(x => x.Id == sale.Items[i].ProductId);
+                if (restocked.Contains(line.SaleItemId) && p >= 0 && products[p].Stock is { } stock) products[p] = products[p] with { Stock = stock + line.Quantity };
             }
             var id = NextId();
             sale.Returns.Add(new(id, $"R{id}", preview.Total, method, values.TryGetProperty("refund_reference", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString()! : "",
@@ -402,7 +430,7 @@ public sealed partial class ObbeLioServer
         if (c.Sale is not null) return c.Sale.Receipt;
         if (c.Status != "paid") throw new Fail(409, "payment_pending", "The customer has not paid yet.");
         var (_, totals, basket) = Price(c.Request.Lines);
-        c.Sale = Record(basket, totals, "melopay", totals.Total, customers.FirstOrDefault(x => x.Id == c.Request.CustomerId)?.Name ?? "Walk-in customer",
+        c.Sale = Record(call, basket, totals, "melopay", totals.Total, customers.FirstOrDefault(x => x.Id == c.Request.CustomerId)?.Name ?? "Walk-in customer",
             [new RetailSalePayment("melopay", totals.Total, null, 0, c.Intent, "completed")]);
         c.Status = "consumed";
         return c.Sale.Receipt;
@@ -485,9 +513,20 @@ public sealed partial class ObbeLioServer
     [Route("GET", "catalogue/setup")]
     private CatalogueSetup CatalogueSetup(Call call) => Setup;
 
+    /// <summary>
+    /// A product of the till's list as the editor shows it: the details the editor saved, with the list's
+    /// name, SKU, price, category, stock tracking and revision. Opening stock is set only when a product is created.
+    /// </summary>
+    private CatalogueProduct Catalogued(ProductRow row) =>
+        (catalogue.GetValueOrDefault(row.Id) ?? new CatalogueProduct { Type = row.Stock is null ? "service" : "goods", UnitId = "1", Taxes = ["vat"], OpeningStock = row.Stock }) with
+        {
+            Id = row.Id, Revision = row.Version, CanEdit = true, Name = row.Name, Sku = row.Sku, Price = row.Price, TrackInventory = row.Stock is not null,
+            CategoryId = categories.FirstOrDefault(c => c.Name == row.Category)?.Id.ToString(CultureInfo.InvariantCulture), InventoryEditable = true, OpeningStockEditable = false
+        };
+
     [Route("GET", "catalogue/products/{id}")]
     private CatalogueEditor EditProduct(Call call) =>
-        new(Setup, call.Value("id") == "new" ? null! : catalogue.GetValueOrDefault(call.Id("id")) ?? throw new Fail(404, "not_found", "No such product."));
+        new(Setup, call.Value("id") == "new" ? null! : Catalogued(products.FirstOrDefault(p => p.Id == call.Id("id")) ?? throw new Fail(404, "not_found", "No such product.")));
 
     [Route("POST", "catalogue/uploads")]
     private CatalogueUpload CatalogueFileUpload(Call call)
@@ -509,7 +548,8 @@ public sealed partial class ObbeLioServer
         var save = call.Read<CatalogueSave>();
         var v = save.Values;
         if (string.IsNullOrWhiteSpace(v.Name) || v.Price < 0) throw new Fail(422, "validation_failed", "Enter the product name and a price.");
-        var existing = id is null ? null : catalogue.GetValueOrDefault(id.Value) ?? throw new Fail(404, "not_found", "No such product.");
+        var row = id is null ? null : products.FirstOrDefault(p => p.Id == id) ?? throw new Fail(404, "not_found", "No such product.");
+        var existing = row is null ? null : Catalogued(row);
         if (existing is not null && save.Revision != existing.Revision) throw new Fail(409, "version_conflict", "Someone saved this product first.");
         var images = (existing?.Images ?? []).Where(i => !v.RemoveImageIds.Contains(i.Id)).ToList();
         foreach (var token in v.ImageUploads)
@@ -526,13 +566,14 @@ public sealed partial class ObbeLioServer
             Id = productId, Revision = revision, CanEdit = true, Name = v.Name.Trim(), Type = v.Type, Sku = v.Sku, Price = v.Price, UnitId = v.UnitId,
             CategoryId = v.CategoryId, SubCategoryId = v.SubCategoryId, Taxes = v.Taxes, HsnSacCode = v.HsnSacCode, Description = v.Description,
             PurchaseInformation = v.PurchaseInformation, PurchasePrice = v.PurchasePrice, AllowPurchase = v.AllowPurchase, TrackInventory = v.TrackInventory,
-            OpeningStock = v.OpeningStock, InventoryEditable = true, OpeningStockEditable = existing is null, Downloadable = v.Downloadable,
+            OpeningStock = existing is null ? v.OpeningStock : existing.OpeningStock, InventoryEditable = true, Downloadable = v.Downloadable,
             HasDownload = v.DownloadUpload is not null || existing?.HasDownload == true, Images = images, CustomFields = v.CustomFields
         };
         var category = categories.FirstOrDefault(c => c.Id.ToString(CultureInfo.InvariantCulture) == v.CategoryId)?.Name ?? "";
-        products.RemoveAll(p => p.Id == productId);
-        products.Add(new(productId, v.Name.Trim(), v.Sku, "", v.Price, v.TrackInventory ? v.OpeningStock ?? 0 : null, category, revision,
-            ImageUrl: images.FirstOrDefault(i => i.Cover)?.Url));
+        // An edit keeps the product's place on the list, its stock and its barcodes.
+        var entry = new ProductRow(productId, v.Name.Trim(), v.Sku, row?.Barcode ?? "", v.Price, v.TrackInventory ? row?.Stock ?? v.OpeningStock ?? 0 : null, category, revision,
+            row?.Barcodes, ImageUrl: images.FirstOrDefault(i => i.Cover)?.Url);
+        if (row is null) products.Add(entry); else products[products.IndexOf(row)] = entry;
         var saved = new CatalogueSaved(productId, revision, "Product saved.");
         productSaves[operation] = saved;
         return saved;

@@ -127,6 +127,35 @@ public class RetailTests
     }
 
     [Fact]
+    public async Task A_quote_beyond_stock_needs_a_manager_and_a_sale_on_credit_shows_on_the_customer_account()
+    {
+        var server = new ObbeLioServer();
+        var api = await Till(server);
+        RetailLine[] lines = [new(105, 7)];
+        var quote = await api.QuoteRetailAsync(lines, default);
+        Assert.Equal("manager_required", quote.Status);
+        Assert.Contains("has 6 in stock", quote.Message);
+        Assert.Equal("ready", (await api.QuoteRetailAsync([new(105, 6)], default)).Status);
+        // Recorded anyway on the customer's account, as the payment step sends it.
+        var sale = await api.CompleteRetailAsync(new RetailCheckoutRequest(quote.Quote, lines, "customer_credit", quote.Total, "", 501), Guid.NewGuid(), default);
+        var account = await api.RecordAsync("customers", 501, default);
+        Assert.Equal(sale.Total, Rules.RoundCash(Money.Amount(account.Record.Values, "account_balance")));
+    }
+
+    [Fact]
+    public async Task A_sale_detail_names_its_own_cashier_and_till()
+    {
+        var server = new ObbeLioServer();
+        var api = Harness.Api(server);
+        var device = await api.StartSignInAsync("Till 2", default);
+        server.ApproveDevice(device.UserCode, 8);
+        api.SetAccessToken((await api.PollSignInAsync(device.DeviceCode, default)).AccessToken);
+        await api.OpenRetailShiftAsync(2, 0m, default);
+        var sale = await api.RetailSaleAsync((await Sell(api, Guid.NewGuid())).Id, default);
+        Assert.Equal(("Ben Phiri", "Back till"), (sale.Cashier, sale.Terminal));
+    }
+
+    [Fact]
     public async Task A_sale_is_listed_with_its_detail_and_a_verified_pdf_receipt()
     {
         var server = new ObbeLioServer();
@@ -242,7 +271,7 @@ public class RetailTests
         var receipt = await Sell(api, Guid.NewGuid());
         var sale = await api.RetailSaleAsync(receipt.Id, default);
         var values = new Dictionary<string, object?> { ["reason"] = "Damaged bag", ["refund_method"] = "cash", ["refund_reference"] = null,
-            ["items"] = new[] { new RetailReturnLine(sale.Items[0].Id, 1) } };
+            ["items"] = new[] { new RetailReturnLine(sale.Items[0].Id, 1, Restock: true) } };
         var preview = await api.PreviewRetailReturnAsync(sale.Id, values, default);
         Assert.Equal(sale.Items[0].Total / 2, preview.Total);
         values["revision"] = preview.Revision;
@@ -254,8 +283,28 @@ public class RetailTests
         Assert.Equal(1m, after.Items[0].QuantityRefunded);
         Assert.Equal(preview.Total, Assert.Single(after.Returns).Total);
         Assert.Equal(shift.ExpectedCash - preview.Total, (await api.RetailShiftAsync(default)).Shift.ExpectedCash);
+        // Two sold, one returned to stock.
+        Assert.Equal(39m, Assert.Single((await api.ProductsAsync("MM-25", 1, default)).Data).Stock);
         // The same return against the preview's old revision is refused.
         Assert.Equal(409, await Status(api.RetailTaskAsync(new RetailTaskRequest("return", shift.Id, values, sale.Id), Guid.NewGuid(), default)));
+    }
+
+    [Fact]
+    public async Task A_cash_return_after_the_shift_closed_is_refused_and_leaves_the_sale_unchanged()
+    {
+        var server = new ObbeLioServer();
+        var api = await Till(server);
+        var sale = await api.RetailSaleAsync((await Sell(api, Guid.NewGuid())).Id, default);
+        var values = new Dictionary<string, object?> { ["reason"] = "Damaged bag", ["refund_method"] = "cash", ["refund_reference"] = null,
+            ["items"] = new[] { new RetailReturnLine(sale.Items[0].Id, 1, Restock: true) } };
+        var preview = await api.PreviewRetailReturnAsync(sale.Id, values, default);
+        (values["revision"], values["expected_total"]) = (preview.Revision, preview.Total);
+        var shift = (await api.RetailShiftAsync(default)).Shift.Id;
+        await api.RetailTaskAsync(new RetailTaskRequest("close", shift, new() { ["amount"] = 0m, ["reason"] = "" }), Guid.NewGuid(), default);
+        Assert.Equal(409, await Status(api.RetailTaskAsync(new RetailTaskRequest("return", 0, values, sale.Id), Guid.NewGuid(), default)));
+        var after = await api.RetailSaleAsync(sale.Id, default);
+        Assert.Equal((0m, 0), (after.Items[0].QuantityRefunded, after.Returns.Count));
+        Assert.Equal(38m, Assert.Single((await api.ProductsAsync("MM-25", 1, default)).Data).Stock);
     }
 
     [Fact]
@@ -315,5 +364,24 @@ public class RetailTests
         Assert.NotNull(Assert.Single((await api.ProductsAsync("RICE", 1, default)).Data).ImageUrl);
         await Assert.ThrowsAsync<ArgumentException>(() => api.UploadProductFileAsync(Guid.NewGuid(), "video", "a.mp4", "video/mp4", png, default));
         await Assert.ThrowsAsync<ArgumentException>(() => api.UploadProductFileAsync(Guid.NewGuid(), "image", "a.png", "image/png", [], default));
+    }
+
+    [Fact]
+    public async Task A_till_product_is_edited_in_the_stock_module_keeping_its_stock_and_barcodes()
+    {
+        var server = new ObbeLioServer();
+        var (api, _) = await Harness.SignedIn(server);
+        var stock = (await api.WorkspaceCatalogAsync(default)).Resources.Single(r => r.Module == "stock");
+        Assert.True(stock is { Key: "products", Permissions.Create: true });
+        var product = (await api.EditProductAsync(104, default)).Product;
+        Assert.False(product.OpeningStockEditable);
+        // The editor sends no opening stock for a saved product.
+        var values = new CatalogueProductValues { Name = "Sugar 2kg bag", Sku = product.Sku!, Price = 43.50m, UnitId = product.UnitId, CategoryId = product.CategoryId,
+            Taxes = product.Taxes, TrackInventory = true };
+        var saved = await api.SaveProductAsync(104, new CatalogueSave(values, product.Revision), Guid.NewGuid(), default);
+        var row = Assert.Single((await api.ProductsAsync("6001234500035", 1, default)).Data);
+        Assert.Equal(("Sugar 2kg bag", 43.50m, 12m, saved.Revision, "6001234500042"), (row.Name, row.Price, row.Stock, row.Version, Assert.Single(row.Barcodes!)));
+        Assert.Equal(409, await Status(api.SaveProductAsync(104, new CatalogueSave(values, product.Revision), Guid.NewGuid(), default)));
+        Assert.Equal(104, (await api.ConnectionsAsync("products", 104, default)).Id);
     }
 }
