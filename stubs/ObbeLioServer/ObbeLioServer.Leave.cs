@@ -40,6 +40,17 @@ public sealed partial class ObbeLioServer
         return receipt;
     }
 
+    /// <summary>A change whose operation was stopped before it arrived is refused, whichever route stopped it.</summary>
+    private void HrUnstopped(Call call)
+    {
+        if (call.Message.Headers.TryGetValues("Idempotency-Key", out var keys) && Guid.TryParse(keys.First(), out var id)
+            && (hrOperations.TryGetValue(id, out var receipt) && receipt.Cancelled || payrollStopped.Contains(id)))
+            throw new Fail(409, "operation_stopped", "This change was stopped and will not apply.");
+    }
+
+    /// <summary>The outcome of a write, whether the payroll routes or these recorded it; the payroll operation routes read both.</summary>
+    private bool RecordedOperation(Guid id, out PayrollReceipt receipt) => payrollOperations.TryGetValue(id, out receipt!) || hrOperations.TryGetValue(id, out receipt!);
+
     [Route("GET", "leave-ledger/operation/{id}")]
     [Route("GET", "employment/operation/{id}")]
     private PayrollReceipt HrOperation(Call call) => Guid.TryParse(call.Value("id"), out var id) && hrOperations.TryGetValue(id, out var receipt)
@@ -63,8 +74,9 @@ public sealed partial class ObbeLioServer
         new("napsa", "NAPSA contributions", "NAPSA", "payment", 10),
         new("wcfcb", "Workers' compensation return", "WCFCB", "filing", 28)
     ];
-    private static readonly (string Key, string Label, long PerEmployee)[] Remittances =
-        [("paye", "PAYE", 125_000), ("napsa_total", "NAPSA", 60_000), ("nhima_total", "NHIMA", 10_000), ("sdl_employer", "SDL", 5_000)];
+    /// <summary>Each remittance as a share of a payslip's gross pay, in basis points.</summary>
+    private static readonly (string Key, string Label, long BasisPoints)[] Remittances =
+        [("paye", "PAYE", 1_000), ("napsa_total", "NAPSA", 1_000), ("nhima_total", "NHIMA", 200), ("sdl_employer", "SDL", 50)];
     private readonly Dictionary<string, List<ComplianceEvidenceEntry>> complianceEvidence = [];
     private readonly Dictionary<string, List<ComplianceReconciliationRecord>> reconciliations = [];
 
@@ -100,6 +112,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "payroll/compliance-evidence")]
     private PayrollReceipt RecordEvidence(Call call)
     {
+        HrUnstopped(call);
         var item = Deadline(call.Text("resource_id"));
         if (call.Text("evidence_revision") != item.EvidenceRevision) throw new Fail(409, "stale_evidence", "This deadline changed. Reload the calendar.");
         if (call.Body.TryGetProperty("external_effect_confirmed", out var confirmed) && confirmed.ValueKind != JsonValueKind.True) throw new Fail(422, "validation_failed", "Confirm the acknowledgement.");
@@ -125,9 +138,11 @@ public sealed partial class ObbeLioServer
         if (!obligation.StartsWith(period + ":", StringComparison.Ordinal) || item.Action != "payment") throw new Fail(404, "not_found", "No such payment deadline.");
         var evidence = item.ActiveEvidence ?? throw new Fail(422, "no_evidence", "Record the authority acknowledgement first.");
         if (components.Count == 0 || components.Any(c => Remittances.All(r => r.Key != c))) throw new Fail(422, "validation_failed", "Choose the statutory amounts.");
-        var payslips = employees.Count(e => e.PayrollStatus == "ready");
-        var lines = Remittances.Where(r => components.Contains(r.Key)).Select(r => new PayslipLine(r.Label, HrMoney(r.PerEmployee * payslips), null)).ToList();
-        var payroll = Remittances.Where(r => components.Contains(r.Key)).Sum(r => r.PerEmployee) * payslips;
+        // The period's approved payslips, or on the paid basis only those paid.
+        var gross = slips.Where(s => s.Period == period && (basis == "paid_month" ? s.Status == "paid" : s.Status is "locked" or "paid")).Select(s => (long)(s.Gross * 100)).ToList();
+        var payslips = gross.Count;
+        var lines = Remittances.Where(r => components.Contains(r.Key)).Select(r => new PayslipLine(r.Label, HrMoney(gross.Sum(g => g * r.BasisPoints / 10_000)), null)).ToList();
+        var payroll = Remittances.Where(r => components.Contains(r.Key)).Sum(r => gross.Sum(g => g * r.BasisPoints / 10_000));
         var acknowledged = evidence.Detail.TryGetProperty("amount_minor", out var a) && a.TryGetInt64(out var minor) ? minor : 0;
         var sorted = components.Order(StringComparer.Ordinal).ToList();
         var revision = HrDigest(obligation, basis, string.Join(",", sorted), evidence.Id, payroll);
@@ -149,6 +164,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "payroll/compliance-reconciliation")]
     private PayrollReceipt SaveReconciliation(Call call)
     {
+        HrUnstopped(call);
         var components = call.Body.TryGetProperty("components", out var c) && c.ValueKind == JsonValueKind.Array ? c.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : [];
         var review = Reconcile(call.Text("period"), call.Text("obligation_id"), call.Text("basis"), components);
         if (call.Text("revision") != review.Revision || review.SavedCurrent) throw new Fail(409, "stale_reconciliation", "Compare the amounts again.");
@@ -177,11 +193,16 @@ public sealed partial class ObbeLioServer
         public long Id, EmployeeId, TypeId;
         public string PolicyKey = "", OpenedOn = "";
         public int Revision = 1;
+        public bool Active = true;
+        public string? AccruedUntil;
+        public long? AutomationActorId;
         public List<LeavePosting> Postings = [];
     }
     private readonly List<LeaveChoice> leaveTypes = [new(1, "Annual leave"), new(2, "Sick leave")];
     private readonly List<LeaveChoice> leavePacks = [new(5, "Zambia employment pack 2024")];
     private readonly List<LeavePolicyChoice> leavePolicies = [new("annual-24", "Annual leave · 24 days")];
+    /// <summary>The days a year each policy earns, in thousandths of a day.</summary>
+    private readonly Dictionary<string, long> leavePolicyYearMilli = new() { ["annual-24"] = 24_000 };
     /// <summary>The most a leave year can carry into the next, in thousandths of a day.</summary>
     public long LeaveCarryCapMilli { get; set; } = 5_000;
     private List<LeaveAccount>? leaveAccounts;
@@ -194,12 +215,22 @@ public sealed partial class ObbeLioServer
     private LeaveAccount Account(long id) => LeaveAccounts.SingleOrDefault(a => a.Id == id) ?? throw new Fail(404, "not_found", "No such leave account.");
     private static long Balance(LeaveAccount account, Func<DateOnly, bool> counted) => account.Postings.Where(p => counted(HrDate(p.Date))).Sum(p => p.UnitsMilli);
 
+    /// <summary>An opening under review: its opening quota and the approved absences since the opening date, which activation links.</summary>
+    private LeaveReconciliation? LeaveSource(LeaveAccount account)
+    {
+        if (account.Active) return null;
+        var absences = leaveRequests.Where(r => r.EmployeeId == account.EmployeeId && r.TypeId == account.TypeId && r.Status == "approved" && HrDate(r.Until) >= HrDate(account.OpenedOn))
+            .Select(r => J(new { id = r.Id, from = r.From, until = r.Until, duration = r.Duration })).ToList();
+        return new(HrDigest(account.Id, string.Join(",", absences.Select(a => a.GetRawText()))),
+            J(new { on = account.OpenedOn, units_milli = account.Postings[0].UnitsMilli }), absences);
+    }
+
     [Route("GET", "leave-ledger")]
     private LeaveAccountIndex LeaveLedger(Call call)
     {
         var found = LeaveAccounts.Where(a => HrEmployee(a.EmployeeId).Name.Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase)).ToList();
         var rows = found.Skip((call.Page - 1) * 20).Take(20).Select(a => new LeaveAccountRow(a.Id, a.EmployeeId, leaveTypes.Single(t => t.Id == a.TypeId).Name,
-            a.PolicyKey, a.OpenedOn, a.Revision, true, null, null)).ToList();
+            a.PolicyKey, a.OpenedOn, a.Revision, a.Active, a.AccruedUntil, null)).ToList();
         return new(true, call.Page, Math.Max(1, (found.Count + 19) / 20), found.Count, employees.Select(e => new LeavePerson(e.Id, e.Name, e.Code)).ToList(), rows, leaveTypes, leavePacks);
     }
 
@@ -213,20 +244,21 @@ public sealed partial class ObbeLioServer
         // Approved leave after the date is already spoken for.
         var scheduled = leaveRequests.Where(r => r.EmployeeId == account.EmployeeId && r.TypeId == account.TypeId && r.Status == "approved")
             .Sum(r => HrWorkdays(HrDate(r.From), HrDate(r.Until)).Count(d => d > on) * (r.Duration == "full_day" ? 1000L : 500L));
+        // History pages run from the newest entry back.
         return new(account.Id, account.EmployeeId, account.TypeId, account.PolicyKey, account.Revision, HrDigest(account.Id, account.Revision),
-            account.Postings.Skip((page - 1) * 10).Take(10).ToList(), new(HrText(on), balance, balance - scheduled), true, HrText(HrToday), null!, null!, null,
-            null!, true, page, Math.Max(1, (account.Postings.Count + 9) / 10), account.Postings.Count);
+            Enumerable.Reverse(account.Postings).Skip((page - 1) * 10).Take(10).ToList(), new(HrText(on), balance, balance - scheduled), account.Active, account.AccruedUntil!,
+            null!, null!, account.AutomationActorId, LeaveSource(account)!, true, page, Math.Max(1, (account.Postings.Count + 9) / 10), account.Postings.Count);
     }
 
-    [Route("GET", "leave-ledger/accounts/{id}/year-end")]
-    private LeaveYearEndReview LeaveYearEnd(Call call)
+    private LeaveYearEndReview YearEnd(LeaveAccount account, DateOnly on)
     {
-        var account = Account(call.Id("id"));
-        var on = HrDate(call.Q("on"));
         var unused = Balance(account, d => d < on);
         var carry = Math.Clamp(unused, 0, LeaveCarryCapMilli);
         return new(account.Id, account.Revision, HrText(on), unused, carry, Math.Max(0, unused - carry), null!, HrDigest(account.Id, account.Revision, on, unused));
     }
+
+    [Route("GET", "leave-ledger/accounts/{id}/year-end")]
+    private LeaveYearEndReview LeaveYearEnd(Call call) => YearEnd(Account(call.Id("id")), HrDate(call.Q("on")));
 
     [Route("GET", "leave-ledger/policies")]
     private LeavePolicyChoices LeavePolicies(Call call) => new(leavePacks.Any(p => p.Id == long.Parse(call.Q("pack", "0"))) ? leavePolicies : []);
@@ -234,14 +266,78 @@ public sealed partial class ObbeLioServer
     [Route("POST", "leave-ledger/commands")]
     private PayrollReceipt LeaveCommand(Call call)
     {
-        if (call.Text("operation") != "adjust") throw new Fail(422, "unsupported", "This leave change is not available.");
-        var account = Account(HrLong(call, "account_id"));
-        if (HrLong(call, "revision") != account.Revision) throw new Fail(409, "stale_account", "This leave account changed. Reload it.");
-        var units = HrLong(call, "units_milli");
-        if (units == 0 || string.IsNullOrWhiteSpace(call.Text("reason"))) throw new Fail(422, "validation_failed", "Enter the days and a reason.");
-        account.Postings.Add(new(NextId(), "adjustment", HrText(HrDate(call.Text("effective_date"))), units, "manual", call.Text("reason"), null, true));
+        HrUnstopped(call);
+        var reason = call.Text("reason");
+        if (call.Text("kind") == "open")
+        {
+            // A new account under the chosen policy; it stays under review until it is activated.
+            var (person, type, on, units) = (HrEmployee(HrLong(call, "employee_id")).Id, HrLong(call, "type_id"), HrDate(call.Text("on")), HrLong(call, "amount"));
+            if (leaveTypes.All(t => t.Id != type) || leavePacks.All(p => p.Id != HrLong(call, "pack_id")) || leavePolicies.All(p => p.Key != call.Text("policy_key")))
+                throw new Fail(422, "validation_failed", "Choose a leave type, a pack and one of its policies.");
+            if (units < 0 || string.IsNullOrWhiteSpace(reason)) throw new Fail(422, "validation_failed", "Enter the opening days and a reason.");
+            if (LeaveAccounts.Any(a => a.EmployeeId == person && a.TypeId == type)) throw new Fail(409, "account_exists", "This employee already has this leave account.");
+            LeaveAccounts.Add(new() { Id = NextId(), EmployeeId = person, TypeId = type, PolicyKey = call.Text("policy_key"), OpenedOn = HrText(on), Active = false,
+                Postings = [new(NextId(), "opening", HrText(on), units, "opening", reason, null)] });
+            return HrDone(call, "The leave opening was saved. Activate it once its scheduled absences are checked.");
+        }
+        var closing = call.Text("kind") == "year_end";
+        var account = Account(HrLong(call, closing ? "id" : "account_id"));
+        if (HrLong(call, closing ? "db_revision" : "revision") != account.Revision) throw new Fail(409, "stale_account", "This leave account changed. Reload it.");
+        if (string.IsNullOrWhiteSpace(reason) && call.Text("operation") != "accrue") throw new Fail(422, "validation_failed", "Enter a reason.");
+        string message;
+        switch (closing ? "year_end" : call.Text("operation"))
+        {
+            case "adjust":
+                var units = HrLong(call, "units_milli");
+                if (units == 0) throw new Fail(422, "validation_failed", "Enter the days and a reason.");
+                account.Postings.Add(new(NextId(), "adjustment", HrText(HrDate(call.Text("effective_date"))), units, "manual", reason, null, true));
+                message = "The leave adjustment was recorded.";
+                break;
+            case "activate":
+                if (account.Active) throw new Fail(422, "invalid_transition", "This leave ledger is already active.");
+                if (call.Text("expected_source_revision") != LeaveSource(account)!.SourceRevision) throw new Fail(409, "stale_reconciliation", "The scheduled absences changed. Reload the account.");
+                if (!call.Body.TryGetProperty("confirmed_selected_absences", out var confirmed) || confirmed.ValueKind != JsonValueKind.True)
+                    throw new Fail(422, "validation_failed", "Confirm the opening balance against the scheduled absences.");
+                account.Active = true;
+                message = "The leave ledger is active.";
+                break;
+            case "accrue":
+                // The policy's days a year, earned day by day over the dates asked for (the end is exclusive).
+                var (from, until) = (HrDate(call.Text("from")), HrDate(call.Text("until")));
+                if (!account.Active || until <= from) throw new Fail(422, "validation_failed", "Choose dates on an active ledger; the end comes after the start.");
+                if (account.AccruedUntil is { } done && from < HrDate(done)) throw new Fail(409, "already_accrued", "Accrual already runs to " + done + ".");
+                var earned = leavePolicyYearMilli.GetValueOrDefault(account.PolicyKey) * (until.DayNumber - from.DayNumber) / 365;
+                account.Postings.Add(new(NextId(), "accrual", HrText(until.AddDays(-1)), earned, "accrual", HrText(from) + " to " + HrText(until), null));
+                account.AccruedUntil = HrText(until);
+                message = "Accrual added " + (earned / 1000m).ToString("0.###", CultureInfo.InvariantCulture) + " days.";
+                break;
+            case "take_automation":
+                account.AutomationActorId = call.Session!.User.Id;
+                message = "Accrual for this account now runs under your account.";
+                break;
+            case "reverse":
+                var index = account.Postings.FindIndex(p => p.Id == HrLong(call, "entry_id") && p.CanReverse);
+                if (index < 0) throw new Fail(422, "not_reversible", "Only a manual entry that stands can be reversed.");
+                var entry = account.Postings[index];
+                account.Postings[index] = entry with { CanReverse = false };
+                account.Postings.Add(new(NextId(), "reversal", HrText(HrDate(call.Text("effective_date"))), -entry.UnitsMilli, "manual", reason, entry.Id));
+                message = "The entry was reversed.";
+                break;
+            case "year_end":
+                // The close carries what the review allows and forfeits the rest on the old year's last day.
+                var review = YearEnd(account, HrDate(call.Text("on")));
+                if (call.Text("review_revision") != review.ReviewRevision) throw new Fail(409, "stale_review", "Review the leave year again.");
+                var last = HrText(HrDate(review.On).AddDays(-1));
+                if (account.Postings.Any(p => p.Kind == "year_end" && p.Date == last)) throw new Fail(409, "already_closed", "This leave year is already closed.");
+                if (review.ForfeitedUnitsMilli > 0 && !(call.Body.TryGetProperty("forfeit_carryover", out var forfeit) && forfeit.ValueKind == JsonValueKind.True))
+                    throw new Fail(422, "validation_failed", "Confirm the days that expire at close.");
+                account.Postings.Add(new(NextId(), "year_end", last, -review.ForfeitedUnitsMilli, "year_end", reason, null));
+                message = "The leave year was closed: " + (review.CarryUnitsMilli / 1000m).ToString("0.###", CultureInfo.InvariantCulture) + " days carried.";
+                break;
+            default: throw new Fail(422, "unsupported", "This leave change is not available.");
+        }
         account.Revision++;
-        return HrDone(call, "The leave adjustment was recorded.");
+        return HrDone(call, message);
     }
 
     // Leave requests.
@@ -280,6 +376,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "leave-ledger/requests/commands")]
     private PayrollReceipt LeaveRequestCommand(Call call)
     {
+        HrUnstopped(call);
         var action = call.Text("action");
         if (action == "request")
         {
@@ -315,6 +412,9 @@ public sealed partial class ObbeLioServer
     }
     private readonly List<LeavePlanRecord> leavePlans = [];
     private readonly List<LeaveBlackout> blackouts = [];
+    /// <summary>The department and branch a blackout is kept to, by name; null stands for all.</summary>
+    private readonly Dictionary<long, (string? Department, string? Branch)> blackoutScopes = [];
+    private List<LeavePlanningLookupChoice> LeaveDepartments => employees.Select(e => e.Department).Distinct().Select((name, i) => new LeavePlanningLookupChoice(i + 1, name)).ToList();
 
     private LeavePlanReview ReviewPlan(LeavePlanInput input)
     {
@@ -324,7 +424,8 @@ public sealed partial class ObbeLioServer
         var days = HrWorkdays(HrDate(input.From), HrDate(input.Until)).ToList();
         if (days.Count == 0) throw new Fail(422, "no_workdays", "Choose dates that include a working day.");
         var each = input.Duration == "full_day" ? 1000L : 500L;
-        var issues = days.SelectMany(d => blackouts.Where(b => b.Status == "active" && HrDate(b.From) <= d && d < HrDate(b.Until))
+        var issues = days.SelectMany(d => blackouts.Where(b => b.Status == "active" && HrDate(b.From) <= d && d < HrDate(b.Until)
+            && blackoutScopes[b.Id] is var (department, branch) && (department ?? person.Department) == person.Department && (branch ?? person.Branch) == person.Branch)
             .Select(b => new LeavePlanningIssue("blackout", "Blackout: " + b.Reason, HrText(d)))).ToList();
         var capacity = days.ToDictionary(HrText, d =>
         {
@@ -342,7 +443,7 @@ public sealed partial class ObbeLioServer
     {
         var plans = Enumerable.Reverse(leavePlans).ToList();
         var blackoutPage = Math.Max(1, int.TryParse(call.Q("blackouts_page"), out var p) ? p : 1);
-        var departments = employees.Select(e => e.Department).Distinct().Select((name, i) => new LeavePlanningLookupChoice(i + 1, name)).ToList();
+        var departments = LeaveDepartments;
         var branches = call.Session!.Company.Branches.Select((name, i) => new LeavePlanningLookupChoice(i + 1, name)).ToList();
         return new(call.Page, Math.Max(1, (plans.Count + 19) / 20), plans.Count, plans.Skip((call.Page - 1) * 20).Take(20).Select(r =>
         {
@@ -359,11 +460,16 @@ public sealed partial class ObbeLioServer
     [Route("POST", "leave-ledger/plans/commands")]
     private PayrollReceipt LeavePlanCommand(Call call)
     {
+        HrUnstopped(call);
         if (call.Text("kind") == "blackout")
         {
             var (from, until) = (HrDate(call.Text("from")), HrDate(call.Text("until")));
             if (until <= from || string.IsNullOrWhiteSpace(call.Text("reason"))) throw new Fail(422, "validation_failed", "The end date comes after the start, and a reason is needed.");
-            blackouts.Add(new(NextId(), 1, HrText(from), HrText(until), "active", call.Text("reason"), true));
+            string? Scope(string name, IReadOnlyList<string> names) => call.Body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)
+                ? names.ElementAtOrDefault((int)n - 1) ?? throw new Fail(422, "validation_failed", "Choose a listed department and branch.") : null;
+            var id = NextId();
+            blackoutScopes[id] = (Scope("department_id", LeaveDepartments.Select(d => d.Name).ToList()), Scope("branch_id", call.Session!.Company.Branches));
+            blackouts.Add(new(id, 1, HrText(from), HrText(until), "active", call.Text("reason"), true));
             return HrDone(call, "The blackout period was saved.");
         }
         if (call.Text("operation") == "archive_blackout")
@@ -448,6 +554,7 @@ public sealed partial class ObbeLioServer
     [Route("POST", "employment/commands")]
     private PayrollReceipt EmploymentCommand(Call call)
     {
+        HrUnstopped(call);
         if (call.Body.TryGetProperty("review_revision", out var revision))
         {
             var review = ReviewCase(call.Body);
@@ -494,7 +601,7 @@ public sealed partial class ObbeLioServer
     private WorkIdEmployee WorkIdPerson(long id)
     {
         var person = HrEmployee(id);
-        return new(person.Id, person.Name, person.Code, person.Department);
+        return new(person.Id, person.Name, person.Code);
     }
 
     [Route("GET", "work-ids")]

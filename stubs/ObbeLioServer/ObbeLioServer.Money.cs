@@ -2,7 +2,7 @@
 // request as a quote, takes a confirmed quote with the payment password as a command under its
 // operation id, and keeps the resulting batches, fundings and withdrawals. It moves no money: a
 // payment stays unsent until the test's own call (SendPayment) sends it, and an unsent one can be
-// cancelled.
+// cancelled. The wallet balances follow the settled movements, with unsent payments reserved.
 using ObbeLio.Core;
 
 namespace ObbeLio.Stubs;
@@ -17,8 +17,8 @@ public sealed partial class ObbeLioServer
     /// <summary>The fee Dalnomex Pay charges per payment sent out.</summary>
     public decimal TransferFee { get; set; } = 2.50m;
 
-    private readonly DalnomexBalance salaryMoney = new(48000m, 0m, 0m, false, true);
-    private readonly DalnomexBalance retailMoney = new(12500m, 0m, 0m, false, true);
+    /// <summary>What the salary and retail wallets held before any movement here.</summary>
+    private readonly (decimal Salary, decimal Retail) openingMoney = (48000m, 12500m);
     private readonly List<(DalnomexSlip Slip, string Destination)> readySlips =
     [
         (new(501, "Chanda Mwale", "2025-06", 5200m), "Airtel · 0971234501"),
@@ -40,12 +40,25 @@ public sealed partial class ObbeLioServer
         }
     }
 
+    /// <summary>A wallet from its settled movements; money on its way out is reserved, money on its way in pending.</summary>
+    private static DalnomexBalance Wallet(decimal opening, IEnumerable<(decimal Amount, string State)> movements)
+    {
+        var all = movements.ToList();
+        var reserved = -all.Where(m => m.Amount < 0 && m.State is "PENDING" or "AWAITING_APPROVAL").Sum(m => m.Amount);
+        return new(opening + all.Where(m => m.State == "SETTLED").Sum(m => m.Amount) - reserved, reserved, all.Where(m => m.Amount > 0 && m.State == "PENDING").Sum(m => m.Amount), false, true);
+    }
+
+    /// <summary>Payslips that no standing salary payment holds.</summary>
+    private List<(DalnomexSlip Slip, string Destination)> UnpaidSlips => readySlips.Where(s => !batches.Any(b => b.State != "CANCELLED" && b.Items.Any(i => i.Id == s.Slip.Id))).ToList();
+
     [Route("GET", "dalnomex-pay")]
-    private DalnomexWorkspace MoneyWorkspace(Call call) => new(true, "APPROVED", new(true, true, true, true, true, true), salaryMoney, retailMoney,
+    private DalnomexWorkspace MoneyWorkspace(Call call) => new(true, "APPROVED", new(true, true, true, true, true, true),
+        Wallet(openingMoney.Salary, fundings.Select(f => (f.Amount, f.State)).Concat(batches.Select(b => (-b.Total, b.State)))),
+        Wallet(openingMoney.Retail, withdrawals.Select(w => (-w.Total, w.State))),
         fundings.AsEnumerable().Reverse().ToList(),
         batches.AsEnumerable().Reverse().Select(b => new DalnomexBatchSummary(b.Id, b.Reference, Now.ToString("yyyy-MM-dd"))).ToList(),
         withdrawals.AsEnumerable().Reverse().ToList(),
-        readySlips.Select(s => s.Slip).ToList(), "", "");
+        UnpaidSlips.Select(s => s.Slip).ToList(), "", "");
 
     [Route("POST", "dalnomex-pay/quote")]
     private DalnomexReview PriceMoney(Call call)
@@ -58,8 +71,8 @@ public sealed partial class ObbeLioServer
         {
             "fund" => [(0, transfer(0m))],
             "withdraw" => [(0, transfer(TransferFee))],
-            "salary" => request.Slips is { Count: > 0 } slips && slips.All(id => readySlips.Any(s => s.Slip.Id == id))
-                ? readySlips.Where(s => slips.Contains(s.Slip.Id)).Select(s => (s.Slip.Id, new DalnomexReviewItem(s.Slip.Name, s.Slip.Net, TransferFee, s.Destination))).ToList()
+            "salary" => request.Slips is { Count: > 0 } slips && slips.All(id => UnpaidSlips.Any(s => s.Slip.Id == id))
+                ? UnpaidSlips.Where(s => slips.Contains(s.Slip.Id)).Select(s => (s.Slip.Id, new DalnomexReviewItem(s.Slip.Name, s.Slip.Net, TransferFee, s.Destination))).ToList()
                 : throw new Fail(422, "validation_failed", "Choose payslips that are ready for payment."),
             "WITHDRAWAL" => withdrawals.SingleOrDefault(w => w.Id == request.Id && w.CanApprove) is { } w
                 ? [(w.Id, new DalnomexReviewItem(w.AccountName, w.Net, w.Fee, w.Destination))] : throw new Fail(422, "not_approvable", "This withdrawal cannot be approved."),
@@ -105,7 +118,6 @@ public sealed partial class ObbeLioServer
                 var state = payNow ? "PENDING" : "AWAITING_APPROVAL";
                 batches.Add(new(id, 0, "PAY-" + id, state, 1, "", net, fee, net + fee,
                     quote.Items.Select(i => new DalnomexPaymentItem(i.Id, i.Item.Name, i.Item.Net, i.Item.Fee, i.Item.Destination, state)).ToList(), !payNow));
-                readySlips.RemoveAll(s => quote.Items.Any(i => i.Id == s.Slip.Id));
                 op = new(quote.Action, "batch", id, "PAY-" + id, payNow);
                 break;
             default:

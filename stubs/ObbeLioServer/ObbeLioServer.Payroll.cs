@@ -95,14 +95,14 @@ public sealed partial class ObbeLioServer
 
     [Route("GET", "payroll/operation/{operation}")]
     private PayrollReceipt PayrollOperation(Call call) =>
-        payrollOperations.TryGetValue(PayrollOperationId(call.Value("operation")), out var done) ? done with { Confirmed = true } : new("No change has arrived with this operation.", false);
+        RecordedOperation(PayrollOperationId(call.Value("operation")), out var done) ? done with { Confirmed = true } : new("No change has arrived with this operation.", false);
 
     /// <summary>Stopping an operation that never arrived makes sure it never applies; a completed one stays.</summary>
     [Route("POST", "payroll/operation/{operation}")]
     private PayrollReceipt StopPayrollOperation(Call call)
     {
         var operation = PayrollOperationId(call.Value("operation"));
-        if (payrollOperations.TryGetValue(operation, out var done)) return done with { Confirmed = true };
+        if (RecordedOperation(operation, out var done)) return done with { Confirmed = true };
         payrollStopped.Add(operation);
         return new("The change was payrollStopped before it applied.", true, true);
     }

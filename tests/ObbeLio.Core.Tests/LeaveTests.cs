@@ -18,6 +18,11 @@ public class LeaveTests
     public async Task Compliance_calendar_records_evidence_reconciles_and_reminds()
     {
         var (_, api) = await SignedIn(2025, 3, 20);
+        // The payroll home prepares February and locks its payslips, which the reconciliation totals.
+        var month = await api.PayrollWorkspaceAsync("2025-02", "", 1, default);
+        await api.PayrollWriteAsync("prepare-month", new { period = "2025-02", employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision }, Guid.NewGuid(), default);
+        var prepared = (await api.PayrollWorkspaceAsync("2025-02", "", 1, default)).Payslips.Select(p => p.Id).ToArray();
+        await api.PayrollWriteAsync("payslip-state", new { payslip_ids = prepared, status = "locked" }, Guid.NewGuid(), default);
         var calendar = await api.ComplianceCalendarAsync("2025-02", default);
         var paye = calendar.Items.Single(i => i.Key == "paye");
         Assert.Equal(("2025-03-10", "overdue", "payment"), (paye.DueOn, paye.Status, paye.Action));
@@ -41,13 +46,14 @@ public class LeaveTests
         Assert.False((await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all[..2], default)).Complete);
         var review = await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all, default);
         Assert.True(review.Complete && review.AcknowledgementCurrent && !review.SavedCurrent);
-        Assert.Equal(("4,000.00", "5,000.00", "1,000.00", 4), (review.PayrollTotal, review.AcknowledgedTotal, review.Difference, review.Metrics.Count));
+        Assert.Equal(("6,075.00", "5,000.00", "-1,075.00", 4, 2), (review.PayrollTotal, review.AcknowledgedTotal, review.Difference, review.Metrics.Count, review.PayslipCount));
+        Assert.Equal(0, (await api.ComplianceReconciliationAsync("2025-02", paye.Id, "paid_month", all, default)).PayslipCount);
         await api.PayrollWriteAsync("compliance-reconciliation", new
         {
             review.Period, review.ObligationId, review.Components, review.Basis, review.Revision, review.LatestId, Reason = "Statement checked", Confirmed = true
         }, Guid.NewGuid(), default);
         var history = await api.ComplianceReconciliationHistoryAsync("2025-02", paye.Id, default);
-        Assert.Equal(("Statement checked", "1,000.00"), (Assert.Single(history.Items).Reason, history.Items[0].Difference));
+        Assert.Equal(("Statement checked", "-1,075.00"), (Assert.Single(history.Items).Reason, history.Items[0].Difference));
         Assert.True((await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all, default)).SavedCurrent);
 
         var reminders = await api.ComplianceRemindersAsync(1, default);
@@ -79,6 +85,95 @@ public class LeaveTests
 
         var yearEnd = await api.LeaveYearEndAsync(account.Id, "2025-07-01", default);
         Assert.Equal((9_500L, 5_000L, 4_500L, account.Revision), (yearEnd.BalanceUnitsMilli, yearEnd.CarryUnitsMilli, yearEnd.ForfeitedUnitsMilli, yearEnd.Revision));
+        // LeaveYearEndForm.Payload closes the reviewed year: the carry stays, the rest expires.
+        object close = new { kind = "year_end", account.Id, db_revision = yearEnd.Revision, on = yearEnd.On, review_revision = yearEnd.ReviewRevision, forfeit_carryover = true, reason = "Year closed" };
+        await api.LeaveCommandAsync(close, Guid.NewGuid(), default);
+        account = await api.LeaveAccountAsync(row.Id, "2025-07-01", default);
+        Assert.Equal(5_000, account.Balance.BalanceUnitsMilli);
+        // The history's first page holds the newest entries.
+        Assert.Equal(("year_end", "2025-06-30", -4_500L), (account.History[0].Kind, account.History[0].Date, account.History[0].UnitsMilli));
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.LeaveCommandAsync(close, Guid.NewGuid(), default))).StatusCode);
+    }
+
+    /// <summary>LeaveOpeningForm.Payload for Natasha Tembo's annual leave, with the one policy the pack offers.</summary>
+    private static async Task<LeaveAccountDetail> Opened(ObbeLioApi api)
+    {
+        var index = await api.LeaveAccountsAsync("", 1, default);
+        var policy = Assert.Single((await api.LeavePoliciesAsync(index.Packs[0].Id, "2025-06-01", default)).Policies);
+        await api.LeaveCommandAsync(new
+        {
+            kind = "open", employee_id = index.People.Single(p => p.Name == "Natasha Tembo").Id, type_id = index.LeaveTypes[0].Id, pack_id = index.Packs[0].Id,
+            policy_key = policy.Key, on = "2025-06-01", amount = PolicyTermValues.Number("3.5", 3), reason = "Migrated from paper"
+        }, Guid.NewGuid(), default);
+        var row = Assert.Single((await api.LeaveAccountsAsync("Natasha", 1, default)).Accounts);
+        return await api.LeaveAccountAsync(row.Id, "2025-06-16", default);
+    }
+
+    [Fact]
+    public async Task New_leave_opening_opens_an_account_under_review()
+    {
+        var (_, api) = await SignedIn();
+        var opened = await Opened(api);
+        Assert.Equal((3_500L, false, "annual-24"), (opened.Balance.BalanceUnitsMilli, opened.Active, opened.PolicyKey));
+        Assert.NotNull(opened.Reconciliation);
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Opened(api))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Activate_ledger_links_the_reconciled_absences()
+    {
+        var (_, api) = await SignedIn();
+        var opened = await Opened(api);
+        // As LeaveActivate sends it.
+        object activate(string source) => new
+        {
+            operation = "activate", accountId = opened.Id, revision = opened.Revision, expectedSourceRevision = source, confirmedSelectedAbsences = true, reason = "Checked"
+        };
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.LeaveCommandAsync(activate("old"), Guid.NewGuid(), default))).StatusCode);
+        await api.LeaveCommandAsync(activate(opened.Reconciliation.SourceRevision), Guid.NewGuid(), default);
+        var active = await api.LeaveAccountAsync(opened.Id, "2025-06-16", default);
+        Assert.True(active.Active);
+        Assert.Null(active.Reconciliation);
+    }
+
+    [Fact]
+    public async Task Check_accrual_earns_the_policy_days_once()
+    {
+        var (_, api) = await SignedIn();
+        var account = await api.LeaveAccountAsync((await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts[0].Id, "2025-06-16", default);
+        // As LeaveAccrue sends it: 30 days of a 24-day year.
+        object accrue(int revision) => new { operation = "accrue", accountId = account.Id, revision, from = "2025-06-01", until = "2025-07-01" };
+        await api.LeaveCommandAsync(accrue(account.Revision), Guid.NewGuid(), default);
+        var after = await api.LeaveAccountAsync(account.Id, "2025-06-30", default);
+        Assert.Equal((13_972L, "2025-07-01"), (after.Balance.BalanceUnitsMilli, after.AccruedUntil));
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.LeaveCommandAsync(accrue(after.Revision), Guid.NewGuid(), default))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Use_my_account_makes_the_user_the_accrual_owner()
+    {
+        var (_, api) = await SignedIn();
+        var account = await api.LeaveAccountAsync((await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts[0].Id, "2025-06-16", default);
+        Assert.Null(account.AutomationActorId);
+        // As LeaveTakeAutomation sends it.
+        await api.LeaveCommandAsync(new { operation = "take_automation", accountId = account.Id, revision = account.Revision, reason = "Covering HR" }, Guid.NewGuid(), default);
+        Assert.NotNull((await api.LeaveAccountAsync(account.Id, "2025-06-16", default)).AutomationActorId);
+    }
+
+    [Fact]
+    public async Task Reverse_undoes_a_manual_entry_once()
+    {
+        var (_, api) = await SignedIn();
+        var id = (await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts[0].Id;
+        var account = await api.LeaveAccountAsync(id, "2025-06-16", default);
+        await api.LeaveCommandAsync(new { operation = "adjust", accountId = id, revision = account.Revision, effectiveDate = "2025-06-02", unitsMilli = 2_000L, reason = "Overtime" }, Guid.NewGuid(), default);
+        account = await api.LeaveAccountAsync(id, "2025-06-16", default);
+        var entry = Assert.Single(account.History, p => p.CanReverse);
+        // As LeaveReverse sends it.
+        await api.LeaveCommandAsync(new { operation = "reverse", accountId = id, revision = account.Revision, entryId = entry.Id, effectiveDate = "2025-06-16", reason = "Entered twice" }, Guid.NewGuid(), default);
+        account = await api.LeaveAccountAsync(id, "2025-06-16", default);
+        Assert.Equal((12_000L, entry.Id), (account.Balance.BalanceUnitsMilli, account.History[0].ReversalOf));
+        Assert.DoesNotContain(account.History, p => p.CanReverse);
     }
 
     [Fact]
@@ -89,6 +184,33 @@ public class LeaveTests
         Assert.False((await api.LeaveOperationAsync(unsent, false, default)).Confirmed);
         var stopped = await api.LeaveOperationAsync(unsent, true, default);
         Assert.True(stopped.Confirmed && stopped.Cancelled);
+        // The stopped change arriving later is refused.
+        var account = await api.LeaveAccountAsync((await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts[0].Id, "2025-06-16", default);
+        object adjust = new { operation = "adjust", accountId = account.Id, revision = account.Revision, effectiveDate = "2025-06-02", unitsMilli = 1_000L, reason = "Late" };
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.LeaveCommandAsync(adjust, unsent, default))).StatusCode);
+        Assert.Equal(12_000, (await api.LeaveAccountAsync(account.Id, "2025-06-16", default)).Balance.BalanceUnitsMilli);
+    }
+
+    [Fact]
+    public async Task Compliance_writes_are_checked_and_stopped_through_the_payroll_operation()
+    {
+        var (_, api) = await SignedIn(2025, 3, 20);
+        var paye = (await api.ComplianceCalendarAsync("2025-02", default)).Items.Single(i => i.Key == "paye");
+        object evidence = new
+        {
+            period_start = "2025-02", resource_id = paye.Id, mode = "record", evidence_revision = paye.EvidenceRevision, expected_source_digest = paye.SourceDigest,
+            acknowledged_at = "2025-03-09", reference_number = "ZRA-2", payment_acknowledged_fen = 100L, reason = "Portal", superseded_evidence_id = (long?)null, external_effect_confirmed = true
+        };
+        // ResolvePayrollPending: "Stop" on a write that never arrived holds, so it is refused later.
+        var unsent = Guid.NewGuid();
+        Assert.True((await api.CancelPayrollOperationAsync(unsent, default)).Cancelled);
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => api.PayrollWriteAsync("compliance-evidence", evidence, unsent, default))).StatusCode);
+        // "Check result" on a recorded write finds it.
+        var sent = Guid.NewGuid();
+        await api.PayrollWriteAsync("compliance-evidence", evidence, sent, default);
+        var check = await api.PayrollOperationAsync(sent, default);
+        Assert.Equal((true, "The acknowledgement was recorded."), (check.Confirmed, check.Message));
+        Assert.False((await api.CancelPayrollOperationAsync(sent, default)).Cancelled);
     }
 
     [Fact]
@@ -141,7 +263,7 @@ public class LeaveTests
         // As LeaveBlackoutForm sends it: the end date is exclusive.
         await api.ChangeLeavePlanAsync(new
         {
-            kind = "blackout", from = "2025-12-22", until = "2025-12-27", departmentId = (long?)null, branchId = (long?)null, reason = "Stock count"
+            kind = "blackout", from = "2025-12-22", until = "2025-12-27", departmentId = index.Lookups.Departments.Single(d => d.Name == "Sales").Id, branchId = (long?)null, reason = "Stock count"
         }, Guid.NewGuid(), default);
         var block = Assert.Single((await api.LeavePlansAsync(1, default)).Blackouts!);
         Assert.Equal(("2025-12-22", "2025-12-27", "active", true), (block.From, block.Until, block.Status, block.CanManage));
@@ -149,6 +271,8 @@ public class LeaveTests
         var review = await api.ReviewLeavePlanAsync(new LeavePlanInput(1, 1, "2025-12-24", "2025-12-30", "full_day", ""), default);
         Assert.False(review.Eligible);
         Assert.Equal(["2025-12-24", "2025-12-25", "2025-12-26"], review.Issues.Select(i => i.Date));
+        // The blackout is kept to Sales, so Finance staff may plan those dates.
+        Assert.True((await api.ReviewLeavePlanAsync(new LeavePlanInput(2, 1, "2025-12-24", "2025-12-30", "full_day", ""), default)).Eligible);
 
         await api.ChangeLeavePlanAsync(new { operation = "archive_blackout", blackoutId = block.Id, revision = block.Revision }, Guid.NewGuid(), default);
         Assert.Equal("archived", (await api.LeavePlansAsync(1, default)).Blackouts!.Single().Status);

@@ -26,6 +26,9 @@ public class MoneyTests
         // Nothing has left the account yet, so the app keeps its pending marker.
         Assert.Equal((false, "PENDING"), (receipt.Confirmed, receipt.State));
         Assert.False((await api.DalnomexOperationAsync(operation, default)).Confirmed);
+        // The unsent payment is held back from the salary money.
+        var held = (await api.DalnomexWorkspaceAsync(default)).Salary;
+        Assert.Equal((workspace.Salary.Available - review.Total, review.Total), (held.Available, held.Reserved));
 
         server.SendPayment(operation);
         var sent = await api.DalnomexOperationAsync(operation, default);
@@ -36,6 +39,7 @@ public class MoneyTests
         var after = await api.DalnomexWorkspaceAsync(default);
         Assert.Equal(batch.Reference, Assert.Single(after.Batches).Reference);
         Assert.Empty(after.Payslips);
+        Assert.Equal((workspace.Salary.Available - review.Total, 0m), (after.Salary.Available, after.Salary.Reserved));
     }
 
     [Fact]
@@ -53,8 +57,19 @@ public class MoneyTests
         Assert.False((await api.DalnomexCommandAsync(review.Quote, true, server.PaymentPassword, operation, default)).Confirmed);
         var cancelled = await api.DalnomexCancelUnsentAsync(operation, default);
         Assert.Equal((true, "CANCELLED"), (cancelled.Confirmed, cancelled.State));
-        Assert.Equal("CANCELLED", Assert.Single((await api.DalnomexWorkspaceAsync(default)).Withdrawals).State);
+        var workspace = await api.DalnomexWorkspaceAsync(default);
+        Assert.Equal("CANCELLED", Assert.Single(workspace.Withdrawals).State);
+        Assert.Equal((12500m, 0m), (workspace.Retail.Available, workspace.Retail.Reserved));
         Assert.Throws<InvalidOperationException>(() => server.SendPayment(operation));
+
+        // A salary payment cancelled unsent gives its payslips back.
+        var salary = await api.DalnomexReviewAsync(new DalnomexReviewRequest("salary", Slips: workspace.Payslips.Select(p => p.Id).ToList()), default);
+        var paying = Guid.NewGuid();
+        await api.DalnomexCommandAsync(salary.Quote, true, server.PaymentPassword, paying, default);
+        Assert.Empty((await api.DalnomexWorkspaceAsync(default)).Payslips);
+        await api.DalnomexCancelUnsentAsync(paying, default);
+        var after = await api.DalnomexWorkspaceAsync(default);
+        Assert.Equal((workspace.Payslips.Count, workspace.Salary.Available), (after.Payslips.Count, after.Salary.Available));
     }
 
     [Fact]
@@ -77,6 +92,7 @@ public class MoneyTests
         var waiting = Assert.Single(workspace.Withdrawals);
         Assert.True(waiting.CanApprove);
         Assert.Equal(withdraw.Total, waiting.Total);
+        Assert.Equal((20000m, withdraw.Total), (workspace.Salary.Pending, workspace.Retail.Reserved));
 
         // The workspace's Review button asks for the withdrawal by its id.
         var approval = await api.DalnomexReviewAsync(new DalnomexReviewRequest("WITHDRAWAL", Id: waiting.Id), default);
@@ -87,6 +103,8 @@ public class MoneyTests
         server.SendPayment(funding);
         workspace = await api.DalnomexWorkspaceAsync(default);
         Assert.Equal(("SETTLED", "SETTLED"), (workspace.Withdrawals[0].State, workspace.Funding[0].State));
+        // Settled movements change the balances.
+        Assert.Equal((48000m + 20000m, 12500m - withdraw.Total), (workspace.Salary.Available, workspace.Retail.Available));
         Assert.True((await api.DalnomexOperationAsync(funding, default)).Confirmed);
     }
 }
