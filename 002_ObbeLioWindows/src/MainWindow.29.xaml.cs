@@ -159,6 +159,7 @@ public sealed partial class MainWindow : Window
         public CalendarDatePicker on;
         public ComboBox policy;
         public MainWindow window;
+        public string owner;
         public TextBlock feedback;
         public ComboBox employee;
         public ComboBox type;
@@ -171,10 +172,17 @@ public sealed partial class MainWindow : Window
                 // A missing pack or date is shown through Friendly like any other failure, not as
                 // a field message.
                 if (pack.SelectedItem is not LeaveChoice version || on.Date == null) throw new ArgumentException("Choose the pack and date.");
+                // The old list is cleared before the server call, so a policy loaded for an earlier
+                // pack or date cannot stay selected while the new list is loading.
+                policy.ItemsSource = null;
                 var choices = await window.api.LeavePoliciesAsync(version.Id, ((DateTimeOffset)on.Date).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), window.connectionLifetime.Token);
-                // Unlike the other forms, this applies the result without checking the company
-                // owner.
+                // Like the other forms, the result is applied only while the company that opened
+                // the form is still current. When exactly one policy qualifies it is selected
+                // automatically; otherwise the user chooses, and an empty list is said so.
+                if (owner != window.SessionOwner) return;
                 policy.ItemsSource = choices.Policies;
+                policy.SelectedIndex = choices.Policies.Count == 1 ? 0 : -1;
+                feedback.Text = choices.Policies.Count == 0 ? "No leave policy applies to this pack and date." : "";
             }
             catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = MainWindow.Friendly(error); }
         }

@@ -97,7 +97,7 @@ public sealed partial class MainWindow
         if (data.Batches.Count == 0 && data.Withdrawals.Count == 0 && data.Funding.Count == 0)
             ContentArea.Children.Add(UI.EmptyState("No payment activity", "Salary payments, withdrawals and funding requests will appear here."));
         var controls = UI.Toolbar();
-        controls.Children.Add(UI.Action("Refresh", () => _ = Dalnomex(CancellationToken.None)));
+        controls.Children.Add(UI.Action("Refresh", () => ReloadWorkspace(CurrentWorkspace)));
         controls.Children.Add(UI.Action("Dalnomex Pay help", () => ProductHelp("dalnomex-pay")));
         ContentArea.Children.Add(controls);
     }

@@ -150,30 +150,12 @@ public sealed partial class MainWindow
         // Polite live setting makes screen readers announce save errors without interrupting.
         AutomationProperties.SetLiveSetting(feedback, AutomationLiveSetting.Polite);
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, PrimaryButtonText = action, CloseButtonText = "Cancel", Content = new ScrollViewer { Content = UI.Stack(fields, feedback), MaxHeight = 480 } };
-        var refresh = false;
-        // The deferral keeps the dialog open while saving. Setting Cancel on failure leaves it
-        // open with the message in feedback.
-        dialog.PrimaryButtonClick += async (_, args) =>
-        {
-            var deferral = args.GetDeferral();
-            try
-            {
-                feedback.Text = "";
-                using var api = connection.Open();
-                // This uses the connection lifetime token, not a per-dialog token, so Cancel does
-                // not stop a save already running.
-                await save(api, ct);
-                refresh = true;
-            }
-            catch (Exception exception)
-            {
-                args.Cancel = true;
-                feedback.Text = Friendly(exception);
-            }
-            finally { deferral.Complete(); }
-        };
+        // WireSaveDialog keeps the dialog open while saving, with the Work ID message in feedback
+        // on failure; a 409 offers "Close and refresh". The save uses the connection lifetime
+        // token, not a per-dialog token, so Cancel does not stop a save already running.
+        var refresh = WireSaveDialog(dialog, fields, feedback, connection, tab, save, ct);
         await UI.ShowThemedAsync(dialog);
-        if (refresh && SameConnection(connection))
+        if (refresh() && SameConnection(connection))
         {
             // A paged work list goes back to page 1 so the saved item is not missed on a stale
             // page.
