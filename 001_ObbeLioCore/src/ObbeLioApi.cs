@@ -272,6 +272,19 @@ public sealed class ObbeLioApi : IDisposable {
   Send<PayrollProfileSettings>(HttpMethod.Get, "payroll/profiles", null, null, ct);
  public Task<PayrollPolicyReview> ReviewPolicyPayrollAsync(string period, IReadOnlyList<long> employees, bool expenses, CancellationToken ct) =>
   Send<PayrollPolicyReview>(HttpMethod.Post, "payroll/review-policy", new { period, employees, expenses }, null, ct);
+ public Task<PayrollRun> PayrollRunDetailAsync(string period, CancellationToken ct) =>
+  Send<PayrollRun>(HttpMethod.Get, $"payroll/runs/{Uri.EscapeDataString(period)}", null, null, ct);
+ /// <summary>
+ /// A paid payslip's saved files; the PDFs are refused unless each is a PDF of at most 5 MiB with a
+ /// safe file name, as Work ID PDFs are.
+ /// </summary>
+ public async Task<SavedPayslipFiles> SavedPayslipAsync(long id, CancellationToken ct) {
+  if (id < 1) throw new ArgumentOutOfRangeException(nameof(id));
+  var saved = await Send<SavedPayslipFiles>(HttpMethod.Get, $"payroll/payslips/{id}/saved", null, null, ct).ConfigureAwait(false);
+  SavedPayslipFiles.CheckPdf(saved.Name + ".pdf", saved.Pdf);
+  if (saved.HardshipPdf is not null) SavedPayslipFiles.CheckPdf(saved.HardshipFile ?? "", saved.HardshipPdf);
+  return saved;
+ }
  public Task<LoanList> LoansAsync(CancellationToken ct) => Send<LoanList>(HttpMethod.Get, "payroll/loans", null, null, ct);
  /// <summary>
  /// The action is joined to the path without escaping, so it has to be one of the listed names or

@@ -1,7 +1,8 @@
 namespace ObbeLio.Core;
 
 /// <summary>
-/// CalculationProfile defaults to null when no profile is supplied.
+/// CalculationProfile defaults to null when no profile is supplied; Effective is the date from which
+/// that profile applies.
 /// </summary>
 public sealed record PayrollWorkspace(
     string Period,
@@ -21,7 +22,20 @@ public sealed record PayrollWorkspace(
     int Pages,
     string RunRevision,
     IReadOnlyList<long> EligibleEmployeeIds,
-    PayrollCalculationProfile? CalculationProfile = null);
+    PayrollCalculationProfile? CalculationProfile = null,
+    string? Effective = null);
+
+/// <summary>
+/// A month's payroll run; Reference is null until payslips are prepared for the month.
+/// </summary>
+public sealed record PayrollRun(
+    string Period,
+    string? Reference,
+    string? Status,
+    string? Revision,
+    string? PaidOn,
+    IReadOnlyList<long> PayslipIds,
+    bool Locked);
 
 /// <summary>
 /// PackVersionId and ProfileId are nullable, so a profile can have neither set.

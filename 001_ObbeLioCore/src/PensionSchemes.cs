@@ -67,4 +67,17 @@ public static class PensionTermControls
     /// number is still passed to PolicyTermValues.Number.
     /// </summary>
     public static object? Number(string text, PensionTermControl field) => field.Kind == "optional_number" && string.IsNullOrWhiteSpace(text) ? null : PolicyTermValues.Number(text, field.Scale);
+
+    /// <summary>
+    /// Reads a duration fact, a whole number of days, weeks, months or years written as "6 months"
+    /// or "P6M", as its ISO 8601 text ("P6M"). A blank text is null unless the duration is required.
+    /// </summary>
+    public static string? Duration(string text, bool required)
+    {
+        text = text.Trim();
+        if (text.Length == 0) return required ? throw new ArgumentException("Give the duration, such as 6 months.") : null;
+        var match = System.Text.RegularExpressions.Regex.Match(text, @"^(?:P([1-9][0-9]{0,3})([DWMY])|([1-9][0-9]{0,3}) *(day|week|month|year)s?)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        if (!match.Success) throw new ArgumentException("Write the duration as a whole number of days, weeks, months or years, such as 6 months.");
+        return match.Groups[1].Success ? "P" + match.Groups[1].Value + match.Groups[2].Value.ToUpperInvariant() : "P" + match.Groups[3].Value + char.ToUpperInvariant(match.Groups[4].Value[0]);
+    }
 }

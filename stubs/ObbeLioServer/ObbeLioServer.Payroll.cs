@@ -12,7 +12,16 @@ namespace ObbeLio.Stubs;
 public sealed partial class ObbeLioServer
 {
     private sealed record Salary(decimal Gross, decimal Basic, int Revision);
-    private sealed record Slip(long Id, long EmployeeId, string Period, decimal Gross, decimal Basic, string Status, string Purpose, int Revision = 1, long? CorrectionId = null);
+    /// <summary>A payslip; Loans are the loan instalments taken when it was prepared, and Posted tells whether its payment reached the accounts.</summary>
+    private sealed record Slip(long Id, long EmployeeId, string Period, decimal Gross, decimal Basic, string Status, string Purpose, int Revision = 1, long? CorrectionId = null,
+        string PaidOn = "", bool Posted = false, IReadOnlyList<(long Loan, decimal Amount)>? Loans = null)
+    {
+        public decimal Deductions => Loans?.Sum(l => l.Amount) ?? 0;
+        public decimal Net => Gross - Deductions;
+    }
+    private sealed record Loan(long Id, long EmployeeId, string Kind, decimal Principal, decimal Instalment, decimal MinimumNet, string StartPeriod, string Agreement, string State, int Revision);
+    /// <summary>One settlement of an approved correction: an additional salary payslip or a recovery received.</summary>
+    private sealed record CashEntry(long Id, long CorrectionId, string Kind, long AmountMinor, string Status, long? SlipId, string Reference, string CreatedAt, string? PaidOn);
     private sealed record Correction(long Id, long PayslipId, string Status, string Reason, long GrossMinor, long BasicMinor, int Revision, string CreatedAt, string? DecisionReason = null, string? DecisionAt = null);
     private sealed record PayItem(long Id, long EmployeeId, string Period, string Kind, string Code, long AmountMinor, string Status, int Revision, JsonElement Input, JsonElement Evidence, List<(int Revision, string Action, string At)> History);
     private sealed record AuditEntry(string Id, string Action, string Title, string Actor, string Record, string CreatedAt, string RecordKind, long? RecordId, IReadOnlyList<PayslipLine> Rows);
@@ -35,6 +44,8 @@ public sealed partial class ObbeLioServer
     private readonly HashSet<string> reviewedPayItems = [];
     private readonly List<Correction> corrections = [];
     private readonly List<PayrollScenario> scenarios = [];
+    private readonly List<Loan> loans = [];
+    private readonly List<CashEntry> cashEntries = [];
 
     // The published catalogues a pack carries: coverage rules and policy terms.
     private static readonly Rule[] RuleCatalogue =
@@ -62,6 +73,9 @@ public sealed partial class ObbeLioServer
     private static void PayExpect(bool current, string what) { if (!current) throw new Fail(409, "stale_revision", what + " changed since it was read. Reload and try again."); }
     private Slip FindSlip(long id) => slips.FirstOrDefault(s => s.Id == id) ?? throw new Fail(404, "not_found", "No such payslip.");
     private Correction FindCorrection(long id) => corrections.FirstOrDefault(c => c.Id == id) ?? throw new Fail(404, "not_found", "No such correction.");
+    /// <summary>The calculation profile in force for a month: the last saved of those effective by then.</summary>
+    private PayrollProfile? ProfileFor(string period) => payrollProfiles.Where(p => string.CompareOrdinal(p.EffectiveFrom[..7], period) <= 0).OrderBy(p => p.EffectiveFrom).LastOrDefault();
+    private static PayrollCalculationProfile? CalculationProfile(PayrollProfile? profile) => profile is null ? null : new(profile.Mode, profile.PackVersionId, profile.Id, profile.Digest);
     private string RunRevision(string period) => $"run-{period}-{slips.Count(s => s.Period == period)}";
     private static string SlipRevision(Slip slip) => $"slip-{slip.Id}-{slip.Revision}";
     private string AdditionalRevision(long employee, string period) => $"additional-{employee}-{period}-{slips.Count(s => s.EmployeeId == employee && s.Period == period)}";
@@ -80,18 +94,31 @@ public sealed partial class ObbeLioServer
             return new SalaryEmployee(e.Id, e.Name, e.Code, pay?.Gross ?? 0, pay?.Basic ?? 0, pay is null ? "Salary missing" : "Ready", pay is not null,
                 pay is not null && !prepared, prepared, pay?.Gross ?? 0, pay?.Basic ?? 0, Can("payroll.prepare"), (pay?.Revision ?? 0).ToString());
         }).ToList();
-        var payslips = month.Select(s => new WorkspacePayslip(s.Id, s.EmployeeId, EmployeeName(s.EmployeeId), s.Gross, s.Gross, 0, s.Status, s.Status == "paid" ? period + "-28" : "", s.Status != "paid", s.Status == "draft", s.Purpose)).ToList();
-        var profile = payrollProfiles.LastOrDefault();
+        var payslips = month.Select(s => new WorkspacePayslip(s.Id, s.EmployeeId, EmployeeName(s.EmployeeId), s.Gross, s.Net, s.Deductions, s.Status, s.PaidOn, s.Status != "paid", s.Status == "draft", s.Purpose)).ToList();
+        var profile = ProfileFor(period);
         return new(period, "ZMW", new(Can("payroll.prepare"), Can("payroll.prepare"), Can("payroll.review"), Can("payroll.prepare"), Can("payroll.settings.write"), false, Can("payroll.review")),
             rows.Count, rows.Count(r => r.Ready), rows.Count(r => r.EligibleForRun), rows.Sum(r => r.Gross), payslips.Count, payslips.Count(p => p.Status == "paid"),
             payslips.Sum(p => p.Gross), payslips.Sum(p => p.Net), rows.Skip((call.Page - 1) * 25).Take(25).ToList(), payslips, call.Page, Math.Max(1, (rows.Count + 24) / 25),
-            RunRevision(period), rows.Where(r => r.EligibleForRun).Select(r => r.Id).ToList(), profile is null ? null : new(profile.Mode, profile.PackVersionId, profile.Id, profile.Digest));
+            RunRevision(period), rows.Where(r => r.EligibleForRun).Select(r => r.Id).ToList(), CalculationProfile(profile), profile?.EffectiveFrom);
+    }
+
+    /// <summary>The month's payroll run: a reference once payslips are prepared for it.</summary>
+    [Route("GET", "payroll/runs/{period}")]
+    private PayrollRun PayrollRunDetail(Call call)
+    {
+        var period = call.Value("period");
+        var month = slips.Where(s => s.Period == period && s.Purpose == "Payroll").ToList();
+        return month.Count == 0 ? new(period, null, null, null, null, [], false)
+            : new(period, "PR-" + period, month.All(s => s.Status == "paid") ? "paid" : "prepared", RunRevision(period), month.Where(s => s.Status == "paid").Select(s => s.PaidOn).Max(), month.Select(s => s.Id).ToList(), month.Any(s => s.Status != "draft"));
     }
 
     // Writes and their operations.
 
     [Route("POST", "payroll/{action}")]
     private PayrollReceipt PayrollWrite(Call call) => Write(call, call.Value("action"));
+
+    [Route("POST", "payroll/loans/{id}")]
+    private PayrollReceipt PayrollLoanWrite(Call call) => Write(call, "loans/" + call.Id("id"));
 
     [Route("GET", "payroll/operation/{operation}")]
     private PayrollReceipt PayrollOperation(Call call) =>
@@ -104,7 +131,7 @@ public sealed partial class ObbeLioServer
         var operation = PayrollOperationId(call.Value("operation"));
         if (payrollOperations.TryGetValue(operation, out var done)) return done with { Confirmed = true };
         payrollStopped.Add(operation);
-        return new("The change was payrollStopped before it applied.", true, true);
+        return new("The change was stopped before it applied.", true, true);
     }
 
     private static Guid PayrollOperationId(string text) => Guid.TryParse(text, out var id) ? id : throw new Fail(404, "not_found", "No such operation.");
@@ -113,7 +140,7 @@ public sealed partial class ObbeLioServer
     {
         if (!call.Message.Headers.TryGetValues("Idempotency-Key", out var keys) || !Guid.TryParse(keys.Single(), out var operation))
             throw new Fail(422, "operation_required", "A payroll change needs an operation id.");
-        if (payrollStopped.Contains(operation)) throw new Fail(409, "operation_stopped", "This change was payrollStopped and will not apply.");
+        if (payrollStopped.Contains(operation)) throw new Fail(409, "operation_stopped", "This change was stopped and will not apply.");
         if (!Can(action is "profiles" or "policy-terms" or "coverage" or "company-setup" ? "payroll.settings.write" : action is "correction-decisions" ? "payroll.review" : "payroll.prepare"))
             throw new Fail(403, "forbidden", "Your role cannot make this payroll change.");
         var body = call.Body;
@@ -121,6 +148,12 @@ public sealed partial class ObbeLioServer
         {
             "salary-inputs" => SaveSalaries(body),
             "prepare-month" => PrepareMonth(body),
+            "prepare-policy" => PreparePolicy(body),
+            "remove-draft" => RemoveDraft(body),
+            "retry-accounts" => RetryAccounts(body),
+            "loans" => AddLoan(body),
+            _ when action.StartsWith("loans/", StringComparison.Ordinal) => ChangeLoan(long.Parse(action[6..]), body),
+            "correction-settlements" => Settle(body),
             "payslip-state" => ChangePayslips(body),
             "profiles" => SaveProfile(body, call.Session!.User.Id),
             "policy-terms" => SaveTerms(body),
@@ -161,10 +194,45 @@ public sealed partial class ObbeLioServer
         foreach (var employee in body.GetProperty("employee_ids").EnumerateArray().Select(e => e.GetInt64()))
         {
             if (slips.Any(s => s.EmployeeId == employee && s.Period == period && s.Purpose == "Payroll") || salaries.GetValueOrDefault(employee) is not { } pay) continue;
-            slips.Add(new(NextId(), employee, period, pay.Gross, pay.Basic, "draft", "Payroll"));
+            slips.Add(new(NextId(), employee, period, pay.Gross, pay.Basic, "draft", "Payroll", Loans: Instalments(employee, period, pay.Gross)));
             made++;
         }
         return ("Payroll prepared", "payroll", null, new($"Prepared {made} payslip(s) for {period}.", true));
+    }
+
+    /// <summary>A policy month is prepared for the chosen employee, or for everyone ready when none is chosen.</summary>
+    private (string, string, long?, PayrollReceipt) PreparePolicy(JsonElement body)
+    {
+        var period = PayText(body, "period");
+        if (ProfileFor(period)?.Mode != "policy") throw new Fail(422, "profile_required", "This month is not calculated under a compliance pack.");
+        var chosen = PayMaybeLong(body, "employee_id") is { } one ? [one] : salaries.Keys.ToList();
+        var made = new List<Slip>();
+        foreach (var employee in chosen)
+        {
+            var pay = salaries.GetValueOrDefault(employee) ?? throw new Fail(422, "salary_missing", EmployeeName(employee) + " has no salary.");
+            if (slips.Any(s => s.EmployeeId == employee && s.Period == period && s.Purpose == "Payroll")) continue;
+            made.Add(new(NextId(), employee, period, pay.Gross, pay.Basic, "draft", "Payroll", Loans: Instalments(employee, period, pay.Gross)));
+            slips.Add(made[^1]);
+        }
+        return ("Payroll prepared", "payroll", made.Count == 1 ? made[0].Id : null, new($"Prepared {made.Count} payslip(s) for {period}.", true, PayslipId: made.Count == 1 ? made[0].Id : null));
+    }
+
+    /// <summary>A draft payslip is removed; its loan instalments return to the loans.</summary>
+    private (string, string, long?, PayrollReceipt) RemoveDraft(JsonElement body)
+    {
+        var slip = FindSlip(PayLong(body, "payslip_id"));
+        if (slip.Status != "draft") throw new Fail(422, "not_draft", "Only a draft payslip is removed.");
+        slips.Remove(slip);
+        foreach (var entry in cashEntries.Where(e => e.SlipId == slip.Id).ToList()) cashEntries[cashEntries.IndexOf(entry)] = entry with { Status = "cancelled", SlipId = null };
+        return ("Draft payslip removed", "payslip", slip.Id, new("Draft payslip removed for " + EmployeeName(slip.EmployeeId) + ".", true));
+    }
+
+    private (string, string, long?, PayrollReceipt) RetryAccounts(JsonElement body)
+    {
+        var slip = FindSlip(PayLong(body, "payslip_id"));
+        if (slip.Status != "paid" || slip.Posted) throw new Fail(422, "not_pending", "This payslip has no accounts posting waiting.");
+        slips[slips.IndexOf(slip)] = slip with { Posted = true };
+        return ("Payslip posted to accounts", "payslip", slip.Id, new("Payslip posted to accounts.", true, PayslipId: slip.Id));
     }
 
     private (string, string, long?, PayrollReceipt) ChangePayslips(JsonElement body)
@@ -172,8 +240,63 @@ public sealed partial class ObbeLioServer
         var status = PayText(body, "status") is "review" ? "draft" : PayText(body, "status");
         if (status is not ("draft" or "locked" or "paid")) throw new Fail(422, "validation_failed", "Choose a payslip status.");
         var ids = body.GetProperty("payslip_ids").EnumerateArray().Select(e => e.GetInt64()).ToList();
-        foreach (var id in ids) { var slip = FindSlip(id); slips[slips.IndexOf(slip)] = slip with { Status = status, Revision = slip.Revision + 1 }; }
+        // A payment is dated as sent; it waits for its accounts posting.
+        var paidOn = PayText(body, "paid_at") is { Length: > 0 } date ? date : Now.ToString("yyyy-MM-dd");
+        foreach (var id in ids) { var slip = FindSlip(id); slips[slips.IndexOf(slip)] = slip with { Status = status, Revision = slip.Revision + 1, PaidOn = status == "paid" ? paidOn : "", Posted = false }; }
         return ("Payslip " + status, "payslip", ids.Count == 1 ? ids[0] : null, new($"{ids.Count} payslip(s) {status}.", true, PayslipId: ids.Count == 1 ? ids[0] : null));
+    }
+
+    // Loans and salary advances: instalments are taken by payslips as they are prepared.
+
+    /// <summary>The instalments an employee's active loans take from a month's payslip, keeping the protected take-home pay.</summary>
+    private List<(long Loan, decimal Amount)> Instalments(long employee, string period, decimal gross)
+    {
+        var taken = new List<(long Loan, decimal Amount)>();
+        foreach (var loan in loans.Where(l => l.EmployeeId == employee && l.State == "ACTIVE" && string.CompareOrdinal(l.StartPeriod, period) <= 0))
+        {
+            var left = loan.Principal - slips.Sum(s => s.Loans?.Where(t => t.Loan == loan.Id).Sum(t => t.Amount) ?? 0);
+            var amount = Math.Min(Math.Min(loan.Instalment, left), Math.Max(0, gross - taken.Sum(t => t.Amount) - loan.MinimumNet));
+            if (amount > 0) taken.Add((loan.Id, amount));
+        }
+        return taken;
+    }
+
+    [Route("GET", "payroll/loans")]
+    private LoanList PayrollLoans(Call call) => new(loans.Select(l =>
+    {
+        var taken = slips.SelectMany(s => (s.Loans ?? []).Where(t => t.Loan == l.Id).Select(t => (s.Status, t.Amount))).ToList();
+        var (inPayroll, repaid) = (taken.Where(t => t.Status != "paid").Sum(t => t.Amount), taken.Where(t => t.Status == "paid").Sum(t => t.Amount));
+        return new EmployeeLoan(l.Id, "LN-" + l.Id, l.EmployeeId, EmployeeName(l.EmployeeId), l.Kind == "salary_advance" ? "Salary advance" : "Employer loan", l.Principal, l.Instalment,
+            l.Principal - inPayroll - repaid, inPayroll, repaid, l.State, l.StartPeriod, l.Agreement, l.Revision);
+    }).ToList());
+
+    private (string, string, long?, PayrollReceipt) AddLoan(JsonElement body)
+    {
+        var employee = PayLong(body, "employee_id");
+        EmployeeName(employee);
+        var (principal, instalment) = (PayDecimal(body, "principal"), PayDecimal(body, "instalment"));
+        if (principal <= 0 || instalment <= 0 || instalment > principal) throw new Fail(422, "validation_failed", "The repayment must be more than zero and at most the amount advanced.");
+        if (!System.Text.RegularExpressions.Regex.IsMatch(PayText(body, "first_period"), "^[0-9]{4}-(0[1-9]|1[0-2])$")) throw new Fail(422, "validation_failed", "Give the first repayment month as YYYY-MM.");
+        var issued = body.TryGetProperty("issued", out var i) && i.ValueKind == JsonValueKind.True;
+        var loan = new Loan(NextId(), employee, PayText(body, "kind"), principal, instalment, PayDecimal(body, "minimum_net_pay"), PayText(body, "first_period"), PayText(body, "agreement_reference"), issued ? "ACTIVE" : "DRAFT", 1);
+        loans.Add(loan);
+        return ("Loan recorded", "loan", loan.Id, new("Loan LN-" + loan.Id + " recorded for " + EmployeeName(employee) + ".", true));
+    }
+
+    /// <summary>Marks a drafted loan issued, or pauses and resumes the instalments of an active one.</summary>
+    private (string, string, long?, PayrollReceipt) ChangeLoan(long id, JsonElement body)
+    {
+        var loan = loans.FirstOrDefault(l => l.Id == id) ?? throw new Fail(404, "not_found", "No such loan.");
+        PayExpect(PayMaybeLong(body, "revision") == loan.Revision, "The loan");
+        var state = (PayText(body, "action"), loan.State) switch
+        {
+            ("issue", "DRAFT") => "ACTIVE",
+            ("pause", "ACTIVE") => "PAUSED",
+            ("resume", "PAUSED") => "ACTIVE",
+            _ => throw new Fail(422, "validation_failed", "This loan cannot be changed that way now.")
+        };
+        loans[loans.IndexOf(loan)] = loan with { State = state, Revision = loan.Revision + 1 };
+        return ("Loan " + state.ToLowerInvariant(), "loan", id, new("Loan LN-" + id + " is " + state.ToLowerInvariant() + ".", true));
     }
 
     // Settings: calculation profiles and policy terms.
@@ -258,8 +381,9 @@ public sealed partial class ObbeLioServer
         if (rules.Count == 0 || rules.Any(r => RuleCatalogue.All(x => x.Key != r))) throw new Fail(422, "validation_failed", "Choose published rules.");
         foreach (var rule in rules)
         {
-            var previous = coverageReviews.LastOrDefault(c => c.Scope == scope && c.Rule == rule).Entry;
-            var entry = new CoverageHistory(NextId(), PayText(body, "effective_from"), null, previous?.Id, status, PayLong(body, "pack_version_id"), new(PayText(body, "summary"), body.GetProperty("facts").Clone()), user, PayStamp(Now));
+            // Only a ticked "replace" links the assessment it supersedes.
+            var supersedes = body.GetProperty("rules").EnumerateArray().Select(r => PayText(r, "rule_key") == rule ? PayMaybeLong(r, "supersede_assessment_id") : null).FirstOrDefault(id => id is not null);
+            var entry = new CoverageHistory(NextId(), PayText(body, "effective_from"), null, supersedes, status, PayLong(body, "pack_version_id"), new(PayText(body, "summary"), body.GetProperty("facts").Clone()), user, PayStamp(Now));
             coverageReviews.Add((scope, rule, entry, body.GetProperty("facts").Clone()));
         }
         return ("Coverage reviewed", "coverage", null, new($"{rules.Count} rule(s) reviewed as {status.Replace('_', ' ')}.", true));
@@ -306,6 +430,44 @@ public sealed partial class ObbeLioServer
         return new(stored, item.History.Select(h => JsonSerializer.SerializeToElement(new { revision = h.Revision, action = h.Action, created_at = h.At })).ToList(), false);
     }
 
+    /// <summary>The pay codes a pack publishes; a commission on confirmed receipts is paid at its rate in basis points.</summary>
+    private static readonly PayItemCode[] PayCodes =
+    [
+        new("overtime_normal", "Overtime", ["overtime"], null, null, null, null),
+        new("housing_allowance", "Housing allowance", ["allowance"], "voluntary_manual", null, null, null),
+        new("sales_commission", "Sales commission (5%)", ["commission"], null, "confirmed_receipts", "percentage", null)
+    ];
+    private const long CommissionBasisPoints = 500;
+
+    /// <summary>What the pay-item editor offers for the month: the people, the packs and codes, and the pack of the profile in force.</summary>
+    [Route("GET", "payroll/pay-items/options")]
+    private PayItemOptions PayrollPayItemOptions(Call call)
+    {
+        var profile = ProfileFor(call.Q("period"));
+        return new(employees.Where(e => e.Name.Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase)).Select(e => new LeaveChoice(e.Id, e.Name)).ToList(),
+            payrollPacks.Select(p => new LeaveChoice(p.Id, p.Name)).ToList(), [], profile?.Mode == "policy" ? PayCodes : [], profile?.Mode == "policy" ? profile.PackVersionId : null, profile?.Mode, [], [], [], [], []);
+    }
+
+    /// <summary>Completed sales of the dates given, as the receipts a commission may be booked on.</summary>
+    [Route("GET", "payroll/pay-items/receipts")]
+    private PayItemReceiptPage PayrollPayItemReceipts(Call call)
+    {
+        var found = PayReceipts().Where(r => string.CompareOrdinal(r.Date, call.Q("from")) >= 0 && string.CompareOrdinal(r.Date, call.Q("until")) < 0
+            && (r.Reference + " " + r.Invoice).Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase)).ToList();
+        return new(call.Page, Math.Max(1, (found.Count + 24) / 25), found.Count, found.Skip((call.Page - 1) * 25).Take(25).ToList());
+    }
+
+    private IEnumerable<PayItemReceipt> PayReceipts() => sales.Select(s => new PayItemReceipt(s.Id, s.Reference, s.Customer, s.CompletedAt[..10], (long)(s.Totals.Total * 100)));
+
+    /// <summary>Overtime is paid at the hourly rate of the basic pay, over the normal weekly hours of the working-time terms.</summary>
+    private long OvertimeMinor(long employee, long pack, long minutes)
+    {
+        var basic = (long)((salaries.GetValueOrDefault(employee)?.Basic ?? 0) * 100);
+        var saved = policyTerms.GetValueOrDefault(TermScope(pack, "working_time", null))?.LastOrDefault()?.Values.GetValueOrDefault("weekly_hours");
+        var weeklyMilli = saved is { ValueKind: JsonValueKind.Number } value ? value.GetInt64() : long.Parse(TermCatalogue.Single(t => t.Key == "weekly_hours").Legal);
+        return (long)Math.Round(minutes * basic * 12m * 1000 / (52m * weeklyMilli * 60), MidpointRounding.AwayFromZero);
+    }
+
     [Route("POST", "payroll/pay-items/review")]
     private PayItemReview ReviewPayItem(Call call)
     {
@@ -318,9 +480,15 @@ public sealed partial class ObbeLioServer
             ["monthly_minutes"] = new Dictionary<string, long> { [PayText(input, "pay_period")] = input.GetProperty("time_segments").EnumerateArray()
                 .Sum(s => (long)(DateTime.Parse(PayText(s, "until")) - DateTime.Parse(PayText(s, "from"))).TotalMinutes) }
         }) : JsonDocument.Parse("{}").RootElement;
+        var amount = kind switch
+        {
+            "overtime" => OvertimeMinor(PayLong(input, "employee_id"), PayLong(input, "pack_version_id"), evidence.GetProperty("monthly_minutes").EnumerateObject().Sum(m => m.Value.GetInt64())),
+            "commission" => input.TryGetProperty("payment_ids", out var paid) ? PayReceipts().Where(r => paid.EnumerateArray().Any(p => p.GetInt64() == r.Id)).Sum(r => r.AmountMinor) * CommissionBasisPoints / 10000 : 0,
+            _ => PayMaybeLong(input, "amount_minor") ?? 0
+        };
         var revision = HrDigest(input.GetRawText());
         reviewedPayItems.Add(revision);
-        return new(input, new(kind, PayText(input, "code"), PayMaybeLong(input, "amount_minor") ?? 0, evidence, JsonDocument.Parse("{}").RootElement), revision);
+        return new(input, new(kind, PayText(input, "code"), amount, evidence, JsonDocument.Parse("{}").RootElement), revision);
     }
 
     private (string, string, long?, PayrollReceipt) SavePayItem(JsonElement body)
@@ -373,7 +541,7 @@ public sealed partial class ObbeLioServer
             totals = new { cash_earnings_minor = cash, other_deductions_minor = 0L, net_pay_minor = cash, employer_cost_minor = cash },
             statutory = new { paye = zero, napsa = zero, nhima = zero, sdl = zero }
         });
-        return new(employee, period, supplement, supplement ? "supplement" : "monthly", AdditionalRevision(employee, period), result, payrollProfiles.LastOrDefault()?.Digest ?? "existing");
+        return new(employee, period, supplement, supplement ? "supplement" : "monthly", AdditionalRevision(employee, period), result, ProfileFor(period)?.Digest ?? "existing");
     }
 
     private (string, string, long?, PayrollReceipt) PrepareAdditional(JsonElement body)
@@ -398,11 +566,51 @@ public sealed partial class ObbeLioServer
         var employee = employees.First(e => e.Id == slip.EmployeeId);
         var month = DateTime.ParseExact(slip.Period + "-01", "yyyy-MM-dd", null);
         var gross = Money.Format(slip.Gross);
-        var correction = corrections.LastOrDefault(c => c.PayslipId == slip.Id && c.Status == "approved");
+        // A correction payment points at the correction it settles and its original payslip.
+        var correction = slip.CorrectionId is { } settles ? FindCorrection(settles) : corrections.LastOrDefault(c => c.PayslipId == slip.Id && c.Status == "approved");
+        // A payment waits for its accounts posting, which may be sent again until it is posted.
+        var accounts = slip.Status != "paid" ? new PayslipAccounts("not_posted", "Not posted to accounts", null, false)
+            : slip.Posted ? new("posted", "Posted to accounts", null, false) : new("pending", "Accounts posting is waiting", null, true);
         return new(slip.Id, employee.Name, employee.Code, slip.Period, month.ToString("yyyy-MM-dd"), month.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"), "ZMW", slip.Status, slip.Purpose,
-            slip.Status == "paid" ? slip.Period + "-28" : "", gross, gross, Money.Format(0), "Prepared from the saved salary", slip.Id, HrDigest(SlipRevision(slip)),
-            [new("Pay", [new("Basic pay", Money.Format(slip.Basic), null), new("Gross pay", gross, null)])], new("not_posted", "Not posted to accounts", null, false),
-            slip.Status == "paid", null, correction?.Id);
+            slip.PaidOn, gross, Money.Format(slip.Net), Money.Format(slip.Deductions), "Prepared from the saved salary", slip.Id, HrDigest(SlipRevision(slip)), SlipSections(slip), accounts,
+            slip.Status == "paid" && slip.CorrectionId is null, slip.CorrectionId is null ? null : correction!.PayslipId, correction?.Id);
+    }
+
+    private List<PayslipSection> SlipSections(Slip slip) => slip.Loans is { Count: > 0 } taken
+        ? [new("Pay", [new("Basic pay", Money.Format(slip.Basic), null), new("Gross pay", Money.Format(slip.Gross), null)]), new("Loan repayments", taken.Select(t => new PayslipLine("LN-" + t.Loan, Money.Format(t.Amount), null)).ToList())]
+        : [new("Pay", [new("Basic pay", Money.Format(slip.Basic), null), new("Gross pay", Money.Format(slip.Gross), null)])];
+
+    /// <summary>
+    /// A paid payslip's saved files: the payslip PDF, the salary and loan bank lines (as OFX
+    /// entries) and, where a loan's protected take-home pay held back an instalment, the hardship letter.
+    /// </summary>
+    [Route("GET", "payroll/payslips/{id}/saved")]
+    private SavedPayslipFiles PayrollSavedPayslip(Call call)
+    {
+        var slip = FindSlip(call.Id("id"));
+        if (slip.Status != "paid") throw new Fail(404, "not_found", "Files are saved once the payslip is paid.");
+        var employee = employees.First(e => e.Id == slip.EmployeeId);
+        var name = $"payslip-{employee.Code}-{slip.Period}";
+        var loansTaken = slip.Loans ?? [];
+        var held = loans.Any(l => l.EmployeeId == slip.EmployeeId && l.MinimumNet > 0 && slip.Net <= l.MinimumNet && string.CompareOrdinal(l.StartPeriod, slip.Period) <= 0);
+        var pdf = SlipPdf($"{employee.Name} {slip.Period} {slip.Purpose}: gross {Money.Format(slip.Gross)}, net {Money.Format(slip.Net)}");
+        var hardship = held ? SlipPdf($"{employee.Name} {slip.Period}: a loan instalment was held back to keep the protected take-home pay.") : null;
+        List<OfxEntry> salary = [new($"SAL-{slip.Id}", slip.PaidOn, slip.Net, employee.Name, "Salary " + slip.Period)];
+        var repayments = loansTaken.Select(t => new OfxEntry($"LN-{t.Loan}-{slip.Id}", slip.PaidOn, t.Amount, employee.Name, "Loan repayment LN-" + t.Loan)).ToList();
+        long Size(List<OfxEntry> entries) => System.Text.Encoding.UTF8.GetByteCount(new Ofx().Document(entries));
+        return new(slip.Id, employee.Name, slip.Period, "Paid " + slip.PaidOn + " · " + Money.Format(slip.Net), name,
+            [new("Net pay", Money.Format(slip.Net), Money.Format(slip.Net), held ? "Protected" : ""), new("Loan repayments", Money.Format(slip.Deductions), "", "")], SlipSections(slip),
+            pdf, pdf.Length, salary, Size(salary), repayments, Size(repayments), hardship, hardship is null ? null : name + "-hardship.pdf", hardship?.Length);
+    }
+
+    /// <summary>A one-page PDF holding one line of text.</summary>
+    private static byte[] SlipPdf(string text)
+    {
+        var line = text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+        var stream = $"BT /F1 11 Tf 40 780 Td ({line}) Tj ET";
+        return System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
+            + "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Contents 4 0 R/Resources<</Font<</F1 5 0 R>>>>>>endobj\n"
+            + $"4 0 obj<</Length {stream.Length}>>stream\n{stream}\nendstream endobj\n5 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
     }
 
     [Route("GET", "payroll/correction-editor/{payslip}")]
@@ -468,13 +676,59 @@ public sealed partial class ObbeLioServer
     [Route("GET", "payroll/correction-settlements/{id}")]
     private CorrectionSettlement PayrollSettlement(Call call) => CorrectionOwed(FindCorrection(call.Id("id")), call.Page);
 
-    /// <summary>What an approved correction still owes: the corrected gross less the gross paid.</summary>
+    /// <summary>
+    /// What an approved correction still owes: the corrected gross less the gross paid, less the
+    /// additional salary prepared and plus the recoveries received, neither cancelled.
+    /// </summary>
     private CorrectionSettlement CorrectionOwed(Correction correction, int page)
     {
         var slip = FindSlip(correction.PayslipId);
-        var outstanding = correction.Status == "approved" ? correction.GrossMinor - (long)(slip.Gross * 100) : 0;
-        return new(slip.Id, correction.Id, "settlement-" + correction.Id + "-" + correction.Revision, PayMoney(Math.Abs(outstanding)), outstanding, PayMoney(0),
-            outstanding > 0 ? "additional_pay" : outstanding < 0 ? "recovery" : "settled", 0, outstanding > 0, outstanding < 0, [new(1, "Main account")], [], page, 1, 0);
+        var entries = cashEntries.Where(e => e.CorrectionId == correction.Id).ToList();
+        var settled = entries.Where(e => e.Status is "prepared").Sum(e => e.AmountMinor) - entries.Where(e => e.Status is "received").Sum(e => e.AmountMinor);
+        var outstanding = correction.Status == "approved" ? correction.GrossMinor - (long)(slip.Gross * 100) - settled : 0;
+        var history = entries.AsEnumerable().Reverse().Select(e =>
+        {
+            var cash = e.SlipId is { } id ? FindSlip(id) : null;
+            return new CorrectionCashEntry(e.Id, e.CorrectionId, e.Kind, PayMoney(e.AmountMinor), e.AmountMinor, cash?.Status ?? e.Status, cash?.PaidOn is { Length: > 0 } paid ? paid : e.PaidOn,
+                e.SlipId, null, e.Reference, e.CreatedAt, cash is not null && cash.Status != "paid", e.Status == "received", cash?.Status == "locked");
+        }).ToList();
+        return new(slip.Id, correction.Id, $"settlement-{correction.Id}-{correction.Revision}-{entries.Count}-{entries.Count(e => e.Status is "cancelled" or "corrected")}", PayMoney(Math.Abs(outstanding)), outstanding,
+            PayMoney(settled), outstanding > 0 ? "additional_pay" : outstanding < 0 ? "recovery" : "settled", entries.Count(e => e.SlipId is { } p && FindSlip(p).Status != "paid"), outstanding > 0, outstanding < 0,
+            [new(1, "Main account")], history.Skip((page - 1) * 25).Take(25).ToList(), page, Math.Max(1, (history.Count + 24) / 25), history.Count);
+    }
+
+    /// <summary>Settles the approved correction of a paid payslip: an additional salary payslip, a recovery received, or the cancellation of either.</summary>
+    private (string, string, long?, PayrollReceipt) Settle(JsonElement body)
+    {
+        var correction = corrections.LastOrDefault(c => c.PayslipId == PayLong(body, "payslip_id") && c.Status == "approved") ?? throw new Fail(422, "not_approved", "This payslip has no approved correction.");
+        var owed = CorrectionOwed(correction, 1);
+        PayExpect(PayText(body, "expected") == owed.Revision, "The settlement");
+        var original = FindSlip(correction.PayslipId);
+        switch (PayText(body, "action"))
+        {
+            case "payment" when owed.CanPreparePayment:
+                var slip = new Slip(NextId(), original.EmployeeId, original.Period, owed.OutstandingMinor / 100m, 0, "draft", "Correction payment", CorrectionId: correction.Id);
+                slips.Add(slip);
+                cashEntries.Add(new(NextId(), correction.Id, "payment", owed.OutstandingMinor, "prepared", slip.Id, "", PayStamp(Now), null));
+                return ("Additional salary prepared", "payslip", slip.Id, new("Additional salary of " + owed.Outstanding + " prepared.", true, CorrectionId: correction.Id, PayslipId: slip.Id));
+            case "recovery" when owed.CanRecordRecovery:
+                var amount = PayLong(body, "amount");
+                if (amount <= 0 || amount > -owed.OutstandingMinor || owed.Accounts.All(a => a.Id != PayMaybeLong(body, "account_id"))) throw new Fail(422, "validation_failed", "Record at most the amount owed, into a listed account.");
+                cashEntries.Add(new(NextId(), correction.Id, "recovery", amount, "received", null, PayText(body, "reference"), PayStamp(Now), PayText(body, "received_date")));
+                return ("Recovery recorded", "correction", correction.Id, new("Recovery of " + PayMoney(amount) + " recorded.", true, CorrectionId: correction.Id));
+            case "cancel_payment":
+                var payment = cashEntries.FirstOrDefault(e => e.CorrectionId == correction.Id && e.Status == "prepared" && e.SlipId == PayMaybeLong(body, "payment_id")) ?? throw new Fail(404, "not_found", "No such payment.");
+                if (FindSlip(payment.SlipId!.Value).Status == "paid") throw new Fail(422, "already_paid", "A paid instruction is not cancelled.");
+                slips.Remove(FindSlip(payment.SlipId.Value));
+                cashEntries[cashEntries.IndexOf(payment)] = payment with { Status = "cancelled", SlipId = null };
+                return ("Additional salary cancelled", "correction", correction.Id, new("The unpaid instruction was cancelled.", true, CorrectionId: correction.Id));
+            case "cancel_recovery":
+                var receipt = cashEntries.FirstOrDefault(e => e.CorrectionId == correction.Id && e.Status == "received" && e.Id == PayMaybeLong(body, "entry_id")) ?? throw new Fail(404, "not_found", "No such recovery.");
+                cashEntries[cashEntries.IndexOf(receipt)] = receipt with { Status = "corrected" };
+                return ("Recovery corrected", "correction", correction.Id, new("The recorded receipt was corrected.", true, CorrectionId: correction.Id));
+            default:
+                throw new Fail(422, "validation_failed", "Nothing of that kind is owed on this correction.");
+        }
     }
 
     // Configuration checks.
@@ -483,7 +737,7 @@ public sealed partial class ObbeLioServer
     private PolicyHealth PayrollHealth(Call call)
     {
         var period = call.Q("period");
-        var profile = payrollProfiles.LastOrDefault();
+        var profile = ProfileFor(period);
         var company = new List<PolicyHealthIssue>();
         if (string.IsNullOrEmpty(companyStatutory.GetValueOrDefault("tpin"))) company.Add(new("employer_identifier_required", "Add the employer TPIN.", "company_setup", "warning", "tpin", "statutory", null));
         if (profile is null) company.Add(new("profile_required", "Choose the calculation profile for payroll.", "settings", "warning", "profile", "statutory", null));
@@ -492,12 +746,12 @@ public sealed partial class ObbeLioServer
             var issues = new List<PolicyHealthIssue>();
             if (!salaries.ContainsKey(e.Id)) issues.Add(new("salary_missing", "Set a monthly salary.", "employee", "warning", "salary", "compensation", null));
             if (profile?.Mode == "policy" && !coverageReviews.Any(c => c.Scope == TermScope(profile.PackVersionId ?? 0, "statutory", e.Id)))
-                issues.Add(new("coverage_unknown", "Review statutory coverageReviews.", "coverage", "warning", "coverage", "statutory", e.Id));
+                issues.Add(new("coverage_unknown", "Review statutory coverage.", "coverage", "warning", "coverage", "statutory", e.Id));
             return new PolicyHealthEmployee(e.Id, e.Name, issues, issues.Count, issues.Count == 0 ? "ready" : "needs_review");
         }).ToList();
         var page = checkedPeople.Skip((call.Page - 1) * 25).Take(25).ToList();
-        return new(period, period + "-01", "All employees", profile is null ? new("existing", null, null, "existing") : new(profile.Mode, profile.PackVersionId, profile.Id, profile.Digest),
-            call.Page, Math.Max(1, (checkedPeople.Count + 24) / 25), checkedPeople.Count, page.Count, page.Count(p => p.ReviewCount > 0), company, page, Can("payroll.settings.write"), PayStamp(Now));
+        return new(period, period + "-01", "All employees", CalculationProfile(profile) ?? new("existing", null, null, "existing"),
+            call.Page, Math.Max(1, (checkedPeople.Count + 24) / 25), checkedPeople.Count, page.Count, checkedPeople.Count(p => p.ReviewCount > 0), company, page, Can("payroll.settings.write"), PayStamp(Now));
     }
 
     // Audit trail.
@@ -505,7 +759,7 @@ public sealed partial class ObbeLioServer
     [Route("GET", "payroll/audit")]
     private PayrollAuditPage PayrollAudit(Call call)
     {
-        if (!Can("payroll.review")) throw new Fail(403, "forbidden", "Your role cannot read the payroll payrollAudit.");
+        if (!Can("payroll.review")) throw new Fail(403, "forbidden", "Your role cannot read the payroll audit.");
         var (from, to, search) = (call.Q("from"), call.Q("to"), call.Q("search"));
         var found = payrollAudit.Where(a => string.CompareOrdinal(a.CreatedAt[..10], from) >= 0 && string.CompareOrdinal(a.CreatedAt[..10], to) <= 0
             && (a.Title.Contains(search, StringComparison.OrdinalIgnoreCase) || a.Action.Contains(search, StringComparison.OrdinalIgnoreCase))).Reverse().ToList();
@@ -516,7 +770,7 @@ public sealed partial class ObbeLioServer
     [Route("GET", "payroll/audit/{id}")]
     private PayrollAuditEvent PayrollAuditEventDetail(Call call)
     {
-        var entry = payrollAudit.FirstOrDefault(a => a.Id == call.Value("id")) ?? throw new Fail(404, "not_found", "No such payrollAudit event.");
+        var entry = payrollAudit.FirstOrDefault(a => a.Id == call.Value("id")) ?? throw new Fail(404, "not_found", "No such audit event.");
         return new(entry.Id, entry.Title, entry.Actor, entry.Record, entry.CreatedAt, entry.Rows, HrDigest(entry.Id + entry.CreatedAt + entry.Title), entry.RecordKind, entry.RecordId);
     }
 

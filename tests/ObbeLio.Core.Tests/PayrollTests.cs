@@ -16,7 +16,7 @@ public class PayrollTests
         var month = await api.PayrollWorkspaceAsync(Month, "", 1, default);
         await Write(api, "prepare-month", new { period = Month, employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision, include_expense_claims = true });
         var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale");
-        await Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "paid", paid_at = Month + "-28", paid_reference = "EFT-1" });
+        await Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "paid", revision = true, paid = true, paid_at = Month + "-25", paid_reference = "EFT-1" });
         return slip.Id;
     }
 
@@ -149,28 +149,43 @@ public class PayrollTests
 
     // J30 pay items.
 
-    private static Dictionary<string, object?> Overtime() => new()
+    /// <summary>
+    /// Under a policy profile for the month, the pay-item editor's body for 2h 30m of Chanda Mwale's
+    /// overtime, from its options: hours are sent, not an amount.
+    /// </summary>
+    private static async Task<Dictionary<string, object?>> Overtime(ObbeLioApi api)
     {
-        ["employee_id"] = 1L, ["pack_version_id"] = 41L, ["pay_period"] = Month, ["kind"] = "overtime", ["code"] = "overtime_normal", ["amount_minor"] = 45000L,
-        ["time_segments"] = new[] { new { from = "2025-03-10T17:00", until = "2025-03-10T19:30" } }, ["reference"] = "Stock count"
-    };
+        await Write(api, "profiles", new { mode = "policy", pack_id = 41L, effective_at = Month + "-01", supersedes = (long?)null, reason = "Policy payroll", confirmed = true });
+        var options = await api.PayItemOptionsAsync(Month, "", null, Month + "-31", default, Month + "-01");
+        var code = options.Codes.Single(c => c.Kinds!.Contains("overtime"));
+        return new()
+        {
+            ["employee_id"] = options.People.Single(p => p.Name == "Chanda Mwale").Id, ["pack_version_id"] = options.ActivePackId, ["pay_period"] = Month, ["effective_on"] = Month + "-31",
+            ["service_from"] = Month + "-01", ["service_until"] = "2025-04-01", ["kind"] = "overtime", ["code"] = code.Code, ["reference"] = "Stock count", ["for_approval"] = true,
+            ["amount_minor"] = null, ["qualifying_minor"] = null, ["monthly_minor"] = null, ["acting_position_id"] = null, ["payment_ids"] = Array.Empty<long>(),
+            ["time_segments"] = new[] { new OvertimeInterval("2025-03-10T17:00", "2025-03-10T19:30") }, ["overtime_request_ids"] = Array.Empty<long>(),
+            ["employment_case_id"] = null, ["leave_account_id"] = null, ["leave_units_milli"] = null
+        };
+    }
 
     [Fact]
-    public async Task A_reviewed_pay_item_is_saved_and_listed()
+    public async Task A_pay_item_added_from_its_options_is_reviewed_saved_and_listed()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
-        var input = Overtime();
+        var input = await Overtime(api);
         var review = await api.ReviewPayItemAsync(input, default);
-        Assert.Equal(("overtime", 45000L), (review.Calculation.Kind, review.Calculation.AmountMinor));
+        // 150 minutes at the hourly rate of 9,000.00 basic pay over 48 hours a week (208 a month).
+        Assert.Equal(("overtime", 10817L), (review.Calculation.Kind, review.Calculation.AmountMinor));
         Assert.Contains(new KeyValuePair<string, string>("Overtime in 2025-03", "2h 30m"), OvertimePayPresentation.Rows(review));
         Assert.Contains(new KeyValuePair<string, string>("Worked interval", "2025-03-10 17:00 to 2025-03-10 19:30"), OvertimePayPresentation.Rows(review));
 
         // The confirmation sends the reviewed input as a draft.
+        input.Remove("for_approval");
         input["action"] = "save";
         input["review_revision"] = review.ReviewRevision;
         await Write(api, "pay-items", input);
         var row = (await api.PayItemsAsync(Month, 1, default)).Items.Single();
-        Assert.Equal(("Chanda Mwale", "draft", 45000L, "Stock count"), (row.Employee, row.Status, row.AmountMinor, row.Reference));
+        Assert.Equal(("Chanda Mwale", "draft", 10817L, "Stock count"), (row.Employee, row.Status, row.AmountMinor, row.Reference));
         Assert.Equal(OvertimePayPresentation.Rows(review), OvertimePayPresentation.Rows(await api.PayItemAsync(row.Id, default)));
 
         // An amount that was never reviewed is not saved.
@@ -185,8 +200,9 @@ public class PayrollTests
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
         await PaidPayslip(api);
-        var input = Overtime();
+        var input = await Overtime(api);
         var item = await api.ReviewPayItemAsync(input, default);
+        input.Remove("for_approval");
         input["action"] = "approve_new";
         input["review_revision"] = item.ReviewRevision;
         await Write(api, "pay-items", input);
@@ -194,10 +210,10 @@ public class PayrollTests
         var review = await api.ReviewAdditionalPayrollAsync(1, Month, default);
         Assert.True(review.Supplement);
         var totals = AdditionalPayrollPresentation.Totals(review).ToDictionary(t => t.Key, t => t.Value);
-        Assert.Equal((45000L, 45000L), (totals["Cash earnings"], totals["Net pay"]));
+        Assert.Equal((10817L, 10817L), (totals["Cash earnings"], totals["Net pay"]));
         var receipt = await Write(api, "prepare-additional", AdditionalPayrollPresentation.Command(review));
         var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Id == receipt.PayslipId);
-        Assert.Equal(("Additional payroll", 450m), (slip.Purpose, slip.Gross));
+        Assert.Equal(("Additional payroll", 108.17m), (slip.Purpose, slip.Gross));
         Assert.Equal("claimed", (await api.PayItemsAsync(Month, 1, default)).Items.Single().Status);
         // The review is for one state of the employee's month; once prepared it is spent.
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "prepare-additional", AdditionalPayrollPresentation.Command(review)))).StatusCode);
@@ -230,6 +246,18 @@ public class PayrollTests
         Assert.Equal(settlement.OutstandingMinor, approved.Settlement!.OutstandingMinor);
         // A decision on the revision read before approval is refused.
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "correction-decisions", new { id, decision = "rejected", revision = detail.Revision, reason = "x", confirmed = true }))).StatusCode);
+
+        // "Prepare additional salary" makes a payslip of what is owed; cancelling it owes it again.
+        var paid = await Write(api, "correction-settlements", new { action = "payment", payslipId = payslip, expected = settlement.Revision, confirmed = true });
+        var extra = await api.PayslipAsync(paid.PayslipId!.Value, default);
+        Assert.Equal(("Correction payment", "draft", (long?)payslip, (long?)id), (extra.Purpose, extra.Status, extra.OriginalPayslipId, extra.CorrectionId));
+        var after = await api.PayrollCorrectionSettlementAsync(id, 1, default);
+        var entry = after.History.Single();
+        Assert.Equal((0L, false, "payment", true, (long?)extra.Id), (after.OutstandingMinor, after.CanPreparePayment, entry.Kind, entry.CanCancel, entry.CashPayslipId));
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "correction-settlements", new { action = "payment", payslipId = payslip, expected = settlement.Revision, confirmed = true }))).StatusCode);
+        await Write(api, "correction-settlements", new { action = "cancel_payment", payslipId = payslip, expected = after.Revision, paymentId = entry.CashPayslipId, reason = "Paid by hand", confirmed = true });
+        Assert.Equal(50000L, (await api.PayrollCorrectionSettlementAsync(id, 1, default)).OutstandingMinor);
+        await Assert.ThrowsAsync<ApiException>(() => api.PayslipAsync(extra.Id, default));
     }
 
     // J33 payslip viewer.
@@ -241,11 +269,90 @@ public class PayrollTests
         var (api, _) = await Harness.SignedIn(server);
         var id = await PaidPayslip(api);
         var slip = await api.PayslipAsync(id, default);
-        Assert.Equal(("Chanda Mwale", "paid", true), (slip.Employee, slip.Status, slip.CanCorrect));
+        Assert.Equal(("Chanda Mwale", "paid", true, Month + "-25"), (slip.Employee, slip.Status, slip.CanCorrect, slip.PaidOn));
         Assert.Contains(slip.Sections.Single(s => s.Title == "Pay").Rows, r => r.Label == "Basic pay");
+        // The payment waits for its accounts posting, which "Recheck accounts posting" sends.
+        Assert.True(slip.Accounts.CanRetry);
+        await Write(api, "retry-accounts", new { payslip_id = id });
+        Assert.Equal(("posted", false), ((await api.PayslipAsync(id, default)).Accounts.Status, (await api.PayslipAsync(id, default)).Accounts.CanRetry));
         var sent = server.Requests.Count;
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => api.PayslipAsync(0, default));
         Assert.Equal(sent, server.Requests.Count);
+    }
+
+    [Fact]
+    public async Task A_paid_payslip_has_its_saved_pdf_and_bank_files()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var id = await PaidPayslip(api);
+        var saved = await api.SavedPayslipAsync(id, default);
+        Assert.Equal(("Chanda Mwale", saved.Pdf.Length, Money.Format(12000m)), (saved.Employee, (int)saved.PdfSize, saved.Values.Single(v => v.Label == "Net pay").Bank));
+        Assert.True(saved.Pdf.AsSpan().StartsWith("%PDF-"u8));
+        var salary = new Ofx().Document(saved.SalaryEntries);
+        Assert.Contains("<DTPOSTED>20250325</DTPOSTED><TRNAMT>-12000.00</TRNAMT>", salary);
+        Assert.Equal(saved.SalaryFileSize, System.Text.Encoding.UTF8.GetByteCount(salary));
+        Assert.Empty(saved.LoanEntries);
+        Assert.Null(saved.HardshipPdf);
+    }
+
+    [Theory]
+    [InlineData("payslip.pdf", "%PDF-1.4")]
+    [InlineData("payslip.pdf", "<html>")]
+    [InlineData("../payslip.pdf", "%PDF-1.4")]
+    [InlineData("payslip.txt", "%PDF-1.4")]
+    public void Saved_payslip_pdfs_are_checked_as_work_id_pdfs_are(string name, string start)
+    {
+        void Check() => SavedPayslipFiles.CheckPdf(name, System.Text.Encoding.ASCII.GetBytes(start));
+        if (name == "payslip.pdf" && start == "%PDF-1.4") Check(); else Assert.Throws<InvalidDataException>(Check);
+    }
+
+    // Loans and advances.
+
+    [Fact]
+    public async Task A_loan_is_recorded_issued_repaid_through_payroll_and_paused()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        // The body the "Add loan or advance" form sends.
+        await Write(api, "loans", new { employee_id = 1L, kind = "employer_loan", principal = 1000m, instalment = 400m, minimum_net_pay = 0, first_period = Month,
+            agreement_reference = "AGR-1", issued = false, issued_reference = "", worker_agreed = true });
+        var loan = (await api.LoansAsync(default)).Loans.Single();
+        Assert.Equal(("Chanda Mwale", "DRAFT", 1000m), (loan.Employee, loan.State, loan.Remaining));
+        await Write(api, "loans/" + loan.Id, new { action = "issue", revision = loan.Revision, reference = "EFT-9" });
+        Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "loans/" + loan.Id, new { action = "pause", revision = loan.Revision }))).StatusCode);
+
+        var month = await api.PayrollWorkspaceAsync(Month, "", 1, default);
+        await Write(api, "prepare-month", new { period = Month, employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision });
+        var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale");
+        Assert.Equal((400m, 11600m), (slip.Deductions, slip.Net));
+        loan = (await api.LoansAsync(default)).Loans.Single();
+        Assert.Equal(("ACTIVE", 400m, 600m), (loan.State, loan.InPayroll, loan.Remaining));
+        await Write(api, "loans/" + loan.Id, new { action = "pause", revision = loan.Revision });
+
+        // "Remove draft" releases the instalment.
+        await Write(api, "remove-draft", new { payslipId = slip.Id, confirmed = true });
+        loan = (await api.LoansAsync(default)).Loans.Single();
+        Assert.Equal(("PAUSED", 0m, 1000m), (loan.State, loan.InPayroll, loan.Remaining));
+        Assert.DoesNotContain((await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips, p => p.Id == slip.Id);
+    }
+
+    // A policy month: the run is read for the form's title, and one employee is prepared.
+
+    [Fact]
+    public async Task A_policy_month_is_prepared_for_the_chosen_employee()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        await Write(api, "profiles", new { mode = "policy", pack_id = 41L, effective_at = "2025-04-01", supersedes = (long?)null, reason = "Policy payroll", confirmed = true });
+        Assert.Null((await api.PayrollWorkspaceAsync(Month, "", 1, default)).CalculationProfile);
+        var data = await api.PayrollWorkspaceAsync("2025-04", "", 1, default);
+        Assert.Equal(("policy", "2025-04-01"), (data.CalculationProfile!.Mode, data.Effective));
+        Assert.Null((await api.PayrollRunDetailAsync(data.Period, default)).Reference);
+        var chanda = data.Employees.Single(e => e.Name == "Chanda Mwale");
+        // The body the policy-month prepare form sends.
+        var receipt = await Write(api, "prepare-policy", new { period = data.Period, employee_id = (long?)chanda.Id, use_existing_as_of = data.Effective ?? data.Period, revision = (long?)null, reviewed = false,
+            confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = false, include_approved_time_logs = false, include_approved_expense_reimbursements = true });
+        var run = await api.PayrollRunDetailAsync(data.Period, default);
+        Assert.Equal(("PR-2025-04", receipt.PayslipId!.Value), (run.Reference, run.PayslipIds.Single()));
+        Assert.Equal(422, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "prepare-policy", new { period = Month, employee_id = (long?)chanda.Id }))).StatusCode);
     }
 
     // J34 payroll checks.
@@ -325,6 +432,8 @@ public class PayrollTests
         Assert.Equal("2 tax bands", PolicyTermValues.Display(Json("[{},{}]"), "tax_bands"));
         Assert.Equal((545, 1440, "09:05"), (PolicyTermValues.Minute("09:05"), PolicyTermValues.Minute("24:00"), PolicyTermValues.Clock(545)));
         foreach (var bad in new[] { "24:01", "9:00", "12:60" }) Assert.Throws<ArgumentException>(() => PolicyTermValues.Minute(bad));
+        Assert.Equal(("P6M", "P2W", null), (PensionTermControls.Duration(" 6 months ", true), PensionTermControls.Duration("p2w", true), PensionTermControls.Duration(" ", false)));
+        foreach (var bad in new[] { "", "6", "0 days", "1.5 years" }) Assert.Throws<ArgumentException>(() => PensionTermControls.Duration(bad, true));
     }
 
     [Fact]
