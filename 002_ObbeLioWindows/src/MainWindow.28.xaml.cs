@@ -316,11 +316,14 @@ public sealed partial class MainWindow : Window
 
         internal object ReadValue()
         {
-            string? key = (type.SelectedItem as CoverageFactType)?.Key;
+            // A type the rule declares is read as declared, whether or not the (hidden) type list
+            // offers it; the list is read only where the user chooses the type.
+            string? key = type.Visibility == Visibility.Visible ? (type.SelectedItem as CoverageFactType)?.Key : kind;
             if (key is null)
             {
                 throw new ArgumentException("Choose a fact type.");
             }
+            if (key == "duration") return PensionTermControls.Duration(text.Text, true)!;
             // Yes/no index 1 means true and 2 means false; any other index, such as a placeholder
             // at 0, passes an empty string to the reader.
             return CoverageFactValues.Read(key, key == "boolean" ? yesNo.SelectedIndex == 1 ? "true" : yesNo.SelectedIndex == 2 ? "false" : "" : text.Text);

@@ -234,6 +234,43 @@ public sealed partial class MainWindow : Window
     /// Unlike the other dialogs there is no reentrancy flag, so repeated calls can each try to open
     /// a dialog.
     /// </summary>
+    /// <summary>
+    /// Saves a saved payslip's PDF where the user picks; name is the payslip's file name, with or
+    /// without ".pdf". The result, with the size the server gave (zero when unknown), is shown on
+    /// the current tab.
+    /// </summary>
+    private async Task SavePdfAsync(string name, byte[] pdf, long size, string title)
+    {
+        var tab = CurrentWorkspace;
+        try
+        {
+            var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedStartLocation = global::Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary, SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(name) };
+            picker.FileTypeChoices.Add(title, [".pdf"]); WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            if (await picker.PickSaveFileAsync() is not { } target) return;
+            await FileIO.WriteBytesAsync(target, pdf);
+            SetNotice(tab, title + " saved" + (size > 0 ? $" ({size:N0} bytes)." : "."));
+        }
+        catch (Exception error) when (error is not OutOfMemoryException) { SetNotice(tab, Friendly(error)); }
+    }
+
+    /// <summary>
+    /// Saves a text file of a saved payslip where the user picks: file ("Salary.ofx") names the
+    /// kind and extension after the payslip's name.
+    /// </summary>
+    private async Task SaveTextAsync(string name, string file, string text, long size, string title)
+    {
+        var tab = CurrentWorkspace;
+        try
+        {
+            var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedStartLocation = global::Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary, SuggestedFileName = name + "-" + System.IO.Path.GetFileNameWithoutExtension(file) };
+            picker.FileTypeChoices.Add(title, [System.IO.Path.GetExtension(file)]); WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+            if (await picker.PickSaveFileAsync() is not { } target) return;
+            await FileIO.WriteTextAsync(target, text);
+            SetNotice(tab, title + " saved" + (size > 0 ? $" ({size:N0} bytes)." : "."));
+        }
+        catch (Exception error) when (error is not OutOfMemoryException) { SetNotice(tab, Friendly(error)); }
+    }
+
     private async Task OpenSavedSlipAsync(long id)
     {
         var owner = SessionOwner;
@@ -255,18 +292,18 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            var saved = await api.PayslipAsync(id, cancel.Token);
+            var saved = await api.SavedPayslipAsync(id, cancel.Token);
 
             if (owner == SessionOwner && !cancel.IsCancellationRequested)
             {
                 dialog.Title = $"{saved.Employee} · {saved.Period}";
                 detail.Children.Clear();
-                detail.Children.Add(UI.Text($"{saved.EmployeeCode} · {saved.Purpose} · {saved.Status}", 14, true));
-                detail.Children.Add(UI.Columns((UI.Muted(""), 1.4), (UI.Muted("Amount"), 1)));
+                detail.Children.Add(UI.Text(saved.PaymentLabel, 14, true));
+                detail.Children.Add(UI.Columns((UI.Muted(""), 1.4), (UI.Muted("Employee"), 1), (UI.Muted("Bank"), 1), (UI.Muted("Hardship"), 1)));
 
-                foreach (var value in new[] { ("Gross pay", saved.Gross), ("Deductions", saved.Deductions), ("Net pay", saved.Net) })
+                foreach (var value in saved.Values)
                 {
-                    detail.Children.Add(UI.Columns((UI.Text(value.Item1), 1.4), (UI.Text(value.Item2, 14, true), 1)));
+                    detail.Children.Add(UI.Columns((UI.Text(value.Label), 1.4), (UI.Text(value.Employee), 1), (UI.Text(value.Bank, 14, true), 1), (UI.Muted(value.Hardship), 1)));
                 }
 
                 foreach (var section in saved.Sections)
@@ -281,27 +318,17 @@ public sealed partial class MainWindow : Window
                     detail.Children.Add(new Expander { Header = section.Title, Content = rows, HorizontalAlignment = HorizontalAlignment.Left });
                 }
 
-                // The payslip's lines as CSV rows: section, item, amount and detail. A save that
-                // fails is reported under the download.
-                var lines = saved.Sections.SelectMany(section => section.Rows.Select(row => (IReadOnlyList<string>)[section.Title, row.Label, row.Value, row.Detail ?? ""])).ToArray();
-                var saving = UI.Muted("");
-
                 // The lambdas capture the loaded payslip, so downloads work from data already
                 // fetched and make no further request.
-                detail.Children.Add(UI.Action("Download CSV", () => SaveTextAsync($"payslip-{saved.EmployeeCode}-{saved.Period}", ReportCsv.Render(new ReportResult($"{saved.Employee} · {saved.Period}", saved.PaidOn, ["Section", "Item", "Amount", "Detail"], lines)), "Payslip CSV")));
-                detail.Children.Add(saving);
+                detail.Children.Add(UI.Action("Download PDF", () => SavePdfAsync(saved.Name, saved.Pdf, saved.PdfSize, "Saved payslip PDF")));
+                detail.Children.Add(UI.Action("Download OFX", () => SaveTextAsync(saved.Name, "Salary.ofx", new Ofx().Document(saved.SalaryEntries), saved.SalaryFileSize, "Salary OFX")));
+                detail.Children.Add(UI.Action("Download loan OFX", () => SaveTextAsync(saved.Name, "Loans.ofx", new Ofx().Document(saved.LoanEntries), saved.LoanFileSize, "Loan OFX")));
 
-                // Saves the text where the user picks, as CSV.
-                async Task SaveTextAsync(string name, string text, string title)
+                // The hardship letter is offered only when both the bytes and a file name are
+                // present; a missing size is passed as zero.
+                if (saved.HardshipPdf is byte[] pdf && saved.HardshipFile is string file)
                 {
-                    try
-                    {
-                        var picker = new global::Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = name };
-                        picker.FileTypeChoices.Add("CSV", [".csv"]);
-                        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
-                        if (await picker.PickSaveFileAsync() is { } file) { await FileIO.WriteTextAsync(file, text); saving.Text = title + " saved."; }
-                    }
-                    catch (Exception error) when (error is not OutOfMemoryException) { saving.Text = Friendly(error); }
+                    detail.Children.Add(UI.Action("Download hardship letter", () => SavePdfAsync(file, pdf, saved.HardshipPdfSize ?? 0, "Hardship letter")));
                 }
             }
         }

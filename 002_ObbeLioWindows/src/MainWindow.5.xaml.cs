@@ -37,9 +37,10 @@ public sealed partial class MainWindow : Window
     }
     /// <summary>
     /// With no workspace open, these getters fall back to defaults (the current month, the salaries
-    /// tab, page 1, no message) and the setters are dropped, so nothing is remembered.
+    /// tab, page 1, no message) and the setters are dropped, so nothing is remembered. A workspace
+    /// whose payroll period is still empty (none chosen yet) also reads the current month.
     /// </summary>
-    private string payrollPeriod { get => CurrentWorkspace?.PayrollPeriod ?? DateTime.Now.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture); set { var page = CurrentWorkspace; if (page != null) page.PayrollPeriod = value; } }
+    private string payrollPeriod { get => CurrentWorkspace?.PayrollPeriod is { Length: > 0 } period ? period : DateTime.Now.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture); set { var page = CurrentWorkspace; if (page != null) page.PayrollPeriod = value; } }
     private string payrollTab { get => CurrentWorkspace?.PayrollTab ?? "salaries"; set { var page = CurrentWorkspace; if (page != null) page.PayrollTab = value; } }
     private int payrollPage { get => CurrentWorkspace?.PayrollPage ?? 1; set { var page = CurrentWorkspace; if (page != null) page.PayrollPage = value; } }
     private string payrollMessage { get => CurrentWorkspace?.PayrollMessage ?? ""; set { var page = CurrentWorkspace; if (page != null) page.PayrollMessage = value; } }

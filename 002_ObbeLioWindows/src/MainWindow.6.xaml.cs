@@ -227,6 +227,10 @@ public sealed partial class MainWindow
 
     private async Task PayrollPolicyPrepare(PayrollWorkspace data)
     {
+        PayrollRun run;
+        // When the run cannot be loaded, an empty run for the period is used so preparation can
+        // still go on without a reference.
+        try { run = await api.PayrollRunDetailAsync(data.Period, connectionLifetime.Token); } catch (ApiException) { run = new(data.Period, null, null, null, null, [], false); }
         // Only editable employees are offered, at most 500 of them; a null list counts as empty.
         var employees = (data.Employees ?? []).Where(item => item.CanEdit).Take(500).ToArray();
         var employee = new ComboBox { Header = "Employee", ItemsSource = employees, DisplayMemberPath = "Name", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -247,10 +251,10 @@ public sealed partial class MainWindow
         var panels = new UIElement[] { UI.Panel(employee, UI.Action("Compare another amount", () => { if (employee.SelectedItem is SalaryEmployee selected) _ = PayrollScenarioForm(selected); }, false)), useExisting, gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
         // The request sends no revision and an empty id list; the typed gross and basic amounts
         // are not part of it.
-        await PayrollForm("Payroll run · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
+        await PayrollForm((run.Reference ?? "Payroll run").ToString(CultureInfo.InvariantCulture) + " · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
         {
             period = data.Period, employee_id = employee.SelectedItem is SalaryEmployee selected ? selected.Id : (long?)null,
-            use_existing_as_of = data.Period, revision = (long?)null, reviewed = false,
+            use_existing_as_of = data.Effective ?? data.Period, revision = (long?)null, reviewed = false,
             confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = attendance.IsChecked == true,
             include_approved_time_logs = logs.IsChecked == true, include_approved_expense_reimbursements = expenses.IsChecked == true,
         });
