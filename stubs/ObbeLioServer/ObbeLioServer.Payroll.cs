@@ -1,9 +1,10 @@
 // STAND-IN (part of the ObbeLio server stand-in): payroll. Salaries and the month's payslips,
-// calculation profiles and policy terms, coverage reviews, company setup, pay items, additional
-// payroll, corrections with their settlement, payslips, configuration checks, the audit trail and
-// saved comparisons. Every payroll write is a POST payroll/{action} carrying an operation id; it is
-// recorded, so the operation can be checked or stopped later, and it adds an audit event. Amounts
-// are plain: no statutory calculation is made (deductions are zero), only what the answers need.
+// calculation profiles and policy terms, coverage reviews, company setup, loans, pay items, additional
+// payroll, corrections with their settlement, payslips and their saved files, configuration checks,
+// the audit trail and saved comparisons. Every payroll write is a POST payroll/{action} carrying an
+// operation id; it is recorded, so the operation can be checked or stopped later, and it adds an
+// audit event. Amounts are plain: no statutory calculation is made (the only deductions are loan
+// instalments), only what the answers need.
 using System.Text.Json;
 using ObbeLio.Core;
 
@@ -572,7 +573,7 @@ public sealed partial class ObbeLioServer
         var accounts = slip.Status != "paid" ? new PayslipAccounts("not_posted", "Not posted to accounts", null, false)
             : slip.Posted ? new("posted", "Posted to accounts", null, false) : new("pending", "Accounts posting is waiting", null, true);
         return new(slip.Id, employee.Name, employee.Code, slip.Period, month.ToString("yyyy-MM-dd"), month.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd"), "ZMW", slip.Status, slip.Purpose,
-            slip.PaidOn, gross, Money.Format(slip.Net), Money.Format(slip.Deductions), "Prepared from the saved salary", slip.Id, HrDigest(SlipRevision(slip)), SlipSections(slip), accounts,
+            slip.Status == "paid" ? slip.PaidOn : null!, gross, Money.Format(slip.Net), Money.Format(slip.Deductions), "Prepared from the saved salary", slip.Id, HrDigest(SlipRevision(slip)), SlipSections(slip), accounts,
             slip.Status == "paid" && slip.CorrectionId is null, slip.CorrectionId is null ? null : correction!.PayslipId, correction?.Id);
     }
 
