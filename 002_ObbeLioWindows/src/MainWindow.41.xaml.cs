@@ -231,10 +231,6 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Unlike the other dialogs there is no reentrancy flag, so repeated calls can each try to open
-    /// a dialog.
-    /// </summary>
-    /// <summary>
     /// Saves a saved payslip's PDF where the user picks; name is the payslip's file name, with or
     /// without ".pdf". The result, with the size the server gave (zero when unknown), is shown on
     /// the current tab.
@@ -271,6 +267,10 @@ public sealed partial class MainWindow : Window
         catch (Exception error) when (error is not OutOfMemoryException) { SetNotice(tab, Friendly(error)); }
     }
 
+    /// <summary>
+    /// Unlike the other dialogs there is no reentrancy flag, so repeated calls can each try to open
+    /// a dialog.
+    /// </summary>
     private async Task OpenSavedSlipAsync(long id)
     {
         var owner = SessionOwner;
