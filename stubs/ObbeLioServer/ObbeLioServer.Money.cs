@@ -106,6 +106,7 @@ public sealed partial class ObbeLioServer
                 batches.Add(new(id, 0, "PAY-" + id, state, 1, "", net, fee, net + fee,
                     quote.Items.Select(i => new DalnomexPaymentItem(i.Id, i.Item.Name, i.Item.Net, i.Item.Fee, i.Item.Destination, state)).ToList(), !payNow));
                 readySlips.RemoveAll(s => quote.Items.Any(i => i.Id == s.Slip.Id));
+                months[id] = Now.ToString("yyyy-MM");
                 op = new(quote.Action, "batch", id, "PAY-" + id, payNow);
                 break;
             default:

@@ -1,7 +1,9 @@
 // STAND-IN (part of the ObbeLio server stand-in): the command centre, the workspace catalogue and
 // module overviews, resource lists, records (read, create, update, connections, linked drafts,
-// lookups, quotation and invoice previews), record file uploads, employee attachments and the
-// accounting lists. Records live in memory per resource; employees are the session's employees list.
+// lookups, quotation and invoice previews, time billed from a project, offers hired as employees),
+// record file uploads, employee attachments and the accounting lists. Records live in memory per
+// resource; employees are the session's employees list. An issued invoice posts a journal, and a paid
+// one shows as a matched deposit in the bank lines.
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -31,9 +33,10 @@ public sealed partial class ObbeLioServer
         new("employees", "Employees", "Employee", "people", Full, [new("name", "Name"), new("code", "Code"), new("department", "Department"), new("branch", "Branch")],
             [new("name", "Full name", Required: true), new("code", "Employee code"), new("department", "Department"), new("branch", "Branch"), new("employee_field_1", "Signed contract", "file")]),
         new("jobs", "Jobs", "Job", "recruitment", Full, [new("name", "Title")], [new("name", "Title", Required: true), new("advert", "Advert", "file")]),
+        new("offers", "Offers", "Offer", "recruitment", Full, [new("name", "Applicant"), new("job", "Job")], [new("name", "Applicant", Required: true), new("job", "Job", Lookup: "jobs"), new("department", "Department"), new("branch", "Branch")]),
         new("quotations", "Quotations", "Quotation", "sales", Full, DocumentColumns, DocumentFields),
-        new("invoices", "Invoices", "Invoice", "finance", Full, DocumentColumns, DocumentFields),
-        new("projects", "Projects", "Project", "projects", Full, [new("name", "Name"), new("manager", "Manager")], [new("name", "Name", Required: true), new("manager", "Manager", Lookup: "employees")]),
+        new("invoices", "Invoices", "Invoice", "finance", Full, DocumentColumns, [.. DocumentFields, new("status", "Status", Options: [new("draft", "Draft"), new("issued", "Issued"), new("paid", "Paid")])]),
+        new("projects", "Projects", "Project", "projects", Full, [new("name", "Name"), new("manager", "Manager")], [new("name", "Name", Required: true), new("manager", "Manager", Lookup: "employees"), new("customer", "Customer"), new("hours", "Hours worked", "number"), new("rate", "Hourly rate", "money")]),
     ];
     private static readonly (string Key, string Title)[] Modules = [("people", "People"), ("recruitment", "Recruitment"), ("sales", "Sales & CRM"), ("finance", "Finance"), ("projects", "Projects")];
 
@@ -52,8 +55,8 @@ public sealed partial class ObbeLioServer
     private List<StoredRecord> Store(string resource)
     {
         Definition(resource);
-        if (resource != "employees") return records[resource];
-        var stored = records.TryGetValue("employees", out var list) ? list : records["employees"] = [];
+        var stored = records.TryGetValue(resource, out var list) ? list : records[resource] = [];
+        if (resource != "employees") return stored;
         foreach (var e in employees.Where(e => stored.All(r => r.Id != e.Id)))
             stored.Add(new() { Id = e.Id, Values = new() { ["name"] = J(e.Name), ["code"] = J(e.Code), ["department"] = J(e.Department), ["branch"] = J(e.Branch) } });
         return stored;
@@ -175,6 +178,7 @@ public sealed partial class ObbeLioServer
         {
             "quotations" => [new("convert", "Convert to invoice", "convert-quotation", "invoices", id, [], "")],
             "projects" => [new("bill", "Bill time", "bill-time", "invoices", id, [], "")],
+            "offers" => [new("hire", "Hire applicant", "hire", "employees", id, [], "")],
             _ => []
         };
         return new(resource, id, groups, actions, [new("Linked records", linked.Count.ToString(CultureInfo.InvariantCulture))]);
@@ -216,13 +220,14 @@ public sealed partial class ObbeLioServer
             row.Values["total"] = J((subtotal - Amount(row.Values.GetValueOrDefault("discount")) + tax).ToString("0.00", CultureInfo.InvariantCulture));
             if (id is null) row.Values["reference"] = J((resource == "quotations" ? "QUO-" : "INV-") + row.Id);
             if (Text(row, "date").Length == 0) row.Values["date"] = J(DateOnly.FromDateTime(Now.UtcDateTime).ToString("O"));
+            if (resource == "invoices" && Text(row, "status").Length == 0) row.Values["status"] = J("draft");
         }
         if (id is null) Store(resource).Add(row); else row.Version++;
         if (resource == "employees")
         {
             var index = employees.FindIndex(e => e.Id == row.Id);
             var entry = new EmployeeRow(row.Id, Text(row, "name"), Text(row, "code"), Text(row, "department"), Text(row, "branch"), "active", index < 0 ? "missing_salary" : employees[index].PayrollStatus);
-            if (index < 0) employees.Add(entry); else employees[index] = entry;
+            if (index < 0) { employees.Add(entry); months[row.Id] = Now.ToString("yyyy-MM"); } else employees[index] = entry;
         }
         return new(row.Id, resource, row.Revision, id is null ? definition.Singular + " created." : "Changes saved.");
     }
@@ -245,25 +250,27 @@ public sealed partial class ObbeLioServer
     private static decimal Amount(JsonElement value) =>
         decimal.TryParse(value.ValueKind == JsonValueKind.String ? value.GetString() : value.ValueKind == JsonValueKind.Number ? value.GetRawText() : "", NumberStyles.Number, CultureInfo.InvariantCulture, out var amount) ? amount : 0;
 
-    /// <summary>Lines as stored: sent as name (or item_name), description, quantity, unit_price and taxes; amount is computed.</summary>
+    /// <summary>Lines as stored: sent as name (or item_name), description, quantity, unit_price, taxes and the optional product_id, unit_id and hsn_sac_code; amount is computed.</summary>
     private static List<Dictionary<string, object?>> Lines(JsonElement lines) => lines.ValueKind != JsonValueKind.Array ? [] : lines.EnumerateArray().Select(line =>
     {
         string Field(string key) => line.TryGetProperty(key, out var v) && v.ValueKind != JsonValueKind.Null ? v.ValueKind == JsonValueKind.String ? v.GetString()! : v.GetRawText() : "";
+        long? Reference(string key) => long.TryParse(Field(key), NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : null;
         var (quantity, price) = (Amount(line.TryGetProperty("quantity", out var q) ? q : default), Amount(line.TryGetProperty("unit_price", out var p) ? p : default));
         if (quantity <= 0 || price < 0) throw new Fail(422, "validation_failed", "Each item needs a quantity above zero and a price.");
         return new Dictionary<string, object?>
         {
             ["item_name"] = Field("name") is { Length: > 0 } name ? name : Field("item_name"), ["description"] = Field("description"), ["quantity"] = quantity, ["unit_price"] = price,
-            ["amount"] = decimal.Round(quantity * price, 2, MidpointRounding.AwayFromZero), ["taxes"] = line.TryGetProperty("taxes", out var t) && t.ValueKind == JsonValueKind.Array ? t.EnumerateArray().Select(x => x.GetString()).ToList() : new List<string?>()
+            ["amount"] = decimal.Round(quantity * price, 2, MidpointRounding.AwayFromZero), ["taxes"] = line.TryGetProperty("taxes", out var t) && t.ValueKind == JsonValueKind.Array ? t.EnumerateArray().Select(x => x.GetString()).ToList() : new List<string?>(),
+            ["product_id"] = Reference("product_id"), ["unit_id"] = Reference("unit_id"), ["hsn_sac_code"] = Field("hsn_sac_code") is { Length: > 0 } code ? code : null
         };
     }).ToList();
 
-    /// <summary>Each line is rounded to cents before it is added; a line taxed "VAT" carries 16% on its amount.</summary>
+    /// <summary>Each line is rounded to cents before it is added; each tax of a line (from Taxes) carries its rate on the line's amount.</summary>
     private static (decimal Subtotal, decimal Tax) Totals(JsonElement lines)
     {
         var stored = Lines(lines);
         var subtotal = stored.Sum(l => (decimal)l["amount"]!);
-        var tax = stored.Where(l => ((IEnumerable<string?>)l["taxes"]!).Contains("VAT")).Sum(l => decimal.Round((decimal)l["amount"]! * 0.16m, 2, MidpointRounding.AwayFromZero));
+        var tax = stored.Sum(l => Taxes.Where(t => ((IEnumerable<string?>)l["taxes"]!).Contains(t.Code)).Sum(t => decimal.Round((decimal)l["amount"]! * t.Rate, 2, MidpointRounding.AwayFromZero)));
         return (subtotal, tax);
     }
 
@@ -286,13 +293,57 @@ public sealed partial class ObbeLioServer
         return new(Definition("invoices"), values, new("quotations", quotation.Id, quotation.Revision), [new("Quotation total", Text(quotation, "total"))]);
     }
 
+    /// <summary>Hours on a project not yet on an invoice billed from it.</summary>
+    private decimal Unbilled(StoredRecord project) => Amount(project.Values.GetValueOrDefault("hours")) - records["invoices"]
+        .Where(r => r.Source is { Resource: "projects" } s && s.Id == project.Id).SelectMany(r => Lines(r.Values.GetValueOrDefault("line_items"))).Sum(l => (decimal)l["quantity"]!);
+
+    [Route("GET", "workspaces/projects/{id}/invoice-draft")]
+    private LinkedRecordDraft ProjectInvoiceDraft(Call call)
+    {
+        var project = Find("projects", call.Id("id"));
+        var hours = Unbilled(project);
+        if (hours <= 0) throw new Fail(422, "nothing_to_bill", "All hours on this project are already billed.");
+        var line = new Dictionary<string, object?> { ["item_name"] = "Time on " + Title(project), ["description"] = "", ["quantity"] = hours, ["unit_price"] = Amount(project.Values.GetValueOrDefault("rate")), ["taxes"] = Array.Empty<string>() };
+        var values = new Dictionary<string, JsonElement> { ["customer"] = J(Text(project, "customer")), ["line_items"] = J(new[] { line }) };
+        return new(Definition("invoices"), values, new("projects", project.Id, project.Revision), [new("Unbilled hours", hours.ToString("0.##", CultureInfo.InvariantCulture))]);
+    }
+
+    /// <summary>The invoice billed from a project as it stands: its total and the hours it leaves unbilled.</summary>
+    [Route("POST", "workspaces/projects/{id}/invoice-preview")]
+    private LinkedInvoicePreview ProjectInvoicePreview(Call call)
+    {
+        var project = Find("projects", call.Id("id"));
+        var lines = call.Body.TryGetProperty("values", out var v) && v.ValueKind == JsonValueKind.Object && v.TryGetProperty("line_items", out var l) ? l : default;
+        var (subtotal, tax) = Totals(lines);
+        var left = Unbilled(project) - Lines(lines).Sum(x => (decimal)x["quantity"]!);
+        return new([new("Total", (subtotal + tax).ToString("0.00", CultureInfo.InvariantCulture)), new("Hours left unbilled", left.ToString("0.##", CultureInfo.InvariantCulture))]);
+    }
+
+    [Route("GET", "workspaces/offers/{id}/hire-draft")]
+    private LinkedRecordDraft HireDraft(Call call)
+    {
+        var offer = Find("offers", call.Id("id"));
+        var job = long.TryParse(Text(offer, "job"), out var jobId) ? Store("jobs").FirstOrDefault(r => r.Id == jobId) : null;
+        var values = new Dictionary<string, JsonElement> { ["name"] = J(Text(offer, "name")), ["code"] = J("E" + (employees.Count + 1).ToString("D3")), ["department"] = J(Text(offer, "department")), ["branch"] = J(Text(offer, "branch")) };
+        return new(Definition("employees"), values, new("offers", offer.Id, offer.Revision), [new("Job", job is null ? "" : Title(job))]);
+    }
+
+    private static readonly (string Code, string Name, decimal Rate)[] Taxes = [("VAT", "VAT 16%", 0.16m), ("TOT", "Turnover tax 4%", 0.04m)];
+    private static readonly string[] Units = ["Each", "Hour", "Kilogram", "Litre", "Box"];
+
+    /// <summary>Options of a resource's records, or of the taxes, product units and retail products that item lines use.</summary>
     [Route("GET", "workspaces/lookups/{key}")]
     private LookupResult Lookup(Call call)
     {
         var include = call.Q("include").Split(',', StringSplitOptions.RemoveEmptyEntries);
-        var options = Store(call.Value("key")).Where(r => include.Contains(r.Id.ToString(CultureInfo.InvariantCulture)) || Title(r).Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase))
-            .Take(20 + include.Length).Select(r => new FieldOption(r.Id.ToString(CultureInfo.InvariantCulture), Title(r))).ToList();
-        return new(options);
+        var all = call.Value("key") switch
+        {
+            "taxes" => Taxes.Select(t => new FieldOption(t.Code, t.Name)),
+            "product-units" => Units.Select((u, i) => new FieldOption((i + 1).ToString(CultureInfo.InvariantCulture), u)),
+            "products" => products.Select(p => new FieldOption(p.Id.ToString(CultureInfo.InvariantCulture), p.Name)),
+            var key => Store(key).Select(r => new FieldOption(r.Id.ToString(CultureInfo.InvariantCulture), Title(r)))
+        };
+        return new(all.Where(o => include.Contains(o.Value) || o.Label.Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase)).Take(20 + include.Length).ToList());
     }
 
     // Files
@@ -326,16 +377,17 @@ public sealed partial class ObbeLioServer
 
     // Accounting
 
+    private static PageResult<T> Paged<T>(Call call, List<T> rows) => new(rows.Skip((call.Page - 1) * 25).Take(25).ToList(), call.Page, 25, rows.Count);
+
     [Route("GET", "accounting/documents")]
-    private PageResult<DocumentRow> Documents(Call call)
-    {
-        var rows = records["invoices"].Select(r => new DocumentRow(r.Id, Text(r, "reference"), Text(r, "customer"), "invoice", Text(r, "date"), Amount(r.Values["total"]), "draft", call.Session!.Company.Currency)).ToList();
-        return new(rows, 1, 25, rows.Count);
-    }
+    private PageResult<DocumentRow> Documents(Call call) =>
+        Paged(call, records["invoices"].Select(r => new DocumentRow(r.Id, Text(r, "reference"), Text(r, "customer"), "invoice", Text(r, "date"), Amount(r.Values["total"]), Text(r, "status"), call.Session!.Company.Currency)).ToList());
 
     [Route("GET", "accounting/bank-lines")]
-    private PageResult<BankRow> BankLines(Call call) => new(bankLines, 1, 25, bankLines.Count);
+    private PageResult<BankRow> BankLines(Call call) =>
+        Paged(call, [.. bankLines, .. records["invoices"].Where(r => Text(r, "status") == "paid").Select(r => new BankRow(r.Id, Text(r, "date"), "Payment from " + Text(r, "customer"), Text(r, "reference"), Amount(r.Values["total"]), "matched"))]);
 
     [Route("GET", "accounting/journals")]
-    private PageResult<JournalRow> Journals(Call call) => new(journals, 1, 25, journals.Count);
+    private PageResult<JournalRow> Journals(Call call) =>
+        Paged(call, [.. journals, .. records["invoices"].Where(r => Text(r, "status") != "draft").Select(r => new JournalRow(r.Id, "JV-" + Text(r, "reference"), "Invoice to " + Text(r, "customer"), Text(r, "date"), "posted", Amount(r.Values["total"]), Amount(r.Values["total"])))]);
 }

@@ -1,6 +1,8 @@
 // STAND-IN (part of the ObbeLio server stand-in): the report catalogue and report pages. A report is
-// computed from the stand-in's state when a page is asked for, paged by ReportPageSize, and carries a
-// revision taken from its rows, so a report whose data changes between pages shows a new revision.
+// computed from the stand-in's state for the month asked for when a page is asked for, paged by
+// ReportPageSize, and carries a revision taken from its rows, so a report whose data changes between
+// pages shows a new revision. The register of a month lists the employees who had joined by then; the
+// salary payments of a month are those made in it.
 using System.Security.Cryptography;
 using System.Text;
 using ObbeLio.Core;
@@ -18,10 +20,17 @@ public sealed partial class ObbeLioServer
         new("salary-payments", "Salary payments", "Payslips paid through Dalnomex Pay.", "Payroll")
     ];
 
-    /// <summary>What happens in the company meanwhile: an employee joins, and the register changes.</summary>
+    /// <summary>The month ("yyyy-MM") each employee joined and each salary payment was made, by id; the seeded employees are on every register.</summary>
+    private readonly Dictionary<long, string> months = [];
+
+    /// <summary>What happens in the company meanwhile: an employee joins this month, and the register changes.</summary>
     public void EmployeeJoins(string name, string department, string branch = "Cairo Road")
     {
-        lock (gate) employees.Add(new(NextId(), name, "E" + (employees.Count + 1).ToString("D3"), department, branch, "active", "missing_salary"));
+        lock (gate)
+        {
+            employees.Add(new(NextId(), name, "E" + (employees.Count + 1).ToString("D3"), department, branch, "active", "missing_salary"));
+            months[employees[^1].Id] = Now.ToString("yyyy-MM");
+        }
     }
 
     [Route("GET", "reports")]
@@ -33,8 +42,10 @@ public sealed partial class ObbeLioServer
         var period = call.Q("period", Now.ToString("yyyy-MM"));
         (string[] Columns, List<IReadOnlyList<string>> Rows) data = call.Value("key") switch
         {
-            "employees" => (["Name", "Code", "Department", "Branch", "Status"], employees.Select(e => (IReadOnlyList<string>)[e.Name, e.Code, e.Department, e.Branch, e.Status]).ToList()),
-            "salary-payments" => (["Reference", "Employee", "Net", "Fee", "Status"], batches.SelectMany(b => b.Items.Select(i => (IReadOnlyList<string>)[b.Reference, i.Name, i.Net.ToString("0.00"), i.Fee.ToString("0.00"), i.State])).ToList()),
+            "employees" => (["Name", "Code", "Department", "Branch", "Status"], employees.Where(e => string.CompareOrdinal(months.GetValueOrDefault(e.Id, ""), period) <= 0)
+                .Select(e => (IReadOnlyList<string>)[e.Name, e.Code, e.Department, e.Branch, e.Status]).ToList()),
+            "salary-payments" => (["Reference", "Employee", "Net", "Fee", "Status"], batches.Where(b => months.GetValueOrDefault(b.Id) == period)
+                .SelectMany(b => b.Items.Select(i => (IReadOnlyList<string>)[b.Reference, i.Name, i.Net.ToString("0.00"), i.Fee.ToString("0.00"), i.State])).ToList()),
             _ => throw new Fail(404, "not_found", "No such report.")
         };
         var definition = reportCatalogue.Single(r => r.Key == call.Value("key"));

@@ -121,6 +121,56 @@ public class RecordsTests
         Assert.Equal((409, "source_changed"), (refused.StatusCode, refused.Code));
     }
 
+    [Fact]
+    public async Task Time_on_a_project_is_billed_as_a_linked_invoice_that_leaves_the_rest_unbilled()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var project = await api.SaveRecordAsync("projects", null, null, new Dictionary<string, object?> { ["name"] = "Depot fit-out", ["manager"] = null, ["customer"] = "Acme", ["hours"] = "12.5", ["rate"] = "300.00" }, Guid.NewGuid(), default);
+        var bill = Assert.Single((await api.ConnectionsAsync("projects", project.Id, default)).Actions);
+        var draft = await api.ProjectInvoiceDraftAsync(bill.Id!.Value, default);
+        Assert.Equal(("invoices", new RecordSource("projects", project.Id, project.Revision)), (draft.Definition.Key, draft.Source));
+        var drafted = draft.Values["line_items"][0];
+        Assert.Equal(("12.5", "300"), (drafted.GetProperty("quantity").GetString(), drafted.GetProperty("unit_price").GetString()));
+        // As the item editor sends the drafted line back: ten of the hours, with VAT.
+        var values = new Dictionary<string, object?> { ["customer"] = draft.Values["customer"].GetString(), ["line_items"] = new[] { Line(drafted.GetProperty("item_name").GetString()!, 10, 300, "VAT") } };
+        Assert.Equal([("Total", "3480.00"), ("Hours left unbilled", "2.5")], (await api.ProjectInvoicePreviewAsync(draft.Source, values, default)).Summary.Select(m => (m.Label, m.Value)));
+        var invoice = await api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default, draft.Source);
+        var record = (await api.RecordAsync("invoices", invoice.Id, default)).Record;
+        Assert.Equal(("Acme", "3480.00"), (RecordValues.Text(record, "customer"), RecordValues.Text(record, "total")));
+        Assert.Equal("2.5", (await api.ProjectInvoiceDraftAsync(project.Id, default)).Values["line_items"][0].GetProperty("quantity").GetString());
+    }
+
+    [Fact]
+    public async Task An_offer_is_hired_as_an_employee_linked_to_it()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var job = await api.SaveRecordAsync("jobs", null, null, new Dictionary<string, object?> { ["name"] = "Storekeeper" }, Guid.NewGuid(), default);
+        var offer = await api.SaveRecordAsync("offers", null, null, new Dictionary<string, object?> { ["name"] = "Bwalya Mumba", ["job"] = job.Id.ToString(), ["department"] = "Stores", ["branch"] = "Kabulonga" }, Guid.NewGuid(), default);
+        var hire = Assert.Single((await api.ConnectionsAsync("offers", offer.Id, default)).Actions);
+        var draft = await api.HireDraftAsync(hire.Id!.Value, default);
+        Assert.Equal(("employees", "Storekeeper"), (draft.Definition.Key, Assert.Single(draft.Summary!).Value));
+        var employee = await api.SaveRecordAsync("employees", null, null, draft.Values.ToDictionary(v => v.Key, v => (object?)v.Value.GetString()), Guid.NewGuid(), default, draft.Source);
+        var hired = Assert.Single((await api.EmployeesAsync("Bwalya", default)).Data);
+        Assert.Equal(("E004", "Stores", "Kabulonga"), (hired.Code, hired.Department, hired.Branch));
+        Assert.Equal(employee.Id, Assert.Single(Assert.Single((await api.ConnectionsAsync("offers", offer.Id, default)).Groups).Items).Id);
+    }
+
+    [Fact]
+    public async Task An_item_line_takes_its_tax_unit_and_product_from_the_lookups()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var vat = Assert.Single((await api.LookupAsync("taxes", "vat", default)).Options);
+        var box = Assert.Single((await api.LookupAsync("product-units", "box", default)).Options);
+        var oil = Assert.Single((await api.LookupAsync("products", "cooking oil", default)).Options);
+        var line = new QuotationLine(null, oil.Label, "", 2, 64.99m, long.Parse(oil.Value), long.Parse(box.Value), [vat.Value]);
+        var values = new Dictionary<string, object?> { ["customer"] = "Acme", ["line_items"] = new[] { line } };
+        var totals = await api.BusinessDocumentPreviewAsync("invoices", values, default);
+        Assert.Equal((129.98m, 20.80m, 150.78m), (totals.Subtotal, totals.Tax, totals.Total));
+        var saved = await api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default);
+        var stored = (await api.RecordAsync("invoices", saved.Id, default)).Record.Values["line_items"][0];
+        Assert.Equal((102L, long.Parse(box.Value), "VAT"), (stored.GetProperty("product_id").GetInt64(), stored.GetProperty("unit_id").GetInt64(), stored.GetProperty("taxes")[0].GetString()));
+    }
+
     /// <summary>Changes one byte of every answer body in transit, keeping its headers.</summary>
     private sealed class Corrupting(HttpMessageHandler server) : DelegatingHandler(server)
     {
@@ -192,15 +242,19 @@ public class RecordsTests
     }
 
     [Fact]
-    public async Task Accounts_lists_invoices_bank_lines_and_journals()
+    public async Task Accounts_lists_invoices_by_status_and_a_paid_one_in_the_journals_and_bank_lines()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
-        var invoice = await api.SaveRecordAsync("invoices", null, null, new Dictionary<string, object?> { ["customer"] = "Acme", ["line_items"] = new[] { Line("Delivery", 1, 250) } }, Guid.NewGuid(), default);
+        var invoice = await api.SaveRecordAsync("invoices", null, null, new Dictionary<string, object?> { ["customer"] = "Acme", ["line_items"] = new[] { Line("Delivery", 1, 250) }, ["status"] = null }, Guid.NewGuid(), default);
         var document = Assert.Single((await api.DocumentsAsync(default)).Data);
-        Assert.Equal(("INV-" + invoice.Id, 250m, "ZMW"), (document.Reference, document.Amount, document.Currency));
-        Assert.NotEmpty((await api.BankAsync(default)).Data);
-        var journal = Assert.Single((await api.JournalsAsync(default)).Data);
-        Assert.Equal(journal.Debit, journal.Credit);
+        Assert.Equal(("INV-" + invoice.Id, 250m, "ZMW", "draft"), (document.Reference, document.Amount, document.Currency, document.Status));
+        var (bank, journals) = ((await api.BankAsync(default)).Total, (await api.JournalsAsync(default)).Total);
+        await api.SaveRecordAsync("invoices", invoice.Id, invoice.Revision, new Dictionary<string, object?> { ["status"] = "paid" }, Guid.NewGuid(), default);
+        Assert.Equal("paid", Assert.Single((await api.DocumentsAsync(default)).Data).Status);
+        var deposit = (await api.BankAsync(default)).Data[^1];
+        Assert.Equal((bank + 1, "INV-" + invoice.Id, 250m, "matched"), ((await api.BankAsync(default)).Total, deposit.Reference, deposit.Amount, deposit.Status));
+        var journal = (await api.JournalsAsync(default)).Data[^1];
+        Assert.Equal((journals + 1, 250m, 250m), ((await api.JournalsAsync(default)).Total, journal.Debit, journal.Credit));
     }
 
     [Theory]

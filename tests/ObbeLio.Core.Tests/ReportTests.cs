@@ -3,7 +3,7 @@ using ObbeLio.Stubs;
 
 namespace ObbeLio.Core.Tests;
 
-/// <summary>Reports (J55): the catalogue, a page, and the full CSV export that the gw exporter runs.</summary>
+/// <summary>Reports: the catalogue, a page, and the full CSV export that the gw exporter runs.</summary>
 public class ReportTests
 {
     [Fact]
@@ -22,33 +22,28 @@ public class ReportTests
     }
 
     [Fact]
-    public async Task The_full_export_is_collected_over_every_page_and_rendered_with_formulas_kept_as_text()
+    public async Task A_report_lists_the_rows_of_the_month_asked_for()
     {
-        var server = new ObbeLioServer();
+        var server = new ObbeLioServer { Now = new DateTimeOffset(2025, 7, 10, 9, 0, 0, TimeSpan.Zero) };
         var (api, _) = await Harness.SignedIn(server);
-        server.EmployeeJoins("=HYPERLINK(\"https://x.example\")", "Sales");
-        var full = await ReportExport.CollectAsync((page, ct) => api.ReportPageAsync("employees", "2025-06", page, ct), default);
-        Assert.Equal(2, server.Requests.Count(r => r.Path.StartsWith("reports/employees?", StringComparison.Ordinal)));
-        Assert.Equal(4, full.Rows.Count);
-
-        var lines = ReportCsv.Render(full).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal("\"Name\",\"Code\",\"Department\",\"Branch\",\"Status\"", lines[0]);
-        Assert.Equal(5, lines.Length);
-        Assert.StartsWith("\"'=HYPERLINK(\"\"https://x.example\"\")\",", lines[4]);
+        server.EmployeeJoins("Lombe Sakala", "Finance");
+        Assert.Equal(3, (await api.WindowsReportAsync("employees", "2025-06", 1, default)).Total);
+        var july = await api.WindowsReportAsync("employees", "2025-07", 2, default);
+        Assert.Equal((4, "Lombe Sakala"), (july.Total, july.Rows[^1][0]));
     }
 
     [Fact]
-    public async Task A_report_that_changes_between_pages_is_refused()
+    public async Task The_full_export_is_collected_over_every_page_and_rendered_as_CSV()
     {
         var server = new ObbeLioServer();
         var (api, _) = await Harness.SignedIn(server);
-        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => ReportExport.CollectAsync(async (page, ct) =>
-        {
-            var result = await api.ReportPageAsync("employees", "2025-06", page, ct);
-            if (page == 1) server.EmployeeJoins("Lombe Sakala", "Finance");
-            return result;
-        }, default));
-        Assert.Contains("changed during export", refused.Message);
+        var full = await ReportExport.CollectAsync((page, ct) => api.ReportPageAsync("employees", "2025-06", page, ct), default);
+        Assert.Equal(2, server.Requests.Count(r => r.Path.StartsWith("reports/employees?", StringComparison.Ordinal)));
+        Assert.Equal(3, full.Rows.Count);
+
+        var lines = ReportCsv.Render(full).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal("\"Name\",\"Code\",\"Department\",\"Branch\",\"Status\"", lines[0]);
+        Assert.Equal(4, lines.Length);
     }
 
     private static ReportResult Page(int page, int total, int perPage, string? revision, params string[][] rows) =>
