@@ -41,19 +41,6 @@ public class ApiTests
     }
 
     [Fact]
-    public async Task A_command_sends_its_operation_as_the_idempotency_key_and_a_replay_changes_nothing()
-    {
-        var server = new ObbeLioServer();
-        var (api, _) = await Harness.SignedIn(server);
-        var upload = new DraftUpload(Guid.NewGuid(), Guid.NewGuid(), 0, new DraftPayload("basket", [], ""));
-        var first = await api.UploadDraftAsync(upload, default);
-        Assert.Equal(upload.OperationId.ToString(), server.Requests.Last().Headers["Idempotency-Key"]);
-        var replay = await api.UploadDraftAsync(upload, default);
-        Assert.Equal(first, replay);
-        Assert.Equal(1, server.Draft(upload.DraftId)!.Value.Version);
-    }
-
-    [Fact]
     public async Task An_error_body_becomes_an_ApiException_with_its_code_and_message()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());

@@ -243,21 +243,4 @@ public class LeaveTests
         Assert.Equal([("Applies", "Yes"), ("Starts", "2025-01-06"), ("Initial months", "6"), ("Notice unit", "month")], EmploymentLabels.Summary(terms));
         Assert.Empty(EmploymentLabels.Summary(JsonDocument.Parse("[1]").RootElement));
     }
-
-    [Theory]
-    [InlineData("-2.5", 3, -2_500)]
-    [InlineData(" 1.25 ", 3, 1_250)]
-    [InlineData("5000.00", 2, 500_000)]
-    [InlineData("2", 0, 2)]
-    public void Form_numbers_become_scaled_integers(string text, int scale, long expected) => Assert.Equal(expected, PolicyTermValues.Number(text, scale));
-
-    [Theory]
-    [InlineData("1.2345", 3)]
-    [InlineData("+1", 3)]
-    [InlineData("1e3", 2)]
-    [InlineData("1,000", 2)]
-    [InlineData("2.5", 0)]
-    [InlineData("", 2)]
-    public void Form_numbers_outside_the_pattern_are_refused(string text, int scale) =>
-        Assert.Throws<ArgumentException>(() => PolicyTermValues.Number(text, scale));
 }

@@ -3,7 +3,7 @@ using ObbeLio.Stubs;
 
 namespace ObbeLio.Core.Tests;
 
-/// <summary>Dalnomex Pay (J44) as the app's ReviewMoney and NativeCommands.SendMoney/CheckMoney call it.</summary>
+/// <summary>Dalnomex Pay as the app's ReviewMoney and NativeCommands.SendMoney/CheckMoney call it.</summary>
 public class MoneyTests
 {
     [Fact]

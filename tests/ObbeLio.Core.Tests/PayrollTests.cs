@@ -20,7 +20,7 @@ public class PayrollTests
         return slip.Id;
     }
 
-    // J26 payroll home: the month's workspace, and a salary written as an operation.
+    // Payroll home: the month's workspace, and a salary written as an operation.
 
     [Fact]
     public async Task A_salary_written_through_the_payroll_form_shows_in_the_month()
@@ -76,7 +76,7 @@ public class PayrollTests
         Assert.Equal(sent, server.Requests.Count);
     }
 
-    // J27 settings: calculation profile and policy terms.
+    // Settings: calculation profile and policy terms.
 
     [Fact]
     public async Task A_profile_and_policy_terms_are_read_and_saved()
@@ -108,7 +108,7 @@ public class PayrollTests
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "policy-terms", Terms(form, "6")))).StatusCode);
     }
 
-    // J28 coverage review.
+    // Coverage review.
 
     [Fact]
     public async Task A_coverage_review_is_read_and_saved_with_its_facts()
@@ -130,7 +130,7 @@ public class PayrollTests
         Assert.Equal(3, CoverageFactValues.SharedFacts([saved])["employee_count"].GetInt64());
     }
 
-    // J29 company setup.
+    // Company setup.
 
     [Fact]
     public async Task Company_setup_is_saved_against_the_revision_it_was_read_at()
@@ -147,7 +147,7 @@ public class PayrollTests
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "company-setup", statutory))).StatusCode);
     }
 
-    // J30 pay items.
+    // Pay items.
 
     private static Dictionary<string, object?> Overtime() => new()
     {
@@ -178,7 +178,7 @@ public class PayrollTests
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "pay-items", input))).StatusCode);
     }
 
-    // J31 additional payroll.
+    // Additional payroll.
 
     [Fact]
     public async Task An_additional_payroll_is_reviewed_and_prepared()
@@ -203,7 +203,7 @@ public class PayrollTests
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "prepare-additional", AdditionalPayrollPresentation.Command(review)))).StatusCode);
     }
 
-    // J32 corrections and their settlement.
+    // Corrections and their settlement.
 
     [Fact]
     public async Task A_correction_is_compared_proposed_approved_and_leaves_a_settlement()
@@ -232,7 +232,7 @@ public class PayrollTests
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "correction-decisions", new { id, decision = "rejected", revision = detail.Revision, reason = "x", confirmed = true }))).StatusCode);
     }
 
-    // J33 payslip viewer.
+    // Payslip viewer.
 
     [Fact]
     public async Task A_payslip_is_read_and_an_invalid_id_is_refused_locally()
@@ -248,7 +248,7 @@ public class PayrollTests
         Assert.Equal(sent, server.Requests.Count);
     }
 
-    // J34 payroll checks.
+    // Payroll checks.
 
     [Fact]
     public async Task Payroll_checks_follow_company_setup_and_salaries()
@@ -264,7 +264,7 @@ public class PayrollTests
         Assert.DoesNotContain(health.CompanyChecks, c => c.Code == "employer_identifier_required");
     }
 
-    // J35 audit trail.
+    // Audit trail.
 
     [Fact]
     public async Task Payroll_changes_are_listed_in_the_audit_trail_and_open_as_events()
@@ -283,7 +283,7 @@ public class PayrollTests
         Assert.Contains(paid.Rows, r => r.Label == "status" && r.Value == "paid");
     }
 
-    // J36 pay comparisons.
+    // Pay comparisons.
 
     [Fact]
     public async Task A_pay_comparison_is_saved_and_read()

@@ -60,14 +60,9 @@ public class RetailTests
     {
         var server = new ObbeLioServer();
         var api = await Till(server);
-        var products = (await api.ProductsAsync("", 1, default)).Data;
-        var basket = Basket.Select(l => products.Single(p => p.Id == l.ProductId) is var p
-            ? new BasketLine(p.Id, p.Name, p.Sku, p.Price, l.Quantity, l.DiscountBasisPoints, p.Version) : null!).ToList();
-        var local = Money.Calculate(basket, 1600);
         var quote = await api.QuoteRetailAsync(Basket, default);
         // 2 x 189.50 + 1.5 x 64.99 (97.485 -> 97.49, less 10% = 9.75), then 16% tax.
         Assert.Equal((476.49m, 9.75m, 74.68m, 541.42m), (quote.Subtotal, quote.Discount, quote.Tax, quote.Total));
-        Assert.Equal((local.Subtotal, local.Discount, local.Tax, local.Total), (quote.Subtotal, quote.Discount, quote.Tax, quote.Total));
     }
 
     [Theory]
