@@ -118,6 +118,7 @@ public sealed partial class ObbeLioServer
                 var state = payNow ? "PENDING" : "AWAITING_APPROVAL";
                 batches.Add(new(id, 0, "PAY-" + id, state, 1, "", net, fee, net + fee,
                     quote.Items.Select(i => new DalnomexPaymentItem(i.Id, i.Item.Name, i.Item.Net, i.Item.Fee, i.Item.Destination, state)).ToList(), !payNow));
+                months[id] = Now.ToString("yyyy-MM");
                 op = new(quote.Action, "batch", id, "PAY-" + id, payNow);
                 break;
             default:
