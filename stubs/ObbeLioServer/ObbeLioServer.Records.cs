@@ -1,9 +1,9 @@
 // STAND-IN (part of the ObbeLio server stand-in): the command centre, the workspace catalogue and
 // module overviews, resource lists, records (read, create, update, connections, linked drafts,
 // lookups, quotation and invoice previews, time billed from a project, offers hired as employees),
-// record file uploads, employee attachments and the accounting lists. Records live in memory per
-// resource; employees are the session's employees list. An issued invoice posts a journal, and a paid
-// one shows as a matched deposit in the bank lines.
+// record save operations (checked or stopped), record file uploads, employee attachments and the
+// accounting lists. Records live in memory per resource; employees are the served company's list.
+// An issued invoice posts a journal, and a paid one shows as a matched deposit in the bank lines.
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;

@@ -107,15 +107,15 @@ public class RecordsTests
     public async Task An_unfinished_record_save_is_checked_then_stopped_or_kept_through_its_operation()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
-        var values = new Dictionary<string, object?> { ["name"] = "Depot fit-out" };
+        var values = ProjectForm("Depot fit-out");
         // A save that never reached the server is not confirmed; stopping it confirms that, and it can't arrive later.
         var lost = Guid.NewGuid();
         Assert.Equal(new ResourceOperation(false, null), await api.RecordOperationAsync(lost, false, default));
         Assert.Equal(new ResourceOperation(true, null, true), await api.RecordOperationAsync(lost, true, default));
-        Assert.Equal((409, "operation_stopped"), await Refused(() => api.SaveRecordAsync("projects", null, null, values, lost, default)));
+        Assert.Equal((409, "operation_stopped"), await Refused(() => api.SaveRecordAsync("projects", null, "", values, lost, default)));
         // A save that arrived is confirmed with its receipt, and stopping it keeps it.
         var sent = Guid.NewGuid();
-        var saved = await api.SaveRecordAsync("projects", null, null, values, sent, default);
+        var saved = await api.SaveRecordAsync("projects", null, "", values, sent, default);
         Assert.Equal(new ResourceOperation(true, saved), await api.RecordOperationAsync(sent, false, default));
         Assert.Equal(new ResourceOperation(true, saved), await api.RecordOperationAsync(sent, true, default));
     }
@@ -124,16 +124,19 @@ public class RecordsTests
     public async Task A_save_refused_with_409_is_stopped_and_the_next_save_goes_through()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
-        var created = await api.SaveRecordAsync("projects", null, null, new Dictionary<string, object?> { ["name"] = "Depot" }, Guid.NewGuid(), default);
-        await api.SaveRecordAsync("projects", created.Id, created.Revision, new Dictionary<string, object?> { ["name"] = "Depot phase 2" }, Guid.NewGuid(), default);
+        var created = await api.SaveRecordAsync("projects", null, "", ProjectForm("Depot"), Guid.NewGuid(), default);
+        await api.SaveRecordAsync("projects", created.Id, created.Revision, ProjectForm("Depot phase 2"), Guid.NewGuid(), default);
         var stale = Guid.NewGuid();
-        Assert.Equal((409, "stale_revision"), await Refused(() => api.SaveRecordAsync("projects", created.Id, created.Revision, new Dictionary<string, object?> { ["name"] = "Depot phase 3" }, stale, default)));
+        Assert.Equal((409, "stale_revision"), await Refused(() => api.SaveRecordAsync("projects", created.Id, created.Revision, ProjectForm("Depot phase 3"), stale, default)));
         // As the app does after a refusal: stopping the operation confirms nothing was saved, which clears its pending marker.
         Assert.Equal(new ResourceOperation(true, null, true), await api.RecordOperationAsync(stale, true, default));
         var current = (await api.RecordAsync("projects", created.Id, default)).Record;
-        await api.SaveRecordAsync("projects", created.Id, current.Revision, new Dictionary<string, object?> { ["name"] = "Depot phase 3" }, Guid.NewGuid(), default);
+        await api.SaveRecordAsync("projects", created.Id, current.Revision, ProjectForm("Depot phase 3"), Guid.NewGuid(), default);
         Assert.Equal("Depot phase 3", (await api.RecordAsync("projects", created.Id, default)).Record.Title);
     }
+
+    /// <summary>The project editor's values as its form sends them: every field, an empty text as "" and an unset lookup as null.</summary>
+    private static Dictionary<string, object?> ProjectForm(string name) => new() { ["name"] = name, ["manager"] = null, ["customer"] = "", ["hours"] = "", ["rate"] = "" };
 
     private static async Task<(int, string)> Refused(Func<Task> save)
     {
