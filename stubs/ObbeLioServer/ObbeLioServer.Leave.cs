@@ -74,9 +74,7 @@ public sealed partial class ObbeLioServer
         new("napsa", "NAPSA contributions", "NAPSA", "payment", 10),
         new("wcfcb", "Workers' compensation return", "WCFCB", "filing", 28)
     ];
-    /// <summary>Each remittance as a share of a payslip's gross pay, in basis points.</summary>
-    private static readonly (string Key, string Label, long BasisPoints)[] Remittances =
-        [("paye", "PAYE", 1_000), ("napsa_total", "NAPSA", 1_000), ("nhima_total", "NHIMA", 200), ("sdl_employer", "SDL", 50)];
+    private static readonly (string Key, string Label)[] Remittances = [("paye", "PAYE"), ("napsa_total", "NAPSA"), ("nhima_total", "NHIMA"), ("sdl_employer", "SDL")];
     private readonly Dictionary<string, List<ComplianceEvidenceEntry>> complianceEvidence = [];
     private readonly Dictionary<string, List<ComplianceReconciliationRecord>> reconciliations = [];
 
@@ -138,14 +136,14 @@ public sealed partial class ObbeLioServer
         if (!obligation.StartsWith(period + ":", StringComparison.Ordinal) || item.Action != "payment") throw new Fail(404, "not_found", "No such payment deadline.");
         var evidence = item.ActiveEvidence ?? throw new Fail(422, "no_evidence", "Record the authority acknowledgement first.");
         if (components.Count == 0 || components.Any(c => Remittances.All(r => r.Key != c))) throw new Fail(422, "validation_failed", "Choose the statutory amounts.");
-        // The period's approved payslips, or on the paid basis only those paid.
-        var gross = slips.Where(s => s.Period == period && (basis == "paid_month" ? s.Status == "paid" : s.Status is "locked" or "paid")).Select(s => (long)(s.Gross * 100)).ToList();
-        var payslips = gross.Count;
-        var lines = Remittances.Where(r => components.Contains(r.Key)).Select(r => new PayslipLine(r.Label, HrMoney(gross.Sum(g => g * r.BasisPoints / 10_000)), null)).ToList();
-        var payroll = Remittances.Where(r => components.Contains(r.Key)).Sum(r => gross.Sum(g => g * r.BasisPoints / 10_000));
+        // The period's approved payslips, or on the paid basis only those paid. The payroll makes no
+        // statutory calculation, so the remittances these payslips hold are nil.
+        var payslips = slips.Count(s => s.Period == period && (basis == "paid_month" ? s.Status == "paid" : s.Status is "locked" or "paid"));
+        var lines = Remittances.Where(r => components.Contains(r.Key)).Select(r => new PayslipLine(r.Label, HrMoney(0), null)).ToList();
+        var payroll = 0L;
         var acknowledged = evidence.Detail.TryGetProperty("amount_minor", out var a) && a.TryGetInt64(out var minor) ? minor : 0;
         var sorted = components.Order(StringComparer.Ordinal).ToList();
-        var revision = HrDigest(obligation, basis, string.Join(",", sorted), evidence.Id, payroll);
+        var revision = HrDigest(obligation, basis, string.Join(",", sorted), evidence.Id, payslips);
         var saved = reconciliations.GetValueOrDefault(obligation) ?? [];
         return new(period, obligation, item.Title, item.Agency, evidence.Detail.TryGetProperty("reference", out var r) ? r.GetString() ?? "" : "",
             basis, basis == "paid_month" ? "Salaries paid during this month" : "Approved payroll for this payroll month", sorted, revision, evidence.Id, payslips,

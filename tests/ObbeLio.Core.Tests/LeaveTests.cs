@@ -18,11 +18,14 @@ public class LeaveTests
     public async Task Compliance_calendar_records_evidence_reconciles_and_reminds()
     {
         var (_, api) = await SignedIn(2025, 3, 20);
-        // The payroll home prepares February and locks its payslips, which the reconciliation totals.
+        // The payroll home prepares February and locks each payslip, which the reconciliation counts.
         var month = await api.PayrollWorkspaceAsync("2025-02", "", 1, default);
-        await api.PayrollWriteAsync("prepare-month", new { period = "2025-02", employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision }, Guid.NewGuid(), default);
-        var prepared = (await api.PayrollWorkspaceAsync("2025-02", "", 1, default)).Payslips.Select(p => p.Id).ToArray();
-        await api.PayrollWriteAsync("payslip-state", new { payslip_ids = prepared, status = "locked" }, Guid.NewGuid(), default);
+        await api.PayrollWriteAsync("prepare-month", new
+        {
+            period = "2025-02", employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision, include_expense_claims = true, use_attendance = false, include_approved_time_logs = false
+        }, Guid.NewGuid(), default);
+        foreach (var slip in (await api.PayrollWorkspaceAsync("2025-02", "", 1, default)).Payslips)
+            await api.PayrollWriteAsync("payslip-state", new { payslip_ids = new[] { slip.Id }, status = "locked", revision = true, paid = false, paid_at = "2025-03-20", paid_reference = "" }, Guid.NewGuid(), default);
         var calendar = await api.ComplianceCalendarAsync("2025-02", default);
         var paye = calendar.Items.Single(i => i.Key == "paye");
         Assert.Equal(("2025-03-10", "overdue", "payment"), (paye.DueOn, paye.Status, paye.Action));
@@ -46,14 +49,16 @@ public class LeaveTests
         Assert.False((await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all[..2], default)).Complete);
         var review = await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all, default);
         Assert.True(review.Complete && review.AcknowledgementCurrent && !review.SavedCurrent);
-        Assert.Equal(("6,075.00", "5,000.00", "-1,075.00", 4, 2), (review.PayrollTotal, review.AcknowledgedTotal, review.Difference, review.Metrics.Count, review.PayslipCount));
+        // The payslips hold no statutory amounts, so the whole acknowledged payment is a variance to review.
+        Assert.Equal(("0.00", "5,000.00", "5,000.00", "variance_review_required", 4, 2),
+            (review.PayrollTotal, review.AcknowledgedTotal, review.Difference, review.Status, review.Metrics.Count, review.PayslipCount));
         Assert.Equal(0, (await api.ComplianceReconciliationAsync("2025-02", paye.Id, "paid_month", all, default)).PayslipCount);
         await api.PayrollWriteAsync("compliance-reconciliation", new
         {
             review.Period, review.ObligationId, review.Components, review.Basis, review.Revision, review.LatestId, Reason = "Statement checked", Confirmed = true
         }, Guid.NewGuid(), default);
         var history = await api.ComplianceReconciliationHistoryAsync("2025-02", paye.Id, default);
-        Assert.Equal(("Statement checked", "-1,075.00"), (Assert.Single(history.Items).Reason, history.Items[0].Difference));
+        Assert.Equal(("Statement checked", "5,000.00"), (Assert.Single(history.Items).Reason, history.Items[0].Difference));
         Assert.True((await api.ComplianceReconciliationAsync("2025-02", paye.Id, "payroll_month", all, default)).SavedCurrent);
 
         var reminders = await api.ComplianceRemindersAsync(1, default);
