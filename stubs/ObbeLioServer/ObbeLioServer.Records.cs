@@ -33,7 +33,7 @@ public sealed partial class ObbeLioServer
         new("employees", "Employees", "Employee", "people", Full, [new("name", "Name"), new("code", "Code"), new("department", "Department"), new("branch", "Branch")],
             [new("name", "Full name", Required: true), new("code", "Employee code"), new("department", "Department"), new("branch", "Branch"), new("employee_field_1", "Signed contract", "file")]),
         new("jobs", "Jobs", "Job", "recruitment", Full, [new("name", "Title")], [new("name", "Title", Required: true), new("advert", "Advert", "file")]),
-        new("offers", "Offers", "Offer", "recruitment", Full, [new("name", "Applicant"), new("job", "Job")], [new("name", "Applicant", Required: true), new("job", "Job", Lookup: "jobs"), new("department", "Department"), new("branch", "Branch")]),
+        new("offers", "Offers", "Offer", "recruitment", Full, [new("name", "Applicant")], [new("name", "Applicant", Required: true), new("department", "Department"), new("branch", "Branch")]),
         new("quotations", "Quotations", "Quotation", "sales", Full, DocumentColumns, DocumentFields),
         new("invoices", "Invoices", "Invoice", "finance", Full, DocumentColumns, [.. DocumentFields, new("status", "Status", Options: [new("draft", "Draft"), new("issued", "Issued"), new("paid", "Paid")])]),
         new("projects", "Projects", "Project", "projects", Full, [new("name", "Name"), new("manager", "Manager")], [new("name", "Name", Required: true), new("manager", "Manager", Lookup: "employees"), new("customer", "Customer"), new("hours", "Hours worked", "number"), new("rate", "Hourly rate", "money")]),
@@ -326,7 +326,7 @@ public sealed partial class ObbeLioServer
     {
         var project = Find("projects", call.Id("id"));
         var hours = Unbilled(project);
-        if (hours <= 0) throw new Fail(422, "nothing_to_bill", "All hours on this project are already billed.");
+        if (hours <= 0) throw new Fail(422, "nothing_to_bill", "This project has no unbilled hours.");
         var line = new Dictionary<string, object?> { ["item_name"] = "Time on " + Title(project), ["description"] = "", ["quantity"] = hours, ["unit_price"] = Amount(project.Values.GetValueOrDefault("rate")), ["taxes"] = Array.Empty<string>() };
         var values = new Dictionary<string, JsonElement> { ["customer"] = J(Text(project, "customer")), ["line_items"] = J(new[] { line }) };
         return new(Definition("invoices"), values, new("projects", project.Id, project.Revision), [new("Unbilled hours", hours.ToString("0.##", CultureInfo.InvariantCulture))]);
@@ -347,15 +347,14 @@ public sealed partial class ObbeLioServer
     private LinkedRecordDraft HireDraft(Call call)
     {
         var offer = Find("offers", call.Id("id"));
-        var job = long.TryParse(Text(offer, "job"), out var jobId) ? Store("jobs").FirstOrDefault(r => r.Id == jobId) : null;
         var values = new Dictionary<string, JsonElement> { ["name"] = J(Text(offer, "name")), ["code"] = J("E" + (employees.Count + 1).ToString("D3")), ["department"] = J(Text(offer, "department")), ["branch"] = J(Text(offer, "branch")) };
-        return new(Definition("employees"), values, new("offers", offer.Id, offer.Revision), [new("Job", job is null ? "" : Title(job))]);
+        return new(Definition("employees"), values, new("offers", offer.Id, offer.Revision));
     }
 
-    private static readonly (string Code, string Name, decimal Rate)[] Taxes = [("VAT", "VAT 16%", 0.16m), ("TOT", "Turnover tax 4%", 0.04m)];
+    private static readonly (string Code, string Name, decimal Rate)[] Taxes = [("VAT", "VAT 16%", 0.16m)];
     private static readonly string[] Units = ["Each", "Hour", "Kilogram", "Litre", "Box"];
 
-    /// <summary>Options of a resource's records, or of the taxes, product units and retail products that item lines use.</summary>
+    /// <summary>Options of a resource's records (products are the till's products), or of the taxes and product units that item lines use.</summary>
     [Route("GET", "workspaces/lookups/{key}")]
     private LookupResult Lookup(Call call)
     {
@@ -364,7 +363,6 @@ public sealed partial class ObbeLioServer
         {
             "taxes" => Taxes.Select(t => new FieldOption(t.Code, t.Name)),
             "product-units" => Units.Select((u, i) => new FieldOption((i + 1).ToString(CultureInfo.InvariantCulture), u)),
-            "products" => products.Select(p => new FieldOption(p.Id.ToString(CultureInfo.InvariantCulture), p.Name)),
             var key => Store(key).Select(r => new FieldOption(r.Id.ToString(CultureInfo.InvariantCulture), Title(r)))
         };
         return new(all.Where(o => include.Contains(o.Value) || o.Label.Contains(call.Q("search"), StringComparison.OrdinalIgnoreCase)).Take(20 + include.Length).ToList());

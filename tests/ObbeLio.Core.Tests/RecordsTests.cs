@@ -11,6 +11,10 @@ public class RecordsTests
     private static Task<ResourceSaved> Quote(ObbeLioApi api, string customer, params QuotationLine[] lines) =>
         api.SaveRecordAsync("quotations", null, null, new Dictionary<string, object?> { ["customer"] = customer, ["line_items"] = lines }, Guid.NewGuid(), default);
 
+    /// <summary>A new invoice as its editor sends it: every field, with no date, discount or status chosen.</summary>
+    private static Dictionary<string, object?> Invoice(string customer, params QuotationLine[] lines) =>
+        new() { ["customer"] = customer, ["date"] = null, ["discount"] = "", ["line_items"] = lines, ["status"] = null };
+
     [Fact]
     public async Task Home_loads_its_context_then_each_section_and_drill_down_with_the_applied_filter()
     {
@@ -170,9 +174,10 @@ public class RecordsTests
         var drafted = draft.Values["line_items"][0];
         Assert.Equal(("12.5", "300"), (drafted.GetProperty("quantity").GetString(), drafted.GetProperty("unit_price").GetString()));
         // As the item editor sends the drafted line back: ten of the hours, with VAT.
-        var values = new Dictionary<string, object?> { ["customer"] = draft.Values["customer"].GetString(), ["line_items"] = new[] { Line(drafted.GetProperty("item_name").GetString()!, 10, 300, "VAT") } };
-        Assert.Equal([("Total", "3480.00"), ("Hours left unbilled", "2.5")], (await api.ProjectInvoicePreviewAsync(draft.Source, values, default)).Summary.Select(m => (m.Label, m.Value)));
-        var invoice = await api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default, draft.Source);
+        var line = Line(drafted.GetProperty("item_name").GetString()!, 10, 300, "VAT");
+        var preview = await api.ProjectInvoicePreviewAsync(draft.Source, new Dictionary<string, object?> { ["line_items"] = new[] { line } }, default);
+        Assert.Equal([("Total", "3480.00"), ("Hours left unbilled", "2.5")], preview.Summary.Select(m => (m.Label, m.Value)));
+        var invoice = await api.SaveRecordAsync("invoices", null, null, Invoice(draft.Values["customer"].GetString()!, line), Guid.NewGuid(), default, draft.Source);
         var record = (await api.RecordAsync("invoices", invoice.Id, default)).Record;
         Assert.Equal(("Acme", "3480.00"), (RecordValues.Text(record, "customer"), RecordValues.Text(record, "total")));
         Assert.Equal("2.5", (await api.ProjectInvoiceDraftAsync(project.Id, default)).Values["line_items"][0].GetProperty("quantity").GetString());
@@ -182,12 +187,14 @@ public class RecordsTests
     public async Task An_offer_is_hired_as_an_employee_linked_to_it()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
-        var job = await api.SaveRecordAsync("jobs", null, null, new Dictionary<string, object?> { ["name"] = "Storekeeper" }, Guid.NewGuid(), default);
-        var offer = await api.SaveRecordAsync("offers", null, null, new Dictionary<string, object?> { ["name"] = "Bwalya Mumba", ["job"] = job.Id.ToString(), ["department"] = "Stores", ["branch"] = "Kabulonga" }, Guid.NewGuid(), default);
+        var offer = await api.SaveRecordAsync("offers", null, null, new Dictionary<string, object?> { ["name"] = "Bwalya Mumba", ["department"] = "Stores", ["branch"] = "Kabulonga" }, Guid.NewGuid(), default);
         var hire = Assert.Single((await api.ConnectionsAsync("offers", offer.Id, default)).Actions);
         var draft = await api.HireDraftAsync(hire.Id!.Value, default);
-        Assert.Equal(("employees", "Storekeeper"), (draft.Definition.Key, Assert.Single(draft.Summary!).Value));
-        var employee = await api.SaveRecordAsync("employees", null, null, draft.Values.ToDictionary(v => v.Key, v => (object?)v.Value.GetString()), Guid.NewGuid(), default, draft.Source);
+        Assert.Equal(("employees", new RecordSource("offers", offer.Id, offer.Revision)), (draft.Definition.Key, draft.Source));
+        // The employee form sends the drafted fields and no signed contract.
+        var values = draft.Values.ToDictionary(v => v.Key, v => (object?)v.Value.GetString());
+        values["employee_field_1"] = null;
+        var employee = await api.SaveRecordAsync("employees", null, null, values, Guid.NewGuid(), default, draft.Source);
         var hired = Assert.Single((await api.EmployeesAsync("Bwalya", default)).Data);
         Assert.Equal(("E004", "Stores", "Kabulonga"), (hired.Code, hired.Department, hired.Branch));
         Assert.Equal(employee.Id, Assert.Single(Assert.Single((await api.ConnectionsAsync("offers", offer.Id, default)).Groups).Items).Id);
@@ -201,10 +208,9 @@ public class RecordsTests
         var box = Assert.Single((await api.LookupAsync("product-units", "box", default)).Options);
         var oil = Assert.Single((await api.LookupAsync("products", "cooking oil", default)).Options);
         var line = new QuotationLine(null, oil.Label, "", 2, 64.99m, long.Parse(oil.Value), long.Parse(box.Value), [vat.Value]);
-        var values = new Dictionary<string, object?> { ["customer"] = "Acme", ["line_items"] = new[] { line } };
-        var totals = await api.BusinessDocumentPreviewAsync("invoices", values, default);
+        var totals = await api.BusinessDocumentPreviewAsync("invoices", new Dictionary<string, object?> { ["line_items"] = new[] { line } }, default);
         Assert.Equal((129.98m, 20.80m, 150.78m), (totals.Subtotal, totals.Tax, totals.Total));
-        var saved = await api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default);
+        var saved = await api.SaveRecordAsync("invoices", null, null, Invoice("Acme", line), Guid.NewGuid(), default);
         var stored = (await api.RecordAsync("invoices", saved.Id, default)).Record.Values["line_items"][0];
         Assert.Equal((102L, long.Parse(box.Value), "VAT"), (stored.GetProperty("product_id").GetInt64(), stored.GetProperty("unit_id").GetInt64(), stored.GetProperty("taxes")[0].GetString()));
     }
@@ -283,11 +289,15 @@ public class RecordsTests
     public async Task Accounts_lists_invoices_by_status_and_a_paid_one_in_the_journals_and_bank_lines()
     {
         var (api, _) = await Harness.SignedIn(new ObbeLioServer());
-        var invoice = await api.SaveRecordAsync("invoices", null, null, new Dictionary<string, object?> { ["customer"] = "Acme", ["line_items"] = new[] { Line("Delivery", 1, 250) }, ["status"] = null }, Guid.NewGuid(), default);
+        var values = Invoice("Acme", Line("Delivery", 1, 250));
+        var invoice = await api.SaveRecordAsync("invoices", null, null, values, Guid.NewGuid(), default);
         var document = Assert.Single((await api.DocumentsAsync(default)).Data);
         Assert.Equal(("INV-" + invoice.Id, 250m, "ZMW", "draft"), (document.Reference, document.Amount, document.Currency, document.Status));
         var (bank, journals) = ((await api.BankAsync(default)).Total, (await api.JournalsAsync(default)).Total);
-        await api.SaveRecordAsync("invoices", invoice.Id, invoice.Revision, new Dictionary<string, object?> { ["status"] = "paid" }, Guid.NewGuid(), default);
+        // The editor sends every field again, with the date it shows and the status chosen.
+        values["date"] = RecordValues.Text((await api.RecordAsync("invoices", invoice.Id, default)).Record, "date");
+        values["status"] = "paid";
+        await api.SaveRecordAsync("invoices", invoice.Id, invoice.Revision, values, Guid.NewGuid(), default);
         Assert.Equal("paid", Assert.Single((await api.DocumentsAsync(default)).Data).Status);
         var deposit = (await api.BankAsync(default)).Data[^1];
         Assert.Equal((bank + 1, "INV-" + invoice.Id, 250m, "matched"), ((await api.BankAsync(default)).Total, deposit.Reference, deposit.Amount, deposit.Status));
