@@ -417,6 +417,7 @@ public class PayrollTests
     [InlineData("1.234", 2)]
     [InlineData("1.5", 0)]
     [InlineData("1e3", 0)]
+    [InlineData("+1", 3)]
     [InlineData("12.", 2)]
     [InlineData("", 2)]
     [InlineData("1,000", 2)]
