@@ -40,7 +40,7 @@ public sealed record RetailQuote(
     decimal Discount,
     decimal Tax,
     decimal Total,
-    string Status = "ready",
+    string? Status = null,
     string? Message = null);
 
 /// <summary>Sale payment submitted for one or more tenders.</summary>

@@ -115,6 +115,22 @@ public sealed partial class MainWindow : Window
 
         public TextBlock feedback;
 
+        /// <summary>
+        /// Invariant culture with only a decimal point allowed, so "12,50", thousands separators
+        /// and signs are rejected; amounts must be non-negative with at most two decimals, e.g.
+        /// 10.5 passes and 10.505 fails. The closing count of a shift is read the same way.
+        /// </summary>
+        internal static decimal ReadCash(string text, string message)
+        {
+            if (!decimal.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal amount)
+                || amount < 0m
+                || decimal.Round(amount, 2) != amount)
+            {
+                throw new ArgumentException(message);
+            }
+            return amount;
+        }
+
         internal async void OnOpenShiftClick(ContentDialog _, ContentDialogButtonClickEventArgs args)
         {
             // The dialog is kept open by default and closed only by Hide after the shift opens, so
@@ -134,15 +150,7 @@ public sealed partial class MainWindow : Window
                 }
                 RetailTerminal terminal = this.terminal.SelectedItem as RetailTerminal
                     ?? throw new ArgumentException("Choose a till.");
-                // Invariant culture with only a decimal point allowed, so "12,50", thousands
-                // separators and signs are rejected; amounts must be non-negative with at most two
-                // decimals, e.g. 10.5 passes and 10.505 fails.
-                if (!decimal.TryParse(opening.Text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal amount)
-                    || amount < 0m
-                    || decimal.Round(amount, 2) != amount)
-                {
-                    throw new ArgumentException("Enter a valid opening cash amount.");
-                }
+                decimal amount = ReadCash(opening.Text, "Enter a valid opening cash amount.");
                 using ObbeLioApi api = owner.Open();
                 await api.OpenRetailShiftAsync(terminal.Id, amount, window.connectionLifetime.Token);
                 dialog.Hide();

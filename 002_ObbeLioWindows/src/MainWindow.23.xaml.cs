@@ -300,21 +300,35 @@ public sealed partial class MainWindow : Window
             // forgotten, so that the payment can still be recovered and completed later.
             if (collection.current?.Status == "failed") break;
             if (collection.current?.Status == "paid") return;
-            var choice = await new ContentDialog
-            {
-                XamlRoot = Root.XamlRoot,
-                Title = "Payment already in progress",
-                Content = "This device has a payment already under way. Check that payment or choose \"Forget this payment\" if the customer has decided not to pay.",
-                PrimaryButtonText = "Check that payment",
-                SecondaryButtonText = "Forget this payment",
-                CloseButtonText = "Keep waiting",
-                DefaultButton = ContentDialogButton.Primary
-            }.ShowThemedAsync();
+            var choice = await AskAboutPaymentInProgress();
             if (choice == ContentDialogResult.Primary && SameConnection(owner)) continue;
             if (choice != ContentDialogResult.Secondary || !SameConnection(owner)) return;
             break;
         }
-        // The forgotten request's basket gets a new operation so it can be paid another way.
+        await ForgetRetailCollection(owner, pending);
+    }
+
+    /// <summary>
+    /// Only one payment may be under way for a basket. The cashier either checks that payment,
+    /// forgets it because the customer has decided not to pay, or keeps waiting.
+    /// </summary>
+    private async Task<ContentDialogResult> AskAboutPaymentInProgress() => await new ContentDialog
+    {
+        XamlRoot = Root.XamlRoot,
+        Title = "Payment already in progress",
+        Content = "This device has a payment already under way. Check that payment or choose \"Forget this payment\" if the customer has decided not to pay.",
+        PrimaryButtonText = "Check that payment",
+        SecondaryButtonText = "Forget this payment",
+        CloseButtonText = "Keep waiting",
+        DefaultButton = ContentDialogButton.Primary
+    }.ShowThemedAsync();
+
+    /// <summary>
+    /// Forgets a Dalnomex Pay request on this device; its basket gets a new operation so it can be
+    /// paid another way.
+    /// </summary>
+    private async Task ForgetRetailCollection(NativeConnection owner, PendingRetailCollection pending)
+    {
         await Commands.AcknowledgeRetailCollection(owner, pending.Operation);
         if (SameConnection(owner) && pending.Operation == basketOperation) { basketOperation = Guid.NewGuid(); retailCollectionPending = false; await SaveBasket(); RetailChanged(); }
     }

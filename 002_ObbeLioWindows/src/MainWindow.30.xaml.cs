@@ -24,6 +24,16 @@ public sealed partial class MainWindow
     {
         // A zero or negative total has nothing to collect, so the payment dialog is never shown.
         if (quote.Total <= 0m) throw new ArgumentException("Complete this sale without collecting payment.");
+        // A request of this basket still on the device, such as one the server refused, is checked
+        // or forgotten first; a forgotten one leaves the basket a new operation for the new request.
+        if ((await Commands.PendingRetailCollections(owner)).FirstOrDefault(SameBasket) is { } existing)
+        {
+            var choice = await AskAboutPaymentInProgress();
+            if (!SameConnection(owner) || choice == ContentDialogResult.None) return;
+            if (choice == ContentDialogResult.Primary) { await CollectRetailOnline(owner, existing); return; }
+            await ForgetRetailCollection(owner, existing);
+            if (!SameConnection(owner)) return;
+        }
 
         var phone = new TextBox { Header = "Customer mobile number", PlaceholderText = "0971234567", MaxLength = 32 };
         // Walk-in sits first with Id 0 so the selection falls back to it when customerId matches

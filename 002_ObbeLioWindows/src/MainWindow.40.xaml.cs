@@ -37,13 +37,7 @@ public sealed partial class MainWindow : Window
             {
                 // The closing count is read as the opening form reads its amount, so an empty drawer
                 // closes with 0.00; a cash movement must be above zero.
-                decimal counted = 0m;
-                if (close && (!decimal.TryParse(amount.Text.Trim(), System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out counted)
-                    || counted < 0m || decimal.Round(counted, 2) != counted))
-                {
-                    throw new ArgumentException("Enter a valid counted cash amount.");
-                }
-                var values = new Dictionary<string, object?> { ["amount"] = close ? counted : Money.Parse(amount.Text.Trim()), ["reason"] = reason.Text.Trim() };
+                var values = new Dictionary<string, object?> { ["amount"] = close ? OpenShiftForm.ReadCash(amount.Text.Trim(), "Enter a valid counted cash amount.") : Money.Parse(amount.Text.Trim()), ["reason"] = reason.Text.Trim() };
                 await Commands.RetailTask(owner, new RetailTaskRequest(action, shift.Id, values), connectionLifetime.Token);
                 feedback.Text = close ? "Closed. Count submitted for management review and audit retention." : "Cash movement recorded in the audit trail.";
                 RetailChanged(); dialog.Hide(); ReloadWorkspace(tab);

@@ -130,7 +130,7 @@ public class RetailTests
         var quote = await api.QuoteRetailAsync(lines, default);
         Assert.Equal("manager_required", quote.Status);
         Assert.Contains("has 6 in stock", quote.Message);
-        Assert.Equal("ready", (await api.QuoteRetailAsync([new(105, 6)], default)).Status);
+        Assert.Null((await api.QuoteRetailAsync([new(105, 6)], default)).Status);
         // Recorded anyway on the customer's account, as the payment step sends it.
         var sale = await api.CompleteRetailAsync(new RetailCheckoutRequest(quote.Quote, lines, "customer_credit", quote.Total, "", 501), Guid.NewGuid(), default);
         var account = await api.RecordAsync("customers", 501, default);
