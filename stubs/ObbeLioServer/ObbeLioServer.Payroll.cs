@@ -40,6 +40,8 @@ public sealed partial class ObbeLioServer
     private readonly List<(string Scope, string Rule, CoverageHistory Entry, JsonElement Facts)> coverageReviews = [];
     private readonly Dictionary<string, string?> companyProfile = new() { ["legal_name"] = "Lusaka Trading Ltd" };
     private readonly Dictionary<string, string?> companyStatutory = [];
+    /// <summary>The company's bank and account that salaries and loan repayments are paid from.</summary>
+    private readonly (string Bank, string Account) payrollAccount = ("000123", "1002003004005");
     private int companyRevision = 1;
     private readonly List<PayItem> payItems = [];
     private readonly HashSet<string> reviewedPayItems = [];
@@ -596,8 +598,8 @@ public sealed partial class ObbeLioServer
         var held = loans.Any(l => l.EmployeeId == slip.EmployeeId && l.MinimumNet > 0 && slip.Net <= l.MinimumNet && string.CompareOrdinal(l.StartPeriod, slip.Period) <= 0);
         var pdf = SlipPdf($"{employee.Name} {slip.Period} {slip.Purpose}: gross {Money.Format(slip.Gross)}, net {Money.Format(slip.Net)}");
         var hardship = held ? SlipPdf($"{employee.Name} {slip.Period}: a loan instalment was held back to keep the protected take-home pay.") : null;
-        List<OfxEntry> salary = [new($"SAL-{slip.Id}", slip.PaidOn, slip.Net, employee.Name, "Salary " + slip.Period)];
-        var repayments = loansTaken.Select(t => new OfxEntry($"LN-{t.Loan}-{slip.Id}", slip.PaidOn, t.Amount, employee.Name, "Loan repayment LN-" + t.Loan)).ToList();
+        List<OfxEntry> salary = [new($"SAL-{slip.Id}", slip.PaidOn, slip.Net, employee.Name, "Salary " + slip.Period, payrollAccount.Bank, payrollAccount.Account)];
+        var repayments = loansTaken.Select(t => new OfxEntry($"LN-{t.Loan}-{slip.Id}", slip.PaidOn, t.Amount, employee.Name, "Loan repayment LN-" + t.Loan, payrollAccount.Bank, payrollAccount.Account)).ToList();
         long Size(List<OfxEntry> entries) => System.Text.Encoding.UTF8.GetByteCount(new Ofx().Document(entries));
         return new(slip.Id, employee.Name, slip.Period, "Paid " + slip.PaidOn + " · " + Money.Format(slip.Net), name,
             [new("Net pay", Money.Format(slip.Net), Money.Format(slip.Net), held ? "Protected" : ""), new("Loan repayments", Money.Format(slip.Deductions), "", "")], SlipSections(slip),
