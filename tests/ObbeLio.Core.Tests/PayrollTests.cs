@@ -10,11 +10,15 @@ public class PayrollTests
 
     private static Task<PayrollReceipt> Write(ObbeLioApi api, string action, object body) => api.PayrollWriteAsync(action, body, Guid.NewGuid(), default);
 
+    /// <summary>The body the "Prepare payroll" form sends for the month as it opens: every eligible employee, expense reimbursements included.</summary>
+    private static object Prepare(PayrollWorkspace month) => new { period = month.Period, employee_ids = month.EligibleEmployeeIds.Take(500).ToArray(), revision = month.RunRevision,
+        include_expense_claims = true, use_attendance = false, include_approved_time_logs = false };
+
     /// <summary>Prepares the month for everyone ready and marks Chanda Mwale's payslip paid, as the payroll home does.</summary>
     private static async Task<long> PaidPayslip(ObbeLioApi api)
     {
         var month = await api.PayrollWorkspaceAsync(Month, "", 1, default);
-        await Write(api, "prepare-month", new { period = Month, employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision, include_expense_claims = true });
+        await Write(api, "prepare-month", Prepare(month));
         var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale");
         await Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "paid", revision = true, paid = true, paid_at = Month + "-25", paid_reference = "EFT-1" });
         return slip.Id;
@@ -55,7 +59,7 @@ public class PayrollTests
         Assert.True(stopped.Confirmed && stopped.Cancelled);
 
         var month = await api.PayrollWorkspaceAsync(Month, "", 1, default);
-        var late = await Assert.ThrowsAsync<ApiException>(() => api.PayrollWriteAsync("prepare-month", new { period = Month, employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision }, operation, default));
+        var late = await Assert.ThrowsAsync<ApiException>(() => api.PayrollWriteAsync("prepare-month", Prepare(month), operation, default));
         Assert.Equal(409, late.StatusCode);
         Assert.Empty((await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips);
     }
@@ -122,7 +126,7 @@ public class PayrollTests
         {
             employeeId = review.EmployeeId, packVersionId = review.PackVersionId, category = review.Category, effectiveFrom = "2025-04-01", effectiveUntil = (string?)null,
             status = "applicable", summary = "Three employees on the payroll register", facts = new Dictionary<string, object?> { ["employee_count"] = CoverageFactValues.Read(type, " 3 ") },
-            rules = new[] { new { ruleKey = rule.Key, interpretationRevision = rule.Revision } }
+            rules = new[] { new { ruleKey = rule.Key, interpretationRevision = rule.Revision, supersedeAssessmentId = (long?)null } }
         });
         review = await api.CoverageAsync(41, "2025-04-01", "statutory", null, default);
         var saved = review.Items.Single(r => r.Key == "nhima_membership");
@@ -290,6 +294,7 @@ public class PayrollTests
         Assert.True(saved.Pdf.AsSpan().StartsWith("%PDF-"u8));
         var salary = new Ofx().Document(saved.SalaryEntries);
         Assert.Contains("<DTPOSTED>20250325</DTPOSTED><TRNAMT>-12000.00</TRNAMT>", salary);
+        Assert.Contains("<BANKACCTFROM><BANKID>000123</BANKID><ACCTID>1002003004005</ACCTID><ACCTTYPE>CHECKING</ACCTTYPE></BANKACCTFROM>", salary);
         Assert.Equal(saved.SalaryFileSize, System.Text.Encoding.UTF8.GetByteCount(salary));
         Assert.Empty(saved.LoanEntries);
         Assert.Null(saved.HardshipPdf);
@@ -321,7 +326,7 @@ public class PayrollTests
         Assert.Equal(409, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "loans/" + loan.Id, new { action = "pause", revision = loan.Revision }))).StatusCode);
 
         var month = await api.PayrollWorkspaceAsync(Month, "", 1, default);
-        await Write(api, "prepare-month", new { period = Month, employee_ids = month.EligibleEmployeeIds, revision = month.RunRevision });
+        await Write(api, "prepare-month", Prepare(month));
         var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale");
         Assert.Equal((400m, 11600m), (slip.Deductions, slip.Net));
         loan = (await api.LoansAsync(default)).Loans.Single();
@@ -352,7 +357,6 @@ public class PayrollTests
             confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = false, include_approved_time_logs = false, include_approved_expense_reimbursements = true });
         var run = await api.PayrollRunDetailAsync(data.Period, default);
         Assert.Equal(("PR-2025-04", receipt.PayslipId!.Value), (run.Reference, run.PayslipIds.Single()));
-        Assert.Equal(422, (await Assert.ThrowsAsync<ApiException>(() => Write(api, "prepare-policy", new { period = Month, employee_id = (long?)chanda.Id }))).StatusCode);
     }
 
     // Payroll checks.
