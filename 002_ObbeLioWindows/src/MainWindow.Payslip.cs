@@ -79,8 +79,9 @@ public sealed partial class MainWindow
                 // another flow.
                 if (data.CorrectionId is not null && data.Status == "locked" && Allowed("dalnomex-pay.read")) { content.Children.Add(UI.Action("Pay with Dalnomex Pay", () => { _ = host.next = () => { Navigate("dalnomex-pay"); return Task.CompletedTask; }; dialog.Hide(); }, false)); }
                 if (data.CanCorrect) { content.Children.Add(UI.Action("Correct paid payroll", () => { _ = host.next = () => CorrectPayslipAsync(id); dialog.Hide(); }, false)); }
-                // A paid payslip has its saved files: the payslip PDF and the bank files.
-                if (data.Status == "paid") { content.Children.Add(UI.Action("Saved payslip files", () => _ = host.next = () => OpenSavedSlipAsync(id), false)); }
+                // A paid payslip has its saved files: the payslip PDF and the bank files. Their
+                // view is a dialog of its own, so this one closes to let it open.
+                if (data.Status == "paid") { content.Children.Add(UI.Action("Saved payslip files", () => { _ = host.next = () => OpenSavedSlipAsync(id); dialog.Hide(); }, false)); }
                 if (data.Status == "paid" && data.OriginalPayslipId is null) { content.Children.Add(UI.Action("Correction history", () => _ = host.next = () => OpenPayrollCorrections(id), false)); }
                 content.Children.Add(UI.Action("Payslip help", () => ProductHelp("payroll-payslips"), false));
             }
