@@ -2,7 +2,7 @@
 // this repository. It is an HttpMessageHandler that the tests hand to ObbeLioApi's handler
 // parameter. It keeps plain in-memory state (a company, users, employees, products, sales, drafts,
 // payroll and leave records) and computes each answer from the request and that state; it answers
-// only the routes the tests reach, and anything else with a JSON 404. It is not the ObbeLio server.
+// the calls that the app's screens make, and anything else with a JSON 404. It is not the ObbeLio server.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
