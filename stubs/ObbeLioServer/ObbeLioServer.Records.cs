@@ -211,13 +211,19 @@ public sealed partial class ObbeLioServer
         if (source is not null && Find(source.Resource, source.Id).Revision != source.Revision) throw new Fail(409, "source_changed", "The source record changed. Open the draft again.");
         var row = id is null ? new StoredRecord { Id = NextId(), Source = source } : Find(resource, id.Value);
         if (id is not null && revision != row.Revision) throw new Fail(409, "stale_revision", "This record was changed by someone else. Reload it before saving.");
-        foreach (var (key, value) in values)
+        // A refused save leaves the record as it was.
+        var before = new Dictionary<string, JsonElement>(row.Values);
+        try
         {
-            var field = definition.Fields.FirstOrDefault(f => f.Key == key) ?? throw new Fail(422, "validation_failed", "Unknown field " + key + ".");
-            if (field.Kind == "file") { if (!AttachFile(resource, row, key, value)) continue; }
-            else row.Values[key] = field.Kind == "items" ? J(Lines(value)) : value;
+            foreach (var (key, value) in values)
+            {
+                var field = definition.Fields.FirstOrDefault(f => f.Key == key) ?? throw new Fail(422, "validation_failed", "Unknown field " + key + ".");
+                if (field.Kind == "file") { if (!AttachFile(resource, row, key, value)) continue; }
+                else row.Values[key] = field.Kind == "items" ? J(Lines(value)) : value;
+            }
+            if (definition.Fields.FirstOrDefault(f => f.Required && Text(row, f.Key).Length == 0) is { } missing) throw new Fail(422, "validation_failed", missing.Label + " is required.");
         }
-        if (definition.Fields.FirstOrDefault(f => f.Required && Text(row, f.Key).Length == 0) is { } missing) throw new Fail(422, "validation_failed", missing.Label + " is required.");
+        catch (Fail) { row.Values = before; throw; }
         if (resource is "quotations" or "invoices")
         {
             var (subtotal, tax) = Totals(row.Values.GetValueOrDefault("line_items"));
