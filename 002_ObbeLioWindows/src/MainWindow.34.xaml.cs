@@ -203,7 +203,8 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        // The box is sent as forfeit_carryover; left clear, carried days are kept.
+        // The box is sent as forfeit_carryover; left clear, the close is refused whenever days
+        // expire at it.
         form.check = new() { Content = "Forfeit the days that expire at close." };
         form.reason = new TextBox { Header = "Reconciliation reference", MaxLength = 4000 };
         // The close echoes the review's account revision and review revision, so it applies to

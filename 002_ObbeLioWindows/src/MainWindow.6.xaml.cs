@@ -248,7 +248,10 @@ public sealed partial class MainWindow
         var expenses = new CheckBox { Content = "Include approved expense reimbursements", IsChecked = true };
         var attendance = new CheckBox { Content = "Use attendance" };
         var logs = new CheckBox { Content = "Include approved time logs" };
-        var panels = new UIElement[] { UI.Panel(employee, UI.Action("Compare another amount", () => { if (employee.SelectedItem is SalaryEmployee selected) _ = PayrollScenarioForm(selected); }, false)), useExisting, gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
+        // One dialog shows at a time: the comparison keeps the chosen employee, closes this dialog
+        // and opens once it has closed.
+        SalaryEmployee? compare = null;
+        var panels = new UIElement[] { UI.Panel(employee, UI.Action("Compare another amount", () => { if (employee.SelectedItem is SalaryEmployee selected) { compare = selected; foreach (var open in Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot)) (open.Child as ContentDialog)?.Hide(); } }, false)), useExisting, gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
         // The request sends no revision and an empty id list; the typed gross and basic amounts
         // are not part of it.
         await PayrollForm((run.Reference ?? "Payroll run").ToString(CultureInfo.InvariantCulture) + " · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
@@ -258,6 +261,7 @@ public sealed partial class MainWindow
             confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = attendance.IsChecked == true,
             include_approved_time_logs = logs.IsChecked == true, include_approved_expense_reimbursements = expenses.IsChecked == true,
         });
+        if (compare is not null) await PayrollScenarioForm(compare);
     }
 
     private void OpenPayrollScenarios(string? period = null, long? employee = null)

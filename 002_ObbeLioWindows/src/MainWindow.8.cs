@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         // Set only, never cleared here, so an unconfirmed sale flagged earlier stays flagged.
         if (!offlineMode && Allowed("pos.checkout") && await Commands.PendingSale(CaptureConnection()) is not null)
             uncertainSale = true;
-        var collections = await Commands.PendingRetailCollections(CaptureConnection());
+        var collections = offlineMode ? [] : await Commands.PendingRetailCollections(CaptureConnection());
         // Only pending collections for the current basket operation count; any for other
         // operations are ignored.
         retailCollectionPending = collections.Any(x => x.Operation == basketOperation);

@@ -44,8 +44,8 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // Read-only view; Edit re-enters this method with Edit set to true instead of building the
-        // form here.
+        // Read-only view; Edit sets Edit on the tab's state and reloads it, which rebuilds the page
+        // as the form.
         if (p is not null && !state.Edit)
         {
             var images = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
                 info.Add(UI.Text(PlainText(p.Description)));
             ContentArea.Children.Add(UI.Panel(info.ToArray()));
             if (p.CanEdit)
-                ContentArea.Children.Add(UI.Action("Edit product", () => _ = Product(tab, state with { Edit = true }, ct)));
+                ContentArea.Children.Add(UI.Action("Edit product", new ProductEditor { window = this, owner = connect, tab = tab, state = state, p = p, setup = setup }.Edit));
             await ConnectedRecordWork(tab, "products", p.Id, ct);
             return;
         }

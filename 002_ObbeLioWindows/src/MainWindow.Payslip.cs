@@ -98,10 +98,11 @@ public sealed partial class MainWindow
                 }
             }
             await shown;
-            // The follow-up runs outside the load's try, so its own errors are not caught here.
-            if (host.next is not null && SameConnection(connection)) { await host.next(); }
         }
         finally { payslipOpening = false; }
+        // The follow-up runs after the flag is cleared and outside the load's try, so it may open
+        // another payslip and its own errors are not caught here.
+        if (host.next is not null && SameConnection(connection)) { await host.next(); }
     }
 
     private Task ViewPayslip(long id) => OpenPayslipAsync(id);
