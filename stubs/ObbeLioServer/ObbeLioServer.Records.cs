@@ -20,6 +20,8 @@ public sealed partial class ObbeLioServer
         public int Version = 1;
         public Dictionary<string, JsonElement> Values = [];
         public RecordSource? Source;
+        /// <summary>When the record was last saved, with the save's place in order, which ranks saves made at the same time.</summary>
+        public (DateTimeOffset At, long Order) Saved;
         public string Revision => "r" + Version;
     }
 
@@ -36,13 +38,14 @@ public sealed partial class ObbeLioServer
         new("offers", "Offers", "Offer", "recruitment", Full, [new("name", "Applicant")], [new("name", "Applicant", Required: true), new("department", "Department"), new("branch", "Branch")]),
         new("quotations", "Quotations", "Quotation", "sales", Full, DocumentColumns, DocumentFields),
         new("invoices", "Invoices", "Invoice", "finance", Full, DocumentColumns, [.. DocumentFields, new("status", "Status", Options: [new("draft", "Draft"), new("issued", "Issued"), new("paid", "Paid")])]),
-        new("projects", "Projects", "Project", "projects", Full, [new("name", "Name"), new("manager", "Manager")], [new("name", "Name", Required: true), new("manager", "Manager", Lookup: "employees"), new("customer", "Customer"), new("hours", "Hours worked", "number"), new("rate", "Hourly rate", "money")]),
+        new("projects", "Projects", "Project", "projects", Full, [new("name", "Name"), new("manager__label", "Manager")], [new("name", "Name", Required: true), new("manager", "Manager", Lookup: "employees"), new("customer", "Customer"), new("hours", "Hours worked", "number"), new("rate", "Hourly rate", "money")]),
         new("products", "Products", "Product", "stock", Full, [new("name", "Name"), new("sku", "SKU"), new("price", "Price", "money"), new("stock", "Stock")], [new("name", "Name", Required: true), new("sku", "SKU"), new("price", "Price", "money")]),
     ];
     private static readonly (string Key, string Title)[] Modules = [("people", "People"), ("recruitment", "Recruitment"), ("sales", "Sales & CRM"), ("finance", "Finance"), ("projects", "Projects"), ("stock", "Products & stock")];
 
     private readonly Dictionary<string, List<StoredRecord>> records = new() { ["jobs"] = [], ["quotations"] = [], ["invoices"] = [], ["projects"] = [] };
     private readonly Dictionary<string, Upload> uploads = [];
+    private long saves;
     private readonly Dictionary<(long Employee, string Field), (string Name, byte[] Bytes)> attachments = [];
     private readonly List<BankRow> bankLines = [new(1, "2025-01-06", "Deposit Cairo Road", "DEP-1", 1250.00m, "matched"), new(2, "2025-01-07", "Card settlement", "SET-88", 310.40m, "unmatched")];
     private readonly List<JournalRow> journals = [new(1, "JV-1", "Opening balances", "2025-01-01", "posted", 5000m, 5000m)];
@@ -66,7 +69,14 @@ public sealed partial class ObbeLioServer
     }
 
     private StoredRecord Find(string resource, long id) => Store(resource).FirstOrDefault(r => r.Id == id) ?? throw new Fail(404, "not_found", "No such record.");
-    private static BusinessRecord Business(StoredRecord row) => new(row.Id, Title(row), row.Revision, new(row.Values), null, true, false);
+    /// <summary>A record as served; a lookup field naming a record also carries "field__label", that record's title.</summary>
+    private BusinessRecord Business(string resource, StoredRecord row)
+    {
+        var values = new Dictionary<string, JsonElement>(row.Values);
+        foreach (var field in Definition(resource).Fields.Where(f => f.Lookup is not null))
+            if (Store(field.Lookup!).FirstOrDefault(r => r.Id.ToString(CultureInfo.InvariantCulture) == Text(row, field.Key)) is { } chosen) values[field.Key + "__label"] = J(Title(chosen));
+        return new(row.Id, Title(row), row.Revision, values, null, true, false);
+    }
 
     // Command centre
 
@@ -108,6 +118,8 @@ public sealed partial class ObbeLioServer
         var staff = employees.Where(e => branch is null || e.Branch == branch).ToList();
         var unpaid = staff.Count(e => e.PayrollStatus == "missing_salary");
         var sold = Invoiced(from, to);
+        var recent = Definitions.SelectMany(d => Store(d.Key).Select(r => (Definition: d, Row: r)))
+            .Where(x => DateOnly.FromDateTime(x.Row.Saved.At.UtcDateTime) is var day && day >= from && day <= to).OrderByDescending(x => x.Row.Saved.Order).Take(10).ToList();
         CommandSection Section(string title, string state, IReadOnlyList<CommandMetric> metrics, IReadOnlyList<CommandRow> rows, IReadOnlyList<CommandAlert> alerts) =>
             new(call.Value("key"), title, state, Now.ToString("O"), "Computed from the records in the chosen period and branch.", metrics, [], rows, alerts, []);
         return call.Value("key") switch
@@ -119,7 +131,8 @@ public sealed partial class ObbeLioServer
             "sales" => Section("Sales", sold.Count > 0 ? "ready" : "empty",
                 [new("invoiced", "Invoiced", sold.Sum(r => decimal.Parse(Text(r, "total"), CultureInfo.InvariantCulture)).ToString("0.00", CultureInfo.InvariantCulture), null, null, "current", "money", currency, "Invoices dated in the period.", null!, "")],
                 sold.Select(r => new CommandRow(r.Id, Title(r), Text(r, "customer"), Text(r, "total"), Text(r, "date"), "invoices", "/account/invoices/" + r.Id)).ToList(), []),
-            "activity" => Section("Recent activity", records.Values.Any(l => l.Count > 0) ? "ready" : "empty", [], [], []),
+            "activity" => Section("Recent activity", recent.Count > 0 ? "ready" : "empty", [],
+                recent.Select(x => new CommandRow(x.Row.Id, Title(x.Row), x.Definition.Singular, "", x.Row.Saved.At.ToString("yyyy-MM-dd HH:mm"), x.Definition.Key, "/account/" + x.Definition.Key + "/" + x.Row.Id)).ToList(), []),
             _ => throw new Fail(404, "not_found", "No such section.")
         };
     }
@@ -163,11 +176,11 @@ public sealed partial class ObbeLioServer
         const int perPage = 20;
         var search = call.Q("search");
         var found = Store(call.Value("resource")).Where(r => Title(r).Contains(search, StringComparison.OrdinalIgnoreCase) || r.Values.Values.Any(v => v.ValueKind == JsonValueKind.String && v.GetString()!.Contains(search, StringComparison.OrdinalIgnoreCase))).ToList();
-        return new(Definition(call.Value("resource")), found.Skip((call.Page - 1) * perPage).Take(perPage).Select(Business).ToList(), call.Page, perPage, found.Count);
+        return new(Definition(call.Value("resource")), found.Skip((call.Page - 1) * perPage).Take(perPage).Select(r => Business(call.Value("resource"), r)).ToList(), call.Page, perPage, found.Count);
     }
 
     [Route("GET", "workspaces/{resource}/{id}")]
-    private ResourceDetail Record(Call call) => new(Definition(call.Value("resource")), Business(Find(call.Value("resource"), call.Id("id"))));
+    private ResourceDetail Record(Call call) => new(Definition(call.Value("resource")), Business(call.Value("resource"), Find(call.Value("resource"), call.Id("id"))));
 
     [Route("GET", "workspaces/{resource}/{id}/connections")]
     private RecordConnectionsResult Connections(Call call)
@@ -233,6 +246,7 @@ public sealed partial class ObbeLioServer
             if (resource == "invoices" && Text(row, "status").Length == 0) row.Values["status"] = J("draft");
         }
         if (id is null) Store(resource).Add(row); else row.Version++;
+        row.Saved = (Now, ++saves);
         if (resource == "employees")
         {
             var index = employees.FindIndex(e => e.Id == row.Id);
@@ -385,7 +399,8 @@ public sealed partial class ObbeLioServer
         var kind = form.FirstOrDefault(p => p.Headers.ContentDisposition?.Name?.Trim('"') == "kind")?.ReadAsStringAsync().GetAwaiter().GetResult() ?? "";
         var file = form.FirstOrDefault(p => p.Headers.ContentDisposition?.Name?.Trim('"') == "file") ?? throw new Fail(422, "validation_failed", "Choose a file.");
         var bytes = file.ReadAsByteArrayAsync().GetAwaiter().GetResult();
-        var name = file.Headers.ContentDisposition!.FileNameStar ?? file.Headers.ContentDisposition.FileName?.Trim('"') ?? "";
+        // The file is kept under a safe name, as a server keeps it: a character other than a letter, digit, ".", "-" or "_" becomes "_".
+        var name = string.Concat((file.Headers.ContentDisposition!.FileNameStar ?? file.Headers.ContentDisposition.FileName?.Trim('"') ?? "").Select(c => char.IsAsciiLetterOrDigit(c) || c is '.' or '-' or '_' ? c : '_'));
         if (kind is not ("image" or "attachment") || bytes.Length == 0) throw new Fail(422, "validation_failed", "Choose a photo or attachment.");
         var token = Secret();
         uploads[token] = new(resource, name, kind, bytes);

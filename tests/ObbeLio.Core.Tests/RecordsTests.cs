@@ -139,6 +139,19 @@ public class RecordsTests
         Assert.Equal("Depot phase 3", (await api.RecordAsync("projects", created.Id, default)).Record.Title);
     }
 
+    [Fact]
+    public async Task A_project_names_its_manager_by_the_employee_chosen_in_the_lookup()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var values = ProjectForm("Depot fit-out");
+        values["manager"] = Assert.Single((await api.LookupAsync("employees", "mutale", default)).Options).Value;
+        var project = await api.SaveRecordAsync("projects", null, null, values, Guid.NewGuid(), default);
+        var record = (await api.RecordAsync("projects", project.Id, default)).Record;
+        Assert.Equal(("2", "Mutale Zulu"), (RecordValues.Text(record, "manager"), RecordValues.Text(record, "manager__label")));
+        var list = await api.ResourceAsync("projects", "", 1, default);
+        Assert.Equal(["Depot fit-out", "Mutale Zulu"], list.ColumnLabels(Assert.Single(list.Data)));
+    }
+
     /// <summary>The project editor's values as its form sends them: every field, an empty text as "" and an unset lookup as null.</summary>
     private static Dictionary<string, object?> ProjectForm(string name) => new() { ["name"] = name, ["manager"] = null, ["customer"] = "", ["hours"] = "", ["rate"] = "" };
 
@@ -233,7 +246,7 @@ public class RecordsTests
     }
 
     [Fact]
-    public async Task An_uploaded_employee_attachment_downloads_only_with_a_matching_hash_and_a_safe_name()
+    public async Task An_uploaded_employee_attachment_downloads_only_with_a_matching_hash()
     {
         var server = new ObbeLioServer();
         var (api, token) = await Harness.SignedIn(server);
@@ -254,11 +267,25 @@ public class RecordsTests
         var tampered = Harness.Api(new Corrupting(server));
         tampered.SetAccessToken(token.AccessToken);
         await Assert.ThrowsAsync<InvalidDataException>(() => tampered.EmployeeAttachmentAsync(1, 1, default));
-
-        await Attach("pay slip (1).pdf", contract);
-        await Assert.ThrowsAsync<InvalidDataException>(() => api.EmployeeAttachmentAsync(1, 1, default));
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.EmployeeAttachmentAsync(2, 1, default))).StatusCode);
         await Assert.ThrowsAsync<ArgumentException>(() => api.EmployeeAttachmentAsync(1, 0, default));
+    }
+
+    [Fact]
+    public async Task An_attachment_named_with_a_space_is_kept_under_a_safe_name_and_downloads()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        var contract = "%PDF-1.7 signed"u8.ToArray();
+        var upload = await api.UploadRecordFileAsync("employees", Guid.NewGuid(), "Signed contract.pdf", "application/pdf", contract, default, "attachment");
+        Assert.Equal("Signed_contract.pdf", upload.Name);
+        // The employee editor sends every field, the picked file as its upload.
+        var employee = (await api.RecordAsync("employees", 2, default)).Record;
+        var values = new[] { "name", "code", "department", "branch" }.ToDictionary(key => key, key => (object?)RecordValues.Text(employee, key));
+        values["employee_field_1"] = new Dictionary<string, object?> { ["id"] = upload.Token, ["name"] = upload.Name, ["mime"] = "application/pdf", ["size"] = upload.Size };
+        await api.SaveRecordAsync("employees", 2, employee.Revision, values, Guid.NewGuid(), default);
+        var file = await api.EmployeeAttachmentAsync(2, 1, default);
+        Assert.Equal("Signed_contract.pdf", file.FileName);
+        Assert.Equal(contract, file.Bytes);
     }
 
     [Theory]

@@ -147,6 +147,18 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task Global_search_finds_an_invoice_by_its_reference_or_customer()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        // As the invoice editor sends it: every field, with no date, discount or status chosen.
+        var invoice = await api.SaveRecordAsync("invoices", null, null, new Dictionary<string, object?> { ["customer"] = "Acme", ["date"] = null, ["discount"] = "",
+            ["line_items"] = new[] { new QuotationLine(null, "Delivery", "", 1, 250) }, ["status"] = null }, Guid.NewGuid(), default);
+        var hit = Assert.Single((await api.SearchWorkspaceAsync("INV-" + invoice.Id, default)).Data);
+        Assert.Equal(("invoices", invoice.Id, "INV-" + invoice.Id), (hit.Resource, hit.Id, hit.Title));
+        Assert.Equal(hit, Assert.Single((await api.SearchWorkspaceAsync("acme", default)).Data));
+    }
+
+    [Fact]
     public async Task A_stale_read_is_served_at_once_and_its_refresh_reports_updated_denied_or_failed()
     {
         var server = new ObbeLioServer();
