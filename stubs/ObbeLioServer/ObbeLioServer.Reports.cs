@@ -2,7 +2,8 @@
 // computed from the stand-in's state for the month asked for when a page is asked for, paged by
 // ReportPageSize, and carries a revision taken from its rows, so a report whose data changes between
 // pages shows a new revision. The register of a month lists the employees who had joined by then; the
-// salary payments of a month are those made in it.
+// salary payments of a month are those made in it; the retail sales of a month are the till's sales
+// completed in it.
 using System.Security.Cryptography;
 using System.Text;
 using ObbeLio.Core;
@@ -17,7 +18,8 @@ public sealed partial class ObbeLioServer
     private static readonly ReportDefinition[] reportCatalogue =
     [
         new("employees", "Employee register", "Every employee with department, branch and status.", "People"),
-        new("salary-payments", "Salary payments", "Payslips paid through Dalnomex Pay.", "Payroll")
+        new("salary-payments", "Salary payments", "Payslips paid through Dalnomex Pay.", "Payroll"),
+        new("pos-sales", "Retail sales", "Till sales with their cashier, customer, total and status.", "Retail")
     ];
 
     /// <summary>The month ("yyyy-MM") each employee joined and each salary payment was made, by id; the seeded employees are on every register.</summary>
@@ -46,6 +48,8 @@ public sealed partial class ObbeLioServer
                 .Select(e => (IReadOnlyList<string>)[e.Name, e.Code, e.Department, e.Branch, e.Status]).ToList()),
             "salary-payments" => (["Reference", "Employee", "Net", "Fee", "Status"], batches.Where(b => months.GetValueOrDefault(b.Id) == period)
                 .SelectMany(b => b.Items.Select(i => (IReadOnlyList<string>)[b.Reference, i.Name, i.Net.ToString("0.00"), i.Fee.ToString("0.00"), i.State])).ToList()),
+            "pos-sales" => (["Sale", "Date", "Cashier", "Customer", "Total", "Status"], sales.Where(s => s.CompletedAt.StartsWith(period, StringComparison.Ordinal))
+                .Select(s => (IReadOnlyList<string>)[s.Reference, s.CompletedAt[..10], s.Cashier, s.Customer, s.Totals.Total.ToString("0.00"), s.Status]).ToList()),
             _ => throw new Fail(404, "not_found", "No such report.")
         };
         var definition = reportCatalogue.Single(r => r.Key == call.Value("key"));

@@ -24,7 +24,9 @@ public sealed partial class ObbeLioServer
         public required List<RetailSaleItem> Items;
         public required List<RetailSalePayment> Payments;
         public List<RetailReturnRow> Returns = [];
+        public string Note = "";
         public string Revision => $"{Id}-{Returns.Count}";
+        public string Status => Returns.Count == 0 ? "completed" : Items.All(i => i.QuantityRefunded >= i.Quantity) ? "refunded" : "partly_refunded";
         public RetailSaleReceipt Receipt => new(Id, Reference, "completed", Totals.Total, Change, Payments.FirstOrDefault()?.Reference ?? "");
     }
 
@@ -169,7 +171,7 @@ public sealed partial class ObbeLioServer
     }
 
     [Route("GET", "retail/shift/current")]
-    private RetailShiftWorkspace CurrentShift(Call call) => new(shift!, true, true, shift is not null);
+    private RetailShiftWorkspace CurrentShift(Call call) => new(shift!, Can("pos.shifts"), Can("pos.manage"), Can("pos.checkout"));
 
     private RetailShiftSummary OpenShift() => shift ?? throw new Fail(409, "shift_closed", "Open a shift first.");
 
@@ -215,6 +217,7 @@ public sealed partial class ObbeLioServer
         var paid = totals.Total + cash.Sum(p => (p.TenderedAmount ?? p.Amount) - p.Amount);
         var sale = Record(call, basket, totals, payments.Count > 1 ? "split" : payments[0].Method, paid, customers.FirstOrDefault(c => c.Id == request.CustomerId)?.Name ?? "Walk-in customer",
             payments.Select(p => new RetailSalePayment(p.Method, p.Amount, p.TenderedAmount, p.Method == "cash" ? (p.TenderedAmount ?? p.Amount) - p.Amount : 0, p.Reference, "completed")).ToList());
+        sale.Note = request.Note;
         checkouts[operation] = sale;
         Cash(sales: cash.Sum(p => p.Amount));
         return sale.Receipt;
@@ -241,19 +244,20 @@ public sealed partial class ObbeLioServer
         var search = call.Q("search").Trim();
         DateTimeOffset? from = DateTimeOffset.TryParse(call.Q("from"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var f) ? f : null;
         DateTimeOffset? to = DateTimeOffset.TryParse(call.Q("to"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : null;
-        var rows = sales.Where(s => (search.Length == 0 || s.Reference.Contains(search, StringComparison.OrdinalIgnoreCase) || s.Customer.Contains(search, StringComparison.OrdinalIgnoreCase))
+        var rows = sales.Where(s => (search.Length == 0 || s.Reference.Contains(search, StringComparison.OrdinalIgnoreCase) || s.Customer.Contains(search, StringComparison.OrdinalIgnoreCase)
+                || s.Cashier.Contains(search, StringComparison.OrdinalIgnoreCase) || s.Payments.Any(p => p.Reference?.Contains(search, StringComparison.OrdinalIgnoreCase) == true))
                 && (from is null || DateTimeOffset.Parse(s.CompletedAt, CultureInfo.InvariantCulture) >= from) && (to is null || DateTimeOffset.Parse(s.CompletedAt, CultureInfo.InvariantCulture) <= to))
             .OrderByDescending(s => s.Id).ToList();
         return new(rows.Skip((call.Page - 1) * 20).Take(20).Select(s => new RetailSaleRow(s.Id, s.Reference, s.CompletedAt, s.Totals.Total, "ZMW",
-            s.Returns.Count == 0 ? "completed" : "partly_refunded", s.Customer)).ToList(), call.Page, 20, rows.Count);
+            s.Status, s.Customer)).ToList(), call.Page, 20, rows.Count);
     }
 
     [Route("GET", "retail/sales/{id}")]
     private RetailSaleDetail SaleDetail(Call call)
     {
         var s = FindSale(call);
-        return new(s.Id, s.Reference, s.Returns.Count == 0 ? "completed" : "partly_refunded", "ZMW", s.CompletedAt, s.Customer, s.Cashier,
-            s.Till, s.Totals.Subtotal, -s.Totals.Discount, s.Totals.Tax, s.Totals.Total, s.Paid, s.Change, "", s.Items, s.Payments, s.Returns,
+        return new(s.Id, s.Reference, s.Status, "ZMW", s.CompletedAt, s.Customer, s.Cashier,
+            s.Till, s.Totals.Subtotal, -s.Totals.Discount, s.Totals.Tax, s.Totals.Total, s.Paid, s.Change, s.Note, s.Items, s.Payments, s.Returns,
             s.Items.Any(i => i.Quantity > i.QuantityRefunded));
     }
 

@@ -33,6 +33,25 @@ public class ReportTests
     }
 
     [Fact]
+    public async Task The_retail_sales_report_lists_the_till_sales_of_the_month_asked_for()
+    {
+        var server = new ObbeLioServer { Now = new DateTimeOffset(2025, 7, 10, 9, 0, 0, TimeSpan.Zero) };
+        var (api, _) = await Harness.SignedIn(server);
+        await api.OpenRetailShiftAsync(1, 200m, default);
+        foreach (var lines in new RetailLine[][] { [new(101, 1)], [new(102, 2)] })
+        {
+            var quote = await api.QuoteRetailAsync(lines, default);
+            await api.CompleteRetailAsync(new RetailCheckoutRequest(quote.Quote, lines, "cash", quote.Total, ""), Guid.NewGuid(), default);
+        }
+        Assert.Equal("Retail", (await api.WindowsReportsAsync(default)).Single(r => r.Key == "pos-sales").Category);
+        Assert.Equal(0, (await api.WindowsReportAsync("pos-sales", "2025-06", 1, default)).Total);
+        var july = await api.WindowsReportAsync("pos-sales", "2025-07", 1, default);
+        Assert.Equal(2, july.Total);
+        Assert.Equal(["2025-07-10", "Ada Banda", "Walk-in customer", "219.82", "completed"], july.Rows[0].Skip(1));
+        Assert.Equal("150.78", july.Rows[1][4]);
+    }
+
+    [Fact]
     public async Task The_full_export_is_collected_over_every_page_and_rendered_as_CSV()
     {
         var server = new ObbeLioServer();
