@@ -231,22 +231,23 @@ public class RecordsTests
         Assert.Equal((102L, long.Parse(box.Value), "VAT"), (stored.GetProperty("product_id").GetInt64(), stored.GetProperty("unit_id").GetInt64(), stored.GetProperty("taxes")[0].GetString()));
     }
 
-    /// <summary>Changes one byte of every answer body in transit, keeping its headers.</summary>
-    private sealed class Corrupting(HttpMessageHandler server) : DelegatingHandler(server)
+    /// <summary>Changes one byte of every answer body in transit, keeping its headers, or, given a name, serves the file under it instead.</summary>
+    private sealed class Corrupting(HttpMessageHandler server, string? name = null) : DelegatingHandler(server)
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             var answer = await base.SendAsync(request, ct);
-            var bytes = await answer.Content.ReadAsByteArrayAsync(ct); bytes[0] ^= 1;
+            var bytes = await answer.Content.ReadAsByteArrayAsync(ct); if (name is null) bytes[0] ^= 1;
             var content = new ByteArrayContent(bytes);
             foreach (var header in answer.Content.Headers) content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            if (name is not null) content.Headers.ContentDisposition = new("attachment") { FileName = '"' + name + '"' };
             answer.Content = content;
             return answer;
         }
     }
 
     [Fact]
-    public async Task An_uploaded_employee_attachment_downloads_only_with_a_matching_hash()
+    public async Task An_uploaded_employee_attachment_downloads_only_with_a_matching_hash_and_a_safe_name()
     {
         var server = new ObbeLioServer();
         var (api, token) = await Harness.SignedIn(server);
@@ -267,6 +268,9 @@ public class RecordsTests
         var tampered = Harness.Api(new Corrupting(server));
         tampered.SetAccessToken(token.AccessToken);
         await Assert.ThrowsAsync<InvalidDataException>(() => tampered.EmployeeAttachmentAsync(1, 1, default));
+        var renamed = Harness.Api(new Corrupting(server, "pay slip (1).pdf"));
+        renamed.SetAccessToken(token.AccessToken);
+        await Assert.ThrowsAsync<InvalidDataException>(() => renamed.EmployeeAttachmentAsync(1, 1, default));
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.EmployeeAttachmentAsync(2, 1, default))).StatusCode);
         await Assert.ThrowsAsync<ArgumentException>(() => api.EmployeeAttachmentAsync(1, 0, default));
     }
