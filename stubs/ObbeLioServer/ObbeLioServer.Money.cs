@@ -2,7 +2,10 @@
 // request as a quote, takes a confirmed quote with the payment password as a command under its
 // operation id, and keeps the resulting batches, fundings and withdrawals. It moves no money: a
 // payment stays unsent until the test's own call (SendPayment) sends it, and an unsent one can be
-// cancelled. The wallet balances follow the settled movements, with unsent payments reserved.
+// cancelled. Salaries pay the payroll's locked payslips, which are marked paid when their payment is
+// sent. The wallet balances follow the settled movements, with unsent payments reserved; the till's
+// Dalnomex Pay collections come into the retail wallet. A payment beyond the available balance is
+// refused, and a request waits for someone other than its requester to approve it.
 using ObbeLio.Core;
 
 namespace ObbeLio.Stubs;
@@ -19,11 +22,10 @@ public sealed partial class ObbeLioServer
 
     /// <summary>What the salary and retail wallets held before any movement here.</summary>
     private readonly (decimal Salary, decimal Retail) openingMoney = (48000m, 12500m);
-    private readonly List<(DalnomexSlip Slip, string Destination)> readySlips =
-    [
-        (new(501, "Chanda Mwale", "2025-06", 5200m), "Airtel · 0971234501"),
-        (new(502, "Mutale Zulu", "2025-06", 6100.50m), "MTN · 0961234502")
-    ];
+    /// <summary>The mobile-money number each employee's salary is paid to, by employee id.</summary>
+    private readonly Dictionary<long, string> mobileMoney = new() { [1] = "Airtel · 0971234501", [2] = "MTN · 0961234502", [3] = "Zamtel · 0951234503", [51] = "Airtel · 0971234551" };
+    /// <summary>Who asked for each withdrawal and salary payment, and on what date, by id.</summary>
+    private readonly Dictionary<long, (long By, string On)> requested = [];
     private readonly Dictionary<string, Quote> quotes = [];
     private readonly Dictionary<Guid, Operation> operations = [];
     private readonly List<DalnomexBatch> batches = [];
@@ -48,16 +50,25 @@ public sealed partial class ObbeLioServer
         return new(opening + all.Where(m => m.State == "SETTLED").Sum(m => m.Amount) - reserved, reserved, all.Where(m => m.Amount > 0 && m.State == "PENDING").Sum(m => m.Amount), false, true);
     }
 
-    /// <summary>Payslips that no standing salary payment holds.</summary>
-    private List<(DalnomexSlip Slip, string Destination)> UnpaidSlips => readySlips.Where(s => !batches.Any(b => b.State != "CANCELLED" && b.Items.Any(i => i.Id == s.Slip.Id))).ToList();
+    private DalnomexBalance SalaryWallet => Wallet(openingMoney.Salary, fundings.Select(f => (f.Amount, f.State)).Concat(batches.Select(b => (-b.Total, b.State))));
+    /// <summary>The retail wallet: withdrawals go out, and the till's collections come in once the customer has paid.</summary>
+    private DalnomexBalance RetailWallet => Wallet(openingMoney.Retail, withdrawals.Select(w => (-w.Total, w.State))
+        .Concat(collections.Values.Select(c => (c.Total, c.Status == "pending" ? "PENDING" : "SETTLED"))));
+
+    /// <summary>Every user here holds the workspace's approval permissions; the Core's rule keeps a request from its own requester.</summary>
+    private bool Approvable(Call call, long id, string state) =>
+        PaymentPolicy.CanApprove(requested[id].By, call.Session!.User.Id, true, state == "AWAITING_APPROVAL" ? "requested" : state);
+
+    /// <summary>The payroll's locked payslips that no standing salary payment holds.</summary>
+    private List<(DalnomexSlip Slip, string Destination)> UnpaidSlips => slips.Where(s => s.Status == "locked" && !batches.Any(b => b.State != "CANCELLED" && b.Items.Any(i => i.Id == s.Id)))
+        .Select(s => (new DalnomexSlip(s.Id, EmployeeName(s.EmployeeId), s.Period, s.Net), mobileMoney.GetValueOrDefault(s.EmployeeId, ""))).ToList();
 
     [Route("GET", "dalnomex-pay")]
     private DalnomexWorkspace MoneyWorkspace(Call call) => new(true, "APPROVED", new(true, true, true, true, true, true),
-        Wallet(openingMoney.Salary, fundings.Select(f => (f.Amount, f.State)).Concat(batches.Select(b => (-b.Total, b.State)))),
-        Wallet(openingMoney.Retail, withdrawals.Select(w => (-w.Total, w.State))),
+        SalaryWallet, RetailWallet,
         fundings.AsEnumerable().Reverse().ToList(),
-        batches.AsEnumerable().Reverse().Select(b => new DalnomexBatchSummary(b.Id, b.Reference, Now.ToString("yyyy-MM-dd"))).ToList(),
-        withdrawals.AsEnumerable().Reverse().ToList(),
+        batches.AsEnumerable().Reverse().Select(b => new DalnomexBatchSummary(b.Id, b.Reference, requested[b.Id].On)).ToList(),
+        withdrawals.AsEnumerable().Reverse().Select(w => w with { CanApprove = Approvable(call, w.Id, w.State) }).ToList(),
         UnpaidSlips.Select(s => s.Slip).ToList(), "", "");
 
     [Route("POST", "dalnomex-pay/quote")]
@@ -74,9 +85,9 @@ public sealed partial class ObbeLioServer
             "salary" => request.Slips is { Count: > 0 } slips && slips.All(id => UnpaidSlips.Any(s => s.Slip.Id == id))
                 ? UnpaidSlips.Where(s => slips.Contains(s.Slip.Id)).Select(s => (s.Slip.Id, new DalnomexReviewItem(s.Slip.Name, s.Slip.Net, TransferFee, s.Destination))).ToList()
                 : throw new Fail(422, "validation_failed", "Choose payslips that are ready for payment."),
-            "WITHDRAWAL" => withdrawals.SingleOrDefault(w => w.Id == request.Id && w.CanApprove) is { } w
+            "WITHDRAWAL" => withdrawals.SingleOrDefault(w => w.Id == request.Id && Approvable(call, w.Id, w.State)) is { } w
                 ? [(w.Id, new DalnomexReviewItem(w.AccountName, w.Net, w.Fee, w.Destination))] : throw new Fail(422, "not_approvable", "This withdrawal cannot be approved."),
-            "BATCH" => batches.SingleOrDefault(b => b.Id == request.Id && b.CanApprove) is { } batch
+            "BATCH" => batches.SingleOrDefault(b => b.Id == request.Id && Approvable(call, b.Id, b.State)) is { } batch
                 ? batch.Items.Select(i => (i.Id, new DalnomexReviewItem(i.Name, i.Net, i.Fee, i.Destination))).ToList() : throw new Fail(422, "not_approvable", "This salary payment cannot be approved."),
             _ => throw new Fail(422, "validation_failed", "Unknown money action.")
         };
@@ -95,6 +106,8 @@ public sealed partial class ObbeLioServer
         if (!call.Body.TryGetProperty("confirm", out var confirm) || !confirm.GetBoolean()) throw new Fail(422, "validation_failed", "Confirm the reviewed amounts.");
         if (!quotes.TryGetValue(call.Text("quote"), out var quote)) throw new Fail(422, "quote_expired", "Review the payment again.");
         if (call.Text("payment_password") != PaymentPassword) throw new Fail(422, "invalid_payment_password", "The payment password is not correct.");
+        if (quote.Action is "withdraw" or "salary" && quote.Items.Sum(i => i.Item.Net + i.Item.Fee) > (quote.Action == "salary" ? SalaryWallet : RetailWallet).Available)
+            throw new Fail(422, "insufficient_funds", "The available balance does not cover this payment and its fees.");
         // A quote is used once; a wrong password leaves it for another try.
         quotes.Remove(call.Text("quote"));
         var payNow = call.Body.TryGetProperty("pay_now", out var now) && now.GetBoolean();
@@ -111,21 +124,24 @@ public sealed partial class ObbeLioServer
                 op = new(quote.Action, "funding", id, "FND-" + id, true);
                 break;
             case "withdraw":
-                withdrawals.Add(new(id, "WDR-" + id, payNow ? "PENDING" : "AWAITING_APPROVAL", 1, "", net, fee, net + fee, r.Network + " · " + r.Phone, r.AccountName ?? "", !payNow));
+                withdrawals.Add(new(id, "WDR-" + id, payNow ? "PENDING" : "AWAITING_APPROVAL", 1, "", net, fee, net + fee, r.Network + " · " + r.Phone, r.AccountName ?? "", false));
+                requested[id] = (call.Session!.User.Id, Now.ToString("yyyy-MM-dd"));
                 op = new(quote.Action, "withdrawal", id, "WDR-" + id, payNow);
                 break;
             case "salary":
                 var state = payNow ? "PENDING" : "AWAITING_APPROVAL";
                 batches.Add(new(id, 0, "PAY-" + id, state, 1, "", net, fee, net + fee,
-                    quote.Items.Select(i => new DalnomexPaymentItem(i.Id, i.Item.Name, i.Item.Net, i.Item.Fee, i.Item.Destination, state)).ToList(), !payNow));
+                    quote.Items.Select(i => new DalnomexPaymentItem(i.Id, i.Item.Name, i.Item.Net, i.Item.Fee, i.Item.Destination, state)).ToList(), false));
                 months[id] = Now.ToString("yyyy-MM");
+                requested[id] = (call.Session!.User.Id, Now.ToString("yyyy-MM-dd"));
                 op = new(quote.Action, "batch", id, "PAY-" + id, payNow);
                 break;
             default:
-                // An approval sends the withdrawal or batch that was waiting for it.
+                // An approval sends the withdrawal or batch that was waiting for it, if this user may still approve it.
                 var kind = quote.Action == "BATCH" ? "batch" : "withdrawal";
                 var reference = kind == "batch" ? batches.Single(b => b.Id == quote.Id).Reference : withdrawals.Single(w => w.Id == quote.Id).Reference;
                 op = new(quote.Action, kind, quote.Id!.Value, reference, true);
+                if (!Approvable(call, op.Id, State(op))) throw new Fail(422, "not_approvable", "This request cannot be approved.");
                 break;
         }
         operations[operation] = op;
@@ -147,7 +163,8 @@ public sealed partial class ObbeLioServer
     }
 
     [Route("GET", "dalnomex-pay/batches/{id}")]
-    private DalnomexBatch MoneyBatch(Call call) => batches.SingleOrDefault(b => b.Id == call.Id("id")) ?? throw new Fail(404, "not_found", "No such salary payment.");
+    private DalnomexBatch MoneyBatch(Call call) => batches.SingleOrDefault(b => b.Id == call.Id("id")) is { } b
+        ? b with { CanApprove = Approvable(call, b.Id, b.State) } : throw new Fail(404, "not_found", "No such salary payment.");
 
     private string State(Operation op) => op.Kind switch
     {
@@ -159,8 +176,11 @@ public sealed partial class ObbeLioServer
     private void SetState(Operation op, string state)
     {
         if (op.Kind == "funding") fundings[fundings.FindIndex(f => f.Id == op.Id)] = fundings.Single(f => f.Id == op.Id) with { State = state };
-        else if (op.Kind == "withdrawal") { var i = withdrawals.FindIndex(w => w.Id == op.Id); withdrawals[i] = withdrawals[i] with { State = state, CanApprove = state == "AWAITING_APPROVAL" }; }
-        else { var i = batches.FindIndex(b => b.Id == op.Id); batches[i] = batches[i] with { State = state, CanApprove = state == "AWAITING_APPROVAL", Items = batches[i].Items.Select(x => x with { State = state }).ToList() }; }
+        else if (op.Kind == "withdrawal") { var i = withdrawals.FindIndex(w => w.Id == op.Id); withdrawals[i] = withdrawals[i] with { State = state }; }
+        else { var i = batches.FindIndex(b => b.Id == op.Id); batches[i] = batches[i] with { State = state, Items = batches[i].Items.Select(x => x with { State = state }).ToList() }; }
+        // A sent salary payment pays its payslips on the day it is sent.
+        if (op.Kind == "batch" && state == "SETTLED")
+            foreach (var item in batches.Single(b => b.Id == op.Id).Items) { var slip = FindSlip(item.Id); slips[slips.IndexOf(slip)] = slip with { Status = "paid", Revision = slip.Revision + 1, PaidOn = Now.ToString("yyyy-MM-dd") }; }
     }
 
     /// <summary>A payment still waiting to be sent is not final; anything else is.</summary>

@@ -10,12 +10,12 @@ internal static class Harness
 
     public static ObbeLioApi Api(HttpMessageHandler handler, string clientId = ObbeLioApi.ClientId) => new(Origin, handler, clientId);
 
-    /// <summary>A device-code sign-in approved by the user, with the token set on the client.</summary>
-    public static async Task<(ObbeLioApi Api, TokenResponse Token)> SignedIn(ObbeLioServer server)
+    /// <summary>A device-code sign-in approved by the user (Ada Banda unless another is named), with the token set on the client.</summary>
+    public static async Task<(ObbeLioApi Api, TokenResponse Token)> SignedIn(ObbeLioServer server, long userId = 7)
     {
         var api = Api(server);
         var device = await api.StartSignInAsync("Till 1", default);
-        server.ApproveDevice(device.UserCode);
+        server.ApproveDevice(device.UserCode, userId);
         var token = await api.PollSignInAsync(device.DeviceCode, default);
         api.SetAccessToken(token.AccessToken);
         return (api, token);
