@@ -211,7 +211,11 @@ public sealed partial class ObbeLioServer
     }).ToList();
 
     private LeaveAccount Account(long id) => LeaveAccounts.SingleOrDefault(a => a.Id == id) ?? throw new Fail(404, "not_found", "No such leave account.");
-    private static long Balance(LeaveAccount account, Func<DateOnly, bool> counted) => account.Postings.Where(p => counted(HrDate(p.Date))).Sum(p => p.UnitsMilli);
+    /// <summary>The approved leave of the account's employee and type on the days counted from its opening.</summary>
+    private long Taken(LeaveAccount account, Func<DateOnly, bool> counted) => leaveRequests.Where(r => r.EmployeeId == account.EmployeeId && r.TypeId == account.TypeId && r.Status == "approved")
+        .Sum(r => HrWorkdays(HrDate(r.From), HrDate(r.Until)).Count(d => d >= HrDate(account.OpenedOn) && counted(d)) * (r.Duration == "full_day" ? 1000L : 500L));
+    /// <summary>The postings on the days counted, less the approved leave taken on them.</summary>
+    private long Balance(LeaveAccount account, Func<DateOnly, bool> counted) => account.Postings.Where(p => counted(HrDate(p.Date))).Sum(p => p.UnitsMilli) - Taken(account, counted);
 
     /// <summary>An opening under review: its opening quota and the approved absences since the opening date, which activation links.</summary>
     private LeaveReconciliation? LeaveSource(LeaveAccount account)
@@ -240,8 +244,7 @@ public sealed partial class ObbeLioServer
         var page = Math.Max(1, int.TryParse(call.Q("history_page"), out var p) ? p : 1);
         var balance = Balance(account, d => d <= on);
         // Approved leave after the date is already spoken for.
-        var scheduled = leaveRequests.Where(r => r.EmployeeId == account.EmployeeId && r.TypeId == account.TypeId && r.Status == "approved")
-            .Sum(r => HrWorkdays(HrDate(r.From), HrDate(r.Until)).Count(d => d > on) * (r.Duration == "full_day" ? 1000L : 500L));
+        var scheduled = Taken(account, d => d > on);
         // History pages run from the newest entry back.
         return new(account.Id, account.EmployeeId, account.TypeId, account.PolicyKey, account.Revision, HrDigest(account.Id, account.Revision),
             Enumerable.Reverse(account.Postings).Skip((page - 1) * 10).Take(10).ToList(), new(HrText(on), balance, balance - scheduled), account.Active, account.AccruedUntil!,
@@ -507,6 +510,8 @@ public sealed partial class ObbeLioServer
         public EmploymentCaseData Data => new(Id, EmployeeId, Kind, Status, Revision, StartsOn, DueOn, ManagerId, PackVersionId, LastReason, Terms, Extensions);
     }
     private readonly List<EmploymentCaseRecord> employmentCases = [];
+    /// <summary>The employees' dates of birth, by employee id; those who joined here have none on file.</summary>
+    private readonly Dictionary<long, string> birthDates = new() { [1] = "1968-03-14", [2] = "1979-11-02", [3] = "1991-07-21", [51] = "1984-01-30" };
 
     private EmploymentReview ReviewCase(JsonElement input)
     {
@@ -519,7 +524,10 @@ public sealed partial class ObbeLioServer
             "start_probation" => new { enabled = true, start = Text("on"), last_probation_date = HrText(HrDate(Text("on")).AddMonths(6).AddDays(-1)), initial_months = 6, maximum_extension_months = 6 },
             "record_notice" => new { given_on = Text("given_on"), count_from = HrText(HrDate(Text("given_on")).AddDays(1)), required_last_day = HrText(HrDate(Text("given_on")).AddMonths(1)),
                 last_day = Text("last_day"), shortfall_days = Math.Max(0, HrDate(Text("given_on")).AddMonths(1).DayNumber - HrDate(Text("last_day")).DayNumber), length = 1, unit = "month" },
-            "record_retirement" => throw new Fail(422, "no_birth_date", "This employee has no date of birth on file."),
+            // Early, normal and late retirement at 55, 60 and 65.
+            "record_retirement" => birthDates.TryGetValue(employee, out var born)
+                ? new { early_date = HrText(HrDate(born).AddYears(55)), normal_date = HrText(HrDate(born).AddYears(60)), late_date = HrText(HrDate(born).AddYears(65)) }
+                : throw new Fail(422, "no_birth_date", "This employee has no date of birth on file."),
             _ => throw new Fail(422, "validation_failed", "Choose a review.")
         };
         var open = employmentCases.Count(c => c.EmployeeId == employee && c.Status is "open" or "extended" or "notice");
@@ -557,12 +565,12 @@ public sealed partial class ObbeLioServer
         {
             var review = ReviewCase(call.Body);
             if (revision.GetString() != review.Revision) throw new Fail(409, "stale_review", "Review the terms again.");
-            var notice = call.Text("action") == "record_notice";
+            var (kind, due) = call.Text("action") switch { "record_notice" => ("notice", "last_day"), "record_retirement" => ("retirement", "normal_date"), _ => ("probation", "last_probation_date") };
             var terms = review.Terms;
             var created = new EmploymentCaseRecord
             {
-                Id = NextId(), EmployeeId = review.EmployeeId, ManagerId = review.ManagerId, PackVersionId = review.PackVersionId, Kind = notice ? "notice" : "probation",
-                Status = notice ? "notice" : "open", StartsOn = call.Text("on"), DueOn = terms.GetProperty(notice ? "last_day" : "last_probation_date").GetString()!,
+                Id = NextId(), EmployeeId = review.EmployeeId, ManagerId = review.ManagerId, PackVersionId = review.PackVersionId, Kind = kind,
+                Status = kind == "notice" ? "notice" : "open", StartsOn = call.Text("on"), DueOn = terms.GetProperty(due).GetString()!,
                 LastReason = call.Text("reason"), Terms = terms
             };
             created.History.Add(new(1, call.Text("action"), call.Text("on"), call.Session!.User.Id, call.Text("reason")));

@@ -240,6 +240,24 @@ public class LeaveTests
     }
 
     [Fact]
+    public async Task Approved_leave_leaves_the_balance_as_it_is_taken()
+    {
+        var (_, api) = await SignedIn(2025, 5, 6);
+        var input = new LeaveRequestInput(1, 1, "2025-05-12", "2025-05-16", "full_day", "Wedding");
+        await api.ChangeLeaveRequestAsync(input with { Revision = (await api.ReviewLeaveRequestAsync(input, default)).Revision }, Guid.NewGuid(), default);
+        var request = Assert.Single((await api.LeaveRequestsAsync("Chanda", 1, default)).Requests);
+        await api.ChangeLeaveRequestAsync(new { action = "approve", requestId = request.Id, revision = request.Revision, reason = (string?)null }, Guid.NewGuid(), default);
+        var id = (await api.LeaveAccountsAsync("Chanda", 1, default)).Accounts.Single().Id;
+        async Task<(long, long)> On(string date) { var b = (await api.LeaveAccountAsync(id, date, default)).Balance; return (b.BalanceUnitsMilli, b.ScheduledBalanceUnitsMilli); }
+        // "Balance today" and "After scheduled leave" before, during and after the five days off.
+        Assert.Equal((12_000L, 7_000L), await On("2025-05-08"));
+        Assert.Equal((9_000L, 7_000L), await On("2025-05-14"));
+        Assert.Equal((7_000L, 7_000L), await On("2025-05-20"));
+        // The year close reviews the seven days left unused.
+        Assert.Equal(7_000L, (await api.LeaveYearEndAsync(id, "2026-01-01", default)).BalanceUnitsMilli);
+    }
+
+    [Fact]
     public async Task Leave_plan_is_reviewed_saved_and_submitted()
     {
         var (_, api) = await SignedIn();
@@ -316,6 +334,31 @@ public class LeaveTests
         detail = await api.EmploymentCaseAsync(row.Id, default);
         Assert.Equal(("extended", "2025-09-05", 2), (detail.Case.Status, detail.Case.DueOn, detail.History.Count));
         Assert.Equal("extend probation", EmploymentLabels.Kind(detail.History[^1].Action));
+    }
+
+    [Fact]
+    public async Task Retirement_review_is_worked_out_from_the_date_of_birth_saved_and_listed()
+    {
+        var (server, api) = await SignedIn();
+        var options = await api.EmploymentOptionsAsync("", default);
+        // As EmploymentReviewForm builds it with "Retirement forecast" chosen.
+        var input = new Dictionary<string, object?>
+        {
+            ["action"] = "record_retirement", ["employee_id"] = 1L, ["manager_id"] = 2L, ["pack_version_id"] = options.Packs[0].Id,
+            ["on"] = "2025-06-16", ["given_on"] = "2025-06-16", ["last_day"] = "2025-06-16", ["separation_kind"] = "resignation",
+            ["notice_waived"] = false, ["notice_pay_due"] = false, ["reason"] = "Retirement planning"
+        };
+        var review = await api.ReviewEmploymentAsync(input, default);
+        Assert.Equal([("Early retirement date", "2023-03-14"), ("Normal retirement date", "2028-03-14"), ("Late retirement date", "2033-03-14")], EmploymentLabels.Summary(review.Terms));
+        input["review_revision"] = review.Revision;
+        await api.ChangeEmploymentAsync(input, Guid.NewGuid(), default);
+        var row = Assert.Single((await api.EmploymentAsync(1, "Chanda", default)).Cases);
+        Assert.Equal(("Retirement forecast", "open", "2028-03-14"), (EmploymentLabels.Kind(row.Kind), row.Status, row.DueOn));
+
+        // Someone who joined with no date of birth on file is refused.
+        server.EmployeeJoins("Lombe Sakala", "Finance");
+        input["employee_id"] = Assert.Single((await api.EmploymentOptionsAsync("Lombe", default)).People).Id;
+        Assert.Equal("no_birth_date", (await Assert.ThrowsAsync<ApiException>(() => api.ReviewEmploymentAsync(input, default))).Code);
     }
 
     [Fact]
