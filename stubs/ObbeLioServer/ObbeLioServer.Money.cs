@@ -132,7 +132,6 @@ public sealed partial class ObbeLioServer
                 var state = payNow ? "PENDING" : "AWAITING_APPROVAL";
                 batches.Add(new(id, 0, "PAY-" + id, state, 1, "", net, fee, net + fee,
                     quote.Items.Select(i => new DalnomexPaymentItem(i.Id, i.Item.Name, i.Item.Net, i.Item.Fee, i.Item.Destination, state)).ToList(), false));
-                months[id] = Now.ToString("yyyy-MM");
                 requested[id] = (call.Session!.User.Id, Now.ToString("yyyy-MM-dd"));
                 op = new(quote.Action, "batch", id, "PAY-" + id, payNow);
                 break;

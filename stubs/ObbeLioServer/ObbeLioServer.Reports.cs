@@ -22,7 +22,7 @@ public sealed partial class ObbeLioServer
         new("pos-sales", "Retail sales", "Till sales with their cashier, customer, total and status.", "Retail")
     ];
 
-    /// <summary>The month ("yyyy-MM") each employee joined and each salary payment was made, by id; the seeded employees are on every register.</summary>
+    /// <summary>The month ("yyyy-MM") each employee joined, by id; the seeded employees are on every register.</summary>
     private readonly Dictionary<long, string> months = [];
 
     /// <summary>What happens in the company meanwhile: an employee joins this month, and the register changes.</summary>
@@ -46,7 +46,7 @@ public sealed partial class ObbeLioServer
         {
             "employees" => (["Name", "Code", "Department", "Branch", "Status"], employees.Where(e => string.CompareOrdinal(months.GetValueOrDefault(e.Id, ""), period) <= 0)
                 .Select(e => (IReadOnlyList<string>)[e.Name, e.Code, e.Department, e.Branch, e.Status]).ToList()),
-            "salary-payments" => (["Reference", "Employee", "Net", "Fee", "Status"], batches.Where(b => months.GetValueOrDefault(b.Id) == period)
+            "salary-payments" => (["Reference", "Employee", "Net", "Fee", "Status"], batches.Where(b => requested[b.Id].On[..7] == period)
                 .SelectMany(b => b.Items.Select(i => (IReadOnlyList<string>)[b.Reference, i.Name, i.Net.ToString("0.00"), i.Fee.ToString("0.00"), i.State])).ToList()),
             "pos-sales" => (["Sale", "Date", "Cashier", "Customer", "Total", "Status"], sales.Where(s => s.CompletedAt.StartsWith(period, StringComparison.Ordinal))
                 .Select(s => (IReadOnlyList<string>)[s.Reference, s.CompletedAt[..10], s.Cashier, s.Customer, s.Totals.Total.ToString("0.00"), s.Status]).ToList()),

@@ -302,18 +302,19 @@ public class LeaveTests
         Assert.True((await api.ReviewLeavePlanAsync(new LeavePlanInput(1, 1, "2025-12-24", "2025-12-30", "full_day", ""), default)).Eligible);
     }
 
+    /// <summary>The review input as EmploymentReviewForm builds it for the review chosen, with Mutale Zulu as manager and the first pack.</summary>
+    private static async Task<Dictionary<string, object?>> EmploymentReviewInput(ObbeLioApi api, string action, long employee, string on, string reason) => new()
+    {
+        ["action"] = action, ["employee_id"] = employee, ["manager_id"] = 2L, ["pack_version_id"] = (await api.EmploymentOptionsAsync("", default)).Packs[0].Id,
+        ["on"] = on, ["given_on"] = on, ["last_day"] = on, ["separation_kind"] = "resignation",
+        ["notice_waived"] = false, ["notice_pay_due"] = false, ["reason"] = reason
+    };
+
     [Fact]
     public async Task Employment_review_is_started_read_and_decided()
     {
         var (_, api) = await SignedIn();
-        var options = await api.EmploymentOptionsAsync("", default);
-        // As EmploymentReviewForm builds the review input.
-        var input = new Dictionary<string, object?>
-        {
-            ["action"] = "start_probation", ["employee_id"] = 3L, ["manager_id"] = 2L, ["pack_version_id"] = options.Packs[0].Id,
-            ["on"] = "2025-01-06", ["given_on"] = "2025-01-06", ["last_day"] = "2025-01-06", ["separation_kind"] = "resignation",
-            ["notice_waived"] = false, ["notice_pay_due"] = false, ["reason"] = "New hire"
-        };
+        var input = await EmploymentReviewInput(api, "start_probation", 3, "2025-01-06", "New hire");
         var review = await api.ReviewEmploymentAsync(input, default);
         Assert.Contains(("Probation through", "2025-07-05"), EmploymentLabels.Summary(review.Terms));
         input["review_revision"] = review.Revision;
@@ -340,14 +341,7 @@ public class LeaveTests
     public async Task Retirement_review_is_worked_out_from_the_date_of_birth_saved_and_listed()
     {
         var (server, api) = await SignedIn();
-        var options = await api.EmploymentOptionsAsync("", default);
-        // As EmploymentReviewForm builds it with "Retirement forecast" chosen.
-        var input = new Dictionary<string, object?>
-        {
-            ["action"] = "record_retirement", ["employee_id"] = 1L, ["manager_id"] = 2L, ["pack_version_id"] = options.Packs[0].Id,
-            ["on"] = "2025-06-16", ["given_on"] = "2025-06-16", ["last_day"] = "2025-06-16", ["separation_kind"] = "resignation",
-            ["notice_waived"] = false, ["notice_pay_due"] = false, ["reason"] = "Retirement planning"
-        };
+        var input = await EmploymentReviewInput(api, "record_retirement", 1, "2025-06-16", "Retirement planning");
         var review = await api.ReviewEmploymentAsync(input, default);
         Assert.Equal([("Early retirement date", "2023-03-14"), ("Normal retirement date", "2028-03-14"), ("Late retirement date", "2033-03-14")], EmploymentLabels.Summary(review.Terms));
         input["review_revision"] = review.Revision;
