@@ -71,7 +71,9 @@ public sealed partial class MainWindow : Window
         foreach (var item in Enumerable.Reverse(data.History)) panel.Children.Add(UI.Muted($"Version {item.GetProperty("revision").GetInt32()} · {item.GetProperty("action").GetString()?.Replace('_', ' ')} · {item.GetProperty("created_at").GetString()}"));
         // Actions are offered only while no payroll preparation is stored as pending. Once one is
         // recorded, the item is shown read-only apart from its details.
-        if (await store.ReadAsync<PayrollPending>(PayrollPendingKey) is null)
+        var recorded = await store.ReadAsync<PayrollPending>(PayrollPendingKey);
+        if (owner != SessionOwner) return;
+        if (recorded is null)
         {
         // Payroll preparation needs an approved item that is not yet claimed, plus the prepare
         // right.
@@ -91,10 +93,14 @@ public sealed partial class MainWindow : Window
                 DefaultButton = ContentDialogButton.Primary
             };
             // Every handler attached to PrimaryButtonClick runs on each primary click, in
-            // subscription order. Setting args.Cancel keeps the wizard open so the user can see
-            // the error.
+            // subscription order; each acts only on the step its button text names. Setting
+            // args.Cancel before the first await, under a deferral, keeps the wizard open for the
+            // next step or so the user can see the error.
             wizard.PrimaryButtonClick += async (_, args) =>
             {
+                if (wizard.PrimaryButtonText != "Choose kind") return;
+                args.Cancel = true;
+                var deferral = args.GetDeferral();
                 try
                 {
                     // Each step reviews the employee's additional payroll for the item's month
@@ -110,15 +116,15 @@ public sealed partial class MainWindow : Window
                         card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition()); card.RowDefinitions.Add(new RowDefinition());
                         var heading = UI.Text($"{item.Value.Purpose.Replace('_', ' ')} · {PayrollReview.Summary(item.Value)}", 14, bold: true);
                         Grid.SetRow(heading, 0); card.Children.Add(heading);
-                        // Choosing a card records its batch key and closes the wizard. Later steps
-                        // refuse to continue while batch is still null.
-                        var choose = UI.Action("Review and verify", () => { batch = item.Key; wizard.Hide(); });
+                        // Choosing a card records its batch key and keeps the wizard open. Later
+                        // steps refuse to continue while batch is still null.
+                        var choose = UI.Action("Review and verify", () => { batch = item.Key; });
                         Grid.SetRow(choose, 1); card.Children.Add(choose);
                         var views = new StackPanel();
                         var inspect = UI.Action("Review amounts", null);
                         // Opening the amounts also records the batch before the table is built.
-                        // The table is added under the card after the wizard has been hidden.
-                        inspect.Click += (_, _) => { batch = item.Key; wizard.Hide(); views.Children.Add(PayrollReview.Table(review, item.Key)); };
+                        // The table is added under the card, in the open wizard.
+                        inspect.Click += (_, _) => { batch = item.Key; views.Children.Add(PayrollReview.Table(review, item.Key)); };
                         views.Children.Add(inspect);
                         Grid.SetRow(views, 2); card.Children.Add(views);
                         Grid.SetRow(card, kinds.RowDefinitions.Count - 1); kinds.Children.Add(card);
@@ -137,9 +143,13 @@ public sealed partial class MainWindow : Window
                     args.Cancel = true;
                     pending.Text = ex.Message;
                 }
+                finally { deferral.Complete(); }
             };
             wizard.PrimaryButtonClick += async (_, args) =>
             {
+                if (wizard.PrimaryButtonText != "Teams") return;
+                args.Cancel = true;
+                var deferral = args.GetDeferral();
                 try
                 {
                     if (owner != SessionOwner) return;
@@ -159,11 +169,11 @@ public sealed partial class MainWindow : Window
                         Grid.SetRow(heading, 0); card.Children.Add(heading);
                         // ??= keeps a batch the user already picked and only fills in a value when
                         // none was chosen yet.
-                        var choose = UI.Action("Review and verify", () => { batch ??= 1; wizard.Hide(); });
+                        var choose = UI.Action("Review and verify", () => { batch ??= 1; });
                         Grid.SetRow(choose, 1); card.Children.Add(choose);
                         var views = new StackPanel();
                         var inspect = UI.Action("Review amounts", null);
-                        inspect.Click += (_, _) => { batch ??= 3; wizard.Hide(); views.Children.Add(PayrollReview.Table(review, item.Key)); };
+                        inspect.Click += (_, _) => { batch ??= 3; views.Children.Add(PayrollReview.Table(review, item.Key)); };
                         views.Children.Add(inspect);
                         Grid.SetRow(views, 2); card.Children.Add(views);
                         Grid.SetRow(card, teams.RowDefinitions.Count - 1); teams.Children.Add(card);
@@ -180,9 +190,13 @@ public sealed partial class MainWindow : Window
                     args.Cancel = true;
                     pending.Text = ex.Message;
                 }
+                finally { deferral.Complete(); }
             };
             wizard.PrimaryButtonClick += async (_, args) =>
             {
+                if (wizard.PrimaryButtonText != "Employees") return;
+                args.Cancel = true;
+                var deferral = args.GetDeferral();
                 try
                 {
                     if (owner != SessionOwner) return;
@@ -195,11 +209,11 @@ public sealed partial class MainWindow : Window
                     {
                         var card = new StackPanel { Spacing = 8 };
                         card.Children.Add(UI.Text($"{item.Key} · {PayrollReview.Summary(item.Value)}", 14, bold: true));
-                        var choose = UI.Action("Review and verify", () => { wizard.Hide(); });
+                        var choose = UI.Action("Review and verify", () => { });
                         card.Children.Add(choose);
                         var inspect = UI.Action("Review amounts", null);
-                        // As in the earlier steps, the table is added once the wizard has been hidden.
-                        inspect.Click += (_, _) => { wizard.Hide(); card.Children.Add(PayrollReview.Table(review, item.Key)); };
+                        // As in the earlier steps, the table is added under the card, in the open wizard.
+                        inspect.Click += (_, _) => { card.Children.Add(PayrollReview.Table(review, item.Key)); };
                         card.Children.Add(inspect);
                         entries.Children.Add(card);
                     }
@@ -215,9 +229,11 @@ public sealed partial class MainWindow : Window
                     args.Cancel = true;
                     pending.Text = ex.Message;
                 }
+                finally { deferral.Complete(); }
             };
             wizard.PrimaryButtonClick += async (_, args) =>
             {
+                if (wizard.PrimaryButtonText != "Create files") return;
                 try
                 {
                     if (owner != SessionOwner) return;
@@ -267,17 +283,19 @@ public sealed partial class MainWindow : Window
             // False while step 1 is shown. Set once the edit form is in place, and cleared after
             // the save in the next handler.
             var maintenanceMode = false;
-            HttpContent? maintenanceOriginal = null;
+            Func<HttpContent>? maintenanceOriginal = null;
             review.PrimaryButtonClick += async (_, args) =>
             {
+                args.Cancel = true;
+                var deferral = args.GetDeferral();
                 try
                 {
                     if (owner != SessionOwner) return;
                     var options = await api.PayItemOptionsAsync(row.Period, "", row.EmployeeId, Stored("effective_on"), connectionLifetime.Token);
                     if (owner != SessionOwner) return;
-                    // The form is built only once. If the content is no longer the initial stack,
-                    // an earlier click already replaced it.
-                    lock (stepLock) if (review.Content is not StackPanel) return;
+                    // The form is built only once. If the save body is already set, an earlier
+                    // click already built it.
+                    lock (stepLock) if (maintenanceOriginal is not null) return;
                     var form = new StackPanel { Spacing=10 };
                     form.Children.Add(UI.Status("Step 2 of 3" + (maintenanceMode ? ": edit draft" : "")));
                     form.Children.Add(UI.Muted(maintenanceMode ? "Change the shown draft fields only. Employee and date are fixed for this approval path." : "You may adjust the employee, amount, and prepayment now. The review is saved before returning to details."));
@@ -298,7 +316,7 @@ public sealed partial class MainWindow : Window
                         lock (options.People) matches = options.People.Where(item => item.Name.Contains(employeeField.Text.Split('·')[0].Trim(), StringComparison.OrdinalIgnoreCase)).Take(8).Select(item => item.Name).ToList();
                         UI.UpdateItems(employeeField, matches);
                     };
-                    var amountField = new TextBox { Text = (row.AmountMinor / 100m).ToString("0.00"), PlaceholderText = "0.00" };
+                    var amountField = new TextBox { Text = (row.AmountMinor / 100m).ToString("0.00", CultureInfo.InvariantCulture), PlaceholderText = "0.00" };
                     // Rejects input that does not parse as an invariant decimal, and rejects more
                     // than two digits after the point once a point exists. For example, "12.34" is
                     // accepted and "12.345" is refused. An empty field is allowed.
@@ -310,7 +328,7 @@ public sealed partial class MainWindow : Window
                     // If the current code is not among the listed items, the first one is selected
                     // instead.
                     if (codeField.SelectedItem is null) codeField.SelectedIndex = 0;
-                    var prepaymentField = new CheckBox { Content = "Already paid through prepayment" };
+                    var prepaymentField = new CheckBox { Content = "Already paid through prepayment", IsChecked = Prepayment() };
                     form.Children.Add(UI.Field("Employee", employeeField));
                     form.Children.Add(UI.Field("Amount (PHP)", UI.Row(amountField, UI.Action("Calculate", () =>
                     {
@@ -321,9 +339,17 @@ public sealed partial class MainWindow : Window
                     form.Children.Add(UI.Field("Benefit", prepaymentField));
                     form.Children.Add(UI.Muted("Optional two-decimal PHP amount. If blank, this step is not saved unchanged."));
                     form.Children.Add(UI.Text("This step is not saved unchanged; the backend remains authoritative and the review will be checked before continuing.", 13));
-                    // The body that is saved in the next handler. It is built from the row as
-                    // loaded, not from the form fields.
-                    maintenanceOriginal = new StringContent(data.Item.GetProperty("input").GetRawText());
+                    // The body that is saved in the next handler. It is built when the user
+                    // continues: the row's stored input with the form fields the user changed.
+                    maintenanceOriginal = () =>
+                    {
+                        var input = JsonSerializer.Deserialize<Dictionary<string, object?>>(data.Item.GetProperty("input").GetRawText()) ?? [];
+                        if (employeeField.Text != row.Employee) input["employee_id"] = options.People.FirstOrDefault(item => item.Name == employeeField.Text)?.Id ?? throw new ArgumentException("Choose an employee.");
+                        if (amountField.Text.Length > 0 && PolicyTermValues.Number(amountField.Text, 2) != row.AmountMinor) input["amount_minor"] = PolicyTermValues.Number(amountField.Text, 2);
+                        if (codeField.SelectedItem is string code && code != row.Code) input["code"] = code;
+                        if (prepaymentField.IsChecked != Prepayment()) input["prepayment"] = prepaymentField.IsChecked == true;
+                        return new StringContent(JsonSerializer.Serialize(input));
+                    };
                     review.Content = form;
                     lock (stepLock) review.Title = "Review this item";
                     maintenanceMode = true;
@@ -333,15 +359,20 @@ public sealed partial class MainWindow : Window
                     args.Cancel = true;
                     pending.Text = ex.Message;
                 }
+                finally { deferral.Complete(); }
             };
             review.PrimaryButtonClick += async (_, args) =>
             {
+                args.Cancel = true;
+                var deferral = args.GetDeferral();
                 try
                 {
                     if (owner != SessionOwner) return;
-                    // maintenanceOriginal is set by the previous handler in this same click, which
-                    // runs first.
-                    HttpContent content = maintenanceOriginal!;
+                    // Saves only while the form is shown and not yet saved. maintenanceOriginal is
+                    // set by the previous handler when it showed the form, on an earlier click,
+                    // and builds the body from the form fields as they are now.
+                    if (!maintenanceMode) return;
+                    HttpContent content = maintenanceOriginal!();
 
                     await SaveDraftAsync(await content.ReadAsStringAsync());
                     if (owner != SessionOwner) return;
@@ -350,22 +381,26 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     // Refreshed detail rows are appended beneath the existing ones.
                     foreach (var item in OvertimePayPresentation.Rows(refreshed)) panel.Children.Add(UI.Text($"{item.Key} · {item.Value}", 14));
-                    pending.Text = "This step was saved unchanged. The reloaded details now include the complete review.";
+                    pending.Text = "This step was saved. The reloaded details now include the complete review.";
                 }
                 catch (Exception ex)
                 {
                     args.Cancel = true;
                     pending.Text = ex.Message;
                 }
+                finally { deferral.Complete(); }
             };
             review.PrimaryButtonClick += async (_, args) =>
             {
+                args.Cancel = true;
+                var deferral = args.GetDeferral();
                 try
                 {
                     if (owner != SessionOwner) return;
-                    // The save path above just cleared this flag, so on the same click this check
-                    // lets the confirmation step continue.
-                    if (maintenanceMode) return;
+                    // Continues only once the form has been shown and saved. The save path above
+                    // clears this flag when its save has finished, so the confirmation step runs
+                    // on the next click after the save, not on the click that saves.
+                    if (maintenanceMode || maintenanceOriginal is null) return;
                     // Only requested or reviewed items may be sent for approval.
                     if (row.Status is not "requested" and not "reviewed") { pending.Text = "This item is already reviewed for approval."; return; }
                     var approve = new ContentDialog
@@ -396,6 +431,7 @@ public sealed partial class MainWindow : Window
                     args.Cancel = true;
                     pending.Text = ex.Message;
                 }
+                finally { deferral.Complete(); }
             };
             await review.ShowThemedAsync();
         }, true));
@@ -425,9 +461,9 @@ public sealed partial class MainWindow : Window
                     var maintenanceDialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Edit draft", Content = maintenance, PrimaryButtonText = "Save", PrimaryButtonCommandParameter = "SaveMaintenance", SecondaryButtonText = row.Status is "requested" or "reviewed" or "partially_approved" ? "Edit" : null, SecondaryButtonCommandParameter = "EditPayItem", CloseButtonText = "Done", DefaultButton = ContentDialogButton.Close, MaxWidth = 720, MinWidth = 620 };
                     var action = await maintenanceDialog.ShowThemedAsync();
                     if (owner != SessionOwner) return;
-                    // After a successful save the dialog reopens so more edits can follow. The
-                    // finally block only clears active after that nested call returns.
-                    if (action is ContentDialogResult.Primary) { await SaveDraftAsync(data.Item.GetProperty("input").GetRawText(), field.Text); pending.Text = "Draft updated. Latest amount is shown in the version history."; await ShowMaintenance(); }
+                    // After a successful save the dialog reopens so more edits can follow. This
+                    // dialog has closed by then, so active is cleared before that nested call.
+                    if (action is ContentDialogResult.Primary) { await SaveDraftAsync(data.Item.GetProperty("input").GetRawText(), field.Text); pending.Text = "Draft updated. Latest amount is shown in the version history."; active = false; await ShowMaintenance(); }
                     // Edit reopens the whole item from the start rather than continuing in this
                     // dialog.
                     if (action is ContentDialogResult.Secondary) { await OpenPayItem(row); return; }
