@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
             string text(string key, string fallback = "") => initial.HasValue && initial.GetValueOrDefault().TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? fallback : fallback;
             // Reads an integer field from the draft, or null when it is absent or not an integer.
             // Minor-unit fields are stored this way.
-            long? number(string key) => initial.HasValue && initial.GetValueOrDefault().TryGetProperty(key, out var v) && v.TryGetInt64(out var n) ? n : null;
+            long? number(string key) => initial.HasValue && initial.GetValueOrDefault().TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) ? n : null;
             var from = new CalendarDatePicker { Header = "From", HorizontalAlignment = HorizontalAlignment.Stretch };
             // The default range is the whole pay month. A pay month of 2024-02 gives From
             // 2024-02-01 here and Through 2024-02-29 below.
@@ -120,14 +120,16 @@ public sealed partial class MainWindow : Window
             void previousPage() { editor.receiptPage--; _ = editor.LoadReceipts(); }
             void loadWhenOpened(Expander sender, ExpanderExpandingEventArgs args) => _ = editor.LoadReceipts();
             void refreshReceipts(object _, KeyRoutedEventArgs args) { if (args.Key == global::Windows.System.VirtualKey.Enter) { editor.receiptPage = 1; _ = editor.LoadReceipts(); } }
-            // This search has no epoch check, so two overlapping searches can finish in either
-            // order.
+            // Each search takes a new epoch, so a slower reply to an older search cannot
+            // overwrite the newer results.
+            int searchEpoch = 0;
             async void searchEmployees(string query)
             {
+                int epoch = ++searchEpoch;
                 try
                 {
                     var choices = await api.PayItemOptionsAsync(period, query, null, through.Date!.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), connectionLifetime.Token, from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
-                    if (owner == SessionOwner)
+                    if (owner == SessionOwner && epoch == searchEpoch)
                     {
                         employee.ItemsSource = choices.People;
                         employee.SelectedIndex = -1;

@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Window
             }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
-                feedback.Text = error is ArgumentException ? error.Message : Friendly(error);
+                if (owner == window.SessionOwner && epoch == receiptEpoch) feedback.Text = error is ArgumentException ? error.Message : Friendly(error);
             }
         }
     }

@@ -243,12 +243,12 @@ public sealed partial class MainWindow : Window
 				Grid.SetColumn(options[index], wide ? index % 2 : 0);
 				Grid.SetRow(options[index], wide ? index / 2 : index);
 			}
-			// In the wide layout rows from index 2 on are collapsed to zero height, since wide
+			// In the wide layout rows from index ceil(n/2) on are collapsed to zero height, since wide
 			// placement uses only rows 0 to ceil(n/2)-1; this assumes the grid has a row per
 			// option.
 			for (int index = 2; index < options.Length; index++)
 			{
-				grid.RowDefinitions[index].Height = wide ? new GridLength(0) : GridLength.Auto;
+				grid.RowDefinitions[index].Height = wide && index >= (options.Length + 1) / 2 ? new GridLength(0) : GridLength.Auto;
 			}
 		}
 	}

@@ -101,7 +101,7 @@ public sealed partial class MainWindow
             var scroller = tab.Scroll;
             // A panel loads when its vertical span overlaps the viewport at all. Edges that only
             // touch the viewport count as overlapping.
-            void visiblePanels() { var top = scroller.VerticalOffset; var bottom = top + scroller.ViewportHeight; foreach (var (item, key) in panels) { var point = item.TransformToVisual(scroller).TransformPoint(new()); if (point.Y <= bottom && point.Y + item.ActualHeight >= top) _ = EnsurePanel(key); } }
+            void visiblePanels() { var top = 0d; var bottom = top + scroller.ViewportHeight; foreach (var (item, key) in panels) { var point = item.TransformToVisual(scroller).TransformPoint(new()); if (point.Y <= bottom && point.Y + item.ActualHeight >= top) _ = EnsurePanel(key); } }
             EventHandler<ScrollViewerViewChangedEventArgs>? visibilityChanged = null;
             // The handler removes itself on the first scroll after cancellation, so an old page's
             // closure does not keep loading sections.

@@ -25,7 +25,7 @@ public sealed partial class MainWindow
             _ => fallback,
         };
         // Reads an integer stored on the saved row's input, or null with no saved row or value.
-        long? detailLong(PayItemRow? row, string key) => row is not null && initial is { } stored && stored.TryGetProperty(key, out var value) && value.TryGetInt64(out var number) ? number : null;
+        long? detailLong(PayItemRow? row, string key) => row is not null && initial is { } stored && stored.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
         // Service dates come from the saved row; the selected month is the
         // fallback only.
         var from = new CalendarDatePicker
@@ -118,7 +118,7 @@ public sealed partial class MainWindow
             foreach (var (field, box) in new[] {
                 ("amount_minor", amount), ("qualifying_minor", qualifying),
                 ("monthly_minor", monthly) })
-                if (m.TryGetProperty(field, out var minor) && minor.TryGetInt64(out var backMinor))
+                if (m.TryGetProperty(field, out var minor) && minor.ValueKind == JsonValueKind.Number && minor.TryGetInt64(out var backMinor))
                     box.Text = (backMinor / 100m).ToString("0.00",
                         System.Globalization.CultureInfo.InvariantCulture);
             // Saved receipt ids preselect receipts, and the count label reflects them.
@@ -126,7 +126,7 @@ public sealed partial class MainWindow
                 paymentIds.ValueKind == JsonValueKind.Array)
                 selected.UnionWith(paymentIds.EnumerateArray().Select(id => id.GetInt64()));
             if (m.TryGetProperty("acting_position_id", out var pid) &&
-                pid.TryGetInt64(out var positionId))
+                pid.ValueKind == JsonValueKind.Number && pid.TryGetInt64(out var positionId))
                 position.SelectedItem = options.Positions.FirstOrDefault(p => p.Id == positionId);
         }
         var clock = new OvertimeEntry(initial, from.Date!.Value,
