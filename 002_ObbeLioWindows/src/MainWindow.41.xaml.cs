@@ -268,11 +268,12 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Unlike the other dialogs there is no reentrancy flag, so repeated calls can each try to open
-    /// a dialog.
+    /// A second call while the dialog is open is ignored; the flag is set once the dialog shows and
+    /// cleared when it closes.
     /// </summary>
     private async Task OpenSavedSlipAsync(long id)
     {
+        if (savedSlipOpening) { return; }
         var owner = SessionOwner;
         var connection = session is null || activeToken is null || offlineMode ? null : CaptureConnection();
         using var api = connection?.Open();
@@ -286,8 +287,9 @@ public sealed partial class MainWindow : Window
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
         var detail = UI.Stack(new WorkspaceSkeleton());
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "View slip", CloseButtonText = "Close", Content = new ScrollViewer { Content = detail, MaxHeight = 590, MinWidth = 460 } };
-        dialog.Closed += (_, _) => cancel.Cancel();
+        dialog.Closed += (_, _) => { cancel.Cancel(); savedSlipOpening = false; };
         var opened = UI.ShowThemedAsync(dialog);
+        savedSlipOpening = true;
         Exception? failure = null;
 
         try

@@ -46,9 +46,9 @@ public sealed partial class MainWindow
             : null;
         var cache = await store.ReadAsync<CatalogueCache>(catalogueKey);
         if (sessionOwner != SessionOwner) throw new OperationCanceledException();
-        catalogueCache = cache;
+        catalogueCache = cache?.Owner == owner ? cache : null;
         // A cache written for a different company or user is rejected rather than shown.
-        if (catalogueCache is not null && catalogueCache.Owner != owner)
+        if (cache is not null && cache.Owner != owner)
             throw new InvalidOperationException("Cached catalogue owner does not match.");
         var saved = await store.ReadAsync<SavedBasket>(basketKey);
         if (sessionOwner != SessionOwner) throw new OperationCanceledException();
@@ -332,7 +332,8 @@ public sealed partial class MainWindow
                 // Looks the line up again by product id instead of keeping an index. The basket
                 // may have been redrawn or reordered since this editor was built.
                 var existing = basket.FindIndex(x => x.ProductId == line.ProductId);
-                if (existing >= 0) { basket[existing] = basket[existing] with { Quantity = value }; await SaveBasket(); await RefreshRetailBasket(); }
+                try { if (existing >= 0) { basket[existing] = basket[existing] with { Quantity = value }; await SaveBasket(); await RefreshRetailBasket(); } }
+                catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Draft needs attention", Friendly(error)); }
             };
             var unitPrice = UI.Muted(Money.Format(line.UnitPrice) + " each");
             var lineTotal = UI.Text(Money.Format(Money.Calculate([line], 0).Total), 14, true);

@@ -31,6 +31,7 @@ public sealed partial class MainWindow : Window
     WorkspaceCatalog? workspaceCatalog;
     DateTimeOffset catalogLoadedAt;
     bool navigationLoading, payrollAuditOpening, correctionOpening, payrollScenarioOpening, payslipOpening;
+    bool savedSlipOpening;
     ScopedReadCache reads = new();
     DateTimeOffset verifiedAt;
     Task<CurrentSession>? verification;
