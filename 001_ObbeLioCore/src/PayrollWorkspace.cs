@@ -42,4 +42,5 @@ public sealed record WorkspacePayslip(
     string PaidOn,
     bool CanReview,
     bool CanRemove,
-    string Purpose = "Payroll");
+    string Purpose = "Payroll",
+    string? Revision = null);

@@ -64,7 +64,7 @@ public sealed partial class MainWindow
                 reference.Text.Trim().Length < 3)) throw new ArgumentException("Confirm the existing payment, date and reference.");
             // Date and reference are sent for both statuses, but paid_at is null when no date is
             // picked, and the reference is whatever the hidden box holds when locking.
-            return new { payslip_ids = new long[] { slip.Id }, status, revision = true,
+            return new { payslip_ids = new long[] { slip.Id }, status, revision = slip.Revision,
                 paid = status == "paid", paid_at = date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 paid_reference = reference.Text.Trim() };
         });
@@ -253,13 +253,14 @@ public sealed partial class MainWindow
         SalaryEmployee? compare = null;
         var panels = new UIElement[] { UI.Panel(employee, UI.Action("Compare another amount", () => { if (employee.SelectedItem is SalaryEmployee selected) { compare = selected; foreach (var open in Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot)) (open.Child as ContentDialog)?.Hide(); } }, false)), useExisting, gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
         // The request sends no revision and an empty id list; the typed gross and basic amounts
-        // are not part of it.
+        // are sent as overrides only when existing amounts are not used.
         await PayrollForm((run.Reference ?? "Payroll run").ToString(CultureInfo.InvariantCulture) + " · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
         {
             period = data.Period, employee_id = employee.SelectedItem is SalaryEmployee selected ? selected.Id : (long?)null,
-            use_existing_as_of = data.Effective ?? data.Period, revision = (long?)null, reviewed = false,
+            use_existing_as_of = useExisting.IsChecked == true ? data.Effective ?? data.Period : null, revision = (long?)null, reviewed = false,
             confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = attendance.IsChecked == true,
             include_approved_time_logs = logs.IsChecked == true, include_approved_expense_reimbursements = expenses.IsChecked == true,
+            overrides = useExisting.IsChecked == true ? null : new { gross = PolicyTermValues.Number(gross.Text, 2), basic = PolicyTermValues.Number(basic.Text, 2) },
         });
         if (compare is not null) await PayrollScenarioForm(compare);
     }

@@ -97,7 +97,7 @@ public sealed partial class ObbeLioServer
             return new SalaryEmployee(e.Id, e.Name, e.Code, pay?.Gross ?? 0, pay?.Basic ?? 0, pay is null ? "Salary missing" : "Ready", pay is not null,
                 pay is not null && !prepared, prepared, pay?.Gross ?? 0, pay?.Basic ?? 0, Can("payroll.prepare"), (pay?.Revision ?? 0).ToString());
         }).ToList();
-        var payslips = month.Select(s => new WorkspacePayslip(s.Id, s.EmployeeId, EmployeeName(s.EmployeeId), s.Gross, s.Net, s.Deductions, s.Status, s.PaidOn, s.Status != "paid", s.Status == "draft", s.Purpose)).ToList();
+        var payslips = month.Select(s => new WorkspacePayslip(s.Id, s.EmployeeId, EmployeeName(s.EmployeeId), s.Gross, s.Net, s.Deductions, s.Status, s.PaidOn, s.Status != "paid", s.Status == "draft", s.Purpose, s.Revision.ToString())).ToList();
         var profile = ProfileFor(period);
         return new(period, "ZMW", new(Can("payroll.prepare"), Can("payroll.prepare"), Can("payroll.review"), Can("payroll.prepare"), Can("payroll.settings.write"), false, Can("payroll.review")),
             rows.Count, rows.Count(r => r.Ready), rows.Count(r => r.EligibleForRun), rows.Sum(r => r.Gross), payslips.Count, payslips.Count(p => p.Status == "paid"),
@@ -214,7 +214,9 @@ public sealed partial class ObbeLioServer
         {
             var pay = salaries.GetValueOrDefault(employee) ?? throw new Fail(422, "salary_missing", EmployeeName(employee) + " has no salary.");
             if (slips.Any(s => s.EmployeeId == employee && s.Period == period && s.Purpose == "Payroll")) continue;
-            made.Add(new(NextId(), employee, period, pay.Gross, pay.Basic, "draft", "Payroll", Loans: Instalments(employee, period, pay.Gross)));
+            // Typed amounts, in minor units, replace the saved salary when the form sends them.
+            var (gross, basic) = body.TryGetProperty("overrides", out var typed) && typed.ValueKind == JsonValueKind.Object ? (PayLong(typed, "gross") / 100m, PayLong(typed, "basic") / 100m) : (pay.Gross, pay.Basic);
+            made.Add(new(NextId(), employee, period, gross, basic, "draft", "Payroll", Loans: Instalments(employee, period, gross)));
             slips.Add(made[^1]);
         }
         return ("Payroll prepared", "payroll", made.Count == 1 ? made[0].Id : null, new($"Prepared {made.Count} payslip(s) for {period}.", true, PayslipId: made.Count == 1 ? made[0].Id : null));
@@ -245,6 +247,8 @@ public sealed partial class ObbeLioServer
         var ids = body.GetProperty("payslip_ids").EnumerateArray().Select(e => e.GetInt64()).ToList();
         // A payment is dated as sent; it waits for its accounts posting.
         var paidOn = PayText(body, "paid_at") is { Length: > 0 } date ? date : Now.ToString("yyyy-MM-dd");
+        // A revision, when sent, is the payslip's as the form read it; a changed payslip is refused.
+        foreach (var id in ids) PayExpect(PayText(body, "revision") is not { Length: > 0 } read || read == FindSlip(id).Revision.ToString(), "The payslip");
         foreach (var id in ids) { var slip = FindSlip(id); slips[slips.IndexOf(slip)] = slip with { Status = status, Revision = slip.Revision + 1, PaidOn = status == "paid" ? paidOn : "", Posted = false }; }
         return ("Payslip " + status, "payslip", ids.Count == 1 ? ids[0] : null, new($"{ids.Count} payslip(s) {status}.", true, PayslipId: ids.Count == 1 ? ids[0] : null));
     }

@@ -20,8 +20,19 @@ public class PayrollTests
         var month = await api.PayrollWorkspaceAsync(Month, "", 1, default);
         await Write(api, "prepare-month", Prepare(month));
         var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale");
-        await Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "paid", revision = true, paid = true, paid_at = Month + "-25", paid_reference = "EFT-1" });
+        await Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "paid", revision = slip.Revision, paid = true, paid_at = Month + "-25", paid_reference = "EFT-1" });
         return slip.Id;
+    }
+
+    [Fact]
+    public async Task A_payslip_changed_since_the_month_was_read_is_not_locked_or_paid()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        await Write(api, "prepare-month", Prepare(await api.PayrollWorkspaceAsync(Month, "", 1, default)));
+        var slip = (await api.PayrollWorkspaceAsync(Month, "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale");
+        await Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "locked", revision = slip.Revision, paid = false, paid_at = (string?)null, paid_reference = "" });
+        var stale = await Assert.ThrowsAsync<ApiException>(() => Write(api, "payslip-state", new { payslip_ids = new[] { slip.Id }, status = "paid", revision = slip.Revision, paid = true, paid_at = Month + "-25", paid_reference = "EFT-1" }));
+        Assert.Equal(409, stale.StatusCode);
     }
 
     // Payroll home: the month's workspace, and a salary written as an operation.
@@ -357,6 +368,19 @@ public class PayrollTests
             confirmed = true, employee_ids = Array.Empty<long>(), use_attendance = false, include_approved_time_logs = false, include_approved_expense_reimbursements = true });
         var run = await api.PayrollRunDetailAsync(data.Period, default);
         Assert.Equal(("PR-2025-04", receipt.PayslipId!.Value), (run.Reference, run.PayslipIds.Single()));
+    }
+
+    [Fact]
+    public async Task A_policy_month_is_prepared_from_typed_amounts_when_existing_ones_are_not_used()
+    {
+        var (api, _) = await Harness.SignedIn(new ObbeLioServer());
+        await Write(api, "profiles", new { mode = "policy", pack_id = 41L, effective_at = "2025-04-01", supersedes = (long?)null, reason = "Policy payroll", confirmed = true });
+        var data = await api.PayrollWorkspaceAsync("2025-04", "", 1, default);
+        var chanda = data.Employees.Single(e => e.Name == "Chanda Mwale");
+        // The body the form sends with "Use existing payroll amounts once" cleared and 15000 / 9000 typed.
+        await Write(api, "prepare-policy", new { period = data.Period, employee_id = (long?)chanda.Id, use_existing_as_of = (string?)null, revision = (long?)null, reviewed = false, confirmed = true, employee_ids = Array.Empty<long>(),
+            use_attendance = false, include_approved_time_logs = false, include_approved_expense_reimbursements = true, overrides = new { gross = PolicyTermValues.Number("15000", 2), basic = PolicyTermValues.Number("9000", 2) } });
+        Assert.Equal(15000m, (await api.PayrollWorkspaceAsync("2025-04", "", 1, default)).Payslips.Single(p => p.Name == "Chanda Mwale").Gross);
     }
 
     // Payroll checks.
