@@ -96,9 +96,9 @@ public sealed partial class MainWindow
         // The separation and leave account are matched by the ids stored on the saved row. With no
         // match, nothing is selected.
         separation.SelectedItem = (options.Separations ?? Array.Empty<PayItemSeparation>())
-            .FirstOrDefault(s => s.Id == detailLong(saved, "separation_id"));
+            .FirstOrDefault(s => s.Id == detailLong(saved, "employment_case_id"));
         leaveAccount.SelectedItem = (options.LeaveAccounts ?? Array.Empty<LeaveChoice>())
-            .FirstOrDefault(a => a.Id == detailLong(saved, "leave_request_id"));
+            .FirstOrDefault(a => a.Id == detailLong(saved, "leave_account_id"));
         // Leave units are stored in thousandths of a day. For example, 2500 is shown as "2.5".
         if (detailLong(saved, "leave_units_milli") is { } units)
             leaveUnits.Text = (units / 1000m).ToString("0.###",
@@ -369,9 +369,45 @@ public sealed partial class MainWindow
             CloseButtonText = "Cancel",
         };
         // Review normalises the amount text. Unparsable text falls back to the reviewed minor
-        // amount, then to zero.
-        dialog.PrimaryButtonClick += (_, _) => amount.Text = Fmt(
+        // amount, then to zero. The dialog then stays open while the input is reviewed; it closes
+        // once the review returns, and a failed review shows its reason instead.
+        dialog.PrimaryButtonClick += async (_, args) =>
+        {
+            amount.Text = Fmt(
             MinorOf(amount.Text) ?? reviewAmounts?.Minor ?? 0);
+            args.Cancel = true;
+            var deferral = args.GetDeferral();
+            try
+            {
+                input = new Dictionary<string, object?>
+                {
+                    ["employee_id"] = (employee.SelectedItem as LeaveChoice ?? throw new ArgumentException("Choose an employee.")).Id,
+                    ["pack_version_id"] = options.ActivePackId,
+                    ["pay_period"] = period,
+                    ["effective_on"] = through.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                    ["service_from"] = from.Date?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                    ["service_until"] = through.Date?.AddDays(1).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                    ["kind"] = (kind.SelectedItem as PayItemKind)?.Key ?? throw new ArgumentException("Choose a pay-item type."),
+                    ["code"] = (code.SelectedItem as PayItemCode ?? throw new ArgumentException("Choose a pay item.")).Code,
+                    ["reference"] = reference.Text.Trim(),
+                    ["for_approval"] = canApprove,
+                    ["amount_minor"] = amount.Visibility == Visibility.Visible ? PolicyTermValues.Number(amount.Text, 2) : null,
+                    ["qualifying_minor"] = qualifying.Visibility == Visibility.Visible ? PolicyTermValues.Number(qualifying.Text, 2) : null,
+                    ["monthly_minor"] = monthly.Visibility == Visibility.Visible ? PolicyTermValues.Number(monthly.Text, 2) : null,
+                    ["acting_position_id"] = (position.SelectedItem as LeaveChoice)?.Id,
+                    ["payment_ids"] = selected.Order().ToArray(),
+                    ["time_segments"] = clock.View.Visibility == Visibility.Visible ? clock.Read() : null,
+                    ["overtime_request_ids"] = kind.SelectedItem is PayItemKind { Key: "overtime" } ? clock.Requests() : Array.Empty<long>(),
+                    ["employment_case_id"] = (separation.SelectedItem as PayItemSeparation)?.Id,
+                    ["leave_account_id"] = (leaveAccount.SelectedItem as LeaveChoice)?.Id,
+                    ["leave_units_milli"] = leaveUnits.Visibility == Visibility.Visible ? PolicyTermValues.Number(leaveUnits.Text, 3) : null,
+                };
+                review = await api.ReviewPayItemAsync(input, connectionLifetime.Token);
+                if (owner == SessionOwner) dialog.Hide();
+            }
+            catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = error is ArgumentException ? error.Message : Friendly(error); }
+            finally { deferral.Complete(); }
+        };
         await UI.ShowThemedAsync(dialog);
         // Saving continues only when a review produced both input and review, and the session
         // owner is unchanged.
