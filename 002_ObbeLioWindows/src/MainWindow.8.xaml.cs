@@ -192,10 +192,9 @@ public sealed partial class MainWindow : Window
         {
             var lower = UI.Entry("From ZMW", 10);
             lower.Text = $"{from / 100m:0.##}";
-            // A band loaded with a null upper bound gets no upper box at all, so it stays
-            // open-ended and cannot be given a limit here; new bands from Add band are created the
-            // same way.
-            TextBox? upper = to is null ? null : UI.Entry("To ZMW", 10);
+            // Every band gets an upper box; a band loaded with a null upper bound, like a new band
+            // from Add band, starts with it blank, so it stays open-ended until a limit is typed.
+            TextBox? upper = UI.Entry("To ZMW", 10);
             if (upper is not null && to is not null) upper.Text = $"{to.Value / 100m:0.##}";
             var rate = UI.Entry("Percent", 6);
             rate.Text = $"{percent / 100m:0.##}";
