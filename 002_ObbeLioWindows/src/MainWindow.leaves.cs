@@ -94,6 +94,7 @@ public sealed partial class MainWindow
             UI.MetricValue("After scheduled leave",
                 (detail.Balance.ScheduledBalanceUnitsMilli / 1000m).ToString("0.###"), "Days")));
         var pending = await store.ReadAsync<PendingLeave>(LeavePendingKey);
+        ct.ThrowIfCancellationRequested();
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(UI.Action("Help", () => ProductHelp("leave-policy")));
         // A stored pending change hides every editing action on this account. A new change cannot
