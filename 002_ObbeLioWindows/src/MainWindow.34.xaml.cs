@@ -71,9 +71,9 @@ public sealed partial class MainWindow : Window
             AcceptsReturn = true
         };
         var feedback = UI.Muted("");
-        // Filtering replaces the items source, so a selected employee who no longer matches the
-        // query may be cleared from the box.
-        var search = Search("Find an employee", query => employee.ItemsSource = data.People.Where(p => p.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)));
+        // Each search asks the server and replaces the items source, so a selected employee who is
+        // not in the new results may be cleared from the box.
+        var search = Search("Find an employee", async query => { try { var found = await api.LeaveAccountsAsync(query, 1, connectionLifetime.Token); if (owner == SessionOwner) employee.ItemsSource = found.People; } catch (Exception problem) when (problem is not OutOfMemoryException) { feedback.Text = Friendly(problem); } });
         LeavePlanInput? input = null;
         LeavePlanReview? review = null;
         var dialog = new ContentDialog

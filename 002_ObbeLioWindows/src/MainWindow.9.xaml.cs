@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
                     getters[field.Key] = () => selectedFiles.TryGetValue(field.Key, out var file)
                         ? (object)file : remove?.IsChecked == true ? (object)""
                             : current.Length > 0
-                                ? new Dictionary<string,object?>{["id"]=current,["name"]=label.Text,["download_url"]="sessions/current/files/"+Uri.EscapeDataString(current)+"?download=1"}
+                                ? new Dictionary<string,object?>{["id"]=current,["name"]=current,["download_url"]="sessions/current/files/"+Uri.EscapeDataString(current)+"?download=1"}
                                 : null;
                 }
                 else if (field.Kind == "choices")
@@ -280,10 +280,10 @@ public sealed partial class MainWindow : Window
         }
         if (definition.Key == "employees"
             && controls.GetValueOrDefault("photo_remove") is CheckBox removePhoto)
-            removePhoto.Checked += (_, _) => selectedFiles.Clear();
+            removePhoto.Checked += (_, _) => selectedFiles.Remove("photo_upload");
         if (definition.Key == "jobs")
         {
-            // Salary is shown only while its control currently holds a non-empty value. It is
+            // Salary is shown while it holds a value or a pay type is chosen (or there is no pay type box). It is
             // re-evaluated when pay type or the open-ended flag changes.
             void ShowSalary()
             {
@@ -293,7 +293,7 @@ public sealed partial class MainWindow : Window
                     TextBox text => text.Text,
                     RecordLookup lookup => lookup.Value,
                     _ => FormValue(control)
-                }).Length > 0;
+                }).Length > 0 || controls.GetValueOrDefault("paytype") is not ComboBox pay || FormValue(pay).Length > 0;
                 control.Visibility = hasValue ? Visibility.Visible : Visibility.Collapsed;
             }
             if (controls.GetValueOrDefault("paytype") is ComboBox paytype) paytype.SelectionChanged += (_, _) => ShowSalary();
