@@ -142,7 +142,8 @@ public sealed partial class MainWindow : Window
                 // content.
                 content.Children.Add(feedback!); feedback!.Text = "";
             }
-            catch (Exception error) when (error is not OutOfMemoryException) { feedback!.Text = Friendly(error); }
+            // A failure after the panel was cleared puts the feedback block back before showing the error.
+            catch (Exception error) when (error is not OutOfMemoryException) { if (!content!.Children.Contains(feedback!)) content.Children.Add(feedback!); feedback!.Text = Friendly(error); }
             finally { dialog!.IsPrimaryButtonEnabled = window.SameConnection(owner); deferral.Complete(); }
         }
 

@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
                 if (value < 0.001m || value > 100000m || decimal.Round(value, 3) != value)
                 {
                     quantity.Value = (double)window.basket[index].Quantity;
-                    window.ConnectionLabel.Text = "Use up to three decimal places for quantity.";
+                    window.ConnectionLabel.Text = "Use a quantity from 0.001 to 100000 with up to three decimal places.";
                     return;
                 }
                 // An unchanged value saves nothing, which also stops the reset above from causing

@@ -135,9 +135,9 @@ public sealed partial class MainWindow : Window
             dialog.IsPrimaryButtonEnabled = false;
             try
             {
-                // A company change is reported with the same message as a missing date, because
-                // both lead to an ArgumentException.
-                if (owner != window.SessionOwner || on.Date == null) throw new ArgumentException("Choose the leave-year start date.");
+                // A company change and a missing date both lead to an ArgumentException, each with
+                // its own message.
+                if (owner != window.SessionOwner || on.Date == null) throw new ArgumentException(owner != window.SessionOwner ? "Your company changed. Reopen this form." : "Choose the leave-year start date.");
                 // The cast is safe here because a null date was rejected above. Dates are always
                 // sent as invariant yyyy-MM-dd, so the user's culture does not change the format.
                 review = await window.api.LeaveYearEndAsync(data.Id, ((DateTimeOffset)on.Date).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), window.connectionLifetime.Token);

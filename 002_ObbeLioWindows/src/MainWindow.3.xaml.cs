@@ -53,9 +53,9 @@ public sealed partial class MainWindow : Window
             form.reason = new TextBox { Header = "Reconciliation notes", AcceptsReturn = true, MaxLength = 2000, MinHeight = 70 };
             form.confirm = new CheckBox { Content = "I checked the recognition basis and original authority statement" };
             // Changing the basis clears the review and unticks every amount, so a saved comparison
-            // always matches the basis it was made on. The loading flag stops a basis change made
-            // during a request from unticking the boxes.
-            basis.SelectionChanged += (_, _) => { form.review = null; if (!form.loading) foreach (var choice in choices) choice.IsChecked = false; };
+            // always matches the basis it was made on. A basis change made during a request leaves
+            // the boxes ticked, and drops that request's reply by moving the generation on.
+            basis.SelectionChanged += (_, _) => { form.review = null; if (form.loading) { form.generation++; form.results.Children.Clear(); } else foreach (var choice in choices) choice.IsChecked = false; };
             // Any tick change also clears the review, so the save step cannot reuse a comparison
             // made for a different set of amounts.
             foreach (var choice in choices) { choice.Checked += (_, _) => form.review = null; choice.Unchecked += (_, _) => form.review = null; }

@@ -64,6 +64,7 @@ public sealed partial class MainWindow : Window
         if (data.CalculationProfile?.Mode == "needs_review") ContentArea.Children.Add(UI.Panel(UI.Alert("Payroll settings", data.CalculationProfile.Message ?? "Review the statutory pack for this month.", InfoBarSeverity.Informational), UI.Action("Review payroll settings", () => PayrollHelp("payroll-accuracy-settings"))));
         if (payrollMessage != "") ContentArea.Children.Add(UI.Alert("Payroll", payrollMessage));
         var pending = await store.ReadAsync<PayrollPending>(PayrollPendingKey);
+        ct.ThrowIfCancellationRequested();
         // While a change's result is unknown, the user can only check it or stop it. The actions
         // below stay disabled or hidden until this record is removed.
         if (pending != null)
