@@ -74,8 +74,8 @@ public static class CoverageFactValues
 				"true" => true, "false" => false,
 				_ => throw new ArgumentException("Choose Yes or No for this fact.")
 			},
-			"money_minor" => (object)Money(text),
-			"integer" => (object)PolicyTermValues.Number(text, 0), // signed: a negative count is a validation error, not a coercion.
+			"money_minor" => Money(text),
+			"integer" => PolicyTermValues.Number(text, 0), // signed: a negative count is a validation error, not a coercion.
 			"references" => text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
 				.Distinct(StringComparer.Ordinal).ToArray(),
 			"text" => text,

@@ -126,13 +126,13 @@ public sealed class DraftOutbox(DraftOwner owner, IDraftQueueStore store)
       var conflict=q.Operations.FirstOrDefault(x=>x.OperationId==operationId && x.State=="conflict") ?? throw new ArgumentException("Conflict not found.");
       // The copy takes the payload of the latest operation for that draft, not necessarily the
       // conflicting one.
-      var payload=q.Operations.Where(x=>x.DraftId==conflict.DraftId).ToList().Last();
+      var latest=q.Operations.Where(x=>x.DraftId==conflict.DraftId).ToList().Last();
       // Every operation of the conflicting draft is dropped, and the copy is queued under a new
       // draft id.
-      var dirty=q.Operations.Where(x=>x.DraftId!=conflict.DraftId).ToList();
+      var remaining=q.Operations.Where(x=>x.DraftId!=conflict.DraftId).ToList();
       var newDraft=Guid.NewGuid();
-      dirty.Add(new(Guid.NewGuid(),newDraft,null,payload.Payload,false,"pending",DateTimeOffset.UtcNow));
-      await Save(q with{Operations=dirty},ct);
+      remaining.Add(new(Guid.NewGuid(),newDraft,null,latest.Payload,false,"pending",DateTimeOffset.UtcNow));
+      await Save(q with{Operations=remaining},ct);
       return newDraft;
     }
     finally{stateLock.Release();}

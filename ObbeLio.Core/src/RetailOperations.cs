@@ -23,11 +23,11 @@ public sealed record RetailReceiptFile(string FileName, string ContentType, stri
             !FileName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The receipt file is invalid.");
         // Throws FormatException, not InvalidDataException, when the text is not valid base64.
-        byte[] b = Convert.FromBase64String(Base64);
+        byte[] bytes = Convert.FromBase64String(Base64);
         // Decoded size is capped at 4 MiB, and the content must begin with the "%PDF-" header.
-        if (b.Length < 5 || b.Length > 4 * 1024 * 1024 || b[0] != '%' || b[1] != 'P' || b[2] != 'D' || b[3] != 'F' || b[4] != '-')
+        if (bytes.Length < 5 || bytes.Length > 4 * 1024 * 1024 || bytes[0] != '%' || bytes[1] != 'P' || bytes[2] != 'D' || bytes[3] != 'F' || bytes[4] != '-')
             throw new InvalidDataException("The server did not return a PDF receipt.");
-        return b;
+        return bytes;
     }
 }
 public sealed record RetailScannerPair(string SessionId, long LastSequence, string Url, string QrDataUri,
