@@ -36,7 +36,7 @@ internal static class UI
         Theme.Bind(label, TextBlock.FontFamilyProperty, "Font");
         // The weight is read once from the theme when the text is built, unlike the font family
         // and size, which stay bound to the live theme.
-        label.FontWeight = new global::Windows.UI.Text.FontWeight { Weight = (ushort)(bold ? Theme.EmphasisWeight : Theme.RegularWeight) };
+        label.FontWeight = new global::Windows.UI.Text.FontWeight { Weight = bold ? Theme.EmphasisWeight : Theme.RegularWeight };
         // The size is bound to FontScale and passed as the converter parameter, so the shown size
         // is FontScale times the requested size; a scale of 1.25 turns 14 into 17.5.
         Theme.Bind(label, TextBlock.FontSizeProperty, "FontScale", FontScaleConverter.Instance, size);
@@ -207,11 +207,11 @@ internal static class UI
 
     public static StackPanel MetricValue(string label, string value, string detail)
     {
-        var value_label = Text(value, 25, true);
-        Typography.SetNumeralAlignment(value_label, FontNumeralAlignment.Tabular);
+        var valueLabel = Text(value, 25, true);
+        Typography.SetNumeralAlignment(valueLabel, FontNumeralAlignment.Tabular);
         var panel = new StackPanel { Spacing = 3 };
         panel.Children.Add(Muted(label));
-        panel.Children.Add(value_label);
+        panel.Children.Add(valueLabel);
         if (!string.IsNullOrWhiteSpace(detail))
         {
             panel.Children.Add(Muted(detail));

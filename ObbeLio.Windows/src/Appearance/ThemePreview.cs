@@ -53,24 +53,24 @@ internal sealed class ThemePreview : UserControl
         // With high contrast on, every palette value is ignored and the named system brush is used
         // instead.
         Brush Color(Rgb value, string contrastKey) => contrast ? theme.Brush(contrastKey) : WindowsTheme.Swatch(value);
-        var m = ComponentMetrics.Resolve(definition, preferences);
-        frame.Background = Color(palette.Canvas, "WorkspaceBrush"); frame.BorderBrush = Color(palette.Border, "EdgeBrush"); frame.CornerRadius = new(m.Radius);
+        var metrics = ComponentMetrics.Resolve(definition, preferences);
+        frame.Background = Color(palette.Canvas, "WorkspaceBrush"); frame.BorderBrush = Color(palette.Border, "EdgeBrush"); frame.CornerRadius = new(metrics.Radius);
         // Small previews halve the control radius and use fixed gaps rather than the resolved
         // metrics, so they stay the same size whatever the preferences.
-        var control = new CornerRadius(large ? m.ControlRadius : m.ControlRadius / 2); layout.ColumnSpacing = large ? m.Gap : 5; layout.ColumnDefinitions[0].Width = new(large ? 72 : 29);
-        content.Spacing = large ? m.Gap : 4; navigation.Spacing = large ? m.Gap : 4;
+        var control = new CornerRadius(large ? metrics.ControlRadius : metrics.ControlRadius / 2); layout.ColumnSpacing = large ? metrics.Gap : 5; layout.ColumnDefinitions[0].Width = new(large ? 72 : 29);
+        content.Spacing = large ? metrics.Gap : 4; navigation.Spacing = large ? metrics.Gap : 4;
         rail.CornerRadius = card.CornerRadius = selection.CornerRadius = action.CornerRadius = control;
         rail.Background = Color(palette.Navigation.Background, "NavigationBrush"); rail.Padding = new(large ? 8 : 4);
         selection.Background = Color(palette.Navigation.Selected, "SelectedBrush"); ((Border)selection.Child).Background = Color(palette.Navigation.Indicator, "NavigationFocusBrush");
         navigationText.Text = large ? "Home" : string.Empty; navigationText.Foreground = Color(palette.Navigation.Text, "NavigationTextBrush");
-        title.Text = large ? "Workspace" : string.Empty; title.FontFamily = theme.Font; title.FontSize = large ? m.BodyFont + 3 : 5; title.Foreground = Color(palette.Text, "PrimaryTextBrush"); title.FontWeight = new() { Weight = m.EmphasisWeight };
-        card.Background = Color(palette.Surface, "PanelBrush"); card.Padding = new(large ? m.CardInset / 2 : 4); card.BorderBrush = frame.BorderBrush; card.BorderThickness = frame.BorderThickness;
+        title.Text = large ? "Workspace" : string.Empty; title.FontFamily = theme.Font; title.FontSize = large ? metrics.BodyFont + 3 : 5; title.Foreground = Color(palette.Text, "PrimaryTextBrush"); title.FontWeight = new() { Weight = metrics.EmphasisWeight };
+        card.Background = Color(palette.Surface, "PanelBrush"); card.Padding = new(large ? metrics.CardInset / 2 : 4); card.BorderBrush = frame.BorderBrush; card.BorderThickness = frame.BorderThickness;
         // Row heights scale with the resolved row height; for a 54 row height, large rows are 20
         // and small rows about 8.3. The stripe row has no separate high-contrast brush and shares
         // PanelBrush.
-        for (var index = 0; index < rows.Length; index++) { rows[index].Height = m.RowHeight / (large ? 2.7 : 6.5); rows[index].Background = Color(index == 0 ? palette.TableHeader : index == 1 ? palette.TableStripe : palette.Surface, index == 0 ? "TableHeaderBrush" : "PanelBrush"); }
+        for (var index = 0; index < rows.Length; index++) { rows[index].Height = metrics.RowHeight / (large ? 2.7 : 6.5); rows[index].Background = Color(index == 0 ? palette.TableHeader : index == 1 ? palette.TableStripe : palette.Surface, index == 0 ? "TableHeaderBrush" : "PanelBrush"); }
         // Small previews keep wide horizontal padding so the empty button still shows as a pill of
         // accent colour.
-        action.Background = Color(palette.Accent, "PrimaryActionBrush"); action.Padding = large ? new(11, 5, 11, 5) : new(14, 3, 14, 3); actionText.Text = large ? "Primary action" : string.Empty; actionText.FontSize = large ? m.CaptionFont : 1; actionText.Foreground = Color(palette.OnAccent, "AccentButtonForeground");
+        action.Background = Color(palette.Accent, "PrimaryActionBrush"); action.Padding = large ? new(11, 5, 11, 5) : new(14, 3, 14, 3); actionText.Text = large ? "Primary action" : string.Empty; actionText.FontSize = large ? metrics.CaptionFont : 1; actionText.Foreground = Color(palette.OnAccent, "AccentButtonForeground");
     }
 }

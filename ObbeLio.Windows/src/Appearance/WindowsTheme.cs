@@ -47,7 +47,7 @@ public sealed partial class WindowsTheme : INotifyPropertyChanged
         // Perceived brightness of the system background, using the 299/587/114 per-mille luma
         // weights. Below 128000 (128 × 1000) counts as dark. Black gives 0 and is dark; white
         // gives 255000 and is light.
-        get { var c = windows.GetColorValue(UIColorType.Background); return 299 * c.R + 587 * c.G + 114 * c.B < 128000; }
+        get { var background = windows.GetColorValue(UIColorType.Background); return 299 * background.R + 587 * background.G + 114 * background.B < 128000; }
     }
     public bool CanAnimate { get; private set; }
     public bool CanAnimateNavigation { get; private set; }

@@ -71,26 +71,26 @@ internal sealed class CommandChartView : StackPanel
     {
         // Redraws from scratch on every resize or toggle; below 80 pixels the plot is left empty
         // because the 68-pixel axis margin leaves no room.
-        plot.Children.Clear(); double w = plot.ActualWidth; if (w < 80) return;
+        plot.Children.Clear(); double width = plot.ActualWidth; if (width < 80) return;
         List<CommandSeries> series = chart.Series.Where(s => enabled.Contains(s.Key)).ToList();
         double[] values = series.SelectMany(s => s.Points).Select(p => p.Number).ToArray();
         // Max is at least 1 and min at most 0, so zero stays in range and span is never zero even
         // when all values are equal or no series is enabled; e.g. values 20..80 give max 80, min
         // 0, span 80.
         double max = Math.Max(1, values.DefaultIfEmpty().Max()), min = Math.Min(0, values.DefaultIfEmpty().Min()), span = max - min;
-        double left = 68, right = w - 16, top = 12, height = 155;
-        for (int g = 0; g <= 3; g++) { double y = top + g * height / 3; var rule = new Line{ X1=left, X2=w-10, Y1=y, Y2=y, Stroke=UI.Brush("EdgeBrush"), StrokeThickness=1}; plot.Children.Add(rule); var label = UI.Muted((max - g * span / 3).ToString("N0")); UI.ApplyText(label,10,false); Canvas.SetTop(label,y-7); plot.Children.Add(label); }
+        double left = 68, right = width - 16, top = 12, height = 155;
+        for (int step = 0; step <= 3; step++) { double y = top + step * height / 3; var rule = new Line{ X1=left, X2=width-10, Y1=y, Y2=y, Stroke=UI.Brush("EdgeBrush"), StrokeThickness=1}; plot.Children.Add(rule); var label = UI.Muted((max - step * span / 3).ToString("N0")); UI.ApplyText(label,10,false); Canvas.SetTop(label,y-7); plot.Children.Add(label); }
         foreach (CommandSeries s in series)
         {
-            var pl = new Polyline { Stroke = s.Style == "dashed" ? Secondary : Accent, StrokeThickness = 2.5 }; if (s.Style == "dashed") pl.StrokeDashArray = new DoubleCollection { 5, 4 };
+            var line = new Polyline { Stroke = s.Style == "dashed" ? Secondary : Accent, StrokeThickness = 2.5 }; if (s.Style == "dashed") line.StrokeDashArray = new DoubleCollection { 5, 4 };
             // A single point is centred horizontally; otherwise points spread evenly from left to
             // right, so five points on a 400-wide span sit 100 apart.
-            for (int i=0;i<s.Points.Count;i++) { var p=s.Points[i]; double x=left+(s.Points.Count==1?(right-left)/2:i*(right-left)/(s.Points.Count-1)); double y=top+(max-p.Number)/span*height; pl.Points.Add(new Win.Foundation.Point(x,y)); }
-            plot.Children.Add(pl);
+            for (int i=0;i<s.Points.Count;i++) { var p=s.Points[i]; double x=left+(s.Points.Count==1?(right-left)/2:i*(right-left)/(s.Points.Count-1)); double y=top+(max-p.Number)/span*height; line.Points.Add(new Win.Foundation.Point(x,y)); }
+            plot.Children.Add(line);
             // Markers are 18x18 transparent buttons offset by 9 so the 6-pixel dot sits on the
             // vertex while staying easy to hit and reachable by keyboard; axis labels appear only
             // for the first enabled series at its first, middle and last points.
-            for(int i=0;i<s.Points.Count;i++){CommandPoint p=s.Points[i]; double x=left+(s.Points.Count==1?(right-left)/2:i*(right-left)/(s.Points.Count-1)); double y=top+(max-p.Number)/span*height; string description=$"{s.Label} · {p.From ?? p.Label}{(p.To!=null && p.To!=p.From?" – "+p.To:"")} · {CommandNumbers.Format(p.Value,chart.Unit,chart.Currency)}"; Button marker=new(){Width=18,Height=18,Padding=new Thickness(0),BorderThickness=new Thickness(0),Background=new SolidColorBrush(Microsoft.UI.Colors.Transparent),Content=new Ellipse{Width=6,Height=6,Fill=s.Style=="dashed"?Secondary:Accent}}; AutomationProperties.SetName(marker,description); ToolTipService.SetToolTip(marker,description); marker.PointerEntered += (_,_)=>hover.Text=description; marker.GotFocus += (_,_)=>hover.Text=description; marker.Click += (_,_)=>drill(p); Canvas.SetLeft(marker,x-9); Canvas.SetTop(marker,y-9); plot.Children.Add(marker); if(s==series[0] && (i==0 || i==s.Points.Count/2 || i==s.Points.Count-1)){var lab=UI.Muted(p.Label); UI.ApplyText(lab,10,false); Canvas.SetLeft(lab,Math.Clamp(x-16,0,w-55)); Canvas.SetTop(lab,185); plot.Children.Add(lab);}}
+            for(int i=0;i<s.Points.Count;i++){CommandPoint p=s.Points[i]; double x=left+(s.Points.Count==1?(right-left)/2:i*(right-left)/(s.Points.Count-1)); double y=top+(max-p.Number)/span*height; string description=$"{s.Label} · {p.From ?? p.Label}{(p.To!=null && p.To!=p.From?" – "+p.To:"")} · {CommandNumbers.Format(p.Value,chart.Unit,chart.Currency)}"; Button marker=new(){Width=18,Height=18,Padding=new Thickness(0),BorderThickness=new Thickness(0),Background=new SolidColorBrush(Microsoft.UI.Colors.Transparent),Content=new Ellipse{Width=6,Height=6,Fill=s.Style=="dashed"?Secondary:Accent}}; AutomationProperties.SetName(marker,description); ToolTipService.SetToolTip(marker,description); marker.PointerEntered += (_,_)=>hover.Text=description; marker.GotFocus += (_,_)=>hover.Text=description; marker.Click += (_,_)=>drill(p); Canvas.SetLeft(marker,x-9); Canvas.SetTop(marker,y-9); plot.Children.Add(marker); if(s==series[0] && (i==0 || i==s.Points.Count/2 || i==s.Points.Count-1)){var axisLabel=UI.Muted(p.Label); UI.ApplyText(axisLabel,10,false); Canvas.SetLeft(axisLabel,Math.Clamp(x-16,0,width-55)); Canvas.SetTop(axisLabel,185); plot.Children.Add(axisLabel);}}
         }
     }
 }

@@ -74,19 +74,19 @@ public sealed class RecordTable : UserControl
 
     public RecordTable(IReadOnlyList<string> headers, IEnumerable<(string Key, IReadOnlyList<string> Cells, object? Item)> rows, IReadOnlyList<ResourceColumn>? schema = null, bool multipleSelection = true, string openLabel = "Open record")
     {
-        var appearance = WindowsTheme.Current;
+        var theme = WindowsTheme.Current;
         openSelection = new Button { Content = openLabel, IsEnabled = false, Visibility = Visibility.Collapsed };
         // A column is right-aligned when its schema kind is numeric or its header matches one of
         // the fixed numeric labels. Headers beyond the schema's length fall back to the label
         // check alone.
-        bool numeric(string label, int index)
+        bool IsNumeric(string label, int index)
         {
             var kind = index >= 0 && index < (schema?.Count ?? 0) ? schema![index].Kind : null;
             return kind is "money" or "number" or "currency" or "decimal" or "integer"
                 || label is "Amount" or "Credit" or "Debit" or "Gross" or "Total" or "Price" or "Value"
                     or "Deductions" or "Unit price" or "Net pay" or "Quantity" or "Days";
         }
-        var right = headers.Select(numeric).ToArray();
+        var right = headers.Select(IsNumeric).ToArray();
         // Widths come from the schema when one is given. Otherwise name-like columns start at 220
         // and the rest at 140, and the result is always clamped to 80–700. For example, a schema
         // width of 900 becomes 700.
@@ -155,9 +155,9 @@ public sealed class RecordTable : UserControl
             label.TextTrimming = TextTrimming.CharacterEllipsis;
             sortLabels.Add(label);
             var sortButton = new Button { Content = label, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = right[i] ? HorizontalAlignment.Right : HorizontalAlignment.Left, Background = null, BorderThickness = new(0), Padding = new(8, 4, 12, 4) };
-            appearance.Bind(sortButton, Control.FontSizeProperty, nameof(WindowsTheme.CaptionSize));
-            appearance.Bind(sortButton, Control.FontFamilyProperty, nameof(WindowsTheme.Font));
-            appearance.Bind(sortButton, FrameworkElement.MinHeightProperty, nameof(WindowsTheme.RowHeight));
+            theme.Bind(sortButton, Control.FontSizeProperty, nameof(WindowsTheme.CaptionSize));
+            theme.Bind(sortButton, Control.FontFamilyProperty, nameof(WindowsTheme.Font));
+            theme.Bind(sortButton, FrameworkElement.MinHeightProperty, nameof(WindowsTheme.RowHeight));
             // Clicking the column that is already sorted flips the direction. Clicking any other
             // column always starts ascending, because sort != index is true before sort is
             // updated.
@@ -253,7 +253,7 @@ public sealed class RecordTable : UserControl
         body.Children.Add(header);
         Grid.SetRow(list, 1);
         body.Children.Add(list);
-        void fitWidth()
+        void FitWidth()
         {
             // The body width is the sum of the visible columns' pixel widths plus 60. For example,
             // two visible columns of 220 and 140 give 420. Hidden columns count as 0, so the
@@ -262,9 +262,9 @@ public sealed class RecordTable : UserControl
         }
         foreach (var column in layout.Columns)
         {
-            column.PropertyChanged += (_, _) => fitWidth();
+            column.PropertyChanged += (_, _) => FitWidth();
         }
-        fitWidth();
+        FitWidth();
         var horizontal = new ScrollViewer { Content = body, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollMode = ScrollMode.Disabled, HorizontalScrollMode = ScrollMode.Enabled };
         Grid.SetRow(horizontal, 1);
         table.Children.Add(horizontal);
