@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         // Changing the selection raises Workspace_Selected, which sets the selected page and
         // revisits it, so the method returns here to avoid doing that twice. The code below runs
         // only when the tab was already selected.
-        if (WorkspaceTabs.SelectedItem != (object)page.Item) { WorkspaceTabs.SelectedItem = page.Item; return; }
+        if (WorkspaceTabs.SelectedItem != page.Item) { WorkspaceTabs.SelectedItem = page.Item; return; }
         selectedWorkspace = page;
         if (!startup && !changingNavigation) Revisit(page);
     }
@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
     string updateStatus = "Check for the latest version";
     readonly List<WorkspacePage> workspaces = new();readonly AsyncLocal<WorkspacePage?> renderingWorkspace=new();
     string workspaceOwner="";
-    readonly ObbeLioApi api = new(new Uri("https://obbelio.example/"), null, "obbelio-windows");
+    readonly ObbeLioApi api = new(new Uri("https://obbelio.example/"), null, ObbeLioApi.ClientId);
     readonly SecureStore store = new();
     readonly List<BasketLine> basket = new();
     IReadOnlyList<ProductRow> products = [];

@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
     void ApplyAppearance(bool updateSidebar = true)
     {
         var theme = WindowsTheme.Current;
-        var sw = System.Diagnostics.Stopwatch.GetTimestamp();
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
         effectiveDark = appearance.ModeValue == AppearanceMode.Dark
             || (appearance.ModeValue == AppearanceMode.System && systemDark);
         theme.Apply(appearance, effectiveDark);
@@ -134,8 +134,8 @@ public sealed partial class MainWindow : Window
         // all other cases it is 0.
         var dark = systemContrast || !effectiveDark ? 0 : 1;
         DwmSetWindowAttribute(WinRT.Interop.WindowNative.GetWindowHandle(this), 20, ref dark, 4);
-        PerformanceTrace.View("appearance", true, "tokens_applied", sw);
-        AfterFrame(() => PerformanceTrace.View("appearance", true, "frame_after_apply", sw));
+        PerformanceTrace.View("appearance", true, "tokens_applied", started);
+        AfterFrame(() => PerformanceTrace.View("appearance", true, "frame_after_apply", started));
     }
 
     /// <summary>
@@ -235,8 +235,7 @@ public sealed partial class MainWindow : Window
         var reset = UI.Button("Reset to defaults", false);
         reset.Click += async (_, _) =>
         {
-            var target = AppearancePreference.Default;
-            await SaveAppearance(target, status);
+            await SaveAppearance(AppearancePreference.Default, status);
             // The controls show the defaults again, as after loading.
             Bind();
         };
