@@ -25,14 +25,14 @@ public sealed partial class MainWindow
             _ => fallback,
         };
         // Reads an integer stored on the saved row's input, or null with no saved row or value.
-        long? detailLong(PayItemRow? row, string key) => row is not null && initial is { } stored && stored.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
+        long? DetailNumber(PayItemRow? row, string key) => row is not null && initial is { } stored && stored.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
         // Service dates come from the saved row; the selected month is the
         // fallback only.
         var from = new CalendarDatePicker
         {
             Header = "Service from",
-            Date = DateTime.TryParse(Detail(initial, "service_from", ""), out var dr)
-                ? new DateTimeOffset(dr)
+            Date = DateTime.TryParse(Detail(initial, "service_from", ""), out var savedFrom)
+                ? new DateTimeOffset(savedFrom)
                 : new DateTimeOffset(new DateTime(PayItemMonth.Year, PayItemMonth.Month, 1)),
         };
         // The saved service_until is exclusive, so the picker shows the day before it. For
@@ -41,8 +41,8 @@ public sealed partial class MainWindow
         var through = new CalendarDatePicker
         {
             Header = "Through",
-            Date = DateTime.TryParse(Detail(initial, "service_until", ""), out var dt)
-                ? new DateTimeOffset(dt.AddDays(-1))
+            Date = DateTime.TryParse(Detail(initial, "service_until", ""), out var savedUntil)
+                ? new DateTimeOffset(savedUntil.AddDays(-1))
                 : new DateTimeOffset(new DateTime(PayItemMonth.Year, PayItemMonth.Month, 1)
                     .AddMonths(1).AddDays(-1)),
         };
@@ -58,7 +58,7 @@ public sealed partial class MainWindow
         // dialog is never built for the old owner.
         if (owner != SessionOwner) return;
         // The training code is the pay item whose commission is booked from confirmed receipts.
-        var TrainingId = options.Codes.FirstOrDefault(c => c.CommissionBasis == "confirmed_receipts")?.Code ?? "";
+        var trainingCode = options.Codes.FirstOrDefault(c => c.CommissionBasis == "confirmed_receipts")?.Code ?? "";
 
         var employee = new ComboBox
         {
@@ -96,11 +96,11 @@ public sealed partial class MainWindow
         // The separation and leave account are matched by the ids stored on the saved row. With no
         // match, nothing is selected.
         separation.SelectedItem = (options.Separations ?? Array.Empty<PayItemSeparation>())
-            .FirstOrDefault(s => s.Id == detailLong(saved, "employment_case_id"));
+            .FirstOrDefault(s => s.Id == DetailNumber(saved, "employment_case_id"));
         leaveAccount.SelectedItem = (options.LeaveAccounts ?? Array.Empty<LeaveChoice>())
-            .FirstOrDefault(a => a.Id == detailLong(saved, "leave_account_id"));
+            .FirstOrDefault(a => a.Id == DetailNumber(saved, "leave_account_id"));
         // Leave units are stored in thousandths of a day. For example, 2500 is shown as "2.5".
-        if (detailLong(saved, "leave_units_milli") is { } units)
+        if (DetailNumber(saved, "leave_units_milli") is { } units)
             leaveUnits.Text = (units / 1000m).ToString("0.###",
                 System.Globalization.CultureInfo.InvariantCulture);
         var reference = new TextBox
@@ -112,21 +112,21 @@ public sealed partial class MainWindow
         var feedback = UI.Muted("");
         var selected = new HashSet<long>();
         // Saved amounts arrive in minor units and are shown as decimal text.
-        if (initial is { } m)
+        if (initial is { } savedInput)
         {
             // Stored amounts are in minor units. For example, 12345 is shown as "123.45".
             foreach (var (field, box) in new[] {
                 ("amount_minor", amount), ("qualifying_minor", qualifying),
                 ("monthly_minor", monthly) })
-                if (m.TryGetProperty(field, out var minor) && minor.ValueKind == JsonValueKind.Number && minor.TryGetInt64(out var backMinor))
-                    box.Text = (backMinor / 100m).ToString("0.00",
+                if (savedInput.TryGetProperty(field, out var minor) && minor.ValueKind == JsonValueKind.Number && minor.TryGetInt64(out var minorUnits))
+                    box.Text = (minorUnits / 100m).ToString("0.00",
                         System.Globalization.CultureInfo.InvariantCulture);
             // Saved receipt ids preselect receipts, and the count label reflects them.
-            if (m.TryGetProperty("payment_ids", out var paymentIds) &&
+            if (savedInput.TryGetProperty("payment_ids", out var paymentIds) &&
                 paymentIds.ValueKind == JsonValueKind.Array)
                 selected.UnionWith(paymentIds.EnumerateArray().Select(id => id.GetInt64()));
-            if (m.TryGetProperty("acting_position_id", out var pid) &&
-                pid.ValueKind == JsonValueKind.Number && pid.TryGetInt64(out var positionId))
+            if (savedInput.TryGetProperty("acting_position_id", out var storedPosition) &&
+                storedPosition.ValueKind == JsonValueKind.Number && storedPosition.TryGetInt64(out var positionId))
                 position.SelectedItem = options.Positions.FirstOrDefault(p => p.Id == positionId);
         }
         var clock = new OvertimeEntry(initial, from.Date!.Value,
@@ -149,19 +149,19 @@ public sealed partial class MainWindow
         var definitionEpoch = 0;
         // The session owner an amount was filled for, the code a separation moved to, and a count
         // of employee and date changes.
-        string? courseAutofill = null;
-        string? currentCode = null;
-        var currentEmployee = 0;
+        string? autofillOwner = null;
+        string? separationCode = null;
+        var serviceChanges = 0;
         // Receipts are paged by the pay-item editor's loader for the service dates and search.
         var receiptLoader = new PayItemEditor { window = this, owner = owner, from = from, through = through, feedback = feedback, receiptSearch = receiptSearch, receiptList = receiptList, selected = selected, receiptCount = receiptCount, receiptPages = receiptPages, receiptPage = receiptPage };
         Task LoadReceiptsPage() => receiptLoader.LoadReceipts();
         // Shows only the inputs the chosen code and type need, as the pay-item editor does;
         // the receipts follow the training code.
-        void LayoutIf()
+        void UpdateInputs()
         {
             var payItem = code.SelectedItem as PayItemCode;
             var chosen = (kind.SelectedItem as PayItemKind)?.Key;
-            amount.Visibility = chosen == "allowance" && payItem?.AmountMode == "voluntary_manual" || payItem?.Code == TrainingId ? Visibility.Visible : Visibility.Collapsed;
+            amount.Visibility = chosen == "allowance" && payItem?.AmountMode == "voluntary_manual" || payItem?.Code == trainingCode ? Visibility.Visible : Visibility.Collapsed;
             qualifying.Visibility = chosen == "commission" && payItem?.CommissionBasis == "reconciled_sales" ? Visibility.Visible : Visibility.Collapsed;
             monthly.Visibility = chosen == "acting" && payItem?.ActingBasis == "agreed_monthly_difference" ? Visibility.Visible : Visibility.Collapsed;
             position.Visibility = chosen == "acting" ? Visibility.Visible : Visibility.Collapsed;
@@ -184,9 +184,9 @@ public sealed partial class MainWindow
             // If no kind matches the saved one, or the default "payment", the first kind offered
             // is chosen.
             if (kind.SelectedIndex < 0) kind.SelectedIndex = 0;
-            receipts.Visibility = definition.Code == TrainingId
+            receipts.Visibility = definition.Code == trainingCode
                 ? Visibility.Visible : Visibility.Collapsed;
-            if (definition.Code != TrainingId)
+            if (definition.Code != trainingCode)
             {
                 selected.Clear();
                 receiptCount.Text = "0 selected";
@@ -194,8 +194,8 @@ public sealed partial class MainWindow
                 // any holder of an older value see that the receipt set was reset.
                 receiptEpoch++;
             }
-            LayoutIf();
-            if (definition.Code == TrainingId)
+            UpdateInputs();
+            if (definition.Code == trainingCode)
             {
                 selected.Clear();
                 // Each training lookup takes a new definitionEpoch value. After every await, a
@@ -222,9 +222,8 @@ public sealed partial class MainWindow
                         .WaitAsync(connectionLifetime.Token)
                         .WaitAsync(TimeSpan.FromSeconds(15), connectionLifetime.Token);
                     if (owner != SessionOwner || definitionGuard != definitionEpoch) return;
-                    var evaluationId = view.Total;
                     // A month without receipts leaves the kind, dates, receipts and amounts untouched.
-                    if (evaluationId != 0)
+                    if (view.Total != 0)
                     {
                         // If this pay code does not offer the kind the occurrence needs, nothing
                         // is changed, including the dates.
@@ -258,7 +257,7 @@ public sealed partial class MainWindow
                                 "0.00", System.Globalization.CultureInfo.InvariantCulture);
                             var existing = amount.Text;
                             bool CourseActive() => definitionGuard == definitionEpoch &&
-                                code.SelectedItem is PayItemCode active && active.Code == TrainingId;
+                                code.SelectedItem is PayItemCode active && active.Code == trainingCode;
                             // The amount is filled only while the box is still empty and the
                             // training code is still selected. The checks are repeated just before
                             // writing so a value the user typed is kept.
@@ -272,7 +271,7 @@ public sealed partial class MainWindow
                                     string.IsNullOrWhiteSpace(amount.Text))
                                 {
                                     // This records which session owner the amount was filled for.
-                                    courseAutofill = owner;
+                                    autofillOwner = owner;
                                     amount.Text = proposed;
                                     feedback.Text = $"Proposed from {view.Receipts.Count} " +
                                         "new receipt" +
@@ -296,8 +295,7 @@ public sealed partial class MainWindow
         async Task SeparationChanged()
         {
             sourceUpdating = false;
-            if (separation.SelectedItem is not PayItemSeparation selectedSep) return;
-            var sep = selectedSep;
+            if (separation.SelectedItem is not PayItemSeparation sep) return;
             // A separation fills only empty dates and an empty reference, so values the user
             // entered survive.
             if (from.Date is null)
@@ -315,7 +313,7 @@ public sealed partial class MainWindow
                 // The kinds for the new code are set before the code selection moves.
                 // DefinitionChanged is then awaited directly. If the selection event also runs it,
                 // the epoch guard lets only the later run finish.
-                currentCode = target.Code;
+                separationCode = target.Code;
                 kind.ItemsSource = target.Kinds.Select(k => new PayItemKind(k)).ToArray();
                 kind.SelectedIndex = 0;
                 code.SelectedItem = current;
@@ -324,7 +322,7 @@ public sealed partial class MainWindow
             }
         }
         code.SelectionChanged += (_, _) => _ = DefinitionChanged();
-        kind.SelectionChanged += (_, _) => LayoutIf();
+        kind.SelectionChanged += (_, _) => UpdateInputs();
         if (code.SelectedItem is PayItemCode initialCode)
         {
             kind.ItemsSource = initialCode.Kinds.Select(k => new PayItemKind(k)).ToArray();
@@ -332,13 +330,13 @@ public sealed partial class MainWindow
                 ?.FirstOrDefault(k => k.Key == Detail(saved, "kind", "payment"));
             if (kind.SelectedIndex < 0) kind.SelectedIndex = 0;
         }
-        LayoutIf();
+        UpdateInputs();
         separation.SelectionChanged += (_, _) => _ = SeparationChanged();
         // Changing the employee or either date reruns DefinitionChanged, which for the training
         // code recomputes the proposed range, receipts and amount.
-        employee.SelectionChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
-        through.DateChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
-        from.DateChanged += (_, _) => { currentEmployee++; receiptEpoch++; _ = DefinitionChanged(); };
+        employee.SelectionChanged += (_, _) => { serviceChanges++; receiptEpoch++; _ = DefinitionChanged(); };
+        through.DateChanged += (_, _) => { serviceChanges++; receiptEpoch++; _ = DefinitionChanged(); };
+        from.DateChanged += (_, _) => { serviceChanges++; receiptEpoch++; _ = DefinitionChanged(); };
         // Looks employees up for the pay month and service dates; a reply for an older session
         // owner is dropped.
         async Task FindPeople(string query)
@@ -373,7 +371,7 @@ public sealed partial class MainWindow
         // once the review returns, and a failed review shows its reason instead.
         dialog.PrimaryButtonClick += async (_, args) =>
         {
-            amount.Text = Fmt(
+            amount.Text = FormatMinor(
             MinorOf(amount.Text) ?? reviewAmounts?.Minor ?? 0);
             args.Cancel = true;
             var deferral = args.GetDeferral();
@@ -436,10 +434,10 @@ static class PayItemMath
         catch (Exception invalid) when (invalid is ArgumentException or OverflowException) { return null; }
     }
 
-    internal static string Fmt(long minor) => (minor / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+    internal static string FormatMinor(long minor) => (minor / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>The text as a positive two-decimal amount, or null when it is not one.</summary>
-    internal static string? AmountOf(string text) => MinorOf(text) is > 0 and var minor ? Fmt(minor) : null;
+    internal static string? AmountOf(string text) => MinorOf(text) is > 0 and var minor ? FormatMinor(minor) : null;
 
     /// <summary>A course amount is either still blank or a positive amount.</summary>
     internal static bool ValidCourse(string text) => string.IsNullOrWhiteSpace(text) || AmountOf(text) is not null;
