@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window
         Func<Task>? next = null;
         // Shared status line for every flow below. Handlers write their errors and progress
         // messages here rather than throwing.
-        var pending = UI.Muted("");
+        var status = UI.Muted("");
         foreach (var item in OvertimePayPresentation.Rows(data)) panel.Children.Add(UI.Text($"{item.Key} · {item.Value}", 14));
         // History is listed in reverse of the order the server returns it. Each entry must carry
         // revision, action and created_at, because GetProperty throws if one of them is absent.
@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
         // right.
         if (row.Status == "approved" && !row.Claimed && Allowed("payroll.prepare")) panel.Children.Add(UI.Action("Review payroll", async () =>
         {
-            pending.Text = "";
+            status.Text = "";
             int? batch = null;
             // The latest review shown; the last step prepares it.
             PayrollReview? reviewed = null;
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { deferral.Complete(); }
             };
@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     // Without a chosen batch there is nothing to narrow the review to, so the
                     // wizard stays open with a hint.
-                    if (batch is null) { args.Cancel = true; pending.Text = "Choose a kind first."; return; }
+                    if (batch is null) { args.Cancel = true; status.Text = "Choose a kind first."; return; }
                     var review = new PayrollReview(await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token));
                     if (owner != SessionOwner) return;
                     reviewed = review;
@@ -183,12 +183,12 @@ public sealed partial class MainWindow : Window
                     step.Children.Add(teams);
                     wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
                     wizard.PrimaryButtonText = "Employees";
-                    pending.Text = "";
+                    status.Text = "";
                 }
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { deferral.Complete(); }
             };
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     if (owner != SessionOwner) return;
-                    if (batch is null) { args.Cancel = true; pending.Text = "Choose a team first."; return; }
+                    if (batch is null) { args.Cancel = true; status.Text = "Choose a team first."; return; }
                     var review = new PayrollReview(await api.ReviewAdditionalPayrollAsync(row.EmployeeId, row.Period, connectionLifetime.Token));
                     if (owner != SessionOwner) return;
                     reviewed = review;
@@ -222,12 +222,12 @@ public sealed partial class MainWindow : Window
                     step.Children.Add(entries);
                     wizard.Content = new ScrollViewer { MaxHeight = 560, Content = step };
                     wizard.PrimaryButtonText = "Create files";
-                    pending.Text = "";
+                    status.Text = "";
                 }
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { deferral.Complete(); }
             };
@@ -237,19 +237,19 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     if (owner != SessionOwner) return;
-                    if (batch is null) { args.Cancel = true; pending.Text = "Choose a kind first."; return; }
+                    if (batch is null) { args.Cancel = true; status.Text = "Choose a kind first."; return; }
                     // Preparation is requested for this single pay item in the chosen batch.
                     next = () => AdditionalPayrollConfirmation(reviewed!.Review, row.Employee);
                     if (owner != SessionOwner) return;
                     // Recording the pending preparation is what hides these actions the next time
                     // the item is opened; the payroll form records it once this dialog has closed.
                     dialog.Hide();
-                    pending.Text = "No payroll written. Teams: environment Teams Graph configuration, endpoint, and file approval.";
+                    status.Text = "No payroll written. Teams: environment Teams Graph configuration, endpoint, and file approval.";
                 }
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
             };
             await wizard.ShowThemedAsync();
@@ -258,7 +258,7 @@ public sealed partial class MainWindow : Window
         // right.
         if (row.CanApprove && Allowed("payroll.review")) panel.Children.Add(UI.Action("Review for approval", async () =>
         {
-            pending.Text = "";
+            status.Text = "";
             // Guards the dialog content and title while the async handlers check and replace them.
             object stepLock = new();
             var review = new ContentDialog
@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
             // False while step 1 is shown. Set once the edit form is in place, and cleared after
             // the save in the next handler.
             var maintenanceMode = false;
-            Func<HttpContent>? maintenanceOriginal = null;
+            Func<HttpContent>? saveBody = null;
             review.PrimaryButtonClick += async (_, args) =>
             {
                 args.Cancel = true;
@@ -295,7 +295,7 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     // The form is built only once. If the save body is already set, an earlier
                     // click already built it.
-                    lock (stepLock) if (maintenanceOriginal is not null) return;
+                    lock (stepLock) if (saveBody is not null) return;
                     var form = new StackPanel { Spacing=10 };
                     form.Children.Add(UI.Status("Step 2 of 3" + (maintenanceMode ? ": edit draft" : "")));
                     form.Children.Add(UI.Muted(maintenanceMode ? "Change the shown draft fields only. Employee and date are fixed for this approval path." : "You may adjust the employee, amount, and prepayment now. The review is saved before returning to details."));
@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
                     form.Children.Add(UI.Field("Amount (PHP)", UI.Row(amountField, UI.Action("Calculate", () =>
                     {
                         try { amountField.Text = (PolicyTermValues.Number(amountField.Text, 2) / 100m).ToString("0.00", CultureInfo.InvariantCulture); }
-                        catch (Exception ex) { pending.Text = ex.Message; }
+                        catch (Exception ex) { status.Text = ex.Message; }
                     })), 420));
                     form.Children.Add(UI.Field("Pay item", codeField));
                     form.Children.Add(UI.Field("Benefit", prepaymentField));
@@ -341,7 +341,7 @@ public sealed partial class MainWindow : Window
                     form.Children.Add(UI.Text("This step is not saved unchanged; the backend remains authoritative and the review will be checked before continuing.", 13));
                     // The body that is saved in the next handler. It is built when the user
                     // continues: the row's stored input with the form fields the user changed.
-                    maintenanceOriginal = () =>
+                    saveBody = () =>
                     {
                         var input = JsonSerializer.Deserialize<Dictionary<string, object?>>(data.Item.GetProperty("input").GetRawText()) ?? [];
                         if (employeeField.Text != row.Employee) input["employee_id"] = options.People.FirstOrDefault(item => item.Name == employeeField.Text)?.Id ?? throw new ArgumentException("Choose an employee.");
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { deferral.Complete(); }
             };
@@ -368,25 +368,23 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     if (owner != SessionOwner) return;
-                    // Saves only while the form is shown and not yet saved. maintenanceOriginal is
+                    // Saves only while the form is shown and not yet saved. saveBody is
                     // set by the previous handler when it showed the form, on an earlier click,
                     // and builds the body from the form fields as they are now.
                     if (!maintenanceMode) return;
-                    HttpContent content = maintenanceOriginal!();
-
-                    await SaveDraftAsync(await content.ReadAsStringAsync());
+                    await SaveDraftAsync(await saveBody!().ReadAsStringAsync());
                     if (owner != SessionOwner) return;
                     maintenanceMode = false;
                     var refreshed = await api.PayItemAsync(row.Id, connectionLifetime.Token);
                     if (owner != SessionOwner) return;
                     // Refreshed detail rows are appended beneath the existing ones.
                     foreach (var item in OvertimePayPresentation.Rows(refreshed)) panel.Children.Add(UI.Text($"{item.Key} · {item.Value}", 14));
-                    pending.Text = "This step was saved. The reloaded details now include the complete review.";
+                    status.Text = "This step was saved. The reloaded details now include the complete review.";
                 }
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { deferral.Complete(); }
             };
@@ -400,9 +398,9 @@ public sealed partial class MainWindow : Window
                     // Continues only once the form has been shown and saved. The save path above
                     // clears this flag when its save has finished, so the confirmation step runs
                     // on the next click after the save, not on the click that saves.
-                    if (maintenanceMode || maintenanceOriginal is null) return;
+                    if (maintenanceMode || saveBody is null) return;
                     // Only requested or reviewed items may be sent for approval.
-                    if (row.Status is not "requested" and not "reviewed") { pending.Text = "This item is already reviewed for approval."; return; }
+                    if (row.Status is not "requested" and not "reviewed") { status.Text = "This item is already reviewed for approval."; return; }
                     var approve = new ContentDialog
                     {
                         XamlRoot = Root.XamlRoot,
@@ -416,20 +414,20 @@ public sealed partial class MainWindow : Window
                         CloseButtonText = "Cancel",
                         DefaultButton = ContentDialogButton.Close
                     };
-                    var payResult = await approve.ShowThemedAsync();
-                    if (payResult != ContentDialogResult.Primary || owner != SessionOwner) { args.Cancel = true; return; }
+                    var answer = await approve.ShowThemedAsync();
+                    if (answer != ContentDialogResult.Primary || owner != SessionOwner) { args.Cancel = true; return; }
                     // A fresh review token is fetched immediately before approving and passed
                     // along with the request.
                     await WriteAsync(new { action = "approve", event_id = row.Id, revision = row.Revision, review_revision = (await api.ReviewPayItemAsync(data.Item.GetProperty("input"), connectionLifetime.Token)).ReviewRevision });
                     // The review dialog is kept open after sending, so the status message stays
                     // visible.
                     args.Cancel = true;
-                    pending.Text = "Approval was sent. The approved result appears as soon as the server confirms it.";
+                    status.Text = "Approval was sent. The approved result appears as soon as the server confirms it.";
                 }
                 catch (Exception ex)
                 {
                     args.Cancel = true;
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { deferral.Complete(); }
             };
@@ -438,7 +436,7 @@ public sealed partial class MainWindow : Window
         // Draft editing needs the edit permission on the row and the prepare right.
         if (row.CanEdit && Allowed("payroll.prepare")) panel.Children.Add(UI.Action("Edit draft", async () =>
         {
-            pending.Text = "";
+            status.Text = "";
             var options = await api.PayItemOptionsAsync(row.Period, "", row.EmployeeId, Stored("effective_on"), connectionLifetime.Token);
             if (owner != SessionOwner) return;
             // Starts from the pending change request when there is one, otherwise from the current
@@ -447,8 +445,7 @@ public sealed partial class MainWindow : Window
             var active = false;
             var maintenance = UI.Stack(UI.Field("Pay item", field), UI.Action("Preview", async () =>
             {
-                var preview = new { SelectedOptionLabel = options.Codes.FirstOrDefault(code => code.Code == field.Text)?.Name ?? field.Text };
-                if (owner == SessionOwner) pending.Text = $"Selected pay item: {preview.SelectedOptionLabel}.";
+                if (owner == SessionOwner) status.Text = $"Selected pay item: {options.Codes.FirstOrDefault(code => code.Code == field.Text)?.Name ?? field.Text}.";
             }));
             async Task ShowMaintenance()
             {
@@ -463,14 +460,14 @@ public sealed partial class MainWindow : Window
                     if (owner != SessionOwner) return;
                     // After a successful save the dialog reopens so more edits can follow. This
                     // dialog has closed by then, so active is cleared before that nested call.
-                    if (action is ContentDialogResult.Primary) { await SaveDraftAsync(data.Item.GetProperty("input").GetRawText(), field.Text); pending.Text = "Draft updated. Latest amount is shown in the version history."; active = false; await ShowMaintenance(); }
+                    if (action is ContentDialogResult.Primary) { await SaveDraftAsync(data.Item.GetProperty("input").GetRawText(), field.Text); status.Text = "Draft updated. Latest amount is shown in the version history."; active = false; await ShowMaintenance(); }
                     // Edit reopens the whole item from the start rather than continuing in this
                     // dialog.
                     if (action is ContentDialogResult.Secondary) { await OpenPayItem(row); return; }
                 }
                 catch (Exception ex)
                 {
-                    pending.Text = ex.Message;
+                    status.Text = ex.Message;
                 }
                 finally { active = false; }
             }
@@ -489,7 +486,7 @@ public sealed partial class MainWindow : Window
             if (result == ContentDialogResult.Primary) await WriteAsync(new { action = "cancel", event_id = row.Id, revision = row.Revision });
         }, false));
         }
-        panel.Children.Add(pending);
+        panel.Children.Add(status);
         await dialog.ShowThemedAsync();
         if (owner == SessionOwner && next is not null) await next();
     }
