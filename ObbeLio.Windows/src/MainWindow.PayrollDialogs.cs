@@ -15,7 +15,7 @@ public sealed partial class MainWindow
     private async Task OpenPayrollCorrection(long id)
     {
         var dialogState = new CorrectionDialogState();
-        dialogState.Owner = this;
+        dialogState.window = this;
         // Linked to the connection lifetime so closing the dialog or dropping the connection both
         // cancel the load; disposed by the using block below.
         dialogState.cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
@@ -42,7 +42,7 @@ public sealed partial class MainWindow
                 try
                 {
                     var state = new CorrectionState();
-                    state.Dialog = dialogState;
+                    state.dialog = dialogState;
                     state.data = await api.PayrollCorrectionAsync(id, dialogState.cancel.Token);
                     // The dialog may have been closed or the session switched while the request
                     // was pending; rendering then would write into a dead dialog or show another
@@ -61,7 +61,7 @@ public sealed partial class MainWindow
                     foreach (var dependent in state.data.Dependents)
                     {
                         var dependentState = new CorrectionDependentState();
-                        dependentState.Correction = state;
+                        dependentState.correction = state;
                         dependentState.dependent = dependent;
                         body.Children.Add(UI.Action("Later payroll · " + dependentState.dependent.Period + " · " + dependentState.dependent.Status, dependentState.OpenDependent, false));
                     }
@@ -71,7 +71,7 @@ public sealed partial class MainWindow
                     foreach (string action in actions)
                     {
                         var decisionState = new CorrectionDecisionState();
-                        decisionState.Correction = state;
+                        decisionState.correction = state;
                         decisionState.action = action;
                         body.Children.Add(UI.Action(decisionState.action == "approved" ? "Approve correction" : "Reject correction", decisionState.Decide, false));
                     }
@@ -109,7 +109,7 @@ public sealed partial class MainWindow
     private async Task OpenPayrollCorrections(long? payslip)
     {
         var listState = new CorrectionListState();
-        listState.Owner = this;
+        listState.window = this;
         listState.payslip = payslip;
         listState.cancel = CancellationTokenSource.CreateLinkedTokenSource(connectionLifetime.Token);
         using (listState.cancel)
@@ -141,7 +141,7 @@ public sealed partial class MainWindow
     private async Task PayrollForm(string title, string submit, UIElement[] fields, string action, Func<object> body, Action? onSaved = null, Func<PayrollReceipt, Task>? afterSaved = null)
     {
         var formState = new PayrollFormState();
-        formState.Owner = this;
+        formState.window = this;
         formState.body = body;
         formState.action = action;
         // The pending key and connection are captured before showing the dialog so post-save
@@ -196,7 +196,7 @@ public sealed partial class MainWindow
     private async Task LoadPayrollProfiles(CancellationToken ct)
     {
         var profileState = new PayrollProfileState();
-        profileState.Owner = this;
+        profileState.window = this;
         profileState.settings = await api.PayrollProfilesAsync(ct);
         // Checked again after the await so a cancelled navigation does not add sections to a
         // content area now showing something else.
@@ -249,7 +249,7 @@ public sealed partial class MainWindow
 
     private sealed class PayrollFormState
     {
-        public MainWindow Owner = null!;
+        public MainWindow window = null!;
         public Func<object> body = null!;
         public string action = "";
         public string pendingKey = "";
@@ -282,18 +282,18 @@ public sealed partial class MainWindow
             {
                 // The operation is remembered before it is sent, so a lost answer leaves a change
                 // that payroll home can check or stop before another one starts.
-                await Owner.store.SaveAsync(pendingKey, new PayrollPending(operation, action));
-                acknowledgement = await client.PayrollWriteAsync(action, payload, operation, Owner.connectionLifetime.Token);
-                Owner.store.Remove(pendingKey);
+                await window.store.SaveAsync(pendingKey, new PayrollPending(operation, action));
+                acknowledgement = await client.PayrollWriteAsync(action, payload, operation, window.connectionLifetime.Token);
+                window.store.Remove(pendingKey);
                 changed = true;
-                if (SameTab()) Owner.payrollMessage = acknowledgement.Message;
+                if (SameTab()) window.payrollMessage = acknowledgement.Message;
                 args.Cancel = false;
             }
             catch (Exception refused) when (refused is ApiException or ArgumentException)
             {
                 // The server answered, or the client refused the action before sending it, so
                 // nothing is pending and the next attempt is a new one.
-                Owner.store.Remove(pendingKey);
+                window.store.Remove(pendingKey);
                 operation = Guid.NewGuid();
                 error.Text = Friendly(refused);
             }
@@ -309,24 +309,24 @@ public sealed partial class MainWindow
             }
         }
 
-        bool SameTab() => tab is not null && ReferenceEquals(Owner.CurrentWorkspace, tab);
+        bool SameTab() => tab is not null && ReferenceEquals(window.CurrentWorkspace, tab);
     }
 
     private sealed class PayrollProfileState
     {
-        public MainWindow Owner = null!;
+        public MainWindow window = null!;
         public PayrollProfileSettings settings = null!;
 
-        internal void ChangeProfile() => _ = Owner.PayrollProfileForm(settings);
-        internal void OpenCompanyDetails() => _ = Owner.CompanySetup("organisation");
-        internal void OpenStatutoryDetails() => _ = Owner.CompanySetup("statutory");
-        internal void OpenPolicies() => _ = Owner.PolicyTermsChoose(settings, null);
+        internal void ChangeProfile() => _ = window.PayrollProfileForm(settings);
+        internal void OpenCompanyDetails() => _ = window.CompanySetup("organisation");
+        internal void OpenStatutoryDetails() => _ = window.CompanySetup("statutory");
+        internal void OpenPolicies() => _ = window.PolicyTermsChoose(settings, null);
         internal void OpenHelp() => ProductHelp("payroll-accuracy-settings");
     }
 
     private sealed class CorrectionDialogState
     {
-        public MainWindow Owner = null!;
+        public MainWindow window = null!;
         public CancellationTokenSource cancel = null!;
         public Func<Task>? next;
         public ContentDialog dialog = null!;
@@ -346,32 +346,32 @@ public sealed partial class MainWindow
 
     private sealed class CorrectionState
     {
-        public CorrectionDialogState Dialog = null!;
+        public CorrectionDialogState dialog = null!;
         public CorrectionDetail data = null!;
 
-        internal void OpenOriginalPayslip() => Dialog.Continue(() => Dialog.Owner.ViewPayslip(data.PayslipId));
-        internal void CancelProposal() => Dialog.Continue(() => Dialog.Owner.DecidePayrollCorrection(data, "cancelled"));
+        internal void OpenOriginalPayslip() => dialog.Continue(() => dialog.window.ViewPayslip(data.PayslipId));
+        internal void CancelProposal() => dialog.Continue(() => dialog.window.DecidePayrollCorrection(data, "cancelled"));
     }
 
     private sealed class CorrectionDependentState
     {
-        public CorrectionState Correction = null!;
+        public CorrectionState correction = null!;
         public CorrectionDependent dependent = null!;
 
-        internal void OpenDependent() => Correction.Dialog.Continue(() => Correction.Dialog.Owner.ViewPayslip(dependent.PayslipId));
+        internal void OpenDependent() => correction.dialog.Continue(() => correction.dialog.window.ViewPayslip(dependent.PayslipId));
     }
 
     private sealed class CorrectionDecisionState
     {
-        public CorrectionState Correction = null!;
+        public CorrectionState correction = null!;
         public string action = "";
 
-        internal void Decide() => Correction.Dialog.Continue(() => Correction.Dialog.Owner.DecidePayrollCorrection(Correction.data, action));
+        internal void Decide() => correction.dialog.Continue(() => correction.dialog.window.DecidePayrollCorrection(correction.data, action));
     }
 
     private sealed class CorrectionListState
     {
-        public MainWindow Owner = null!;
+        public MainWindow window = null!;
         public long? payslip;
         public CancellationTokenSource cancel = null!;
         public string owner = "";
@@ -390,15 +390,14 @@ public sealed partial class MainWindow
             body.Children.Add(new WorkspaceSkeleton());
             try
             {
-                var list = await Owner.api.PayrollCorrectionsAsync(payslip, page, cancel.Token);
-                if (cancel.IsCancellationRequested || owner != Owner.SessionOwner || loading != generation) return;
+                var list = await window.api.PayrollCorrectionsAsync(payslip, page, cancel.Token);
+                if (cancel.IsCancellationRequested || owner != window.SessionOwner || loading != generation) return;
                 body.Children.Clear();
                 if (list.Items.Count == 0) body.Children.Add(UI.Muted("No payroll corrections yet."));
                 foreach (var row in list.Items)
                 {
-                    var id = row.Id;
                     body.Children.Add(UI.Panel(UI.Text($"Correction #{row.Id} · {row.Status}", 15, true), UI.Muted($"{row.Direction} · {row.Net} · {row.CreatedAt}"), UI.Muted(row.Reason),
-                        UI.Action("Open correction", () => { next = () => Owner.OpenPayrollCorrection(id); dialog.Hide(); }, false)));
+                        UI.Action("Open correction", () => { next = () => window.OpenPayrollCorrection(row.Id); dialog.Hide(); }, false)));
                 }
                 if (list.Pages > 1) body.Children.Add(UI.Pager(list.Page, list.Pages, other => _ = LoadPage(other)));
             }
