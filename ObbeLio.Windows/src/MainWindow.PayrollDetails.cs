@@ -70,12 +70,12 @@ public sealed partial class MainWindow : Window
                             HorizontalAlignment = HorizontalAlignment.Stretch
                         });
 
-                        if (audit.RecordKind == "payslip" && audit.RecordId is long paySlip)
+                        if (audit.RecordKind == "payslip" && audit.RecordId is long payslip)
                         {
                             // The button only records the follow-up action; the payslip opens
                             // after this dialog has closed, because a second ContentDialog cannot
                             // be shown while one is open.
-                            detail.Children.Add(UI.Action("Open payslip", () => next = () => OpenPayslipAsync(paySlip)));
+                            detail.Children.Add(UI.Action("Open payslip", () => next = () => OpenPayslipAsync(payslip)));
                         }
                     }
                 }

@@ -71,7 +71,7 @@ public sealed partial class MainWindow
                     // Actions only record the follow-up here. The last one chosen wins, and it
                     // runs after the user closes the dialog.
                     if (accounts.ExpenseId is { } expense) { content.Children.Add(UI.Action("Open accounts record", () => _ = host.next = () => { OpenRecord("expenses", expense, "Accounts record"); return Task.CompletedTask; }, false)); }
-                    if (accounts.CanRetry && Allowed("payroll.review")) { content.Children.Add(UI.Action("Recheck accounts posting", () => _ = host.next = () => AwaitPayslipPostingAsync(id), false)); }
+                    if (accounts.CanRetry && Allowed("payroll.review")) { content.Children.Add(UI.Action("Recheck accounts posting", () => _ = host.next = () => RetryPayslipPostingAsync(id), false)); }
                 }
                 if (data.OriginalPayslipId is { } original) { content.Children.Add(UI.Action("Original paid payslip", new PayslipLink { slip = original, host = host }.Open, false)); }
                 if (data.CorrectionId is { } correctionId) { content.Children.Add(UI.Action("Open correction", () => _ = host.next = () => OpenPayrollCorrection(correctionId), false)); }
@@ -110,7 +110,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Sends the payslip's accounts posting again; the payslip itself is unchanged.
     /// </summary>
-    private Task AwaitPayslipPostingAsync(long payslip) => PayrollForm("Recheck accounts posting", "Recheck posting",
+    private Task RetryPayslipPostingAsync(long payslip) => PayrollForm("Recheck accounts posting", "Recheck posting",
         [UI.Muted("The payslip is posted to accounts again. No money is sent.")], "retry-accounts", () => new { payslip_id = payslip }, null, _ => OpenPayslipAsync(payslip));
 
     /// <summary>
@@ -140,7 +140,7 @@ public sealed partial class MainWindow
         form.basic.TextChanged += form.BasicChanged;
         foreach (var (_, box) in form.earnings) box.TextChanged += form.EarningChanged;
         var fields = new List<UIElement> { UI.Text($"{editor.Employee} · {editor.Period}", 18, true), form.gross, form.basic };
-        fields.AddRange(form.earnings.Select(entry => (UIElement)entry.Box));
+        fields.AddRange(form.earnings.Select(entry => entry.Box));
         fields.AddRange([form.compare, form.result, form.reason, form.confirmed, UI.Action("Correction help", () => ProductHelp("payroll-corrections"), false)]);
         await PayrollForm("Correct paid payroll", "Submit correction", [.. fields], "corrections", form.Submission, null, form.corrections.ShowReceipt);
         cancel.Cancel();
