@@ -120,7 +120,7 @@ public sealed partial class MainWindow
                 case "retail-shift": await RetailShiftWorkspace(ct); break;
                 case "retail-settings": await RetailSettingsWorkspace(ct); break;
                 case "accounts": await Accounts(ct); break;
-                case "dalnomex-pay": await Dalnomex(ct); break;
+                case "dalnomex-pay": await DalnomexPayWorkspace(ct); break;
                                                 case "reports": await Reports(ct); break;
             }
             // The tab is committed only if this load is still current: not cancelled, the same

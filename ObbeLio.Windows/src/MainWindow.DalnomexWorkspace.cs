@@ -23,7 +23,7 @@ public sealed partial class MainWindow
     /// A connection counts as the same only when company, user and token all match; a token refresh
     /// alone makes earlier results stale.
     /// </summary>
-    private bool SameConnection(ObbeLio.Windows.Infrastructure.NativeConnection owner) => session?.Company.Id == owner.CompanyId && session.UserId == owner.UserId && activeToken?.Token == owner.Token;
+    private bool SameConnection(ObbeLio.Windows.Infrastructure.NativeConnection connection) => session?.Company.Id == connection.CompanyId && session.UserId == connection.UserId && activeToken?.Token == connection.Token;
 
     /// <summary>
     /// Unrecognized states fall back to the raw value in lowercase with underscores as spaces, so
@@ -41,26 +41,26 @@ public sealed partial class MainWindow
         _ => state.Replace('_', ' ').ToLowerInvariant(),
     };
 
-    private async Task Dalnomex(CancellationToken ct)
+    private async Task DalnomexPayWorkspace(CancellationToken ct)
     {
         if (!Allowed("money.read")) { Denied(); return; }
-        var owner = CaptureConnection();
-        using var client = owner.Open();
+        var connection = CaptureConnection();
+        using var client = connection.Open();
         var data = await client.DalnomexWorkspaceAsync(ct);
         ct.ThrowIfCancellationRequested();
         // The session may have switched while the workspace loaded; rendering stops so another
         // company's balances are never drawn.
-        if (!SameConnection(owner)) return;
-        var pending = await Commands.PendingMoney(owner);
+        if (!SameConnection(connection)) return;
+        var pending = await Commands.PendingMoney(connection);
         if (pending is not null) ContentArea.Children.Add(UI.Panel(UI.Text("Checking your last request", 18, true),
-            UI.Action("Check request", () => _ = RecoverMoney(owner, false)),
-            UI.Action("Cancel if not sent", () => _ = RecoverMoney(owner, true))));
+            UI.Action("Check request", () => _ = RecoverMoney(connection, false)),
+            UI.Action("Cancel if not sent", () => _ = RecoverMoney(connection, true))));
         ContentArea.Children.Add(UI.MetricBand(CurrencyMetric("Salary money", data.Salary, data.SalaryError), CurrencyMetric("Retail earnings", data.Retail, data.RetailError)));
 
         var actions = new List<UIElement>();
         // Actions without permission are left out entirely; permitted actions whose account is not
         // priced or is frozen stay visible but disabled.
-        void enabled(bool allowed, bool ready, string label, Action run)
+        void addAction(bool allowed, bool ready, string label, Action run)
         {
             if (!allowed) return;
             var button = UI.Action(label, run);
@@ -69,9 +69,9 @@ public sealed partial class MainWindow
         }
         // Both salary actions depend on the salary account being priced and not frozen; a null
         // salary account also disables them.
-        enabled(data.Permissions.Fund, data.Salary is { PricingReady: true, Frozen: false }, "Add salary money", () => _ = MoveMoneyAsync("fund", data));
-        enabled(data.Permissions.Prepare, data.Salary is { PricingReady: true, Frozen: false }, "Pay salaries", () => _ = ConfirmSalaryPaymentAsync(data));
-        enabled(data.Permissions.Withdraw, data.Retail is { PricingReady: true, Frozen: false }, "Withdraw retail earnings", () => _ = MoveMoneyAsync("withdraw", data));
+        addAction(data.Permissions.Fund, data.Salary is { PricingReady: true, Frozen: false }, "Add salary money", () => _ = MoveMoneyAsync("fund", data));
+        addAction(data.Permissions.Prepare, data.Salary is { PricingReady: true, Frozen: false }, "Pay salaries", () => _ = ConfirmSalaryPaymentAsync(data));
+        addAction(data.Permissions.Withdraw, data.Retail is { PricingReady: true, Frozen: false }, "Withdraw retail earnings", () => _ = MoveMoneyAsync("withdraw", data));
         if (actions.Count > 0) ContentArea.Children.Add(UI.AdaptiveColumns(170, actions.ToArray()));
         if (!data.Approved) ContentArea.Children.Add(UI.Alert("Dalnomex Pay activation", PaymentState(data.ApprovalStatus), InfoBarSeverity.Informational));
         if (data.Batches.Count > 0) ContentArea.Children.Add(UI.Panel(UI.Text("Salary payments", 18, true), new ObbeLio.Windows.Controls.RecordTable(
@@ -83,15 +83,15 @@ public sealed partial class MainWindow
         { OpenRecord = record => { if (record.Source is DalnomexBatchSummary batch) _ = OpenMoneyBatch(batch.Id); } }));
         if (data.Withdrawals.Count > 0)
         {
-            var w = new List<UIElement> { UI.Text("Retail withdrawals", 18, true) };
+            var withdrawals = new List<UIElement> { UI.Text("Retail withdrawals", 18, true) };
             foreach (var item in data.Withdrawals)
             {
-                w.Add(UI.Columns((UI.Stack(UI.Text(item.Reference, 14, true), UI.Muted(item.Destination)), 2), (UI.Stack(UI.Text(Money.Format(item.Net)), UI.Muted("Fee · " + Money.Format(item.Fee))), 1), (UI.Text(PaymentState(item.State)), 1)));
+                withdrawals.Add(UI.Columns((UI.Stack(UI.Text(item.Reference, 14, true), UI.Muted(item.Destination)), 2), (UI.Stack(UI.Text(Money.Format(item.Net)), UI.Muted("Fee · " + Money.Format(item.Fee))), 1), (UI.Text(PaymentState(item.State)), 1)));
                 // Approval is offered only when no earlier money request is unresolved, so a
                 // second request cannot start before the first is checked or cancelled.
-                if (item.CanApprove && pending is null) w.Add(UI.Action("Review " + item.Reference, () => _ = ReviewMoney(new DalnomexReviewRequest("WITHDRAWAL", Id: item.Id), false)));
+                if (item.CanApprove && pending is null) withdrawals.Add(UI.Action("Review " + item.Reference, () => _ = ReviewMoney(new DalnomexReviewRequest("WITHDRAWAL", Id: item.Id), false)));
             }
-            ContentArea.Children.Add(UI.Panel(w.ToArray()));
+            ContentArea.Children.Add(UI.Panel(withdrawals.ToArray()));
         }
         if (data.Funding.Count > 0) ContentArea.Children.Add(UI.Panel(UI.Text("Money added", 18, true), UI.Table(new[] { "Reference", "Amount", "Status", "Created" }, data.Funding.Select(f => new[] { f.Reference, Money.Format(f.Amount), PaymentState(f.State), f.CreatedAt }))));
         if (data.Batches.Count == 0 && data.Withdrawals.Count == 0 && data.Funding.Count == 0)
@@ -102,14 +102,14 @@ public sealed partial class MainWindow
         ContentArea.Children.Add(controls);
     }
 
-    private async Task RecoverMoney(ObbeLio.Windows.Infrastructure.NativeConnection owner, bool cancel)
+    private async Task RecoverMoney(ObbeLio.Windows.Infrastructure.NativeConnection connection, bool cancel)
     {
         try
         {
-            var receipt = await Commands.CheckMoney(owner, cancel, CancellationToken.None);
+            var receipt = await Commands.CheckMoney(connection, cancel, CancellationToken.None);
             // The receipt is dropped if the session changed while the check ran, so no message or
             // navigation reaches a different signed-in user.
-            if (!SameConnection(owner)) return;
+            if (!SameConnection(connection)) return;
             await ShowNoticeAsync("Money request", receipt.Message);
             Navigate("dalnomex-pay");
             // The workspace is reloaded after navigating, so the pending-request panel disappears
@@ -128,10 +128,10 @@ public sealed partial class MainWindow
     {
         try
         {
-            var owner = CaptureConnection();
+            var connection = CaptureConnection();
             DalnomexReview review;
-            using (var client = owner.Open()) review = await client.DalnomexReviewAsync(request, connectionLifetime.Token);
-            if (!SameConnection(owner)) return;
+            using (var client = connection.Open()) review = await client.DalnomexReviewAsync(request, connectionLifetime.Token);
+            if (!SameConnection(connection)) return;
             var password = new PasswordBox { Header = "Payment password", MaxLength = 128 };
             var error = UI.Muted("");
             var content = UI.Stack(
@@ -140,9 +140,9 @@ public sealed partial class MainWindow
                 password, error);
             var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Review payment", Content = UI.DetailsScroll(content), PrimaryButtonText = payNow ? "Confirm and pay" : "Confirm", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
             dialog.PrimaryButtonClick += (_, e) => { if (password.Password.Length == 0) { error.Text = "Enter the payment password."; e.Cancel = true; } };
-            if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || !SameConnection(owner)) return;
-            var receipt = await Commands.SendMoney(owner, review, payNow, password.Password, CancellationToken.None);
-            if (!SameConnection(owner)) return;
+            if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || !SameConnection(connection)) return;
+            var receipt = await Commands.SendMoney(connection, review, payNow, password.Password, CancellationToken.None);
+            if (!SameConnection(connection)) return;
             await ShowNoticeAsync(PaymentState(receipt.State), receipt.Message);
             Navigate("dalnomex-pay");
             ReloadWorkspace(CurrentWorkspace);
@@ -154,17 +154,17 @@ public sealed partial class MainWindow
     {
         try
         {
-            var owner = CaptureConnection();
+            var connection = CaptureConnection();
             DalnomexBatch batch;
-            using (var client = owner.Open()) batch = await client.DalnomexBatchAsync(id, connectionLifetime.Token);
-            if (!SameConnection(owner)) return;
+            using (var client = connection.Open()) batch = await client.DalnomexBatchAsync(id, connectionLifetime.Token);
+            if (!SameConnection(connection)) return;
             var content = UI.Stack(
                 UI.MetricBand(UI.MetricValue("Net pay", Money.Format(batch.Net), PaymentState(batch.State)), UI.MetricValue("Fees", Money.Format(batch.Fee), ""), UI.MetricValue("Total", Money.Format(batch.Total), "")),
                 UI.Table(new[] { "Employee", "Destination", "Net", "Fee", "Status" }, batch.Items.Select(i => new[] { i.Name, i.Destination, Money.Format(i.Net), Money.Format(i.Fee), PaymentState(i.State) })));
             // Approval is reviewed like any other money request, so it is priced again and needs the
             // payment password.
             var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Salary payment " + batch.Reference, Content = UI.DetailsScroll(content), PrimaryButtonText = batch.CanApprove ? "Review approval" : "", CloseButtonText = "Close" };
-            if (await UI.ShowThemedAsync(dialog) == ContentDialogResult.Primary && SameConnection(owner)) await ReviewMoney(new DalnomexReviewRequest("BATCH", Id: batch.Id), false);
+            if (await UI.ShowThemedAsync(dialog) == ContentDialogResult.Primary && SameConnection(connection)) await ReviewMoney(new DalnomexReviewRequest("BATCH", Id: batch.Id), false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { await ShowNoticeAsync("Salary payment unavailable", Friendly(ex)); }
     }
@@ -184,7 +184,7 @@ public sealed partial class MainWindow
         {
             var table = new ObbeLio.Windows.Controls.RecordTable(
                 new[] { "Employee", "From", "To", "Days", "Status", "Reason" },
-                data.Plans.Select(row => (row.Id.ToString(CultureInfo.InvariantCulture), (IReadOnlyList<string>)new[] { row.Employee, row.FirstDate, row.LastDate, ((decimal)row.UnitsMilli / 1000m).ToString("0.###"), row.Status, row.Reason }, (object?)row)),
+                data.Plans.Select(row => (row.Id.ToString(CultureInfo.InvariantCulture), (IReadOnlyList<string>)new[] { row.Employee, row.FirstDate, row.LastDate, (row.UnitsMilli / 1000m).ToString("0.###"), row.Status, row.Reason }, (object?)row)),
                 null,
                 false,
                 "Open record")
