@@ -97,8 +97,7 @@ public sealed partial class MainWindow : Window
         if (data.Permissions.Prepare) PayrollItem("Saved comparisons", view.ShowScenarios);
         if (data.Permissions.Audit) PayrollItem("Audit trail", view.ShowAudit);
         PayrollItem("Payroll help", () => PayrollHelp("monthly-payroll"));
-        var moreButton = UI.MenuButton("Payroll actions", more);
-        controls.Add(moreButton);
+        controls.Add(UI.MenuButton("Payroll actions", more));
         // Buttons are aligned to the bottom so they line up with the month box, which has a header
         // above it.
         foreach (var button in controls.OfType<Button>()) button.VerticalAlignment = VerticalAlignment.Bottom;
