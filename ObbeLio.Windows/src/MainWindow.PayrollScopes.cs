@@ -143,8 +143,8 @@ public sealed partial class MainWindow : Window
         public MenuFlyout more = null!;
 
         internal void OpenSettings() { window.payrollTab = "settings"; window.LoadArea(null); }
-        internal void DismissPending() => window.ResolvePayrollPending(pending, false);
-        internal void ConfirmPending() => window.ResolvePayrollPending(pending, true);
+        internal void CheckPending() => window.ResolvePayrollPending(pending, false);
+        internal void StopPending() => window.ResolvePayrollPending(pending, true);
         internal void MonthChanged(object _, SelectionChangedEventArgs __)
         {
             // Reloads only on a real change, so re-setting the same month does not reset paging.
