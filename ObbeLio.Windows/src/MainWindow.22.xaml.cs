@@ -18,16 +18,16 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class gw
+    private sealed partial class ReportCsvExporter
     {
-        internal MainWindow bwf = null!;
+        internal MainWindow window = null!;
         internal string key = "";
         internal ReportState state = null!;
         internal TextBlock status = null!;
         internal WorkspacePage tab = null!;
         private bool busy;
 
-        internal async void bwg()
+        internal async void Export()
         {
             // Guards against a second export starting while one is in flight; reset only in the
             // outer finally.
@@ -38,9 +38,9 @@ public sealed partial class MainWindow : Window
             busy = true;
             // The session owner is captured before any await so a sign-out or account switch
             // during the download or the save dialog can be detected and the result dropped.
-            string ownerAtStart = bwf.SessionOwner;
+            string ownerAtStart = window.SessionOwner;
             string period = state.Period;
-            ObbeLioApi client = bwf.api;
+            ObbeLioApi client = window.api;
             status.Text = "Preparing report…";
             try
             {
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
                     tab.Cancellation.Token);
                 // Re-checked after the long collection step: if the session changed or the tab
                 // closed, nothing is shown or saved for the old owner.
-                if (ownerAtStart != bwf.SessionOwner || tab.Closed)
+                if (ownerAtStart != window.SessionOwner || tab.Closed)
                 {
                     return;
                 }
@@ -63,7 +63,7 @@ public sealed partial class MainWindow : Window
                         SuggestedFileName = $"ObbeLio-{key}-{period}",
                     };
                     picker.FileTypeChoices.Add("CSV", [".csv"]);
-                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(bwf));
+                    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(window));
                     StorageFile? target = await picker.PickSaveFileAsync();
                     if (target is null)
                     {
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
                     }
                     // Checked again because the save dialog can stay open indefinitely; a session
                     // change while it is open must not write the old owner's report.
-                    if (ownerAtStart != bwf.SessionOwner || tab.Closed)
+                    if (ownerAtStart != window.SessionOwner || tab.Closed)
                     {
                         return;
                     }
@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class he
+    private sealed partial class RetailCollectionDialog
     {
         public MainWindow window;
 
@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
         public Image picture;
         public DispatcherTimer timer;
 
-        internal async Task bxk(RetailSaleReceipt sale)
+        internal async Task FinishSale(RetailSaleReceipt sale)
         {
             // The receipt is saved on the device first, before the basket is closed or the server
             // is acknowledged, so a failure later on still leaves a copy.
@@ -370,7 +370,7 @@ public sealed partial class MainWindow : Window
             dialog.Hide();
             if (window.SameConnection(owner)) window.RetailChanged();
         }
-        internal async Task bxm(bool recover)
+        internal async Task CheckPayment(bool recover)
         {
             // The busy flag keeps timer ticks and button presses from running checks over each
             // other. Nothing runs once the dialog is gone or the session has changed.
@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Window
                 current = collection;
                 if (collection.Sale is { } sale)
                 {
-                    await bxk(sale);
+                    await FinishSale(sale);
                     return;
                 }
                 items.Children.Clear();
@@ -447,7 +447,7 @@ public sealed partial class MainWindow : Window
                     try
                     {
                         RetailSaleReceipt sale = await window.Commands.CompleteRetailCollection(owner, pending, window.connectionLifetime.Token);
-                        await bxk(sale);
+                        await FinishSale(sale);
                     }
                     catch (Exception ex) when (ex is not OutOfMemoryException)
                     {
@@ -466,7 +466,7 @@ public sealed partial class MainWindow : Window
                 }
                 else
                 {
-                    await bxm(true);
+                    await CheckPayment(true);
                 }
             }
             finally
@@ -486,7 +486,7 @@ public sealed partial class MainWindow : Window
 
         internal async void OnTimerTick(object _, object __)
         {
-            await bxm(false);
+            await CheckPayment(false);
         }
 
         internal async void OnOpened(ContentDialog _, ContentDialogOpenedEventArgs __)
@@ -494,7 +494,7 @@ public sealed partial class MainWindow : Window
             // Polling starts as the dialog opens, and an immediate refresh follows so the first
             // status appears without waiting a tick.
             timer.Start();
-            await bxm(false);
+            await CheckPayment(false);
         }
     }
 }

@@ -273,7 +273,7 @@ public sealed partial class MainWindow : Window
         var linkButton = new Button { Content = "Open payment page", Visibility = Visibility.Collapsed };
         var copy = new Button { Content = "Copy payment link" };
         var picture = new Image { Width = 220, Height = 220 };
-        var collection = new he { window = this, owner = owner, pending = pending, alive = true, status = status, feedback = feedback, items = items,
+        var collection = new RetailCollectionDialog { window = this, owner = owner, pending = pending, alive = true, status = status, feedback = feedback, items = items,
             linkButton = linkButton, picture = picture, timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) } };
         // A link is opened only if it is absolute HTTPS on the single expected host. Collect
         // applies the same rule before showing the button.

@@ -17,9 +17,9 @@ namespace ObbeLio.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class ht
+    private sealed partial class RetailReturnReview
     {
-        public MainWindow cal = default!;
+        public MainWindow window = default!;
         public NativeConnection owner = default!;
         public ContentDialog editor = default!;
         public RetailSaleDetail sale = default!;
@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
                 // The dialog may outlive the connection that opened it; a mismatch ends the review
                 // silently through the cancellation path instead of sending work on another
                 // connection.
-                if (!cal.SameConnection(owner)) throw new OperationCanceledException();
+                if (!window.SameConnection(owner)) throw new OperationCanceledException();
                 var items = new List<RetailReturnLine>();
                 foreach (var row in quantities)
                 {
@@ -67,13 +67,13 @@ public sealed partial class MainWindow : Window
                 if (choice.Key != "cash" && reference.Text.Trim().Length == 0) throw new ArgumentException("Enter the confirmed refund reference.");
                 input = new Dictionary<string, object?> { ["reason"] = reason.Text.Trim(), ["refund_method"] = choice.Key, ["refund_reference"] = choice.Key == "cash" ? null : reference.Text.Trim(), ["items"] = items.ToArray() };
                 using var client = owner.Open();
-                preview = await client.PreviewRetailReturnAsync(sale.Id, input, cal.connectionLifetime.Token);
+                preview = await client.PreviewRetailReturnAsync(sale.Id, input, window.connectionLifetime.Token);
                 // The connection or the tab may have changed while the preview was awaited, so the
                 // result is kept but the dialog is not hidden for a stale owner.
-                if (!cal.SameConnection(owner) || tab.Closed) throw new OperationCanceledException();
+                if (!window.SameConnection(owner) || tab.Closed) throw new OperationCanceledException();
                 editor.Hide();
             }
-            catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = Friendly(error); editor.IsPrimaryButtonEnabled = cal.SameConnection(owner); }
+            catch (Exception error) when (error is not OutOfMemoryException) { feedback.Text = Friendly(error); editor.IsPrimaryButtonEnabled = window.SameConnection(owner); }
             finally { reviewing = false; deferral.Complete(); }
         }
     }
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
         public ContentDialog? confirm;
         public bool completed;
         public TextBlock? result;
-        public ht? review;
+        public RetailReturnReview? review;
 
         /// <summary>
         /// Blocks closing while a save is running, so the dialog cannot vanish mid-request.
@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
         public void NextPage() { state.Page++; window.ReloadWorkspace(tab); }
     }
 
-    private sealed partial class ie
+    private sealed partial class RetailBarcodeRemoval
     {
         public RetailBarcode? barcode;
         public RetailAdminPanel admin = default!;

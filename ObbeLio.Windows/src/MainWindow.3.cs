@@ -117,8 +117,8 @@ public sealed partial class MainWindow : Window
         var status = UI.Muted("");
         // The whole period is collected page by page, checked and rendered by the exporter; its
         // busy flag ignores repeat clicks while it is fetching or saving.
-        var exporter = new gw { bwf = this, key = key, state = state, status = status, tab = tab };
-        var export = UI.Action("Export full CSV", exporter.bwg, primary: true);
+        var exporter = new ReportCsvExporter { window = this, key = key, state = state, status = status, tab = tab };
+        var export = UI.Action("Export full CSV", exporter.Export, primary: true);
         ContentArea.Children.Add(export);
         ContentArea.Children.Add(status);
         if (report.Rows.Count == 0)

@@ -92,7 +92,7 @@ public sealed partial class MainWindow {
             UI.Action("Add till", admin.OpenTerminalDialog, false)));
         var barcodes = new RecordTable(["Product", "Barcode", "Type", "Primary"], data.Barcodes.Data.Select(code => (code.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             (IReadOnlyList<string>)[code.Product, code.Barcode, code.Symbology, code.Primary ? "Yes" : ""], (object?)code)), multipleSelection: false, openLabel: "Remove barcode")
-            { OpenRecord = record => { if (record.Source is RetailBarcode code) new ie { barcode = code, admin = admin }.Remove(); } };
+            { OpenRecord = record => { if (record.Source is RetailBarcode code) new RetailBarcodeRemoval { barcode = code, admin = admin }.Remove(); } };
         var previous = UI.Action("Previous", admin.PreviousPage, false); previous.IsEnabled = state.Page > 1;
         var next = UI.Action("Next", admin.NextPage, false); next.IsEnabled = state.Page * data.Barcodes.PerPage < data.Barcodes.Total;
         ContentArea.Children.Add(UI.Panel(UI.Text("Product barcodes", 18, true), UI.Columns((admin.search, 3), (UI.Action("Search", admin.Search, false), 1)),
@@ -109,7 +109,7 @@ public sealed partial class MainWindow {
         } catch (Exception e) when (e is not OutOfMemoryException) { await ShowNoticeAsync("Retail settings", Friendly(e)); }
     }
 
-    private sealed partial class ie {
+    private sealed partial class RetailBarcodeRemoval {
         /// <summary>Unlinks this barcode from its product after the manager confirms.</summary>
         public async void Remove() {
             var window = admin.window;

@@ -49,7 +49,7 @@ public sealed partial class MainWindow {
         var editor = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Return · " + sale.Reference, Content = new ScrollViewer { Content = panel, MaxHeight = 540 }, PrimaryButtonText = "Review refund", CloseButtonText = "Cancel" };
         // The review checks the quantities, reason and reference, then asks the server for a
         // preview; it closes the editor only once the preview has arrived.
-        var review = new ht { cal = this, owner = owner, editor = editor, sale = sale, tab = tab, quantities = quantities.Select(x => (x.Item, x.Box)).ToList(),
+        var review = new RetailReturnReview { window = this, owner = owner, editor = editor, sale = sale, tab = tab, quantities = quantities.Select(x => (x.Item, x.Box)).ToList(),
             reason = reason, method = method, reference = reference, feedback = feedback };
         editor.PrimaryButtonClick += review.Review;
         editor.CloseButtonClick += (sender, e) => { returnDialog.Reviewing = review.reviewing; returnDialog.GuardClose(sender, e); };
