@@ -253,14 +253,14 @@ public sealed partial class MainWindow
             if (expiryDate.Date is { } expiry && expiry.Date < issue.Date) throw new ArgumentException("Expiry must be on or after the issue date.");
             if (photo.IsChecked == true && allowPhoto.IsChecked != true) throw new ArgumentException("Confirm permission to publish the photo or clear Photo.");
             if (confirm.IsChecked != true) throw new ArgumentException("Confirm this change to continue.");
-            var points = fields.Where(field => field.IsChecked == true).Select(field => (string)field.Tag!).ToArray();
-            var issue_request = new WorkIdIssue(issue.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), expiryDate.Date is { } picked ? picked.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : null, current?.Id, points, allowPhoto.IsChecked == true, current is not null, true);
+            var publicFields = fields.Where(field => field.IsChecked == true).Select(field => (string)field.Tag!).ToArray();
+            var request = new WorkIdIssue(issue.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), expiryDate.Date is { } picked ? picked.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : null, current?.Id, publicFields, allowPhoto.IsChecked == true, current is not null, true);
             // A retry after an unclear outcome must send identical details, because the same
             // operation id with different inputs would be ambiguous.
-            if (submitted is not null && !WorkIdInputsMatch(submitted, issue_request)) throw new ArgumentException("Retry with the submitted details, or close this form and refresh before editing.");
-            submitted = issue_request;
-            try { await client.IssueWorkIdAsync(data.Employee.Id, issue_request, operation, ct); }
-            catch (ApiException expired) when (expired.StatusCode == 422) { submitted = null; throw; }
+            if (submitted is not null && !WorkIdInputsMatch(submitted, request)) throw new ArgumentException("Retry with the submitted details, or close this form and refresh before editing.");
+            submitted = request;
+            try { await client.IssueWorkIdAsync(data.Employee.Id, request, operation, ct); }
+            catch (ApiException rejected) when (rejected.StatusCode == 422) { submitted = null; throw; }
         });
     }
     /// <summary>

@@ -185,11 +185,11 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSelectedCategoryId(CatalogueCategory c)
         {
-            long? num = c.Id;
+            long? id = c.Id;
             long? categoryId = state.CategoryId;
             // Nullable equality written out: equal only when both are null or both hold the same
             // value.
-            return num.GetValueOrDefault() == categoryId.GetValueOrDefault() && num.HasValue == categoryId.HasValue;
+            return id.GetValueOrDefault() == categoryId.GetValueOrDefault() && id.HasValue == categoryId.HasValue;
         }
 
         internal bool IsSelectedCategoryName(CatalogueCategory c)
@@ -199,9 +199,9 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSelectedCategory(CatalogueCategory c)
         {
-            long? num = c.Id;
+            long? id = c.Id;
             long? categoryId = state.CategoryId;
-            return num.GetValueOrDefault() == categoryId.GetValueOrDefault() && num.HasValue == categoryId.HasValue;
+            return id.GetValueOrDefault() == categoryId.GetValueOrDefault() && id.HasValue == categoryId.HasValue;
         }
 
         // Offline, the category filter runs over the rows already loaded — no new call.
@@ -285,8 +285,8 @@ public sealed partial class MainWindow : Window
         internal bool IsSelectedCustomer(RetailCustomer item)
         {
             long? id = item.Id;
-            long? num = customerId;
-            return id.GetValueOrDefault() == num.GetValueOrDefault() && id.HasValue == num.HasValue;
+            long? selected = customerId;
+            return id.GetValueOrDefault() == selected.GetValueOrDefault() && id.HasValue == selected.HasValue;
         }
 
         internal void OnCloseClick(ContentDialog _, ContentDialogButtonClickEventArgs e)

@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
         controls.Add(grain);
         void Apply()
         {
-            long? scope = long.TryParse((string?)branch.SelectedValue, out var s) ? s : null;
+            long? scope = long.TryParse((string?)branch.SelectedValue, out var branchId) ? branchId : null;
             // If no period is selected the filter falls back to "30d". Dates go out as yyyy-MM-dd,
             // and an empty picker sends null.
             commandFilters = new CommandFilter((string?)period.SelectedValue ?? "30d", from.Date?.ToString("yyyy-MM-dd"), to.Date?.ToString("yyyy-MM-dd"), scope, (string?)currencies.SelectedItem, (string?)grain.SelectedValue, null);
@@ -189,7 +189,7 @@ public sealed partial class MainWindow : Window
     {
         var choices = new ComboBox { Header = "Held sale", ItemsSource = held, SelectedIndex = 0 };
         var details = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        void ShowDetails() => RecordBasketDetails(choices, details);
+        void ShowDetails() => ShowHeldBasketDetails(choices, details);
         choices.SelectionChanged += (_, _) => ShowDetails();
         ShowDetails();
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Resume held sale", Content = UI.Stack(UI.Field("Held sale", choices), UI.Field("Details", details)), PrimaryButtonText = "Resume", CloseButtonText = "Cancel" };
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
     {
         string[] ItemRow(RetailSaleItem item) => [item.Name + "\n" + (item.Sku ?? "Product deleted"), item.Quantity.ToString("0.###"), item.QuantityRefunded.ToString("0.###"), Money.Format(item.UnitPrice, sale.Currency), Money.Format(item.Discount, sale.Currency), Money.Format(item.Tax, sale.Currency), Money.Format(item.Total, sale.Currency)];
         string[] PaymentRow(RetailSalePayment payment) => [RetailMethod(payment.Method), Money.Format(payment.Amount, sale.Currency), payment.Reference ?? "—", payment.Status];
-        string[] ReturnsRow(RetailReturnRow return_) => [return_.Reference, return_.CompletedAt, Money.Format(return_.Total, sale.Currency), RetailMethod(return_.Method), return_.Reason];
+        string[] ReturnsRow(RetailReturnRow saleReturn) => [saleReturn.Reference, saleReturn.CompletedAt, Money.Format(saleReturn.Total, sale.Currency), RetailMethod(saleReturn.Method), saleReturn.Reason];
         ContentArea.Children.Add(UI.Panel(UI.Text("Items", 19, true), UI.Table(["Item", "Quantity", "Refunded", "Unit price", "Discount", "Tax", "Total"], sale.Items.Select(ItemRow))));
         ContentArea.Children.Add(UI.Panel(UI.Text("Payments", 19, true), UI.Table(["Method", "Amount", "Reference", "Status"], sale.Payments.Select(PaymentRow))));
         if (sale.Returns.Count > 0) ContentArea.Children.Add(UI.Panel(UI.Text("Returns", 19, true), UI.Table(["Return", "Date", "Total", "Method", "Reason"], sale.Returns.Select(ReturnsRow))));

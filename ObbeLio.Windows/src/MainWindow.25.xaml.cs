@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
                 string? url = pair.Url;
                 // The copy action is offered only for an absolute https link on the expected
                 // pairing host.
-                if (url != null && Uri.TryCreate(url, UriKind.Absolute, out var decode) && decode.Scheme == "https" && decode.Host == "pairing.example") content.Children.Add(UI.Action("Copy phone link", () => { var package = new DataPackage(); package.SetText(url); Clipboard.SetContent(package); }));
+                if (url != null && Uri.TryCreate(url, UriKind.Absolute, out var link) && link.Scheme == "https" && link.Host == "pairing.example") content.Children.Add(UI.Action("Copy phone link", () => { var package = new DataPackage(); package.SetText(url); Clipboard.SetContent(package); }));
                 content.Children.Add(UI.Muted(pair.Reused ? "Phone connected. Use Pair another phone to display a new code." : "Scan this code with your phone camera."));
                 // Clearing the panel removed the feedback block, so it is added back after the new
                 // content.
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
             UpdateDraft();
         }
 
-        public void OpenTerminalDialog() => _ = window.AddRetailTerminal(owner, "terminal", tab);
+        public void OpenTerminalDialog() => _ = window.AddRetailTerminalOrBarcode(owner, "terminal", tab);
 
         public void Search()
         {
@@ -270,7 +270,7 @@ public sealed partial class MainWindow : Window
             if (e.Key == global::Windows.System.VirtualKey.Enter) { e.Handled = true; Search(); }
         }
 
-        public void OpenBarcodeDialog() => _ = window.AddRetailTerminal(owner, "barcode", tab);
+        public void OpenBarcodeDialog() => _ = window.AddRetailTerminalOrBarcode(owner, "barcode", tab);
         public void PreviousPage() { state.Page--; window.ReloadWorkspace(tab); }
         public void NextPage() { state.Page++; window.ReloadWorkspace(tab); }
     }

@@ -16,12 +16,12 @@ public sealed partial class MainWindow : Window
 {
     private async Task WorkspaceSearch(string query, CancellationToken ct)
     {
-        var r = await api.SearchWorkspaceAsync(query, ct);
+        var results = await api.SearchWorkspaceAsync(query, ct);
         // The search may be superseded while awaiting, so a cancelled query adds nothing to the
         // view.
         ct.ThrowIfCancellationRequested();
-        if (r.Data.Count == 0) { ContentArea.Children.Add(UI.Muted("No matching records in your workspace.")); return; }
-        foreach (var group in r.Data.GroupBy(row => row.Resource))
+        if (results.Data.Count == 0) { ContentArea.Children.Add(UI.Muted("No matching records in your workspace.")); return; }
+        foreach (var group in results.Data.GroupBy(row => row.Resource))
         {
             var children = new List<UIElement> { UI.Text(group.Key, 18, true) };
             foreach (var hit in group)
@@ -150,15 +150,15 @@ public sealed partial class MainWindow : Window
         {
             owner = CaptureConnection();
             using var client = owner.Open();
-            var continuing = await client.RetailAsync(connectionLifetime.Token);
+            var retail = await client.RetailAsync(connectionLifetime.Token);
             // After every await, stop if the active connection changed. This keeps results for one
             // session from being applied to another.
             if (!SameConnection(owner)) return;
             // With no open shift, checkout opens one and stops. The cashier must start checkout
             // again once the sell workspace reloads.
-            if (continuing.Shift == null)
+            if (retail.Shift == null)
             {
-                await OpenCheckoutShift(owner, continuing);
+                await OpenCheckoutShift(owner, retail);
                 if (SameConnection(owner) && selectedWorkspace is { Route: "sell" } tab) ReloadWorkspace(tab);
                 return;
             }
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
             var operation = basketOperation;
             var quote = await client.QuoteRetailAsync(lines, connectionLifetime.Token);
             if (!SameConnection(owner)) return;
-            await OpenRetailPaymentWorkspace(owner, operation, continuing, lines, quote);
+            await OpenRetailPaymentWorkspace(owner, operation, retail, lines, quote);
         }
         catch (Exception e) when (!(e is OutOfMemoryException)) { await ShowNoticeAsync("Checkout unavailable", Friendly(e)); }
         finally { checkoutBusy = false; if (owner == null || SameConnection(owner)) DrawBasket(); }

@@ -192,8 +192,8 @@ public sealed partial class MainWindow
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         TextBlock details = UI.Muted("");
-        choices.SelectionChanged += (_, _) => RecordBasketDetails(choices, details);
-        RecordBasketDetails(choices, details);
+        choices.SelectionChanged += (_, _) => ShowHeldBasketDetails(choices, details);
+        ShowHeldBasketDetails(choices, details);
         ContentDialog dialog = new()
         {
             XamlRoot = Root.XamlRoot,

@@ -98,10 +98,10 @@ public sealed partial class MainWindow : Window
         var choices = new List<CheckBox>();
         var all = new CheckBox { Content = "All ready employees", IsChecked = true };
         panel.Children.Add(all);
-        foreach (var s in data.Payslips)
+        foreach (var payslip in data.Payslips)
         {
-            var choice = new CheckBox { Content = $"{s.Name} · {Money.Format(s.Net)}", IsChecked = true };
-            choice.Checked += (_, _) => selected.Add(s.Id); choice.Unchecked += (_, _) => selected.Remove(s.Id);
+            var choice = new CheckBox { Content = $"{payslip.Name} · {Money.Format(payslip.Net)}", IsChecked = true };
+            choice.Checked += (_, _) => selected.Add(payslip.Id); choice.Unchecked += (_, _) => selected.Remove(payslip.Id);
             choices.Add(choice); panel.Children.Add(choice);
         }
         // Toggling "all" sets each box, and each box's own handler then updates the selection.

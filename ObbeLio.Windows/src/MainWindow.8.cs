@@ -176,7 +176,7 @@ public sealed partial class MainWindow
         finally { changingRetailBasket = false; DrawBasket(); }
     }
 
-    private static void RecordBasketDetails(ComboBox choices, TextBlock details)
+    private static void ShowHeldBasketDetails(ComboBox choices, TextBlock details)
     {
         if (choices.SelectedItem is HeldRetailBasket held)
             details.Text = $"{held.Lines.Count} lines · {held.HeldAt.ToLocalTime():dd MMM HH:mm} · {Money.Format(Money.Calculate(held.Lines, 0).Total)} before tax";
@@ -238,11 +238,11 @@ public sealed partial class MainWindow
         if (outbox is null) return;
         var status = await outbox.StatusAsync(default);
         var conflicts = await outbox.ConflictsAsync(default);
-        var f = UI.Stack(
+        var panel = UI.Stack(
             UI.Text($"{status.Pending} waiting · {status.Conflicts} need review", 14, false),
             UI.Muted("Uploads save basket drafts only. A synced draft is not a sale or payment.")
         );
-        if (draftSyncPaused) f.Children.Add(UI.Muted("ObbeLio couldn’t upload a draft. It’s still saved on this PC. Select Sync now to try again."));
+        if (draftSyncPaused) panel.Children.Add(UI.Muted("ObbeLio couldn’t upload a draft. It’s still saved on this PC. Select Sync now to try again."));
         // Several conflicts can share a draft; only the last one per draft is shown.
         foreach (var record in conflicts.GroupBy(x => x.DraftId).Select(g => g.Last())
         ) {
@@ -250,12 +250,12 @@ public sealed partial class MainWindow
             var conflict = record;
             var copy = UI.Action("Save local draft as a separate copy", () => new DraftConflictScope { conflict = conflict, window = this }.SaveAsCopy(), false);
             // Assumes the draft id text is at least eight characters long, as a Guid's is.
-            f.Children.Add(UI.Panel(UI.Text("Draft " + conflict.DraftId.ToString()[..8], 14, false),
+            panel.Children.Add(UI.Panel(UI.Text("Draft " + conflict.DraftId.ToString()[..8], 14, false),
                 UI.Muted("The server rejected this version. Its existing copy will not be overwritten. Review cached products if the copy is also rejected."), copy));
         }
-        f.Children.Add(UI.Action("Sync now", RetryPending, false));
+        panel.Children.Add(UI.Action("Sync now", RetryPending, false));
         var dialog = new ContentDialog { Title = "Draft synchronization", XamlRoot = Root.XamlRoot, CloseButtonText = "Close",
-            Content = new ScrollViewer { Content = f, MaxHeight = 450 } };
+            Content = new ScrollViewer { Content = panel, MaxHeight = 450 } };
         await UI.ShowThemedAsync(dialog);
     }
 }

@@ -13,7 +13,7 @@ public sealed partial class MainWindow {
     /// Shows a till form when kind is "terminal" and a barcode-link form for any other kind.
     /// Reloads the tab only while the captured connection is still the current one.
     /// </summary>
-    private async Task AddRetailTerminal(NativeConnection owner, string kind, WorkspacePage tab) {
+    private async Task AddRetailTerminalOrBarcode(NativeConnection owner, string kind, WorkspacePage tab) {
         var name = new TextBox { Header = "Till name", MaxLength = 100 };
         var code = new TextBox { Header = "Till code", MaxLength = 30 };
         var product = new RecordLookup("Product", false, [], [], (q, ct) => ProductOptionsAsync(owner, q, ct));

@@ -38,7 +38,7 @@ public sealed partial class MainWindow {
         // mobile money.
         if (source is "melopay" or "mobile_money_verified") source = "mobile_money";
         // An unmatched method gives -1, and Math.Max below falls back to the first entry, cash.
-        var selected = Array.FindIndex(methods, can => can.Key == source);
+        var selected = Array.FindIndex(methods, candidate => candidate.Key == source);
         var method = new ComboBox { Header = "Refund method", ItemsSource = methods, DisplayMemberPath = nameof(RetailPaymentMethod.Name), SelectedIndex = Math.Max(0, selected), HorizontalAlignment = HorizontalAlignment.Stretch };
         var reference = new TextBox { Header = "Confirmed refund reference", MaxLength = 120, Visibility = methods[Math.Max(0, selected)].Key == "cash" ? Visibility.Collapsed : Visibility.Visible };
         // Cash refunds need no confirmed reference, so the field is hidden for cash.
