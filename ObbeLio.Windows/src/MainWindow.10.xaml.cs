@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
         var tab = CurrentWorkspace;
         var sale = await api.RetailSaleAsync(id, ct);
         ct.ThrowIfCancellationRequested(); tab.Title = sale.Reference; tab.Item.Header = sale.Reference;
-        var feedback = UI.Muted(""); var pdfBusy = false;
+        var feedback = UI.Muted("");
         ContentArea.Children.Add(UI.Columns((UI.Muted(sale.Customer + " · " + sale.CompletedAt), 3.0),
             (UI.Action("Save PDF receipt", RetailReceiptDownload(sale.Id, tab, feedback), false), 1.0),
             (UI.Action("Help", () => ProductHelp("pos-checkout"), false), 1.0)));

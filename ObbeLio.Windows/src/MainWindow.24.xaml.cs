@@ -12,7 +12,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using ObbeLio.Core;
-using V = Microsoft.UI.Xaml.Visibility;
 using Window = Microsoft.UI.Xaml.Window;
 
 namespace ObbeLio.Windows;
@@ -309,7 +308,7 @@ public sealed partial class MainWindow : Window
         /// shows it.
         /// </summary>
         public void MethodChanged(object sender, SelectionChangedEventArgs e) =>
-            reference.Visibility = (method.SelectedItem as RetailPaymentMethod)?.Key == "cash" ? V.Collapsed : V.Visible;
+            reference.Visibility = (method.SelectedItem as RetailPaymentMethod)?.Key == "cash" ? Visibility.Collapsed : Visibility.Visible;
 
         public void GuardClose(ContentDialog sender, ContentDialogButtonClickEventArgs e)
         {

@@ -78,7 +78,7 @@ public sealed partial class MainWindow
                 // The session may have changed while the dialog was open; the request is refused
                 // and the dialog stays open with a message.
                 if (!SameConnection(owner)) { args.Cancel = true; feedback.Text = "Your session changed. Close this window and start again."; return; }
-                form.customerId = (customer.SelectedItem as RetailCustomer) is { Id: > 0 } chosen ? chosen.Id : null;
+                form.customerId = customer.SelectedItem is RetailCustomer { Id: > 0 } chosen ? chosen.Id : null;
                 await Commands.BeginRetailCollection(owner, operation, quote.Total,
                     new RetailCollectionRequest(quote.Quote, lines, form.customerId, note.Text.Trim(), phone.Text.Trim()), connectionLifetime.Token);
                 form.sent = true;

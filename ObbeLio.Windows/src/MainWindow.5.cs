@@ -311,9 +311,8 @@ public sealed partial class MainWindow
         basketSummary.Children.Clear();
         if (basket.Count == 0)
             basketPanel.Children.Add(UI.Muted("Scan or select an item to start a sale."));
-        foreach (var item in basket.ToArray())
+        foreach (var line in basket.ToArray())
         {
-            var line = item;
             var quantity = new NumberBox { Header = "Quantity", Minimum = .001, Maximum = 100000, Value = (double)line.Quantity,
                 Width = 120, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
             quantity.IsEnabled = !uncertainSale && !checkoutBusy && !retailCollectionPending;

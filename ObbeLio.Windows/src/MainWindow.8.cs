@@ -60,9 +60,8 @@ public sealed partial class MainWindow
         // operations are ignored.
         retailCollectionPending = collections.Any(x => x.Operation == basketOperation);
         ct.ThrowIfCancellationRequested();
-        var area = ContentArea;
-        area.Padding = new Thickness(14);
-        area.Children.Add(BuildCashierWorkspace(page, state, till));
+        ContentArea.Padding = new Thickness(14);
+        ContentArea.Children.Add(BuildCashierWorkspace(page, state, till));
         DrawBasket();
     }
 
@@ -244,10 +243,8 @@ public sealed partial class MainWindow
         );
         if (draftSyncPaused) panel.Children.Add(UI.Muted("ObbeLio couldn’t upload a draft. It’s still saved on this PC. Select Sync now to try again."));
         // Several conflicts can share a draft; only the last one per draft is shown.
-        foreach (var record in conflicts.GroupBy(x => x.DraftId).Select(g => g.Last())
+        foreach (var conflict in conflicts.GroupBy(x => x.DraftId).Select(g => g.Last())
         ) {
-            // Capture a local copy for the button callback.
-            var conflict = record;
             var copy = UI.Action("Save local draft as a separate copy", () => new DraftConflictScope { conflict = conflict, window = this }.SaveAsCopy(), false);
             // Assumes the draft id text is at least eight characters long, as a Guid's is.
             panel.Children.Add(UI.Panel(UI.Text("Draft " + conflict.DraftId.ToString()[..8], 14, false),
