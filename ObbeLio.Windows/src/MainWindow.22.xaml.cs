@@ -227,7 +227,7 @@ public sealed partial class MainWindow : Window
             state.Category = category.Name;
             // An Id of 0 is stored as null, so the "no category" entry compares equal to an unset
             // filter in the selection checks above.
-            state.CategoryId = ((category.Id != 0L) ? new long?(category.Id) : null);
+            state.CategoryId = category.Id != 0L ? category.Id : null;
             // A new filter always restarts at the first page.
             state.Page = 1;
             if (window.offlineMode)

@@ -177,9 +177,7 @@ public sealed partial class MainWindow
         // The dialog is shown before loading so the skeleton is visible while the first page
         // loads.
         var shown = UI.ShowThemedAsync(dialog);
-        await LoadPage(1);
+        await view.LoadPage(1);
         await shown;
-
-        Task LoadPage(int page) => view.LoadPage(page);
     }
 }
