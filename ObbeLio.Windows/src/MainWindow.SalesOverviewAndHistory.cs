@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
         var picture = new Image { Width = 220, Height = 220 };
         var collection = new RetailCollectionDialog { window = this, owner = owner, pending = pending, alive = true, status = status, feedback = feedback, items = items,
             linkButton = linkButton, picture = picture, timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) } };
-        // A link is opened only if it is absolute HTTPS on the single expected host. Collect
+        // A link is opened only if it is absolute HTTPS on the single expected host. CheckPayment
         // applies the same rule before showing the button.
         linkButton.Click += async (_, _) => { if (collection.displayedLink is { } link && Uri.TryCreate(link, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.Host == "checkout.example") await global::Windows.System.Launcher.LaunchUriAsync(uri); };
         copy.Click += collection.CopyLink;
