@@ -38,7 +38,7 @@ public sealed partial class MainWindow {
         // mobile money.
         if (source is "melopay" or "mobile_money_verified") source = "mobile_money";
         // An unmatched method gives -1, and Math.Max below falls back to the first entry, cash.
-        var selected = Array.FindIndex(methods, can => can.Key == source);
+        var selected = Array.FindIndex(methods, candidate => candidate.Key == source);
         var method = new ComboBox { Header = "Refund method", ItemsSource = methods, DisplayMemberPath = nameof(RetailPaymentMethod.Name), SelectedIndex = Math.Max(0, selected), HorizontalAlignment = HorizontalAlignment.Stretch };
         var reference = new TextBox { Header = "Confirmed refund reference", MaxLength = 120, Visibility = methods[Math.Max(0, selected)].Key == "cash" ? Visibility.Collapsed : Visibility.Visible };
         // Cash refunds need no confirmed reference, so the field is hidden for cash.
@@ -49,7 +49,7 @@ public sealed partial class MainWindow {
         var editor = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Return · " + sale.Reference, Content = new ScrollViewer { Content = panel, MaxHeight = 540 }, PrimaryButtonText = "Review refund", CloseButtonText = "Cancel" };
         // The review checks the quantities, reason and reference, then asks the server for a
         // preview; it closes the editor only once the preview has arrived.
-        var review = new ht { cal = this, owner = owner, editor = editor, sale = sale, tab = tab, quantities = quantities.Select(x => (x.Item, x.Box)).ToList(),
+        var review = new RetailReturnReview { window = this, owner = owner, editor = editor, sale = sale, tab = tab, quantities = quantities.Select(x => (x.Item, x.Box)).ToList(),
             reason = reason, method = method, reference = reference, feedback = feedback };
         editor.PrimaryButtonClick += review.Review;
         editor.CloseButtonClick += (sender, e) => { returnDialog.Reviewing = review.reviewing; returnDialog.GuardClose(sender, e); };
