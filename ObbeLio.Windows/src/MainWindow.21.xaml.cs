@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class fs
+    private sealed partial class QuotationItemsEditor
     {
         public TextBlock total;
 
@@ -280,96 +280,96 @@ public sealed partial class MainWindow : Window
 
         internal void AddLine(QuotationLine initial, bool changed)
         {
-            ft locals = new ft();
-            locals.bsl = this;
-            locals.initial = initial;
-            locals.name = new TextBox
+            QuotationLineCard line = new QuotationLineCard();
+            line.editor = this;
+            line.initial = initial;
+            line.name = new TextBox
             {
                 Header = "Item name *",
-                Text = locals.initial.Name,
+                Text = line.initial.Name,
                 MaxLength = 191
             };
             // Quantity and price are shown in the current culture, so parsing them back has to use
             // the same culture.
-            locals.quantity = new TextBox
+            line.quantity = new TextBox
             {
                 Header = "Quantity *",
-                Text = locals.initial.Quantity.ToString(CultureInfo.CurrentCulture),
+                Text = line.initial.Quantity.ToString(CultureInfo.CurrentCulture),
                 VerticalAlignment = VerticalAlignment.Top
             };
-            locals.price = new TextBox
+            line.price = new TextBox
             {
                 Header = "Unit price *",
-                Text = locals.initial.UnitPrice.ToString(CultureInfo.CurrentCulture),
+                Text = line.initial.UnitPrice.ToString(CultureInfo.CurrentCulture),
                 VerticalAlignment = VerticalAlignment.Top
             };
-            locals.productId = locals.initial.ProductId;
+            line.productId = line.initial.ProductId;
             // The unit already set on the line is offered as an option labelled "Current unit", so
             // it shows before any lookup runs.
-            locals.units = new RecordLookup("Unit", false, locals.initial.UnitId.HasValue ? new[] { new FieldOption(locals.initial.UnitId.Value.ToString(), "Current unit") } : Array.Empty<FieldOption>(), Array.Empty<FieldOption>(), LookupUnitsAsync);
+            line.units = new RecordLookup("Unit", false, line.initial.UnitId.HasValue ? new[] { new FieldOption(line.initial.UnitId.Value.ToString(), "Current unit") } : Array.Empty<FieldOption>(), Array.Empty<FieldOption>(), LookupUnitsAsync);
             // Each tax code is used as both the option value and its label.
-            locals.taxes = new RecordLookup("Taxes", true, (locals.initial.Taxes ?? Array.Empty<string>()).Select((string code) => new FieldOption(code, code)).ToArray(), Array.Empty<FieldOption>(), locals.bsm);
-            locals.descriptionText = PlainText(locals.initial.Description ?? "");
-            locals.description = new TextBox
+            line.taxes = new RecordLookup("Taxes", true, (line.initial.Taxes ?? Array.Empty<string>()).Select((string code) => new FieldOption(code, code)).ToArray(), Array.Empty<FieldOption>(), line.LookupTaxesAsync);
+            line.descriptionText = PlainText(line.initial.Description ?? "");
+            line.description = new TextBox
             {
                 Header = "Item description",
-                Text = locals.descriptionText,
+                Text = line.descriptionText,
                 AcceptsReturn = true,
                 TextWrapping = TextWrapping.Wrap,
                 MinHeight = 75.0,
                 MaxLength = 20000
             };
-            locals.hsn = new TextBox
+            line.hsn = new TextBox
             {
                 Header = "HSN / SAC code",
-                Text = locals.initial.HsnSacCode ?? "",
+                Text = line.initial.HsnSacCode ?? "",
                 MaxLength = 191
             };
-            locals.read = locals.bsn;
+            line.read = line.ReadLine;
             // The reader is registered before UpdateTotal runs at the end, so the new line is
             // counted in the subtotal.
-            rows.Add(locals.read);
-            locals.card = new ContentControl
+            rows.Add(line.read);
+            line.card = new ContentControl
             {
                 HorizontalContentAlignment = HorizontalAlignment.Stretch
             };
-            StackPanel stackPanel = new StackPanel
+            StackPanel actions = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 10.0
             };
-            stackPanel.Children.Add(UI.Action("Choose product", locals.bso));
-            stackPanel.Children.Add(UI.Action("Remove item", locals.bsp));
-            TextBox[] array = new TextBox[5]
+            actions.Children.Add(UI.Action("Choose product", line.ChooseProduct));
+            actions.Children.Add(UI.Action("Remove item", line.RemoveLine));
+            TextBox[] boxes = new TextBox[5]
             {
-                locals.name,
-                locals.quantity,
-                locals.price,
-                locals.description,
-                locals.hsn
+                line.name,
+                line.quantity,
+                line.price,
+                line.description,
+                line.hsn
             };
-            foreach (TextBox box in array)
+            foreach (TextBox box in boxes)
             {
                 // Text edits mark the tab dirty and recompute the subtotal. Unit and tax changes
                 // below only mark it dirty.
                 box.TextChanged += OnTextChanged;
             }
 
-            locals.units.Changed += delegate
+            line.units.Changed += delegate
             {
                 tab.Dirty = true;
             };
-            locals.taxes.Changed += delegate
+            line.taxes.Changed += delegate
             {
                 tab.Dirty = true;
             };
             Expander expander = new Expander();
             expander.Header = "Description and tax";
-            expander.Content = UI.Stack(locals.description, locals.hsn, locals.taxes);
+            expander.Content = UI.Stack(line.description, line.hsn, line.taxes);
             expander.HorizontalAlignment = HorizontalAlignment.Stretch;
             expander.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-            locals.card.Content = UI.Section(UI.Stack(locals.name, UI.AdaptiveColumns(150.0, locals.quantity, locals.price, locals.units), expander, stackPanel));
-            list.Children.Add(locals.card);
+            line.card.Content = UI.Section(UI.Stack(line.name, UI.AdaptiveColumns(150.0, line.quantity, line.price, line.units), expander, actions));
+            list.Children.Add(line.card);
             // When changed is false, the new line leaves the dirty flag untouched.
             if (changed)
             {
@@ -393,12 +393,12 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// One line card of the quotation items editor (built by fs.AddLine): its controls, how the
+    /// One line card of the quotation items editor (built by QuotationItemsEditor.AddLine): its controls, how the
     /// line is read back, and its Choose product and Remove item actions.
     /// </summary>
-    private sealed class ft
+    private sealed class QuotationLineCard
     {
-        public fs bsl;
+        public QuotationItemsEditor editor;
         public QuotationLine initial;
         public TextBox name, quantity, price, description, hsn;
         public long? productId;
@@ -407,9 +407,9 @@ public sealed partial class MainWindow : Window
         public Func<QuotationLine> read;
         public ContentControl card;
 
-        internal async Task<IReadOnlyList<FieldOption>> bsm(string q, CancellationToken ct)
+        internal async Task<IReadOnlyList<FieldOption>> LookupTaxesAsync(string q, CancellationToken ct)
         {
-            using ObbeLioApi client = bsl.owner.Open();
+            using ObbeLioApi client = editor.owner.Open();
             return (await client.LookupAsync("taxes", q, ct)).Options;
         }
 
@@ -418,7 +418,7 @@ public sealed partial class MainWindow : Window
         /// quantity that is not above zero or a negative price throws ArgumentException. An
         /// untouched description is sent as stored, so its formatting survives.
         /// </summary>
-        internal QuotationLine bsn()
+        internal QuotationLine ReadLine()
         {
             if (name.Text.Trim().Length == 0) throw new ArgumentException("Name every item.");
             if (!decimal.TryParse(quantity.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var count) || count <= 0) throw new ArgumentException("Enter a quantity above zero for every item.");
@@ -428,29 +428,29 @@ public sealed partial class MainWindow : Window
         }
 
         /// <summary>Links the line to a catalogue product and takes the product's name.</summary>
-        internal async void bso()
+        internal async void ChooseProduct()
         {
             var labels = new Dictionary<string, string>();
             var product = new RecordLookup("Product", false, [], [], async (q, ct) =>
             {
-                using ObbeLioApi client = bsl.owner.Open();
+                using ObbeLioApi client = editor.owner.Open();
                 var options = (await client.LookupAsync("products", q, ct)).Options;
                 foreach (var option in options) labels[option.Value] = option.Label;
                 return options;
             });
-            var dialog = new ContentDialog { XamlRoot = bsl.window.Root.XamlRoot, Title = "Choose product", Content = product, PrimaryButtonText = "Use product", CloseButtonText = "Cancel" };
+            var dialog = new ContentDialog { XamlRoot = editor.window.Root.XamlRoot, Title = "Choose product", Content = product, PrimaryButtonText = "Use product", CloseButtonText = "Cancel" };
             if (await UI.ShowThemedAsync(dialog) != ContentDialogResult.Primary || product.Value is not string value || !long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var id)) return;
             productId = id;
             if (labels.TryGetValue(value, out var label)) name.Text = label;
-            bsl.tab.Dirty = true;
+            editor.tab.Dirty = true;
         }
 
-        internal void bsp()
+        internal void RemoveLine()
         {
-            bsl.rows.Remove(read);
-            bsl.list.Children.Remove(card);
-            bsl.tab.Dirty = true;
-            bsl.UpdateTotal();
+            editor.rows.Remove(read);
+            editor.list.Children.Remove(card);
+            editor.tab.Dirty = true;
+            editor.UpdateTotal();
         }
     }
 }

@@ -469,7 +469,7 @@ public sealed partial class MainWindow : Window
     private FrameworkElement QuotationItems(WorkspacePage tab, NativeConnection owner, BusinessRecord? record, out Func<object?> value)
     {
         var state = (RecordViewState)tab.State;
-        var items = new fs { window = this, tab = tab, owner = owner, rows = [], list = UI.Stack(), total = UI.Muted("") };
+        var items = new QuotationItemsEditor { window = this, tab = tab, owner = owner, rows = [], list = UI.Stack(), total = UI.Muted("") };
         JsonElement lines = default;
         if (record is not null) record.Values.TryGetValue("line_items", out lines);
         else state.Defaults?.TryGetValue("line_items", out lines);
