@@ -197,14 +197,14 @@ public sealed partial class MainWindow : Window
                 {
                     // Only optional employee_field_ choices get a leading "None" entry with an
                     // empty value. All other option lists force a real choice.
-                    var box = field.Required || !field.Key.StartsWith("employee_field_", StringComparison.Ordinal)
+                    var choices = field.Required || !field.Key.StartsWith("employee_field_", StringComparison.Ordinal)
                         ? field.Options : new[] { new FieldOption("", "None") }.Concat(field.Options).ToArray();
                     var combo = new ComboBox { Header = field.Label + (field.Required ? " *" : ""),
-                        ItemsSource = box, DisplayMemberPath = "Label",
+                        ItemsSource = choices, DisplayMemberPath = "Label",
                         HorizontalAlignment = HorizontalAlignment.Stretch };
                     // When no option matches the current value, the box starts unselected and the
                     // getter returns null.
-                    combo.SelectedItem = box.FirstOrDefault(o => o.Value == current);
+                    combo.SelectedItem = choices.FirstOrDefault(o => o.Value == current);
                     getters[field.Key] = () => ((FieldOption?)combo.SelectedItem)?.Value;
                     combo.SelectionChanged += Dirty;
                     control = combo;
@@ -345,24 +345,24 @@ public sealed partial class MainWindow : Window
                 {
                     if (selectedFiles.TryGetValue(f.Key, out var file))
                     {
-                        var ct2 = file.ContentType;
-                        if (string.IsNullOrWhiteSpace(ct2) || ct2 == "*/*")
-                            ct2 = "application/octet-stream";
+                        var contentType = file.ContentType;
+                        if (string.IsNullOrWhiteSpace(contentType) || contentType == "*/*")
+                            contentType = "application/octet-stream";
                         try
                         {
                             // An employee photo is decoded, size-checked and re-encoded as JPEG
                             // before it is sent; any other file is sent as read, up to 20 MB.
                             var photo = f.Key == "photo_upload";
                             var name = file.Name; byte[] bytes;
-                            if (photo) { var prepared = await ReadAndPrepareProductPhotoAsync(file); name = prepared.Name; bytes = prepared.Bytes; ct2 = "image/jpeg"; }
+                            if (photo) { var prepared = await ReadAndPrepareProductPhotoAsync(file); name = prepared.Name; bytes = prepared.Bytes; contentType = "image/jpeg"; }
                             else bytes = await ImageBytesAsync(file, 20 * 1024 * 1024);
                             // Reuse the operation chosen at pick time so a timed-out upload is
                             // replayed rather than stored twice.
                             if (!uploadOperations.TryGetValue(f.Key, out var operationId)) uploadOperations[f.Key] = operationId = Guid.NewGuid();
                             using var client = connection.Open();
-                            var uploaded = await client.UploadRecordFileAsync(definition.Key, operationId, name, ct2, bytes, saveCts.Token, photo ? "image" : "attachment");
+                            var uploaded = await client.UploadRecordFileAsync(definition.Key, operationId, name, contentType, bytes, saveCts.Token, photo ? "image" : "attachment");
                             values[f.Key] = new Dictionary<string,object?>{["id"]=uploaded.Token,
-                                ["name"]=uploaded.Name,["mime"]=ct2,
+                                ["name"]=uploaded.Name,["mime"]=contentType,
                                 ["size"]=uploaded.Size};
                         }
                         // A file the Core refuses keeps its own reason; any other failure is reported
@@ -449,11 +449,11 @@ public sealed partial class MainWindow : Window
         saveBar.Children.Add(save);
         // Cancel leaves the editor: after confirming any unsaved edits, a new record's tab closes
         // and an existing record goes back to its view.
-        saveBar.Children.Add(UI.Action("Cancel", () => _ = Reload(), false));
+        saveBar.Children.Add(UI.Action("Cancel", () => _ = CancelEdit(), false));
         form.Children.Add(saveBar);
         ContentArea.Children.Add(formHost);
 
-        async Task Reload()
+        async Task CancelEdit()
         { await LeaveRecordEdit(record, tab, state); }
 
         // Any edit hides the last notice, so a stale message never sits beside changed data.
