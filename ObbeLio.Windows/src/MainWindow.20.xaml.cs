@@ -210,7 +210,7 @@ public sealed partial class MainWindow : Window
         public NativeConnection owner = null!;
         public WorkspacePage tab = null!;
         public RecordViewState state = null!;
-        public CatalogueProduct? p;
+        public CatalogueProduct? product;
         public ComboBox subcategory = null!;
         public CatalogueSetup setup = null!;
         public ComboBox category = null!;
@@ -290,14 +290,14 @@ public sealed partial class MainWindow : Window
                     UnitId = SelectedValue(unit), CategoryId = SelectedValue(category), SubCategoryId = SelectedValue(subcategory),
                     Taxes = taxBoxes.Where(x => x.Item2.IsChecked == true).Select(x => x.Item1.Value).ToArray(), HsnSacCode = code.Text.Trim(),
                     // An unchanged description is sent as stored, so its server-side formatting is kept.
-                    Description = description.Text == originalDescription ? p?.Description : description.Text,
+                    Description = description.Text == originalDescription ? product?.Description : description.Text,
                     PurchaseInformation = purchase.IsChecked == true, PurchasePrice = purchase.IsChecked == true ? ProductNumber(cost, "cost price") : null,
                     AllowPurchase = allow.IsChecked == true, TrackInventory = track.IsChecked == true,
                     OpeningStock = opening.IsEnabled ? ProductNumber(opening, "opening stock", true) : null,
                     Downloadable = downloadable.IsChecked == true, DownloadUpload = downloadToken, ImageUploads = imageTokens,
                     RemoveImageIds = removed.ToArray(), CoverImageId = coverId, CoverUpload = coverUpload, CustomFields = custom
                 };
-                var saved = await window.Commands.SaveProduct(owner, p?.Id, new CatalogueSave(values, p?.Revision), ct);
+                var saved = await window.Commands.SaveProduct(owner, product?.Id, new CatalogueSave(values, product?.Revision), ct);
                 if (!window.SameConnection(owner)) return;
                 tab.Dirty = false;
                 tab.State = state with { Id = saved.Id, Edit = false };
@@ -361,7 +361,7 @@ public sealed partial class MainWindow : Window
         /// This compares with the saved product's category, not the current selection. With no
         /// product, only options whose Parent is null match.
         /// </summary>
-        internal bool InProductCategory(CatalogueOption o) => o.Parent == p?.CategoryId;
+        internal bool InProductCategory(CatalogueOption o) => o.Parent == product?.CategoryId;
 
         internal void CategoryChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -373,7 +373,7 @@ public sealed partial class MainWindow : Window
 
         internal bool InSelectedCategory(CatalogueOption o) => o.Parent == SelectedValue(category);
 
-        internal (CatalogueOption, CheckBox) TaxBox(CatalogueOption t) => (t, Check(t.Label, p != null && p.Taxes.Contains(t.Value)));
+        internal (CatalogueOption, CheckBox) TaxBox(CatalogueOption t) => (t, Check(t.Label, product != null && product.Taxes.Contains(t.Value)));
 
         internal void EnableCost(object sender, RoutedEventArgs e) => cost.IsEnabled = true;
 
@@ -381,10 +381,10 @@ public sealed partial class MainWindow : Window
 
         internal void UpdateStock()
         {
-            // A new product (p null) is editable by default. Only goods can be tracked.
-            track.IsEnabled = (p?.InventoryEditable ?? true) && SelectedValue(type) == "goods";
+            // A new product (product null) is editable by default. Only goods can be tracked.
+            track.IsEnabled = (product?.InventoryEditable ?? true) && SelectedValue(type) == "goods";
             // Opening stock needs tracking switched on, so unticking tracking disables it as well.
-            opening.IsEnabled = track.IsChecked == true && (p?.OpeningStockEditable ?? true);
+            opening.IsEnabled = track.IsChecked == true && (product?.OpeningStockEditable ?? true);
         }
 
         internal void TrackChecked(object sender, RoutedEventArgs e) => UpdateStock();

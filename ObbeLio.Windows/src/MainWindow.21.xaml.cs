@@ -25,9 +25,9 @@ public sealed partial class MainWindow : Window
             // The view is rebuilt from scratch every time, so the handlers call ShowPhotos again
             // to refresh the cover labels.
             photoHost.Children.Clear();
-            foreach (CatalogueImage image in (IEnumerable<CatalogueImage>?)p?.Images ?? Array.Empty<CatalogueImage>())
+            foreach (CatalogueImage image in product?.Images ?? Array.Empty<CatalogueImage>())
             {
-                // Removed images stay in p.Images. They are only hidden here until the changes are
+                // Removed images stay in product.Images. They are only hidden here until the changes are
                 // applied.
                 if (removed.Contains(image.Id))
                 {
@@ -145,9 +145,9 @@ public sealed partial class MainWindow : Window
 
             // Dirty is cleared before the workspace is closed or reloaded.
             tab.Dirty = false;
-            // When p is null the workspace is closed. Otherwise edit mode is switched off and the
+            // When product is null the workspace is closed. Otherwise edit mode is switched off and the
             // workspace is reloaded.
-            if (p == null)
+            if (product == null)
             {
                 await window.CloseTab(tab);
             }

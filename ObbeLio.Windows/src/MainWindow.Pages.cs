@@ -21,22 +21,22 @@ public sealed partial class MainWindow : Window
     {
         // Captured before the await so the pending-save check below uses the connection that was
         // current when the page started loading.
-        var connect = CaptureConnection();
+        var connection = CaptureConnection();
         var loaded = await api.EditProductAsync(state.Id, ct);
         // Stops here if the tab was closed or switched during the load, before any UI is touched.
         ct.ThrowIfCancellationRequested();
-        var p = loaded.Product;
+        var product = loaded.Product;
         var setup = loaded.Setup;
-        tab.Title = p is null ? "New product" : p.Name;
+        tab.Title = product is null ? "New product" : product.Name;
         tab.Item.Header = tab.Title;
         // The first child is taken to be the page heading, so it is retitled to match the tab.
         if (ContentArea.Children.FirstOrDefault() is TextBlock first)
             first.Text = tab.Title;
         // While an earlier product save is unconfirmed, neither summary nor form is shown, which
         // prevents a second submit of the same product before the first one is resolved.
-        if (await Commands.PendingProduct(connect) is not null)
+        if (await Commands.PendingProduct(connection) is not null)
         {
-            var pending = new ProductEditor { window = this, owner = connect, tab = tab, state = state, p = p, setup = setup, feedback = UI.Alert("", "") };
+            var pending = new ProductEditor { window = this, owner = connection, tab = tab, state = state, product = product, setup = setup, feedback = UI.Alert("", "") };
             pending.feedback.IsOpen = false;
             ContentArea.Children.Add(UI.Panel(UI.Text("Check your previous product save", 18, true),
                 UI.Action("Check saved product", pending.Save, false),
@@ -46,41 +46,41 @@ public sealed partial class MainWindow : Window
 
         // Read-only view; Edit sets Edit on the tab's state and reloads it, which rebuilds the page
         // as the form.
-        if (p is not null && !state.Edit)
+        if (product is not null && !state.Edit)
         {
             var images = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-            foreach (var image in p.Images)
+            foreach (var image in product.Images)
                 images.Children.Add(new Image
                 {
                     Source = new BitmapImage(new Uri(image.Url)), Width = 140, Height = 130, Stretch = Stretch.UniformToFill
                 });
             var info = new List<UIElement>
             {
-                UI.Text(p.Type == "service" ? "Service" : "Goods", 16, true),
-                UI.Text(Money.Format(p.Price, setup.Currency), 26, true)
+                UI.Text(product.Type == "service" ? "Service" : "Goods", 16, true),
+                UI.Text(Money.Format(product.Price, setup.Currency), 26, true)
             };
             // The photo strip is added only when at least one image exists, so a product without
             // photos shows no empty row.
             if (images.Children.Count > 0)
                 info.Add(images);
-            info.Add(UI.Columns((UI.Muted("SKU"), 1), (UI.Text(p.Sku ?? "—"), 2)));
-            info.Add(UI.Columns((UI.Muted("Category"), 1), (UI.Text(PickedText(setup.Categories, p.CategoryId)), 2)));
-            info.Add(UI.Columns((UI.Muted("Unit"), 1), (UI.Text(PickedText(setup.Units, p.UnitId)), 2)));
-            if (p.PurchaseInformation)
-                info.Add(UI.Columns((UI.Muted("Cost price"), 1), (UI.Text(Money.Format(p.PurchasePrice ?? 0, setup.Currency)), 2)));
-            info.Add(UI.Columns((UI.Muted("Stock tracking"), 1), (UI.Text(p.TrackInventory ? "On" : "Off"), 2)));
-            if (!string.IsNullOrWhiteSpace(p.Description))
-                info.Add(UI.Text(PlainText(p.Description)));
+            info.Add(UI.Columns((UI.Muted("SKU"), 1), (UI.Text(product.Sku ?? "—"), 2)));
+            info.Add(UI.Columns((UI.Muted("Category"), 1), (UI.Text(PickedText(setup.Categories, product.CategoryId)), 2)));
+            info.Add(UI.Columns((UI.Muted("Unit"), 1), (UI.Text(PickedText(setup.Units, product.UnitId)), 2)));
+            if (product.PurchaseInformation)
+                info.Add(UI.Columns((UI.Muted("Cost price"), 1), (UI.Text(Money.Format(product.PurchasePrice ?? 0, setup.Currency)), 2)));
+            info.Add(UI.Columns((UI.Muted("Stock tracking"), 1), (UI.Text(product.TrackInventory ? "On" : "Off"), 2)));
+            if (!string.IsNullOrWhiteSpace(product.Description))
+                info.Add(UI.Text(PlainText(product.Description)));
             ContentArea.Children.Add(UI.Panel(info.ToArray()));
-            if (p.CanEdit)
-                ContentArea.Children.Add(UI.Action("Edit product", new ProductEditor { window = this, owner = connect, tab = tab, state = state, p = p, setup = setup }.Edit));
-            await ConnectedRecordWork(tab, "products", p.Id, ct);
+            if (product.CanEdit)
+                ContentArea.Children.Add(UI.Action("Edit product", new ProductEditor { window = this, owner = connection, tab = tab, state = state, product = product, setup = setup }.Edit));
+            await ConnectedRecordWork(tab, "products", product.Id, ct);
             return;
         }
 
         // An existing product that cannot be edited, or a new one when creation is not allowed,
         // stops before any form is built.
-        if (p is { CanEdit: false } || (p is null && !setup.CanCreate))
+        if (product is { CanEdit: false } || (product is null && !setup.CanCreate))
         {
             Denied();
             return;
@@ -89,40 +89,40 @@ public sealed partial class MainWindow : Window
         var stack = new StackPanel { Spacing = 20 };
         // The editor holds the form's controls; its Field, Choice and Check mark the tab dirty on
         // every change.
-        var editor = new ProductEditor { window = this, owner = connect, tab = tab, state = state, p = p, setup = setup };
+        var editor = new ProductEditor { window = this, owner = connection, tab = tab, state = state, product = product, setup = setup };
         // Keep normal WinUI text width predictable on the minimum desktop viewport.
         editor.host = new ContentControl { Content = stack, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        var name = editor.name = editor.Field("Product name *", p?.Name ?? "");
-        var sku = editor.sku = editor.Field("SKU / barcode", p?.Sku ?? "");
+        var name = editor.name = editor.Field("Product name *", product?.Name ?? "");
+        var sku = editor.sku = editor.Field("SKU / barcode", product?.Sku ?? "");
         var type = editor.type = editor.Choice("Product type *", new[]
         {
             new CatalogueOption("goods", "Goods"), new CatalogueOption("service", "Service")
-        }, p?.Type ?? "goods", false);
-        var category = editor.category = editor.Choice("Category", setup.Categories, p?.CategoryId ?? "", true);
+        }, product?.Type ?? "goods", false);
+        var category = editor.category = editor.Choice("Category", setup.Categories, product?.CategoryId ?? "", true);
         // Initially only subcategories under the product's current category are offered; a new
         // product has a null category, so only parent-less entries match.
         var subcategory = editor.subcategory = editor.Choice("Subcategory", setup.Subcategories.Where(editor.InProductCategory).ToArray(),
-            p?.SubCategoryId ?? "", true);
+            product?.SubCategoryId ?? "", true);
         category.SelectionChanged += editor.CategoryChanged;
-        var unit = editor.unit = editor.Choice("Unit", setup.Units, p?.UnitId ?? setup.Units.FirstOrDefault(x => x.Default)?.Value ?? "", true);
+        var unit = editor.unit = editor.Choice("Unit", setup.Units, product?.UnitId ?? setup.Units.FirstOrDefault(x => x.Default)?.Value ?? "", true);
         stack.Children.Add(UI.Panel(UI.Text("Product details", 18, true), UI.AdaptiveColumns(260, type, name,
             sku, unit, category, subcategory)));
-        var price = editor.price = editor.Field($"Selling price ({setup.Currency}) *", p?.Price.ToString(CultureInfo.CurrentCulture) ?? "0");
-        var code = editor.code = editor.Field("HSN / SAC code", p?.HsnSacCode ?? "");
-        var allow = editor.allow = editor.Check("Customers can purchase this item", p?.AllowPurchase ?? false);
+        var price = editor.price = editor.Field($"Selling price ({setup.Currency}) *", product?.Price.ToString(CultureInfo.CurrentCulture) ?? "0");
+        var code = editor.code = editor.Field("HSN / SAC code", product?.HsnSacCode ?? "");
+        var allow = editor.allow = editor.Check("Customers can purchase this item", product?.AllowPurchase ?? false);
         // A tax box starts checked only when the product already carries that tax id; new products
         // start with none.
         editor.taxBoxes = setup.Taxes.Select(editor.TaxBox).ToArray();
         var taxes = UI.Stack(editor.taxBoxes.Select(x => (UIElement)x.Item2).ToArray());
         stack.Children.Add(UI.Panel(UI.Text("Sales", 18, true), UI.AdaptiveColumns(260, price, code),
             UI.Text("Taxes", 14, true), taxes, allow));
-        var purchase = editor.purchase = editor.Check("Record purchase information", p?.PurchaseInformation ?? false);
-        var cost = editor.cost = editor.Field($"Cost price ({setup.Currency}) *", p?.PurchasePrice?.ToString(CultureInfo.CurrentCulture) ?? "0");
+        var purchase = editor.purchase = editor.Check("Record purchase information", product?.PurchaseInformation ?? false);
+        var cost = editor.cost = editor.Field($"Cost price ({setup.Currency}) *", product?.PurchasePrice?.ToString(CultureInfo.CurrentCulture) ?? "0");
         cost.IsEnabled = purchase.IsChecked == true;
         purchase.Checked += editor.EnableCost;
         purchase.Unchecked += editor.DisableCost;
-        var track = editor.track = editor.Check("Track stock for this item", p?.TrackInventory ?? false);
-        var opening = editor.opening = editor.Field("Opening stock", p?.OpeningStock?.ToString(CultureInfo.CurrentCulture) ?? "0");
+        var track = editor.track = editor.Check("Track stock for this item", product?.TrackInventory ?? false);
+        var opening = editor.opening = editor.Field("Opening stock", product?.OpeningStock?.ToString(CultureInfo.CurrentCulture) ?? "0");
         // Opening stock is editable only while tracking is on and the server allows it.
         track.Checked += editor.TrackChecked;
         track.Unchecked += editor.TrackUnchecked;
@@ -130,7 +130,7 @@ public sealed partial class MainWindow : Window
         editor.UpdateStock();
         // Once the server says inventory is not editable, the goods/service type is locked, since
         // switching it would clear stock fields.
-        if (p?.InventoryEditable == false)
+        if (product?.InventoryEditable == false)
             type.IsEnabled = false;
         // The purchase and stock controls still exist when purchasing is off; they just are not
         // placed on the page, and their values are still sent.
@@ -138,11 +138,11 @@ public sealed partial class MainWindow : Window
         {
             stack.Children.Add(UI.Panel(UI.Text("Purchasing", 18, true), purchase, cost));
             var inventory = new List<UIElement> { UI.Text("Inventory", 18, true), track, opening };
-            if (p?.OpeningStockEditable == false)
+            if (product?.OpeningStockEditable == false)
                 inventory.Add(UI.Muted("Change existing stock using a stock adjustment."));
             stack.Children.Add(UI.Panel(inventory.ToArray()));
         }
-        var description = editor.description = editor.Field("Description", PlainText(p?.Description ?? ""), true);
+        var description = editor.description = editor.Field("Description", PlainText(product?.Description ?? ""), true);
         // Kept so the plain-text description can be compared with its starting value.
         editor.originalDescription = description.Text;
         stack.Children.Add(UI.Panel(description));
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
         editor.removed = new HashSet<long>();
         // The existing cover id; a chosen upload cover sets this to null and records the photo in
         // coverPhoto instead, so only one cover source is active.
-        editor.coverId = p?.Images.FirstOrDefault(x => x.Cover)?.Id;
+        editor.coverId = product?.Images.FirstOrDefault(x => x.Cover)?.Id;
         editor.photoHost = new StackPanel { Spacing = 12 };
         editor.ShowPhotos();
         var photoButton = UI.Action("Add product photo",async()=>
@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
             if(await PickProductFile(true) is not {} file)return;
             // Existing photos not marked for removal plus pending uploads are capped at 3. For
             // example, 2 kept and 1 upload blocks a fourth.
-            if((p?.Images.Count(x=>!editor.removed.Contains(x.Id))??0)+editor.uploads.Count>=3)
+            if((product?.Images.Count(x=>!editor.removed.Contains(x.Id))??0)+editor.uploads.Count>=3)
             {
                  await ShowNoticeAsync("Product limit","A product can have up to 3 images.");return;
             }
@@ -167,14 +167,14 @@ public sealed partial class MainWindow : Window
                 var photo = new ProductPhoto(file.Name, await ImageBytesAsync(file, 5 * 1024 * 1024));
                 editor.uploads.Add(photo);
                 // The first upload for a product without images becomes the cover automatically.
-                if (p is null or {Images.Count:0} && editor.coverPhoto is null && editor.coverId is null) editor.coverPhoto = photo;
+                if (product is null or {Images.Count:0} && editor.coverPhoto is null && editor.coverId is null) editor.coverPhoto = photo;
                 editor.MarkDirty(); editor.ShowPhotos();
             }
             catch (Exception error) when (error is not OutOfMemoryException) { await ShowNoticeAsync("Product photo", Friendly(error)); }
         },false);
         stack.Children.Add(UI.Panel(UI.Text("Product photos",18,true),editor.photoHost,photoButton));
-        editor.downloadable = editor.Check("Downloadable product", p?.Downloadable ?? false);
-        editor.downloadLabel = UI.Muted(p?.HasDownload == true ? "Existing download will be kept." : "No download selected.");
+        editor.downloadable = editor.Check("Downloadable product", product?.Downloadable ?? false);
+        editor.downloadLabel = UI.Muted(product?.HasDownload == true ? "Existing download will be kept." : "No download selected.");
         stack.Children.Add(UI.Panel(UI.Text("Digital delivery", 18, true), editor.downloadable, editor.downloadLabel,
             UI.Action("Choose download file", editor.ChooseDownload, false)));
         editor.customGetters = new Dictionary<string, Func<JsonElement>>();
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
         var custom = new List<UIElement> { UI.Text("Company fields", 18, true) };
         foreach (var field in setup.CustomFields)
         {
-            var context = new CustomFieldContext { field = field, existing = p?.CustomFields.TryGetValue(field.Key, out var value) == true ? value : null, editor = editor };
+            var context = new CustomFieldContext { field = field, existing = product?.CustomFields.TryGetValue(field.Key, out var value) == true ? value : null, editor = editor };
             // Existing custom values are matched by their string form, and an absent value becomes
             // an empty string.
             var existingText = context.existing?.ValueKind == JsonValueKind.String ? context.existing.Value.GetString() ?? "" : context.existing?.ToString() ?? "";
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
         editor.feedback = UI.Alert("", "");
         editor.feedback.IsOpen = false;
         stack.Children.Add(editor.feedback);
-        editor.save = UI.Action(p is null ? "Create product" : "Save changes", editor.Save);
+        editor.save = UI.Action(product is null ? "Create product" : "Save changes", editor.Save);
         stack.Children.Add(UI.Columns((editor.save, 1), (UI.Action("Cancel", editor.CancelEditing, false), 1)));
         ContentArea.Children.Add(editor.host);
     }
