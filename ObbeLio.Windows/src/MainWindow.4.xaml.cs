@@ -120,7 +120,7 @@ public sealed partial class MainWindow
             "stock" => "products",
             _ => ""
         });
-        if (primaryResource?.Permissions is { Create: true } p) header.Children.Add(UI.Action("New " + primaryResource.Singular.ToLowerInvariant(), () => NewRecord(primaryResource, null), primary: true));
+        if (primaryResource?.Permissions is { Create: true }) header.Children.Add(UI.Action("New " + primaryResource.Singular.ToLowerInvariant(), () => NewRecord(primaryResource, null), primary: true));
         ContentArea.Children.Add(header);
         if (overview.Metrics.Count > 0)
         {

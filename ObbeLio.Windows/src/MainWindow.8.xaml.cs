@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
                 days[day.Key] = ranges.Select(range => new[] { range.start, range.end }).ToArray();
             }
 
-            return days.Count == 0 ? throw new ArgumentException("Add at least one work interval.") : (object)days;
+            return days.Count == 0 ? throw new ArgumentException("Add at least one work interval.") : days;
         });
     }
 
@@ -309,7 +309,7 @@ public sealed partial class MainWindow : Window
             tab.ReloadRequested = true;
             return;
         }
-        if ((object)WorkspaceTabs.SelectedItem == tab.Item)
+        if (WorkspaceTabs.SelectedItem == tab.Item)
         {
             selectedWorkspace = tab;
             LoadArea(tab);
