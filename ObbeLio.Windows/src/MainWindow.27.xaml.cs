@@ -10,7 +10,7 @@ public sealed partial class MainWindow
 {
     sealed partial class ReconciliationControls
     {
-        public MainWindow cfp = null!;
+        public MainWindow window = null!;
         public ComplianceCalendar calendar = null!;
         public ComplianceDeadline item = null!;
         public CancellationTokenSource cancel = null!;
@@ -61,12 +61,12 @@ public sealed partial class MainWindow
                 next.IsEnabled = false;
                 try
                 {
-                    var history = await cfp.api.ComplianceReconciliationHistoryAsync(
+                    var history = await window.api.ComplianceReconciliationHistoryAsync(
                         calendar.Period, item.Id, cancel.Token, page);
                     // Drop the result if the window was cancelled, the session owner changed, or a
                     // newer Load bumped the generation. Otherwise an old page could overwrite the
                     // current review's history.
-                    if (!cancel.IsCancellationRequested && owner == cfp.SessionOwner && own == generation)
+                    if (!cancel.IsCancellationRequested && owner == window.SessionOwner && own == generation)
                         Show(history, saved, own);
                 }
                 catch (OperationCanceledException)
@@ -74,7 +74,7 @@ public sealed partial class MainWindow
                 }
                 catch (Exception failure) when (failure is not OutOfMemoryException)
                 {
-                    if (!cancel.IsCancellationRequested && owner == cfp.SessionOwner && own == generation)
+                    if (!cancel.IsCancellationRequested && owner == window.SessionOwner && own == generation)
                     {
                         // On failure the current rows stay and the message is appended below them.
                         // The buttons are then restored from the page still on screen.
@@ -128,15 +128,15 @@ public sealed partial class MainWindow
                     throw new ArgumentException("Choose the statutory amounts on this authority statement.");
                 // A basis index of 0 selects the payroll month. Every other index selects the
                 // month the pay was made.
-                Task<ComplianceReconciliationReview> reconciliation = cfp.api.ComplianceReconciliationAsync(
+                Task<ComplianceReconciliationReview> reconciliation = window.api.ComplianceReconciliationAsync(
                     calendar.Period, item.Id, basis.SelectedIndex == 0 ? "payroll_month" : "paid_month",
                     components, cancel.Token);
-                Task<ComplianceReconciliationHistory> history = cfp.api.ComplianceReconciliationHistoryAsync(
+                Task<ComplianceReconciliationHistory> history = window.api.ComplianceReconciliationHistoryAsync(
                     calendar.Period, item.Id, cancel.Token);
                 // Both requests run at once. WhenAll lets a failure in either one reach the catch
                 // below before anything is drawn, so the later awaits return at once.
                 await Task.WhenAll(reconciliation, history);
-                if (cancel.IsCancellationRequested || owner != cfp.SessionOwner || own != generation) return;
+                if (cancel.IsCancellationRequested || owner != window.SessionOwner || own != generation) return;
                 var current = await reconciliation;
                 review = current;
                 results.Children.Clear();
@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             }
             catch (Exception failure) when (failure is not OutOfMemoryException)
             {
-                if (!cancel.IsCancellationRequested && owner == cfp.SessionOwner && own == generation)
+                if (!cancel.IsCancellationRequested && owner == window.SessionOwner && own == generation)
                 {
                     results.Children.Clear();
                     results.Children.Add(UI.Text(Friendly(failure), 14));
@@ -197,7 +197,7 @@ public sealed partial class MainWindow
         string title = cash.OutstandingMinor <0 ? "Employee overpayment"
             : cash.OutstandingMinor >0 ? "Additional pay due" : "Settled";
         body.Children.Add(UI.Text("Current settlement", 18, true));
-        body.Children.Add(UI.Columns((UI.Metric(title, Money.Format((decimal)Math.Abs(cash.OutstandingMinor)
+        body.Children.Add(UI.Columns((UI.Metric(title, Money.Format(Math.Abs(cash.OutstandingMinor)
                 / 100m), ""), 1), (UI.Metric("Net cash settled", cash.Settled, ""), 1)));
         // The settlement can point to a later correction than the one open. In that case a link to
         // the later correction is offered.
@@ -218,9 +218,9 @@ public sealed partial class MainWindow
             if (row.CashPayslipId is { } open)
                 card.Children.Add(UI.Action("Open payment", new CorrectionPayslipAction { payslip = open, entry = entry }.OpenPayslip, false));
             if (row.CanCancel)
-                card.Children.Add(UI.Action("Cancel unpaid instruction", entry.CancelEntry, false));
+                card.Children.Add(UI.Action("Cancel unpaid instruction", entry.CancelPayment, false));
             if (row.CanReverse)
-                card.Children.Add(UI.Action("Correct receipt", entry.CancelEntryFully, false));
+                card.Children.Add(UI.Action("Correct receipt", entry.CorrectRecovery, false));
             rows.Children.Add(card);
         }
         // The pager and history only appear when entries exist. The expander opens by itself past

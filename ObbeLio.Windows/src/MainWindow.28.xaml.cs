@@ -10,18 +10,18 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class CorrectionSettlementScope
     {
-        public MainWindow cha = null!;
+        public MainWindow window = null!;
         public CorrectionDetail data = null!;
         public Action<Func<Task>> follow = null!;
         public CancellationToken ct;
         public string owner = "";
         public StackPanel body = null!;
-        public Action<CorrectionSettlement> chc = null!;
+        public Action<CorrectionSettlement> show = null!;
         public int generation;
 
         internal Task OpenDalnomexPay()
         {
-            cha.Navigate("dalnomex-pay");
+            window.Navigate("dalnomex-pay");
             return Task.CompletedTask;
         }
 
@@ -36,12 +36,12 @@ public sealed partial class MainWindow : Window
             body.Children.Add(new WorkspaceSkeleton());
             try
             {
-                CorrectionSettlement settlement = await cha.api.PayrollCorrectionSettlementAsync(data.Id, page, ct);
+                CorrectionSettlement settlement = await window.api.PayrollCorrectionSettlementAsync(data.Id, page, ct);
                 // The result is dropped if the token was cancelled, the session owner changed
                 // while awaiting, or a newer load began.
-                if (!ct.IsCancellationRequested && owner == cha.SessionOwner && loading == generation)
+                if (!ct.IsCancellationRequested && owner == window.SessionOwner && loading == generation)
                 {
-                    chc(settlement);
+                    show(settlement);
                 }
             }
             catch (OperationCanceledException)
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
             {
                 // Errors use the same three checks, so a stale failure never replaces a newer page
                 // or a different owner's view.
-                if (!ct.IsCancellationRequested && owner == cha.SessionOwner && loading == generation)
+                if (!ct.IsCancellationRequested && owner == window.SessionOwner && loading == generation)
                 {
                     body.Children.Clear();
                     body.Children.Add(UI.Text(Friendly(ex), 14, false));
@@ -69,11 +69,11 @@ public sealed partial class MainWindow : Window
         public CorrectionSettlement cash = null!;
         public CorrectionSettlementScope scope = null!;
 
-        internal void OpenLatest() => scope.follow(() => scope.cha.PayrollCorrectionDetail(latest));
+        internal void OpenLatest() => scope.follow(() => scope.window.PayrollCorrectionDetail(latest));
 
-        internal void OpenPayment() => scope.follow(() => scope.cha.CorrectionPaymentForm(current));
+        internal void OpenPayment() => scope.follow(() => scope.window.CorrectionPaymentForm(current));
 
-        internal void OpenRecovery() => scope.follow(() => scope.cha.CorrectionRecoveryForm(current));
+        internal void OpenRecovery() => scope.follow(() => scope.window.CorrectionRecoveryForm(current));
 
         /// <summary>
         /// The page number is passed on unchecked, so bounds on the first page come from the caller
@@ -89,9 +89,9 @@ public sealed partial class MainWindow : Window
         public CorrectionCashEntry row = null!;
         public CorrectionSettlementActions settlement = null!;
 
-        internal void CancelEntry() => settlement.scope.follow(() => settlement.scope.cha.CorrectionCancelForm(settlement.current, row, false));
+        internal void CancelPayment() => settlement.scope.follow(() => settlement.scope.window.CorrectionCancelForm(settlement.current, row, false));
 
-        internal void CancelEntryFully() => settlement.scope.follow(() => settlement.scope.cha.CorrectionCancelForm(settlement.current, row, true));
+        internal void CorrectRecovery() => settlement.scope.follow(() => settlement.scope.window.CorrectionCancelForm(settlement.current, row, true));
     }
 
     private sealed class CorrectionPayslipAction
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
         public long payslip;
         public CorrectionCashEntryActions entry = null!;
 
-        internal void OpenPayslip() => entry.settlement.scope.follow(() => entry.settlement.scope.cha.ViewPayslip(payslip));
+        internal void OpenPayslip() => entry.settlement.scope.follow(() => entry.settlement.scope.window.ViewPayslip(payslip));
     }
 
     private sealed class DraftConflictScope
@@ -355,7 +355,7 @@ public sealed partial class MainWindow : Window
 
         internal void RecoverEmployment() => window.RecoverEmployment(pending, false);
 
-        internal void RecoverEmploymentForced() => window.RecoverEmployment(pending, true);
+        internal void StopEmployment() => window.RecoverEmployment(pending, true);
     }
 
     private sealed partial class EmploymentDecisionScope

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
         {
             // The form's state and its compare, history and save steps live in
             // ReconciliationControls.
-            var form = new ReconciliationControls { cfp = this, calendar = calendar, item = item, cancel = cancel, owner = SessionOwner };
+            var form = new ReconciliationControls { window = this, calendar = calendar, item = item, cancel = cancel, owner = SessionOwner };
             var basis = new ComboBox
             {
                 Header = "Compare payroll using",
@@ -107,9 +107,8 @@ public sealed partial class MainWindow : Window
         foreach (var group in connections.Groups)
         {
             var content = new List<UIElement> { UI.Text($"{group.Label} · {group.Total}", 15, true) };
-            foreach (var linked in group.Items)
+            foreach (var link in group.Items)
             {
-                var link = linked;
                 content.Add(UI.Action(link.Label, () => OpenRecord(link.Resource, link.Id, link.Label)));
             }
             // The server sends only a slice of each group. The count shows the full total, for
@@ -194,9 +193,9 @@ public sealed partial class MainWindow : Window
     {
         // The scope pages the settlement history and renders each page with AppendCash; its
         // actions hand their forms to follow, which opens them once the correction dialog closes.
-        var scope = new CorrectionSettlementScope { cha = this, data = data, follow = follow, ct = ct, owner = SessionOwner, body = UI.Stack() };
-        scope.chc = cash => AppendCash(scope.body, data, cash, scope);
-        if (data.Settlement is { } settlement) scope.chc(settlement);
+        var scope = new CorrectionSettlementScope { window = this, data = data, follow = follow, ct = ct, owner = SessionOwner, body = UI.Stack() };
+        scope.show = cash => AppendCash(scope.body, data, cash, scope);
+        if (data.Settlement is { } settlement) scope.show(settlement);
         return scope.body;
     }
 

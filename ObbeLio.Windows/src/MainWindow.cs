@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
         {
             ContentArea.Children.Add(UI.Panel(UI.SectionTitle("Check the previous change"),
                 UI.Actions(UI.Action("Check result", scope.RecoverEmployment),
-                    UI.Action("Stop if unsent", scope.RecoverEmploymentForced))));
+                    UI.Action("Stop if unsent", scope.StopEmployment))));
         }
         ContentArea.Children.Add(UI.Section(UI.Stack(UI.SectionTitle("Employment terms"),
             UI.Table(["Term", "Resolved value"], EmploymentLabels.Summary(data.Terms).Select(value => new[] { value.Label, value.Value })))));
