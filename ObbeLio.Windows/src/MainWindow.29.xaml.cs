@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
         internal void Confirm() { plan.dialog.Hide(); plan.window.LeaveForm(chosen == "submit" ? "Request planned leave" : "Cancel leave plan", new UIElement[] { UI.Text(plan.row.Employee, 14), UI.Text(plan.row.FirstDate + " to " + plan.row.LastDate, 14) }, payload ??= () => new { target = chosen, plan_id = plan.row.Id, db_revision = plan.row.Revision }, false, true); }
     }
 
-    sealed partial class lj
+    sealed partial class LeavePlanEditorForm
     {
         public LeavePlanRow saved;
         public MainWindow window;

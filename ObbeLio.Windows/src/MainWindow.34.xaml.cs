@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
         // Capture the session owner before any await so that results arriving after a sign-out or
         // a user switch can be dropped instead of shown.
         var owner = SessionOwner;
-        var scope = new lj { saved = saved!, window = this, owner = owner };
+        var scope = new LeavePlanEditorForm { saved = saved!, window = this, owner = owner };
         LeaveAccountIndex data = await api.LeaveAccountsAsync(saved?.Employee ?? "", 1, connectionLifetime.Token);
 
         // The session changed while the accounts were loading, so nothing is shown for the old
