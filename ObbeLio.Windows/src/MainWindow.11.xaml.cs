@@ -14,7 +14,7 @@ public sealed partial class MainWindow
         // An empty basket needs no confirmation or save.
         if (!CanSwitchBasket || basket.Count == 0) return;
         var operation = basketOperation;
-        if (!await EmploymentDialog("Clear the current basket?", "This removes the items from the current draft.", "Clear basket")) return;
+        if (!await ConfirmAsync("Clear the current basket?", "This removes the items from the current draft.", "Clear basket")) return;
         // The confirmation dialog awaits the user, so the basket may have been locked or replaced
         // meanwhile; a changed basketOperation means another clear or sale already moved the draft
         // on.

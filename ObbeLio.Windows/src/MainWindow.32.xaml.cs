@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
             else return;
         }
     }
-    private async Task<bool> EmploymentDialog(string title, string description, string action)
+    private async Task<bool> ConfirmAsync(string title, string description, string action)
     {
         var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = UI.Text(description, 14, false), PrimaryButtonText = action, CloseButtonText = "Cancel" };
         var result = await UI.ShowThemedAsync(dialog);

@@ -113,7 +113,7 @@ public sealed partial class MainWindow {
         /// <summary>Unlinks this barcode from its product after the manager confirms.</summary>
         public async void Remove() {
             var window = admin.window;
-            if (barcode is null || !await window.EmploymentDialog("Remove barcode?", barcode.Barcode + " will no longer find " + barcode.Product + ".", "Remove")) return;
+            if (barcode is null || !await window.ConfirmAsync("Remove barcode?", barcode.Barcode + " will no longer find " + barcode.Product + ".", "Remove")) return;
             try {
                 await window.Commands.RetailAdmin(admin.owner, new RetailAdminRequest("remove-barcode", barcode.Id, []), window.connectionLifetime.Token);
                 if (window.SameConnection(admin.owner)) window.ReloadWorkspace(admin.tab);
