@@ -12,8 +12,6 @@ public sealed partial class MainWindow
     private async Task CommandHome(CancellationToken ct)
     {
         var tab = CurrentWorkspace;
-        var owner = SessionOwner;
-        var token = activeToken;
         var scope = $"{session.Company.Id}:{session.UserId}";
         // Filters are kept per company and user. When either changes, they reset to the "30d"
         // period with every other field empty, so one session's branch or currency never carries
@@ -58,7 +56,7 @@ public sealed partial class MainWindow
         // Only the first quick action is styled as the primary one.
         foreach (var action in context.Actions) actions.Children.Add(UI.Action(action.Label, () => CommandAction(action), action == context.Actions[0]));
         if (actions.Children.Count > 0) ContentArea.Children.Add(new ScrollViewer { Content = actions, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });
-        var fresh = UI.Muted($"{context.Period.From} – {context.Period.To} · {context.Period.Comparison} · {context.Period.Timezone}"); ContentArea.Children.Add(fresh);
+        ContentArea.Children.Add(UI.Muted($"{context.Period.From} – {context.Period.To} · {context.Period.Comparison} · {context.Period.Timezone}"));
         var grid = new Grid { ColumnSpacing = 16, RowSpacing = 16 };
         var panels = new List<(Border Panel, string Key)>();
         foreach (var section in context.Sections)

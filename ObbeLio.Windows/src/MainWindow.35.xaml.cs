@@ -82,13 +82,13 @@ public sealed partial class MainWindow : Window
     var search=Search("Find an employee",async word=>{try{var next=await api.LeaveAccountsAsync(word,1,connectionLifetime.Token);if(owner==SessionOwner){var previous=(LeavePerson?)employee.SelectedItem;employee.ItemsSource=next.People;employee.SelectedItem=previous is null?null:next.People.FirstOrDefault(p=>p.Id==previous.Id);}}catch(OperationCanceledException){}catch(Exception error){feedback.Text=Friendly(error);}});
     LeaveRequestInput? input=null;LeaveRequestReview? review=null;string[] shown={"",""};
     var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title="Request leave",Content=new ScrollViewer{Content=UI.Stack(search,employee,type,from,until,duration,reason,feedback)},PrimaryButtonText="Review request",CloseButtonText="Cancel"};
-    dialog.PrimaryButtonClick+=async(_,e)=>{var d=e.GetDeferral();try{feedback.Text="Calculating dates and balance…";
+    dialog.PrimaryButtonClick+=async(_,e)=>{var deferral=e.GetDeferral();try{feedback.Text="Calculating dates and balance…";
       // Duration index 0 is full days, 1 the first half and 2 the second half. Picker dates keep
       // only the local calendar day, so any time of day is dropped.
       var command=new LeaveRequestInput((employee.SelectedItem as LeavePerson??throw new ArgumentException("Choose an employee.")).Id,(type.SelectedItem as LeaveChoice??throw new ArgumentException("Choose a leave type.")).Id,(from.Date??throw new ArgumentException("Choose the first leave date.")).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),(until.Date??throw new ArgumentException("Choose the last leave date.")).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),duration.SelectedIndex switch{1=>"first_half",2=>"second_half",_=>"full_day"},reason.Text.Trim());var picked=new[]{employee.SelectedItem?.ToString()??"",type.SelectedItem?.ToString()??""};
       // As with employment reviews, a successful calculation keeps the dialog open, and
       // confirmation runs after it closes.
-      var result=await api.ReviewLeaveRequestAsync(command,connectionLifetime.Token);input=command;review=result;shown=picked;e.Cancel=true;feedback.Text="Review the dates, then close this form to confirm.";}catch(Exception error){feedback.Text=error is ArgumentException?error.Message:Friendly(error);e.Cancel=true;}finally{d.Complete();}};
+      var result=await api.ReviewLeaveRequestAsync(command,connectionLifetime.Token);input=command;review=result;shown=picked;e.Cancel=true;feedback.Text="Review the dates, then close this form to confirm.";}catch(Exception error){feedback.Text=error is ArgumentException?error.Message:Friendly(error);e.Cancel=true;}finally{deferral.Complete();}};
     await UI.ShowThemedAsync(dialog);
     if(input is null||review is null||owner!=SessionOwner)return;
     await LeaveForm("Confirm leave request",new UIElement[]{UI.Text(shown[0],20,true),UI.Text(shown[1],14),UI.Text(string.Join(", ",review.Dates)),UI.Muted(input.Reason)},()=>input with{Revision=review.Revision},true,false);

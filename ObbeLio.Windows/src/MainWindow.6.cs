@@ -71,7 +71,7 @@ public sealed partial class MainWindow
     private static DataTemplate ChoiceTemplate => (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load("<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><TextBlock Text='{Binding Name}'/></DataTemplate>");
     // Set from the leave ledger each time the leave plan dialog opens: a user who manages leave
     // records an approved plan, anyone else requests leave.
-    private bool _requestAdmin;
+    private bool canManageLeave;
 
     private async Task ShowLeavePlanDialog(LeavePlanRow? saved, long? initialEmployeeId)
     {
@@ -110,7 +110,7 @@ public sealed partial class MainWindow
                 }
             });
         var sources = await api.LeaveAccountsAsync("", 1, connectionLifetime.Token);
-        _requestAdmin = sources.CanManage;
+        canManageLeave = sources.CanManage;
         type.ItemsSource = sources.LeaveTypes;
         duration.SelectedIndex = 0;
         duration.SelectionChanged += async (_, _) =>
@@ -171,16 +171,16 @@ public sealed partial class MainWindow
             Fields(from, until),
             duration,
             reason,
-            _requestAdmin ? new TextBlock { Text = "This leave plan is recorded and approved immediately.", Style = (Style)Application.Current.Resources["MutedStyle"] } : null,
+            canManageLeave ? new TextBlock { Text = "This leave plan is recorded and approved immediately.", Style = (Style)Application.Current.Resources["MutedStyle"] } : null,
             UI.NetworkNotice(),
             feedback);
         scroll.MaxHeight = 560;
         var dialog = new ContentDialog
         {
             XamlRoot = Root.XamlRoot,
-            Title = _requestAdmin ? "Add leave plan" : "Request leave",
+            Title = canManageLeave ? "Add leave plan" : "Request leave",
             Content = scroll,
-            PrimaryButtonText = _requestAdmin ? "Record leave" : "Review request",
+            PrimaryButtonText = canManageLeave ? "Record leave" : "Review request",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Primary,
         };
@@ -188,7 +188,7 @@ public sealed partial class MainWindow
         {
             // Preloading happens before the dialog is shown, so the chosen employee appears when
             // it opens.
-            await LoadLeaveEmployees(owner, employee, type, null, (int)initialEmployeeId.Value);
+            await LoadLeaveEmployees(owner, employee, type, null, initialEmployeeId.Value);
         }
 
         LeavePlanInput? planInput = null;
@@ -223,7 +223,7 @@ public sealed partial class MainWindow
                 // The three-way switch mirrors the order of the Duration choices: index 0 is full,
                 // index 1 is first_half, and anything else is second_half.
                 string durationText = duration.SelectedIndex switch { 0 => "full_day", 1 => "first_half", _ => "second_half" };
-                if (_requestAdmin)
+                if (canManageLeave)
                 {
                     planInput = new LeavePlanInput(employeeId, leaveTypeId, fromText, untilText, durationText,
                         reason.Text.Trim(), null, saved?.Id, saved?.Revision, "save");
@@ -527,25 +527,25 @@ public sealed partial class MainWindow
     {
         var records = await api.ResourceAsync(key, "", 1, ct);
         ct.ThrowIfCancellationRequested();
-        var employees = records.Definition;
+        var definition = records.Definition;
         // The column list is copied once, so the headers and every row use the same field order.
-        var fields = employees.Columns.ToArray();
+        var fields = definition.Columns.ToArray();
         var page = UI.Panel(UI.SectionTitle(title),
             new RecordTable(fields.Select(column => column.Label).ToArray(),
-                records.Data.Select(person =>
-                    (person.Id.ToString(),
-                        (IReadOnlyList<string>)fields.Select(column => RecordValues.Text(person, column.Key)).ToArray(),
-                        (object?)person)).ToList(), fields, true)
+                records.Data.Select(item =>
+                    (item.Id.ToString(),
+                        (IReadOnlyList<string>)fields.Select(column => RecordValues.Text(item, column.Key)).ToArray(),
+                        (object?)item)).ToList(), fields, true)
             {
                 OpenRecord = row =>
                 {
                     if (row.Source is BusinessRecord record)
                     {
-                        OpenRecord(employees.Key, record.Id, record.Title);
+                        OpenRecord(definition.Key, record.Id, record.Title);
                     }
                 }
             },
-            UI.Action("Open all records", () => OpenWorkspace($"resource:{employees.Key}", employees.Title, null, null), false));
+            UI.Action("Open all records", () => OpenWorkspace($"resource:{definition.Key}", definition.Title, null, null), false));
         ContentArea.Children.Add(page);
     }
 }

@@ -249,8 +249,8 @@ public sealed partial class MainWindow
         // Loading the policies for the chosen pack and date, and building the request, live in
         // LeaveOpeningForm; a missing employee, type, pack or policy is reported in the form.
         var form = new LeaveOpeningForm { window = this, owner = SessionOwner, employee = employee, type = type, pack = pack, policy = policy, on = on, amount = amount, reason = reason, feedback = feedback };
-        var search = UI.Action("Load leave policies", form.LoadPolicies, false);
-        return LeaveForm("New leave opening", [employee, type, pack, on, search, policy, amount, reason, feedback], form.Payload, false);
+        var loadPolicies = UI.Action("Load leave policies", form.LoadPolicies, false);
+        return LeaveForm("New leave opening", [employee, type, pack, on, loadPolicies, policy, amount, reason, feedback], form.Payload, false);
     }
 
     private async Task LeaveBlackoutsWorkspace(CancellationToken ct)

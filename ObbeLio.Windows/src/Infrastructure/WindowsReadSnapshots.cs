@@ -15,7 +15,7 @@ internal sealed class WindowsReadSnapshots : IReadSnapshotStore
         ct.ThrowIfCancellationRequested();
         // The key is a digest, so the stored scope and key are compared to reject an entry from
         // another scope.
-        try { var s = await store.ReadAsync<ReadSnapshot>(Key(scope, key)); return s?.Scope == scope && s.Key == key ? s : null; }
+        try { var snapshot = await store.ReadAsync<ReadSnapshot>(Key(scope, key)); return snapshot?.Scope == scope && snapshot.Key == key ? snapshot : null; }
         catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException) { return null; }
     }
 
