@@ -40,15 +40,15 @@ public sealed partial class MainWindow : Window
         {
             var feed = await api.ComplianceRemindersAsync(page, connectionLifetime.Token);
             if (owner != SessionOwner) return;
-            var stages = UI.Stack();
+            var reminders = UI.Stack();
             ComplianceReminder? selected = null;
             ContentDialog? dialog = null;
             foreach (var item in feed.Items)
-                stages.Children.Add(UI.Action($"{item.Title} · {item.DueOn} · {item.Period}", () => { selected = item; dialog!.Hide(); }));
-            if (feed.Items.Count == 0) stages.Children.Add(UI.Muted("No compliance reminders have been delivered to your current account."));
+                reminders.Children.Add(UI.Action($"{item.Title} · {item.DueOn} · {item.Period}", () => { selected = item; dialog!.Hide(); }));
+            if (feed.Items.Count == 0) reminders.Children.Add(UI.Muted("No compliance reminders have been delivered to your current account."));
             // An empty button text hides that button, so Next appears only before the last page
             // and Previous only after the first.
-            dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Your compliance reminders", Content = new ScrollViewer { Content = stages, MaxHeight = 500 }, CloseButtonText = "Close", PrimaryButtonText = feed.Page < feed.Pages ? "Next" : "", SecondaryButtonText = feed.Page > 1 ? "Previous" : "" };
+            dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = "Your compliance reminders", Content = new ScrollViewer { Content = reminders, MaxHeight = 500 }, CloseButtonText = "Close", PrimaryButtonText = feed.Page < feed.Pages ? "Next" : "", SecondaryButtonText = feed.Page > 1 ? "Previous" : "" };
             var action = await UI.ShowThemedAsync(dialog);
             if (owner != SessionOwner) return;
             if (selected != null) { OpenComplianceCalendar(selected.Period); return; }
