@@ -12,7 +12,6 @@ using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using UiTheme = Microsoft.UI.Xaml.ElementTheme;
 
 namespace ObbeLio.Windows;
 

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using ObbeLio.Core;
 using ObbeLio.Windows.Infrastructure;
-using VisualExtensions = Microsoft.UI.Xaml.Hosting.ElementCompositionPreview;
 namespace ObbeLio.Windows;
 public sealed partial class MainWindow : Window
 {

@@ -17,7 +17,6 @@ using ObbeLio.Windows.Infrastructure;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.UI.Core;
 using Windows.Storage.Pickers;
-using W = WinRT.Interop.WindowNative;
 
 namespace ObbeLio.Windows;
 

@@ -23,8 +23,6 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.UI.Core;
 using WinRT.Interop;
-using WindowsClipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
-using WindowsDataPackage = Windows.ApplicationModel.DataTransfer.DataPackage;
 
 namespace ObbeLio.Windows;
 
