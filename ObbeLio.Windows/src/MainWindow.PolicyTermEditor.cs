@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
 		{
 			// On lost access every workspace is cancelled and cleared rather than marked stale,
 			// and verifiedAt is reset so access is checked again.
-			if (change.State == "denied")
+			if (change.State == ReadCacheEvent.Denied)
 			{
 				foreach (WorkspacePage page in window.workspaces)
 				{
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
 				return;
 			}
 			// Invalidation only marks pages stale; nothing reloads until a page is next shown.
-			if (change.State == "invalidated")
+			if (change.State == ReadCacheEvent.Invalidated)
 			{
 				foreach (WorkspacePage page in window.workspaces)
 				{
@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
 				}
 				return;
 			}
-			if (change.State == "refresh_failed")
+			if (change.State == ReadCacheEvent.RefreshFailed)
 			{
 				WorkspacePage? selected = window.selectedWorkspace;
 				if (selected != null && selected.Loaded)
@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
 				}
 				return;
 			}
-			if (change.State != "updated")
+			if (change.State != ReadCacheEvent.Updated)
 			{
 				return;
 			}

@@ -13,7 +13,7 @@ internal sealed record NativeConnection(
     {
         // Without a factory, a default client for the online service is built; the token and read
         // cache are applied either way.
-        var client = ClientFactory?.Invoke() ?? new(new Uri("https://obbelio.example/"), null, "obbelio-windows");
+        var client = ClientFactory?.Invoke() ?? new(new Uri("https://obbelio.example/"), null, ObbeLio.Core.ObbeLioApi.ClientId);
         client.SetAccessToken(Token);
         client.ReadCache = Reads;
         return client;
