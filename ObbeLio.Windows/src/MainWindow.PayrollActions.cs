@@ -254,7 +254,7 @@ public sealed partial class MainWindow
         var panels = new UIElement[] { UI.Panel(employee, UI.Action("Compare another amount", () => { if (employee.SelectedItem is SalaryEmployee selected) { compare = selected; foreach (var open in Microsoft.UI.Xaml.Media.VisualTreeHelper.GetOpenPopupsForXamlRoot(Root.XamlRoot)) (open.Child as ContentDialog)?.Hide(); } }, false)), useExisting, gross, basic, UI.Muted("The policy runs in the same calculation used by payroll."), expenses, attendance, logs };
         // The request sends no revision and an empty id list; the typed gross and basic amounts
         // are sent as overrides only when existing amounts are not used.
-        await PayrollForm((run.Reference ?? "Payroll run").ToString(CultureInfo.InvariantCulture) + " · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
+        await PayrollForm((run.Reference ?? "Payroll run") + " · Prepare " + data.Period, "Prepare payroll", panels, "prepare-policy", () => new
         {
             period = data.Period, employee_id = employee.SelectedItem is SalaryEmployee selected ? selected.Id : (long?)null,
             use_existing_as_of = useExisting.IsChecked == true ? data.Effective ?? data.Period : null, revision = (long?)null, reviewed = false,

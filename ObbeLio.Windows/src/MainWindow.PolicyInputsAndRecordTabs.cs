@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
 
         // Amounts arrive in minor units and rates in basis points, shown divided by 100: 250000
         // shows as 2500 and 1750 as 17.5.
-        void Add(long from, long? to, long percent)
+        void Add(long from, long? to, long basisPoints)
         {
             var lower = UI.Entry("From ZMW", 10);
             lower.Text = $"{from / 100m:0.##}";
@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window
             TextBox? upper = UI.Entry("To ZMW", 10);
             if (upper is not null && to is not null) upper.Text = $"{to.Value / 100m:0.##}";
             var rate = UI.Entry("Percent", 6);
-            rate.Text = $"{percent / 100m:0.##}";
+            rate.Text = $"{basisPoints / 100m:0.##}";
             var remove = UI.Button("✕");
             var row = new Grid { ColumnSpacing = 6 };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

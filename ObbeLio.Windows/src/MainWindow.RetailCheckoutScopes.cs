@@ -185,11 +185,7 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSelectedCategoryId(CatalogueCategory c)
         {
-            long? id = c.Id;
-            long? categoryId = state.CategoryId;
-            // Nullable equality written out: equal only when both are null or both hold the same
-            // value.
-            return id.GetValueOrDefault() == categoryId.GetValueOrDefault() && id.HasValue == categoryId.HasValue;
+            return c.Id == state.CategoryId;
         }
 
         internal bool IsSelectedCategoryName(CatalogueCategory c)
@@ -199,9 +195,7 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSelectedCategory(CatalogueCategory c)
         {
-            long? id = c.Id;
-            long? categoryId = state.CategoryId;
-            return id.GetValueOrDefault() == categoryId.GetValueOrDefault() && id.HasValue == categoryId.HasValue;
+            return c.Id == state.CategoryId;
         }
 
         // Offline, the category filter runs over the rows already loaded — no new call.
@@ -284,9 +278,7 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSelectedCustomer(RetailCustomer item)
         {
-            long? id = item.Id;
-            long? selected = customerId;
-            return id.GetValueOrDefault() == selected.GetValueOrDefault() && id.HasValue == selected.HasValue;
+            return item.Id == customerId;
         }
 
         internal void OnCloseClick(ContentDialog _, ContentDialogButtonClickEventArgs e)
