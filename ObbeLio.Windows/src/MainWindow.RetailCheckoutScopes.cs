@@ -203,13 +203,13 @@ public sealed partial class MainWindow : Window
         {
             // Online, the server already filtered by category, so every loaded row is shown; "All
             // items" matches everything offline.
-            RetailTile[] array = (from p in rows
+            RetailTile[] tiles = (from p in rows
                                   where (!window.offlineMode
                                       || state.Category == "All items"
                                       || p.Category == state.Category)
                                   select new RetailTile(p)).ToArray();
-            grid.ItemsSource = array;
-            empty.Visibility = ((array.Length == 0) ? Visibility.Visible : Visibility.Collapsed);
+            grid.ItemsSource = tiles;
+            empty.Visibility = ((tiles.Length == 0) ? Visibility.Visible : Visibility.Collapsed);
         }
 
         internal void OnCategoryChanged(object _, SelectionChangedEventArgs e)
